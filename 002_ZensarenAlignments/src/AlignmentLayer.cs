@@ -1,0 +1,10 @@
+namespace Zensaren.Alignments;
+/// <summary>
+/// Layers of an alignment.
+/// </summary>
+public enum AlignmentLayer
+{
+    Horizontal,
+    Vertical,
+    Cant,
+}

@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace Zensaren.Architecture;
+
+public partial class ArchitectureJson : JsonSerializerContext
+{
+}

@@ -1,0 +1,127 @@
+using Zensaren.Drawing;
+using Zensaren.Drawing.Views;
+using Zensaren.Geometry;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Platform;
+
+/// Generates a view drawing from an authored view entity.
+public static partial class Views
+{
+    /// <summary>
+    /// Drops the pieces and parts; a result with no spec comes back with null drawing and spec.
+    /// </summary>
+    public static (ViewDrawing Drawing, ViewSpec Spec, string Warning) Generate(IQueryContext q, Entity view)
+        => GenerateWith(q, view) is var (d, s, w, _, _) ? (d, s, w) : default;
+
+    // The drawing, its spec and warning, plus the parts as handed back to the caller and, for a section torn into pieces, each piece's drawing at its station.
+    static (ViewDrawing? Drawing, ViewSpec? Spec, string? Warning,
+        List<DrawPart> Parts, List<(ViewSpec Spec, double Station, ViewDrawing Drawing)>? Pieces) GenerateWith(IQueryContext q, Entity view)
+    {
+        if (PaperViews.Is(view))
+            return (new ViewDrawing([], [], null, null, null), PaperSpec, null, [], null);
+        if (view.Str("kind") == "drafting")
+            return (new ViewDrawing([], [], null, null, null), DraftingSpec, null, [], null);
+        var silhouettes = new List<DrawSilhouette>();
+        var outlines = new List<DLine>();
+        var (parts, symbols, fillParts, textParts) = Gather(q, view, silhouettes, outlines);
+        ViewSpec? spec;
+        string? warning = null;
+        if (view.Str("kind") == "3d")
+        {
+            // A 3D view is drawn as plain geometry: no symbols, fills, texts or silhouettes.
+            (spec, parts) = View3dDrawings.Prepare(q.Model, view, parts, q.Services);
+            symbols = [];
+            fillParts = [];
+            textParts = [];
+            silhouettes.Clear();
+        }
+        else
+            (spec, warning) = Spec(q.Model, view, parts, q.Services);
+        // Parts drawn only by their silhouette are left out of the parts handed back
+        var drawingParts = parts.Any(p => p.BySilhouette) ? parts.Where(p => !p.BySilhouette).ToList() : parts;
+        // With no spec there is no drawing, but the warning and the parts are still handed back.
+        if (spec == null)
+            return (null, null, warning, drawingParts, null);
+        var keys = new Dictionary<string, string>();
+        var joins = ViewStyles.Of(q.Model, view).Joins;
+        Func<DrawPart, string> seamKey = p => PartSeamKey(q.Model, p, joins, keys);
+        // A section torn into pieces is stitched back from the piece drawings, each shifted to its station
+        ViewDrawing drawn;
+        List<(ViewSpec Spec, double Station, ViewDrawing Drawing)>? pieces = null;
+        // Only a section with more than one piece is stitched; a single cut or none falls back to
+        // drawing the whole spec.
+        if (spec.Kind == "section" && Pieces(q, view) is { Count: > 1 } ps)
+        {
+            pieces = new(ps.Count);
+            foreach (var (pspec, station) in ps)
+                pieces.Add((pspec, station, Generator.Draw(parts, pspec, symbols, seamKey, silhouettes)));
+            // Each piece is drawn in its own frame, so it is shifted by its station before
+            // joining; without the shift the pieces would overlap.
+            drawn = ViewDrawing.Join([.. pieces.Select(p => p.Drawing.Shifted(p.Station))]);
+        }
+        else drawn = Generator.Draw(parts, spec, symbols, seamKey, silhouettes);
+        // A plan carries the gathered fills and texts
+        if (spec.Kind == "plan" && (fillParts.Count > 0 || textParts.Count > 0))
+            drawn = drawn with { Fills = fillParts, Texts = textParts };
+        // and the gathered outlines.
+        if (spec.Kind == "plan" && outlines.Count > 0)
+            drawn = drawn with { Outlines = outlines };
+        return (drawn, spec, null, drawingParts, pieces);
+    }
+
+    // The pieces of a torn section: each cut's spec and its station; empty when the view is no section or has no path.
+    public static List<(ViewSpec Spec, double Station)> Pieces(IQueryContext q, Entity view)
+    {
+        var pieces = new List<(ViewSpec Spec, double Station)>();
+        if (view.Str("kind") != "section")
+            return pieces;
+        var path = SectionPaths.Resolve(q.Model, q.Services, view).Item1;
+        if (path == null)
+            return pieces;
+        var (cuts, cutsFlag) = SectionPaths.Cuts(view, path);
+        var hidden = ShowsHidden(Spatial.Project(q.Model), "section", view.Str("hiddenLines"));
+        // A view without a depth is cut 10000 deep.
+        var depth = view.NumOrNull("depth") ?? 10000;
+        foreach (var cut in cuts)
+            pieces.Add((Seeing(q.Model, view, ViewSpec.Section(cut.A, cut.B, depth, hidden, cutsFlag), 0), cut.Station));
+        return pieces;
+    }
+
+    // The seam key of a material and class, cached per pair.
+    public static string SeamKeyOf(IModelView m, string? material, string? ifcClass, Dictionary<string, string> cache)
+    {
+        var key = material + "|" + ifcClass;
+        if (cache.TryGetValue(key, out var seamKey))
+            return seamKey;
+        // A material that is null or not found in the model resolves to null, and the seam key is
+        // then taken from the class alone.
+        var resolved = material != null && m.Get(material) is { } entity
+            ? MaterialGraphics.Resolve(entity, "elevation", null, false, null, MaterialStandards.Of(m), null)
+            : null;
+        // The cache key joins material and class with a bar, so a null material and a null class
+        // each count as empty text in the key.
+        return cache[key] = MaterialDrawing.SeamKey(resolved, ifcClass);
+    }
+
+    // Elements drawn only beyond the cut get a grey pen, unless they already have a colour.
+    static Pens.Options Background(ViewDrawing drawing, ViewSpec spec, Pens.Options options)
+    {
+        // Plans and views with no beyond range keep their options unchanged.
+        if (spec.Kind == "plan" || spec.BeyondFrom == null)
+            return options;
+        var near = drawing.Lines.Where(l => l.Role != "beyond").Select(l => l.Element).ToHashSet();
+        // An element with any non-beyond line counts as near, so only elements seen solely beyond
+        // the cut are greyed; one drawn both ways keeps its pen.
+        var beyond = drawing.Lines.Where(l => l.Role == "beyond" && !near.Contains(l.Element)).Select(l => l.Element).ToHashSet();
+        if (beyond.Count == 0)
+            return options;
+        // The element colours are copied into a new dictionary so the passed options are not
+        // changed.
+        var colors = options.ElementColors?.ToDictionary(kv => kv.Key, kv => kv.Value) ?? new Dictionary<string, string>();
+        foreach (var element in beyond)
+            colors.TryAdd(element, "#9ca3af");
+        return options with { ElementColors = colors };
+    }
+}

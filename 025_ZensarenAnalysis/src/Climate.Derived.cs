@@ -1,0 +1,5 @@
+using Zensaren.Geometry;
+using Zensaren.Model;
+using Zensaren.Platform.Analysis;
+
+namespace Zensaren.Analysis;
