@@ -81,7 +81,7 @@ public sealed class GaussianPlyReader : ISplatReader, IPointReader
         using var stream = _source.Open();
         stream.Position = _ply._dataAt;
         var x = new double[v.Props.Count];
-        if (_ply._enc == PlyEncoding.Ascii)
+        if (_ply._enc == PlyReader.Encoding.Ascii)
         {
             // Every property of the element, not the named ones: reading a value as the wrong
             // column is worse than reading a column we then throw away.

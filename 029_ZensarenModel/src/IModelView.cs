@@ -167,6 +167,7 @@ public sealed class ModelStore : IModelView
         (ulong)(long)_relationVersions.GetValue(r, _ => Interlocked.Increment(ref _relationVersion));
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Relation, object> _relationVersions = new();
     static long _relationVersion;
+    static int _entityVersion;
 
     /// <summary>Splitmix64 finalizer: scatters a value over the whole u64 space.</summary>
     public static ulong Mix(ulong v) { unchecked { v += 0x9E3779B97F4A7C15UL; v = (v ^ (v >> 30)) * 0xBF58476D1CE4E5B9UL; v = (v ^ (v >> 27)) * 0x94D049BB133111EBUL; return v ^ (v >> 31); } }
@@ -260,6 +261,9 @@ public sealed class ModelStore : IModelView
 
     internal void Put(Entity e, int? order = null)
     {
+        // An instance gets its version when first stored and keeps it, so one put back by undo
+        // stamps as it did before, and a new instance (a replacement) stamps anew.
+        if (e.Version == 0) e.Version = Interlocked.Increment(ref _entityVersion);
         // The old entity is unstamped under its own class and cells before the new one is stamped,
         // because a replacement may change class or position.
         if (_entities.TryGetValue(e.Id, out var old))

@@ -315,6 +315,18 @@ public static partial class Collisions
         return d > Epsilon ? d : null;
     }
 
+    /// <summary>Whether a ray meets this triangle (see <see cref="RayDistance"/>).</summary>
+    public static bool RayHits(Vec3 origin, Vec3 direction, in Tri t) => RayDistance(origin, direction, t) is not null;
+
+    /// <summary>How many triangles of a mesh a ray meets.</summary>
+    static int RayCrossings(Vec3 origin, Vec3 direction, System.ReadOnlySpan<Tri> mesh)
+    {
+        int hits = 0;
+        foreach (ref readonly Tri t in mesh)
+            if (RayHits(origin, direction, t)) hits++;
+        return hits;
+    }
+
     /// <summary>Whether two boxes, as min/max corner pairs, overlap, with
     /// the first grown by <paramref name="grow"/>.</summary>
     public static bool Overlap(Vec3 aMin, Vec3 aMax, Vec3 bMin, Vec3 bMax, double grow = 0)

@@ -47,6 +47,32 @@ public static partial class ExactCheck
         return (b with { Faces = faces }, null);
     }
 
+    /// <summary>Checks an oriented body against its source mesh both ways: every loop point and inside point
+    /// of each face lies within <paramref name="tolerance"/> of the mesh, and every mesh triangle's centroid
+    /// lies within it of a face's surface, inside that face's padded box. Null when both hold.</summary>
+    public static string? Problem(ExactBody b, Near near, double tolerance)
+    {
+        if (near.Triangles == 0) return "the mesh has no triangles.";
+        for (int i = 0; i < b.Faces.Count; i++)
+        {
+            var f = b.Faces[i];
+            if (f.Loops.SelectMany(b.LoopPoints).Append(f.Inside).Any(p => near.Nearest(p, tolerance) == null))
+                return $"face {i} strays from the body.";
+        }
+        var boxes = b.Faces.Select(f => Box(b, f, tolerance)).ToList();
+        foreach (var c in near.Centroids)
+        {
+            bool covered = false;
+            for (int i = 0; i < b.Faces.Count && !covered; i++)
+            {
+                var (lo, hi) = boxes[i];
+                covered = Collisions.Overlap(c, c, lo, hi) && b.Faces[i].Surface.Distance(c) <= tolerance;
+            }
+            if (!covered) return $"no face covers the body near ({c.X:0.###}, {c.Y:0.###}, {c.Z:0.###}).";
+        }
+        return null;
+    }
+
     private static (Vec3, Vec3) Box(ExactBody b, ExactFace f, double tol)
     {
         // The box covers the loop points, the inside point and, for spline faces, every control

@@ -762,6 +762,25 @@ public static partial class MeshSimplify
 		}
 
 		/// <summary>
+		/// The two-way distance between the simplified and the original surface: from the
+		/// simplified faces to the original (<see cref="Back"/>), and from each original vertex
+		/// to the nearest live face anywhere. It stops once past <paramref name="bound"/>,
+		/// since the caller then drops the result.
+		/// </summary>
+		public double Measure(double bound)
+		{
+			var worst = Back();
+			if (worst > bound) return worst;
+			var live = new List<int>(Alive * 3);
+			for (var t = 0; t < _dead.Length; t++)
+				if (!_dead[t]) { live.Add(_f[3 * t]); live.Add(_f[3 * t + 1]); live.Add(_f[3 * t + 2]); }
+			var grid = new Grid(live.ToArray(), _p);
+			for (var i = 0; i < _into.Length && worst <= bound; i++)
+				worst = Math.Max(worst, grid.Distance(_p0[3 * i], _p0[3 * i + 1], _p0[3 * i + 2], worst));
+			return worst;
+		}
+
+		/// <summary>
 		/// The largest distance from the corners, edge midpoints and centre of each live
 		/// face to the original surface.
 		/// </summary>

@@ -45,7 +45,7 @@ public static class Polygon2
     }
 
     /// <returns>CCW copy, or <paramref name="pts"/> itself if already ≥0.</returns>
-    public static IReadOnlyList<Vec2> EnsureCcw(IReadOnlyList<Vec2> pts)
+    public static IReadOnlyList<Vec2> EnsureCcw(this IReadOnlyList<Vec2> pts)
         => SignedArea(pts) < 0 ? [.. pts.Reverse()] : pts;
 
     /// <remarks>

@@ -54,10 +54,10 @@ public sealed class SubDCage
     }
 
     /// <returns>Every unique undirected edge of the cage as index pairs (min,max).</returns>
-    public List<(int, int)> Edges()
+    public List<(int A, int B)> Edges()
     {
         var seen = new HashSet<long>();
-        var e = new List<(int, int)>();
+        var e = new List<(int A, int B)>();
         foreach (var f in Faces)
             for (var j = 0; j < f.Length; j++)
             {

@@ -353,10 +353,10 @@ public static class Triangulator
         int start = 0;
         for (int i = 1; i < hole.Pos.Count; i++)
         {
-            var p = hole.Pos[i]; var best = hole.Pos[start];
+            var p = hole.Pos[i]; var left = hole.Pos[start];
             // The leftmost point wins, with the lower Y breaking ties, so the same hole always
             // bridges from the same point.
-            if (p.X < best.X || (p.X == best.X && p.Y < best.Y)) start = i;
+            if (p.X < left.X || (p.X == left.X && p.Y < left.Y)) start = i;
         }
         var m = hole.Pos[start];
         var ringPoly = outer.Pos.ToArray();

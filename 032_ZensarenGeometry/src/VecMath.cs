@@ -75,3 +75,12 @@ public static class VecMath
     /// </summary>
     public static Vec2 Project(Vec3 p, Vec3 u, Vec3 v) => new(Vec3.Dot(p, u), Vec3.Dot(p, v));
 }
+
+/// <summary>
+/// <see cref="VecMath.NewellNormal(IReadOnlyList{Vec3})"/> in extension form, kept apart so that callers
+/// under <c>using static VecMath</c> still find the plain method.
+/// </summary>
+public static class VecMathExtensions
+{
+    public static Vec3 NewellNormal(this IReadOnlyList<Vec3> pts) => VecMath.NewellNormal(pts);
+}

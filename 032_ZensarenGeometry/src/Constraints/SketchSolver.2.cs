@@ -157,11 +157,11 @@ public static class SketchSolver
         var status = conflicts_at.Count > 0 ? SolveStatus.Conflicting
             : not_converged ? SolveStatus.NotConverged
             : redundancy_at.Count > 0 ? SolveStatus.Redundant
-            : dof > 0 ? SolveStatus.UnderConstrained
-            : SolveStatus.Converged;
+            : dof > 0 ? SolveStatus.Underconstrained
+            : SolveStatus.Solved;
 
         // Failing statuses return the starting geometry instead of a partial solve.
-        double[] x = (status is SolveStatus.Converged or SolveStatus.UnderConstrained or SolveStatus.Redundant) ? q : sys.Start;
+        double[] x = (status is SolveStatus.Solved or SolveStatus.Underconstrained or SolveStatus.Redundant) ? q : sys.Start;
         var pts = new SketchPoint[sys.PointCount];
         for (var i = 0; i < pts.Length; i++)
         {

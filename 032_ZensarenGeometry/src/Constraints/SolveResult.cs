@@ -40,7 +40,7 @@ namespace Zensaren.Geometry.Constraints
         /// Redundant still counts as success because the implied constraints were dropped and the
         /// rest solved; Conflicting, and any status not listed here, do not.
         /// </summary>
-        public bool Succeeded => Status is SolveStatus.Solved or SolveStatus.Redundant or SolveStatus.PartiallySolved;
+        public bool Succeeded => Status is SolveStatus.Solved or SolveStatus.Redundant or SolveStatus.Underconstrained;
 
         /// <summary>
         /// The solved geometry laid back onto the sketch.
