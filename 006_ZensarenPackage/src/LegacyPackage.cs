@@ -188,4 +188,8 @@ public sealed record LegacyProject(
 /// properties that differ.
 /// </summary>
 public sealed record EntityChange(
-    string Id, string Class, string? Name, IReadOnlyList<string> Fields);
+    string Id, string Class, string? Name, IReadOnlyList<string> Fields)
+{
+    /// <summary>An element added or removed whole: no fields to name.</summary>
+    public EntityChange(string Id, string Class, string? Name) : this(Id, Class, Name, []) { }
+}

@@ -68,6 +68,26 @@ public static class PackageBases
         return null;
     }
 
+    /// <summary>Keeps a copy of the file at <paramref name="path"/>, named by its digest, to read it from while the file itself is replaced: an existing copy of the same bytes when there is one. Null when the file is gone, above <see cref="MaxCopy"/>, or cannot be copied.</summary>
+    public static Base? Keep(string path)
+    {
+        // Copies other runs left are swept the first time one is kept in this process.
+        lock (Sync) if (!_swept) { _swept = true; SweepLocked(null); }
+        if (Hash(path) is not { } sha) return null;
+        if (Find(sha) is { } found) { Touch(found); return new Base(sha, found); }
+        try
+        {
+            if (new FileInfo(path).Length > MaxCopy) return null;
+            Directory.CreateDirectory(Dir);
+            var copy = Path.Combine(Dir, $"{sha}.{Environment.ProcessId}.zensaren");
+            var temp = copy + ".tmp";
+            File.Copy(path, temp, true);
+            File.Move(temp, copy, true);
+            return new Base(sha, copy);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+    }
+
     /// <summary>The copies lent out for a drag, kept on disk until no drop needs them; the value is how many holders each has.</summary>
     private static readonly Dictionary<string, int> Holds = new(StringComparer.Ordinal);
 

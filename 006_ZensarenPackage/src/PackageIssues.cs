@@ -167,6 +167,30 @@ public sealed class PackageIssues
         return data;
     }
 
+    /// <summary>Copies the files among <paramref name="written"/> through <paramref name="write"/>, each once, and
+    /// returns those copied with their lengths. One that cannot be had is a warning, and a refusal to save over
+    /// the file that still holds it.</summary>
+    internal IReadOnlyList<(string Sha, long Size)> CopyTo(IReadOnlyCollection<string> written, Action<string, Stream> write, PackageWriteReport report)
+    {
+        var done = new List<(string Sha, long Size)>();
+        foreach (var sha in written.Distinct(StringComparer.Ordinal))
+        {
+            try
+            {
+                var data = Get(sha);
+                using (var content = new MemoryStream(data, writable: false)) write(sha, content);
+                done.Add((sha, data.LongLength));
+            }
+            catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException)
+            {
+                var why = Unreadable ?? e.Message;
+                report.Refuse ??= $"A {Noun} could not be carried over ({why}): saving over the project's file would lose it. Save it under another name.";
+                report.Warnings.Add($"A {Noun} could not be carried over ({why}): this file was written without it.");
+            }
+        }
+        return done;
+    }
+
     /// <summary>This store, after a save wrote the bytes under these digests to <paramref name="path"/>: what was not already held is brought in from the file just written, so further saves carry it without holding it.</summary>
     public PackageIssues From(string path, IReadOnlyCollection<string> written)
         => After(() => File.OpenRead(path), Sizes(written));

@@ -224,7 +224,7 @@ public sealed class PackageVersions
             number,
             Name: string.IsNullOrWhiteSpace(name) ? $"Version {number}" : name.Trim(),
             Note: Clean(note),
-            PublishedAt: at, UpdatedAt: at,
+            At: at, UpdatedAt: at,
             Entities: entities,
             Manifest: manifest,
             Revisions: []);
@@ -255,7 +255,8 @@ public sealed class PackageVersions
             };
         }
         // The version keeps its place in the list; only its record is swapped.
-        return new([.. Versions.Select(x => x.Number == number ? version : x)], _source);
+        var updated = version;
+        return new([.. Versions.Select(x => x.Number == number ? updated : x)], _source);
     }
 
     public PackageVersions Remove(int number)

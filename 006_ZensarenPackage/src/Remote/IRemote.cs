@@ -34,7 +34,8 @@ public interface IRemote : IDisposable
     List<string> Notes { get; }
 }
 
-public enum ObjectKind { Blob, Tree, Commit, Tag }
+/// <summary>What an object of a remote is; a viewer is the record of which model file shows a commit.</summary>
+public enum ObjectKind { Blob, Tree, Commit, Tag, Viewer }
 
 public enum PullKind { UpToDate, FastForward, Ahead, Diverged }
 

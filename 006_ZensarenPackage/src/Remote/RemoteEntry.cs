@@ -1,4 +1,4 @@
-using Zaltanor.Model;
+using Zensaren.Model;
 
 namespace Zensaren.Package.Remote
 {

@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace Zensaren.Package.Remote;
 
 /// <summary>The exchanges with a remote: reading its refs, working out and sending what it lacks,
@@ -121,6 +123,69 @@ public static class RemoteOps
             foreach (var f in t.Files) Add(f.Sha256, ObjectKind.Blob);
         }
         return o;
+    }
+
+    /// <summary>Pushes local refs to the remote's refs of the given names: the objects it lacks first (all
+    /// that <see cref="ToSend"/> lists, or, when <paramref name="check"/>, those the remote names as missing),
+    /// less the ids <paramref name="there"/> holds, which are taken as on the remote; then the refs are
+    /// moved from where the remote was last seen, and the viewer copies attached. A ref the remote holds
+    /// a commit of that the local one does not descend from is refused before anything is sent
+    /// (<c>Behind</c>); one moved meanwhile is refused by the remote (<c>Moved</c>).</summary>
+    public static async Task<PushOutcome> PushAsync(
+        IRemote remote, PackageHistory h, string remoteName, IReadOnlyList<(string Local, string Remote)> refs,
+        DateTime now, Func<string, (byte[] Bytes, string ContentType)?>? viewer = null, bool check = false,
+        ISet<string>? there = null)
+    {
+        await remote.ReadyAsync();
+        var seen = SeenOf(h, remoteName);
+        var updates = new List<RefUpdate>();
+        foreach (var (local, name) in refs)
+        {
+            var value = h.Refs.GetValueOrDefault(local)
+                ?? throw new InvalidDataException($"The project has no {local["refs/".Length..]} to push.");
+            var old = seen.Refs.GetValueOrDefault(name);
+            if (old == value) continue;
+            // A branch moves only forward from where the remote holds it.
+            if (old is not null && RefNames.IsBranch(name) && !h.IsAncestor(old, value))
+                return new PushOutcome(false, [], [], name, old, Behind: true) { Notes = [.. remote.Notes] };
+            updates.Add(new RefUpdate(name, old, value));
+        }
+
+        var list = ToSend(h, updates.Select(u => u.New!), seen.Refs.Values);
+        var kinds = list.ToDictionary(x => x.Id, x => x.Kind, StringComparer.Ordinal);
+        var uploaded = there ?? new HashSet<string>(StringComparer.Ordinal);
+        var before = uploaded.ToHashSet(StringComparer.Ordinal);
+        var wanted = list.Select(x => x.Id).Where(id => !uploaded.Contains(id)).ToList();
+        var asked = new List<string>();
+        if (check)
+        {
+            for (var i = 0; i < wanted.Count; i += remote.MaxBatch)
+                asked.AddRange(await remote.MissingAsync(wanted.Skip(i).Take(remote.MaxBatch).ToList()));
+            wanted = asked;
+        }
+        await Upload(remote, h, wanted, kinds, uploaded);
+        var sent = uploaded.Where(id => !before.Contains(id)).ToList();
+
+        var notes = new List<string>();
+        if (updates.Count > 0)
+        {
+            try { await remote.UpdateRefsAsync(updates); }
+            catch (RemoteException e) when (e.Status == 409)
+            {
+                // Where the ref stands now, as the remote says, for the refusal to name.
+                var moved = (e.Body["refs"] as JsonArray ?? []).OfType<JsonObject>()
+                    .FirstOrDefault(r => (string?)r["current"] != (string?)r["expected"]);
+                return new PushOutcome(false, sent, asked, (string?)moved?["name"] ?? updates[0].Name, (string?)moved?["current"],
+                    RemoteAuthor.From(moved?["updatedBy"]), (string?)moved?["updatedAt"]) { Notes = [.. remote.Notes] };
+            }
+            foreach (var u in updates)
+                if (u.New is null) seen.Refs.Remove(u.Name); else seen.Refs[u.Name] = u.New;
+            if (viewer is not null && remote.Viewers) await AttachViewers(remote, h, updates, viewer, notes);
+        }
+        var outcome = new PushOutcome(true, sent, asked);
+        outcome.Notes.AddRange(notes);
+        outcome.Notes.AddRange(remote.Notes);
+        return outcome;
     }
 
     private static async Task Upload(

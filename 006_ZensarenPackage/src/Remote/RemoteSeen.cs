@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zaltanor.Model;
+using Zensaren.Model;
 
 namespace Zensaren.Package.Remote
 {
