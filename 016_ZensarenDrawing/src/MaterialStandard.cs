@@ -3,8 +3,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Zaltanor.Geometry;
-using Zaltanor.Model;
+using Zensaren.Geometry;
+using Zensaren.Model;
 using Zensaren.Drawing.Hatch;
 
 namespace Zensaren.Drawing;

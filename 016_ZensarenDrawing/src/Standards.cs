@@ -393,8 +393,8 @@ public static class Standards
             LevelZeros: OneOf(o["levelZeros"], ZeroChoices, "project"),
             DimAutoText: o["dimAutoText"] is not JsonValue dat || !dat.TryGetValue<bool>(out var dadv) || dadv,
             DimTextLeader: TextLeaderOf(o["dimTextLeader"]) ?? DefaultTextLeader,
-            TagRules: [.. Each("tagRules").Select(ReadTagRule).OfType<TagRule>().DistinctBy(r => r.Id)] is { Count: > 0 } rules ? rules : null,
-            TableStyles: [.. Each("tableStyles").Select(ReadTableStyle).OfType<TableStyleDef>().DistinctBy(t => t.Id)] is { Count: > 0 } tables ? tables : null);
+            TagRules: Each("tagRules").Select(ReadTagRule).OfType<TagRule>().DistinctBy(r => r.Id).ToList() is { Count: > 0 } rules ? rules : null,
+            TableStyles: Each("tableStyles").Select(ReadTableStyle).OfType<TableStyleDef>().DistinctBy(t => t.Id).ToList() is { Count: > 0 } tables ? tables : null);
     }
 
     public const int MaxTableStyle = 2_000_000;
@@ -433,7 +433,7 @@ public static class Standards
     /// The tag TYPE for an element. The explicit type id wins; with no id, the FIRST
     /// non-buildup type whose `classes` list names the class, in document order. Null when
     /// neither resolves anything.
-    public static TagType? TagTypeOf(StyleBook b, string? id, string? ifcClass = null)
+    public static TagType? TagTypeOf(this StyleBook b, string? id, string? ifcClass = null)
     {
         // An id that names no type gives null. The class fallback runs only when no id was given
         // at all.
@@ -490,7 +490,7 @@ public static class Standards
 
     /// Document references resolve with the standard as fallback — a missing id draws the
     /// standard rather than nothing.
-    public static TextStyle TextOf(StyleBook b, string? id) =>
+    public static TextStyle TextOf(StyleBook b, string? id = null) =>
         b.TextStyles.FirstOrDefault(s => s.Id == id) ?? b.TextStyles.FirstOrDefault(s => Named(s.Name, id))
             ?? b.TextStyles.FirstOrDefault(s => s.Id == Standard) ?? DefaultText;
     public static DimStyle DimOf(StyleBook b, string? id) =>
@@ -579,7 +579,7 @@ public static class Standards
 
     /// Imperial length on a fraction grid of 1/4 to 1/64 inch by precision, with the fraction
     /// reduced (8/16 → 1/2); feet and inches when <paramref name="feet"/> is set.
-    public static string FormatImperial(double metres, bool feet, int precision)
+    public static string FormatImperial(double metres, bool feet, int precision = 2)
     {
         // The grid has 4 << precision steps per inch, capped at 64: precision 0 is quarters, 2 is
         // sixteenths, 4 or more is 64ths; a negative precision gives single whole-inch steps.

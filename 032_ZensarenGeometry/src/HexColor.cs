@@ -78,7 +78,7 @@ public static class HexColor
     /// <summary>A JSON node's colour value: its string when that is a colour, else
     /// <paramref name="fallback"/>.</summary>
     [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(fallback))]
-    public static string? Read(JsonNode? n, string? fallback, bool alpha = false) =>
+    public static string? Read(JsonNode? n, string? fallback = null, bool alpha = false) =>
         n is JsonValue v && v.TryGetValue<string>(out var s) && IsColour(s, alpha) ? s : fallback;
 
     /// <summary>A CSS hex colour's bytes: the three-digit short form, with or without its

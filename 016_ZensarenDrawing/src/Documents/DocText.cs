@@ -141,7 +141,7 @@ public static class DocText
     }
 
     /// <summary>An image's size, shrunk to the text width where it is wider; nothing for an image with no size.</summary>
-    public static (double, double) Fit(DocImage image, double textWidth)
+    public static (double W, double H) Fit(DocImage image, double textWidth)
     {
         // An image with no width or height is laid out as nothing.
         if (image.W <= 0 || image.H <= 0) return (0, 0);

@@ -18,7 +18,7 @@ internal sealed class DocumentLayout
     const string Shade = "#E6E6E6";
 
     readonly FilledDocument doc;
-    readonly IReadOnlyList<int> headingPages;
+    readonly IReadOnlyList<int>? headingPages;
     readonly int? pageCount;
     readonly DocPage P;
     readonly DocLook L;
@@ -29,7 +29,7 @@ internal sealed class DocumentLayout
     readonly List<Sheet> sheets = [];
 
     /// <param name="pageCount">The total a <c>{pages}</c> field in the body resolves to.</param>
-    public DocumentLayout(FilledDocument doc, IReadOnlyList<int> headingPages, int? pageCount)
+    public DocumentLayout(FilledDocument doc, IReadOnlyList<int>? headingPages = null, int? pageCount = null)
     {
         this.doc = doc;
         this.headingPages = headingPages;

@@ -343,7 +343,7 @@ public sealed class DxfWriter
     /// <param name="segments">the stroke geometry: one (from, to) per segment of the stroke</param>
     /// <param name="curves">the curves the stroke may trace</param>
     /// <returns>the curve spans found, and the segments that belong to none of them</returns>
-    public static (List<(PenCurve Curve, double From, double To)> Chosen, List<(Vec2 A, Vec2 B)> Rest) Split(
+    public static (List<(PenCurve Curve, double From, double To)> Chosen, List<(Vec2 A, Vec2 B)> Left) Split(
         IReadOnlyList<(Vec2 A, Vec2 B)> segments, IReadOnlyList<PenCurve> curves)
     {
         var chosen = new List<(PenCurve, double, double)>();

@@ -28,7 +28,7 @@ internal sealed class PdfThaiFont : IDisposable
         _file = file;
         // _file is kept as well because the font bytes are embedded again as the FontFile2 stream.
         _blob = Blob.FromStream(new MemoryStream(file));
-        _face = new Face(_blob, faceIndex: 0);
+        _face = new Face(_blob, 0);
         _upem = _face.UnitsPerEm;
         _font = new Font(_face);
         // Setting the scale to units per em makes HarfBuzz return advances and offsets in font

@@ -149,6 +149,6 @@ public static class XlsxReader
         return any ? column - 1 : next;
     }
 
-    /// <summary>Parses a cell text as a number in the <see cref="NumberMode.Wpf"/> mode.</summary>
-    public static double? Number(string s) => Numbers.Parse(s, NumberMode.Wpf);
+    /// <summary>Parses a cell text as a number in the <see cref="NumberMode.Grouped"/> mode.</summary>
+    public static double? Number(string s) => Numbers.Parse(s, NumberMode.Grouped);
 }

@@ -13,7 +13,7 @@ public static class HatchFill
     /// winding); loops with fewer than three vertices are ignored. The flag tells whether the
     /// output was cut short at <c>MaxSegments</c>.
     /// </summary>
-    public static (List<HatchSegment>, bool) Segments(IReadOnlyList<IReadOnlyList<Vec2>> loops, HatchPattern pattern, HatchOptions o)
+    public static (List<HatchSegment> Segments, bool Truncated) Segments(IReadOnlyList<IReadOnlyList<Vec2>> loops, HatchPattern pattern, HatchOptions o)
     {
         Emitter e = new(o.MaxSegments);
         // solid fills and unusable scales give no segments

@@ -72,7 +72,7 @@ public static class HatchScale
     /// view's scaling would weld it (a model-unit hatch too close to draw).
     /// </summary>
     public static HatchOptions? Lay(HatchPattern p, double viewScale, double userScale, double angle,
-        Vec2? origin, int max, HatchUnits? over = null,
+        Vec2? origin = null, int max = 200_000, HatchUnits? over = null,
         double minSpacing = DefaultMinSpacing)
     {
         var factor = Factor(p, viewScale, userScale, over);

@@ -60,7 +60,7 @@ public static class Pat
                 string val = kv.Length > 1 ? kv[1].Trim().ToUpperInvariant() : "";
                 if (key == "TYPE" && (val == "MODEL" || val == "DRAFTING"))
                 {
-                    var type = val == "MODEL" ? HatchUnits.Model : HatchUnits.Drafting;
+                    var type = val == "MODEL" ? HatchUnits.Model : HatchUnits.Paper;
                     // The type annotates the open pattern only while it has no families yet.
                     // Otherwise it is kept for the next header.
                     if (current is { Families.Count: 0 } c)

@@ -346,9 +346,8 @@ public static class DxfReader
                     if (Mirrored(r)) vs = [.. vs.Select(v => (v.Item1 with { X = -v.Item1.X }, -v.Item2))];
                     if (vs.Count < 2) break;
                     // a 3D polyline keeps every vertex's own z; a 2D one has a single elevation
-                    var e = new DxfPolyline(vs, (flags & 1) != 0) { Elevation = (flags & 8) != 0 ? null : Num(r, 30) };
                     // Flag 8 marks a 3D polyline: per-vertex z replaces the single elevation.
-                    e.Zs = (flags & 8) != 0 ? zs : null;
+                    var e = new DxfPolyline(vs, (flags & 1) != 0) { Elevation = (flags & 8) != 0 ? null : Num(r, 30), Zs = (flags & 8) != 0 ? zs : null };
                     list.Add(With(r, e));
                     break;
                 }
@@ -507,13 +506,14 @@ public static class DxfReader
     {
         // The entity is copied through the record with-expression, so the common properties are
         // set on a new instance, not on the one passed in.
-        var c = (T)((DxfEntity)e with { });
-        c.Layer = Str(r, 8) is { Length: > 0 } l ? l : "0";
         // 256 means ByLayer, the value used when 62 is absent.
-        c.Aci = Int(r, 62) ?? 256; // ByLayer
-        c.TrueColor = Int(r, 420);
-        c.LineType = Str(r, 6);
-        return c;
+        return (T)((DxfEntity)e with
+        {
+            Layer = Str(r, 8) is { Length: > 0 } l ? l : "0",
+            Aci = Int(r, 62) ?? 256, // ByLayer
+            TrueColor = Int(r, 420),
+            LineType = Str(r, 6),
+        });
     }
 
     private static DxfText? Text(Raw r)

@@ -129,7 +129,7 @@ public static class Generator
                 // This is the same upward-looking frame as the upright view. Overhead lines are
                 // flipped back in y below so they overlay the plan.
                 var upFrame = new ViewFrame(new Vec3(0, 0, cutZ), new Vec3(1, 0, 0), new Vec3(0, -1, 0), Vec3.UnitZ);
-                var (upLines, _, _) = HiddenLines.Draw(top.Select((p, i) => (p.Solid, i)).ToList(), upFrame, false, v.Above, false, top.Select(seamKey).ToList(), smooths: top.Select(p => p.Smooth).ToList());
+                var (upLines, _, _) = HiddenLines.Draw(top.Select((p, i) => (p.Solid, i)).ToList(), upFrame, false, v.Above, false, top.Select(seamKey).ToList(), smooth: top.Select(p => p.Smooth).ToList());
                 foreach (var sg in upLines)
                 {
                     var p = top[sg.Owner];
@@ -159,7 +159,7 @@ public static class Generator
             {
                 // These lines come from a separate pass with cutting and hidden detection off,
                 // reaching 10000 in depth. Parts in the band therefore cannot hide them.
-                var (belowLines, _, _) = HiddenLines.Draw(below.Select((p, i) => (p.Solid, i)).ToList(), v.Frame, false, 10000.0, false, below.Select(seamKey).ToList(), smooths: below.Select(p => p.Smooth).ToList());
+                var (belowLines, _, _) = HiddenLines.Draw(below.Select((p, i) => (p.Solid, i)).ToList(), v.Frame, false, 10000.0, false, below.Select(seamKey).ToList(), smooth: below.Select(p => p.Smooth).ToList());
                 foreach (var sg in belowLines)
                 {
                     var p = below[sg.Owner];
@@ -395,7 +395,7 @@ public static class Generator
         // This frame sits at the cut height, looks up along +Z, and has y pointing along -Y. FlipY
         // later turns its output back into the plan's y.
         var f = new ViewFrame(new Vec3(0, 0, cutZ), new Vec3(1, 0, 0), new Vec3(0, -1, 0), Vec3.UnitZ);
-        var (lines, cuts, hidden) = HiddenLines.Draw(bld.Select((p, i) => (p.Solid, i)).ToList(), f, true, reach, v.Hidden, bld.Select(seamKey).ToList(), smooths: bld.Select(p => p.Smooth).ToList());
+        var (lines, cuts, hidden) = HiddenLines.Draw(bld.Select((p, i) => (p.Solid, i)).ToList(), f, true, reach, v.Hidden, bld.Select(seamKey).ToList(), smooth: bld.Select(p => p.Smooth).ToList());
         var cutPolys = new List<DPolygon>();
         var driven = new List<DLine>();
         foreach (var c in cuts)

@@ -62,6 +62,6 @@ public static class MaterialSample
     // rather than the drawing origin.
     for (int i = 0; i < mats.Hatches.Count; i++) if (mats.Hatches[i].Origin is null)
       mats.Hatches[i] = mats.Hatches[i] with { Origin = box[0] };
-    return Pens.Of(block, mats, new Pens.Options(unitsPerMm * 1000, HiddenLines: true, Patterns: patterns, MaxSegments: maxSegments));
+    return Pens.Of(block, mats, new Pens.Options(unitsPerMm * 1000, HiddenLines: true, Patterns: patterns, MaxHatchSegments: maxSegments));
   }
 }

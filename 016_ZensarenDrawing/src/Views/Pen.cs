@@ -9,9 +9,9 @@ namespace Zensaren.Drawing.Views;
 /// <summary>One renderable, layer-tagged item — the engine form of a <see cref="ViewDrawing"/>: segments and
 ///  loops with a RESOLVED colour/width, and self-describing texts. <see cref="Layer"/> is the
 ///  renderer-safe token (s?/c:key/cat:Class/ann/foot); <see cref="Fill"/> is null or "#rrggbb".</summary>
-public sealed class Pen(string layer, string stroke, double width, string? fill, double[]? dash)
+public sealed class Pen(string layer, string? stroke = null, double width = 0, string? fill = null, double[]? dash = null)
 { public string Layer { get; } = layer;
-  public string Stroke { get; } = stroke;
+  public string? Stroke { get; } = stroke;
   public double Width { get; } = width;
   public string? Fill { get; } = fill;
   public double[]? Dash { get; } = dash;

@@ -5,7 +5,7 @@ namespace Zensaren.Drawing.Views;
 /// <summary>What one view shows — where its projection plane sits (<see cref="Frame"/>) and how far in front of and
 /// behind that plane it looks. <see cref="Kind"/> names the view kind ("plan", "section", "elevation").</summary>
 /// <param name="Cut">Whether the view cuts through the model at its plane.</param>
-/// <param name="Below">Faces within this distance behind the cut plane are shown.</param>
+/// <param name="Below">Faces within this distance behind the cut plane are shown; unbounded when not given.</param>
 /// <param name="BeyondFrom">Only faces more than this far behind the cut plane are shown; null for no such bound.</param>
 /// <param name="Above">How far in front of the cut plane to look.</param>
 /// <param name="Hidden">Whether hidden lines are drawn.</param>
@@ -14,18 +14,18 @@ public sealed record ViewSpec(
     string Kind,
     ViewFrame Frame,
     bool Cut,
-    double Below,
+    double Below = double.PositiveInfinity,
     double? BeyondFrom = null,
     double Above = 0,
     bool Hidden = true,
     bool Up = false)
 {
     /// <summary>Span and rise for a longitudinal section. Null for ordinary single-profile views.</summary>
-    public (double U0, double U1)? Span { get; init; }
+    public (double Lo, double Hi)? Span { get; init; }
     /// <summary>
-    /// Like Span, this is given as a pair of coordinates from U0 to U1.
+    /// Like Span, this is given as a pair of coordinates from Lo to Hi.
     /// </summary>
-    public (double U0, double U1)? Rise { get; init; }
+    public (double Lo, double Hi)? Rise { get; init; }
 
     /// <summary>Draw only the cut faces themselves, not every face behind the cut plane.</summary>
     public bool CutOnly { get; init; }
