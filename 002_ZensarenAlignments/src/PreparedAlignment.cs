@@ -12,12 +12,14 @@ public readonly record struct StationResult(
     int Segment
 );
 
+/// <summary>Sampling knobs: plan and profile sagitta tolerances, step limits and the range of distance along.</summary>
 public sealed record SampleOptions(
-    double Chord = 0.005,
+    double ChordTol = 0.005,
     double MaxStep = 20.0,
     double MinStep = 0.01,
-    double? From = null,
-    double? To = null
+    double? AlongFrom = null,
+    double? AlongTo = null,
+    double Vertical = 0.005
 );
 
 public sealed class PreparedAlignment
@@ -184,22 +186,23 @@ public sealed class PreparedAlignment
     }
 
     /// <summary>
-    /// Sample positions are spaced so the sagitta h = k·L²/8 stays within Chord; e.g. curvature
-    /// 0.001 and Chord 0.005 give sqrt(40) ≈ 6.3 m, clamped to [MinStep, MaxStep].
+    /// Sample positions are spaced so the sagitta h = k·L²/8 stays within ChordTol in plan and
+    /// within Vertical on the profile; e.g. curvature 0.001 and ChordTol 0.005 give sqrt(40) ≈
+    /// 6.3 m, clamped to [MinStep, MaxStep].
     /// </summary>
     public List<double> SampleStations(SampleOptions? opts = null)
     {
         opts ??= new SampleOptions();
-        double b = Math.Max(0.0, opts.From ?? 0.0);
-        double e = Math.Min(Length, opts.To ?? Length);
+        double b = Math.Max(0.0, opts.AlongFrom ?? 0.0);
+        double e = Math.Min(Length, opts.AlongTo ?? Length);
         var bps = Breakpoints(b, e);
 
-        double Kappa(double t)
+        double Step(double k, double tol) => k > 0 ? Math.Min(opts.MaxStep, Math.Max(opts.MinStep, Math.Sqrt(8 * tol / k))) : opts.MaxStep;
+        double StepAt(double t)
         {
             var p = At(t);
-            return Math.Max(Math.Abs(p.Curvature), Math.Abs(p.Profile?.Curvature ?? 0.0));
+            return Math.Min(Step(Math.Abs(p.Curvature), opts.ChordTol), Step(Math.Abs(p.Profile?.Curvature ?? 0.0), opts.Vertical));
         }
-        double StepAt(double k) => k > 0 ? Math.Min(opts.MaxStep, Math.Max(opts.MinStep, Math.Sqrt(8 * opts.Chord / k))) : opts.MaxStep;
 
         var list = new List<double> { bps[0] };
         for (int i = 1; i < bps.Count; i++)
@@ -211,10 +214,10 @@ public sealed class PreparedAlignment
             double t = a;
             while (t < z)
             {
-                double step = StepAt(Kappa(t));
+                double step = StepAt(t);
                 // Curvature is also checked at the far end of the trial step, so a step that
                 // enters a tighter curve is shortened before it is taken.
-                step = Math.Min(step, StepAt(Kappa(Math.Min(z, t + step))));
+                step = Math.Min(step, StepAt(Math.Min(z, t + step)));
                 double len = z - t;
                 // Spaces the remaining span into k equal steps, so the last step is never a tiny
                 // remainder; the 1e-9 keeps an exact multiple from rounding up to an extra step.

@@ -9,6 +9,8 @@ public record struct Vec2(double X, double Y)
     public double LengthSquared => X * X + Y * Y;
     /// <summary>This vector turned a quarter anticlockwise.</summary>
     public Vec2 Perp => new(-Y, X);
+    // Printed by its coordinates only: the derived Perp would print itself without end.
+    public override readonly string ToString() => $"({X}, {Y})";
 
     /// <summary>This plan point lifted to height z.</summary>
     public Vec3 At(double z) => new(X, Y, z);
@@ -51,6 +53,7 @@ public record struct Vec3(double X, double Y, double Z = 0)
     public double SquaredLength => X * X + Y * Y + Z * Z;
     /// <summary>The plan position: X and Y, Z dropped.</summary>
     public Vec2 Xy => new(X, Y);
+    public override readonly string ToString() => $"({X}, {Y}, {Z})";
     /// <summary>A hash of the exact coordinates: equal points share it.</summary>
     public int Hash => GetHashCode();
 
