@@ -410,7 +410,7 @@ public static class Arrays
     /// <summary>The array commands this module adds, called from its <see cref="IModule.Register"/>.</summary>
     public static void Register(IModuleRegistry r)
     {
-        r.Class(new(Class, "Array", Array.Empty<FieldDescriptor>(), Color: "#8a94a6", Mark: "resource", AlwaysVisible: false));
+        r.Class(new(Class, "Array", Array.Empty<FieldDescriptor>(), Color: "#8a94a6", Kind: "resource", Template: false));
         r.Service<IDrivenElements>(new Watch());
 
         r.Command("array.update", "Change array", (ctx, a) =>

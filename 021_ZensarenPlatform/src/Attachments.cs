@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Zensaren.Geometry;
 using Zensaren.Model;
-using Zensaren.Model.Semantics;
 
 
 namespace Zensaren.Platform;

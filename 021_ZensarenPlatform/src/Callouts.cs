@@ -46,7 +46,7 @@ public static class Callouts
     {
         r.Class(new ClassDescriptor(Class, "Callout",
         [
-            new FieldDescriptor("shape", "Shape", "choice", choices: Shapes, own: true),
+            new FieldDescriptor("shape", "Shape", "choice", Choices: Shapes),
         ], "#000000", "annotation"));
         r.Service<IDeletion>(new Deletion());
         r.Service<ICommandFollowUp>(new FollowUp());
@@ -354,7 +354,7 @@ public static class Callouts
     {
         // A missing target shows "?" and a dash.
         if (target is null) return ("?", "–");
-        (string number, string sheet) = SymbolSlots.PlacedOn(m, target.Id, withSheet: true);
+        (string number, string sheet) = SymbolSlots.PlacedOn(m, target.Id, own: true);
         // The tuple's second item is the number, not the first. The sheet shows only when the view
         // is placed or has its own mark; otherwise it shows a dash.
         return (number.Length > 0 || SymbolSlots.OwnMark(target) is not null ? sheet : "–",

@@ -270,7 +270,7 @@ public static class Classifications
                 Aliases: ["Parent", "Parinte", "Părinte", "Group", "Grup", "Gruppe"]),
             new TableColumn("system", "Classification", "text",
                 Aliases: ["System", "Sistem", "Classification", "Clasificare", "Klassifikation"],
-                Hint: "the system's name; none: the one chosen for the table")
+                Help: "the system's name; none: the one chosen for the table")
         ],
         (q, row) =>
         {
@@ -292,8 +292,8 @@ public static class Classifications
                 $"{systemName} {item["code"]}: {item["title"]}"));
             return steps;
         },
-        sample: [["Ss_25", "Wall and barrier systems", "Ss", "Uniclass"], ["Ss_25_10", "Framed wall systems", "Ss_25", "Uniclass"]],
-        blurb: "A classification system's items (code, title, parent), made or completed.");
+        Example: [["Ss_25", "Wall and barrier systems", "Ss", "Uniclass"], ["Ss_25_10", "Framed wall systems", "Ss_25", "Uniclass"]],
+        Description: "A classification system's items (code, title, parent), made or completed.");
 
     public static readonly TableTarget AssignTable = new(
         "core.classify",
@@ -306,7 +306,7 @@ public static class Classifications
                 Aliases: ["Code", "Cod", "Classification code", "Keynote", "Nota", "Notă"]),
             new TableColumn("system", "Classification", "text",
                 Aliases: ["System", "Sistem", "Classification", "Clasificare"],
-                Hint: "the system's name; none: the one chosen for the table")
+                Help: "the system's name; none: the one chosen for the table")
         ],
         (q, row) =>
         {
@@ -326,8 +326,8 @@ public static class Classifications
                 new JsonObject { ["ids"] = new JsonArray(found.Select(e => (JsonNode)e.Id).ToArray()), ["system"] = systemName, ["code"] = code },
                 $"{(found.Count == 1 ? $"„{found[0].Name}”" : $"{found.Count} elements „{key}”")}: {systemName} {code}")];
         },
-        sample: [["W-01", "Ss_25_10", "Uniclass"]],
-        blurb: "Classification codes put on elements and types found by GlobalId, mark or name.");
+        Example: [["W-01", "Ss_25_10", "Uniclass"]],
+        Description: "Classification codes put on elements and types found by GlobalId, mark or name.");
 
     /// One item of a classification: its code, its title and its parent's code — a tree by the parent key.
     public sealed record Item(string Code, string Title, string? Parent);

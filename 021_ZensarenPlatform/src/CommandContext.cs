@@ -54,4 +54,6 @@ sealed class CommandContext(IEdit edit, ModuleCatalog catalog, IQueryContext que
     public void AddRelation(Relation relation) => edit.AddRelation(relation);
     public void ReplaceRelation(Relation relation) => edit.ReplaceRelation(relation);
     public void RemoveRelation(string id) => edit.RemoveRelation(id);
+    public IReadOnlyList<Change<Entity>> EntityChanges => edit.EntityChanges;
+    public IReadOnlyList<Change<Relation>> RelationChanges => edit.RelationChanges;
 }

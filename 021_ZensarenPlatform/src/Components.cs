@@ -799,8 +799,8 @@ public static class Components
                 if (r.Related[0] != id
                     || m.Get(other) is not { } wall || InInstance(m, other)) continue;
                 if ((string?)r.Attrs?[KindKey] != "T") continue;
-                var a = join.B.Connection == Join.ConnectionSide.Start ? join.B.Wall.Start : join.B.Wall.End;
-                var b = join.B.Connection == Join.ConnectionSide.Start ? Joins.Start(m.Get(id)!) : Joins.End(m.Get(id)!);
+                var a = join.B.Connection == Connection.AtStart ? join.B.Wall.Start : join.B.Wall.End;
+                var b = join.B.Connection == Connection.AtStart ? Joins.Start(m.Get(id)!) : Joins.End(m.Get(id)!);
                 // A stopping join whose joining end already sits on the wall it stops at is left
                 // as it is.
                 if (Joins.Stops(r) && (a - b).Length <= 1e-9) continue;

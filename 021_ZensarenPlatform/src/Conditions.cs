@@ -71,7 +71,7 @@ public sealed record FieldCondition(
 	public IReadOnlyList<string> Wanted => Values ?? (Value is null ? [] : [Value]);
 
 	/// <summary>Parse text into number.</summary>
-	static double? First(string? text) => Numbers.Parse(text, NumberMode.First);
+	static double? First(string? text) => Numbers.Parse(text, NumberMode.Anywhere);
 
 	/// <summary>The range of values in the condition.</summary>
 	public (double? Low, double? High) Range()
@@ -258,8 +258,8 @@ public sealed record FieldCondition(
 	{
 		if (string.Equals(t.Trim(), w.Trim(), StringComparison.OrdinalIgnoreCase))
 			return true;
-		return Numbers.Parse(t, NumberMode.Plain) is double a
-			&& Numbers.Parse(w, NumberMode.Plain) is double b
+		return Numbers.Parse(t, NumberMode.Strict) is double a
+			&& Numbers.Parse(w, NumberMode.Strict) is double b
 			&& Numbers.Near(a, b);
 	}
 

@@ -62,8 +62,8 @@ public sealed record ViewContext(IModelView Model, Entity View, string Kind,
 // What a view has drawn and, if asked, where things are.
 public sealed class ViewMark
 {
-    public ViewMark(string owner) { Owner = owner; }
-    public string Owner { get; }
+    public ViewMark(string? owner = null) { Owner = owner; }
+    public string? Owner { get; }
     public bool Under { get; init; }
     public bool Pick { get; init; }
     public List<(Vec2 A, Vec2 B, string Layer, double Width, string Color, double[]? Dash)> Lines { get; } = new();
@@ -91,9 +91,9 @@ public sealed class ViewMark
 
 public interface IViewElementFilter
 {
-    (bool Applies, string Reason)? For(IModelView model, Entity view, Entity element);
+    (bool Hide, string Color)? For(IModelView model, Entity view, Entity element);
 
-    (bool Applies, string Reason)? For(IQueryContext q, Entity view, Entity element)
+    (bool Hide, string Color)? For(IQueryContext q, Entity view, Entity element)
         => For(q.Model, view, element);
 }
 

@@ -54,7 +54,7 @@ public static class CutOrder
         if (bands is { Count: > 0 })
             return (bands.Any(b => b.Core) ? bands.First(b => b.Core) : bands[0]).Material;
 
-        return e.Str("material") ?? m.RelatingOf(e.Id, Rel.TypeFor)?.Str("material");
+        return e.Str("material") ?? m.RelatingOf(e.Id, IfcClass.RelDefinesByType)?.Str("material");
     }
 
     /// <summary>The priority of the element's main material, if it has one.</summary>

@@ -105,7 +105,7 @@ public static class DraftingResources
                 ? new LibraryMerge.Row(p.Name, "pattern", p.Name, LibraryMerge.Match.New, null, null, null)
                 : new LibraryMerge.Row(p.Name, "pattern", p.Name,
                     Pat.Serialize([held], true) == Pat.Serialize([p], true)
-                        ? LibraryMerge.Match.Unchanged : LibraryMerge.Match.Changed,
+                        ? LibraryMerge.Match.Same : LibraryMerge.Match.Name,
                     ["lines"], null, null);
         })];
     }
@@ -237,7 +237,7 @@ public static class DraftingResources
 
     /// <summary>A standard's graphics, checked against the project's patterns and the standard's
     /// own; a standard's graphics have no reset.</summary>
-    internal static JsonObject CheckStandardGraphics(IModelView m, JsonObject g, string where, IReadOnlyList<HatchPattern>? patterns)
+    internal static JsonObject CheckStandardGraphics(IModelView m, JsonObject g, string where, IReadOnlyList<HatchPattern>? patterns = null)
     {
         // This check comes before the thread-static is set, so a refused request leaves no
         // standard patterns behind.

@@ -175,7 +175,7 @@ public sealed record ElementFilter(IReadOnlyList<string> Classes, IReadOnlyList<
                 ? !Types.Any(t => string.Equals(t, ReferenceTypes.NameOf(m, e), StringComparison.OrdinalIgnoreCase))
                 : !Named(Types, type, ReferenceTypes.Name(type))) return false;
         }
-        if (Storeys.Count > 0 && !Named(Storeys, Spatial.StoreyOf(m, e, exact: true))) return false;
+        if (Storeys.Count > 0 && !Named(Storeys, Spatial.StoreyOf(m, e, followHost: true))) return false;
         if (Groups.Count > 0 && !Named(Groups, Zensaren.Platform.Groups.Of(m, e.Id))) return false;
         if (Phases.Count > 0)
         {
@@ -203,7 +203,7 @@ public sealed record ElementFilter(IReadOnlyList<string> Classes, IReadOnlyList<
     }
 
     /// <summary>The storey an element is on, located exactly by <see cref="Spatial.StoreyOf"/>.</summary>
-    public static Entity? StoreyOf(IModelView m, Entity e) => Spatial.StoreyOf(m, e, exact: true);
+    public static Entity? StoreyOf(IModelView m, Entity e) => Spatial.StoreyOf(m, e, followHost: true);
 
     /// <summary>
     /// Every material an element is made of: the one-material shorthand on the element and on its type, what their

@@ -263,7 +263,7 @@ public static class ElementFrames
 
     /// <summary>Components below 1e-12 set to zero, then normalised.</summary>
     private static Vec3 Clean(Vec3 v) =>
-        new(C(v.X), C(v.Y), C(v.Z)).Normalized();
+        new Vec3(C(v.X), C(v.Y), C(v.Z)).Normalized();
     private static double C(double c) => System.Math.Abs(c) < 1e-12 ? 0 : c;
 
     private static ElementFrame Boxed(Vec3 origin, Vec3 x, Vec3 y, Vec3 z, IReadOnlyList<Vec3> body, string source,

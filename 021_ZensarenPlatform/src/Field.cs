@@ -7,6 +7,9 @@ namespace Zensaren.Platform
     using Zensaren.Model;
     public sealed record FieldDescriptor(string Key, string Label, string Kind = "number", double? Min = null, double? Max = null, string[] Choices = null, bool ReadOnly = false, IReadOnlyList<FieldDescriptor> Columns = null, IReadOnlyList<IReadOnlyDictionary<string, string[]>> ShowIf = null)
     {
+        /// <summary>A field every entity of the class carries.</summary>
+        public bool Required { get; init; }
+        public FieldDescriptor(string Key, string Label, string Kind, bool required) : this(Key, Label, Kind) => Required = required;
         /// <summary>
         /// With no conditions the field is always shown; otherwise any one dictionary must match,
         /// and within it every key's condition must hold. A missing value counts as "".

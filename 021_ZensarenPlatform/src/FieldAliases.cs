@@ -200,7 +200,7 @@ public static class FieldAliases
             return hit is null
                     ? new LibraryMerge.Row(x.Name, "alias", x.Name, LibraryMerge.Match.New, null, null, null)
                     : new LibraryMerge.Row(x.Name, "alias", x.Name,
-                            (JsonNode.DeepEquals(Json(hit), Json(x)) ? LibraryMerge.Match.Identical : LibraryMerge.Match.Conflict), ["sources"], ["update", "skip"], null);
+                            (JsonNode.DeepEquals(Json(hit), Json(x)) ? LibraryMerge.Match.Same : LibraryMerge.Match.Id), ["sources"], ["update", "skip"], null);
 		})];
 	}
 

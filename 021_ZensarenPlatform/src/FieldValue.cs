@@ -12,7 +12,7 @@ public readonly record struct FieldValue(double? Number, string? Text)
     public bool Exists => Number != null || !string.IsNullOrEmpty(Text);
     public string Shown
         => string.IsNullOrEmpty(Text)
-            ? (Number is { } n ? Expr.Format(n) : "")
+            ? (Number is { } n ? Expr.Format(n, null) : "")
             : Text;
 
     public static FieldValue OfText(string s)

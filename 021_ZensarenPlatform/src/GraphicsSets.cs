@@ -153,9 +153,9 @@ public static class GraphicsSets
                     : Drawing.Hatch.HatchLibrary.Find((string)v!, DraftingResources.Patterns(m))?.Name
                         ?? throw new CommandException($"There is no hatch pattern „{(string)v!}”."),
                 "fillColor" => (string)v! is ("" or "none") ? "none"
-                    : (string)v! is var fc && HexColor.IsColour(fc, colourName: false, alpha: false) ? fc.ToLowerInvariant()
+                    : (string)v! is var fc && HexColor.IsColour(fc, shortForm: false, alpha: false) ? fc.ToLowerInvariant()
                     : throw new CommandException($"A subcategory's {k} is a colour (#rrggbb)."),
-                "lineColor" => (string)v! is var c && HexColor.IsColour(c, colourName: false, alpha: false) ? c.ToLowerInvariant()
+                "lineColor" => (string)v! is var c && HexColor.IsColour(c, shortForm: false, alpha: false) ? c.ToLowerInvariant()
                     : throw new CommandException("A subcategory's lineColor is a colour (#rrggbb)."),
                 _ => Pens.WeightMm(VisibilityGraphics.WeightText(v)) is double w
                     ? (JsonNode)w.ToString(CultureInfo.InvariantCulture)
@@ -185,11 +185,11 @@ public static class GraphicsSets
                     : Drawing.Hatch.HatchLibrary.Find((string)v!, DraftingResources.Patterns(m))?.Name
                         ?? throw new CommandException($"There is no hatch pattern „{(string)v!}”."),
                 "cutFill" or "surfaceFill" => (string)v! is ("" or "none") ? "none"
-                    : (string)v! is var fc && HexColor.IsColour(fc, colourName: false, alpha: false) ? fc.ToLowerInvariant()
+                    : (string)v! is var fc && HexColor.IsColour(fc, shortForm: false, alpha: false) ? fc.ToLowerInvariant()
                     : throw new CommandException($"A filter's {k} is a colour (#rrggbb) or none."),
                 "hatchHalftone" => v is JsonValue jv && jv.TryGetValue(out bool s)
                     ? (JsonNode)s : throw new CommandException("A filter's hatchHalftone is true or false."),
-                "hatchColor" => (string)v! is var c && HexColor.IsColour(c, colourName: false, alpha: false)
+                "hatchColor" => (string)v! is var c && HexColor.IsColour(c, shortForm: false, alpha: false)
                     ? c.ToLowerInvariant() : throw new CommandException("A filter's hatchColor is a colour (#rrggbb)."),
                 "cutLine" => cutLine(v),
                 _ => v.DeepClone()
@@ -206,7 +206,7 @@ public static class GraphicsSets
                 if (s is null) continue;
                 co[k] = k switch
                 {
-                    "color" => (string)s! is var c && HexColor.IsColour(c, colourName: false, alpha: false) ? c.ToLowerInvariant()
+                    "color" => (string)s! is var c && HexColor.IsColour(c, shortForm: false, alpha: false) ? c.ToLowerInvariant()
                         : throw new CommandException("A filter's cutLine color is a colour (#rrggbb)."),
                     "weight" => Json.Number(s) is { } n && n is > 0 and <= 5 ? n
                         : throw new CommandException("A filter's cutLine weight is millimetres on paper, over 0 and up to 5."),

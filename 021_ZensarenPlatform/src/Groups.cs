@@ -119,7 +119,7 @@ public static class Groups
 
     public static void Register(IModuleRegistry r)
     {
-        r.Class(new ClassDescriptor(Class, "Group", [], "#888888", Help: "group"));
+        r.Class(new ClassDescriptor(Class, "Group", [], "#888888", Kind: "group"));
 
         r.Command("group.create", "Group", (ctx, a) =>
         {

@@ -455,11 +455,10 @@ public static class HatchPatternCommands
             }
             else
             {
-                next = cur with { Name = newName, Description = description };
-                next.Units = a["units"] is not null
+                next = cur with { Name = newName, Description = description, Units = a["units"] is not null
                     ? HatchScale.Parse((string?)a["units"])
                         ?? throw new CommandException("A pattern's units are \"paper\" or \"model\".")
-                    : cur.Units;
+                    : cur.Units };
                 // Without a new shape the tile is carried over explicitly, so a tiled pattern
                 // stays tiled through a rename or a units change.
                 next = next with { Tile = cur.Tile };

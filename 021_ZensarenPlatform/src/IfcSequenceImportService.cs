@@ -1,5 +1,5 @@
-using Zaltanor.Geometry;
-using Zaltanor.Model;
+using Zensaren.Geometry;
+using Zensaren.Model;
 
 namespace Zensaren.Platform;
 

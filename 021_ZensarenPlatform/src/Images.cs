@@ -26,7 +26,7 @@ public static class Images
     public static void Register(IModuleRegistry r)
     {
         r.Class(new ClassDescriptor(Class, "Image", new[] { new FieldDescriptor("mime", "Type", "text", ReadOnly: true) },
-            "#888888", Section: "resource"));
+            "#888888", Kind: "resource"));
         r.Command("image.add", "Import image", (ctx, a) =>
         {
             // A missing mime becomes "", which the allowed list rejects in Checked.

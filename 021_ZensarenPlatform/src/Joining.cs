@@ -1,4 +1,3 @@
-using Zensaren.Booleans;
 using Zensaren.Geometry;
 
 namespace Zensaren.Platform;

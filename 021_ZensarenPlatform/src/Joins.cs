@@ -70,7 +70,7 @@ public static class Joins
         (fa, fb) = Tangents(ea, eb, r, fa, fb);
         try
         {
-            return WallJoins.Compute(fa, fb, new(Priority: 'a', Style: StyleOf(r), Stop: Stops(r) ? 'a' : null));
+            return WallJoins.Compute(fa, fb, new(Priority: 'a', Style: StyleOf(r), Through: Stops(r) ? 'a' : null));
         }
         catch (CommandException e)
         {
@@ -468,7 +468,7 @@ public static class Joins
                    : PathCurve.Of(a).IsArc ? 'a' : 'b';
         var (fa, fb) = Tangents(a, b, old, Frame(paths, edit.Model, a), Frame(paths, edit.Model, b));
         // Extension applies only between two straight elements.
-        var j = WallJoins.Compute(fa, fb, new(Priority: priority, Style: style ?? (old is not null ? StyleOf(old) : JoinStyle.Mitre), Stop: stopOn, Extend: extend && !PathCurve.Of(a).IsArc && !PathCurve.Of(b).IsArc));
+        var j = WallJoins.Compute(fa, fb, new(Priority: priority, Style: style ?? (old is not null ? StyleOf(old) : JoinStyle.Mitre), Through: stopOn, Extend: extend && !PathCurve.Of(a).IsArc && !PathCurve.Of(b).IsArc));
         if (j.Kind == JoinKind.X && (PathCurve.Of(a).IsArc || PathCurve.Of(b).IsArc))
             throw new CommandException("A curved element is not joined where it crosses another: split it there.");
         MoveAxis(edit, a, j.A);
@@ -587,7 +587,7 @@ public static class Joins
         {
             if (paths.FrameOf(x, m) is not { } u) continue;
             WallJoin j;
-            try { j = WallJoins.Compute(u, f, new(Style: JoinStyle.Butt, Stop: 'a')); } catch (CommandException) { continue; }
+            try { j = WallJoins.Compute(u, f, new(Style: JoinStyle.Butt, Through: 'a')); } catch (CommandException) { continue; }
             // Found only where the candidate meets the asked end of e; e is passed second, so it
             // is the side that stops.
             if (j.B.Connection == (end == 0 ? Connection.AtStart : Connection.AtEnd))
@@ -634,7 +634,7 @@ public static class Joins
             if (theirs is not ("ATSTART" or "ATEND")) continue;
             (Vec2? was, Vec2 to) = mine switch
             {
-                "ATSTART" => (s0, start),
+                "ATSTART" => ((Vec2?)s0, start),
                 "ATEND" => (s1, end),
                 _ => (null, default),
             };

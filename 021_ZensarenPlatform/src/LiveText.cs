@@ -24,7 +24,7 @@ public static class LiveText
     }
 
     /// <summary>A value that is a number — a number, or a text that is one (<see cref="Zensaren.Model.Numbers"/>, wherever it came from).</summary>
-    public static double? Number(string? v) => Zensaren.Model.Numbers.Parse(v, Zensaren.Model.NumberMode.Any);
+    public static double? Number(string? v) => Zensaren.Model.Numbers.Parse(v, Zensaren.Model.NumberMode.Anywhere);
 
     /// <summary>A block's body and its <c>|format</c> — the last <c>|</c> after any quote; one inside a quoted text stays.</summary>
     public static (string body, string? format) SplitFormat(string body)

@@ -204,21 +204,21 @@ public static class Location
         // symbols, 9 mm axes.
         var size = 3 * c.Mm;
         // The model's internal origin, with its axes.
-        var origin = new ViewMark();
+        var origin = new ViewMark(null);
         var o = new Vec2(0, 0);
         var e = size * 3;
-        origin.Line(o, new(e, 0), layer: "LOCATION", pen: Pens.Default.Extra, color: "#c0392b");
-        origin.Polyline([new(e, 0), new(e - size * 0.7, size * 0.35), new(e - size * 0.7, -size * 0.35)], close: true, layer: "LOCATION", pen: Pens.Default.Extra, color: "#c0392b");
-        origin.Line(o, new(0, e), layer: "LOCATION", pen: Pens.Default.Extra, color: "#27ae60");
-        origin.Polyline([new(0, e), new(size * 0.35, e - size * 0.7), new(-size * 0.35, e - size * 0.7)], close: true, layer: "LOCATION", pen: Pens.Default.Extra, color: "#27ae60");
+        origin.Line(o, new(e, 0), layer: "LOCATION", width: Pens.Default.Seen, color: "#c0392b");
+        origin.Polyline([new(e, 0), new(e - size * 0.7, size * 0.35), new(e - size * 0.7, -size * 0.35)], closed: true, layer: "LOCATION", width: Pens.Default.Seen, color: "#c0392b");
+        origin.Line(o, new(0, e), layer: "LOCATION", width: Pens.Default.Seen, color: "#27ae60");
+        origin.Polyline([new(0, e), new(size * 0.35, e - size * 0.7), new(-size * 0.35, e - size * 0.7)], closed: true, layer: "LOCATION", width: Pens.Default.Seen, color: "#27ae60");
         origin.Text(new(new(size * 0.4, -size * 0.4), "Internal origin", text.Height * 0.7, 0, "start", "top", false, "sans", false), "#2e6db4");
         origin.Snaps.Add(o);
         yield return origin;
         var b = Base(c.Model);
-        var mark = new ViewMark();
-        mark.Polyline(ViewMark.Circle(b.At, size), close: true, layer: "LOCATION", pen: Pens.Default.Extra, color: "#2e6db4");
-        mark.Line(b.At - new Vec2(size * 1.4, 0), b.At + new Vec2(size * 1.4, 0), layer: "LOCATION", pen: Pens.Default.Hidden, color: "#2e6db4");
-        mark.Line(b.At - new Vec2(0, size * 1.4), b.At + new Vec2(0, size * 1.4), layer: "LOCATION", pen: Pens.Default.Hidden, color: "#2e6db4");
+        var mark = new ViewMark(null);
+        mark.Polyline(ViewMark.Circle(b.At, size), closed: true, layer: "LOCATION", width: Pens.Default.Seen, color: "#2e6db4");
+        mark.Line(b.At - new Vec2(size * 1.4, 0), b.At + new Vec2(size * 1.4, 0), layer: "LOCATION", width: Pens.Default.Hidden, color: "#2e6db4");
+        mark.Line(b.At - new Vec2(0, size * 1.4), b.At + new Vec2(0, size * 1.4), layer: "LOCATION", width: Pens.Default.Hidden, color: "#2e6db4");
         mark.Text(new(b.At + new Vec2(size * 1.6, size * 0.4), "Base point " + LevelDatum.Plain(b.Elevation, c.Book),
             text.Height * 0.8, 0, "start", "bottom", false, "sans", false), "#2e6db4");
         // Counts the text lines under the base label so the easting/northing and true-north lines
@@ -240,9 +240,9 @@ public static class Location
             var up = new Vec2(-Math.Sin(r), Math.Cos(r));
             var right = new Vec2(up.Y, -up.X);
             var tip = b.At + up * (size * 4);
-            mark.Line(b.At + up * size, tip, layer: "LOCATION", pen: Pens.Default.Extra, color: "#2e6db4");
-            mark.Polyline([tip, tip - up * (size * 0.8) + right * (size * 0.35), tip - up * (size * 0.8) - right * (size * 0.35)], close: true,
-                layer: "LOCATION", pen: Pens.Default.Extra, color: "#2e6db4");
+            mark.Line(b.At + up * size, tip, layer: "LOCATION", width: Pens.Default.Seen, color: "#2e6db4");
+            mark.Polyline([tip, tip - up * (size * 0.8) + right * (size * 0.35), tip - up * (size * 0.8) - right * (size * 0.35)], closed: true,
+                layer: "LOCATION", width: Pens.Default.Seen, color: "#2e6db4");
             mark.Text(new(tip + up * (size * 0.3), "N", text.Height * 0.8, 0, "middle", "bottom", false, "sans", false), "#2e6db4");
             mark.Text(new(b.At + new Vec2(size * 1.6, size * .4 - text.Height * 1.1 * line), "True north " + north.ToString("0.##", CultureInfo.InvariantCulture) + "°",
                 text.Height * .7, 0, "start", "bottom", false, "sans", false), "#2e6db4");
@@ -251,9 +251,9 @@ public static class Location
         yield return mark;
         // The survey marker is drawn for a derived survey point as well as a stated one.
         if (Survey(c.Model) is not { } s) yield break;
-        var sm = new ViewMark();
+        var sm = new ViewMark(null);
         sm.Polyline([s.At + new Vec2(0, size * 1.2), s.At + new Vec2(-size, -size * 0.6), s.At + new Vec2(size, -size * 0.6)],
-            close: true, layer: "LOCATION", pen: Pens.Default.Extra, color: "#2e6db4");
+            closed: true, layer: "LOCATION", width: Pens.Default.Seen, color: "#2e6db4");
         sm.Text(new(s.At + new Vec2(size * 1.6, size * 0.4),
             $"Survey point E {cox(s.Easting)} N {cox(s.Northing)} {LevelDatum.Plain(s.Elevation, c.Book)}",
             text.Height * 0.8, 0, "start", "bottom", false, "sans", false), "#2e6db4");

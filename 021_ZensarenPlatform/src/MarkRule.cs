@@ -9,7 +9,7 @@ namespace Zensaren.Platform;
 // the A/B following the placement order through the containing walls.
 public sealed record MarkRule(
 	string Prefix = "", string Suffix = "",
-	string Pattern = DefaultPattern,
+	string Pattern = MarkRule.DefaultPattern,
 	string Scope = "project",     // "project" or "storey"
 	string VariantBy = "")        // "" or "storey" (walls: A/B across the storey's walls) or "reference"
 {

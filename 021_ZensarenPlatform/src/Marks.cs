@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using Zensaren.CrossSection;
 using Zensaren.Geometry;
 using Zensaren.Model;
 

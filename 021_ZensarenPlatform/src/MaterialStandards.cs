@@ -173,7 +173,7 @@ public static class MaterialStandards
         if (s.Patterns.Count == 0) return;
         // The model's patterns are held as one serialised text; an absent or empty one counts as
         // none.
-        var own = (string?)attrs["hatchPatterns"] is { Length: > 0 } t ? Pat.Parse(t).patterns : [];
+        var own = (string?)attrs["hatchPatterns"] is { Length: > 0 } t ? Pat.Parse(t).Patterns : [];
         var list = own.ToList();
         foreach (var p in s.Patterns)
         {
@@ -527,7 +527,7 @@ public static class MaterialStandards
             // A rendering without bounds has nothing to place and takes no room on the sheet.
             if (rendered.Bounds is { } b0)
             {
-                w = (b0.max.X - b0.min.X) * k; h = (b0.max.Y - b0.min.Y) * k;
+                w = (b0.Max.X - b0.Min.X) * k; h = (b0.Max.Y - b0.Min.Y) * k;
                 // A view starts a new row only when it is not already first in its row, so a view
                 // wider than the page still gets placed, alone, rather than looping; its width is
                 // taken as at least its title's, at 1.4 units a character.
@@ -537,13 +537,13 @@ public static class MaterialStandards
                 {
                     // Page y grows downward while model y grows upward, so each point is measured
                     // down from the view's top edge.
-                    var q = k * (b0.max.Y - p.Y);
-                    return new Vec2(ox + (p.X - b0.min.X) * k, oy + q);
+                    var q = k * (b0.Max.Y - p.Y);
+                    return new Vec2(ox + (p.X - b0.Min.X) * k, oy + q);
                 }
                 foreach (var src in rendered.Pens.Where(p => ModelLayers.Contains(p.Layer)))
                 {
                     var pen = new Pen(src.Layer, src.Stroke, src.Width, src.Fill, src.Dash);
-                    foreach (var s2 in src.Segments) pen.Segments.Add((at(s2.a), at(s2.b)));
+                    foreach (var s2 in src.Segments) pen.Segments.Add((at(s2.A), at(s2.B)));
                     foreach (var l in src.Loops) pen.Loops.Add(l.Select(at).ToArray());
                     if (pen.Segments.Count > 0 || pen.Loops.Count > 0) pens.Add(pen);
                 }

@@ -30,9 +30,9 @@ public static class MaterialTable
 		 new("ifMissing", "Rows with no such material", "choice", false, null,
 			[Skip, Create], "Skip: only the project's materials change. Create: a row whose material the project lacks makes it.", true)],
 		Steps,
-		autoMap: true,
-		help: "Fills or changes the data of the project's materials, found by name or id; each other column is a parameter (Set.Name for a property set, a unit in brackets).",
-		examples: [["EPS 100", "", "Expanded polystyrene", "Insulation"], ["Concrete C25/30", "", "", "Structure"]])
+		Open: true,
+		Description: "Fills or changes the data of the project's materials, found by name or id; each other column is a parameter (Set.Name for a property set, a unit in brackets).",
+		Example: [["EPS 100", "", "Expanded polystyrene", "Insulation"], ["Concrete C25/30", "", "", "Structure"]])
 	{
 		OpenColumn = (q, heading) =>
 		{

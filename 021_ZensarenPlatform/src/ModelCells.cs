@@ -137,10 +137,10 @@ public sealed class ModelCells(IQueryContext q)
         {
             // a coordinate, relative to THIS schedule: row 0 is the header,
             // and a header is as good a coordinate as a value.
-            var shown = address.Row == 0
-                ? address.Column < grid.Columns.Count ? grid.Columns[address.Column] : null
-                : address.Row - 1 < grid.Rows.Count && address.Column < grid.Rows[address.Row - 1].Count
-                    ? grid.Rows[address.Row - 1][address.Column] : null;
+            var shown = address.R == 0
+                ? address.C < grid.Columns.Count ? grid.Columns[address.C] : null
+                : address.R - 1 < grid.Rows.Count && address.C < grid.Rows[address.R - 1].Count
+                    ? grid.Rows[address.R - 1][address.C] : null;
             if (shown == null)
             {
                 errors.Add(at + ": the schedule „" + key + "” has no cell " + path[1] + ".");
@@ -212,7 +212,7 @@ public sealed class ModelCells(IQueryContext q)
             if (TableImport.Norm(columns[c]) == want && want.Length > 0) return c;
         // a letter is a column in any table
         return col.Length is >= 1 and <= 3 && col.All(char.IsLetter)
-            && DraftingTables.Parse(col + "1") is { Column: var i } && i < columns.Count ? i : -1;
+            && DraftingTables.Parse(col + "1") is { C: var i } && i < columns.Count ? i : -1;
     }
 
     /// <summary>F32: the aggregates over what a model filter selects — the

@@ -328,7 +328,7 @@ public sealed class ModuleCatalog : IServices, ICutters, IPathElements, IGeometr
                 if (other2 <= mine || !Materials.Joins(model, other)) continue;
                 if (envelope(other, model) is not { } solid) continue;
                 // A body that does not overlap this view cuts nothing here.
-                if (solid.Bounds() is not (var bmin, var bmax)
+                if (Measure.Bounds(solid) is not (var bmin, var bmax)
                     || bmin.X >= bounds.Max.X - 1e-6 || bmax.X <= bounds.Min.X + 1e-6
                     || bmin.Y >= bounds.Max.Y - 1e-6 || bmax.Y <= bounds.Min.Y + 1e-6
                     || bmin.Z >= bounds.Max.Z - 1e-6 || bmax.Z <= bounds.Min.Z + 1e-6) continue;
@@ -373,7 +373,7 @@ public sealed class ModuleCatalog : IServices, ICutters, IPathElements, IGeometr
                 // A ranked element that does not join keeps no body.
                 var joins = priority is null || Materials.Joins(view, e);
                 var solid = priority is not null && joins ? envelope(e, view) : null;
-                all.Add(new Candidate(e, priority, solid, solid?.Bounds(), view.Read, joins));
+                all.Add(new Candidate(e, priority, solid, solid is null ? null : Measure.Bounds(solid), view.Read, joins));
             }
             return new Candidates(all);
         }

@@ -27,7 +27,7 @@ public static class OutlineCurves
         //  The outline's own edges, only when it remembers arcs or ellipses.
         if (e.Attrs["arcs"] is not null || e.Attrs["ellipses"] is not null)
             curves.AddRange(Of(ArcOutline.CornersOf(e, key: "contour"),
-                ArcOutline.RisesOf(e, key: "contour", arcs: "arcs"),
+                ArcOutline.RisesOf(e, key: "contour", arcsKey: "arcs"),
                 EllipseEdge.Of(e, key: "contour")));
 
         //  Each hole's edges, as a contour of its own.

@@ -173,7 +173,7 @@ public static class ParamDefs
             var have = defs[at] with { Id = def.Id };               // the id is how one travels — not what differs
             return new LibraryMerge.Row(def.Name, "parameter",
                 def.Pset is null ? def.Name : def.Pset + "." + def.Name,
-                System.Text.Json.Nodes.JsonNode.DeepEquals(Json(have), Json(def)) ? LibraryMerge.Match.Same : LibraryMerge.Match.Modified,
+                System.Text.Json.Nodes.JsonNode.DeepEquals(Json(have), Json(def)) ? LibraryMerge.Match.Same : LibraryMerge.Match.Id,
                 ["definition"], null, null);
         }).ToList();
     }

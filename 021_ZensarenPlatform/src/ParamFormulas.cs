@@ -73,7 +73,7 @@ public static class ParamFormulas
         }
         // An expression is probed the same way, with every name read as 1.0. A division by a field
         // therefore passes here even when the field is 0 on some element.
-        var err = Expr.TryEvalValue(f, _ => XValue.Of(1.0)).error;
+        var err = Expr.TryEvalValue(f, _ => XValue.Of(1.0)).problem;
         if (err is not null) throw new CommandException(err);
         return f;
     }
@@ -290,7 +290,7 @@ public static class ParamFormulas
                     }
             }
             return map.TryGetValue(TagText.Squash(name), out var v) ? v
-                : QuantityNames.Resolve(name, k => map.TryGetValue(k, out var f) ? f : null) is { } r ? r.value : null;
+                : QuantityNames.Resolve(name, k => map.TryGetValue(k, out var f) ? f : null) is { } r ? r.Value : null;
         };
     }
 

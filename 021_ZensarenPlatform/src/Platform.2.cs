@@ -384,7 +384,7 @@ public interface INodeProps
 public interface IPackageTexts
 {
     string Module { get; }
-    IEnumerable<(string, string)> Texts(IModelView model);
+    IEnumerable<(string Path, string Text)> Texts(IModelView model);
 }
 
 public interface IPageTables

@@ -1,7 +1,7 @@
 using System.Text.Json.Serialization;
-using Zaltanor.Alignments;
-using Zaltanor.Drawing;
-using Zaltanor.Geometry;
+using Zensaren.Alignments;
+using Zensaren.Drawing;
+using Zensaren.Geometry;
 
 namespace Zensaren.Platform;
 

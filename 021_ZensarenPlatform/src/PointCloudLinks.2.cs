@@ -122,7 +122,7 @@ public static partial class PointCloudLinks
                         {
                             continue;
                         }
-                        (double x, double y, double z) = Apply(t, set.X(i), set.Y(i), set.Z(i));
+                        (double x, double y, double z) = Apply(t, set.PositionX(i), set.PositionY(i), set.PositionZ(i));
                         if (look.Crop is { } crop && !crop.Inside(x, y, z))
                         {
                             continue;
@@ -130,7 +130,7 @@ public static partial class PointCloudLinks
                         points.Add((float)x);
                         points.Add((float)y);
                         points.Add((float)z);
-                        (byte r, byte g, byte b) = store.HasColor ? (set.R(i), set.G(i), set.B(i)) : ((byte)200, (byte)200, (byte)200);
+                        (byte r, byte g, byte b) = store.HasColor ? (set.Red(i), set.Green(i), set.Blue(i)) : ((byte)200, (byte)200, (byte)200);
                         colors.Add(r);
                         colors.Add(g);
                         colors.Add(b);

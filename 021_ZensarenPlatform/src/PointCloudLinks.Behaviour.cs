@@ -267,7 +267,7 @@ public static partial class PointCloudLinks
             CropBox? crop;
             // fit wins over crop; an explicit null crop removes the crop, and a missing crop key
             // is refused by the branch below.
-            if (a.TryGetValue("fit", out JsonNode? fit) && fit is JsonValue jv && jv.TryGetValue(out bool auto) && auto)
+            if (a.TryGetPropertyValue("fit", out JsonNode? fit) && fit is JsonValue jv && jv.TryGetValue(out bool auto) && auto)
             {
                 crop = Fit(ctx.Model, link, a["whole"] is JsonValue wv && wv.TryGetValue(out bool whole) && whole)
                     ?? throw new CommandException("The cloud's size is not known yet: wait for its index.");

@@ -30,7 +30,7 @@ public static partial class PointCloudLinks
             int kept = 0;
             for (int i = 0; i < set.Count; i++)
             {
-                (double x, double y, double z) = Apply(t, set.X(i), set.Y(i), set.Z(i));
+                (double x, double y, double z) = Apply(t, set.PositionX(i), set.PositionY(i), set.PositionZ(i));
                 // The crop is tested in the model's frame, after the placement.
                 if (crop is not null && !crop.Inside(x, y, z))
                 {
@@ -39,7 +39,7 @@ public static partial class PointCloudLinks
                 xyz[3 * kept] = (float)x;
                 xyz[3 * kept + 1] = (float)y;
                 xyz[3 * kept + 2] = (float)z;
-                rgb[kept] = set.R(i) << 16 | set.G(i) << 8 | set.B(i);
+                rgb[kept] = set.Red(i) << 16 | set.Green(i) << 8 | set.Blue(i);
                 // Intensity fills the low 16 bits and class the bits above them.
                 info[kept] = set.Intensity(i) | set.Class(i) << 16;
                 kept++;

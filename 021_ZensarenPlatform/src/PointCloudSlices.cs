@@ -133,8 +133,8 @@ public static class PointCloudSlices
             Vec2 q = f.Map(new Vec3(dx, dy, dz));
             lo = Math.Min(lo, q.X); hi = Math.Max(hi, q.X); bottom = Math.Min(bottom, q.Y); top = Math.Max(top, q.Y);
         }
-        if (spec.Span is { } sp) { lo = Math.Max(lo, sp.Min); hi = Math.Min(hi, sp.Max); }
-        if (spec.Rise is { } rs) { bottom = Math.Max(bottom, rs.Min); top = Math.Min(top, rs.Max); }
+        if (spec.Span is { } sp) { lo = Math.Max(lo, sp.Lo); hi = Math.Min(hi, sp.Hi); }
+        if (spec.Rise is { } rs) { bottom = Math.Max(bottom, rs.Lo); top = Math.Min(top, rs.Hi); }
         // The finer of one paper pixel and the extent over 4094 sets the level of detail, so the
         // raster stays about 4095 cells on its longer side. For example, a 100-unit extent at px
         // 0.02 gives max(0.02, 0.0244) = 0.0244.
@@ -189,14 +189,14 @@ public static class PointCloudSlices
             for (int i = 0; i < p.Count; i++)
             {
                 if (look.HiddenClasses.Contains((int)p.Class(i))) continue;
-                (double x, double y, double z) = PointCloudLinks.Apply(t, p.X(i), p.Y(i), p.Z(i));
+                (double x, double y, double z) = PointCloudLinks.Apply(t, p.PositionX(i), p.PositionY(i), p.PositionZ(i));
                 Vec3 at = new(x, y, z);
                 if (look.Crop is { } box && !box.Inside(x, y, z)) continue;
                 double depth = f.Depth(at);
                 if (depth < slice || depth > far) continue;
                 Vec2 q = f.Map(at);
-                if (spec.Span is { } sp2 && (q.X < sp2.Min || q.X > sp2.Max)) continue;
-                if (spec.Rise is { } rs2 && (q.Y < rs2.Min || q.Y > rs2.Max)) continue;
+                if (spec.Span is { } sp2 && (q.X < sp2.Lo || q.X > sp2.Hi)) continue;
+                if (spec.Rise is { } rs2 && (q.Y < rs2.Lo || q.Y > rs2.Hi)) continue;
                 (byte r, byte g, byte b) = ColorOf(look.ColorMode, store, p, i, (z - az0) / Math.Max(az1 - az0, 1e-6));
                 // Halftone moves each channel 60% of the way to white. For example, 100 becomes
                 // 100 + 155 × 0.6 = 193.
@@ -254,7 +254,7 @@ public static class PointCloudSlices
         {
             case "rgb" when s.HasColor:
                 // Each channel is scaled to 60%, so bright colours still show on white paper.
-                return ((byte)(p.R(i) * 0.6), (byte)(p.G(i) * 0.6), (byte)(p.B(i) * 0.6)); // darkened for paper
+                return ((byte)(p.Red(i) * 0.6), (byte)(p.Green(i) * 0.6), (byte)(p.Blue(i) * 0.6)); // darkened for paper
             case "intensity" when s.HasIntensity:
                 // Intensity is normalised over the store's range, with a span of at least 1. It is
                 // lifted by a 0.6 power and capped at 230, so the brightest point is never pure

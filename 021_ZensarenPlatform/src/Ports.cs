@@ -123,3 +123,15 @@ public interface IViewPartFilter
 {
     bool Hides(IQueryContext q, Entity view, Entity element, string partKey);
 }
+
+/// <summary>A module's part in typing its elements: the type classes it lays out, an element laid out
+/// by the type it is given, and the elements laid out again when their type changes.</summary>
+public interface ITypeAssigner
+{
+    IReadOnlyCollection<string> TypeClasses { get; }
+
+    void Assign(IEdit edit, IServices services, Entity element, Entity type);
+
+    /// <summary>The type has changed. By default its elements keep what they have.</summary>
+    void Updated(IEdit edit, IServices services, Entity type) { }
+}

@@ -9,7 +9,7 @@ using Model;
 // (arc) edges, carried in the SECTION frame — a point (u, v) is measured
 // from the chosen insertion point.
 
-public sealed record ProfileShape(string Name, IReadOnlyList<ProfileVertex> Vertices, Vec2 Insertion)
+public sealed record ProfileShape(string Name, IReadOnlyList<ProfileVertex> Vertices, Vec2 Insertion = default)
 {
     public string Name { get; init; } = Name;
     public IReadOnlyList<ProfileVertex> Vertices { get; init; } = Vertices;

@@ -270,7 +270,7 @@ public static class Profiles
     /// </summary>
     private static string NameFor(CatalogueProfile c, JsonObject? values) =>
         $"{c.Label} {string.Join("×", c.Params.Select(p =>
-            ((Json.Number(values?[p.Key]) is > 0 and var v ? v : p.Value) * 1_000.0).ToString("0", System.Globalization.CultureInfo.InvariantCulture)))}";
+            ((Json.Number(values?[p.Key]) is > 0 and var v ? v : p.Default) * 1_000.0).ToString("0", System.Globalization.CultureInfo.InvariantCulture)))}";
 
     /// Creates a profile library entity.
     public static Entity Create(ICommandContext ctx, string name, ProfileShape shape, string use,
@@ -365,7 +365,7 @@ public static class Profiles
     {
         r.Class(new ClassDescriptor(Class, "Profile", [
             new FieldDescriptor("use", "Use", "choice", Choices: Uses),
-        ], Color: "#9a8f80", Role: "resource"));
+        ], Color: "#9a8f80", Kind: "resource"));
 
         // The catalogue: every entry with its parameters, their defaults and the
         // outline those defaults give.
@@ -374,7 +374,7 @@ public static class Profiles
             ["id"] = c.Id, ["label"] = c.Label, ["use"] = c.Use,
             ["params"] = new JsonArray(c.Params.Select(p => (JsonNode)new JsonObject
             {
-                ["key"] = p.Key, ["label"] = p.Label, ["default"] = p.Value,
+                ["key"] = p.Key, ["label"] = p.Label, ["default"] = p.Default,
             }).ToArray()),
             ["shape"] = c.Shape(null, null).ToJson(),
         }).ToArray()));

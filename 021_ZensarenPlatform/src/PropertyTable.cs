@@ -45,9 +45,9 @@ public static class PropertyTable {
                "Name", "Nume", "Element", "Element ID"],
           Help: "The element's GlobalId, its mark, or its name (every element of that name).") ],
         Steps,
-        Strict: true,
-        Blurb: "Fills or changes parameters on elements found by GlobalId, mark or name; each other column is a parameter (Set.Name for a property set).",
-        SampleRows: [ new[] { "W-01", "REI 120", "0.25" }, new[] { "W-02", "REI 60", "0.25" } ]);
+        Open: true,
+        Description: "Fills or changes parameters on elements found by GlobalId, mark or name; each other column is a parameter (Set.Name for a property set).",
+        Example: [ new[] { "W-01", "REI 120", "0.25" }, new[] { "W-02", "REI 60", "0.25" } ]);
 
     static IReadOnlyList<TableStep> Steps(IQueryContext q, TableRow row) {
         var key = row.Need("element", "The element");

@@ -163,7 +163,7 @@ public static class PublishSets
             var stem = StemOf(sheet);
             // Every page is composed even when only DXF or only the combined PDF is chosen,
             // because the combined list needs all of them.
-            var doc = Sheets.Compose(q, sheet, null, null, incomplete: true);
+            var doc = Sheets.Compose(q, sheet, null, null, annotations: true);
             combined.Add(doc);
             if (f.Pdf) files.Add(new(Unique(stem, "pdf"), PdfWriter.Write([doc], images)));
             if (f.Dxf) files.Add(new(Unique(stem, "dxf"), Sheets.Dxf(q, sheet)));

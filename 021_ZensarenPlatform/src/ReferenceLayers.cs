@@ -222,12 +222,12 @@ public static class ReferenceLayers
         if (set.Direction != "AXIS2") return null;
         double sxx = 0, sxy = 0, syy = 0, cx = 0, cy = 0; var n = 0;
         foreach (var pt in parts)
-            foreach (var v in pt.Solid.Vertices) { cx += v.X; cy += v.Y; n++; }
+            foreach (var q in pt.Solid.Vertices) { cx += q.X; cy += q.Y; n++; }
         // Fewer than three vertices give no principal direction.
         if (n < 3) return null;
         cx /= n; cy /= n;
         foreach (var pt in parts)
-            foreach (var v in pt.Solid.Vertices) { var dx = v.X - cx; var dy = v.Y - cy; sxx += dx * dx; sxy += dx * dy; syy += dy * dy; }
+            foreach (var q in pt.Solid.Vertices) { var dx = q.X - cx; var dy = q.Y - cy; sxx += dx * dx; sxy += dx * dy; syy += dy * dy; }
         // Orientation of the vertices' principal axis in the plan, from their second moments. The
         // layer axis returned is the normal to it, so the layers run across the wall's length.
         var th = 0.5 * Math.Atan2(2 * sxy, sxx - syy);

@@ -1,8 +1,8 @@
 namespace Zensaren.Platform;
 
-using Zaltanor.Alignments;
-using Zaltanor.Geometry;
-using Zaltanor.PointClouds;
+using Zensaren.Alignments;
+using Zensaren.Geometry;
+using Zensaren.PointClouds;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;

@@ -361,12 +361,12 @@ public static class RulePacks
 		var existing = m.OfClass(Class).FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
 		// A match needs the sections, the description and the meta to agree. Parse and Meta here
 		// also run the section checks, so a broken file throws before any row is shown.
-		var kind = existing is null ? LibraryMerge.Match.Add
+		var kind = existing is null ? LibraryMerge.Match.New
 			: JsonNode.DeepEquals(existing.Attrs["def"], Parse(s, file))
 				&& existing.Str("description") == (string?)file["description"]
 				&& JsonNode.DeepEquals(MetaOf(existing), Meta(file))
-				? LibraryMerge.Match.Same : LibraryMerge.Match.Conflict;
-		// A row is only ever Add, Same or Conflict here, so the Name branch never fires and the
+				? LibraryMerge.Match.Same : LibraryMerge.Match.Id;
+		// A row is only ever New, Same or Id here, so the Name branch never fires and the
 		// extra list stays null.
 		return new(name, Key, name, kind, kind == LibraryMerge.Match.Name ? new[] { "rules" } : null, null, null);
 	}
@@ -453,3 +453,6 @@ public static class RulePacks
 		return double.IsFinite(v) && v >= min && v <= max ? v : throw new CommandException($"{label} is between {min} and {max}.");
 	}
 }
+
+/// <summary>One finding of a module's rule check: the module, the element it is about, its severity and what it says.</summary>
+public sealed record RuleFinding(string Module, string ElementId, string Severity, string Message);

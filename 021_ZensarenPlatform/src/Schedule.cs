@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 using System.Xml.Serialization;
-using Zaltanor.Model;
+using Zensaren.Model;
 
 namespace Zensaren.Platform;
 

@@ -85,7 +85,7 @@ public static class SectionMarkers
                 // The arm is 0.7 of the arrow size and the wedge 0.25 of it; an arrow 10 long
                 // therefore gets a 7 arm and a 2.5 wide wedge.
                 double arrow = markSize * c.Mm, arm = 0.7 * arrow, width = 0.25 * arrow;
-                var (shape, _) = SectionPaths.Resolve(m, c.Services, s);
+                var (shape, _, _) = SectionPaths.Resolve(m, c.Services, s);
                 if (shape is not null)
                 {
                     var (pieces, matched) = SectionPaths.Cuts(s, shape);
@@ -111,7 +111,7 @@ public static class SectionMarkers
                                 if (Clip(plane, piece, a, b) is { } clipped) (a, b) = clipped;
                                 else continue;
                             }
-                            stroke.Line(a, b, "SECTION", Pens.Default.Opaque, "#333333", LineStyles.DashOf("dashed"));
+                            stroke.Line(a, b, "SECTION", Pens.Default.Item4, "#333333", LineStyles.DashOf("dashed"));
                             // The arrowhead at the upper end of the trace, pointing along the section's outward normal,
                             // a short tail and a wedge across its tip.
                             Vec2 head = b.Y > a.Y + 1e-9 || (System.Math.Abs(b.Y - a.Y) <= 1e-9 && b.X >= a.X) ? b : a;
@@ -119,7 +119,7 @@ public static class SectionMarkers
                             // axes; it is normalised because a frame seen edge-on shortens it.
                             var ground = new Vec2(Vec3.Dot(over, plane.Right), Vec3.Dot(over, plane.Up)).Normalized();
                             var tip = head + ground * arm;
-                            stroke.Line(head, tip, "SECTION", Pens.Default.Stroke, "#333333").Line(tip, tip - ground * width + ground.Perp * (width / 2), "SECTION", Pens.Default.Stroke, "#333333").Line(tip, tip - ground * width - ground.Perp * (width / 2), "SECTION", Pens.Default.Stroke, "#333333")
+                            stroke.Line(head, tip, "SECTION", Pens.Default.Item2, "#333333").Line(tip, tip - ground * width + ground.Perp * (width / 2), "SECTION", Pens.Default.Item2, "#333333").Line(tip, tip - ground * width - ground.Perp * (width / 2), "SECTION", Pens.Default.Item2, "#333333")
                                 .Text(new(tip + ground * (0.35 * arrow), SymbolSlots.MarkerText(s), markText, 0, ground.X < -0.5 ? "end" : "start", "middle", false, text.Font, false), "#333333");
                             stroke.Snaps.AddRange([a, b]);
                         }

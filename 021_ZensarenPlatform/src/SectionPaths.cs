@@ -115,7 +115,7 @@ public static class SectionPaths
             // its arc where it has one.
             var p = PathCurve.Of(e);
             var pts = p.IsArc
-                ? p.Line(0, p.Length)
+                ? p.Line(0, p.Length, 0)
                 : [p.Start, p.End];
             return new FollowedPath(pts, 0);
         }

@@ -13,8 +13,8 @@ public static class SectionViewAnchor
     {
         if (oldView.Str("kind") != "section" || newView.Str("kind") != "section") return newView;
         if (ElementViews.Is(oldView) || AcrossSections.Is(oldView)) return newView;
-        var oldPath = SectionPaths.Resolve(ctx.Model, ctx.Services, oldView).Path;
-        var newPath = SectionPaths.Resolve(ctx.Model, ctx.Services, newView).Path;
+        var oldPath = SectionPaths.Resolve(ctx.Model, ctx.Services, oldView).Pts;
+        var newPath = SectionPaths.Resolve(ctx.Model, ctx.Services, newView).Pts;
         if (oldPath is null || newPath is null) return newView;
         var oldCut = SectionPaths.Cuts(oldView, oldPath).Pieces;
         var newCut = SectionPaths.Cuts(newView, newPath).Pieces;
@@ -32,7 +32,7 @@ public static class SectionViewAnchor
         // put.
         newView = ViewLinework.Shift(newView, dx, 0);
         // Each element placed on the view is moved by the same slide, through the placement handler that takes it.
-        var d = new Placement2D(p => new Vec2(p.X + dx, p.Y));
+        var d = new Placement2D(p => new Vec2(p.X + dx, p.Y), 0, false);
         var handlers = ctx.Services.All<IElementPlacement>().ToList();
         // Every model entity id is passed to the handlers as the included set.
         var included = ctx.Model.Entities.Select(x => x.Id).ToHashSet();

@@ -33,7 +33,7 @@ public sealed class SeenSurfaces(Drawing.Views.ViewDrawing drawing, IReadOnlyLis
             // local frame before any test.
             var q = at - new Geometry.Vec2(p.Station, 0);
             if (SurfaceHatches.WindowOf(p.Spec) is { } window
-                && (q.X < window.X.Min || q.X > window.X.Max || q.Y < window.Y.Min || q.Y > window.Y.Max))
+                && (q.X < window.Span.Item1 || q.X > window.Span.Item2 || q.Y < window.Rise.Item1 || q.Y > window.Rise.Item2))
                 continue;
             var s = p.Scene();
             foreach (var f in s.SeenFaces)
@@ -45,7 +45,7 @@ public sealed class SeenSurfaces(Drawing.Views.ViewDrawing drawing, IReadOnlyLis
                 if (element != null && part.Element != element) continue;
                 // Box before the polygon: most faces do not contain the point, the polygon
                 // inclusion is the real work.  A point on the box's edge still counts.
-                if (q.X < f.Box.Min.X - 1e-9 || q.X > f.Box.Max.X + 1e-9 || q.Y < f.Box.Min.Y - 1e-9 || q.Y > f.Box.Max.Y + 1e-9) continue;
+                if (q.X < f.Box.min.X - 1e-9 || q.X > f.Box.max.X + 1e-9 || q.Y < f.Box.min.Y - 1e-9 || q.Y > f.Box.max.Y + 1e-9) continue;
                 if (!Geometry.Polygon2.Inside(f.View, q)) continue;
                 var depth = s.DepthOn(f.Face.Normal, f.P0, q);
                 // A face must be nearer by more than 1e-6 to replace the current best, so on a
@@ -88,7 +88,7 @@ public sealed class SeenSurfaces(Drawing.Views.ViewDrawing drawing, IReadOnlyLis
                 {
                     // A polygon is dropped only when every vertex lies outside the window; one
                     // vertex inside keeps the whole area.
-                    if (window != null && poly.All(p2 => p2.X < window.Value.X.Min || p2.X > window.Value.X.Max || p2.Y < window.Value.Y.Min || p2.Y > window.Value.Y.Max)) continue;
+                    if (window != null && poly.All(p2 => p2.X < window.Value.Span.Item1 || p2.X > window.Value.Span.Item2 || p2.Y < window.Value.Rise.Item1 || p2.Y > window.Value.Rise.Item2)) continue;
                     area += Math.Abs(Geometry.Polygon2.SignedArea(poly));
                 }
                 // A material counts once its area in a single piece reaches 1e-4; areas are not

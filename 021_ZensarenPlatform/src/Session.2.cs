@@ -3,22 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Zensaren.Platform;
 
-/// <summary>One storey of a product's vertical segmentation: its name, elevation and height.</summary>
-public sealed record ProductStorey(string Name, double Elevation, double Height);
-
-/// <summary>
-/// Everything a host UI needs to run a session in one round-trip. The product is the
-/// plugin, so this includes its display metadata + vertical segmentation and the engine
-/// semantics — the chrome and the floor tabs come from it, not from hardcoding. Panels /
-/// ribbon / keybindings / palette are composed by the host at startup (fast to start).
-/// </summary>
-public sealed record ProductManifest(
-    string Id, string Name,
-    string[] Modules,
-    string[]? Extensions = null,        // loaded extension ids — lets the UI show a read-only artefact as such
-    ProductStorey[]? Storeys = null,    // null ⇒ one storey + one all-disciplines tab (flat project)
-    string[]?
-    Disciplines = null);             // discipline names offered as cross-cutting activities
+// ProductStorey and ProductManifest are declared in ProductManifest.cs.
 
 /// <summary>
 /// One command the session exposes, delivered in SessionInfo.Commands. Name is the identifier and

@@ -6,19 +6,9 @@ using Zensaren.Drawing;
 using Zensaren.Drawing.Hatch;
 using Zensaren.Geometry;
 using Zensaren.Model;
-using Zensaren.Platform.Authoring.CutOrder;
 using Zensaren.Platform.Cde.Remarks;
 using Zensaren.Platform.Cde.References;
-using Zensaren.Platform.Cde.Transfer;
-using Zensaren.Platform.Contracts;
-using Zensaren.Platform.Entities;
-using Zensaren.Platform.Host;
-using Zensaren.Platform.JsonDiff;
-using Zensaren.Platform.Presentations;
-using Zensaren.Platform.Presentations.Hatch;
 using Zensaren.Platform.ProfileLibraries;
-using Zensaren.Platform.Structural.Bodies;
-using Zensaren.Platform.Structural.BuildingModel;
 
 namespace Zensaren.Platform;
 
@@ -594,6 +584,19 @@ public sealed partial class Session
         return new Restore(() => _history.NewId = was);
     }
 
+    /// <summary>The seed's n-th id, counting on: derived from the seed and the count alone.</summary>
+    private static string SeededId(long seed, ref long n) =>
+        GlobalId.Derive(seed.ToString(System.Globalization.CultureInfo.InvariantCulture), (n++).ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+    /// <summary>Ends what a remote caller left on the session: its author, connection, progress and token.</summary>
+    public void FinishRemote()
+    {
+        Author = "me";
+        Connection = null;
+        Progress = null;
+        Cancellation = CancellationToken.None;
+    }
+
     public Diff Saved(string path)
     {
         Path = path;
@@ -1137,6 +1140,108 @@ public sealed partial class Session
             Console.Error.WriteLine($"[engine] The diff of „{t.Label}” failed; the whole project is sent instead: {ex}");
             return Snapshot();
         }
+    }
+
+    /// <summary>What one transaction changed: its nodes and relations, and the renders of what it
+    /// touched, of every build that read something it changed, and of their seam neighbours.</summary>
+    private Diff DiffOf(Transaction t)
+    {
+        // The read keys the edit moved: ids, classes, relations around an entity, place cells.
+        var keys = new HashSet<string> { "class:*" };
+        var nodes = new List<string>();
+        var provisions = new List<Change<Entity>>();
+        foreach (var c in t.Entities)
+        {
+            keys.Add(c.Id);
+            nodes.Add(c.Id);
+            foreach (var e in new[] { c.Before, c.After }.OfType<Entity>())
+            {
+                keys.Add(TrackingView.ClassKey(e.Class));
+                keys.Add(TrackingView.CutKey(e.Class));
+                keys.Add(LayerExtentReads.ReadKey(e.Class));
+                if (e.Class.EndsWith("Type", StringComparison.Ordinal)) keys.Add(LayerExtentReads.ReadKey(e.Class[..^4]));
+                if (PlaceCells.Moved(c.Before, c.After)) keys.UnionWith(PlaceCells.Of(e));
+            }
+            if (new[] { c.Before, c.After }.OfType<Entity>().Any(e => _catalog.CutsByProvisions(e.Class))) provisions.Add(c);
+        }
+        foreach (var c in t.Relations)
+        {
+            keys.Add(c.Id);
+            // Past the relation's own id come the entities whose relations it changed.
+            foreach (var id in Transaction.Concerned(c).Skip(1))
+            {
+                keys.Add(TrackingView.RelationsKey(id));
+                if (_store.Get(id) is not null) nodes.Add(id);
+            }
+        }
+        // A provision element's boxes before the edit, while its old build is still here.
+        var was = provisions.ToDictionary(c => c.Id, c => _built.GetValueOrDefault(c.Id)?.Bounds);
+        var done = new HashSet<string>();
+        var removed = new List<string>();
+        var boxes = new List<(Vec3 Min, Vec3 Max)>();
+        Rebuild(t.Entities.Select(c => c.Id).Concat(ReadersOf(keys)));
+        // A provision element declares the cells its geometry took before and takes now; one
+        // without a box declares them all.
+        var cells = new HashSet<string>();
+        foreach (var c in provisions)
+        {
+            if (c.Before is not null) cells.UnionWith(was[c.Id] is { } b ? Coordination.ProvisionCells.Of(b) : [Coordination.ProvisionCells.Any]);
+            if (_store.Get(c.Id) is not null) cells.UnionWith(_built.GetValueOrDefault(c.Id)?.Bounds is { } a ? Coordination.ProvisionCells.Of(a) : [Coordination.ProvisionCells.Any]);
+        }
+        if (cells.Count > 0) Rebuild(ReadersOf(cells));
+
+        var grid = new BoxGrid(_built);
+        var emit = done.Where(id => _built.TryGetValue(id, out var b) && b.Item is not null).ToList();
+        emit.AddRange(Neighbours(grid, boxes, done));
+        var render = EmitMany(emit, grid);
+        MaintainMemory();
+        var relations = t.Relations.Select(c => c.Id).Distinct().ToList();
+        return new Diff(++_version, false,
+            nodes.Distinct().Select(_store.Get).OfType<Entity>().Select(Dto).ToList(),
+            t.Entities.Select(c => c.Id).Distinct().Where(id => _store.Get(id) is null).ToList(), [], [],
+            render, removed.Distinct().ToList(), State(),
+            relations.Select(_store.GetRelation).OfType<Relation>().Select(Dto).ToList(),
+            relations.Where(id => _store.GetRelation(id) is null).ToList(), MeshesFor(render), []);
+
+        List<string> ReadersOf(IEnumerable<string> read) =>
+            [.. read.SelectMany(k => _readers.TryGetValue(k, out var r) ? r : []).Distinct()];
+
+        // Builds each element anew once, keeping its replaced build for an undo, and notes the
+        // boxes it took before and takes now, for the neighbours whose grooves meet it.
+        void Rebuild(IEnumerable<string> ids)
+        {
+            var es = new List<(Entity Entity, Built? Old)>();
+            foreach (var id in ids)
+            {
+                if (!done.Add(id)) continue;
+                var old = _built.GetValueOrDefault(id);
+                if (old is not null)
+                {
+                    if (old.Bounds is { } b) boxes.Add(b);
+                    KeepBuild(id, old);
+                }
+                if (_store.Get(id) is { } e && ProducerOf(e) is not null) es.Add((e, old));
+                else if (old is not null)
+                {
+                    Forget(id);
+                    if (old.HadItem) removed.Add(id);
+                }
+            }
+            var built = BuildMany(es.Select(x => x.Entity).ToList());
+            for (var i = 0; i < es.Count; i++)
+            {
+                if (built[i]?.Bounds is { } b) boxes.Add(b);
+                if (built[i]?.Item is null && es[i].Old?.HadItem == true) removed.Add(es[i].Entity.Id);
+                Touch(built[i]?.Storey);
+            }
+        }
+    }
+
+    /// <summary>Build again the given-back builds among these elements.</summary>
+    private void Rehydrate(IEnumerable<string> ids)
+    {
+        var es = ids.Where(id => _built.TryGetValue(id, out var b) && b.Released).Select(_store.Get).OfType<Entity>().ToList();
+        if (es.Count > 0) BuildMany(es);
     }
 
     private DocState State() => new(_history.CanUndo, _history.CanRedo, _history.UndoLabel, _history.RedoLabel, _history.Dirty, Path, _store.EntityCount, _store.RelationCount);

@@ -176,8 +176,7 @@ public static class Sheets
             if (vp.Width <= 0 || vp.Height <= 0)
                 if (ViewCrops.ActiveOf(q.Model, ent, r.Scale) is { } crop)
                 {
-                    var lo = crop.Annotations?.Min ?? crop.Model.Min;
-                    var hi = crop.Annotations?.Max ?? crop.Model.Max;
+                    var (lo, hi) = crop.Annotations ?? crop.Model;
                     // With no annotation box, the model crop is grown to cover everything the view
                     // draws, so nothing drawn outside the model box is cut away.
                     if (crop.Annotations is null && Drawing.Views.Turning.Bounds(r.Pens, turn) is { } ab)
@@ -625,7 +624,7 @@ public static class Sheets
         var name = (string?)a["name"] is { Length: > 0 } n ? n
             : ctx.Model.OfClass("ZensarenView").Any(v => v.Name == stem) ? Views.CopyName(ctx.Model, stem, "ZensarenView") : stem;
         // The new view, a copy of the placed one, at the asked scale.
-        var target = Views.Duplicate(ctx, now.Viewport.ViewId, name).Item1;
+        var target = Views.Duplicate(ctx, now.Viewport.ViewId, name, null, false).Item1;
         var at = target.CloneAttrs();
         at["scale"] = scale;
         ctx.Replace(target.With(attrs: at));

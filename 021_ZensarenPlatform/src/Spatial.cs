@@ -14,10 +14,10 @@ public static class Spatial
     /// Storeys come lowest first; ones at the same elevation keep their order in the model, and a
     /// missing elevation counts as 0.
     /// </summary>
-    public static IEnumerable<Entity> Storeys(IModelView m) =>
+    public static IEnumerable<Entity> Storeys(this IModelView m) =>
         m.OfClass("IfcBuildingStorey").OrderBy(s => s.Num("elevation", 0.0)).ThenBy(s => m.Order(s.Id));
 
-    public static Entity? StoreyOf(IModelView m, string elementId) =>
+    public static Entity? StoreyOf(this IModelView m, string elementId) =>
         m.RelatingOf(elementId, "IfcRelContainedInSpatialStructure");
 
     /// <summary>
@@ -55,7 +55,7 @@ public static class Spatial
     /// <summary>
     /// Throws unless id names an entity of exactly this class; a null id or a subclass also fails.
     /// </summary>
-    public static Entity Require(IModelView m, string? id, string ifcClass)
+    public static Entity Require(this IModelView m, string? id, string ifcClass)
     {
         var entity = id is null ? null : m.Get(id);
         if (entity is null || entity.Class != ifcClass)
@@ -176,7 +176,7 @@ public static class Spatial
         edit.Relate("IfcRelContainedInSpatialStructure", storeyId, elementId);
     }
 
-    public static double Elevation(IModelView m, Entity e) => StoreyOf(m, e.Id)?.Num("elevation", 0.0) ?? 0.0;
+    public static double Elevation(this IModelView m, Entity e) => StoreyOf(m, e.Id)?.Num("elevation", 0.0) ?? 0.0;
     /// <summary>
     /// Example: storey at 3.0 and baseOffset 0.5 gives a base of 3.5. With no storey the elevation
     /// counts as 0.

@@ -81,7 +81,7 @@ public static class SplatSheets
     {
         if (spec.Span is not null && spec.Rise is not null)
         {
-            var cam = View3dDrawings.CameraOf(view);
+            var cam = View3dDrawings.CameraOf(view, null);
             return new SplatRaster.Projection(cam.Eye, cam.Right, cam.Up, cam.Look, false, cam.Distance,
                 Math.Min(0.1, cam.Distance / 2));
         }

@@ -224,7 +224,7 @@ public static class StandardsLibrary
 
     static LibraryMerge.Row Row(string kind, string id, string name, bool exists, bool same)
         => new(kind + ":" + id, kind, name,
-            !exists ? LibraryMerge.Match.New : same ? LibraryMerge.Match.Same : LibraryMerge.Match.Differs);
+            !exists ? LibraryMerge.Match.New : same ? LibraryMerge.Match.Same : LibraryMerge.Match.Id);
 
     /// <summary>A .lin's line types, met against the drawing's own by their name.</summary>
     static List<LibraryMerge.Row> LinRows(IModelView m, string text)
@@ -250,7 +250,7 @@ public static class StandardsLibrary
         var own = dashesOf(name);
         var state = own is null ? LibraryMerge.Match.New
             : own.Length == l.Dashes.Length && own.Zip(l.Dashes).All(p => Math.Abs(p.First - p.Second) < 1e-9)
-                ? LibraryMerge.Match.Same : LibraryMerge.Match.Differs;
+                ? LibraryMerge.Match.Same : LibraryMerge.Match.Id;
         // The row key is the file's own name, while the shown name is the one it will be stored
         // under.
         return new(l.Name, "lineType", name, state);
@@ -688,7 +688,7 @@ public static class StandardsLibrary
             var names = new JsonObject();
             // Only conflicting symbols need a decision. The rest are left to Symbols.Import.
             foreach (var row in Symbols.Rows(ctx.Model, Symbols.Read(text), "").Where(x => x.Conflict)) names[row.Key] = LibraryMerge.Decide(Row("symbol", row.Key, row.Key, true, false), choices, all);
-            var done = Symbols.Import(ctx, text, names);
+            var done = Symbols.Import(ctx, text, names, null, null);
             added += (int?)done["added"] ?? 0; updated += (int?)done["updated"] ?? 0;
             kept += (int?)done["kept"] ?? 0; skipped += (int?)done["skipped"] ?? 0;
             renamed.AddRange((done["renamed"] as JsonArray ?? new JsonArray()).Select(x => (string?)x).OfType<string>());

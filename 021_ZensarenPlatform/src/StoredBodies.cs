@@ -176,7 +176,7 @@ public static class StoredBodies
         return orthonormal ? s with
         {
             Vertices = v,
-            Faces = s.Faces.Select(f => { var g = f with { }; g.Normal = x * f.Normal.X + y * f.Normal.Y + z * f.Normal.Z; return g; }).ToArray(),
+            Faces = s.Faces.Select(f => { return f with { Normal = x * f.Normal.X + y * f.Normal.Y + z * f.Normal.Z }; }).ToArray(),
         } : SolidBuilder.Transform(s, p => Apply(m, p));
     }
 

@@ -354,7 +354,7 @@ public static class StructuralUsage
         var type = a["onType"] is System.Text.Json.Nodes.JsonValue tv
                    && tv.TryGetValue<bool>(out var ot) && ot;
         // Members of a group are settled together with the one asked of.
-        var ids = Groups.Expand(ctx.Model, ids0).ids;
+        var ids = Groups.Expand(ctx.Model, ids0).Members;
 
         var targets = new List<Entity?>();
         foreach (var id in ids)

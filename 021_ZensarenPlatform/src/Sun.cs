@@ -117,7 +117,7 @@ public static class Sun
     public static (double X, double Y, bool Known) Place(IModelView m)
     {
         // Without a survey point, the default location is passed in.
-        if (GeoRef.LonLat(m, Location.Survey(m)?.At ?? default) is { } g) return (g.X, g.Y, true);
+        if (GeoRef.LonLat(m, Location.Survey(m)?.At ?? default) is { } g) return (g.Lon, g.Lat, true);
         var p = Location.Base(m);
         // The tuple is ordered longitude first, then latitude, matching X and Y.
         return p is { Latitude: { } lat, Longitude: { } lon } ? (lon, lat, true) : (26.1025, 44.4268, false);

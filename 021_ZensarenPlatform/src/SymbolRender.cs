@@ -72,8 +72,8 @@ public static class SymbolRender
             {
                 // An item on a hidden layer draws nothing at all. An item with no layer, or one
                 // unknown to the contract, draws opaque.
-                if (!lv.visible) continue;
-                alpha = lv.alpha;
+                if (!lv.Visible) continue;
+                alpha = lv.Opacity;
             }
             var type = (string?)item["type"];
             switch (type)

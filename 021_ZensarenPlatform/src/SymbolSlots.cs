@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Zensaren.Drawing;
-using Zensaren.Drawing.Dsl;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;

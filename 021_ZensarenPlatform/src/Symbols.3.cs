@@ -130,7 +130,7 @@ public static partial class Symbols
         => read.Select(s =>
         Mine(m, s.Name) is { } mine
         ? new LibraryMerge.Row(keyPrefix + s.Name, "symbol", s.Name,
-            SymbolDef.From(mine.Attrs["def"]) is { } d && Same(d, s.Def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Changed,
+            SymbolDef.From(mine.Attrs["def"]) is { } d && Same(d, s.Def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Name,
             ["drawing"])
         : new LibraryMerge.Row(keyPrefix + s.Name, "symbol", s.Name, LibraryMerge.Match.New))
         .ToList();

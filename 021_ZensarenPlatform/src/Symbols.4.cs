@@ -151,7 +151,7 @@ public static partial class Symbols
     private static string Num(double v) => Math.Round(v, 6).ToString("0.######", CultureInfo.InvariantCulture);
 
     /// A level number as LevelDatum writes it.
-    public static string Level(double z) => LevelDatum.Number(z);
+    public static string Level(double z) => LevelDatum.Number(z, null);
 
     /// Where a placement stands: its point, its angle in degrees, its scale
     /// (1 unless a positive one is set) and its flips.

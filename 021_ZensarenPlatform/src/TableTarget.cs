@@ -239,5 +239,5 @@ public static class TableUnits
     /// grouping NBSP/'/space — what an engineering cell can hold.</summary>
     // Table cells are never dates and never years — a year does not live in a
     // load's cell — so nothing here ever resolves against the calendar.
-    public static double? Parse(string text) => Zensaren.Model.Numbers.Parse(text, Zensaren.Model.NumberMode.Number);
+    public static double? Parse(string text) => Zensaren.Model.Numbers.Parse(text, Zensaren.Model.NumberMode.Grouped);
 }

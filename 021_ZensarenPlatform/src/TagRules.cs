@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Zensaren.Model;
 using Zensaren.Alignments;
-using Zensaren.Booleans;
 using Zensaren.Drawing;
 using Zensaren.Drawing.Views;
 using Zensaren.PointClouds;

@@ -227,7 +227,7 @@ public static partial class TagText {
         if (DerivedFields.Value(m, e, key) is string derived) return derived;
 
         // A formula variable, preset or global defined in Project Info.
-        if (more?.Invoke(key) is double g) return Expr.Format(g);
+        if (more?.Invoke(key) is double g) return Expr.Format(g, null);
         var k2 = Squash(key);
         // The last fallback matches project globals by squashed key or label; an unknown field
         // prints empty, never the placeholder.

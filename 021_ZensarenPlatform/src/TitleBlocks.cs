@@ -135,7 +135,7 @@ public static partial class TitleBlocks
         var kept = m.OfClass(Class).FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
         // Names match without regard to case; templates are compared as the export writes them,
         // images embedded, so a block and its own exported file compare as the same.
-        var match = kept == null ? LibraryMerge.Match.None
+        var match = kept == null ? LibraryMerge.Match.New
             : JsonNode.DeepEquals(Export(m, kept.Id)["template"], TitleBlockTemplate.Parse((JsonObject)file["template"]).ToJson())
                 ? LibraryMerge.Match.Same : LibraryMerge.Match.Name;
         // Only a block with the same name and a different template lists "template" as what would
@@ -429,8 +429,8 @@ public static partial class TitleBlocks
 
     /// <summary>Where the frame and the title block are on the page, in mm.</summary>
     public sealed record SheetLayout(double W, double H, bool ShowFrame,
-        (double Min, double MinY, double Max, double MaxY) Frame,
-        (double Min, double MinY, double Max, double MaxY) Block);
+        (double L, double B, double R, double T) Frame,
+        (double L, double B, double R, double T) Block);
 
     /// <summary>A sheet's frame and title block.</summary>
     public static SheetLayout Layout(IModelView m, Entity sheet) => Layout(Sheets.PaperOf(sheet), TemplateOf(m, sheet));
@@ -681,7 +681,7 @@ public static partial class TitleBlocks
         var resolve = Resolver(q, sheet, placements);
         var revisions = Sheets.RevisionRows(q.Model, sheet, issuing);
         // The block's corner is its left and bottom edges; items measure y up from the bottom.
-        var drawn = DrawItems(q.Model, t, l.Block.Min, l.Block.MaxY, resolve, revisions, unknown);
+        var drawn = DrawItems(q.Model, t, l.Block.L, l.Block.T, resolve, revisions, unknown);
         foreach (var p in drawn) p.Block = block;
         pens.AddRange(drawn);
 
@@ -692,7 +692,7 @@ public static partial class TitleBlocks
             var heads = new Pen("TITLE", "#000000", 0.25, null, null);
             var text = new Pen("TEXT", "#000000", 0, null, null);
             // The table sits on the block's top edge and spans its width.
-            Sheets.RevisionTable(revisions, lines, heads, text, l.Block.Min, l.Block.MinY, l.Block.Max - l.Block.Min);
+            Sheets.RevisionTable(revisions, lines, heads, text, l.Block.L, l.Block.B, l.Block.R - l.Block.L);
             pens.AddRange([lines, heads, text]);
         }
     }

@@ -610,7 +610,7 @@ public static class TypePacks
             var there = same || q.Model.OfClass(t.Class).Any(e => string.Equals(e.Name, t.Name, StringComparison.OrdinalIgnoreCase));
             var conflict = types.FirstOrDefault(x => x.Key == t.Ref);
             rows.Add(new LibraryMerge.Row("type:" + t.Ref, q.Describe(t.Class)?.Label ?? t.Class, t.Name,
-                !there ? LibraryMerge.Match.New : conflict == null ? LibraryMerge.Match.Same : same ? LibraryMerge.Match.SameObject : LibraryMerge.Match.Differ,
+                !there ? LibraryMerge.Match.New : conflict == null ? LibraryMerge.Match.Same : same ? LibraryMerge.Match.Id : LibraryMerge.Match.Name,
                 conflict?.Differs, null, null));
         }
         // The same name twice in the pack is one row.
@@ -618,7 +618,7 @@ public static class TypePacks
         {
             var conflict = materials.FirstOrDefault(x => string.Equals(x.Name, r.Name, StringComparison.OrdinalIgnoreCase));
             rows.Add(new LibraryMerge.Row("material:" + r.Name, "Material", r.Name,
-                Materials.Find(q.Model, r.Name) == null ? LibraryMerge.Match.New : conflict == null ? LibraryMerge.Match.Same : LibraryMerge.Match.Differ,
+                Materials.Find(q.Model, r.Name) == null ? LibraryMerge.Match.New : conflict == null ? LibraryMerge.Match.Same : LibraryMerge.Match.Name,
                 conflict?.Differs, null, "skip"));
         }
         return rows;

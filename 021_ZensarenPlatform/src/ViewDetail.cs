@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Zensaren.Model;
-using IfcProject = Zensaren.Model.Gen.IfcProject;
 
 namespace Zensaren.Platform;
 
@@ -30,7 +29,7 @@ public static class ViewDetail {
         public (IReadOnlyList<Entity> Entities, IReadOnlyList<Relation> Relations) Upgrade(
             IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations)
         {
-            Entity? project = entities.FirstOrDefault(e => e.Class == nameof(IfcProject));
+            Entity? project = entities.FirstOrDefault(e => e.Class == "IfcProject");
             // Without a project entity nothing is changed, and a project already carrying the
             // revision key returns the input as is, so the upgrade runs once per file.
             if (project == null || project.Attrs[RevKey] != null) return (entities, relations);

@@ -97,7 +97,7 @@ public static class ViewFilters
     }
 
     public static ElementFilter ToFilter(IReadOnlyList<Rule> rules, bool any) =>
-        ElementFilter.All with { Conditions = new(rules.Select(Condition).ToList()), Any = any };
+        ElementFilter.All with { Conditions = rules.Select(Condition).ToList(), Any = any };
 
     // One element against a single rule.
     public static bool Matches(IModelView m, Entity e, Rule r) =>
@@ -141,7 +141,7 @@ public static class ViewFilters
         /// own built query.
         /// </summary>
         private readonly Dictionary<Filter, ElementFilter> filters = new(ReferenceEqualityComparer.Instance);
-        public bool Matches(Entity e, ElementFilter f) => f.Matches(ctx, e, new(q, e, ctx.Units));
+        public bool Matches(Entity e, ElementFilter f) => f.Matches(ctx, e, new ElementFields(q, e, ctx.Units));
         /// <summary>
         /// A filter with no rules never matches, even though ElementFilter.All with an empty
         /// condition list is what ToFilter would build for it.

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Zensaren.Drawing;
 using Zensaren.Drawing.Hatch;
 using Zensaren.Geometry;
+using Zensaren.Model;
 using Zensaren.Drawing.Views;
 using Json = Zensaren.Model.Json;
 using Ids = Zensaren.Model.ModelViewExtensions;

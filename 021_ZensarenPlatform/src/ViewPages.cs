@@ -2,6 +2,7 @@ using Zensaren.Drawing;
 using Zensaren.Drawing.Export;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
+using Zensaren.Model;
 
 namespace Zensaren.Platform;
 

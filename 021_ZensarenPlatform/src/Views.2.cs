@@ -15,6 +15,14 @@ public static partial class Views
     public static (ViewDrawing Drawing, ViewSpec Spec, string Warning) Generate(IQueryContext q, Entity view)
         => GenerateWith(q, view) is var (d, s, w, _, _) ? (d, s, w) : default;
 
+    /// <summary>The spec a view is drawn by (its kind, frame and bands), worked from the parts it gathers without
+    /// drawing them; null when the view cannot be drawn.</summary>
+    public static ViewSpec? SpecOf(IQueryContext q, Entity view)
+        => PaperViews.Is(view) ? PaperSpec
+            : view.Str("kind") == "drafting" ? DraftingSpec
+            : view.Str("kind") == "3d" ? View3dDrawings.Prepare(q.Model, view, Gather(q, view).Parts, q.Services).Spec
+            : Spec(q.Model, view, Gather(q, view).Parts, q.Services).Spec;
+
     // The drawing, its spec and warning, plus the parts as handed back to the caller and, for a section torn into pieces, each piece's drawing at its station.
     static (ViewDrawing? Drawing, ViewSpec? Spec, string? Warning,
         List<DrawPart> Parts, List<(ViewSpec Spec, double Station, ViewDrawing Drawing)>? Pieces) GenerateWith(IQueryContext q, Entity view)
@@ -123,5 +131,71 @@ public static partial class Views
         foreach (var element in beyond)
             colors.TryAdd(element, "#9ca3af");
         return options with { ElementColors = colors };
+    }
+    /// <summary>The key a drawn part's seams join by (<see cref="SeamKeyOf"/>); with the view style's joins
+    /// off, parts join only within their own element, as their cut faces do. Null keeps a part apart.</summary>
+    static string? PartSeamKey(IModelView m, DrawPart p, bool joins, Dictionary<string, string> cache)
+        => SeamKeyOf(m, p.Material, p.Class, cache) is not { } key ? null : joins ? key : key + "\0" + p.Element;
+
+    /// <summary>Every part, symbol, fill and text the view draws: the geometry of each element the view shows
+    /// (not hidden on it, by its graphics, by a filter or, on a plan, by the storeys it shows), part by part as
+    /// its graphics, part filters and level of detail keep them; its 3D lines; and on a plan its plan items at
+    /// the view's detail. An element drawn by its silhouettes hands them to <paramref name="silhouettes"/>
+    /// and its parts are marked as drawn by them.</summary>
+    static (List<DrawPart> Parts, List<DrawSymbol> Symbols, List<DFill> Fills, List<DText> Texts) Gather(
+        IQueryContext q, Entity view, List<DrawSilhouette>? silhouettes, List<DLine>? outlines)
+    {
+        var m = q.Model;
+        var kind = view.Str("kind") ?? "plan";
+        var plan = kind == "plan";
+        var vg = VisibilityGraphics.Of(m, view);
+        var hidden = ViewHiding.Hidden(view);
+        var filters = q.Services.All<IViewElementFilter>();
+        var partFilters = q.Services.All<IViewPartFilter>();
+        var lod = ViewDetail.Of(m, view, vg);
+        var planDetail = PlanDetail.Of(view.NumOrNull("scale") ?? 100);
+        var scale = view.NumOrNull("scale") ?? 100;
+        List<DrawPart> parts = []; List<DrawSymbol> symbols = []; List<DFill> fills = []; List<DText> texts = [];
+        foreach (var e in m.Entities)
+        {
+            // Openings are voids and spaces are rooms: neither is drawn as a body.
+            if (e.Class is "IfcOpeningElement" or "IfcSpace" || hidden.Contains(e.Id) || vg.Hides(e)) continue;
+            if (filters.Any(f => f.For(q, view, e) is { Hide: true })) continue;
+            if (plan && ShowsByStorey(m, view, e) is null) continue;
+            if (vg.Shaped(q, e.Id, q.Geometry(e.Id)) is not { } g) continue;
+            var bySilhouette = silhouettes is not null && !plan && g.Silhouettes is { Count: > 0 };
+            if (bySilhouette) silhouettes!.AddRange(g.Silhouettes!.Select(x => new DrawSilhouette(x, e.Id, e.Class)));
+            foreach (var p in g.Parts)
+            {
+                // A part made without a solid and without a mesh to build one from has no body.
+                if (!p.HasSolid && p.Mesh is null) continue;
+                if (p.Key is { } key && (vg.HidesPart(e, key) || !PlanDetail.Shows(e.Class, key, lod)
+                    || partFilters.Any(f => f.Hides(q, view, e, key)))) continue;
+                parts.Add(new DrawPart(p.Solid, e.Id, e.Class, p.Key, p.Material, p.CutInPlan) { BySilhouette = bySilhouette });
+            }
+            foreach (var line in g.Lines ?? [])
+                symbols.Add(new DrawSymbol([], false, e.Id, e.Class, "projection") { Points3 = line });
+            if (!plan) continue;
+            foreach (var item0 in g.Plan ?? [])
+            {
+                if (!item0.At(planDetail)) continue;
+                var item = item0.OnPaper(scale);
+                switch (item.Kind)
+                {
+                    case "symbol" or "outline" or "cut" or "heavy" or "overhead" when item.Points.Count >= 2:
+                        symbols.Add(new DrawSymbol(item.Points, item.Closed, e.Id, e.Class,
+                            item.Kind switch { "cut" or "heavy" => "cut", "overhead" => "overhead", _ => "projection" }, item.Style));
+                        break;
+                    case "fill" when item.Points.Count >= 3:
+                        fills.Add(new DFill([[.. item.Points]], e.Id, e.Class, item.Style?.Color ?? g.LineColor ?? "#d0d0d0"));
+                        break;
+                    case "text" when item.Text is { Length: > 0 } text && item.Points.Count > 0:
+                        texts.Add(new DText(item.Points[0], text, item.TextHeight > 0 ? item.TextHeight : null, item.TextAngle,
+                            e.Id, e.Class, item.Style?.Color ?? "#000000"));
+                        break;
+                }
+            }
+        }
+        return (parts, symbols, fills, texts);
     }
 }

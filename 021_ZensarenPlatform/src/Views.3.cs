@@ -22,7 +22,7 @@ public static partial class Views
         // window; the Placing check stops a sheet already mid-placement from re-entering this path
         // and recursing.
         if (PaperViews.Is(view) && !print && PaperViews.SheetOf(m, view) is { } sheet && !PaperViews.Placing(sheet))
-            return PaperViews.With(sheet, Sheets.Place(q, sheet), () => Sheets.Render(q, sheet));
+            return PaperViews.With(sheet, Sheets.Place(q, sheet), () => Render(q, view, print, insets, withMarks));
         // Without a recorded scale the view draws at 100.
         var scale = view.NumOrNull("scale") ?? 100.0;
         var (generated, spec, kind_, drawnParts, pieces) = GenerateWith(q, view);
@@ -70,7 +70,7 @@ public static partial class Views
                 var el = generated.Cuts[i].Element;
                 if (!filled.TryGetValue(el, out var fill))
                     filled[el] = fill = m.Get(el) is { } owner
-                        ? fillDrawings.Select(d => d.FillOf(owner)).FirstOrDefault(x => x != null) : null;
+                        ? fillDrawings.Select(d => d.FillOf(m, owner)).FirstOrDefault(x => x != null) : null;
                 if (fill != null) hatched.Fills[i] = fill;
             }
         }
@@ -118,7 +118,7 @@ public static partial class Views
                 // grey for storey-shown elements in a plan.
                 if (revealed.Contains(id)) elementGiven[id] = "#d33fb0";
                 // the first filter that answers with a colour outranks the view's own overrides
-                else if (elementFilters.Select(x => x.Given(m, view, element)).FirstOrDefault(x => x.HasValue) is { Item2: { } given })
+                else if (elementFilters.Select(x => x.For(q, view, element)).FirstOrDefault(x => x.HasValue) is { Item2: { } given })
                     elementGiven[id] = given;
                 else if (visibility.ColorOf(element) is { } surface)
                     elementGiven[id] = surface;
@@ -138,8 +138,14 @@ public static partial class Views
             Standards.TextOf(DraftingResources.Book(m), "standard").Height);
         List<Pen> pens = Pens.Of(generated, hatched, options);
         // AllSurfaces is reset before the surface pieces are built, so nothing from a previous
-        // render carries over.
-        AllSurfaces = null;
+        // render carries over: the faces of the drawn parts, worked once and shared by every piece.
+        List<ViewFaces.Face>? AllSurfaces = null;
+        SurfaceHatches.Piece SurfacePiece(ViewSpec pieceSpec, double station, ViewDrawing drawing, int index)
+        {
+            ViewFaces? scene = null;
+            return new(pieceSpec, station, () => scene ??= ViewShadows.Scene(pieceSpec, drawnParts, drawing,
+                AllSurfaces ??= ViewFaces.FacesOf(drawnParts.Select((p, i) => (p.Solid, i)).ToList())), index);
+        }
         // A view drawn in one piece is treated as a single piece at offset 0.0 holding the whole
         // generation.
         List<SurfaceHatches.Piece> surfacePieces = pieces != null
@@ -165,8 +171,8 @@ public static partial class Views
         pens.InsertRange(surfaceGap, behindPens);
         // the view's active crop holds the pens to its region
         var crop = ViewCrops.ActiveOf(m, view, scale);
-        // Held may return null for a pen wholly outside the crop; OfType drops those.
-        if (crop is not null) pens = pens.Select(Held).OfType<Pen>().ToList();
+        // Clip returns null for a pen wholly outside the crop; OfType drops those.
+        if (crop is not null) pens = pens.Select(p => crop.Clip(p, crop.Model)).OfType<Pen>().ToList();
         var frames = Components.DetailsIn(m, view, graphicsJson, spec, q.Services);
         var surfaceSeen = surfaces && spec.Kind != "plan"
             ? new SeenSurfaces(generated, surfacePieces, drawnParts, view.Id)
@@ -250,6 +256,8 @@ public static partial class Views
         // marks with a depth are drawn in depth order; the rest under or over the drawing
         var flat = new List<(ViewMark Mark, double Depth)>();
         var drawn = new List<ViewMark>();
+        // A mark's depth is its owner's draw order on this view: below zero behind the drawing, above it over.
+        double DepthOf(ViewMark x) => x.Owner is { } o && m.Get(o) is { } oe && DrawOrder.OnView(oe, view.Id) ? DrawOrder.Of(oe) : 0;
         foreach (var mark in marks)
         {
             var depth = DepthOf(mark);
@@ -402,7 +410,7 @@ public static partial class Views
             frame = PaperViews.Bounds(m, view);   // the sheet's bounds ARE the view's
         // a plan drawn in one piece carries the outline curves of its pens
         if (spec.Kind == "plan" && !paper && pieces is null)
-            OutlineCurves.Attach(m, pens, p => context.ToSheet(false, p));
+            OutlineCurves.Attach(m, pens, p => context.Map(p));
         // A section's below depth is reported only when it is under 10000; larger values leave it
         // null.
         double? below = spec.Kind == "section" && spec.Below < 10000 ? spec.Below : null;

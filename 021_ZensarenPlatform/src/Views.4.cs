@@ -27,8 +27,8 @@ public static partial class Views
 		var north = Location.Base(q.Model).NorthAngle ?? 0;
 		Func<Vec2, Vec2> place = coords switch
 		{
-			"map" => w => Rotated(w * UnitScale(q.Model, "metre"), -north) + basePt, // the model's metres, turned to north, above the base point
-			"project" => w => w * UnitScale(q.Model, "mm"), // millimetres from the project base point
+			"map" => w => Turning.Turn(w, -north * Math.PI / 180) + basePt, // the model's metres, turned to north, above the base point
+			"project" => w => w * 1000, // millimetres from the project base point
 			_ => w => w,
 		};
 		// Text height is scaled with the coordinates: outside map output, a height of 0.0025 is
@@ -40,13 +40,13 @@ public static partial class Views
 		var viewTurn = coords == "internal" ? Turn(q.Model, view) : 0.0; // a plan shows the model turned true north
 		// Each segment is turned first and then placed, so map output applies the north turn on
 		// top of the unturned drawing.
-		var pens = r.Pens.Select(p => viewTurn == 0 ? p : p with { Segments = p.Segments.Select(s => (Rotated(s.A, viewTurn), Rotated(s.B, viewTurn))).ToList() })
-			.Select(p => p with { Segments = p.Segments.Select(s => (place(s.A), place(s.B))).ToList(), Arcs = p.Arcs.Select(a => Arcs.Place(a, place)).ToList(),
-				Texts = p.Texts.Select(t => t with { At = place(t.At), Height = t.Height * unit, Angle = t.Angle + turn }).ToList() });
+		var pens = r.Pens.Select(p => viewTurn == 0 ? p : PaperViews.Map(p, v => Turning.Turn(v, viewTurn), p.Clip))
+			.Select(p => PaperViews.Map(p, place, p.Clip)).ToList();
+		foreach (var p in pens)
+			for (var i = 0; i < p.Texts.Count; i++) p.Texts[i] = p.Texts[i] with { Height = p.Texts[i].Height * unit, Angle = p.Texts[i].Angle + turn };
 		var title = $"Zensaren · {view.Name} · 1:{r.Scale:0}{coords switch { "map" => $" · {Location.Crs(q.Model) ?? "map"} coordinates, metres", "project" => " · from the project base point, mm", _ => "" }}";
-		// Map coordinates are in metres and keep six decimals, which is millimetre detail. The
-		// other outputs keep four.
-		return DxfWriter.Page(new(0, 0, pens.ToList()), title, decimals: coords == "map" ? 6 : 4);
+		// Map coordinates are written in metres (DXF units 6), the other outputs in millimetres (4).
+		return DxfWriter.Page(new(0, 0, pens), title, units: coords == "map" ? 6 : 4);
 	}
 
 	/// <summary>A view's rendering shaped into its output for documents and sheets. Kind: the kind drawn; scale: the drawing's 1:N; lineCap and units: from the drafting standard; marks: what each owned mark occupies, hits and snaps to; pens: what the backend strokes. Problem: why there is nothing to draw.</summary>
@@ -84,10 +84,10 @@ public static partial class Views
 				{
 					["id"] = x.Owner,
 					["segments"] = new JsonArray(x.Lines.Select(l => (l.A, l.B)).Concat(x.Edges).SelectMany(l => new[] { l.A.X, l.A.Y, l.B.X, l.B.Y }).Select(v => (JsonNode)Math.Round(v, 5)).ToArray()),
-					["hit"] = x.Hit is { } h ? new JsonObject
+					["hit"] = x.Hit is var (hitLoops, hitSolid) ? new JsonObject
 					{
-						["solid"] = h.Solid,
-						["loops"] = new JsonArray(h.Loops.Select(l => (JsonNode)new JsonArray(l.SelectMany(p => new[] { p.X, p.Y }).Select(v => (JsonNode)Math.Round(v, 5)).ToArray())).ToArray()),
+						["solid"] = hitSolid,
+						["loops"] = new JsonArray(hitLoops.Select(l => (JsonNode)new JsonArray(l.SelectMany(p => new[] { p.X, p.Y }).Select(v => (JsonNode)Math.Round(v, 5)).ToArray())).ToArray()),
 					} : null,
 					["snaps"] = new JsonArray(x.Snaps.SelectMany(p => new[] { p.X, p.Y }).Select(v => (JsonNode)Math.Round(v, 5)).ToArray()),
 					["shapes"] = x.Shapes.Count > 0 ? new JsonArray(x.Shapes.Select(sh => (JsonNode)sh.DeepClone()).ToArray()) : null,
@@ -106,14 +106,14 @@ public static partial class Views
 		{
 			data["frame"] = new JsonObject
 			{
-				["origin"] = Dsl(f.Origin), ["right"] = Dsl(f.Right), ["up"] = Dsl(f.Up), ["dir"] = Dsl(f.Dir),
+				["origin"] = Vec3ToJson(f.Origin), ["right"] = Vec3ToJson(f.Right), ["up"] = Vec3ToJson(f.Up), ["dir"] = Vec3ToJson(f.Dir),
 			};
 			if (r.Depth is { } depth) data["depth"] = depth;
 			// A frames list is written only when the view is cut in more than one frame. A single
 			// frame is already given above.
 			if (r.Frames is { Count: > 1 } fs) data["frames"] = new JsonArray(fs.Select(f => (JsonNode)new JsonObject
 			{
-				["origin"] = Dsl(f.Frame.Origin), ["right"] = Dsl(f.Frame.Right), ["up"] = Dsl(f.Frame.Up), ["dir"] = Dsl(f.Frame.Dir),
+				["origin"] = Vec3ToJson(f.Frame.Origin), ["right"] = Vec3ToJson(f.Frame.Right), ["up"] = Vec3ToJson(f.Frame.Up), ["dir"] = Vec3ToJson(f.Frame.Dir),
 				["x0"] = Math.Round(f.X0, 6), ["x1"] = Math.Round(f.X1, 6),
 			}).ToArray());
 		}
@@ -121,7 +121,7 @@ public static partial class Views
 	}
 
 	/// <summary>A view's level tags: room numbers and room names, which only mean anything on a plan.</summary>
-	private static IEnumerable<ViewMark> Marks(ViewContext c)
+	private static IEnumerable<ViewMark> TagMarks(ViewContext c)
 	{
 		// Only a view whose tags component receives view tags draws these marks.
 		if (!c.Model.Component(c.View, "tags", n => n.Str("receives") == "view")) yield break;
@@ -130,7 +130,7 @@ public static partial class Views
 		{
 			// A tag with no position at this scale is skipped.
 			if (Tags.Position(c.Model, t, c.ScaleRatio) is not { } post) continue;
-			foreach (var p in post.Lines) group.Line(p.A, p.B, Lap.Codec.DecodeColor(t.Attrs["color"]) ?? "#000000");
+			foreach (var p in post.Lines) group.Line(p.A, p.B, "TAG", Pens.Default.Item4, Lap.Codec.DecodeColor(t.Attrs["color"]) ?? "#000000");
 		}
 		// A view with no tag lines yields no group at all.
 		if (group.Lines.Count > 0) yield return group;
@@ -177,7 +177,7 @@ public static partial class Views
 				// drawn on it.
 				if (f1 - f0 < 1e-6) continue; // only a point on this band
 				if (PlaneCut(frame, plane, f0, f1, y0, y1) is not var (a, b)) continue;
-				group.Line(a, b, ConstructionLayer, Pens.Default.Light, RefPlaneColor, LineStyles.DashOf("dashed"));
+				group.Line(a, b, ConstructionLayer, Pens.Default.Item4, RefPlaneColor, LineStyles.DashOf("dashed"));
 				// The label goes at the upper end; when both ends share a height, the right end
 				// counts as upper.
 				var (from, to) = b.Y > a.Y + 1e-9 || (Math.Abs(b.Y - a.Y) <= 1e-9 && b.X >= a.X) ? (a, b) : (b, a);
@@ -197,7 +197,7 @@ public static partial class Views
 	{
 		var model = c.Model;
 		var planes = new List<(WorkPlane, double, double)>();
-		if (c.Kind == "section" && SectionPaths.Resolve(model, c.Services, c.View).Raw is { } pts && SectionPaths.Cuts(c.View, pts) is { Ok: true, Pieces: { Count: > 0 } pieces })
+		if (c.Kind == "section" && SectionPaths.Resolve(model, c.Services, c.View).Pts is { } pts && SectionPaths.Cuts(c.View, pts) is { Pieces: { Count: > 0 } pieces })
 		{
 			foreach (var p in pieces)
 				if (PlaneOf(model, c.Services, c.View, p.Station + p.Length / 2) is { } f)

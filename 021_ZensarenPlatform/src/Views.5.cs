@@ -115,19 +115,19 @@ public static partial class Views
             foreach (Vec2[] loop in c.Loops)
                 if (loop.Length >= 2)
                 {
-                    Of(c.Element).Polyline(loop, true, "PICK");
+                    Of(c.Element).Polyline(loop, true, "PICK", 0);
                     Loop(c.Element, loop);
                 }
         foreach (DLine l in drawing.Lines)
             if (l.Role is not ("hidden" or "overhead"))
-                Of(l.Element).Line(l.A, l.B, "PICK");
+                Of(l.Element).Line(l.A, l.B, "PICK", 0);
             else if (l.Role == "overhead" || hiddenLines)
                 Of(l.Element);
         foreach (DFill f in drawing.Fills ?? [])
             foreach (Vec2[] loop in f.Loops)
                 if (loop.Length >= 2)
                 {
-                    Of(f.Element).Polyline(loop, true, "PICK");
+                    Of(f.Element).Polyline(loop, true, "PICK", 0);
                     Loop(f.Element, loop);
                 }
         foreach ((string id, JsonArray array) in loops)
@@ -203,11 +203,11 @@ public static partial class Views
                         continue;
                     // A ring is kept only where some real host segment, longer than 0.002, has
                     // both ends within 0.002 of it, so the outline matches drawn void edges.
-                    if (!drawn.Any(l => dso(l.A, loop) < 0.002 && dso(l.B, loop) < 0.002 && (l.B - l.A).Length > 0.002))
+                    if (!drawn.Any(l => DistanceToLoop(l.A, loop) < 0.002 && DistanceToLoop(l.B, loop) < 0.002 && (l.B - l.A).Length > 0.002))
                         continue;
                     // Station shifts piece-local X into the unfolded sheet's position.
                     Vec2[] outline = [.. loop.Select(p => new Vec2(p.X + station, p.Y))];
-                    (mark ??= new ViewMark(v.Id) { Pick = true }).Polyline(outline, true, "PICK");
+                    (mark ??= new ViewMark(v.Id) { Pick = true }).Polyline(outline, true, "PICK", 0);
                     json.Add(new JsonArray([.. outline.SelectMany(static p => new[] { p.X, p.Y }).Select(static value => (JsonNode)Math.Round(value, 4))]));
                 }
             }

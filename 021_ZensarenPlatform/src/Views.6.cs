@@ -8,11 +8,6 @@ using Json = Zensaren.Model.Json;
 /// <summary>The view module. A view is an entity (class <c>ZensarenView</c>) that holds its kind, scale, cut height, depth, viewing direction, display options, origin and orientation; it has no geometry of its own. Registers the view class with its commands and queries, and holds the helpers that gather a view's marks into pen batches for drawing output.</summary>
 public static partial class Views
 {
-    public const string Class = "ZensarenView";
-
-    /// <summary>The drawing-set layer a view's construction lines go on. Those lines are left out of prints.</summary>
-    public const string ConstructionLayer = "CONSTRUCTION";
-
     public static void Register(IModuleRegistry r)
     {
         // Field order here is the order the view's settings are listed; the numeric ranges bound
@@ -41,7 +36,8 @@ public static partial class Views
             new("width", "Drawn width (3D)", "length", 0, null, null, false, null, null),
             new("height", "Drawn height (3D)", "length", 0, null, null, false, null, null),
         ], "#555555", "view", null));
-        r.Command("view.create", "New view", CreateView);
+        RegisterCommands();
+        r.Command("view.create", "New view", Command.Of(nameof(Views), "New"));
         Insets.Register(r);
         Callouts.Register(r);
         ElementViews.Register(r);
@@ -53,26 +49,29 @@ public static partial class Views
         SectionMarkers.Register(r);
         ElevationMarkers.Register(r);
         SectionHeads.Register(r);
-        r.Command("view.updateAcross", "Move section", UpdateAcross);
-        r.Command("view.setSite", "Site plan", SetSite);
-        r.Command("view.fixPlane", "Sketch plane", FixPlane);
-        r.Command("view.movePlane", "Move plane", MovePlane);
-        r.Command("view.setCamera", "View camera", SetCamera);
-        r.Command("view.setSectionBox", "Section box", SetSectionBox);
-        r.Command("view.duplicate", "Duplicate view", DuplicateView);
-        r.Command("view.setLine", "Move section", SetLine);
-        r.Command("view.flipSection", "Flip section", FlipSection);
-        r.Command("view.setDepth", "View depth", SetDepth);
-        r.Query("view.range", QueryRange);
-        r.Command("view.setStoreys", "Storeys shown", SetStoreys);
-        r.Command("view.setUnderlay", "Reference level", SetUnderlay);
-        r.Command("view.setOrientation", "Rotate view", SetOrientation);
-        r.Command("view.setRange", "View range", SetRange);
-        r.Command("view.penTable", "Pen table", PenTable);
-        r.Query("view.objectStyles", QueryObjectStyles);
-        r.Command("view.objectStyle", "Object styles", SetObjectStyle);
-        r.Query("view.drawing", QueryDrawing);
+        r.Command("view.updateAcross", "Move section", Command.Of(nameof(Views), "SetAcross"));
+        r.Command("view.setSite", "Site plan", Command.Of(nameof(Views), "SetSite"));
+        r.Command("view.fixPlane", "Sketch plane", Command.Of(nameof(Views), "FixPlane"));
+        r.Command("view.movePlane", "Move plane", Command.Of(nameof(Views), "SetPlane"));
+        r.Command("view.setCamera", "View camera", Command.Of(nameof(Views), "SetCamera"));
+        r.Command("view.setSectionBox", "Section box", Command.Of(nameof(Views), "SetSectionBox"));
+        r.Command("view.duplicate", "Duplicate view", Command.Of(nameof(Views), "Duplicate"));
+        r.Command("view.setLine", "Move section", Command.Of(nameof(Views), "SetSection"));
+        r.Command("view.flipSection", "Flip section", Command.Of(nameof(Views), "Flip"));
+        r.Command("view.setDepth", "View depth", Handlers.SetVolumeDepth);
+        r.Query("view.range", Handlers.ViewRangeDefinition);
+        r.Command("view.setStoreys", "Storeys shown", Handlers.SetStoreys);
+        r.Command("view.setUnderlay", "Reference level", Handlers.SetUnderlay);
+        r.Command("view.setOrientation", "Rotate view", Handlers.SetOrientation);
+        r.Command("view.setRange", "View range", Handlers.SetViewRange);
+        r.Command("view.penTable", "Pen table", Handlers.SetPenTable);
+        r.Query("view.objectStyles", Handlers.LineStyleSettings);
+        r.Command("view.objectStyle", "Object styles", Handlers.SetLineStyles);
+        r.Query("view.drawing", Handlers.TemporaryDrawing);
     }
+
+    /// <summary>The handlers of the view commands and queries written as methods (Views.8.cs).</summary>
+    static readonly CommandHandlers Handlers = new();
 
     static readonly System.Collections.Generic.HashSet<string> SiteSymbols = SitePlans.SiteClasses;
     /// <summary>

@@ -89,7 +89,7 @@ public static partial class Views
                     if (!a.ContainsKey("limitEnds")) clean["limitEnds"] = true;
                     // This writes the section's path into clean and reads the placement from the
                     // arguments.
-                    SectionPaths.Set(ctx.Model, ctx.Services, clean, a);
+                    SectionPaths.Set(ctx.Model, ctx.Services, clean, a, true);
                     if (Zensaren.Model.Json.Number(a["depth"]) is { } xd) clean["depth"] = xd;
                     // The number counts existing sections, so with three already the default is
                     // "Section 4"; after a deletion the same number can come up again.
@@ -189,9 +189,9 @@ public static partial class Views
             var plane = ctx.Model.Get((string?)a["id"] ?? "") is { } p && p.Class == Class && p.Str("kind") == "plane"
                 ? p : throw new CommandException("Not a reference plane.");
             // The target point is moved along the plane's own normal by "along", 0 when not given.
-            var to = PointArg(a["by"]) + RefPlanes.Of(plane).Normal * (Zensaren.Model.Json.Number(a["along"]) ?? 0);
+            var to = ParseVec3(a["by"]) + RefPlanes.Of(plane).Normal * (Zensaren.Model.Json.Number(a["along"]) ?? 0);
             // Without an "about" point the turn has no pivot.
-            var pivot = a["about"] is JsonArray ? (Vec3?)PointArg(a["about"]) : null;
+            var pivot = a["about"] is JsonArray ? (Vec3?)ParseVec3(a["about"]) : null;
             var clean = plane.CloneAttrs();
             foreach (var kv in RefPlanes.Moved(plane, to, Zensaren.Model.Json.Number(a["turn"]) ?? 0, pivot))
                 clean[kv.Key] = kv.Value?.DeepClone();
@@ -255,7 +255,7 @@ public static partial class Views
             var v = ctx.Model.Get((string?)a["id"] ?? "") is { } sv && sv.Class == Class && sv.Str("kind") == "section"
                 ? sv : throw new CommandException("Not a section.");
             // A pinned view is refused before any other check.
-            Pins.Refuse(v);
+            Pins.Refuse([v]);
             // A shop drawing's view looks the way its element does, so it is not flipped.
             if (ElementViews.Is(v))
                 throw new CommandException("„" + v.Name + "” is a shop drawing's view: it looks the way its element does.");

@@ -1,7 +1,5 @@
 using System.Text.Json.Nodes;
 using Zensaren.Drawing;
-using Zensaren.Drawing.Plan;
-using Zensaren.Drawing.Sections;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
@@ -24,7 +22,7 @@ public static partial class Views
             else node["depth"] = Math.Round(Zensaren.Model.Json.Number(a["depth"]) is { } d && d > 0
                                             && !double.IsInfinity(d) && !double.IsNaN(d) ? d : throw new CommandException(
                                             "A view's depth is a length over 0."), 6);
-            ctx.Replace(view.With(node: node));
+            ctx.Replace(view.With(attrs: node));
             return null;
         }
 
@@ -89,7 +87,7 @@ public static partial class Views
             // removed rather than stored; any other mix is written out.
             if (set.Mode == "home" && set.Storeys.Count == 0 && !set.Halftone) node.Remove("storeys");
             else node["storeys"] = set.ToJson();
-            ctx.Replace(v.With(node: node));
+            ctx.Replace(v.With(attrs: node));
             return null;
         }
 
@@ -110,7 +108,7 @@ public static partial class Views
                 node["underlay"] = s.Id;
             }
             else node.Remove("underlay");
-            ctx.Replace(v.With(node: node));
+            ctx.Replace(v.With(attrs: node));
             return null;
         }
 
@@ -131,7 +129,7 @@ public static partial class Views
                 var node = v5.CloneAttrs();
                 if (spin is null) node.Remove("orientation");
                 else node["orientation"] = spin;
-                ctx.Replace(v5.With(node: node));
+                ctx.Replace(v5.With(attrs: node));
                 return new JsonObject { ["id"] = v5.Id };
             }
 
@@ -175,8 +173,8 @@ public static partial class Views
                 var range = ViewRange.From(node["viewRange"])
                             ?? new ViewRange(new RangeEdge("above", 0d), new RangeEdge("self", 0d),
                                              new RangeEdge("self", 0d));
-                node["viewRange"] = new ViewRange(RangeEdgeArg(a["top"], range.Top), RangeEdgeArg(a["bottom"], range.Bottom),
-                                                  RangeEdgeArg(a["depth"], range.Depth)).ToJson();
+                node["viewRange"] = new ViewRange(ParseRangeEdge(a["top"], range.Top), ParseRangeEdge(a["bottom"], range.Bottom),
+                                                  ParseRangeEdge(a["depth"], range.Depth)).ToJson();
             }
 
             // Set whether or not reset was asked, so a reset can also move the cut.
@@ -191,7 +189,7 @@ public static partial class Views
                 else node.Remove("look");
             }
 
-            v = v.With(node: node);
+            v = v.With(attrs: node);
             ctx.Replace(v);
             // The problems are worked out from the range as just written, so the caller sees them
             // straight after the edit.
@@ -224,7 +222,7 @@ public static partial class Views
                 rows[pen - 1][scale] = width;
                 node["penTable"] = LineStyles.ToJson(new LineStyles.PenTable(scales.Scales, rows.Select(r => (IReadOnlyList<double>)r).ToList()));
             }
-            ctx.Replace(project.With(node: node));
+            ctx.Replace(project.With(attrs: node));
             return null;
         }
 
@@ -314,7 +312,7 @@ public static partial class Views
                 from["hiddenLines"] = defs;
                 node["viewDefaults"] = from;
             }
-            ctx.Replace(project.With(node: node));
+            ctx.Replace(project.With(attrs: node));
             return null;
         }
 

@@ -17,17 +17,11 @@ public static partial class Views
         double annotationScale = c.Scale / 100;
 
         if (c.Kind == "plan")
-            foreach (var section in c.Model.OfClass(Class).Where(s =>
+            // Every section whose marker the plan shows: details and sections hidden on it, by id or
+            // by marker layer, are left out.
+            foreach (var section in c.Model.OfClass(Class).Where(s => s.Str("kind") == "section" && SectionMarkers.Shows(c.View, s)))
             {
-                // An explicit detail tag takes precedence over the descriptor object type; only
-                // architectural or unscaled sections, elevations and details are drawn.
-                string? type = s.Str("detailTag") ?? s.Descriptor("ObjectType");
-                string scale = s.Descriptor("ViewScale") ?? "";
-                return type is "SECTION" or "ELEVATION" or "DETAIL" &&
-                    scale is "" or "architectural" or "architectural-metric";
-            }))
-            {
-                List<Vec2>? path = SectionPaths.Resolve(c.Model, c.Services, section).Path;
+                List<Vec2>? path = SectionPaths.Resolve(c.Model, c.Services, section).Pts;
                 if (path is null)
                     continue;
                 List<SectionPaths.Piece> pieces = SectionPaths.Pieces(path);

@@ -31,6 +31,7 @@ public static partial class Views
     /// <summary>The floors of a plan shown dimmed.</summary>
     public const int EntouragePen = 2;
 
+    /// <summary>The drawing-set layer a view's construction lines go on. Those lines are left out of prints.</summary>
     public const string ConstructionLayer = "CONSTRUCTION";
 
     public const double DefaultLevelMarkSize = 5;
@@ -194,9 +195,9 @@ public static partial class Views
                     // and everything is seen from above. An empty list of parts puts the cut at 1.
                     var reach = Bounds(parts)?.Max.Z ?? 0;
                     return (ViewSpec.Plan(
-                        cut: reach + 1,
-                        bands: new RangeBands(Above: 10000, Below: 0, Depth: null),
-                        hidden: false, overhead: false), null);
+                        cutZ: reach + 1,
+                        bands: new RangeBands(Above: 10000, Below: 0, BeyondFrom: null),
+                        hidden: false, up: false), null);
                 }
 
                 var range = Range(m, view);
@@ -477,7 +478,7 @@ public static partial class Views
     {
         if (a["points"] is JsonArray pts)
         {
-            var coords = pts.Select(n => ToVec3(n)).ToList();
+            var coords = pts.Select(n => ParseVec3OrNull(n)).ToList();
             // A plane through points needs exactly three valid [x, y, z] entries. A fourth entry,
             // or one that does not parse, is rejected.
             if (coords.Count != 3 || coords.Any(p => p is null))
@@ -488,9 +489,9 @@ public static partial class Views
             return RefPlanes.Through(coords[0]!.Value, coords[1]!.Value, coords[2]!.Value);
         }
 
-        if (ToVec3(a["point"]) is { } point)
+        if (ParseVec3OrNull(a["point"]) is { } point)
         {
-            var normal = ToVec3(a["normal"])
+            var normal = ParseVec3OrNull(a["normal"])
                 ?? throw new CommandException("A plane on a face needs the face's normal [x, y, z].");
             // A wall's facing follows its placement (doc/17 §2.3: the element's axis of depth along its length,
             // as the element has it now); hosted on a slab the face tells out on its own.
@@ -533,13 +534,13 @@ public static partial class Views
             case "section":
                 // The pieces of a dog-legged section each look their own way (doc/17 §3.7); on the plane of
                 // the piece the sketch point lies over — the last one containing the x, else the first.
-                var sectionPath = SectionPaths.Resolve(m, services, view).Path;
+                var sectionPath = SectionPaths.Resolve(m, services, view).Pts;
                 if (sectionPath is null)
                 {
                     return null;
                 }
 
-                var cuts = SectionPaths.Cuts(view, sectionPath).Cuts;
+                var cuts = SectionPaths.Cuts(view, sectionPath).Pieces;
                 if (cuts.Count == 0)
                 {
                     return null;
@@ -549,7 +550,7 @@ public static partial class Views
                 // with 1e-9 of tolerance. When x falls before every piece, or no x is given, the
                 // first piece is used.
                 var piece = atX is { } x
-                    ? cuts.LastOrDefault(c => c.From <= x + 1e-9) ?? cuts[0]
+                    ? cuts.LastOrDefault(c => c.Station <= x + 1e-9) ?? cuts[0]
                     : cuts[0];
                 var frame = ViewSpec.Section(piece.A, piece.B, 1, true, false).Frame;
                 // The origin is moved back by the piece's station so that sketch x means the same
@@ -598,17 +599,19 @@ public static partial class Views
         ctx.Add(copy);
         var drawings = 0;
         // The list is materialised before the loop because the loop adds annotations. Otherwise it
-        // would add to the same collection it is reading.
-        foreach (var ann in ctx.Model.OfClass("IfcAnnotation").Where(ViewOwned.OfView(id)).ToList())
+        // would add to the same collection it is reading. Without detailing, only the view's north
+        // arrow and scale bar go with it.
+        foreach (var ann in ctx.Model.OfClass("IfcAnnotation").Where(x => x.Str("viewId") == id
+                     && (withDetailing || x.PredefinedType is "NORTHARROW" or "SCALEBAR")).ToList())
         {
             var aa = ann.CloneAttrs();
             aa["viewId"] = copy.Id;
             var dup = new Entity(ctx.NewId(), ann.Class, ann.Name, aa, ann.PredefinedType);
             ctx.Add(dup);
 
-            // Only hatch relations are carried over to the copy, each with the same relating side.
-            // All other relations stay with the original annotation.
-            foreach (var rel in ctx.Model.RelationsOf(ann.Id).Where(DraftingMark.IsHatch).ToList())
+            // The copy is related wherever the original is a related element, each with the same
+            // relating side; relations the original relates stay with it.
+            foreach (var rel in ctx.Model.RelationsOf(ann.Id).Where(x => x.Related.Contains(ann.Id)).ToList())
             {
                 ctx.Relate(rel.Class, rel.Relating, dup.Id);
             }

@@ -119,7 +119,7 @@ public static partial class Views {
 
     /// <summary>Every part, symbol, fill and text the view draws, without substituted
     /// silhouettes.</summary>
-    private static (List<Zensaren.Drawing.Views.DrawPart>, List<Zensaren.Drawing.Views.DrawSymbol>,
-            List<Zensaren.Drawing.Views.DFill>, List<DText>) Gather(IQueryContext q, Entity view)
+    private static (List<Zensaren.Drawing.Views.DrawPart> Parts, List<Zensaren.Drawing.Views.DrawSymbol> Symbols,
+            List<Zensaren.Drawing.Views.DFill> Fills, List<DText> Texts) Gather(IQueryContext q, Entity view)
         => Gather(q, view, null, null);
 }

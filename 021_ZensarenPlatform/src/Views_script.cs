@@ -89,7 +89,7 @@ public static partial class Views
         List<string>? LineworkOrphans = null,
         ViewFrame? Frame = null,
         double? Depth = null,
-        List<(ViewFrame Frame, double Horizontal, double Vertical)>? Frames = null)
+        List<(ViewFrame Frame, double X0, double X1)>? Frames = null)
     {
         /// <summary>The window the rendering maps into, when one is set.</summary>
         public (Vec2 Min, Vec2 Max)? Window { get; init; }

@@ -222,6 +222,8 @@ public static partial class WallJoins
 
         /// <summary>The axis, from the start along the wall.</summary>
         public Line Axis => new(Wall.Start, Along);
+        /// <summary>The unit normal to the wall's left, a quarter turn anticlockwise from <see cref="Along"/>.</summary>
+        public Vec2 Left => Along.Perp;
         /// <summary>The point at <paramref name="end"/>.</summary>
         public Vec2 Tip(Connection end) => end == Connection.AtStart ? Wall.Start : Wall.End;
         /// <summary>The point at the other end.</summary>

@@ -99,6 +99,18 @@ public static partial class ColumnLayers
         return layers;
     }
 
+    /// <summary>The wrap layers a column type stores, as <see cref="Write"/> put them; empty without a type or a wrap.</summary>
+    public static List<WrapLayer> Read(Entity? type)
+    {
+        if (type?.Attrs[Key] is not JsonArray a) return [];
+        return a.OfType<JsonObject>()
+            .Where(o => (string?)o["material"] is { Length: > 0 } && Json.Number(o["thickness"]) is > 0)
+            .Select(o => new WrapLayer((string)o["material"]!, Json.Number(o["thickness"])!.Value,
+                (string?)o["name"], (string?)o["category"],
+                (o["faces"] as JsonArray)?.Select(f => (string?)f).OfType<string>().ToList()))
+            .ToList();
+    }
+
     /// <summary>A column's bands: its core first, then each wrap layer outward;
     /// null if the id is no placed column or its type carries no wrap.</summary>
     public static IReadOnlyList<LayerBand>? BandsOf(IModelView m, string id)

@@ -14,4 +14,7 @@ public static class Hashes
 
     /// <summary>The SHA-256 of what is left in a stream.</summary>
     public static string Sha256Hex(Stream stream) => Convert.ToHexStringLower(SHA256.HashData(stream));
+
+    /// <summary>The digest a project's script is stored with: the SHA-256 of its code's UTF-8 bytes.</summary>
+    public static string Script(string code) => Sha256Hex(code);
 }

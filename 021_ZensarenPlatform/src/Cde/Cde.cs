@@ -369,7 +369,7 @@ public static class Cde
                 ["naming"] = n.ToJson(),
                 ["example"] = Naming(m).ForModel(),
                 ["requiredProps"] = new JsonArray(CdeChecks.Required(m)
-                    .Select(x => (JsonNode)x.Field).ToArray()),
+                    .Select(x => (JsonNode)x.Name).ToArray()),
                 ["roles"] = new JsonArray(CdeNaming.Roles
                     .Select(x => (JsonNode)new JsonObject { ["code"] = x.Item1, ["label"] = x.Item2 }).ToArray()),
                 ["statuses"] = new JsonArray(CdeRevisions.Statuses

@@ -168,7 +168,7 @@ public static class CdeChecks
             var owner = c.Model.RelationsOf(set.Id).FirstOrDefault(r => r.Class == "IfcRelAssociatesMaterial" && r.Relating == set.Id)
                 ?.Related.Select(c.Model.Get).FirstOrDefault(e => e is not null);
             return Zensaren.Model.Layers.Read(set).Select(l => (l, m: c.Model.Get(l.Material)))
-                   .Where(x => x.l.Thickness > 1e-9 && !MaterialMeasure.Of(x.m).InCatalogue(x.l.Thickness * 1000))
+                   .Where(x => x.l.Thickness > 1e-9 && !MaterialMeasure.InCatalogue(MaterialMeasure.Of(x.m), x.l.Thickness * 1000))
                    .Select(x => new CdeFinding("catalogueThickness", "warn", $"Layer of {x.m.Name} in {owner?.Name ?? set.Name} is {MaterialFields.Mm(x.l.Thickness * 1000)} mm, not a catalogue thickness.", owner?.Id ?? set.Id));
         })),
         new Rule("roomNumber", "Room numbers", false, c => c.Model.OfClass("IfcSpace")
@@ -181,7 +181,7 @@ public static class CdeChecks
             {
                 // A name with no standard set for the element's class cannot be looked up, so the
                 // element is not asked for it.
-                var set = StandardPsets.All.FirstOrDefault(s => s.AppliesTo(e.Class) && s.Properties.ContainsKey(name));
+                var set = StandardPsets.All.FirstOrDefault(s => StandardPsets.AppliesTo(s, e.Class) && s.Properties.ContainsKey(name));
                 if (set is null) continue;
                 // An element whose structural usage is already said is not asked for LoadBearing.
                 if (name == "LoadBearing" && StructuralUsage.Said(c.Model, e) is not null) continue;

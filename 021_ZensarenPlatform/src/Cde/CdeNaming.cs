@@ -3,7 +3,6 @@ namespace Zensaren.Platform.Cde;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Zensaren.Model;
-using Zensaren.Model.Extensions;
 
 /// <summary>The seven-field ISO 19650-2 file-naming convention (PR-BIM-26, ISO 19650-2 §10): project-originator-volume-level-type-role-number, upper-case letters and digits, separator configurable ("-"). The parts of one file and the companions of a transmittal share one naming — the same project code, the same originator, the same separator. The <see cref="Types"/> vocabulary is the type codes of the files; DR (drawing) and M3 (3D model) are the types Zensaren saves under, IE the information exchange.</summary>
 public sealed record CdeNaming(string Project = "PRJ", string Originator = "ORG", string Volume = "ZZ", string Level = "ZZ", string Role = "A", string Separator = "-")

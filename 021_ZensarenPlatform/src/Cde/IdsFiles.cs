@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Zensaren.Model;
 using Zensaren.Platform;
-using Zensaren.Platform.Kernel;
 
 namespace Zensaren.Platform.Cde;
 
@@ -50,7 +49,7 @@ public static class IdsFiles
     /// </summary>
     public static void Register(IModuleRegistry r)
     {
-        r.Class(new ClassDescriptor(Class, "IDS file", Array.Empty<FieldDescriptor>(), Color: "#888888", Icon: "resource", Structural: false));
+        r.Class(new ClassDescriptor(Class, "IDS file", Array.Empty<FieldDescriptor>(), Color: "#888888", Kind: "resource", Template: false));
         r.Command("ids.store", "Add IDS file", (ctx, a) =>
         {
             // Each entry of args.files is stored as its own call, in order. Non-object entries are

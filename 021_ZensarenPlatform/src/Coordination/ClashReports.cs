@@ -284,6 +284,39 @@ public static partial class ClashReports
         Write(ctx, report, report.Hash, report.Clearance, report.Ok, items, report.Date);
     }
 
+    /// <summary>coordination.fix: the picked clashes get their opening — a new one where there is none,
+    /// the standing one enlarged where it is too small — made by whichever module makes openings, and
+    /// each is recorded fixed by that opening.</summary>
+    public static JsonNode Fix(ICommandContext ctx, JsonObject a)
+    {
+        var (report, items) = Pick(ctx.Model, a["numbers"]);
+        var makers = ctx.Services.All<IOpeningMaker>().ToList();
+        if (makers.Count == 0) throw new CommandException("No module here makes openings.");
+        var rule = CutOrder.Mep(ctx.Model);
+        var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        var changed = new Dictionary<int, ClashItem>();
+        foreach (var i in items)
+        {
+            var mep = i.MepId is { } id ? ctx.Model.Get(id) : null;
+            var host = ctx.Model.Get(i.HostId);
+            var opening = i.OpeningId is { } oid ? ctx.Model.Get(oid) : null;
+            string? by = null;
+            if (i.State == Open && mep is not null && host is not null)
+            {
+                var request = new OpeningRequest(report.Clearance, RoundOf(mep), rule);
+                if (i.Kind == OpeningClashes.Missing)
+                    by = makers.Select(x => x.Make(ctx, host, Through(ctx.Query, mep, host), request)).FirstOrDefault(x => x is not null);
+                else if (i.Kind == OpeningClashes.TooSmall && opening is not null
+                    && makers.Any(x => x.Enlarge(ctx, host, opening, Through(ctx.Query, mep, host), request)))
+                    by = opening.Id;
+            }
+            if (by is null) ctx.Query.Warn($"Clash {i.Number} was not fixed: only an open clash of a run with no opening or too small a one is.");
+            else changed[i.Number] = i with { State = Fixed, FixedBy = by, ResolvedAt = now };
+        }
+        Update(ctx, report, changed);
+        return ToJson(ctx.Model, Read(ctx.Model))!;
+    }
+
     // ───────────────────────── the element, where it is crossed ─────────────────────────
     /// <summary>The pieces of the MEP element inside its host: every solid of the element
     /// intersected with the host's envelope, or with the host's own solids where no envelope is
@@ -399,7 +432,7 @@ public static partial class ClashReports
             double y = 15;
             y += 6;
             void T(double at, string s, double size = 2.6, bool bold = false, string anchor = "start", Pen? pen = null) =>
-                (pen ?? text).Texts.Add(new PenText(new Vec2(at, y), s, size, anchor: anchor, bold: bold));
+                (pen ?? text).Texts.Add(new PenText(new Vec2(at, y), s, size, Anchor: anchor, Bold: bold));
             T(15, "CLASH REPORT · OPENINGS VS MEP", 5.5, true);
             T(282, Sheets.ProjectName(q), 4, true, "end");
             y += 7;

@@ -25,6 +25,11 @@ public static partial class OpeningVoids
     /// kinds it cuts, the offset, the clearance (settings are attrs of the model's project).</summary>
     public static JsonObject Settings(IModelView m) => Spatial.Project(m)?.Attrs[Key] as JsonObject ?? new JsonObject();
 
+    /// <summary>The kind names a list gives (entries that are not text dropped), or null when no list is given.</summary>
+    public static HashSet<string>? KindsOf(JsonNode? n) => n is JsonArray a
+        ? [.. a.Select(x => x is JsonValue v && v.TryGetValue<string>(out var s) ? s : null).OfType<string>()]
+        : null;
+
     /// <summary>
     /// The same seed and key always give the same id, because it comes from the MD5 of "seed/key"
     /// read as a Guid.

@@ -119,7 +119,7 @@ public static class DocumentImages
             attrs["scale"] = scale;
             view = view.With(null, attrs, null);
         }
-        return Views.Render(q, view, dims: true, wall: true, graphic: true);
+        return Views.Render(q, view, print: true, insets: true, withMarks: true);
     }
     /// <summary>Maps a rendering pen by pen through one coordinate map; widths, dashes and text heights are scaled
     /// by <paramref name="s"/>, and a pen's clip rectangle is mapped too.</summary>

@@ -215,7 +215,7 @@ public static class DocNumbers
     {
         var book = f.Book;
         Func<double, string> dialect = book is not null
-            ? v => LevelDatum.Number(v, book, showBookName: false)
+            ? v => LevelDatum.Number(v, book, plusAtZero: false)
             : v => LevelDatum.InUnits(v, f.Units);
         // Without a sheet datum the mode is ignored and z is written raw in the dialect.
         var text = f.Datum is { } d ? d.As(mode).TextWith(z, dialect) : dialect(z);

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
 
@@ -51,7 +52,7 @@ public static class ProfileLibraryCommands
         // most likely hold.
         r.Query("profiles.readTable", (_, a) =>
         {
-            var rows = Zensaren.Model.Tables.Read(Bytes(a));
+            var rows = Tables.Read(Bytes(a));
             var g = ProfileTables.Guess(rows);
             var head = Math.Max(0, g.Header);
             // When the header index is past the last row there are no headings, so the list is
@@ -78,7 +79,7 @@ public static class ProfileLibraryCommands
         // new library: the library takes the file's name, and its standard is the group sent.
         r.Query("profiles.importTable", (_, a) =>
         {
-            var rows = Zensaren.Model.Tables.Read(Bytes(a));
+            var rows = Tables.Read(Bytes(a));
             var g = ProfileTables.Guess(rows);
             double headDbl;
             int head;

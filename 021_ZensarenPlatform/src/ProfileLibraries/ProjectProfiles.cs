@@ -245,7 +245,7 @@ public static class ProjectProfiles
 			switch (e)
 			{
 				case DxfPolyline { Closed: true } p when p.Vertices.Count >= 3:
-					loops.Add(new ProfileShape("", p.Vertices.Select(v => new ProfileVertex(v.P.X, v.P.Y, v.Bulge)).ToList()).Outline().ToList());
+					loops.Add(new ProfileShape("", p.Vertices.Select(v => new ProfileVertex(v.Location.X, v.Location.Y, v.Bulge)).ToList()).Outline().ToList());
 					break;
 				case DxfCircle { R: > 0 } c: loops.Add(Circle(c.C, c.R)); break;
 			}

@@ -74,7 +74,7 @@ public sealed record SectionProfile
 		};
 
 	/// The map card's JSON — an asymmetric I and an ellipse go as their drawn outline.
-	public JsonObject SectionJson(string? profileId)
+	public JsonObject SectionJson(string? profileId = null)
 	{
 		var o = new JsonObject();
 		switch (Kind)

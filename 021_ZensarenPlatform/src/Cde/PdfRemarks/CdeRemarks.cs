@@ -96,7 +96,7 @@ public static class CdeRemarks
             // "A-101".
             var s = m.OfClass("ZensarenSheet").FirstOrDefault(s => string.Equals(naming.For(m, s), stem, StringComparison.OrdinalIgnoreCase))
                     ?? m.OfClass("ZensarenSheet").FirstOrDefault(s => naming.For(m, s).Split('-')[^1] == parsed.Item7);
-            if (s is not null) return new(repeat(s.Id, pages), parsed.Item9, null, "name");
+            if (s is not null) return new(repeat(s.Id, pages), parsed.Item8.Revision, null, "name");
         }
 
         return new(repeat(null, pages), RevisionOf(name), null, "none");
@@ -461,3 +461,6 @@ public static class CdeRemarks
         });
     }
 }
+
+/// <summary>One PDF an issue manifest lists beside the file: its name, sheet and revision, and the manifest (issue) it came in.</summary>
+public sealed record ManifestFile(string Name, string? SheetId, string Revision, string IssueId);

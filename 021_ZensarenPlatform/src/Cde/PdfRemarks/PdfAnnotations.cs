@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 
-using Zaltanor.Component.Drawing;
 
 
 namespace Zensaren.Platform.Cde.PdfRemarks;

@@ -498,7 +498,7 @@ public static class References
         }
         var text = PdfPageText.Read(data, Pages(pages));
         result["pageCount"] = text.PageCount;
-        result["pages"] = new JsonArray([.. text.Pages.Select(p => (JsonNode)new JsonObject { ["page"] = p.Number, ["text"] = p.Text })]);
+        result["pages"] = new JsonArray([.. text.Pages.Select(p => (JsonNode)new JsonObject { ["page"] = p.Page, ["text"] = p.Text })]);
         if (text.Unreadable is not null)
             result["warning"] = $"No text: {text.Unreadable}. No suggestions can be made from it.";
         return result;

@@ -35,7 +35,7 @@ public sealed record BcfTopic (
     public IReadOnlyList<string> Documents => Bcf.DocumentsOf (Links);
 
     /// <summary>This topic as JSON - its markup, comments and viewpoints.</summary>
-    public JsonObject ToJson (bool withSnapshots = true) {
+    public JsonObject ToJson (bool includeSnapshots = true) {
         // Guid, creation date and author are always written, even when empty; every other text
         // field is left out when it is null or empty.
         JsonObject o = new () {
@@ -64,7 +64,7 @@ public sealed record BcfTopic (
         o ["comments"] = new JsonArray (Comments.Select (c => c.ToJson ()).ToArray ());
         // With snapshots off, each viewpoint is written without its image, which keeps the JSON
         // small for listings.
-        o ["viewpoints"] = new JsonArray (Viewpoints.Select (v => v.ToJson (withSnapshots)).ToArray ());
+        o ["viewpoints"] = new JsonArray (Viewpoints.Select (v => v.ToJson (includeSnapshots)).ToArray ());
         return o;
     }
 

@@ -1,0 +1,138 @@
+using System.Text.Json.Nodes;
+using Zensaren.Platform.Coordination;
+
+namespace Zensaren.Platform;
+
+/// <summary>The platform's own module, "core": the catalog puts it before every other, so the
+/// classes, commands and queries of the platform's features stand before any module's. Every
+/// product carries it; it has no folder under <c>modules/</c>.</summary>
+public sealed class CoreModule : IZensarenModule
+{
+    public string Id => "core";
+    public string Name => "Core";
+
+    /// <summary>The classes the core registers, and those the platform keeps without a descriptor
+    /// of their own: the spatial structure, materials and their layer sets, and shared bodies.</summary>
+    private static readonly HashSet<string> Classes =
+    [
+        "IfcProject", "IfcSite", "IfcBuilding", "IfcBuildingStorey",
+        "IfcMaterial", "IfcMaterialLayerSet", "IfcMaterialLayerSetUsage", StoredBodies.SharedClass,
+        Arrays.Class, Callouts.Class, Cde.CdeIssues.Class, Cde.IdsFiles.Class, Cde.PdfRemarks.CdeRemarks.Class,
+        Cde.References.References.Class, Cde.Remarks.Remarks.Class, Classifications.Class, Components.Class,
+        ViewBoundaries.Class, ClashReports.Class, CutOrder.Class, Documents.Documents.Class, Groups.Class,
+        Images.Class, Insets.Class, Lighting.Lights.ProfileClass, Links.Class, ProfileLibraries.ProjectProfiles.Class,
+        Profiles.Class, RulePacks.Class, Sheets.Class, Symbols.Class, TitleBlocks.Class, Views.Class,
+    ];
+
+    /// <summary>True when the platform owns the class: no other module may register it.</summary>
+    public static bool Owns(string ifcClass) => Classes.Contains(ifcClass);
+
+    public void Register(IModuleRegistry r)
+    {
+        // Each feature registers its own parts, and the features it is made of.
+        Analysis.JgExchange.Register(r);
+        Arrays.Register(r);
+        Assemblies.Register(r);
+        Attachments.Register(r);
+        BrowserSets.Register(r);
+        Cde.Cde.Register(r);
+        Cde.Remarks.Remarks.Register(r);
+        Classifications.Register(r);
+        ColourPalette.Register(r);
+        Components.Register(r);
+        OpeningVoids.Register(r);
+        VoidDrawings.Register(r);
+        CutOrder.Register(r);
+        Dependencies.Register(r);
+        DimLines.Register(r);
+        DisplayQuality.Register(r);
+        Documents.Documents.Register(r);
+        DraftingResources.Register(r);
+        DrawingKeys.Register(r);
+        ElementFaces.Register(r);
+        ExternalBodies.Register(r);
+        FieldCatalog.Register(r);
+        GraphicsSets.Register(r);
+        Groups.Register(r);
+        HatchOrigins.Register(r);
+        OutlineSplits.Register(r);
+        Images.Register(r);
+        LevelDatum.Register(r);
+        LibraryImports.Register(r);
+        Lighting.Lights.Register(r);
+        Links.Register(r);
+        Location.Register(r);
+        MarkRules.Register(r);
+        Marks.Register(r);
+        MaterialGraphicsSets.Register(r);
+        MaterialKeys.Register(r);
+        MaterialStandards.Register(r);
+        MaterialTable.Register(r);
+        Notations.Register(r);
+        PaperViews.Register(r);
+        ParamFormulas.Register(r);
+        PathEdits.Register(r);
+        PointCloudLinks.Register(r);
+        ProfileLibraries.ProfileLibraryCommands.Register(r);
+        Profiles.Register(r);
+        PublishSets.Register(r);
+        RulePacks.Register(r);
+        Sheets.Register(r);
+        StandardsLibrary.Register(r);
+        StoreyMove.Register(r);
+        StructuralUsage.Register(r);
+        Sun.Register(r);
+        SymbolSlots.Register(r);
+        Symbols.Register(r);
+        TableImport.Register(r);
+        Thermal.Register(r);
+        TitleBlocks.Register(r);
+        TypeOrder.Register(r);
+        TypePacks.Register(r);
+        TypePreviews.Register(r);
+        ViewFilters.Register(r);
+        ViewLinework.Register(r);
+        ViewShadows.Register(r);
+        ViewStyles.Register(r);
+        Views.Register(r);
+        r.Command("element.delete", "Delete", Delete);
+
+        // The platform's own placers and capabilities.
+        var fills = new ReferenceFills();
+        r.Service<IHostedPlacement>(fills);
+        r.Service<IDeletion>(fills);
+        var references = new ReferencePlacement();
+        r.Service<IElementPlacement>(references);
+        r.Service<IElementRise>(references);
+        r.Service<IElementPlacement>(new ViewMarkerPlacement());
+        r.Service<IIfcElementSets>(new ThermalIfcSets());
+
+        // The project upgrades, run in this order on every project opened.
+        r.Service<IProjectUpgrade>(new DraftLayers.ListUpgrade());
+        r.Service<IProjectUpgrade>(new MaterialHatchUpgrade());
+        r.Service<IProjectUpgrade>(new ViewStyles.StructureUpgrade());
+        r.Service<IProjectUpgrade>(new ViewStyles.FloorHatchUpgrade());
+        r.Service<IProjectUpgrade>(new ViewDetail.LevelUpgrade());
+        r.Service<IProjectUpgrade>(new StoreyPlans.DefaultPlanUpgrade());
+        r.Service<IProjectUpgrade>(new SitePlans.KeysUpgrade());
+        r.Service<IProjectUpgrade>(new ViewFilterUpgrade());
+    }
+
+    /// <summary>element.delete { ids }: the services that drive elements answer first; the deletion
+    /// laws check the rest as one batch, the followers settle what depended on it while it is still
+    /// there, and each element goes through the first law that deletes it, else plainly.</summary>
+    private static JsonNode Delete(ICommandContext ctx, JsonObject a)
+    {
+        var ids = Args.Ids(a).Where(id => ctx.Model.Get(id) is not null).ToList();
+        if (ids.Count == 0) throw new CommandException("Select what to delete first.");
+        var rest = Driven.Rest(ids, Driven.Before(ctx, new DrivenEdit("element.delete", ids, a)));
+        var deleting = rest.ToHashSet();
+        var laws = ctx.Services.All<IDeletion>();
+        foreach (var id in rest)
+            foreach (var law in laws) law.Check(ctx.Model, ctx.Model.Get(id)!, deleting);
+        foreach (var followers in ctx.Services.All<IDeletionFollowers>()) followers.Deleting(ctx, deleting);
+        foreach (var id in rest)
+            if (ctx.Model.Get(id) is not null && !laws.Any(law => law.Delete(ctx, id))) ctx.Remove(id);
+        return new JsonObject { ["deleted"] = new JsonArray([.. ids.Select(x => (JsonNode)x)]) };
+    }
+}
