@@ -40,7 +40,7 @@ public sealed class PhasesModule : IZensarenModule, IViewElementFilter
     private static bool Phased(IModelView m, Entity e) => Spatial.StoreyOf(m, e.Id) != null;
 
     /// <summary>The hand this add-in puts an element in, or none.</summary>
-    public (bool hide, string? color)? For(IModelView m, Entity view, Entity e)
+    public (bool Hide, string? Color)? For(IModelView m, Entity view, Entity e)
     {
         // Elements without a storey are never phased. Any view with a stateDate is left entirely
         // to other filters.

@@ -208,7 +208,7 @@ public sealed class ScriptingModule : IZensarenModule, IPackageTexts, IDrivenEle
             : new JsonArray(v.Distinct().Select(x => (JsonNode)x).ToArray());
     }
 
-    public IEnumerable<(string RelPath, string Text)> Texts(IModelView model) =>
+    public IEnumerable<(string Path, string Text)> Texts(IModelView model) =>
         model.OfClass(Class).Where(e => NamePattern.IsMatch(e.Name)).Select(e => ("scripts/" + e.Name, e.Str("code") ?? ""));
 
     // ---- script entities under generic element edits ----
