@@ -320,13 +320,15 @@ public sealed class ClashModule : IZensarenModule
             var clashes = t.Clashes.Select(c =>
             {
                 if (!numbers.Contains(c.Number)) return c;
-                var n = c with { Status = status ?? c.Status };
-                // Resolving keeps the first resolved time a clash already had; any other status
-                // given clears it; no status given leaves it as it was.
-                n.Resolved = status == "resolved" ? c.Resolved ?? now : status != null ? null : c.Resolved;
-                n.AssignedTo = String("assignedTo", c.AssignedTo);
-                n.Notes = String("notes", c.Notes);
-                return n;
+                return c with
+                {
+                    Status = status ?? c.Status,
+                    // Resolving keeps the first resolved time a clash already had; any other status
+                    // given clears it; no status given leaves it as it was.
+                    Resolved = status == "resolved" ? c.Resolved ?? now : status != null ? null : c.Resolved,
+                    AssignedTo = String("assignedTo", c.AssignedTo),
+                    Notes = String("notes", c.Notes)
+                };
             }).ToList();
             var attrs = e.CloneAttrs();
             attrs["clashes"] = new JsonArray(clashes.Select(c => (JsonNode)c.ToJson()).ToArray());
@@ -380,7 +382,7 @@ public sealed class ClashModule : IZensarenModule
                 var dir = (c.At - at).Normalized();
                 var up = Vec3.Cross(Vec3.Cross(dir, Vec3.UnitZ).Normalized(), dir).Normalized();
                 var view = new BcfViewpoint(Guid.NewGuid(), new BcfCamera(true, Dto(at), Dto(dir), Dto(up), 60, 1),
-                    [c.A, c.B], true, [], [], []);
+                    [c.A, c.B], true, [], [], [], null);
                 ctx.Add(Remarks.ToEntity(new BcfTopic(id, title, notes, "Clash", "Open",
                     c.Crossing && c.Distance > 0.05 ? "High" : "Normal", null,
                     now, author, null, null, c.AssignedTo, null, null,
@@ -480,9 +482,9 @@ public sealed class ClashModule : IZensarenModule
             foreach (var p in parts)
             {
                 if (p.Mesh is { } m)
-                    for (int i = 0; i + 2 < m.Positions.Length; i += 3)
+                    for (int i = 0; i + 2 < m.V.Length; i += 3)
                     {
-                        var v = new Vec3(m.Positions[i], m.Positions[i + 1], m.Positions[i + 2]);
+                        var v = new Vec3(m.V[i], m.V[i + 1], m.V[i + 2]);
                         min = Collisions.Min(min, v); max = Collisions.Max(max, v);
                     }
                 else if (Measure.Bounds(p.Solid) is { } bounds)
@@ -504,9 +506,9 @@ public sealed class ClashModule : IZensarenModule
             {
                 if (p.Mesh is { } m)
                 {
-                    Vec3 V(int k) => new(m.Positions[3 * k], m.Positions[3 * k + 1], m.Positions[3 * k + 2]);
-                    for (int i = 0; i + 2 < m.Indices.Length; i += 3)
-                        tris.Add(Tri.Make(V(m.Indices[i]), V(m.Indices[i + 1]), V(m.Indices[i + 2])));
+                    Vec3 V(int k) => new(m.V[3 * k], m.V[3 * k + 1], m.V[3 * k + 2]);
+                    for (int i = 0; i + 2 < m.I.Length; i += 3)
+                        tris.Add(Tri.Make(V(m.I[i]), V(m.I[i + 1]), V(m.I[i + 2])));
                 }
                 else
                 {
@@ -611,15 +613,15 @@ public sealed class ClashModule : IZensarenModule
         foreach (string id in ids)
             if (u.Body(id) is { } b2) { index[id] = bodies.Count; bodies.Add(b2); }
         var run = ClashEngine.Run(new ClashJob(
-            Bodies: bodies,
-            A: membersA.Where(index.ContainsKey).Select(x => index[x]).ToArray(),
-            B: membersB == null ? null : membersB.Where(index.ContainsKey).Select(x => index[x]).ToArray(),
-            Crossings: t.Kind == "clearance",
+            Items: bodies,
+            SetA: membersA.Where(index.ContainsKey).Select(x => index[x]).ToArray(),
+            SetB: membersB == null ? null : membersB.Where(index.ContainsKey).Select(x => index[x]).ToArray(),
+            Clearance: t.Kind == "clearance",
             Tolerance: Math.Clamp(t.Tolerance, 0, 2),
-            MaxResults: 10_000,
-            IsMeant: (i, j) => u.Meant(bodies[i].Id, bodies[j].Id)));
-        var found = run.Hits.Select(h => (bodies[h.A].Id, bodies[h.B].Id, h.Point, h.Distance, h.Crossing)).ToList();
-        return (run, found);
+            MaxClashes: 10_000,
+            Skip: (i, j) => u.Meant(bodies[i].Id, bodies[j].Id)));
+        var hits = run.Hits.Select(h => (bodies[h.A].Id, bodies[h.B].Id, h.Point, h.Distance, h.Crossing)).ToList();
+        return (run, hits);
     }
 
     // --- the search sets --------------------------------------------------

@@ -106,8 +106,8 @@ public static class SearchSets
                     // is ORed with one-of. For example, isNot ["", "A"] becomes Exists AND none of
                     // ["A"].
                     return negative
-                        ? new(false, [new(field, Exists), ..(named.Count > 0 ? new FieldCondition[] { new(field, "none of", null, named) } : [])], System.Array.Empty<ConditionGroup>())
-                        : new(true, [new(field, Missing), ..(named.Count > 0 ? new FieldCondition[] { new(field, "one of", null, named) } : [])], System.Array.Empty<ConditionGroup>());
+                        ? new(false, [new(field, Exists, null), ..(named.Count > 0 ? new FieldCondition[] { new(field, "none of", null, named) } : [])], System.Array.Empty<ConditionGroup>())
+                        : new(true, [new(field, Missing, null), ..(named.Count > 0 ? new FieldCondition[] { new(field, "one of", null, named) } : [])], System.Array.Empty<ConditionGroup>());
                 }
                 return One(new(field, negative ? "none of" : "one of", null, vals));
             }
@@ -123,8 +123,8 @@ public static class SearchSets
             // Only the first two values are used as the range bounds; any further values are
             // ignored.
             case Between: return One(new(field, Between, null, [..vals.Take(2)]));
-            case Exists: return One(new(field, Exists));
-            case Missing: return One(new(field, Missing));
+            case Exists: return One(new(field, Exists, null));
+            case Missing: return One(new(field, Missing, null));
             // An unrecognised operator yields an empty group with no conditions.
             default: return new(false, System.Array.Empty<FieldCondition>(), System.Array.Empty<ConditionGroup>());
         }
@@ -221,7 +221,7 @@ public static class SearchSets
     public static string? ParameterValue(Entity e, string name) => ElementFacets.StoredValue(e, name);
 
     /// <summary>Number parser shared with predicates (unit suffix stripped).</summary>
-    public static bool TryNumber(string text, out double value) => Numbers.Parse(text, NumberMode.Decimal) is { } n ? (value = n, true).Item2 : !(value = 0).Equals(0);
+    public static bool TryNumber(string text, out double value) => Numbers.Parse(text, NumberMode.Leading) is { } n ? (value = n, true).Item2 : !(value = 0).Equals(0);
 
     /// <summary>A clash endpoint distilled to what its label and duplicate summary may mention.</summary>
     public static ClashFacts Facts(IQueryContext q, Entity e)
@@ -238,7 +238,7 @@ public static class SearchSets
         // When no link entity resolves, the raw linkId attribute is used instead.
         string link = Links.Of(m, e)?.Name ?? e.Str("linkId");
         return new(e, q.Describe(e.Class)?.Label ?? e.Class, ReferenceTypes.NameOf(m, e),
-            Spatial.StoreyOf(m, e)?.Name, materials, link);
+            Spatial.StoreyOf(m, e, true)?.Name, materials, link);
     }
 
     /// <summary>The standard class-set rule for new-set defaults.</summary>
