@@ -16,4 +16,21 @@ public static class BoundedRead
         if (stream.ReadByte() >= 0) throw new InvalidDataException($"{what} is longer than it says.");
         return bytes;
     }
+
+    /// <summary>
+    /// Everything up to the stream's end, at most <paramref name="ceiling"/> bytes; a stream that holds
+    /// more is refused with an <see cref="InvalidDataException"/> naming <paramref name="what"/>.
+    /// </summary>
+    public static byte[] ToEnd(Stream stream, long ceiling, string what)
+    {
+        using var output = new MemoryStream();
+        var buffer = new byte[81920];
+        int read;
+        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+        {
+            if (output.Length + read > ceiling) throw new InvalidDataException($"{what} is too large to read.");
+            output.Write(buffer, 0, read);
+        }
+        return output.ToArray();
+    }
 }

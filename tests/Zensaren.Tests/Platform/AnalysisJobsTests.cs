@@ -86,21 +86,21 @@ public class AnalysisJobsTests
             ["indices"] = new JsonArray(0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7),
         };
         s.Execute("element.createBody", new JsonObject { ["ifcClass"] = "IfcCovering", ["body"] = body }, out var made);
-        var id = (JsonNode)(string)made!["id"]!;
-        double RTotal() => (double)s.Query("thermal.of", new JsonObject { ["id"] = id.DeepClone() })!["rTotal"]!;
+        var id = (string)made!["id"]!;
+        double RTotal() => (double)s.Query("thermal.of", new JsonObject { ["id"] = id })!["rTotal"]!;
 
         // 0.13 + 0.1 / 0.040 (EPS) + 0.25 / 0.80 (brick) + 0.04, the λ indicative by the layers' names.
-        var of = s.Query("thermal.of", new JsonObject { ["id"] = id.DeepClone() })!;
+        var of = s.Query("thermal.of", new JsonObject { ["id"] = id })!;
         Assert.Equal(2.9825, (double)of["rTotal"]!, 4);
         Assert.Equal(0.3353, (double)of["u"]!, 4);
-        s.Execute("thermal.setCase", new JsonObject { ["id"] = id.DeepClone(), ["case"] = "wallGround" }, out _);
+        s.Execute("thermal.setCase", new JsonObject { ["id"] = id, ["case"] = "wallGround" }, out _);
         Assert.Equal(2.9425, RTotal(), 4);
         s.Execute("thermal.setSettings", new JsonObject { ["cases"] = new JsonObject { ["wallGround"] = new JsonObject { ["rsi"] = 0.2, ["rse"] = 0.1 } } }, out _);
         Assert.Equal(3.1125, RTotal(), 4);
         s.Execute("thermal.setSettings", new JsonObject { ["indicative"] = false }, out _);
-        Assert.Null(s.Query("thermal.of", new JsonObject { ["id"] = id.DeepClone() })!["u"]);
+        Assert.Null(s.Query("thermal.of", new JsonObject { ["id"] = id })!["u"]);
 
-        Assert.Throws<CommandException>(() => s.Execute("thermal.setCase", new JsonObject { ["id"] = id.DeepClone(), ["case"] = "attic" }, out _));
+        Assert.Throws<CommandException>(() => s.Execute("thermal.setCase", new JsonObject { ["id"] = id, ["case"] = "attic" }, out _));
         Assert.Throws<CommandException>(() => s.Execute("thermal.setSettings", new JsonObject { ["cases"] = new JsonObject { ["wall"] = new JsonObject { ["rsi"] = 2, ["rse"] = 0 } } }, out _));
     }
 }

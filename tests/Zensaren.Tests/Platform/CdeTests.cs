@@ -149,4 +149,27 @@ public class CdeTests
         Run(s, "cde.deleteRemarks", new JsonObject { ["id"] = id });
         Assert.Empty(s.Query("cde.remarks", [])!.AsArray());
     }
+
+    [Fact]
+    public void AnIdsFileIsKeptReplacedUnderItsPathRefusedTwiceAndItsRemarksReopenedOnARerun()
+    {
+        var s = WithProject();
+        var id = (string)Run(s, "ids.store", new JsonObject { ["file"] = "dir/req.ids", ["xml"] = "<ids/>" })!["id"]!;
+        Assert.Equal(id, (string?)Run(s, "ids.store", new JsonObject { ["file"] = "REQ.ids", ["xml"] = "<ids a='1'/>" })!["id"]);
+        Assert.Contains("has this IDS already", Assert.Throws<CommandException>(() =>
+            Run(s, "ids.store", new JsonObject { ["file"] = "other.ids", ["xml"] = "<ids a='1'/>" })).Message);
+        Run(s, "ids.setRules", new JsonObject { ["blocks"] = false });
+        var files = s.Query("ids.files", new JsonObject { ["text"] = true })!;
+        Assert.Equal("<ids a='1'/>", (string?)Assert.Single(files["files"]!.AsArray())!["xml"]);
+        Assert.Equal((false, true), ((bool)files["blocks"]!, (bool)files["onSubmit"]!));
+
+        var remark = new JsonObject { ["guid"] = "0b1c2d3e-4f50-4617-8293-a4b5c6d7e8f9", ["title"] = "Walls lack FireRating" };
+        var made = (string)Run(s, "ids.writeRemarks", new JsonObject { ["remarks"] = new JsonArray(remark.DeepClone()) })!["ids"]![0]!;
+        Run(s, "remarks.update", new JsonObject { ["id"] = made, ["status"] = "Closed" });
+        Assert.Equal(1, (int)Run(s, "ids.writeRemarks", new JsonObject { ["remarks"] = new JsonArray(remark.DeepClone()) })!["updated"]!);
+        Assert.True((bool)s.Query("remarks.list", [])!["remarks"]![0]!["open"]!);
+
+        Run(s, "ids.remove", new JsonObject { ["id"] = id });
+        Assert.Empty(s.Query("ids.files", [])!["files"]!.AsArray());
+    }
 }
