@@ -133,7 +133,7 @@ namespace Zensaren.Ifc
                         part.Unit is not null && part.Instances is { Count: > 0 }
                             ? Mapped(part.Unit, part.Instances, StyleKey(part), fr)
                             : exact is not null ? AdvancedRep(exact, StyleKey(part), fr)
-                            : BodyOf(new ExtraProperties<string>(items?[i] ?? Brep(part.Solid, StyleKey(part), fr)))));
+                            : BodyOf([items?[i] ?? Brep(part.Solid, StyleKey(part), fr)])));
                     var product = Product(kindForPart, Gid(e.Id, key), part.Name,
                         kindForPart.ObjectType, Place(place), rep, e.Id + "/" + key,
                         null, null, null, kindForPart.Class == "IfcStairFlight" ? FlightOf(e, key) : null);

@@ -57,7 +57,7 @@ public static class BonsaiStyles
         {
             // A scale that is not a positive number counts as one; a hatch in metres per model unit is brought to paper.
             double Positive(double k) => (k > 0 && double.IsFinite(k)) ? k : 1;
-            double Paper(HatchPattern m, HatchUnits? over, double r) => HatchScale.UnitsOf(m, over) == HatchUnits.MetrePerModelUnit ? r / Scale : r;
+            double Paper(HatchPattern m, HatchUnits? over, double r) => HatchScale.UnitsOf(m, over) == HatchUnits.Model ? r / Scale : r;
             var ink = ownFill ? MaterialGraphics.FillInk(g) : null;
             var over = ink ?? background;
             var layers = new List<(HatchPattern pattern, double scale, double angle, string ink, double weight)>();

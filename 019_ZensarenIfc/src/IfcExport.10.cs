@@ -17,7 +17,7 @@ public static partial class IfcExport
         /// A closed outline as an IfcIndexedPolyCurve: one segment per edge,
         /// an IFCARCINDEX through the bow's midpoint where the edge is an arc.
         /// </summary>
-        string IndexedLoop(IReadOnlyList<Vec2> corners, IReadOnlyList<double> rises)
+        string IndexedLoop(IReadOnlyList<Vec2> corners, IReadOnlyList<double> rises, IReadOnlyList<EllipseEdge?>? ellipses = null)
         {
             // The list starts as a copy of the corners because arc midpoints are appended to it,
             // and the corner indices used by the segments must keep pointing at the corners.
@@ -29,7 +29,15 @@ public static partial class IfcExport
                 // back to index 1 to close the loop without repeating the first corner.
                 int a = i + 1, b = (i + 1) % corners.Count + 1;
                 var edge = ArcOutline.Edge(corners, rises, i);
-                if (!edge.IsArc) segments.Add(Step.Typed("IFCLINEINDEX", Step.L(a, b)));
+                // An elliptic edge has no indexed segment of its own, so it is written as a run
+                // of chords through its sampled points.
+                if (ellipses?.ElementAtOrDefault(i) is { } ellipse)
+                {
+                    var run = new List<int> { a };
+                    foreach (var p in ellipse.Points(corners[i], corners[b - 1]).Skip(1).SkipLast(1)) { points.Add(p); run.Add(points.Count); }
+                    segments.Add(Step.Typed("IFCLINEINDEX", Step.L(run.Append(b))));
+                }
+                else if (!edge.IsArc) segments.Add(Step.Typed("IFCLINEINDEX", Step.L(a, b)));
                 else
                 {
                     // An arc edge needs a third point on the curve; the bow's midpoint is appended
@@ -226,7 +234,7 @@ public static partial class IfcExport
         string AdvancedRep(ExactBody b, string hex, Frame fr)
         {
             // The exact writer is made once and reused for every brep in this file.
-            exactWriter ??= new ExactWriter(StepFile);
+            exactWriter ??= new ExactWriter(StepFile, true);
             // The body is moved into the frame first, so the brep's coordinates are local to the
             // element's placement.
             var bRel = b.Moved(fr.Local, fr.Turn);
@@ -299,6 +307,8 @@ public static partial class IfcExport
         string Sweep(IfcSweep w, Frame fr)
         {
             var outer = Polygon2.EnsureCcw(w.Profile);
+            string AddProfileDef(string? name) => new ProfileWriter { Owner = this, Sweep2 = w, outer = outer }.AddProfileDef(name);
+            string Dir(Vec3 n) => StepFile.Add("IFCDIRECTION", Step.L(Step.R(n.X), Step.R(n.Y), Step.R(n.Z)));
 
             string def;
             if (w.Parametric is { } p)

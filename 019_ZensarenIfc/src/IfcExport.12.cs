@@ -334,6 +334,7 @@ public static partial class IfcExport
         {
             var result = new List<string>();
             var patterns = DraftingResources.Patterns(modelView);
+            var buffer = new ColourBuffer { Owner = this, patterns = patterns };
             foreach (var kind in MaterialGraphics.Kinds)
             {
                 // Only kinds the material defines as objects produce a style; Kinds sets the order
@@ -355,25 +356,25 @@ public static partial class IfcExport
                 var styles = new List<string>();
                 if (resolved.Fill is not null)
                 {
-                    styles.Add(AddColourFromHex(resolved.Fill, patterns));
+                    styles.Add(AddColourFromHex(resolved.Fill, ref buffer));
                 }
 
                 if (resolved.Background is { } background)
                 {
                     // A background without its own scale uses the material's hatch scale, and
                     // without its own weight uses the default pen weight.
-                    var backgroundHatch = Background(background.Hatch, "Background " + background.Hatch,
+                    var backgroundHatch = AddHatchStyle(background.Hatch, "Background " + background.Hatch,
                         background.HatchScale ?? resolved.HatchScale, background.HatchAngle ?? 0,
-                        background.HatchColor, background.HatchWeight ?? Pens.Default.Item4, patterns);
+                        background.HatchColor, background.HatchWeight ?? Pens.Default.Item4, ref buffer);
                     if (backgroundHatch is not null)
                     {
                         styles.Add(backgroundHatch);
                     }
                 }
 
-                var pattern = Background(resolved.Hatch, resolved.Hatch ?? "",
+                var pattern = AddHatchStyle(resolved.Hatch, resolved.Hatch ?? "",
                     resolved.HatchScale, resolved.HatchAngle, resolved.HatchColor,
-                    resolved.HatchWeight ?? Pens.Default.Item4, patterns);
+                    resolved.HatchWeight ?? Pens.Default.Item4, ref buffer);
                 if (pattern is not null)
                 {
                     styles.Add(pattern);
@@ -383,7 +384,7 @@ public static partial class IfcExport
                 var derived = resolved.Hatch
                     != null && Zensaren.Drawing.Hatch.HatchLibrary.Find(resolved.Hatch, patterns)
                         is { } family && Zensaren.Drawing.Hatch.HatchScale.UnitsOf(family, resolved.HatchUnits)
-                            == Zensaren.Drawing.Hatch.HatchUnits.Schematic;
+                            == Zensaren.Drawing.Hatch.HatchUnits.Paper;
 
                 // A kind with no fill, background or hatch gives no IfcFillAreaStyle, so the
                 // result can be shorter than the number of kinds defined.

@@ -82,7 +82,7 @@ public static partial class IfcExport
                 if (v.FillId is not null)
                     keep.Add(Single("Fill", Step.Typed("IFCIDENTIFIER", Step.S(GlobalIdOf(v.FillId)))));
                 Define(opening, StepFile.Add("IFCPROPERTYSET",
-                    [Gid(v.Key, "void-zensaren"), Step.Dollar, Step.S(Writer.VoidSetName),
+                    [Gid(v.Key, "void-zensaren"), Step.Dollar, Step.S(VoidSetName),
                      Step.Dollar, Step.L(keep)]), Gid(v.Key, "void-zensaren-rel"));
                 // The host is the relating element and the void is the related element. The final
                 // .U. is the STEP unknown logical value.
@@ -206,7 +206,7 @@ public static partial class IfcExport
                 case "IfcStair" when comp == "landing": return new Kind("IfcSlab", "LANDING");
                 // Only a "Kind" property equal to "balustrade" gives BALUSTRADE. A null property
                 // list or any other value gives HANDRAIL.
-                case "IfcStair" when comp == "railing": return new Kind("IfcRailing", p.Properties?.FirstOrDefault(x => x.Name == "Kind").Value == "balustrade" ? "BALUSTRADE" : "HANDRAIL");
+                case "IfcStair" when comp == "railing": return new Kind("IfcRailing", p.Properties?.FirstOrDefault(x => x.Item1 == "Kind").Item2 == "balustrade" ? "BALUSTRADE" : "HANDRAIL");
                 case "IfcStair" when comp == "railing-glass": return new Kind("IfcPlate", "SHEET");
                 case "IfcStair" when comp == "footing": return new Kind("IfcFooting", "STRIP_FOOTING");
                 case "IfcStair" when comp == "finish": return new Kind("IfcCovering", "FLOORING");

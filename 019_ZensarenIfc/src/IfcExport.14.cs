@@ -36,7 +36,7 @@ public static partial class IfcExport
                         StepFile.Add("IFCRELVOIDSELEMENT", Gid(rel.Id), "$", "$", "$", entity, oel);
                         Define(oel, IntentOf(op, Gid(op.Id, "Pset_Zensaren_Intent"),
                             new Kind("IfcOpeningElement", pdt)), Gid(op.Id, "intent-rel"));
-                        Quantities(op, oel, includeCount: false);
+                        Quantities(op, oel, false);
                         continue;
                     }
                     // Any other voiding element is written as a product only once, tracked through
@@ -190,7 +190,7 @@ public static partial class IfcExport
             // classes that always bear, then the derived usage when asked for.
             if (StructuralUsage.Classes.Contains(e.Class)
                 && StructuralUsage.SaidOf(modelView, e) is { } said)
-                props.Add(("LoadBearing", Step.Typed("IFCBOOLEAN", said.Bearing ? ".T." : ".F.")));
+                props.Add(("LoadBearing", Step.Typed("IFCBOOLEAN", said.Said ? ".T." : ".F.")));
             else if (kind.Class is "IfcColumn" or "IfcBeam" or "IfcFooting")
                 props.Add(("LoadBearing", Step.Typed("IFCBOOLEAN", ".T.")));
             else if (options.DerivedLoadBearing
@@ -252,14 +252,14 @@ public static partial class IfcExport
             // Status goes into the common properties only when a standard set declares Status for
             // that common set.
             if (commonName is not null && PhaseStatus(e) is { } pstatus
-                && StandardPsets.All.Any(s => s.HasProperty(commonName, "Status")))
+                && StandardPsets.All.Any(s => s.Name == commonName && s.Properties.ContainsKey("Status")))
                 // The phase status is the element's own property data — IfcLabel.
                 props.Add(("Status", Step.Typed("IFCLABEL", Step.S(pstatus))));
             // Standard property sets from the Platform, for elements without a
             // carried IFC record.
             var standards = ifc is null
                 ? session.Catalog.All<Zensaren.Platform.IIfcElementSets>()
-                    .SelectMany(x => x.StandardSets(modelView, e)).ToList()
+                    .SelectMany(x => x.Sets(modelView, e)).ToList()
                 : [];
             // Within the common properties, the first set that names a property wins. A name
             // already in props, such as Reference or LoadBearing, is not overwritten.
@@ -320,8 +320,8 @@ public static partial class IfcExport
             if (paramsSet is not null) taken.Add(ParamsSetName);
             // Only parameters whose names match carried sets are handed to the carry.
             var values = NamedParams(e)
-                .Where(x => carried.Contains(x.Name))
-                .ToDictionary(x => x.Name, x => x.Item2);
+                .Where(x => carried.Contains(x.Set))
+                .ToDictionary(x => x.Set, x => x.Item2);
             Carry.Element(modelView, ifc, entity, GlobalIdOf(e.Id), values, taken,
                 (name, reference) =>
                 {

@@ -84,9 +84,10 @@ public static partial class IfcExport
         {
             var sources = new Dictionary<(string, string), string>();
             var structural = StructuralMaterials.Of(modelView, mat);
-            AnalysisEntry("Pset_MaterialMechanical", "YoungModulus", structural.E);
-            AnalysisEntry("Pset_MaterialMechanical", "PoissonRatio", structural.Poisson);
-            AnalysisEntry("Pset_MaterialCommon", "MassDensity", structural.Density);
+            var a = new AnalysisAccumulator { sets = sets, sources = sources };
+            AddMaterialValue("Pset_MaterialMechanical", "YoungModulus", structural.E, ref a);
+            AddMaterialValue("Pset_MaterialMechanical", "PoissonRatio", structural.Poisson, ref a);
+            AddMaterialValue("Pset_MaterialCommon", "MassDensity", structural.Density, ref a);
             return sources;
 
             // User declarations win per key (ADR-0005).
@@ -144,7 +145,7 @@ public static partial class IfcExport
         // The entity's own attributes as the intent pset, each a single value typed by
         // its catalogue field, plus the class echo as Zensaren attributes. `only` restricts
         // the set to the keys handed in.
-        private string IntentOf(Entity e, string gid, Kind? kind, IReadOnlyList<(string, string)>? extra = null, IReadOnlySet<string>? only = null)
+        private string IntentOf(Entity e, string gid, Kind? kind = null, IReadOnlyList<(string, string)>? extra = null, IReadOnlySet<string>? only = null)
             => StepFile.Add("IFCPROPERTYSET", gid, "$", Step.S(IntentSetName), "$", Step.L(IntentProperties(e, kind, extra, only)));
 
         private List<string> IntentProperties(Entity e, Kind? kind, IReadOnlyList<(string, string)>? extra = null, IReadOnlySet<string>? only = null)

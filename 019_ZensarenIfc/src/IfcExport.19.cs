@@ -28,18 +28,19 @@ public static partial class IfcExport
                         var pattern = StepFile.Add("IFCRECURRENCEPATTERN", Step.E("WEEKLY"), "$",
                             Step.L(cal.Weekdays.Select(d => Step.I(d))), "$", "$", "$", "$", Step.L(period));
                         var work = StepFile.Add("IFCWORKTIME", Step.S("Working days"), "$", "$", pattern, "$", "$");
-                        var exceptions = cal.Exceptions.Select(x => StepFile.Add("IFCWORKTIME", Step.S(x.Name), "$", "$", "$", IfcDate(x.Start), IfcDate(x.Finish))).ToList();
+                        var exceptions = cal.Exceptions.Select(x => StepFile.Add("IFCWORKTIME", Step.S(x.Kind), "$", "$", "$", IfcDate(x.From), IfcDate(x.To))).ToList();
                         workPlan = StepFile.Add("IFCWORKCALENDAR", Gid(cal.Id), "$", Step.S(cal.Name), "$", "$", "$", Step.L(work), exceptions.Count > 0 ? Step.L(exceptions) : "$", Step.E(""));
                         ingredients.Add(workPlan);
                         if (cal.Properties.Count > 0)
                             Define(workPlan, StepFile.Add("IFCPROPERTYSET", Gid(cal.Id, "pset"), "$", Step.S(cal.PropertySet), "$",
-                                Step.L(cal.Properties.Select(x => Single(x.Name, Step.Typed("IFCLABEL", Step.S(x.Value)), null)).ToArray())),
+                                Step.L(cal.Properties.Select(x => Single(x.Key, Step.Typed("IFCLABEL", Step.S(x.Value)), null)).ToArray())),
                                 Gid(cal.Id, "pset-rel"));
                     }
                     StepFile.Add("IFCRELDECLARES", Gid(s.Id, "declares"), "$", "$", "$", projectRef, Step.L(ingredients));
                     // The calendar's working hours give the length of a day; eight hours without one.
                     var taskRef = new Dictionary<string, string>();
                     double hoursPerDay = s.Calendar is { } sc && (sc.DayEnd - sc.DayStart).TotalHours > 0 ? (sc.DayEnd - sc.DayStart).TotalHours : 8;
+                    string FormatDuration(double? d) => new ScheduleContext { hoursPerDay = hoursPerDay }.FormatDuration(d);
                     foreach (var t in s.Tasks)
                     {
                         string time = "$";
@@ -57,7 +58,7 @@ public static partial class IfcExport
                         taskRef[t.Id] = taskEntity; tasksWritten[t.Id] = taskEntity;
                         if (t.Properties.Count > 0)
                             Define(taskEntity, StepFile.Add("IFCPROPERTYSET", Gid(t.Id, "pset"), "$", Step.S(t.PropertySet), "$",
-                                Step.L(t.Properties.Select(x => Single(x.Name, Step.Typed("IFCLABEL", Step.S(x.Value)), null)).ToArray())), Gid(t.Id, "pset-rel"));
+                                Step.L(t.Properties.Select(x => Single(x.Key, Step.Typed("IFCLABEL", Step.S(x.Value)), null)).ToArray())), Gid(t.Id, "pset-rel"));
                     }
                     // relates the schedule to its root tasks
                     var rooted = s.Tasks.Where(t => t.Parent is null || !taskRef.ContainsKey(t.Parent)).Select(t => taskRef[t.Id]).ToList();
@@ -116,6 +117,8 @@ public static partial class IfcExport
         private void Controls()
         {
             var units = new Dictionary<string, string>();
+            string WriteCostValue(IfcCostValueData v, IfcCostItemData it, string kind, Dictionary<string, string> units)
+                => new CostItemContext { CostItem = it, kind = kind, ItemRefs = new() { Units = new() { units = units, Owner = this } } }.WriteCostValue(v);
             foreach (var c in session.Catalog.All<IIfcControls>())
                 foreach (var s in c.CostSchedules(session.Reader))
                 {
@@ -247,14 +250,6 @@ public static partial class IfcExport
             }
             newton = StepFile.Add("IFCSIUNIT", "*", Step.E("FORCEUNIT"), "$", Step.E("NEWTON"));
             return [newton, Per("LINEARFORCEUNIT", -1), Per("PLANARFORCEUNIT", -2)];
-        }
-
-        /// <summary>Double text in exponent form; STEP reals need a '.' before the exponent.</summary>
-        private static string FormatReal(double v)
-        {
-            if (!double.IsFinite(v) || v == 0) return "0.";
-            var s = v.ToString("0.#########E+00", CultureInfo.InvariantCulture);
-            return s.Contains('.') ? s : s.Replace("E", ".E");
         }
     }
 }

@@ -74,7 +74,7 @@ public static partial class IfcExport
             }
         }
 
-        struct AnalysisAccumulator
+        internal struct AnalysisAccumulator
         {
             public List<(string, List<(string, string)>)> sets;
             public Dictionary<(string, string), string> sources;

@@ -62,7 +62,7 @@ public static partial class IfcExport
                 // A boundary condition is written only when there are exactly six restraint flags;
                 // otherwise the connection has none.
                 condition = restraints != null && restraints.Length == 6
-                    ? StepFile.Add("IFCBOUNDARYNODECONDITION", Step.S(n.RestraintKind ?? "support"), anx(restraints[0]), anx(restraints[1]), anx(restraints[2]), anx(restraints[3]), anx(restraints[4]), anx(restraints[5]))
+                    ? StepFile.Add("IFCBOUNDARYNODECONDITION", Step.S(n.RestraintKind ?? "support"), BooleanValue(restraints[0]), BooleanValue(restraints[1]), BooleanValue(restraints[2]), BooleanValue(restraints[3]), BooleanValue(restraints[4]), BooleanValue(restraints[5]))
                     : "$";
                 // The GUID seed is built from the node position scaled by 1000 and rounded, so it
                 // stays the same across exports while the node stays put. For example, X = 1.2344
@@ -384,6 +384,7 @@ public static partial class IfcExport
         private string ActionFace(IReadOnlyList<Vec3> outline, IReadOnlyList<IReadOnlyList<Vec3>> holes)
         {
             Vec3 n = VecMath.NewellNormal(outline.ToList()).Normalized();
+            string any(IReadOnlyList<Vec3> loop) => StepFile.Add("IFCPOLYLOOP", Step.L(loop.Select(CartesianPoint)));
             // The face plane sits at the first outline point, with its x axis toward the second
             // point.
             string plane = StepFile.Add("IFCPLANE", StepFile.Add("IFCAXIS2PLACEMENT3D", CartesianPoint(outline[0]), Dir3(n), Dir3((outline[1] - outline[0]).Normalized())));

@@ -21,6 +21,7 @@ public static partial class IfcExport
         sealed class BrepPartWriter
         {
             public Writer Owner;
+            public Frame fr;
             /// <summary>
             /// Passes the solid, its style key and the frame fr to the owner's brep writer; p.Solid
             /// is assumed non-null here.

@@ -35,12 +35,12 @@ public static partial class IfcExport
             internal double? FindQuantityValue(string n) => set.Quantities.FirstOrDefault(x => x.Name == n)?.Value;
         }
 
-        struct JsonPhaseSet
+        internal struct JsonPhaseSet
         {
             public List<JsonObject> phases;
         }
 
-        struct JsonPhaseList
+        internal struct JsonPhaseList
         {
             public List<JsonObject> phases;
         }

@@ -49,7 +49,7 @@ public static partial class IfcExport
                 string condition = rel is { } && rel.Any(x => x)
                     ? Owner.StepFile.Add("IFCBOUNDARYNODECONDITION"
                         , Step.S(rel.SequenceEqual(FrameReleases.Pinned) ? "pinned" : rel.SequenceEqual(FrameReleases.PinnedStrong) ? "pinned about the strong axis" : "released")
-                        , anx(!rel[0]), anx(!rel[2]), anx(!rel[1]), anx(!rel[3]), anx(!rel[5]), anx(!rel[4]))
+                        , BooleanValue(!rel[0]), BooleanValue(!rel[2]), BooleanValue(!rel[1]), BooleanValue(!rel[3]), BooleanValue(!rel[5]), BooleanValue(!rel[4]))
                     : "$";
                 // The id comes from the member and the node, so the same end always gets the same
                 // id across exports.

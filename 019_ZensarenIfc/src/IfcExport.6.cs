@@ -160,7 +160,7 @@ public static partial class IfcExport
             return id is null ? Gid(owner, key) : Step.S(id);
         }
 
-        private string Place(string? relTo, double z) => StepFile.Add("IFCLOCALPLACEMENT",
+        private string Place(string? relTo, double z = 0) => StepFile.Add("IFCLOCALPLACEMENT",
             relTo ?? "$", StepFile.Add("IFCAXIS2PLACEMENT3D", StepFile.Add("IFCCARTESIANPOINT", Step.L(Step.R(0), Step.R(0), Step.R(z))), "$", "$"));
 
         private string Point2D(Vec2 p) => StepFile.Add("IFCCARTESIANPOINT", Step.L(Step.R(p.X), Step.R(p.Y)));
@@ -256,7 +256,7 @@ public static partial class IfcExport
 
         private string Brep(Solid solid, string? hex, double z0) => Brep(solid, hex, v => new Vec3(v.X, v.Y, v.Z - z0));
 
-        private string Brep(Solid solid, string? hex, Frame fr) => Brep(solid, hex, fr.Local);
+        private string Brep(Solid solid, string? hex = null, Frame frame = default) => Brep(solid, hex, frame.Local);
 
         private string Brep(Solid solid, string? hex, Func<Vec3, Vec3> local)
         {

@@ -64,6 +64,7 @@ public static partial class IfcExport
         {
             public Writer Owner;
             public string map;
+            public Frame fr;
             internal string WriteDirection(Vec3 v) => Owner.StepFile.Add("IFCDIRECTION", Step.L(Step.R(v.X), Step.R(v.Y), Step.R(v.Z)));
             internal string WriteMappedItem(PartInstance c)
             {

@@ -37,7 +37,7 @@ public static partial class IfcExport
             }
             return typeMaps[type.Id] = hit;
         }
-        private string BodyOf(IEnumerable<string> breps) => StepFile.Add("IFCSHAPEREPRESENTATION", body, Step.S("Body"), Step.S(options.FaceSet ? "Tessellation" : "Brep"), Step.L(breps));
+        private string BodyOf(params IEnumerable<string> breps) => StepFile.Add("IFCSHAPEREPRESENTATION", body, Step.S("Body"), Step.S(options.FaceSet ? "Tessellation" : "Brep"), Step.L(breps));
 
         private string Mapped(Solid unit, IReadOnlyList<PartInstance> copies, string hex, Frame fr)
         {
@@ -48,7 +48,7 @@ public static partial class IfcExport
                 StepFile.Add("IFCAXIS2PLACEMENT3D", StepFile.Add("IFCCARTESIANPOINT", "(0.,0.,0.)"), "$", "$"), rep);
             // One map is shared by all copies, each placed by its own instance placement relative
             // to fr.
-            var items = copies.Select(c => MapTarget(map, Place(fr, c.Place))).ToList();
+            var items = copies.Select(new InstanceMapWriter { Owner = this, map = map, fr = fr }.WriteMappedItem).ToList();
             return StepFile.Add("IFCSHAPEREPRESENTATION", body, Step.S("Body"), Step.S("MappedRepresentation"), Step.L(items));
         }
 

@@ -112,7 +112,7 @@ public static partial class IfcExport
                     // simplified once, before anything is written, and in parallel.
                     Parallel.ForEach(parts.SelectMany(g => g?.Parts ?? [])
                         .Select(p => p.Solid).Where(x => x.Faces.Length > SimplifyFrom)
-                        .Distinct(ReferenceEqualityComparer.Instance).ToList(),
+                        .Distinct<Solid>(ReferenceEqualityComparer.Instance).ToList(),
                         x => simplified[x] = Simplifier.Simplify(x, Math.Max(0, options.Tolerance)));
                 }
                 for(var k = 0; k < bits.Count; k++)

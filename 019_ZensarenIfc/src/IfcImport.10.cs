@@ -35,7 +35,7 @@ public static partial class IfcImport
     /// <summary>
     /// One body's shell read. Parts carry (class, material, shell coordinates, faces).
     /// </summary>
-    private sealed record BodyRead(List<(string cl, string mat, IReadOnlyList<Vec3> sh, IReadOnlyList<(int i, int j, int k)> fc)> Parts, string Hash, Vec3 Lo, Vec3 Centre, bool Flat, long Before)
+    private sealed record BodyRead(List<(string File, string Body, IReadOnlyList<Vec3> Verts, IReadOnlyList<(int i, int j, int k)> Tris)> Parts, string Hash, Vec3 Lo, Vec3 Centre, bool Flat, long Before)
     {
         /// <summary>
         /// Every use of Empty shares this one list. Hash is null and Before is zero.

@@ -6,6 +6,7 @@ using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
 using Zensaren.Platform.Coordination;
+using Zensaren.Platform.Documents;
 
 namespace Zensaren.Ifc;
 
@@ -168,7 +169,7 @@ public static partial class IfcImport
         /// </summary>
         static bool Due(int done, int total) => total > 0 && (done == total || done % Math.Max(1, total / 100) == 0);
 
-        Entity Put(IEdit edit, string id, string cls, string name, JsonObject attrs, string? predefined, bool counts = true)
+        Entity Put(IEdit edit, string id, string cls, string name, JsonObject attrs, string? predefined = null, bool counts = true)
         {
             // The id is marked seen even when the entity is replaced or re-added, so it is not
             // treated as left over later.

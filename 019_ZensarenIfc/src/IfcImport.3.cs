@@ -87,13 +87,13 @@ public static partial class IfcImport
                      ? ("number", Si(t, unit)) : ("number", Num(t.Value)),
                   _ when t.Value is string s => ("text", s),
                   _ => ("", null)
-               } : ("", null);
+               } : ((string, JsonNode?))("", null);
                if (kind == "" || value is null) continue; // a Kind the editor does not maintain
                string? pset2 = setName;
                try
                {
                   (string? std, string? stdKind) = StandardPsets.Check("IfcMaterial", pset2, pname);
-                  var written = new JsonObject { ["name"] = pname, ["kind"] = stdKind ?? kind, ["value"] = Params.Check(stdKind ?? kind, value) };
+                  var written = new JsonObject { ["name"] = pname, ["kind"] = stdKind ?? kind, ["value"] = Params.Check(stdKind ?? kind, value, null) };
                   if (std is not null) written["pset"] = std;
                   parms.Add(written); added = true;
                }
@@ -228,7 +228,7 @@ public static partial class IfcImport
       /// </summary>
       private string? MaterialId(IEdit edit, int fileMaterial) =>
          materialIds.TryGetValue(fileMaterial, out string? id) ? id
-         : materialIds[fileMaterial] = Materials.Ensure(edit, Str(stepFile.Entities.GetValueOrDefault(fileMaterial)?[0]) ?? "Material").Id;
+         : materialIds[fileMaterial] = Platform.Materials.Ensure(edit, Str(stepFile.Entities.GetValueOrDefault(fileMaterial)?[0]) ?? "Material").Id;
 
       private bool? LayerJoin(int layer, string property)
       {
@@ -255,7 +255,7 @@ public static partial class IfcImport
             MaterialId(edit, Ref(l[0])), Length(l[1]), Str(l[5]) == "Core", Str(l[3]), null, null, null,
             l.Args.Count > 6 && l[6] is long or double or StepTyped ? (int?)Math.Clamp(Math.Round(Num(l[6])), 0, 100) : null,
             l.Args.Count > 4 && Str(l[4]) is { Length: > 0 } description ? description : null,
-            Str(l[5]) is { } cat ? Materials.Categories.FirstOrDefault(c =>
+            Str(l[5]) is { } cat ? Platform.Materials.Categories.FirstOrDefault(c =>
                string.Equals(c, cat, StringComparison.OrdinalIgnoreCase)) : null,
             LayerJoin(l.Id, "ExtendToFloorBelow"),
             LayerJoin(l.Id, "ExtendToFloorAbove"), null)).ToList();

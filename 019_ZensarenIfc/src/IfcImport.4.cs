@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 using Zensaren.Model;
 using Zensaren.Geometry;
 using Zensaren.Platform;
-using BodyPart = (string, string, System.Collections.Generic.IReadOnlyList<Zensaren.Geometry.Vec3>, System.Collections.Generic.IReadOnlyList<(int, int, int)>);
+using BodyPart = (string Name, string Material, System.Collections.Generic.IReadOnlyList<Zensaren.Geometry.Vec3> Vertices, System.Collections.Generic.IReadOnlyList<(int, int, int)> Triangles);
 
 namespace Zensaren.Ifc;
 
@@ -118,7 +118,7 @@ public static partial class IfcImport
 					// moved by the body's offset from that corner, taken through the shared
 					// placement; for example Lo (2,0,0) against content Lo (0,0,0) shifts the
 					// origin by the placed vector (2,0,0).
-					at.O = placement.Apply(ready.Body.Lo - contentLo);
+					at = at with { O = placement.Apply(ready.Body.Lo - contentLo) };
 					Referenced(edit, e, gid, WithOpenings(Instance(contentId, at), ready), ready);
 					instancesByContent++;
 					return;
@@ -150,7 +150,7 @@ public static partial class IfcImport
 					// No placement is carried here, since the hashed body is already in world
 					// position and only the lower-corner offset differs.
 					Affine3 at = Affine3.Identity;
-					at.O = ready.Body.Lo - bodyLo;
+					at = at with { O = ready.Body.Lo - bodyLo };
 					Referenced(edit, e, gid, WithOpenings(Instance(bodyId, at), ready), ready);
 					instancesByContent++;
 					return;

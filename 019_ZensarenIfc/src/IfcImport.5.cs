@@ -170,6 +170,8 @@ public static partial class IfcImport
             var schedules = stepFile.OfType("IFCWORKSCHEDULE").ToList();
             var claimed = new HashSet<int>();   // tasks already carried by an earlier schedule
             var data = new List<IfcScheduleData>();
+            var context = new ProcessImportContext { byId = byId, reader3 = this, parentOf = parentOf, childOrder = childOrder, claimed = claimed,
+                calendars = calendars, controls = controls, ifc2x3 = ifc2x3, outputs = outputs, inputs = inputs, edit = edit };
             foreach (StepEntity ws in schedules)
             {
                 var mine = controls
@@ -183,12 +185,12 @@ public static partial class IfcImport
                 // A schedule controlling no unclaimed task is not handed on. A missing Global Id
                 // is derived from the entity id, and a missing name becomes "Work schedule".
                 if (mine.Count > 0)
-                    data.Add(BuildSchedule(Str(ws[0]) ?? Step.Guid("schedule", ws.Id.ToString(CultureInfo.InvariantCulture)), Str(ws[2]) ?? "Work schedule", status, type, mine));
+                    data.Add(context.BuildSchedule(Str(ws[0]) ?? Step.Guid("schedule", ws.Id.ToString(CultureInfo.InvariantCulture)), Str(ws[2]) ?? "Work schedule", status, type, mine));
             }
             // Tasks no work schedule claims get a schedule of their own.
             var stray = tasks.Where(t => !claimed.Contains(t.Id)).ToList();
             if (stray.Count > 0)
-                data.Add(BuildSchedule(Step.Guid(FileName ?? "ifc", "schedule"), "Work schedule", null, "PLANNED", stray));
+                data.Add(context.BuildSchedule(Step.Guid(FileName ?? "ifc", "schedule"), "Work schedule", null, "PLANNED", stray));
             if (data.Count == 0) return;
             // A name a reader claimed before: a type it places, or a storey.
             var mapped = new Dictionary<string, string>();
@@ -405,7 +407,7 @@ public static partial class IfcImport
             gateTime.Start();
             var booleans2 = session2.Catalog.Get<ISolidBooleans>();
             // Measured against the native element as it is now.
-            var checks = Checks(edit.Model, n => RecognitionFidelity.NativeGeometry(n, edit.Model, session2.Catalog), markRevertShape: true);
+            var checks = Checks(edit.Model, n => RecognitionFidelity.NativeGeometry(n, edit.Model, session2.Catalog));
             var byG = ByGid();
             int back = 0;
             // Only the relations appended while reverting, after this mark, are replayed.

@@ -39,43 +39,17 @@ public static partial class IfcImport
             return byGid;
         }
 
-        List<FidelityCheck> Checks(IModelView view, Func<Entity, ElementGeometry?> geometry, bool parallel)
+        List<FidelityCheck> Checks(IModelView view, Func<Entity, ElementGeometry?> geometry, bool parallel = false)
         {
-            var byGid = ByGid();
-            var bodies = gateBodies!;
-            var cutters = session2.Catalog.Get<ICutters>();
-            var booleans = session2.Catalog.Get<ISolidBooleans>();
-            // Each index is written by exactly one iteration, so the array needs no lock; a slot
-            // stays null when its element has left the view.
-            var measured = new FidelityCheck[gated.Count];
-            if (parallel) Parallel.For(0, gated.Count, i => MeasureGated(i));
-            else for (int i = 0; i < gated.Count; i++) MeasureGated(i);
-            return RecognitionFidelity.Settle(measured, options.Gate);
-
-            void MeasureGated(int i)
+            // Each index is written by exactly one iteration, so the array needs no lock.
+            var m = new FidelityMeasurer
             {
-                var g = gated[i];
-                var entity = view.Get(g.Id);
-                if (entity is null) return;
-                measured[i] = RecognitionFidelity.Measure(BodySource(), geometry(entity)?.Bodies, gates: true);
-
-                List<MeshBuilder>? BodySource()
-                {
-                    var own = FileBody(g.E, booleans);
-                    // With no body of its own, the element is measured against the file bodies of
-                    // the elements it absorbed, so a merged result is still compared with
-                    // everything it replaced.
-                    if (own.Count is 0) return Absorbed(entity).SelectMany(c => byGid.TryGetValue(c, out var mg) ? FileBody(mg.E, booleans) : []).ToList();
-                    // Only a door adds cutter bodies from the parts of the elements it absorbed;
-                    // without a cutters service, the element's own body is used alone.
-                    return own.Concat(cutters is null || entity.Type != "Door"
-                        ? []
-                        : Absorbed(entity).SelectMany(c => partsOf is null
-                            ? []
-                            : partsOf.GetValueOrDefault(byGid.TryGetValue(c, out var mg) ? mg.E.Id : -1) ?? [])
-                        .SelectMany(v => cutters.Of(v.Id))).ToList();
-                }
-            }
+                reader4 = this, view = view, measured = new FidelityCheck[gated.Count], bodies = gateBodies!, geometry = geometry,
+                cutters = session2.Catalog.Get<ICutters>(), booleans = session2.Catalog.Get<ISolidBooleans>(), byGid = ByGid(),
+            };
+            if (parallel) Parallel.For(0, gated.Count, m.MeasureGated);
+            else for (int i = 0; i < gated.Count; i++) m.MeasureGated(i);
+            return RecognitionFidelity.Settle(m.measured, options.Gate);
         }
 
         static IEnumerable<string> Absorbed(Entity native) =>
@@ -239,7 +213,7 @@ public static partial class IfcImport
                 var (pl, pb, pd) = MaterialOf(part.Id, typeOf?.GetValueOrDefault(part.Id)?.Id);
                 parts ??= [];
                 parts.Add(new(Str(part[0]) ?? "", Str(part[2]), model.Prisms(part.Id, out _),
-                    pb ?? pl?.FirstOrDefault().Name,
+                    pb ?? pl?.FirstOrDefault().Material,
                     scanO is { } co ? scanD is { } cd ? model.Extents(part.Id, co, cd) : null : null,
                     scanO is { } oo ? scanD is { } od ? model.PartProfile(part.Id, oo, od, session2.Catalog.Get<ISolidBooleans>()) : null : null));
             }

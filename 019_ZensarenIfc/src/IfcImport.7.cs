@@ -90,7 +90,7 @@ public static partial class IfcImport
             }
             // Largest outline first
             return rings.Count > 0
-                ? rings.OrderByDescending(Footprints.Area).ToList()
+                ? rings.OrderByDescending(r => Math.Abs(Polygon2.SignedArea(r))).ToList()
                 : null;
         }
 
@@ -266,8 +266,8 @@ public static partial class IfcImport
             var name = model.StyleNames.GetValueOrDefault(key) ??
                 $"IFC {hex.TrimStart('#').ToUpperInvariant()} " +
                 $"{Math.Round(100 * opacity)}%";
-            var stored = Materials.Find(edit.Model, name) ??
-                Materials.Ensure(edit, name, hex);
+            var stored = Platform.Materials.Find(edit.Model, name) ??
+                Platform.Materials.Ensure(edit, name, hex);
             // A transparency already on the material is kept; otherwise it gets one minus the
             // opacity, e.g. 0.4 gives 0.6.
             if (stored.Attrs["transparency"] == null)

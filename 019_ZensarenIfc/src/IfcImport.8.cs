@@ -55,7 +55,7 @@ public static partial class IfcImport
                    IReadOnlyList<(int, int, int)> Tris)> Uncut,
             JsonArray Openings);
 
-        sealed record Gated(
+        internal sealed record Gated(
             StepEntity E, string Id, string IfcClass, bool Clipped,
             List<(string Key, string Value)> Extra, List<int> Fills)
         {

@@ -360,7 +360,7 @@ public static partial class IfcImport
                         list4.Add(new IfcSequenceData(text7, dictionary[num8], dictionary[num9], text6, num10));
                     }
                 }
-                DateTime? dateTime6 = (from d in list2.Select(t => t.Start)
+                DateTime? dateTime6 = (from d in list2.Select(t => t.Time?.ScheduleStart)
                 where d != null
                 select d).Min<DateTime?>();
                 string text8 = id;
@@ -477,6 +477,8 @@ public static partial class IfcImport
             public ConcurrentDictionary<int, List<MeshBuilder>> bodies;
 
             public Func<Entity, ElementGeometry> geometry;
+
+            public Dictionary<string, Reader.Gated> byGid;
 
             public ICutters cutters;
 
@@ -678,6 +680,20 @@ public static partial class IfcImport
             public HashSet<int> wholes;
 
             public HashSet<int> native;
+        }
+
+        /// <summary>Cost items gathered by CollectCostItems, and the ids already visited.</summary>
+        internal struct CostItemAccumulator
+        {
+            public HashSet<int> seen;
+
+            public List<IfcCostItemData> list;
+        }
+
+        /// <summary>The entity whose unit slot ToUnitValue reads.</summary>
+        internal struct EntityHolder
+        {
+            public StepEntity p;
         }
     }
 }

@@ -150,7 +150,7 @@ public static partial class IfcImport
       var id = Step.Guid(Seed, $"shared-body\ncontent\n{body.Hash}");
       // Without a name the class name is used, dropping its first three letters.
       Put(edit, id, "ZensarenSharedBody", (Str(first[2]) ?? ClassName(first.Type)[3..]) + " (shared)",
-        new() { ["body"] = Stored(edit, parts), ["source"] = $"content:{body.Hash}" });
+        new() { ["body"] = Stored(edit, parts), ["source"] = $"content:{body.Hash}" }, null, false);
       // This has to be recorded after writing, so later repeats find the body and place it rather
       // than store it again.
       contentBodies[body.Hash] = (id, lo);

@@ -32,12 +32,11 @@ public static partial class IfcImport
             FileName = name,
             ReplaceStoreys = true,
         };
-        string? editable = null;
+        EditableReport? editable = null;
         MeshRecognitionReport? fromTriangles = null;
         var replaced = StoreyReplacement.None;
-        // Everything happens inside one edit, so the import undoes as a single step. When Apply
-        // yields no editable text, the file's own interchange closure is tried instead.
-        diff = session.Edit($"Import {name}", edit => { editable = reader.Apply(edit) ?? Interchange.TryClose(file, edit); fromTriangles = reader.FromTriangles(edit); replaced = Replacement(edit, edit.Model); });
+        // Everything happens inside one edit, so the import undoes as a single step.
+        diff = session.Edit($"Import {name}", edit => { editable = reader.Apply(edit); fromTriangles = reader.FromTriangles(edit); replaced = ImportStoreys.Replace(edit, session.Catalog, reader.FileStoreys); });
         reader.Measure(session);
         var result = reader.Result() with { Editable = editable, Replaced = replaced };
         result = result with { Notes = [.. result.Notes, .. replaced.Notes()] };
@@ -289,8 +288,7 @@ public static partial class IfcImport
         // Elevations are rounded to 9 places before scaling, so near-equal values from the file
         // sort and subtract consistently.
         var storeys = f.OfType("IFCBUILDINGSTOREY").Select(e =>
-            { var a = e.Args.ElementAtOrDefault(9) as StepRef; return (e, a == null ? 0 :
-                Math.Round(IfcModel.Num(f.Get(a).Args.ElementAtOrDefault(2)), 9) * scale); })
+            (e, Math.Round(IfcModel.Num(e.Args.ElementAtOrDefault(9)), 9) * scale))
             .OrderBy(x => x.Item2).ToList();
         var levels = new List<SpatialSeed.Level>();
         for (int i = 0; i < storeys.Count; i++)

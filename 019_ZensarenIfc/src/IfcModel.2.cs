@@ -127,7 +127,7 @@ public sealed partial class IfcModel
         return (len, angle);
     }
 
-    internal static double UnitFactor(StepFile f, StepEntity u, int depth)
+    internal static double UnitFactor(StepFile f, StepEntity u, int depth = 0)
     {
         // Degrees to radians, so an angle unit of degrees gives about 0.01745.
         const double Dar = Math.PI / 180;

@@ -5,17 +5,17 @@ namespace Zensaren.Ifc;
 /// <summary>One exchange file, exploded into entities that point at each other.</summary>
 public sealed partial class IfcModel
 {
-    private Xf Axis2(object? r)
+    private Affine3 Axis2(object? r)
     {
         StepEntity? a = File.Get(r);
-        if (a == null) return Xf.Identity;
+        if (a == null) return Affine3.Identity;
         Vec3 at = Point(a[0]);
         if (a.Type == "IFCAXIS2PLACEMENT2D")
         {
             Vec3 v = Direction(a[1]) is { } d ? d : new Vec3(1, 0, 0);
             // In 2D, y is x turned 90° within the plane, and z stays up. For example, x=(0,1,0)
             // gives y=(-1,0,0).
-            return new Xf(v, new Vec3(-v.Y, v.X, 0), new Vec3(0, 0, 1), at);
+            return new Affine3(v, new Vec3(-v.Y, v.X, 0), new Vec3(0, 0, 1), at);
         }
         Vec3 z = Direction(a[1]) is { } zz ? zz : new Vec3(0, 0, 1);
         // With no reference direction, an axis that is far from z is picked. X is used unless z
@@ -24,25 +24,25 @@ public sealed partial class IfcModel
         // This keeps only the part of the reference axis that is perpendicular to z, so x and z
         // end up at right angles. For example, w=(1,0,1) with z=(0,0,1) becomes (1,0,0).
         w = (w - z * Vec3.Dot(w, z)).Normalized();
-        return new Xf(w, Vec3.Cross(z, w), z, at);
+        return new Affine3(w, Vec3.Cross(z, w), z, at);
     }
 
     /// <summary>Where an IfcLocalPlacement puts things: relative to the parent's, all the way to the site's.</summary>
-    public Xf Placement(object? r)
+    public Affine3 Placement(object? r)
     {
         if (r is not StepRef)
-            return Xf.Identity;
-        if (_placements.TryGetValue(((StepRef)r).Id, out Xf cached))
+            return Affine3.Identity;
+        if (_placements.TryGetValue(((StepRef)r).Id, out Affine3 cached))
             return cached;
-        _placements[((StepRef)r).Id] = Xf.Identity; // guard against placements that point at themselves
+        _placements[((StepRef)r).Id] = Affine3.Identity; // guard against placements that point at themselves
         StepEntity? a = File.Get(r);
-        Xf result = a?.Type switch
+        Affine3 result = a?.Type switch
         {
             "IFCLOCALPLACEMENT" => Placement(a[0]).Then(Axis2(a[1])),
             "IFCLINEARPLACEMENT" => a.Args.Count > 2 && a[2] is StepRef
                 ? Placement(a[0]).Then(Axis2(a[2]))
                 : Placement(a[0]),
-            _ => Xf.Identity,
+            _ => Affine3.Identity,
         };
         // This replaces the identity guard with the real result. A placement that reached itself
         // during the recursion got identity for that inner step.
@@ -50,9 +50,9 @@ public sealed partial class IfcModel
         return result;
     }
 
-    private Xf Operator(StepEntity? t)
+    private Affine3 Operator(StepEntity? t)
     {
-        if (t == null) return Xf.Identity;
+        if (t == null) return Affine3.Identity;
         Vec3 x = Direction(t[0]) is { } dx ? dx : new Vec3(1, 0, 0);
         bool three = t.Type.Contains("3D");
         Vec3 zAxis = three ? (Direction(t[4]) is { } dz ? dz : new Vec3(0, 0, 1)) : new Vec3(0, 0, 1);
@@ -66,7 +66,7 @@ public sealed partial class IfcModel
         int i = three ? 5 : 4;
         double sy = nonUniform && t[i] != null ? Num(t[i]) : s;
         double sz = nonUniform && three && t[6] != null ? Num(t[6]) : s;
-        return new Xf(x * s, y * sy, zAxis * sz, Point(t[2]));
+        return new Affine3(x * s, y * sy, zAxis * sz, Point(t[2]));
     }
 
     /// <summary>The shape recorded against a product, evaluated once and shared: a product's own body, and the
@@ -109,7 +109,7 @@ public sealed partial class IfcModel
     private List<(MeshBuilder M, string? C)> Body(StepEntity e, ISolidBooleans? booleans)
     {
         var body = new List<(MeshBuilder M, string? C)>();
-        Xf at = Placement(e[5]);
+        Affine3 at = Placement(e[5]);
         foreach (StepEntity item in Items(File.Get(e[6])?[2]))
         {
             // Representation identifiers are compared in upper case, so "body" and "Axis" match
@@ -135,7 +135,7 @@ public sealed partial class IfcModel
 
     /// <summary>One representation item transformed by the item that placed it, and placed under a colour: its
     /// own, or the one it inherited from whatever placed it.</summary>
-    private void Item(StepEntity item, Xf at, List<(MeshBuilder M, string? C)> o, string? inherited, ISolidBooleans? booleans, int depth = 0)
+    private void Item(StepEntity item, Affine3 at, List<(MeshBuilder M, string? C)> o, string? inherited, ISolidBooleans? booleans, int depth = 0)
     {
         Deeper(depth, item);
         // An item's own colour wins over the one passed down from whatever placed it.
@@ -146,7 +146,7 @@ public sealed partial class IfcModel
             StepEntity? map = File.Get(item[0]);
             // The order is the outer placement, then the mapping operator, then the mapped origin.
             // The mapped items are therefore laid out in the mapping's own frame first.
-            Xf local = at.Then(Operator(File.Get(item[1]))).Then(Axis2(map?[0]));
+            Affine3 local = at.Then(Operator(File.Get(item[1]))).Then(Axis2(map?[0]));
             foreach (StepEntity rep in Items(File.Get(map?[1])?[3]))
                 Item(rep, local, o, colour, booleans, depth + 1);
             return;
@@ -205,7 +205,7 @@ public sealed partial class IfcModel
     }
 
     /// <summary>The tool's volume: a half-space is a slab in itself; anything else is a solid in the model's own place.</summary>
-    private Solid? Cutter(StepEntity? s, Xf at, List<Vec3> body, ISolidBooleans? booleans, int depth)
+    private Solid? Cutter(StepEntity? s, Affine3 at, List<Vec3> body, ISolidBooleans? booleans, int depth)
     {
         if (s == null) return null;
         Deeper(depth, s);
@@ -220,13 +220,13 @@ public sealed partial class IfcModel
             // For example, a body reaching 5 from its first vertex gives h=20, so the slab runs
             // from -20 to 20.
             double h = 2 * size + 10;
-            Xf plane = at.Then(Axis2(File.Get(s[0])?[0]));
+            Affine3 plane = at.Then(Axis2(File.Get(s[0])?[0]));
             bool agree = (s[1] as StepEnum)?.Value != "F";
             var slab = new List<Vec3> { new(-h, -h, 0), new(h, -h, 0), new(h, h, 0), new(-h, h, 0) };
             MeshBuilder tool = Prism(slab, new(), new(0, 0, h));
             // Before this shift the slab spans z from 0 to h. Afterwards it spans -h to 0, below
             // the plane.
-            if (agree) tool.Transform(new Xf(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1), new(0, 0, -h))); // only the plane's side stays
+            if (agree) tool.Transform(new Affine3(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1), new(0, 0, -h))); // only the plane's side stays
             tool.Transform(plane);
             Solid? halfspace = SolidFromMesh.Build(tool.Vertices, tool.Triangles);
             if (s.Type != "IFCPOLYGONALBOUNDEDHALFSPACE" || halfspace == null) return halfspace;
@@ -239,7 +239,7 @@ public sealed partial class IfcModel
             MeshBuilder pillar = Prism(boundary, new(), new(0, 0, 2 * h));
             // The pillar is shifted down by h so that it spans -h to h. It then covers the slab
             // whichever side of the plane the slab lies on.
-            pillar.Transform(at.Then(Axis2(s[2])).Then(new Xf(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1), new(0, 0, -h))));
+            pillar.Transform(at.Then(Axis2(s[2])).Then(new Affine3(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1), new(0, 0, -h))));
             Solid? column = SolidFromMesh.Build(pillar.Vertices, pillar.Triangles);
             if (column == null) return halfspace;
             try { return booleans!.Intersection(halfspace, column); }
@@ -322,13 +322,13 @@ public sealed partial class IfcModel
 
         int[] ReadLoop(StepEntity bound)
         {
-            IEnumerable<object?> corners = Items(bound[1]);
+            IEnumerable<object?> corners = Items(bound[0]);
             // An orientation of false means the points run the wrong way round, so read them in reverse.
-            if (bound[1] is StepRef loop && File.Get(loop) is { Type: "IFCPOLYLOOP" } polygon)
+            if (bound[0] is StepRef loop && File.Get(loop) is { Type: "IFCPOLYLOOP" } polygon)
                 corners = Items(polygon[0]);
-            IEnumerable<Vec3> all = corners.Select(PointOf);
-            // Only a literal true keeps the listed order. False, or any other value, reverses it.
-            Vec3[] pts = bound[3] is true ? all.ToArray() : all.Reverse().ToArray();
+            IEnumerable<Vec3> all = corners.Select(c => c is StepEntity p ? Point(new StepRef(p.Id)) : Point(c));
+            // Only an orientation of false reverses the listed order.
+            Vec3[] pts = bound[1] is not StepEnum { Value: "F" } ? all.ToArray() : all.Reverse().ToArray();
             // Points with the same Hash are merged into one vertex.
             return pts.Select(p => index.TryGetValue(p.Hash, out int i) ? i : index[p.Hash] = m.Add(p)).ToArray();
         }

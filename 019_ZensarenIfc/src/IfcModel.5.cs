@@ -134,6 +134,7 @@ public sealed partial class IfcModel
         // sense.
         bool sense = (c[3] as StepEnum)?.Value != "F";
         string master = (c[4] as StepEnum)?.Value;
+        var trims = new MappedRef { Owner = this, master = master };
 
         if (basis?.Type is "IFCCIRCLE" or "IFCELLIPSE")
         {
@@ -143,6 +144,9 @@ public sealed partial class IfcModel
             // A zero, negative or non-finite radius yields no points instead of a collapsed or NaN
             // arc.
             if (a <= 0 || b <= 0 || !double.IsFinite(a) || !double.IsFinite(b)) return [];
+            // A trim's angle: its parameter in the file's angle unit, else the angle of its point.
+            double ArcParameterOf(object trim) => HasNonCartesianTrim(trim, ref trims) ? (TrimParameter(trim) ?? double.NaN) * _angle
+                : TrimPoint(trim, ref trims) is { } p ? Math.Atan2(Vec3.Dot(p - xf.O, xf.Y) / b, Vec3.Dot(p - xf.O, xf.X) / a) : double.NaN;
             double a1 = ArcParameterOf(c[1]), a2 = ArcParameterOf(c[2]);
             if (!double.IsFinite(a1) || !double.IsFinite(a2)) return [];
             double sweep = Sweep(a1, a2, sense);
@@ -184,7 +188,7 @@ public sealed partial class IfcModel
 
         // Other basis curves keep only their two trim points, joined straight, in the order the
         // sense gives.
-        var pts = new[] { TrimPoint(c[1]), TrimPoint(c[2]) }.OfType<Vec3>().ToList();
+        var pts = new[] { TrimPoint(c[1], ref trims), TrimPoint(c[2], ref trims) }.OfType<Vec3>().ToList();
         return sense ? pts : pts.AsEnumerable().Reverse();
     }
 

@@ -7,7 +7,6 @@ using Zensaren.Drawing;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform.ProfileLibraries;
-using Zensaren.Platform.ProductLibraries;
 
 namespace Zensaren.Ifc;
 

@@ -26,7 +26,7 @@ public sealed partial class IfcModel
             var surface = File.Get(face[1]);
             // Any value other than the enum F counts as agreeing with the surface normal.
             var same = face[2] is not StepEnum { Value: "F" };
-            if (surface is null) { m.Append(Faces(new(face))); continue; }
+            if (surface is null) { m.Append(Faces([face])); continue; }
             var loops = edges.Select(e =>
             {
                 var l = Loop(File.Get(e[0]));
@@ -69,40 +69,27 @@ public sealed partial class IfcModel
         if (loops.Count == 0) return m;
         double radius = loops.SelectMany(l => l).Select(p => Radial(p, frame).Length).DefaultIfEmpty(1).Max();
         if (radius < 1e-9) return Planar(loops);
-        var flats = loops.Select(l => l.Select(p =>
-        {
-            var r = Radial(p, frame);
-            double u = Vec3.Dot(r, frame.Y), v = Vec3.Dot(r, frame.X);
-            // Angles below -π/2 are shifted up by 2π, which places the cut in parameter space at
-            // -π/2, so a face that crosses ±π stays continuous.
-            return new Flat(Math.Atan2(u, v) < -Math.PI / 2 ? Math.Atan2(u, v) + 2 * Math.PI
-                : Math.Atan2(u, v), Vec3.Dot(p, frame.Z), new());
-        }).ToList()).ToList();
+        // Each point is unrolled to arc length and height, and each strip's points are added to
+        // the mesh as they are laid out in the plane, so the triangles index both alike.
+        var mapper = new RadialMapper { frame = frame, radius = radius, meshBuilder = m };
+        var flats = loops.Select(mapper.ToFlats).ToList();
         double seam = flats.SelectMany(l => l).Min(f => f.U);
-        double umax = flats.SelectMany(l => l).Max(f => f.U);
-        // The band width in angle is the radius times the chord step; the same step is used for
-        // the upper bound of each band.
-        var step = radius * Chords.Step(radius, Math.PI / 12);
-        for (double u0 = seam; u0 < umax - 1e-9; u0 += step)
+        mapper.umax = flats.SelectMany(l => l).Max(f => f.U);
+        // The band width is the radius times the chord step, in arc length like U.
+        mapper.step = radius * Chords.Step(radius, Math.PI / 12);
+        for (double u0 = seam; u0 < mapper.umax - 1e-9; u0 += mapper.step)
         {
             // Each band is the face's outline clipped to one angular strip, so every strip is
             // small enough to triangulate flat.
-            var band = flats.Select(l => Clip(Clip(l, u0, true), u0 + step, false)).ToList();
+            var span = new UClipper { StartU = u0, Mapper = mapper };
+            var band = flats.Select(span.ClipToSpan).ToList();
             // A strip that the outer loop does not reach is skipped; a hole that is not in the
             // strip drops out through the filter below.
             if (band[0].Count < 3) continue;
-            var plane = new List<Vec3>();
-            var idx = band.Where(l => l.Count >= 3).Select(l => l.Select(f =>
-            {
-                int index = plane.Count;
-                plane.Add(new Vec3(f.U, f.V, 0));
-                return index;
-            }).ToArray()).ToList();
-            // The offset assumes the triangulator appends the plane points to the mesh's vertex
-            // list before it returns.
-            int at = m.Vertices.Count - plane.Count;
-            foreach (var t in Triangulator.Face(plane, idx[0], idx.Skip(1).ToArray(), new(0, 0, 1), 1e-14))
-                m.Triangles.Add((t.Item1 + at, t.Item2 + at, t.Item3 + at));
+            var cell = new FlatIndexer { plane = [], Base = m.Vertices.Count, Span = span };
+            var idx = band.Where(l => l.Count >= 3).Select(cell.ToIndices).Select(cell.RebaseIndices).ToList();
+            foreach (var t in Triangulator.Face(cell.plane, idx[0], idx.Skip(1).ToArray(), new(0, 0, 1), 1e-14))
+                m.Triangles.Add((t.Item1 + cell.Base, t.Item2 + cell.Base, t.Item3 + cell.Base));
         }
         return m;
     }
@@ -118,17 +105,10 @@ public sealed partial class IfcModel
         // The negated test also sends NaN radii to the planar fallback.
         if (!(major > 1e-9) || !(minor > 1e-9)) return Planar(loops);
         double reach = sphere ? major : major + minor;
-        var flats = loops.Select(l => l.Select(p =>
-        {
-            var r = p - frame.O;
-            var w = r - frame.Z * Vec3.Dot(r, frame.Z);
-            double u = Math.Atan2(Vec3.Dot(w, frame.Y), Vec3.Dot(w, frame.X));
-            // The second angle comes from height against radial distance scaled by the minor
-            // radius, and it is used only to lay out the patch grid.
-            double v = Math.Atan2(Vec3.Dot(r, frame.Z), Vec3.Dot(w, frame.X) / minor);
-            if (u < -Math.PI / 2) u += 2 * Math.PI;
-            return new Flat(u, v, new());
-        }).ToList()).ToList();
+        // Both angles are unrolled to lengths, and each cell's points are added to the mesh as
+        // they are laid out in the plane, so the triangles index both alike.
+        var surfaceOf = new DoublyContext { frame = frame, sphere = sphere, major = major, minor = minor, reach = reach, Mesh = m };
+        var flats = loops.Select(surfaceOf.ToFlats).ToList();
         double u0 = flats.SelectMany(l => l).Min(f => f.U), u1 = flats.SelectMany(l => l).Max(f => f.U);
         double v0 = flats.SelectMany(l => l).Min(f => f.V), v1 = flats.SelectMany(l => l).Max(f => f.V);
         double ustep = reach * Chords.Step(reach, Math.PI / 12);
@@ -138,19 +118,12 @@ public sealed partial class IfcModel
             double uhi = Math.Min(u + ustep, u1);
             for (double v = v0; v < v1 - 1e-9; v += vstep)
             {
-                double vhi = Math.Min(v + vstep, v1);
-                var band = flats.Select(l => Clip(Clip(Clip(Clip(l, u, true), uhi, false), v, true), vhi, false)).ToList();
+                var cell = new DoublyCell { MinU = u, MaxU = uhi, MinV = v, MaxV = Math.Min(v + vstep, v1), plane = [], Base = m.Vertices.Count, Surface = surfaceOf };
+                var band = flats.Select(cell.ClipToBounds).ToList();
                 if (band[0].Count < 3) continue;
-                var plane = new List<Vec3>();
-                var idx = band.Where(l => l.Count >= 3).Select(l => l.Select(f =>
-                {
-                    int at = plane.Count;
-                    plane.Add(new Vec3(f.U, f.V, 0));
-                    return at;
-                }).ToArray()).ToList();
-                int at2 = m.Vertices.Count - plane.Count;
-                foreach (var t in Triangulator.Face(plane, idx[0], idx.Skip(1).ToArray(), new(0, 0, 1), 1e-14))
-                    m.Triangles.Add((t.Item1 + at2, t.Item2 + at2, t.Item3 + at2));
+                var idx = band.Where(l => l.Count >= 3).Select(cell.ToIndices).Select(cell.RebaseIndices).ToList();
+                foreach (var t in Triangulator.Face(cell.plane, idx[0], idx.Skip(1).ToArray(), new(0, 0, 1), 1e-14))
+                    m.Triangles.Add((t.Item1 + cell.Base, t.Item2 + cell.Base, t.Item3 + cell.Base));
             }
         }
         return m;

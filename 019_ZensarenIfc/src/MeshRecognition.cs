@@ -4,7 +4,7 @@ using Zensaren.Platform;
 
 namespace Zensaren.Ifc;
 
-public static class MeshRecognition
+public static partial class MeshRecognition
 {
     public const string TypeNameKey = "fileTypeName";
     private static readonly HashSet<string> Fillers = ["IfcDoor", "IfcWindow"];

@@ -9,7 +9,7 @@ public sealed partial class IfcModel
         /// <summary>
         /// Position of the placed product, set once at creation.
         /// </summary>
-        public Vec3 At { get; init; }
+        public Vec3 At { get; init; } = At;
     }
 
     /// <summary>Line, pattern, fill and text height of a 2-D style; whatever is unset falls back to the style beneath.</summary>

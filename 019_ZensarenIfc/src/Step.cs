@@ -145,6 +145,18 @@ public sealed class Step
 
 	public static string FormatList<T>(IEnumerable<T> items) => "(" + string.Join(',', items) + ")";
 
+	public static string FormatList(params string[] items) => FormatList((IEnumerable<string>)items);
+
+	// Short forms the part programs write.
+	public const string Dollar = Null;
+	public static string S(string? s) => EscapeString(s);
+	public static string R(double v) => FormatReal(v);
+	public static string I(int v) => FormatInt(v);
+	public static string E(string v) => FormatEnum(v);
+	public static string L<T>(IEnumerable<T> items) => FormatList(items);
+	public static string L(params string[] items) => FormatList(items);
+	public static string L(params int[] items) => FormatList(items);
+
 	/// <summary>A typed value, e.g. <c>IFCLABEL('...')</c>.</summary>
 	public static string Typed(string type, string value) => type + "(" + value + ")";
 

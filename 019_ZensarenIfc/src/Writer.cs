@@ -20,7 +20,7 @@ public static partial class IfcExport
     internal static string IfcDuration(double days, double hoursPerDay = 8d) => Writer.IfcDuration(days, hoursPerDay);
 
     // The entity's kind: its class, predefined type and object type.
-    private sealed record Kind(string Class, string Predefined, string ObjectType);
+    private sealed record Kind(string Class, string Predefined, string ObjectType = null);
 
     private sealed partial class Writer
     {
@@ -91,9 +91,9 @@ public static partial class IfcExport
         /// Prefix for material keys, keeping them apart from other keys in shared dictionaries.
         /// </summary>
         private const string MaterialKey = "material:";
-        private readonly Dictionary<string, (string Repr, List<string> Ids)> types = new();
+        private readonly Dictionary<string, (string Ifc, List<string> Ids)> types = new();
         private readonly Dictionary<string, List<string>> materialUses = new();
-        private readonly Dictionary<string, (string Name, string ObjectType, List<string> Ids)> constituentSets = new();
+        private readonly Dictionary<string, (string Set, string Rel, List<string> Members)> constituentSets = new();
         private readonly HashSet<string> constituentTypes = new();
         /// <summary>
         /// Parts keyed by (type, part), so the same part under two types writes apart.

@@ -384,8 +384,11 @@ public sealed class IdsPartOfFacet(IdsEntityFacet Entity, string? Relation, IdsC
 
 public sealed class IdsFormatException(string message) : System.FormatException(message)
 {
+    /// <summary>Every problem found, the message joining them.</summary>
+    public IdsFormatException(IReadOnlyList<string> problems) : this(string.Join(" ", problems)) => Problems = problems;
+
     /// <summary>
-    /// Problems holds exactly one entry, the message itself.
+    /// Made from a message alone, Problems holds exactly one entry, the message itself.
     /// </summary>
     public IReadOnlyList<string> Problems { get; } = new[] { message };
 }

@@ -117,7 +117,7 @@ public sealed class IfcFacts
     public StepEntity? TypeOf(StepEntity e) =>
         _typeOf.TryGetValue(e.Id, out var t) ? Get(t) : null;
 
-    public IReadOnlyList<(string Rel, int Parent)> Parents(int id) =>
+    public IReadOnlyList<(string Relation, int Whole)> Parents(int id) =>
         _parents.TryGetValue(id, out var p) ? p : new List<(string, int)>();
 
     /// <summary>
@@ -127,7 +127,7 @@ public sealed class IfcFacts
     /// </summary>
     public static bool IsType(StepEntity e) => (e.Type.EndsWith("TYPE", StringComparison.Ordinal) || e.Type.EndsWith("STYLE", StringComparison.Ordinal)) && e.Args.Count >= 6;
 
-    public IReadOnlyList<(string Name, IfcVal Val)> Attributes(StepEntity e)
+    public IReadOnlyList<(string Name, IfcVal Value)> Attributes(StepEntity e)
     {
         var names = IfcAttributes.Of(e.Type, e.Args.Count, Schema);
         var r = new List<(string, IfcVal)>(names.Count);
@@ -183,11 +183,11 @@ public sealed class IfcFacts
     (string? PredefinedType, bool Asked) Own(StepEntity e, bool isType)
     {
         var attrs = Attributes(e);
-        var p = attrs.FirstOrDefault(a => a.Name == "PredefinedType").Val.Raw as string;
+        var p = attrs.FirstOrDefault(a => a.Name == "PredefinedType").Value.Raw as string;
         if (p is null) return (null, false);
         if (p != "USERDEFINED") return (p, false);
-        var o = !isType ? attrs.FirstOrDefault(a => a.Name == "ObjectType").Val.Raw as string
-            : attrs.FirstOrDefault(a => a.Name is "ElementType" or "ProcessType").Val.Raw as string;
+        var o = !isType ? attrs.FirstOrDefault(a => a.Name == "ObjectType").Value.Raw as string
+            : attrs.FirstOrDefault(a => a.Name is "ElementType" or "ProcessType").Value.Raw as string;
         // USERDEFINED with an empty or missing custom name still reports USERDEFINED, with Asked
         // set.
         return (o is { Length: > 0 } ? o : p, true);

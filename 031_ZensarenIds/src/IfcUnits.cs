@@ -36,7 +36,7 @@ internal static class IfcUnits
     /// the value with it; an entity's IfcNamedUnitDimension exponents take it to the SI dimension.
     /// Without it an "impostor" — 175 in mm against an IfcMeasureWithUnit of 0.175 m — passes every
     /// other cross-check, so this is the check, not decoration.</summary>
-    public static double Factor(IfcFacts f, StepEntity u, int depth)
+    public static double Factor(IfcFacts f, StepEntity u, int depth = 0)
     {
         if (u.Type == "IFCSIUNIT")
         {

@@ -1,0 +1,151 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using Xunit;
+using Zensaren.Geometry;
+using Zensaren.Ifc;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Tests.Ifc;
+
+public class IfcJobsTests
+{
+    const string Wall = "0AvctVUKr0kugbFTf53O9L", Storey = "0SvctVUKr0kugbFTf53O9L";
+
+    /// <summary>A small IFC4 file in millimetres: one storey at 3 m and a 4 × 0.2 × 2.5 m wall on it, 1 m along x;
+    /// <paramref name="more"/> adds instances.</summary>
+    internal static string File(string more = "") => $"""
+        ISO-10303-21;
+        HEADER;
+        FILE_DESCRIPTION(('ViewDefinition [ReferenceView_V1.2]'),'2;1');
+        FILE_NAME('t.ifc','2024-01-01T00:00:00',(''),(''),'test','test','');
+        FILE_SCHEMA(('IFC4'));
+        ENDSEC;
+        DATA;
+        #1=IFCPROJECT('0PvctVUKr0kugbFTf53O9L',$,'Test project',$,$,$,$,(#20),#10);
+        #10=IFCUNITASSIGNMENT((#11,#12));
+        #11=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);
+        #12=IFCSIUNIT(*,.PLANEANGLEUNIT.,$,.RADIAN.);
+        #20=IFCGEOMETRICREPRESENTATIONCONTEXT($,'Model',3,1.E-05,#21,$);
+        #21=IFCAXIS2PLACEMENT3D(#22,$,$);
+        #22=IFCCARTESIANPOINT((0.,0.,0.));
+        #30=IFCSITE('0TvctVUKr0kugbFTf53O9L',$,'Site',$,$,#31,$,$,.ELEMENT.,$,$,$,$,$);
+        #31=IFCLOCALPLACEMENT($,#21);
+        #40=IFCBUILDING('0BvctVUKr0kugbFTf53O9L',$,'Building',$,$,#41,$,$,.ELEMENT.,$,$,$);
+        #41=IFCLOCALPLACEMENT(#31,#21);
+        #50=IFCBUILDINGSTOREY('{Storey}',$,'Level 1',$,$,#51,$,$,.ELEMENT.,3000.);
+        #51=IFCLOCALPLACEMENT(#41,#52);
+        #52=IFCAXIS2PLACEMENT3D(#53,$,$);
+        #53=IFCCARTESIANPOINT((0.,0.,3000.));
+        #60=IFCRELAGGREGATES('1AvctVUKr0kugbFTf53O9L',$,$,$,#1,(#30));
+        #61=IFCRELAGGREGATES('1BvctVUKr0kugbFTf53O9L',$,$,$,#30,(#40));
+        #62=IFCRELAGGREGATES('1CvctVUKr0kugbFTf53O9L',$,$,$,#40,(#50));
+        #100=IFCWALL('{Wall}',$,'Wall A',$,$,#101,#110,$,.STANDARD.);
+        #101=IFCLOCALPLACEMENT(#51,#102);
+        #102=IFCAXIS2PLACEMENT3D(#103,$,$);
+        #103=IFCCARTESIANPOINT((1000.,0.,0.));
+        #110=IFCPRODUCTDEFINITIONSHAPE($,$,(#111));
+        #111=IFCSHAPEREPRESENTATION(#20,'Body','SweptSolid',(#112));
+        #112=IFCEXTRUDEDAREASOLID(#113,#21,#116,2500.);
+        #113=IFCRECTANGLEPROFILEDEF(.AREA.,$,#114,4000.,200.);
+        #114=IFCAXIS2PLACEMENT2D(#115,$);
+        #115=IFCCARTESIANPOINT((2000.,100.));
+        #116=IFCDIRECTION((0.,0.,1.));
+        #120=IFCRELCONTAINEDINSPATIALSTRUCTURE('1DvctVUKr0kugbFTf53O9L',$,$,$,(#100),#50);
+        #130=IFCPROPERTYSET('1EvctVUKr0kugbFTf53O9L',$,'Pset_WallCommon',$,(#131));
+        #131=IFCPROPERTYSINGLEVALUE('FireRating',$,IFCLABEL('EI 60'),$);
+        #132=IFCRELDEFINESBYPROPERTIES('1FvctVUKr0kugbFTf53O9L',$,$,$,(#100),#130);
+        {more}
+        ENDSEC;
+        END-ISO-10303-21;
+        """;
+
+    static Session NewSession()
+    {
+        var s = new Session(ModuleCatalog.Create([]), new ProductManifest("test", "Test", ["core"]));
+        s.New();
+        return s;
+    }
+
+    static IfcImportResult Import(Session s, string text, IfcImportOptions? options = null) =>
+        IfcImport.Run(s, Encoding.UTF8.GetBytes(text), "t.ifc", options ?? new IfcImportOptions(), out _);
+
+    static (Vec3 Lo, Vec3 Hi) Box(Session s, string id)
+    {
+        var v = s.Geometry(id)!.Parts.SelectMany(p => p.Solid.Vertices).ToList();
+        return (new(v.Min(p => p.X), v.Min(p => p.Y), v.Min(p => p.Z)), new(v.Max(p => p.X), v.Max(p => p.Y), v.Max(p => p.Z)));
+    }
+
+    static void Near(Vec3 expected, Vec3 actual)
+    {
+        Assert.Equal(expected.X, actual.X, 6);
+        Assert.Equal(expected.Y, actual.Y, 6);
+        Assert.Equal(expected.Z, actual.Z, 6);
+    }
+
+    [Fact]
+    public void ImportingAFileBringsItsWallAsAReferenceOnItsStoreyInMetres()
+    {
+        var s = NewSession();
+        var r = Import(s, File());
+
+        Assert.Equal(1, r.References);
+        var wall = s.Model.Get(Wall)!;
+        Assert.Equal("IfcWall", wall.Class);
+        Assert.Equal("Wall A", wall.Name);
+        Assert.Equal("EI 60", (string?)wall.Attrs["properties"]?["Pset_WallCommon"]?["FireRating"]);
+        var storey = Spatial.StoreyOf(s.Model, Wall)!;
+        Assert.Equal(("Level 1", 3.0), (storey.Name, storey.Num("elevation")));
+        var (lo, hi) = Box(s, Wall);
+        Near(new(1, 0, 3), lo);
+        Near(new(5, 0.2, 5.5), hi);
+    }
+
+    [Fact]
+    public void AnExportedModelReadsBackWithItsWallStoreyAndProperties()
+    {
+        var s = NewSession();
+        Import(s, File());
+
+        var (bytes, result) = IfcExport.Bytes(s, "out.ifc");
+        Assert.Equal("IFC4", result.Schema);
+        var file = StepFile.Read(bytes);
+        Assert.Contains(file.OfType("IFCWALL"), e => IfcModel.Str(e[0]) == Wall);
+
+        var back = NewSession();
+        var r = IfcImport.Run(back, bytes, "out.ifc", new IfcImportOptions(), out _);
+        Assert.Equal(1, r.References);
+        Assert.Equal("Level 1", Spatial.StoreyOf(back.Model, Wall)?.Name);
+        Assert.Equal("EI 60", (string?)back.Model.Get(Wall)!.Attrs["properties"]?["Pset_WallCommon"]?["FireRating"]);
+        var (lo, hi) = Box(back, Wall);
+        Near(new(1, 0, 3), lo);
+        Near(new(5, 0.2, 5.5), hi);
+    }
+
+    [Fact]
+    public void StepExportWritesTheWallAsOneSolidOfItsSize()
+    {
+        var s = NewSession();
+        Import(s, File());
+
+        var (bytes, result) = StepExport.Bytes(s, "out.step");
+        Assert.Equal(1, result.Solids);
+        var meshes = StepBreps.Read(bytes).Select(x => x.Mesh).OfType<MeshBuilder>().ToList();
+        var v = meshes.SelectMany(m => m.Vertices).ToList();
+        Assert.Equal(4, v.Max(p => p.X) - v.Min(p => p.X), 6);
+        Assert.Equal(2.5, v.Max(p => p.Z) - v.Min(p => p.Z), 6);
+    }
+
+    [Fact]
+    public void TheSurveyCountsTheFilesWallPerStoreyAndTheModelsAfterImport()
+    {
+        var survey = IfcSurvey.Summarize(StepFile.Parse(File()), "t.ifc", 1000);
+        var storey = survey["storeys"]!.AsArray().Single()!;
+        Assert.Equal(("Level 1", 3.0, 1), ((string?)storey["name"], (double)storey["elevation"]!, (int)storey["count"]!));
+
+        var s = NewSession();
+        Import(s, File());
+        var model = ModelSurvey.Of(s);
+        Assert.Contains(model["storeys"]!.AsArray(), x => (string?)x!["name"] == "Level 1" && (int)x["count"]! == 1);
+    }
+}
