@@ -22,7 +22,7 @@ public sealed record ColumnEnd(
     Func<Vec2, double> At)            // the end's level over the section
 {
     /// <summary>A level, with nothing in the end at all.</summary>
-    public static ColumnEnd Flat(string end, double z, bool attached) =>
+    public static ColumnEnd Flat(string end, double z, bool attached = false) =>
         new(end, attached, z, System.Array.Empty<ColumnPlane>(), false, z, System.Array.Empty<Solid>(), _ => z);
 
     /// <summary>True at the top end, false at the bottom.</summary>

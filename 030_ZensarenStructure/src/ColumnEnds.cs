@@ -96,6 +96,17 @@ public static partial class ColumnEnds
         return basic with { Top = topEnd, Bottom = bottomEnd, Problems = problems };
     }
 
+    /// The targets, offset and mode of one end: those of `asIf` when it names this end, else those
+    /// the end's attach relations hold; none for an unattached end.
+    static (IReadOnlyList<Entity> Targets, double Offset, string Mode) Targets(IModelView m, Entity column,
+        AttachSpec? asIf, string end)
+    {
+        if (asIf is not null && asIf.End == end)
+            return (asIf.Targets.Select(m.Get).OfType<Entity>().ToList(), asIf.Offset, asIf.Mode);
+        if (AttachRelations.State(m, column, end) is not { } state) return ([], 0, Attachments.Both);
+        return (state.Targets.Select(m.Get).OfType<Entity>().ToList(), state.Offset, state.Mode);
+    }
+
     static List<Vec2> Samples(IReadOnlyList<Vec2> outer, IReadOnlyList<IReadOnlyList<Vec2>> holes, Vec2 at)
     {
         var s = new List<Vec2>(outer) { at };

@@ -55,7 +55,7 @@ public static class ColumnWraps
     /// <summary>Per layer, the rings it wraps the column with. Where the layer covers every face, this is
     /// its outside and its inside together. Otherwise there is one ring for each run of covered faces. The
     /// second item is the outline outside the last layer.</summary>
-    public static (List<List<IReadOnlyList<IReadOnlyList<Vec2>>>>, IReadOnlyList<Vec2>) Shapes(Section s, IReadOnlyList<WrapLayer> layers)
+    public static (List<List<IReadOnlyList<IReadOnlyList<Vec2>>>> Layers, IReadOnlyList<Vec2> Outer) Shapes(Section s, IReadOnlyList<WrapLayer> layers)
     {
         var hull = Hull(s);
         int n = hull.Count;

@@ -52,7 +52,7 @@ internal sealed class FrameIfcBodies : IIfcSweptBodies
             return null;
         // The section from its own table - built-up sections included (#1181) - as the viewer
         // draws it: its depth on the local z, its width across.
-        var (beamSection, _, _) = Beams.Spec(m, e);
+        var (beamSection, _) = Beams.Spec(m, e);
         var direction = (span.End - span.Start).Normalized();
         // The sweep starts half the section depth below the beam top, so the section is centred
         // vertically on that point.

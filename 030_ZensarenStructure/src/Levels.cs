@@ -8,7 +8,7 @@ namespace Zensaren.Structure;
 /// offset, a beam its top offset, the latter anchored to the wall.</summary>
 internal sealed class Levels : IStoreyLevels
 {
-    public IEnumerable<(string Key, bool WallAnchored)> LevelsOf(Entity e)
+    public IEnumerable<(string Pset, bool Shifts)> LevelsOf(Entity e)
     {
         return e.Class switch
         {

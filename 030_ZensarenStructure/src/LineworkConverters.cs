@@ -158,13 +158,13 @@ public sealed class MemberDimLines : IDimLineProvider
     {
         // A section outline with fewer than three points has no area to measure, so the column
         // gives no lines.
-        var (section, _) = Columns.Spec(m, column);
+        var (section, _, _) = Columns.Spec(m, column);
         var net = section.Outline();
         if (net.Count < 3) yield break;
         var layers = Columns.Layers(m, column);
         // Without wraps the outer outline is the bare section, so both pairs of numbers come out
         // equal.
-        var gross = layers.Count > 0 ? ColumnWraps.Shapes(section, layers).Gross : net;
+        var gross = layers.Count > 0 ? ColumnWraps.Shapes(section, layers).Outer : net;
         double gw0 = net.Min(q => q.X), gw1 = net.Max(q => q.X);
         double gl0 = net.Min(q => q.Y), gl1 = net.Max(q => q.Y);
         double cw0 = gw0, cw1 = gw1, cl0 = gl0, cl1 = gl1;

@@ -34,7 +34,7 @@ internal static class Place
         => Spatial.StoreyOf(m, e.Id)?.Num("height", 3) ?? 3;
 
     /// <summary>An outline turned about its origin and put at a point.</summary>
-    public static Vec2[] Placed(IEnumerable<Vec2> outline, Vec2 at, double rotation)
+    public static Vec2[] Placed(this IEnumerable<Vec2> outline, Vec2 at, double rotation)
     {
         // Rotation is taken in degrees; 90 turns (1, 0) into (0, 1) before it is moved to the
         // point.

@@ -255,7 +255,7 @@ public sealed record Section(string Kind, double Width, double Depth, double Web
 	bool Handed => Kind is "L" or "U" or "C" or "Z" or "SIGMA" or "outline";
 
 	/// <summary>The swept solid of the section along the axis, mirrored across its width when flipped.</summary>
-	public IfcSweep Sweep(IModelView m, Vec3 origin, Vec3 xDir, Vec3 axis, double depth, bool flipped)
+	public IfcSweep Sweep(IModelView m, Vec3 origin, Vec3 xDir, Vec3 axis, double depth, bool flipped = false)
 	{
 		var profile = AsProfile(m);
 		// a flipped handed profile is swept back from the far end, so it keeps its parametric form

@@ -78,7 +78,7 @@ public static class StripFootings
             }
         }
 
-        Entity profile = Profiles.Ensure(ctx, "footingRect");
+        Entity profile = Profiles.Ensure(ctx, "footingRect", null);
         return CreateProfileType(ctx, "Strip footing 600×400", Profiles.Read(profile), profile.Id);
     }
 
@@ -311,15 +311,15 @@ public static class StripFootings
                 // Mitres are re-cut per layer: the core band is cut against the neighbour's core
                 // frame and the other layers against square ends. Ends that are not mitred keep
                 // the raw cut in both sets.
-                if (raw.Any(x => x is { Kind: JoinKind.Mitre }))
+                if (raw.Any(x => x is { Style: JoinStyle.Mitre }))
                 {
-                    squareEnds = Strips.Ends(m, footing, paths, new List<string>(), e => Frame(e, m), JoinStyle.Square);
+                    squareEnds = Strips.Ends(m, footing, paths, new List<string>(), e => Frame(e, m), JoinStyle.Butt);
                     coreEnds = Strips.Ends(m, footing, paths, new List<string>(), e => CoreFrame(e, m));
                     for (int i = 0; i < 2; i++)
                     {
                         // Non-mitred ends are copied over so each end keeps its raw cut in both
                         // arrays.
-                        if (raw[i] is not { Kind: JoinKind.Mitre })
+                        if (raw[i] is not { Style: JoinStyle.Mitre })
                         {
                             squareEnds[i] = raw[i];
                             coreEnds[i] = raw[i];
@@ -400,10 +400,10 @@ public static class StripFootings
                 join = WallJoins.Compute(ownFrame, otherFrame, new JoinOptions(null, 'a', style, null, false));
                 // Any mitre result is recomputed as a square join, so profile sweeps only ever
                 // receive square or plain end cuts.
-                if (join.Kind == JoinKind.Mitre && style != JoinStyle.Square)
+                if (join.Style == JoinStyle.Mitre && style != JoinStyle.Butt)
                 {
                     join = WallJoins.Compute(ownFrame, otherFrame,
-                        new JoinOptions(null, 'a', JoinStyle.Square, null, false));
+                        new JoinOptions(null, 'a', JoinStyle.Butt, null, false));
                 }
             }
             catch (CommandException e)
@@ -412,7 +412,7 @@ public static class StripFootings
                 continue;
             }
             JoinSide side = r.Relating == footing.Id ? join.A : join.B;
-            int k = side.Connection switch { Connection.Start => 0, Connection.End => 1, _ => -1 };
+            int k = side.Connection switch { Connection.AtStart => 0, Connection.AtEnd => 1, _ => -1 };
             // Only the first join found at each end counts; joins that touch neither end, or
             // repeat an end already filled, are ignored.
             if (k < 0 || ends[k] is not null)
@@ -420,12 +420,12 @@ public static class StripFootings
                 continue;
             }
             Strips.End end = k == 0
-                ? new Strips.End(side.Wall.Start, side.Wall.StartCut ?? EndCut.Square, side.Wall.YMin, side.Wall.YMax, join.Kind)
-                : new Strips.End(side.Wall.End, side.Wall.EndCut ?? EndCut.Square, side.Wall.YMin, side.Wall.YMax, join.Kind);
+                ? new Strips.End(side.Wall.Start, side.Wall.StartCut ?? EndCut.Square, side.Wall.YMin, side.Wall.YMax, join.Style)
+                : new Strips.End(side.Wall.End, side.Wall.EndCut ?? EndCut.Square, side.Wall.YMin, side.Wall.YMax, join.Style);
             // Ending is set only for a plain join on the side that does not run through, i.e. the
             // end that butts into the other run.
             ends[k] = new ProfileEnd(end, r.Relating == footing.Id ? other : own,
-                join.Kind == JoinKind.Plain && !side.RunsThrough);
+                join.Style == JoinStyle.Butt && !side.RunsThrough);
         }
         return ends;
     }

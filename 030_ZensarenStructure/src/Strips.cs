@@ -78,24 +78,24 @@ internal static class Strips
             if (pf == null || qf == null) continue;
             WallJoin join;
             // The style argument, where given, takes precedence over the join's own style.
-            try { join = WallJoins.Compute(pf, qf, new JoinOptions(End: 'a', Kind: style ?? Joins.StyleOf(r))); }
+            try { join = WallJoins.Compute(pf, qf, new JoinOptions(Priority: 'a', Style: style ?? Joins.StyleOf(r))); }
             catch (CommandException ex) { problems.Add(ex.Message); continue; }
             // The wall is side A when it is the relating element of the join, otherwise side B.
             JoinSide side = r.Relating == e.Id ? join.A : join.B;
             int idx = side.Connection switch
             {
-                Connection.Start => 0,
-                Connection.End => 1,
+                Connection.AtStart => 0,
+                Connection.AtEnd => 1,
                 _ => -1,
             };
             // Only the first join reaching each end counts; a join whose side meets neither end,
             // or an end already filled, is passed over.
             if (idx < 0 || ends[idx] != null) continue;
-            (Vec2 ppoint, EndCut? pcut) = side.Connection == Connection.Start
+            (Vec2 ppoint, EndCut? pcut) = side.Connection == Connection.AtStart
                 ? (side.Wall.Start, side.Wall.StartCut) : (side.Wall.End, side.Wall.EndCut);
             // A joined wall end with no cut of its own is treated as square.
             ends[idx] = new End(ppoint, pcut ?? EndCut.Square,
-                side.Wall.YMin, side.Wall.YMax, join.Kind);
+                side.Wall.YMin, side.Wall.YMax, join.Style);
         }
         return ends;
     }
@@ -122,6 +122,6 @@ internal static class Strips
     /// <param name="YMin">The lower bound of the height range the cut runs over.</param>
     /// <param name="YMax">Its upper bound; where it equals <paramref name="YMin"/> the cut's right
     /// side holds throughout.</param>
-    /// <param name="Kind">The kind of the join the end came from.</param>
-    public readonly record struct End(Vec2 Point, EndCut Cut, double YMin, double YMax, JoinKind Kind);
+    /// <param name="Style">The style of the join the end came from.</param>
+    public readonly record struct End(Vec2 Point, EndCut Cut, double YMin, double YMax, JoinStyle Style);
 }

@@ -66,7 +66,7 @@ public sealed class StructureAnalytical : IAnalyticalElements
                 .Select(p => p.At(dz)).ToList();
             into.Frames.Add(new L.AnalyticalFrame(b.Id, b.Name, b.Class, "beam", "beams", pts,
                 Vec3.UnitZ, SectionOf(m, b, s, "Beam"), material, Spatial.StoreyOf(m, b.Id)?.Id, s.Depth, s.Width,
-                Flipped: b.Bool("flipped"),
+                Mirrored: b.Bool("flipped"),
                 Note: curve.IsArc
                     ? $"curved: {pts.Count - 1} chords, at most 1 mm off the arc"
                     : null));

@@ -104,7 +104,7 @@ public sealed class StructureFaces : IElementFaces
             CollectionsMarshal.SetCount(arcFaces, arcFaceCount);
             var arcSlots = CollectionsMarshal.AsSpan(arcFaces);
             arcSlots[0] = ElementFaces.Level("Bottom", "Bottom", band, bottom, true);
-            arcSlots[1] = ElementFaces.Level("Top", "Top", band, top);
+            arcSlots[1] = ElementFaces.Level("Top", "Top", band, top, false);
             arcSlots[2] = ElementFaces.Upright("End.Start", "Start", path.At(s0, join.YMin),
                 path.At(s0, join.YMax), bottom, top, -tangentAtStart);
             arcSlots[3] = ElementFaces.Upright("End.End", "End", path.At(s1, join.YMin),
@@ -151,7 +151,7 @@ public sealed class StructureFaces : IElementFaces
         CollectionsMarshal.SetCount(faces, faceCount);
         var slots = CollectionsMarshal.AsSpan(faces);
         slots[0] = ElementFaces.Level("Bottom", "Bottom", outline, bottom, true);
-        slots[1] = ElementFaces.Level("Top", "Top", outline, top);
+        slots[1] = ElementFaces.Level("Top", "Top", outline, top, false);
         slots[2] = ElementFaces.Upright("Side.Left", "Left side", le, re, bottom, top, leftPerp);
         slots[3] = ElementFaces.Upright("Side.Right", "Right side", lS, rE, bottom, top, -leftPerp);
         slots[4] = ElementFaces.Upright("End.Start", "Start", lS, le, bottom, top, -u);
@@ -186,7 +186,7 @@ public sealed class StructureFaces : IElementFaces
         var list = new List<ElementFace>
         {
             ElementFaces.Level("Bottom", "Bottom", outline, z0, true),
-            ElementFaces.Level("Top", "Top", outline, z1)
+            ElementFaces.Level("Top", "Top", outline, z1, false)
         };
         for (var i = 0; i < outline.Count; i++)
         {
@@ -299,7 +299,7 @@ public sealed class StructureFaces : IElementFaces
                 // Each step starts where the one below ends, so elevations accumulate; for example
                 // heights 0.5 and 0.3 from -1.8 give step tops at -1.3 and -1.0.
                 elevation += steps[i].Height;
-                if (i == steps.Count - 1) list.Add(ElementFaces.Level("Top", "Top", outline, elevation));
+                if (i == steps.Count - 1) list.Add(ElementFaces.Level("Top", "Top", outline, elevation, false));
             }
 
             return list;
@@ -352,7 +352,7 @@ public sealed class StructureFaces : IElementFaces
                         list.Add(ElementFaces.Level("Bottom", "Bottom", rectangle, bottom + p.Y, true));
                     else
                         list.Add(ElementFaces.Level(tops == 0 ? "Top" : $"Top[{tops}]",
-                            tops == 0 ? "Top" : $"Top {tops + 1}", rectangle, bottom + p.Y));
+                            tops == 0 ? "Top" : $"Top {tops + 1}", rectangle, bottom + p.Y, false));
 
                     if (dx < 0d) tops++;
                 }
@@ -409,7 +409,7 @@ public sealed class StructureFaces : IElementFaces
         // no stem.
         list.Add(ElementFaces.Level("Top", "Top",
             new[] {P(stripStart, join.YMin), P(stripEnd, join.YMin), P(stripEnd, join.YMax), P(stripStart, join.YMax)},
-            bottom + soleHeight + stemHeight));
+            bottom + soleHeight + stemHeight, false));
         return list;
     }
 }

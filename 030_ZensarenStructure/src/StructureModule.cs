@@ -74,7 +74,7 @@ public sealed class StructureModule : IZensarenModule
         {
             var args = NewTypeArgs.Read(a, "IfcColumnType");
             var section = Section.FromArgs(ctx, a, out var matArg);
-            Entity made = Columns.CreateType(ctx, (string)a!["name"]!, section, a["height"].Num(),
+            Entity made = Columns.CreateType(ctx, (string)a!["name"]!, section, a["height"].Number(),
                 StructureTypes.MaterialOr((string?)a["material"],
                     matArg ?? (section.IsProfile ? "Steel" : "Reinforced concrete")));
             // Finish layers, which wrap the column's perimeter.
@@ -108,7 +108,7 @@ public sealed class StructureModule : IZensarenModule
             var att = new Entity(ctx.NewId(), "IfcColumn", type.Name, new JsonObject
             {
                 ["at"] = Place.Json2(Place.P(a, "x", "y")),
-                ["rotation"] = a["rotation"].Num() ?? 0.0,
+                ["rotation"] = a["rotation"].Number() ?? 0.0,
             }, "COLUMN");
             ctx.Add(att);
             Spatial.Contain(ctx, storey.Id, att.Id);
@@ -176,9 +176,9 @@ public sealed class StructureModule : IZensarenModule
             var attrs = col.CloneAttrs();
             var at = Place.Point(col, "at");
             // A missing x or y keeps the column's current coordinate.
-            attrs["at"] = Place.Json2(new Vec2(a["x"].Num() ?? at.X, a["y"].Num() ?? at.Y));
+            attrs["at"] = Place.Json2(new Vec2(a["x"].Number() ?? at.X, a["y"].Number() ?? at.Y));
             // Rotation changes only when one is given.
-            if (a["rotation"].Num() is { } rot) attrs["rotation"] = rot;
+            if (a["rotation"].Number() is { } rot) attrs["rotation"] = rot;
             ctx.Replace(col.With(attrs: attrs));
             return null;
         });
@@ -202,7 +202,7 @@ public sealed class StructureModule : IZensarenModule
             {
                 ["start"] =Place.Json2(s),
                 ["end"] = Place.Json2(e),
-                ["topOffset"] = a["topOffset"].Num() ?? 0.0,
+                ["topOffset"] = a["topOffset"].Number() ?? 0.0,
             }, "BEAM");
             // A zero rise means a straight beam, and no `arc` attribute is stored.
             if (Args.Rise(a, s, e) is var rise && rise != 0) att.Attrs["arc"] = rise;
@@ -219,11 +219,11 @@ public sealed class StructureModule : IZensarenModule
             // A profile in the arguments makes a profile strip type. Otherwise the layered type is
             // built from stem and footing sizes, in model length units.
             Entity t = Profiles.FromArgs(ctx, a) is (var shape, var profName)
-                ? StripFootings.CreateProfileType(ctx, (string)a!["name"]!, shape, profName!, a["bottom"].Num() ?? -1.8,
+                ? StripFootings.CreateProfileType(ctx, (string)a!["name"]!, shape, profName!, a["bottom"].Number() ?? -1.8,
                     StructureTypes.MaterialOr((string?)a["material"], "Reinforced concrete"))
                 : StripFootings.CreateType(ctx, (string)a!["name"]!, LayerSets.Parse(a["layers"], "A strip foundation"),
-                    a["stemHeight"].Num() ?? 1.4, a["footingWidth"].Num() ?? 0.6, a["footingHeight"].Num() ?? 0.4,
-                    a["bottom"].Num() ?? -1.8,
+                    a["stemHeight"].Number() ?? 1.4, a["footingWidth"].Number() ?? 0.6, a["footingHeight"].Number() ?? 0.4,
+                    a["bottom"].Number() ?? -1.8,
                     StructureTypes.MaterialOr((string?)a["material"], "Reinforced concrete"));
             return NewTypeArgs.Made(ctx, t, args);
         });
@@ -252,11 +252,11 @@ public sealed class StructureModule : IZensarenModule
             var args = NewTypeArgs.Read(a, "IfcFootingType");
             // A missing length, width or height in a step becomes 0.
             var steps = (a["steps"] as JsonArray)?.OfType<JsonObject>()
-                .Select(s => new PadStep(s["length"].Num() ?? 0.0, s["width"].Num() ?? 0.0, s["height"].Num() ?? 0.0)).ToList()
+                .Select(s => new PadStep(s["length"].Number() ?? 0.0, s["width"].Number() ?? 0.0, s["height"].Number() ?? 0.0)).ToList()
                 // No steps: the default ones.
                 ?? (IReadOnlyList<PadStep>)PadFootings.DefaultSteps;
             Entity t = PadFootings.CreateType(ctx, (string)a!["name"]!, steps,
-                a["bottom"].Num() ?? -1.8, StructureTypes.MaterialOr((string?)a["material"], "Reinforced concrete"));
+                a["bottom"].Number() ?? -1.8, StructureTypes.MaterialOr((string?)a["material"], "Reinforced concrete"));
             return NewTypeArgs.Made(ctx, t, args);
         });
         r.Command("addPadFooting", "Pad footing", (ctx, a) =>
@@ -267,7 +267,7 @@ public sealed class StructureModule : IZensarenModule
             var att = new Entity(ctx.NewId(), "IfcFooting", type.Name, new JsonObject
             {
                 ["at"] = Place.Json2(Place.P(a, "x", "y")),
-                ["rotation"] = a["rotation"].Num() ?? 0.0,
+                ["rotation"] = a["rotation"].Number() ?? 0.0,
             }, "PAD_FOOTING");
             ctx.Add(att);
             Spatial.Contain(ctx, storey.Id, att.Id);
@@ -280,7 +280,7 @@ public sealed class StructureModule : IZensarenModule
         {
             var ids = Args.Ids(a);
             if (ids.Count == 0) throw new CommandException("Select the pad footings.");
-            var top = a["top"].Num();
+            var top = a["top"].Number();
             bool follow = a["follow"] is JsonValue jv && jv.TryGetValue<bool>(out var fb) && fb;
             // At least one of the two must be given. A `follow` that is not the boolean true
             // counts as false.
@@ -321,7 +321,7 @@ public sealed class StructureModule : IZensarenModule
                 var att = new Entity(ctx.NewId(), "IfcFooting", type.Name, new JsonObject
                 {
                     ["at"] = Place.Json2(at),
-                    ["rotation"] = col.Num("rotation") ?? 0.0,
+                    ["rotation"] = col.NumOrNull("rotation") ?? 0.0,
                 }, "PAD_FOOTING");
                 ctx.Add(att);
                 Spatial.Contain(ctx, storey.Id, att.Id);
@@ -354,8 +354,8 @@ public sealed class StructureModule : IZensarenModule
                 || Paths(ctx).FrameOf(e, ctx.Model) is null) throw new CommandException("Not a beam or a strip foundation.");
             Entity cur = e;
             var s0 = Joins.Start(cur); var e0 = Joins.End(cur);
-            var s = new Vec2(a["x1"].Num() ?? s0.X, a["y1"].Num() ?? s0.Y);
-            var t = new Vec2(a["x2"].Num() ?? e0.X, a["y2"].Num() ?? e0.Y);
+            var s = new Vec2(a["x1"].Number() ?? s0.X, a["y1"].Number() ?? s0.Y);
+            var t = new Vec2(a["x2"].Number() ?? e0.X, a["y2"].Number() ?? e0.Y);
             // Joined ends move unless `moveJoinedEnds` is the boolean false. A missing value, or
             // one that is not a boolean, counts as true.
             bool move = a["moveJoinedEnds"] is not JsonValue mj || !mj.TryGetValue<bool>(out var mb) || mb;
@@ -454,5 +454,5 @@ public sealed class StructureModule : IZensarenModule
     /// <summary>
     /// With no join style given, joins are mitered.
     /// </summary>
-    private static JoinStyle Style(JsonNode? n) => Args.JoinStyle(n) ?? JoinStyle.Mitered;
+    private static JoinStyle Style(JsonNode? n) => Args.JoinStyle(n) ?? JoinStyle.Mitre;
 }

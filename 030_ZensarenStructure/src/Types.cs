@@ -181,7 +181,7 @@ public static class StructureTypes
                 Materials.Ensure(edit, material.Trim()).Id;
         // The type is replaced before the core is rewritten and the name derived, so both read the
         // edited attributes, not the originals.
-        edit.Replace(type.With(type: null, attrs: attrs));
+        edit.Replace(type.With(predefinedType: null, attrs: attrs));
         // A strip footing's core: the core layer takes the new thickness.
         if (type.Class == "IfcFootingType" && StripFootings.IsStrip(type) && Json.Number(old["core"]) is { } core)
         {
