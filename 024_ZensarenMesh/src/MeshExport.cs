@@ -110,7 +110,7 @@ public static class MeshExport
                 // already lose detail before the shift.
                 positions[i + 0] -= (float)scene.Origin.E;
                 positions[i + 1] -= (float)scene.Origin.N;
-                positions[i + 2] -= (float)scene.Origin.Z;
+                positions[i + 2] -= (float)scene.Origin.H;
             }
             clouds.Add(new MeshCloud(link.Name, positions, colours));
         }

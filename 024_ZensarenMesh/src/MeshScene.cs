@@ -162,7 +162,7 @@ public sealed record MeshScene(
             var keep = geom?.Parts.Where(p => p.Solid.Faces.Length > 0 &&
                 ViewStyles.Shows3d(m, layers, e.Id, p, bands) &&
                 !partFilters.Any(f => f.Hides(reader, view!, e, p.Key)) &&
-                !(vg?.HidesPart(e, p.Key, show3d: true) ?? false)).ToList() ?? new List<GeometryPart>();
+                !(vg?.HidesPart(e, p.Key, cut: true) ?? false)).ToList() ?? new List<GeometryPart>();
             if (keep.Count == 0) continue;
             // At a cut the solids are cut, and the cut faces are closed in their materials when asked for.
             var planes = cuts.Length > 0 && o.Caps ? SectionCaps.Make(keep.Select(p => p.Solid).ToList(), cuts) : null;
@@ -196,7 +196,7 @@ public sealed record MeshScene(
             }).ToList();
             var type = m.RelatingOf(e.Id, "IfcRelDefinesByType")?.Name;
             var me = new MeshElement(e.Id, e.Name, ExportClass(e), type, parts, Shift(edges.ToArray(), ox, oy, oz));
-            var storey = Spatial.StoreyOf(m, e);
+            var storey = Spatial.StoreyOf(m, e, followHost: true);
             // Elements with no storey, or whose storey is not in the groups, go into the site
             // group.
             var group = storey != null && groups.TryGetValue(storey.Id, out var g) ? g : siteGroup;
@@ -226,7 +226,7 @@ public sealed record MeshScene(
     /// <summary>The model's openings, as one group of their own.</summary>
     private static MeshGroup? VoidGroup(IQueryContext q, double ox, double oy, double oz, List<MeshMaterial> materials, List<string> notes)
     {
-        var all = OpeningVoids.Of(q.Model, q.Services, VoidOptions.From(q.Model));
+        var all = OpeningVoids.Of(q.Model, q.Services, VoidOptions.From(q.Model, null));
         // a translucent material of its own, so it is not taken for the part of an element
         var (r, g, b) = Rgb("#b05cff");
         // Opacity 0.35 matches the transparency of 0.65 in its look. It is added even when no

@@ -51,7 +51,7 @@ public static class ObjWriter
     public static (string Obj, string Mtl, List<(string Name, byte[] Bytes)> Textures) Write(MeshScene scene)
     {
         var files = UsdWriter.MapFiles(scene);
-        var mapped = files.ToDictionary(t => (t.Material, t.Slot), t => t.File);
+        var mapped = files.ToDictionary(t => (t.Material, t.Tag), t => t.File);
         var names = scene.Materials.Select(m => Name(m.Name)).ToList();
 
         var mtl = new StringBuilder();
@@ -152,7 +152,7 @@ public static class ObjWriter
                 }
             }
         }
-        var textures = files.Select(f => (f.File, f.Image.Bytes)).ToList();
+        var textures = files.Select(f => (f.File, f.Texture.Bytes)).ToList();
         return (sb.ToString(), mtl.ToString(), textures);
     }
 }

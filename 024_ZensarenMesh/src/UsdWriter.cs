@@ -47,8 +47,8 @@ public static partial class UsdWriter
     {
         // Every file the scene's materials reference — colour maps plus the other
         // maps each material carries, named by material and tag.
-        return scene.Materials.SelectMany((m, i) => m.Maps().Select(x => (i, x.Tag,
-            $"textures/{Identifier(m.Name)}_{i}{(x.Tag == "color" ? "" : "_" + x.Tag)}.{(x.Texture.Mime == "image/jpeg" ? "jpg" : "png")}", x.Texture)))
+        return scene.Materials.SelectMany((m, i) => m.Maps().Select(x => (i, x.Key,
+            $"textures/{Identifier(m.Name)}_{i}{(x.Key == "color" ? "" : "_" + x.Key)}.{(x.Map.Mime == "image/jpeg" ? "jpg" : "png")}", x.Map)))
             .ToList();
     }
 
@@ -452,5 +452,74 @@ public static partial class UsdWriter
         foreach (var b in data)
             crc = Crc[(crc ^ b) & 0xFF] ^ (crc >> 8);
         return crc ^ 0xFFFFFFFF;
+    }
+
+    /// <summary>
+    /// The entries as a store-only zip whose file data each start on a 64-byte boundary, as USDZ
+    /// requires; the padding rides in an extra field of the local header.
+    /// </summary>
+    private static byte[] Package(List<(string Name, byte[] Data)> entries)
+    {
+        using var o = new System.IO.MemoryStream();
+        Span<byte> b = stackalloc byte[46];
+        var central = new List<(byte[] Name, uint Crc, int Size, int At)>();
+        foreach (var (name, data) in entries)
+        {
+            var bytes = Encoding.UTF8.GetBytes(name);
+            var at = (int)o.Position;
+            var pad = (64 - (at + 30 + bytes.Length) % 64) % 64;
+            // An extra field needs four bytes of its own, so a shorter gap takes another 64.
+            if (pad is > 0 and < 4) pad += 64;
+            var crc = Crc32(data);
+            Header(b, 0x04034b50, crc, data.Length, bytes.Length, pad);
+            o.Write(b[..30]);
+            o.Write(bytes);
+            if (pad > 0)
+            {
+                var extra = new byte[pad];
+                BinaryPrimitives.WriteUInt16LittleEndian(extra, 0x1986);
+                BinaryPrimitives.WriteUInt16LittleEndian(extra.AsSpan(2), (ushort)(pad - 4));
+                o.Write(extra);
+            }
+            o.Write(data);
+            central.Add((bytes, crc, data.Length, at));
+        }
+        var start = (int)o.Position;
+        foreach (var (name, crc, size, at) in central)
+        {
+            b.Clear();
+            BinaryPrimitives.WriteUInt32LittleEndian(b, 0x02014b50);
+            BinaryPrimitives.WriteUInt16LittleEndian(b[4..], 20);
+            Header(b[2..], 0, crc, size, name.Length, 0);
+            BinaryPrimitives.WriteUInt32LittleEndian(b[42..], (uint)at);
+            o.Write(b);
+            o.Write(name);
+        }
+        var end = (int)o.Position;
+        b.Clear();
+        BinaryPrimitives.WriteUInt32LittleEndian(b, 0x06054b50);
+        BinaryPrimitives.WriteUInt16LittleEndian(b[8..], (ushort)central.Count);
+        BinaryPrimitives.WriteUInt16LittleEndian(b[10..], (ushort)central.Count);
+        BinaryPrimitives.WriteUInt32LittleEndian(b[12..], (uint)(end - start));
+        BinaryPrimitives.WriteUInt32LittleEndian(b[16..], (uint)start);
+        o.Write(b[..22]);
+        return o.ToArray();
+
+        // The fields a local header and a central record share, from "version needed" on: stored,
+        // dated 1 January 1980.
+        static void Header(Span<byte> h, uint signature, uint crc, int size, int nameLength, int extraLength)
+        {
+            if (signature != 0) BinaryPrimitives.WriteUInt32LittleEndian(h, signature);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[4..], 20);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[6..], 0);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[8..], 0);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[10..], 0);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[12..], 0x21);
+            BinaryPrimitives.WriteUInt32LittleEndian(h[14..], crc);
+            BinaryPrimitives.WriteUInt32LittleEndian(h[18..], (uint)size);
+            BinaryPrimitives.WriteUInt32LittleEndian(h[22..], (uint)size);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[26..], (ushort)nameLength);
+            BinaryPrimitives.WriteUInt16LittleEndian(h[28..], (ushort)extraLength);
+        }
     }
 }

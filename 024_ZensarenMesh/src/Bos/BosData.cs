@@ -418,6 +418,8 @@ namespace Zensaren.Mesh.Bos
                     ["GeneratorApplication"] = "Zensaren",
                     ["GeneratorVersion"] = generatorVersion
                 }.ToJsonString()));
+            // The zip writes its central directory when it is disposed, so that comes before the bytes are taken.
+            zip.Dispose();
             return buffer.ToArray();
         }
 

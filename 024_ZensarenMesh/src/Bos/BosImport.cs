@@ -52,7 +52,7 @@ public static partial class BosImport
             }
             // Grouping wraps only the created elements; storey replacement runs outside the group
             // and after it.
-            if (o.Group) Groups.Around(edit, Path.GetFileNameWithoutExtension(name), Spatial); else Spatial();
+            if (o.Group) Groups.Around(edit, Path.GetFileNameWithoutExtension(name), _ => Spatial()); else Spatial();
             replaced = ImportStoreys.Replace(edit, session.Catalog, reader.FileStoreys);
         });
         var result = reader.Result;
@@ -81,6 +81,103 @@ public static partial class BosImport
                                d.Transforms[t].Rest.Item1 * d.Transforms[t].Rest.Item2 * d.Transforms[t].Rest.Item3 < 0;
 
         public FragImportResult Result => new(elements, shared, storeysMade, skipped, notes, byClass, native, leftOut);
+
+        /// <summary>
+        /// Reads the file into the edit: the storeys its kept elements stand on, then each entity with
+        /// instances as an element of its class. A body that several elements repeat at one placement
+        /// each is stored once and placed at each; an element this project already has under the same
+        /// GlobalId is left as it is.
+        /// </summary>
+        public void Apply(IEdit edit)
+        {
+            var kept = new List<(int Entity, int? Storey, List<int> Instances, double Low)>();
+            var partsOf = new Dictionary<int, List<(string, string, IReadOnlyList<Vec3>, IReadOnlyList<(int, int, int)>, (byte, byte, byte, byte))>>();
+            foreach (var (e, instances) in v.InstancesOf.OrderBy(kv => kv.Key))
+            {
+                if (v.Storeys.Contains(e)) continue;
+                int? storey = v.StoreyOf.TryGetValue(e, out var on) ? on : null;
+                // What the survey's choice leaves out; an element on no storey is taken only when "" is chosen.
+                if (o.Kinds is { } kinds && !kinds.Contains(BosSurvey.KindOf(v, e))
+                    || o.Storeys is { } chosen && !chosen.Contains(storey is { } s ? v.StoreyKey(s) : "")) { leftOut++; continue; }
+                var parts = Parts(instances, true);
+                if (parts.Count == 0) { skipped++; continue; }
+                partsOf[e] = parts;
+                kept.Add((e, storey, instances, instances.Min(MinZ)));
+            }
+
+            var building = Spatial.EnsureBuilding(edit);
+            var storeyIds = new Dictionary<int, (string Id, double Elevation)>();
+            foreach (var s in kept.Select(x => x.Storey).OfType<int>().Distinct())
+            {
+                var z = v.Elevation(s) ?? 0;
+                var storeyName = v.Name(s) ?? $"Storey {s}";
+                var id = v.Guid(s) ?? DerivedId("storey\n" + v.StoreyKey(s));
+                if (edit.Model.Get(id) is { Class: "IfcBuildingStorey" } existing)
+                {
+                    var attrs = existing.CloneAttrs();
+                    attrs["elevation"] = z;
+                    edit.Replace(existing.With(storeyName, attrs));
+                }
+                else { id = Spatial.AddStorey(edit, building, id, storeyName, z, 3.0).Id; storeysMade++; }
+                storeyIds[s] = (id, z);
+            }
+            FileStoreys = [.. storeyIds.Values.Select(x => x.Id)];
+
+            // Bodies that more than one element repeats: the same meshes in the same materials, each
+            // element at one placement that does not mirror.
+            string? KeyOf(List<int> instances)
+            {
+                var placements = instances.Select(k => d.Instances[k].Transform).Distinct().ToList();
+                return placements.Count != 1 || Mirrors(placements[0]) ? null
+                    : string.Join(";", instances.Select(k => $"{d.Instances[k].Mesh}|{d.Instances[k].Material}"));
+            }
+            var repeated = kept.Select(x => KeyOf(x.Instances)).OfType<string>().GroupBy(k => k)
+                .Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet();
+            var sharedIds = new Dictionary<string, string>();
+            foreach (var x in kept)
+            {
+                var id = v.Guid(x.Entity) ?? DerivedId("entity\n" + (v.SourceId(x.Entity) ?? x.Entity.ToString()));
+                // The project's own element, come back in its own export: it stays as it is.
+                if (edit.Model.Get(id) is { } own && own.Attrs["bos"] is not JsonObject) { native++; continue; }
+                var cls = v.Class[x.Entity];
+                // A spatial entity with a body of its own (a site's terrain) comes in as a proxy.
+                if (cls is "IfcProject" or "IfcSite" or "IfcBuilding" or "IfcMaterial") cls = "IfcBuildingElementProxy";
+                var elementName = v.Name(x.Entity) ?? cls[3..];
+                var (properties, predefined, quantities) = Properties(x.Entity);
+                JsonObject attrs;
+                if (KeyOf(x.Instances) is { } key && repeated.Contains(key))
+                {
+                    if (!sharedIds.TryGetValue(key, out var bodyId))
+                    {
+                        sharedIds[key] = bodyId = DerivedId("shared\n" + key);
+                        Put(edit, new Entity(bodyId, StoredBodies.SharedClass, elementName + " (shared)",
+                            new JsonObject { ["body"] = Stored(edit, Parts(x.Instances, false)), ["source"] = name }));
+                    }
+                    attrs = new JsonObject { ["bodyOf"] = bodyId, ["xf"] = StoredBodies.WriteXf(Xf(d.Instances[x.Instances[0]].Transform)) };
+                    shared++;
+                }
+                else attrs = new JsonObject { ["body"] = Stored(edit, partsOf[x.Entity]) };
+                attrs["bos"] = new JsonObject { ["entity"] = x.Entity, ["localId"] = d.Entities[x.Entity].LocalId, ["category"] = v.Category[x.Entity] };
+                if ((string?)properties["Attributes"]?["Type"] is { } typeName) attrs["fileTypeName"] = typeName;
+                attrs["properties"] = properties;
+                if (quantities.Count > 0) attrs["fileQuantities"] = ReferenceQuantities.Write(quantities);
+                Put(edit, new Entity(id, cls, elementName, attrs, predefined));
+                // An element on no storey stands on the highest storey at or below its lowest point.
+                var storeyId = x.Storey is { } st && storeyIds.TryGetValue(st, out var at) ? at.Id
+                    : storeyIds.Values.Where(s => s.Elevation <= x.Low + 0.05).OrderBy(s => s.Elevation).Select(s => s.Id).LastOrDefault()
+                      ?? storeyIds.Values.OrderBy(s => s.Elevation).Select(s => s.Id).FirstOrDefault()
+                      ?? Spatial.EnsureStorey(edit, session.Product).Id;
+                Spatial.Contain(edit, storeyId, id);
+                elements++;
+                byClass[cls] = byClass.GetValueOrDefault(cls) + 1;
+            }
+
+            if (v.Hidden > 0) notes.Add($"{v.Hidden} hidden instance(s) were not read.");
+            if (leftOut > 0) notes.Add($"{leftOut} element(s) left out, as chosen.");
+            if (skipped > 0) notes.Add($"{skipped} element(s) left out: their meshes make no triangle.");
+            if (shared > 0) notes.Add($"{shared} element(s) share {sharedIds.Count} bod(ies) the file repeats, each kept once.");
+            if (native > 0) notes.Add($"{native} element(s) are this project's own (the same GlobalId) and were left as they are.");
+        }
 
         /// <summary>12-value column-major world matrix: the three axes, then the origin.</summary>
         double[] Xf(int t)

@@ -50,7 +50,7 @@ public sealed class BosView {
             // Containment in a storey wins over every other relation, and TryAdd keeps the first
             // storey seen for a child, so a later relation never reassigns it.
             if (rel == BosRelation.ContainedIn && Storeys.Contains(other)) StoreyOf.TryAdd(child, other);
-            else if (rel is BosRelation.Aggregates or BosRelation.ContainedIn or BosRelation.Voids or BosRelation.Dependency)
+            else if (rel is BosRelation.PartOf or BosRelation.ContainedIn or BosRelation.Voids or BosRelation.HostedBy)
                 up.TryAdd(child, other);
         }
         // Who owns a storey's contents: contained first, then hosted through up to eight parent steps.
@@ -80,9 +80,9 @@ public sealed class BosView {
     /// <summary>
     /// Only a 22-character token is treated as a GUID; any other token yields null here.
     /// </summary>
-    public string Guid(int e) { var s = Data.Text(Data.Entities[e].SourceId); return s is { Length: 22 } ? s : null; }
+    public string Guid(int e) { var s = Data.Text(Data.Entities[e].GlobalId); return s is { Length: 22 } ? s : null; }
     // The source token of an entity.
-    public string SourceId(int e) => Blank(Data.Text(Data.Entities[e].SourceId));
+    public string SourceId(int e) => Blank(Data.Text(Data.Entities[e].GlobalId));
     /// <summary>The project-stable key of a storey: its GUID when the record carries one, else its source token.</summary>
     public string StoreyKey(int s) => Guid(s) ?? (SourceId(s) is { } u ? "uid:" + u : $"entity:{s}");
     private static string Blank(string s) => s is { Length: > 0 } ? s : null;
@@ -129,7 +129,7 @@ public sealed class BosView {
         elevations = new();
         // Storeys are scaled per source class, so one class of level records in feet does not
         // change the scale of another.
-        foreach (var storeys in raw.GroupBy(x => Data.Entities[x.s].Class)) {
+        foreach (var storeys in raw.GroupBy(x => Data.Entities[x.s].Category)) {
             // If any storey in the group carries a unit containing "ft" or "feet", the whole group
             // is read as feet; for example 10 ft becomes 3.048 m.
             double scale = !storeys.Any(x => x.Unit is { } u
@@ -179,10 +179,10 @@ public sealed class BosView {
     public Func<Vec3, Vec3> Transform(int t) {
         // A missing transform index leaves points unchanged.
         if (t < 0 || t >= Data.Transforms.Count) return p => p;
-        var (ox, oy, oz, qx, qy, qz, qw, s) = Data.Transforms[t];
+        var (ox, oy, oz, qx, qy, qz, qw, sx, sy, sz) = Data.Transforms[t];
         var (x, y, z, w) = Normalize(qx, qy, qz, qw);
         return p => {
-            var v = new Vec3(p.X * s.Item1, p.Y * s.Item2, p.Z * s.Item3);
+            var v = new Vec3(p.X * sx, p.Y * sy, p.Z * sz);
             return Rotate((x, y, z, w), v) + new Vec3(ox, oy, oz);
         };
     }

@@ -3,7 +3,7 @@ using Zensaren.Geometry;
 using Zensaren.Mesh.Fragments;
 using Zensaren.Platform;
 using Zensaren.Platform.Coordination;
-using Zensaren.Platform.Json;
+using Zensaren.Model;
 
 namespace Zensaren.Mesh.Bos;
 
@@ -333,7 +333,7 @@ public static class BosWriter
             if (!transformIndex.TryGetValue((cx, cy, cz), out var transform))
             {
                 transformIndex[(cx, cy, cz)] = transform = d.Transforms.Count;
-                d.Transforms.Add((cx, cy, cz, 0f, 0f, 0f, 1f, (1f, 1f, 1f)));
+                d.Transforms.Add((cx, cy, cz, 0f, 0f, 0f, 1f, 1f, 1f, 1f));
             }
 
             // A material index outside the table written so far becomes -1, which means no

@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
-using Zensaren.Mesh.Thrift;
+using static Zensaren.Mesh.Bos.Thrift;
 
 namespace Zensaren.Mesh.Bos;
 

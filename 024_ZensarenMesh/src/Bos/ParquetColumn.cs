@@ -2,7 +2,7 @@ using System.Buffers;
 using System.IO.Compression;
 using System.Linq;
 using Zensaren.Platform;
-using Zensaren.Platform.Json;
+using Zensaren.Model;
 using CompressionLevel = System.IO.Compression.CompressionLevel;
 
 #pragma warning disable IDE0059

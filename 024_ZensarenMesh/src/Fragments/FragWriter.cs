@@ -1,7 +1,7 @@
-using Zaltanor.Ifc;
-using Zaltanor.Ifc.Flat;
-using Zaltanor.Ifc.FragmentsFlat;
-using Zaltanor.Model;
+using Zensaren.Ifc;
+using Zensaren.Mesh.Fragments;
+using static Zensaren.Mesh.Fragments.FragSchema;
+using Zensaren.Model;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
