@@ -8,7 +8,6 @@ using Zensaren.Model;
 using Zensaren.Platform;
 using static Zensaren.Drawing.Standards;
 using static Zensaren.Platform.Args;
-using static Zensaren.Platform.JsonAttrs;
 
 namespace Zensaren.Drafting
 {
@@ -539,7 +538,7 @@ namespace Zensaren.Drafting
                     // own geometry
                     if ((string)a["shape"] is { } sid)
                     {
-                        var circle = Drafts.Require(ctx.Model, sid, plan: false);
+                        var circle = Drafts.Require(ctx.Model, sid, editable: false);
                         var host = Drafts.ShapeOf(circle);
                         if (k == "arc" ? host is not Arc : host is not (Circle or Arc))
                             throw new CommandException(k == "arc"
@@ -631,7 +630,7 @@ namespace Zensaren.Drafting
             } ?? throw new CommandException("The dimension holds on no drafted circle.");
             // The shape is set through Require with plan true, which may check more than the
             // lookup above.
-            Drafts.Set(ctx, Drafts.Require(ctx.Model, id, plan: true), s);
+            Drafts.Set(ctx, Drafts.Require(ctx.Model, id, editable: true), s);
         }
 
         /// <summary>Turns the angle an <c>angular</c> dimension holds between two elements to

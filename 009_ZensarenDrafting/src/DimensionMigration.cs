@@ -58,7 +58,7 @@ public sealed class DimensionFrameUpgrade : IProjectUpgrade
 				}
 			}
 			if (attrs is not null)
-				(changed ??= entities.ToList())[i] = d.With(derived: null, attrs: attrs);
+				(changed ??= entities.ToList())[i] = d.With(attrs: attrs);
 		}
 		// When no dimension needed rewriting, the input lists are returned as they are, so callers
 		// can detect a no-op by reference.

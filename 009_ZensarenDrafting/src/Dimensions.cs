@@ -38,7 +38,7 @@ public static class Dimensions {
             l.Add((a, b));
             // A first edge seeds the box with its start point so the min and max below take both
             // ends.
-            var box = Boxes.TryGetValue(element, out var o) ? o : (a, a);
+            var box = Boxes.TryGetValue(element, out var o) ? o : (Lo: a, Hi: a);
             Boxes[element] = (new(System.Math.Min(box.Lo.X, System.Math.Min(a.X, b.X)),
                 System.Math.Min(box.Lo.Y, System.Math.Min(a.Y, b.Y))),
                 new(System.Math.Max(box.Hi.X, System.Math.Max(a.X, b.X)),

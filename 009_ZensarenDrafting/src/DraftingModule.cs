@@ -33,12 +33,12 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
             new FieldDescriptor("textHeight", "Text height", "number", 0.5, 50),
             new FieldDescriptor("extSuppress", "Extension lines left out", "choice",
                 Choices: Drawing.Standards.ExtSuppressChoices),
-            new FieldDescriptor("width", "Width", "length", 0, OnTexts: Texts.OnTexts),
+            new FieldDescriptor("width", "Width", "length", 0, ShowIf: Texts.OnTexts),
             new FieldDescriptor("align", "Alignment", "choice", Choices: Texts.Alignments,
-                OnTexts: Texts.OnTexts),
-            new FieldDescriptor("leader", "Leader", "removeOnly", OnTexts: Texts.OnTexts),
+                ShowIf: Texts.OnTexts),
+            new FieldDescriptor("leader", "Leader", "removeOnly", ShowIf: Texts.OnTexts),
             new FieldDescriptor("locked", "Locked", "bool",
-                When: FieldDescriptor.When("dimKind", "angular")),
+                ShowIf: FieldDescriptor.When("dimKind", "angular")),
         }, "#555555", "annotation"));
         r.Geometry("IfcAnnotation", Cad.Drafts.Geometry3d);
         r.Service<IViewAnnotations>(this);
@@ -714,7 +714,7 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
                     measured["locked"] = AngleLocks.IsLocked(dim);
                     if (DimensionKinds.Held(q.Model, dim) is { } held)
                     {
-                        measured["vertex"] = J(held.center); measured["at"] = J(held.at);
+                        measured["vertex"] = J(held.c); measured["at"] = J(held.at);
                     }
                 }
                 return measured;
@@ -925,7 +925,7 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
             // Dimensions of another kind carry no holds; only the linear kinds can
             // be orphaned.
             orphans.AddRange(byView.Where(x => Dimensions.IsLinear(x)
-                && Dimensions.Points(q.Model, spec.Kind, x, drawing).orphan).Select(x => x.Id));
+                && Dimensions.Points(q.Model, spec.Kind, x, drawing).stale).Select(x => x.Id));
         }
         return orphans;
     }

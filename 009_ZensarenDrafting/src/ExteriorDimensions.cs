@@ -340,7 +340,7 @@ public static class ExteriorDimensions {
         if (rules.DimStyle != null) line["dimStyle"] = rules.DimStyle;
         Dimensions.Write(line, use);
         ctx.Add(new Entity(ctx.NewId(), "IfcAnnotation", "Exterior dimension", line,
-          PredefinedType: "DIMENSION"));
+          predefinedType: "DIMENSION"));
       }
       // n counts the facades that got at least one row; m2 counts all rows written.
       if (rows.Count > 0) n++;

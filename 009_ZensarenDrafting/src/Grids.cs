@@ -546,7 +546,7 @@ public static class Grids
                 // The mark's id is the axis id, the same form that Retag matches in other
                 // elements.
                 var m = new ViewMark(AxisId(grid.Id, x.Tag));
-                m.Line(A, B, "GRID", Pens.Default.LineThin, color, dash);
+                m.Line(A, B, "GRID", Pens.Default.Beyond, color, dash);
                 Vec2 t = (B - A).Normalized();
                 // On a plan an end's bubble is the axis's own "ends", else the standard's;
                 // a section or an elevation shows it at the top end.
@@ -579,7 +579,7 @@ public static class Grids
                         ? [ctr + new Vec2(-bubbleR, -bubbleR), ctr + new Vec2(bubbleR, -bubbleR),
                            ctr + new Vec2(bubbleR, bubbleR), ctr + new Vec2(-bubbleR, bubbleR)]
                         : ViewMark.Circle(ctr, bubbleR);
-                    m.Polyline(pts, true, "GRID", Pens.Default.LineNormal, color);
+                    m.Polyline(pts, true, "GRID", Pens.Default.Seen, color);
                     // The text height is capped at 0.55 of the bubble size, so the tag fits inside
                     // the bubble.
                     m.Text(new PenText(ctr, x.Tag, Math.Min(txt.Height, axis.Size * 0.55), 0, "middle", "middle", txt.Bold, txt.Font, txt.Italic), color);

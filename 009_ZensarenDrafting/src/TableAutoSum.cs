@@ -34,7 +34,7 @@ public static class TableAutoSum
         var fn = ((string?)op["fn"] ?? "sum").ToLowerInvariant();
         if (!Functions.Contains(fn))
             throw new CommandException("AutoSum takes " + string.Join(", ", Functions) + ".");
-        var r = ParseRange((string?)op["range"] ?? (string?)op["cell"]) ?? throw new CommandException("Which cells? A range, such as B5 or B2:D9.");
+        var r = ParseRange((string?)op["range"] ?? (string?)op["cell"]) is var (pr0, pc0, pr1, pc1) ? (r0: pr0, c0: pc0, r1: pr1, c1: pc1) : throw new CommandException("Which cells? A range, such as B5 or B2:D9.");
         if (r.r0 >= g.R || r.c0 >= g.C) throw new CommandException("The cells are past the table.");
         // The far corner is clamped to the table, so a range that runs past the edge still totals
         // what it covers.

@@ -788,7 +788,7 @@ public static class TableEdits
             var p = TableScope.Split(s);
             // Only a cell address, bare or table-qualified, is mapped. Any other braced text is
             // kept.
-            var cell = p is { } split && DraftingTables.Parse(split.Cell) is { } pos ? map(new(split.Table, pos, null)) : null;
+            var cell = p is { } split && DraftingTables.Parse(split.cell) is { } pos ? map(new(split.table, pos, null)) : null;
             b.Append(cell ?? inner);
             b.Append('}');
             i = close;
@@ -831,7 +831,7 @@ public static class TableEdits
                 // A name followed by "(" is a function, so LOG10( is not read as a cell.
                 if (at >= s.Length || s[at] != '(')
                 {
-                    if (TableScope.Split(name) is { } db2 && DraftingTables.Parse(db2.Cell) is { } dm) { scope = db2.Table; found = dm; }
+                    if (TableScope.Split(name) is { } db2 && DraftingTables.Parse(db2.cell) is { } dm) { scope = db2.table; found = dm; }
                     else if (!name.Contains('.') && DraftingTables.Parse(name) is { } p) found = p;   // A1; a dotted name is not a cell of this table
                 }
                 if (found is not { } first)
@@ -853,7 +853,7 @@ public static class TableEdits
                         // same table, compared ignoring case. Otherwise only the first cell is
                         // mapped.
                         if (!pos.Contains('.') && DraftingTables.Parse(pos) is { } p2) { to = ee; b2 = p2; }
-                        else if (scope != null && TableScope.Split(pos) is { } sc && string.Equals(sc.Table, scope, StringComparison.OrdinalIgnoreCase) && DraftingTables.Parse(sc.Cell) is { } p3) { to = ee; b2 = p3; }
+                        else if (scope != null && TableScope.Split(pos) is { } sc && string.Equals(sc.table, scope, StringComparison.OrdinalIgnoreCase) && DraftingTables.Parse(sc.cell) is { } p3) { to = ee; b2 = p3; }
                     }
                 }
                 b.Append(map(new(scope, first, b2)) ?? s[i..to]);

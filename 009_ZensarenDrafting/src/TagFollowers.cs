@@ -14,6 +14,12 @@ public sealed class TagFollowers : ITransformFollowers
 
     private static JsonArray J(Vec2 p) => [(JsonNode)p.X, (JsonNode)p.Y];
 
+    /// <summary>The tags the change touches: those selected and those whose element moves.</summary>
+    public object? Before(ICommandContext ctx, IReadOnlySet<string> moving, IReadOnlySet<string> selected)
+        => ctx.Model.OfClass("IfcAnnotation").Where(TagHold.IsTag)
+            .Where(t => selected.Contains(t.Id) || TagHold.Moves(ctx.Model, t.Str("element"), moving))
+            .Select(t => t.Id).ToList();
+
     public void After(ICommandContext ctx, object? state, Placement2D t, Placement2D plan, IReadOnlySet<string> moving, IReadOnlySet<string> selected, IReadOnlyDictionary<string, string> copies)
     {
         // Only a list of tag ids is acted on; any other state leaves every tag untouched.

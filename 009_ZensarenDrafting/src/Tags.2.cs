@@ -181,12 +181,12 @@ public static partial class Tags
             // The circle must hold the text box: halfW²·0.8 + halfH²·0.5 under the root. Example:
             // halfW 10, halfH 4 gives sqrt(80 + 8) ≈ 9.38, so r is 9.38 rather than 4.
             var r = Math.Max(halfH, Math.Sqrt(halfW * halfW * 0.8 + halfH * halfH * 0.5));
-            mark.Polyline(ViewMark.Circle(at, r, 40), true, "TAG", Pens.Default.Stroke, color);
+            mark.Polyline(ViewMark.Circle(at, r, 40), true, "TAG", Pens.Default.Beyond, color);
             halfW = halfH = r;
         }
         else mark.Polyline(new[] { at + new Vec2(-halfW, -halfH), at + new Vec2(halfW, -halfH),
             at + new Vec2(halfW, halfH), at + new Vec2(-halfW, halfH) }.Select(near.P).ToArray(), true,
-            "TAG", Pens.Default.Stroke, color);
+            "TAG", Pens.Default.Beyond, color);
         var top = (lines.Count * 1.5 * h + 0.5 * h) / 2;                 // lines sit 1.5 text heights apart
         for (int li = 0; li < lines.Count; li++)
             mark.Text(near.Text(new Vec2(at.X, at.Y + top - 0.25 * h - 1.5 * h * (li + 0.5)), lines[li], style, "middle", "middle"), color);
@@ -202,7 +202,7 @@ public static partial class Tags
                 ? (aim - at).Length > 1e-12 ? at + (aim - at) * (halfW / (aim - at).Length) : near.P(Leaves(at, halfW, halfH, near.Inv(aim)))
                 : near.P(Leaves(at, halfW, halfH, near.Inv(aim)));
             var pts = elbow is { } o ? new[] { start, o, p } : new[] { start, p };   // the corner of a bent leader, in place
-            mark.Polyline(pts, false, "TAG", Pens.Default.Stroke, color);
+            mark.Polyline(pts, false, "TAG", Pens.Default.Beyond, color);
             mark.Polyline(ViewMark.Circle(p, h / 5, 8), true, "TAG", Pens.Default.Item2, color);
             d["from"] = J(start); d["end"] = J(p);
             if (elbow is { } oc) d["elbow"] = J(oc);
@@ -220,7 +220,7 @@ public static partial class Tags
         if (e is null) return null;
         // in a plan, an element with a start and an end takes the direction of its frame
         if (c.Kind == "plan" && e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray
-            && Dimensions.Frame(e) is { } f) return Math.Atan2(f.right.Y, f.right.X) * 180 / Math.PI;
+            && Dimensions.Frame(e) is { } f) return Math.Atan2(f.U.Y, f.U.X) * 180 / Math.PI;
         var segs = c.Drawing.Cuts.Where(p => p.Element == e.Id)
             .SelectMany(p => p.Loops.SelectMany(l => l.Select((q, i) => (q, r: l[(i + 1) % l.Length]))))
             .Concat(c.Drawing.Lines.Where(l => l.Element == e.Id).Select(l => (q: l.A, r: l.B))).ToList();
@@ -277,7 +277,7 @@ public static partial class Tags
             {
                 var start = near.P(Leaves(centre, halfW, halfH, near.Inv(elbow ?? p)));
                 mark.Polyline(elbow is { } o ? new[] { start, o, p } : new[] { start, p }, false,
-                    "TAG", Pens.Default.Stroke, color);
+                    "TAG", Pens.Default.Beyond, color);
                 mark.Polyline(ViewMark.Circle(p, c.Mm * 0.5, 8), true, "TAG", Pens.Default.Item2, color);
                 d["from"] = J(start); d["end"] = J(p);
                 if (elbow is { } oc) d["elbow"] = J(oc);

@@ -60,12 +60,12 @@ public static class TagLeaders
             // The end is used unturned; only the knee and stop are turned, so the end stays where
             // it was given.
             pts.Add(e);
-            mk.Polyline(ViewMark.Circle(e, h / 5, 8), true, "TAG", Pens.Default.Point, color);
+            mk.Polyline(ViewMark.Circle(e, h / 5, 8), true, "TAG", Pens.Default.Beyond, color);
         }
         pts.Add(k);
         // The stop is turned with the knee's y, so the run follows the text angle.
         if (Math.Abs(stopX - knee.X) > 1e-9) pts.Add(turn.P(new(stopX, knee.Y)));
-        if (pts.Count > 1) mk.Polyline(pts, false, "TAG", Pens.Default.Shape, color);
+        if (pts.Count > 1) mk.Polyline(pts, false, "TAG", Pens.Default.Beyond, color);
     }
 
     /// <summary>Plain text lines beside the knee with the leader and underline rules; returns the
@@ -100,7 +100,7 @@ public static class TagLeaders
             if (lu == "each") for (int i = 0; i < lines.Count; i++) if (i != r)
             {
                 double yy = hat(i) - Under * h;
-                mk.Line(turn.P(new(knee.X, yy)), turn.P(new(x2, yy)), "TAG", Pens.Default.Shape, color);
+                mk.Line(turn.P(new(knee.X, yy)), turn.P(new(x2, yy)), "TAG", Pens.Default.Beyond, color);
             }
         }
         return (mk, turn.P(new((l + rr) / 2, (bot + top) / 2)), side);
@@ -150,7 +150,7 @@ public static class TagLeaders
             var rules = type.LeaderPerLayer ? new List<double>()
                 : lu == "each" ? rows : lu == "last" ? [rows[^1]] : lu == "first" ? [rows[0]] : [];
             // A rule on the knee's own row is skipped because the leader already draws it.
-            foreach (double row in rules) { double y = rule - (row + Under * text) * mm; if (Math.Abs(y - knee.Y) > 1e-9) mk.Line(turn.P(new(knee.X, y)), turn.P(new(x2, y)), "TAG", Pens.Default.Shape, color); }
+            foreach (double row in rules) { double y = rule - (row + Under * text) * mm; if (Math.Abs(y - knee.Y) > 1e-9) mk.Line(turn.P(new(knee.X, y)), turn.P(new(x2, y)), "TAG", Pens.Default.Beyond, color); }
         }
         return (mk, turn.P(new(x1 + w / 2, (rule + botV) / 2)), side);
     }

@@ -1,3 +1,4 @@
+using Zensaren.Geometry;
 using Zensaren.Model;
 
 namespace Zensaren.Platform;
@@ -69,7 +70,78 @@ public static class DrawOrder
     };
 
     /// <summary>
-    /// These are the move names a caller may use. Nothing in this class acts on them.
+    /// These are the move names a caller may use; <see cref="Apply"/> acts on them.
     /// </summary>
     public static readonly string[] Moves = ["front", "forward", "backward", "back", "behind", "above", "under"];
+
+    /// <summary>
+    /// Ranks the notes <paramref name="ids"/> of one diagram anew and returns how many changed:
+    /// <c>front</c> over every other note, <c>back</c> over the drawing but under every ranked note,
+    /// <c>behind</c> behind the drawing itself, <c>above</c> and <c>under</c> just past the notes of
+    /// <paramref name="refs"/>, <c>forward</c> and <c>backward</c> just past the nearest note that
+    /// overlaps them by <paramref name="boxes"/> (no such note: nothing moves). The notes keep their
+    /// order among themselves.
+    /// </summary>
+    public static int Apply(ICommandContext ctx, string viewId, IReadOnlyList<string> ids, string move,
+        IReadOnlyList<string>? refs, IReadOnlyDictionary<string, (Vec2 Min, Vec2 Max)>? boxes)
+    {
+        var (notes, _) = Stack(ctx.Model, viewId);
+        var moving = notes.Where(e => ids.Contains(e.Id)).ToList();
+        var others = notes.Where(e => !ids.Contains(e.Id)).ToList();
+        if (moving.Count == 0) return 0;
+        int n = moving.Count;
+        double lo = moving.Min(Of), hi = moving.Max(Of);
+        bool Overlaps(Entity o) => boxes != null && boxes.TryGetValue(o.Id, out var b) && moving.Any(e =>
+            boxes.TryGetValue(e.Id, out var a) && a.Min.X <= b.Max.X && b.Min.X <= a.Max.X && a.Min.Y <= b.Max.Y && b.Min.Y <= a.Max.Y);
+        // Ranks strictly between two others, or stepping on by one past the last.
+        Func<int, double> Between(double from, double? to, bool up) => i => to is { } t
+            ? from + (t - from) * (i + 1) / (n + 1)
+            : up ? from + i + 1 : from - (n - i);
+        Func<int, double>? rank;
+        switch (move)
+        {
+            case "front":
+                rank = Between(Math.Max(0, others.Select(Of).DefaultIfEmpty(0).Max()), null, true);
+                break;
+            case "back":
+                rank = Between(0, others.Select(Of).Where(r => r > 0).DefaultIfEmpty(n + 1).Min(), true);
+                break;
+            case "behind":
+                rank = Between(Math.Min(0, others.Select(Of).DefaultIfEmpty(0).Min()), null, false);
+                break;
+            case "above" or "under" or "forward" or "backward":
+            {
+                bool up = move is "above" or "forward";
+                List<double> pivots = move is "above" or "under"
+                    ? others.Where(e => refs?.Contains(e.Id) == true).Select(Of).ToList()
+                    : others.Where(e => Overlaps(e) && (up ? Of(e) > hi : Of(e) < lo)).Select(Of).ToList();
+                if (pivots.Count == 0)
+                {
+                    if (move is "above" or "under") throw new CommandException("Above or under which notes? Name them in refs.");
+                    return 0;
+                }
+                // Forward passes the nearest note above, backward the nearest below.
+                double pivot = move switch { "above" => pivots.Max(), "under" => pivots.Min(), "forward" => pivots.Min(), _ => pivots.Max() };
+                double? next = up
+                    ? others.Select(Of).Where(r => r > pivot).DefaultIfEmpty(double.NaN).Min()
+                    : others.Select(Of).Where(r => r < pivot).DefaultIfEmpty(double.NaN).Max();
+                rank = Between(pivot, next is double x && !double.IsNaN(x) ? x : null, up);
+                break;
+            }
+            default:
+                throw new CommandException($"An order is one of {string.Join(", ", Moves)}.");
+        }
+        int changed = 0;
+        for (int i = 0; i < n; i++)
+        {
+            var e = moving[i];
+            double r = rank(i);
+            if (r == Of(e)) continue;
+            var attrs = e.CloneAttrs();
+            attrs[Key] = r;
+            ctx.Replace(e.With(attrs: attrs));
+            changed++;
+        }
+        return changed;
+    }
 }

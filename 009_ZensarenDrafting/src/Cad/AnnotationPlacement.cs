@@ -151,8 +151,8 @@ public sealed class AnnotationPlacement : IElementPlacement
                 if (Dimensions.IsLinear(e))
                 {
                     // Each station is carried; it keeps its binding only when the bound element is moving.
-                    var stations = Dimensions.Stations(e).Select(s => (w: t.Point(s.w),
-                        hold: s.hold is { } r && moving.Contains(r.Element) ? r : null)).ToList();
+                    var stations = Dimensions.Stations(e).Select(s => (w: t.Point(s.P),
+                        hold: s.R is { } r && moving.Contains(r.Element) ? r : null)).ToList();
                     Dimensions.Write(attrs, stations, null);
                     if (attrs["at"] is JsonArray) attrs["at"] = J(t.Point(P(attrs["at"])));
                     if (attrs["dir"] is JsonArray) attrs["dir"] = J(t.Dir(P(attrs["dir"])));
@@ -176,8 +176,8 @@ public sealed class AnnotationPlacement : IElementPlacement
     {
         if (t.Turn != 0 || t.Mirrored || moving.Count == 0 || e.Attrs["at"] is not JsonArray) return null;
         var all = Dimensions.Stations(e);
-        if (all.Count < 2 || !all.Any(s => s.hold is { } r && !moving.Contains(r.Element))) return null;
-        if (Dimensions.Along(e.Attrs, all[0].w, all[^1].w) is not { } along) return null;
+        if (all.Count < 2 || !all.Any(s => s.R is { } r && !moving.Contains(r.Element))) return null;
+        if (Dimensions.Along(e.Attrs, all[0].P, all[^1].P) is not { } along) return null;
         // The image of the origin under a placement with no turn or mirror is the pure shift of
         // the move.
         Vec2 lie = t.Point(default);

@@ -107,7 +107,7 @@ public static class Drafts
 			// line with one height from being padded.
 			if (hs.Count == pts.Count - 1 && pts.Count >= 3) hs.Add(hs[0]);
 			return hs.Count == pts.Count
-				? new ElementGeometry([], Lines: [pts.Select((p, i) => new Zensaren.Geometry.Vec3(p.X, p.Y, hs[i])).ToList()], Color: color)
+				? new ElementGeometry([], Lines: [pts.Select((p, i) => new Zensaren.Geometry.Vec3(p.X, p.Y, hs[i])).ToList()], LineColor: color)
 				: null;
 		}
 		// The heights branch has already returned, so a draft-role or DXF shape with heights still
@@ -121,7 +121,7 @@ public static class Drafts
 		var plane = Views.PlaneOf(m, services, view, (min.X + max.X) / 2);
 		if (plane == null) return null;
 		var runs = Flatten(shape);
-		return runs.Count == 0 ? null : new ElementGeometry([], Lines: runs.Select(run => (IReadOnlyList<Zensaren.Geometry.Vec3>)run.Select(plane.World).ToList()).ToList(), Color: color);
+		return runs.Count == 0 ? null : new ElementGeometry([], Lines: runs.Select(run => (IReadOnlyList<Zensaren.Geometry.Vec3>)run.Select(plane.World).ToList()).ToList(), LineColor: color);
 	}
 
 	/// <summary>The shape's runs as 3D paths: a shape with heights gives its 3D runs, any other its runs laid into its
@@ -340,7 +340,7 @@ public static class Drafts
 				else if (BattHatch.Is(pat))
 				{
 					foreach (var s in BattHatch.Segments(hloops, 1.2 * c.Mm, 20000))
-						mark.Line(s.A, s.B, layer.Name, Pens.Default.Show, color!);
+						mark.Line(s.A, s.B, layer.Name, Pens.Default.Seen, color!);
 				}
 				else
 				{
@@ -349,7 +349,7 @@ public static class Drafts
 					var lay = HatchScale.Lay(pat, c.Scale, scale, Json.Number(hatch["angle"]) ?? 0, origin, 20000, UnitsOf(hatch), ViewStyles.Of(c.Model, c.View).MinHatchSpacing);
 					if (lay != null)
 						foreach (var s in HatchFill.Segments(hloops, pat, lay).Item1)
-							mark.Line(s.A, s.B, layer.Name, Pens.Default.Show, color!);
+							mark.Line(s.A, s.B, layer.Name, Pens.Default.Seen, color!);
 				}
 				foreach (var l in hloops)
 					mark.Shapes.Add(new Polyline(l, true).ToJson().Also(j => j["hatch"] = true));
@@ -372,7 +372,7 @@ public static class Drafts
 			foreach (var run in Geo.Polylines(shape))
 				// Construction helpers draw grey and dashed on their own layer.
 				if (construction)
-					mark.Polyline(run, false, ConstructionLayer, Pens.Default.Show, "#8f98a3", [2, 1.5]);
+					mark.Polyline(run, false, ConstructionLayer, Pens.Default.Seen, "#8f98a3", [2, 1.5]);
 				else
 					mark.Polyline(cloud > 0 ? Cloud(run, cloud * c.Mm) : run, false, layer.Name, WeightOf(e, layer), color!,
 						DashOf(e, layer, c.Book));

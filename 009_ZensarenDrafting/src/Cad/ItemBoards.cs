@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Zensaren.Drafting.Ifc;
 using Zensaren.Drafting.Schedules;
 using Zensaren.Drawing;
 using Zensaren.Drawing.Hatch;

@@ -65,7 +65,7 @@ public static partial class LineworkConvert
         IQueryContext q, Entity view, JsonObject a)
     {
         var m = q.Model;
-        var result = new List<(LineworkConverter, JsonObject, List<Entity>)>();
+        var result = new List<(LineworkConverter C, JsonObject Options, List<Entity> Shapes)>();
         if (a["map"] is JsonArray mapping)
         {
             foreach (var row in mapping.OfType<JsonObject>())
@@ -93,6 +93,15 @@ public static partial class LineworkConvert
         return result;
     }
 
+    /// <summary>The view's shapes picked by <c>ids</c>, or all of them when no ids are sent.</summary>
+    private static IEnumerable<Entity> Chosen(IModelView m, Entity view, JsonObject a)
+    {
+        var on = Drafts.On(m, view.Id);
+        if (a["ids"] is not JsonArray ids) return on;
+        var picked = ids.Select(x => (string?)x).OfType<string>().ToHashSet();
+        return on.Where(e => picked.Contains(e.Id));
+    }
+
     /// <summary>
     /// What a conversion would do, and what each converter hands the next. Nothing is
     /// written to the model, so the answer is the one the drawing is about to get.
@@ -100,7 +109,7 @@ public static partial class LineworkConvert
     private static List<(string Id, LineworkConverter C, IReadOnlyList<TableStep> Steps, string? Error, string? Joined)> Plan(
         IQueryContext q, Entity view, JsonObject a)
     {
-        var result = new List<(string, LineworkConverter, IReadOnlyList<TableStep>, string?, string?)>();
+        var result = new List<(string Id, LineworkConverter C, IReadOnlyList<TableStep> Steps, string? Error, string? Joined)>();
         foreach (var (c, options, shapes) in Jobs(q, view, a))
         {
             var kept = new List<LineworkShape>();

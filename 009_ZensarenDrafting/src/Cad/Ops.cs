@@ -49,7 +49,7 @@ public static class Ops
                 else
                 {
                     var seg = Enumerable.Range(0, pts.Count - 1)
-                        .Select(i => (a: pts[i], b: pts[i + 1])).MinBy(x => Geo.NearestOnSegment(side, x.a, x.b).dist);
+                        .Select(i => (a: pts[i], b: pts[i + 1])).MinBy(x => Geo.NearestOnSegment(side, x.a, x.b).Dist);
                     Vec2 n = seg.b - seg.a;
                     sign = Vec2.Cross(n, side - seg.a) >= 0 ? 1 : -1;
                 }
@@ -103,7 +103,7 @@ public static class Ops
             double tm = (ta + tb) / 2; Vec2 pm = At(tm);
             // The distance NearestOnSegment returns is compared against a constant named as a
             // squared value; changing either side changes how finely the curve is traced.
-            if (depth < depth5 && Geo.NearestOnSegment(pm, pa, pb).dist > errSquared)
+            if (depth < depth5 && Geo.NearestOnSegment(pm, pa, pb).Dist > errSquared)
             {
                 Split(ta, tm, pa, pm, depth + 1);
                 Split(tm, tb, pm, pb, depth + 1);
@@ -137,7 +137,7 @@ public static class Ops
         Line l => Math.Abs(Vec2.Cross(Geo.Norm(l.B - l.A), p - l.A)),
         Circle c => Math.Abs((p - c.C).Length - c.R),
         Arc a => Math.Abs((p - a.C).Length - a.R),
-        _ => Geo.Nearest(s, p).dist,
+        _ => Geo.Nearest(s, p).Dist,
     };
 
     /// <summary>The parts of <paramref name="target"/> left standing once the piece
@@ -157,7 +157,7 @@ public static class Ops
                 // are left out.
                 var cuts = Params(others, target, q => T(l.A, l.B, q)).Where(t => t > 1e-9 && t < 1 - 1e-9);
                 if (!cuts.Any()) return null;
-                return Pieces(cuts, 0, 1, T(l.A, l.B, Geo.NearestOnSegment(pick, l.A, l.B).pt))
+                return Pieces(cuts, 0, 1, T(l.A, l.B, Geo.NearestOnSegment(pick, l.A, l.B).P))
                     .Select(x => (Shape)new Line(l.A + (l.B - l.A) * x.lo, l.A + (l.B - l.A) * x.hi)).ToList();
             }
             case Polyline pl when !pl.Closed: return TrimPath(pl.Pts, false, others, target, pick);
@@ -197,7 +197,7 @@ public static class Ops
                     if (cuts.Count < 2) return null;
                     double p = Geo.NormAngle(edge.Param(pick));
                     return CyclicPieces(cuts, Math.Tau, p)
-                        .Select(x => (Shape)el with { Start = Geo.NormAngle(x.lo), End = Geo.NormAngle(x.hi) }).ToList();
+                        .Select(x => (Shape)(el with { Start = Geo.NormAngle(x.lo), End = Geo.NormAngle(x.hi) })).ToList();
                 }
                 double sweep = el.Sweep, p2 = el.Start;
                 var cuts2 = Params(others, target, q => Geo.NormAngle(edge.Param(q) - el.Start))
@@ -207,7 +207,7 @@ public static class Ops
                 // As for an arc: a pick in the gap of an ellipse arc snaps to the nearer end, at 0
                 // or at sweep.
                 if (at2 > sweep) at2 = at2 - sweep < Math.Tau - at2 ? sweep : 0;
-                return Pieces(cuts2, 0, sweep, at2).Select(x => (Shape)el with { Start = Geo.NormAngle(p2 + x.lo), End = Geo.NormAngle(p2 + x.hi) }).ToList();
+                return Pieces(cuts2, 0, sweep, at2).Select(x => (Shape)(el with { Start = Geo.NormAngle(p2 + x.lo), End = Geo.NormAngle(p2 + x.hi) })).ToList();
             }
         }
         return null;
@@ -496,7 +496,7 @@ public static class Ops
         Ellipse RoomEllipse(double tf)
         {
             if (e.Whole) return e;
-            double inward = OwnParam(Geo.Nearest(e, pe).pt);
+            double inward = OwnParam(Geo.Nearest(e, pe).P);
             // When the foot lies on the drawn arc, the end on the pick's side of the foot is moved
             // to it. Otherwise the nearer of the two ends in angle is pulled out to the foot.
             if (Geo.OnEllipse(e, tf))
@@ -512,8 +512,8 @@ public static class Ops
         {
             var feet0 = Geo.LineEllipse(l.A, l.B, e);
             if (feet0.Count == 0) return null;
-            var best0 = feet0.MinBy(h => (h.pt - pe).Length + (h.pt - pl).Length);
-            return (RoomLine(best0.pt), RoomEllipse(best0.tEll), null);
+            var best0 = feet0.MinBy(h => (h.P - pe).Length + (h.P - pl).Length);
+            return (RoomLine(best0.P), RoomEllipse(best0.T), null);
         }
         // Which side of the line the ellipse's pick lies on; the fillet centre must sit
         // on that side, so the residual below is measured there.

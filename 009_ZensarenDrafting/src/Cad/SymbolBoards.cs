@@ -90,7 +90,7 @@ public static class SymbolBoards {
         // A board whose mark has no readable def still reads as an empty annotation symbol, so
         // Read never fails on the def alone.
         SymbolDef saved = SymbolDef.From(of["def"]) ?? new SymbolDef("annotation", "other", new JsonArray(), [], null, null);
-        ItemBoards.Collected c = ItemBoards.Collect(m, view, saved.Items, require: true, "A symbol", true);
+        ItemBoards.Collected c = ItemBoards.Collect(m, view, saved.Items, curves: true, "A symbol", true);
         // Pictures (images) hold a project asset, which a library symbol does not travel
         // with - a symbol of pictures would lay as nothing - so they simply are not a
         // symbol's part.
@@ -99,7 +99,7 @@ public static class SymbolBoards {
         JsonArray items = c.Items;
         var attributes = saved.Attributes.ToList();
         if (c.Fresh.Count > 0) {
-            (JsonArray fresh, List<SymbolAttribute> got) = ItemBoards.Fresh(m, view, c.Fresh, require: true);
+            (JsonArray fresh, List<SymbolAttribute> got) = ItemBoards.Fresh(m, view, c.Fresh, curves: true);
             string? layer = (string?)of["layer"];
             foreach (JsonObject o in fresh.OfType<JsonObject>()) {
                 // Only fresh drawing takes the board's layer; items already the symbol's keep the

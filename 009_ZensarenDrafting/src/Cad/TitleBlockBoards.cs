@@ -53,12 +53,12 @@ public static class TitleBlockBoards
         // bottom right, with a 10 margin on each side and no items.
         var t = TitleBlockTemplate.From(of["template"]) ??
                 new TitleBlockTemplate(180, 50, "bottomRight", new TitleBlockFrame(true, 10, 10, 10, 10), "above", new JsonArray());
-        var collected = ItemBoards.Collect(m, view, t.Items, allowImages: false, what: "A title block", quiet: false);
+        var collected = ItemBoards.Collect(m, view, t.Items, curves: false, what: "A title block", tables: false);
         var items = collected.Items;
         // Items added on the board since it was opened are appended after the template's own
         // items, then imported images after those.
         if (collected.Fresh.Count > 0)
-            foreach (var x in ItemBoards.Fresh(m, view, collected.Fresh).Item1) items.Add(x?.DeepClone());
+            foreach (var x in ItemBoards.Fresh(m, view, collected.Fresh, curves: false).Item1) items.Add(x?.DeepClone());
         foreach (var x in ItemBoards.FreshImages(collected.Images)) items.Add(x);   // an imported image is an item too
         return (t with { Items = items }, (string?)of["name"] ?? "Title block");
     }

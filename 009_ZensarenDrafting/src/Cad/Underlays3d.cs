@@ -32,7 +32,7 @@ public static class Underlays3d
             [ShownKey] = true
         };
         attrs[ImportsKey] = imports;
-        ctx.Replace(project.With(ownerId: null, attrs: attrs));
+        ctx.Replace(project.With(attrs: attrs));
 
         return id;
     }
@@ -59,7 +59,7 @@ public static class Underlays3d
         {
             var attrs = link.CloneAttrs();
             attrs[ShownKey] = shown;
-            ctx.Replace(link.With(ownerId: null, attrs: attrs));
+            ctx.Replace(link.With(attrs: attrs));
 
             return;
         }
@@ -68,7 +68,7 @@ public static class Underlays3d
         var all = project.CloneAttrs();
         if (all[ImportsKey] is not JsonObject imports || imports[id] is not JsonObject o) throw new CommandException("There is no such DXF import.");
         o[ShownKey] = shown;
-        ctx.Replace(project.With(ownerId: null, attrs: all));
+        ctx.Replace(project.With(attrs: all));
     }
 
     public static (byte R, byte G, byte B) Rgb(string? css) =>
@@ -179,7 +179,7 @@ public static class Underlays3d
         {
             if (view.Str("kind") == "section")
             {
-                if (SectionPaths.Resolve(m, services, view).Path is not { } path) return null;
+                if (SectionPaths.Resolve(m, services, view).Pts is not { } path) return null;
                 var pieces = SectionPaths.Cuts(view, path).Pieces
                     .Select(p => (p.Station, Plane: Views.PlaneOf(m, services, view, p.Station)))
                     .Where(p => p.Plane is not null).Select(p => (p.Station, p.Plane!)).ToList();
