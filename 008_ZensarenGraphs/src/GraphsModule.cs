@@ -28,7 +28,7 @@ public sealed class GraphsModule : IZensarenModule, IPackageTexts, IDrivenElemen
     public void Register(IModuleRegistry r)
     {
         r.Class(new ClassDescriptor(Class, "Graph",
-            [new("description", "Description", "text"), new("graph", "Graph", "text", Hidden: true)], "#7c4dff", "resource", geometry: false));
+            [new("description", "Description", "text"), new("graph", "Graph", "text")], "#7c4dff", "resource"));
         r.Service<IPackageTexts>(this);
         r.Service<IDrivenElements>(this);
 

@@ -35,7 +35,7 @@ public static class Lists
         };
     }
 
-    public static double? Number(string s) => Numbers.Parse(s, NumberMode.Lenient);
+    public static double? Number(string s) => Numbers.Parse(s, NumberMode.Strict);
 
     /// <summary>Sorts items by their keys (themselves when there are none): every key numeric or else all compared as texts,
     /// blank keys last, equal items keeping the order they stood in; also returns their old places, so that a companion list can
@@ -204,7 +204,7 @@ public static class Preview
         JsonObject? result = null;
         // Without command nodes nothing is made, so the graph runs against the model itself
         // without a copy.
-        if (!doc.All().Any(x => x.n.Kind.StartsWith("command:", StringComparison.Ordinal)))
+        if (!doc.All().Any(x => x.Node.Kind.StartsWith("command:", StringComparison.Ordinal)))
         {
             var ev = new Evaluator(doc, q.Model, catalog, null, q, GraphLimits.PreviewTime) { Storey = storey }.RunAll();
             result = Result(ev, null, catalog);

@@ -9,8 +9,6 @@ namespace Zensaren.SiteWorks;
 
 public static partial class Formwork
 {
-    public const string Class = "ZensarenFormwork";
-
     /// <summary>What is needed to stand and pour one slab: the region its soffit
     /// covers, the primaries, secondaries and props under it, and the edge forms
     /// of the faces asked for.</summary>
@@ -30,7 +28,7 @@ public static partial class Formwork
         // returns null before either is used.
         ElementFace top = soffit is null ? null : faces.FirstOrDefault(f => f.Role == "Top");
         if (top is null) return null;
-        FormworkSpec spec = ReadSlab(TypeOf(m, e)?.Attrs["spec"] as System.Text.Json.Nodes.JsonObject);
+        SlabSpec spec = ReadSlab(TypeOf(m, e)?.Attrs["spec"] as System.Text.Json.Nodes.JsonObject);
         a.spec = spec;
         var notes = new List<string>();
         // The levels come from each face's first outline point, so both faces are taken as level.

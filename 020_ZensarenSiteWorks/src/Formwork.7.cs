@@ -12,7 +12,7 @@ using Model;
 public static partial class Formwork
 {
   /// <summary>A post standing under the slab on its underside.</summary>
-  public sealed partial record Prop(Vec2 At, double Bottom, double Top, PropSize Size)
+  public sealed partial record Prop
   {
     /// <summary>Its length from bottom to top.</summary>
     public double Length => Top - Bottom;
@@ -25,6 +25,12 @@ public static partial class Formwork
 
   /// <summary>One solid element with its plan footprint and its vertical extent.</summary>
   public sealed record Body(Entity Element, Vec2[] Footprint, double Bottom, double Top);
+
+  /// <summary>The bodies of the given classes but the host's own, each by its plan footprint and height range.</summary>
+  static List<Body> Bodies(IModelView m, Zensaren.Platform.IServices services, string excludeId, params string[] classes) =>
+    classes.SelectMany(m.OfClass).Where(e => e.Id != excludeId)
+      .Select(e => (e, x: LayoutHelpers.Extent(Zensaren.Platform.ElementFaces.Of(services, e, m))))
+      .Where(b => b.x is not null).Select(b => new Body(b.e, b.x!.Value.Outline, b.x.Value.Z0, b.x.Value.Z1)).ToList();
 
   /// <summary>One drawn piece of a slab's geometry, named for what it is.</summary>
   public sealed record Edge(string Role, Vec2 A, Vec2 B, Vec2 Out, double Height);

@@ -2,7 +2,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Zensaren.Model;
 using Zensaren.Platform;
-using static LayoutHelpers;
+using static Zensaren.SiteWorks.LayoutHelpers;
 
 namespace Zensaren.SiteWorks;
 

@@ -207,14 +207,14 @@ public sealed class TemporaryLives : ITaskLife
             var host = Formwork.HostOf(m, f);
             // Formwork with no host is left out, since the record is keyed to what it supports.
             if (host is not null)
-                yield return new TemporaryLife(f.Id, "formwork", [host.Id], Formwork.StripAfter(m, f));
+                yield return new TemporaryLife(f.Id, "formwork", [host.Id], Formwork.StripAfter(m, f), false);
         }
         foreach (var s in m.OfClass("ZensarenScaffold"))
         {
             var walls = Scaffolds.WallsOf(m, s).Select(w => w.Id).ToList();
             // A scaffold reaches the record only when it stands against at least one wall. It is
-            // given zero strip delay and is marked as already erected.
-            if (walls.Count > 0) yield return new TemporaryLife(s.Id, "scaffold", walls, 0, Erected: true);
+            // given zero strip delay and stands until the last work on its walls is done.
+            if (walls.Count > 0) yield return new TemporaryLife(s.Id, "scaffold", walls, 0, UntilLast: true);
         }
     }
 }

@@ -6,7 +6,7 @@ using Zensaren.Platform;
 namespace Zensaren.SiteWorks;
 
 /// Helpers for reading settings and laying out runs.
-public static class LayoutRules
+public static class LayoutHelpers
 {
     public static double Num(JsonObject o, string key, double fallback) =>
         Json.Number(o?[key]) ?? fallback;
@@ -71,7 +71,7 @@ public static class LayoutRules
         return [.. Enumerable.Range(0, intervals + 1).Select(k => a + i + pitch * k / intervals)];
     }
 
-    public static string FormatMeasure(double v) => ((FormattableString)$"{v:0.##}").ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public static string M(double v) => ((FormattableString)$"{v:0.##}").ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     /// Outline of the top face (else the bottom or soffit face) and the height
     /// range of all non-edge faces.

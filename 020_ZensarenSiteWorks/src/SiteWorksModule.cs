@@ -25,13 +25,13 @@ public sealed class SiteWorksModule : IZensarenModule
                 new FieldDescriptor("height", "Height (no walls)", "length", 1),
                 new FieldDescriptor("baseOffset", "Base offset", "length"),
                 new FieldDescriptor("onStorey", "Stands on the storey", "bool")
-            ], "#8a8f98", Category: "element"));
-        r.Class(new("ZensarenScaffoldType", "Scaffold type", [], "#8a8f98", Category: "type"));
+            ], "#8a8f98", Kind: "element"));
+        r.Class(new("ZensarenScaffoldType", "Scaffold type", [], "#8a8f98", Kind: "type"));
         r.Class(new("ZensarenFormwork", "Formwork",
             [
                 new FieldDescriptor("direction", "Primary beams' direction", "angle")
-            ], "#d9b77a", Category: "element"));
-        r.Class(new("ZensarenFormworkType", "Formwork type", [], "#d9b77a", Category: "type"));
+            ], "#d9b77a", Kind: "element"));
+        r.Class(new("ZensarenFormworkType", "Formwork type", [], "#d9b77a", Kind: "type"));
 
         r.Geometry("ZensarenScaffold", (e, m, s) => Scaffolds.Geometry(e, m, s));
         r.Quantities("ZensarenScaffold", Scaffolds.Quantities);

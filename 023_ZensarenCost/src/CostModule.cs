@@ -282,10 +282,10 @@ public sealed class CostModule : IZensarenModule
     {
         r.Class(new("IfcCostSchedule", "Estimate",
             [],
-            Color: "#7a6a3a", Category: "resource", Structural: false));
+            Color: "#7a6a3a", Kind: "resource"));
         // the records behind the module — a price list of its own, and an article rule
-        r.Class(new("ZensarenPriceList", "Price list", [], Color: "#7a6a3a", Category: "resource"));
-        r.Class(new("ZensarenArticleRule", "Article rule", [], Color: "#7a6a3a", Category: "resource"));
+        r.Class(new("ZensarenPriceList", "Price list", [], Color: "#7a6a3a", Kind: "resource"));
+        r.Class(new("ZensarenArticleRule", "Article rule", [], Color: "#7a6a3a", Kind: "resource"));
         r.Service<IIfcControls>(new CostIfc());
         r.Service<IArticlePrices>(new ArticlePricesOf());            // the costing module's price lists through the shared surface
         foreach (var (id, label) in CostForms.All) r.Service<IScheduleSource>(new CostSchedule(id, label));  // each form is a schedule

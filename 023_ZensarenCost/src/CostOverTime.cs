@@ -93,7 +93,7 @@ public sealed class CostOverTime
                     times.TasksOf(s.Element, s.Part)));
             }
             else if (line.Elements.Count > 0)
-                foreach (var e in line.Elements) attach.Add((1.0 / line.Elements.Count, times.TasksOf(e)));
+                foreach (var e in line.Elements) attach.Add((1.0 / line.Elements.Count, times.TasksOf(e, null)));
             else attach.Add((1, []));
 
             var lt = new List<string>();

@@ -28,10 +28,10 @@ public sealed class CostPageTable : IPageTables
             // direct sum in the value column; its elements are every element of the chapter's
             // lines, each listed once.
             rows.Add(new PageRow(new JsonNode?[] { chapter.Name, null, null, null, null, chapter.Sums.Direct },
-                                 chapter.Lines.SelectMany(l => l.Elements).Distinct().ToList(), head: true));
+                                 chapter.Lines.SelectMany(l => l.Elements).Distinct().ToList(), Heading: true));
             foreach (var line in chapter.Lines)
                 rows.Add(new PageRow(new JsonNode?[] { line.Code, CostForms.Described(line, line.Name), line.Unit, line.Qty, line.UnitPrice, line.Value },
-                                     line.Elements.ToArray(), head: false));
+                                     line.Elements.ToArray(), Heading: false));
         }
         var totals = result.Totals;
         var s = result.Settings;

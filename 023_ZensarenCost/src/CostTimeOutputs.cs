@@ -24,37 +24,37 @@ public static class CostTimeOutputs
 		// Without a schedule the form is a single message row under a one-column header.
 		if (q.Services.Get<IWorkSchedules>()?.Times(q) is not { } times)
 			return new CostForm("monthly", "Cost per month", "",
-				[ "Cost per month" ], [ new FormRow([ "No work schedule yet: Planning → Generate schedule… makes one from the model." ], line: "line") ], new HashSet<int>());
+				[ "Cost per month" ], [ new FormRow([ "No work schedule yet: Planning → Generate schedule… makes one from the model." ], Style: "line") ], new HashSet<int>());
 		var table = CostOverTime.Of(r, times).Table();
 		int n = table.Months.Count;
 		var header = new List<string> { "Chapter" };
 		header.AddRange(table.Months.Select(Month));
 		header.Add("Not scheduled");
 		header.Add("Total");
-		var rows = new List<FormRow> { new(Header("Planned"), line: "chapter") };
+		var rows = new List<FormRow> { new(Header("Planned"), Style: "chapter") };
 		foreach (var c in table.Chapters)
-			rows.Add(new FormRow(Sum(c.Name, c.Months, c.NotScheduled, c.Total), line: "line"));
+			rows.Add(new FormRow(Sum(c.Name, c.Months, c.NotScheduled, c.Total), Style: "line"));
 		var direct = table.Direct;
 		// Every table array holds the n months followed by the after-work entry at index n, so
 		// with 12 months direct[12] is the not-scheduled amount and Take(12) the months.
-		rows.Add(new FormRow(Sum("Direct costs", direct.Take(n), direct[n], r.Totals.Direct.Direct), line: "subtotal"));
-		rows.Add(new FormRow(Sum("Total without VAT", table.Net.Take(n), table.Net[n], r.Totals.Net), line: "subtotal"));
-		rows.Add(new FormRow(Sum("Total with VAT", table.WithVat.Take(n), table.WithVat[n], r.Totals.Total), line: "total"));
+		rows.Add(new FormRow(Sum("Direct costs", direct.Take(n), direct[n], r.Totals.Direct.Direct), Style: "subtotal"));
+		rows.Add(new FormRow(Sum("Total without VAT", table.Net.Take(n), table.Net[n], r.Totals.Net), Style: "subtotal"));
+		rows.Add(new FormRow(Sum("Total with VAT", table.WithVat.Take(n), table.WithVat[n], r.Totals.Total), Style: "total"));
 		double run = 0;
 		// The running sum is rounded at each month so the cumulative cells match sums of the
 		// rounded month cells; the lambda mutates run, so this enumerates once here.
-		rows.Add(new FormRow(Sum("Cumulative direct costs", direct.Take(n).Select(v => run = Money.Round(run + v))), line: "subtotal"));
+		rows.Add(new FormRow(Sum("Cumulative direct costs", direct.Take(n).Select(v => run = Money.Round(run + v))), Style: "subtotal"));
 		// The done block appears only when some month has done cost; an all-zero done table leaves
 		// the form with the planned rows alone.
 		if (table.DoneTotals.Any(v => v != 0))
 		{
-			rows.Add(new FormRow(Header(times.DataDate is { } d ? $"Done (status date {d.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture)})" : "Done"), line: "chapter"));
+			rows.Add(new FormRow(Header(times.DataDate is { } d ? $"Done (status date {d.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture)})" : "Done"), Style: "chapter"));
 			// Chapters with nothing done are left out rather than shown as zero rows.
 			foreach (var c in table.Done.Where(c => c.Total != 0))
-				rows.Add(new FormRow(Sum(c.Name, c.Months, null, c.Total), line: "line"));
-			rows.Add(new FormRow(Sum("Direct costs done", table.DoneTotals, null, Money.Round(table.DoneTotals.Sum())), line: "total"));
+				rows.Add(new FormRow(Sum(c.Name, c.Months, null, c.Total), Style: "line"));
+			rows.Add(new FormRow(Sum("Direct costs done", table.DoneTotals, null, Money.Round(table.DoneTotals.Sum())), Style: "total"));
 			double done = 0;
-			rows.Add(new FormRow(Sum("Cumulative done", table.DoneTotals.Select(v => done = Money.Round(done + v))), line: "subtotal"));
+			rows.Add(new FormRow(Sum("Cumulative done", table.DoneTotals.Select(v => done = Money.Round(done + v))), Style: "subtotal"));
 		}
 		var subtitle = $"{Sheets.ProjectName(q)} · {r.Entity.Name} · {times.Name} · {r.Settings.Currency}, direct costs by chapter";
 		// Columns 1 to n+2 are the months, the not-scheduled column and the total; with 12 months

@@ -8,7 +8,7 @@ namespace Zensaren.Cost;
 /// <summary>
 /// The estimate's chapters, in their order, and the distribution systems that route to Installations.
 /// </summary>
-public static class Costing
+public static partial class Costing
 {
     /// <summary>
     /// The estimate's chapters, in their order. A class that matches none of them falls to Other.
