@@ -175,7 +175,7 @@ public static class CdeIssue
                 byte[]? bytes = null;
                 // A CommandException from reading only means the project holds no copy; the
                 // offered bytes are tried next.
-                try { bytes = References.Bytes(q, reference, file.Name).bytes; }
+                try { bytes = References.Bytes(q, reference, file.Name).Data; }
                 catch (CommandException) { }
                 if (bytes is null && (string?)bytesOf?[file.Sha256] is string base64)
                 {

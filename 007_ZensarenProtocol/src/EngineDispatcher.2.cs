@@ -3,12 +3,8 @@ using System.Text.RegularExpressions;
 using Zensaren.Geometry;
 using Zensaren.Mesh;
 using Zensaren.Mesh.Bos;
-using Zensaren.Mesh.Gltf;
 using Zensaren.Model;
-using Zensaren.Mesh.Ply;
-using Zensaren.Mesh.Stl;
 using Zensaren.Mesh.Fragments;
-using Zensaren.Mesh.Ifc;
 using Zensaren.Package;
 using Zensaren.Platform;
 using Zensaren.Platform.Cde;
@@ -73,28 +69,26 @@ public sealed partial class EngineDispatcher
     internal static List<CdeHandoverReport.DiffRow> DiffRows(JsonObject d)
     {
         var rows = new List<CdeHandoverReport.DiffRow>();
-        var from = ji(d["from"], "revision"); var fromAt = jj(d["from"]);
-        var to = ji(d["to"], "revision"); var toAt = jj(d["to"]);
+        var from = StringField(d["from"], "revision"); var fromAt = IssueName(d["from"]);
+        var to = StringField(d["to"], "revision"); var toAt = IssueName(d["to"]);
         // A diff without a documents object is read from its top level.
         var docs = d["documents"] as JsonObject ?? d;
         // Fields missing on an entry fall back to the revision and issue at the matching end of
         // the comparison: added entries use the to side, removed entries use the from side.
-        foreach (var o in docs["added"] as JsonArray ?? []) if (o is JsonObject x) rows.Add(new("added", jl(x), null, ji(x, "revision") ?? to, null, ji(x, "status") ?? jk(ji(x, "name")), null, ji(x, "issue") ?? toAt, null, ji(x, "sha256")));
-        foreach (var o in docs["removed"] as JsonArray ?? []) if (o is JsonObject x) rows.Add(new("removed", jl(x), ji(x, "revision") ?? from, null, ji(x, "status") ?? jk(ji(x, "name")), null, ji(x, "issue") ?? fromAt, null, ji(x, "sha256"), null));
+        foreach (var o in docs["added"] as JsonArray ?? []) if (o is JsonObject x) rows.Add(new("added", DocumentName(x), null, StringField(x, "revision") ?? to, null, StringField(x, "status") ?? SuitabilityCode(StringField(x, "name")), null, StringField(x, "issue") ?? toAt, null, StringField(x, "sha256")));
+        foreach (var o in docs["removed"] as JsonArray ?? []) if (o is JsonObject x) rows.Add(new("removed", DocumentName(x), StringField(x, "revision") ?? from, null, StringField(x, "status") ?? SuitabilityCode(StringField(x, "name")), null, StringField(x, "issue") ?? fromAt, null, StringField(x, "sha256"), null));
         foreach (var o in docs["changed"] as JsonArray ?? []) if (o is JsonObject x)
         {
             var a = x["from"]; var b = x["to"];
             // An entry with an empty path takes its path from its to side.
-            rows.Add(new("changed", jl(x) is { Length: > 0 } pn ? pn : jl(b), ji(a, "revision") ?? from, ji(b, "revision") ?? to,
-                ji(a, "status") ?? jk(ji(a, "name")), ji(b, "status") ?? jk(ji(b, "name")), ji(a, "issue") ?? fromAt, ji(b, "issue") ?? toAt,
-                ji(a, "sha256"), ji(b, "sha256")));
+            rows.Add(new("changed", DocumentName(x) is { Length: > 0 } pn ? pn : DocumentName(b), StringField(a, "revision") ?? from, StringField(b, "revision") ?? to,
+                StringField(a, "status") ?? SuitabilityCode(StringField(a, "name")), StringField(b, "status") ?? SuitabilityCode(StringField(b, "name")), StringField(a, "issue") ?? fromAt, StringField(b, "issue") ?? toAt,
+                StringField(a, "sha256"), StringField(b, "sha256")));
         }
         // Unchanged entries that are not strings are skipped.
         foreach (var p in docs["unchanged"] as JsonArray ?? []) if (p is JsonValue v && v.TryGetValue<string>(out var path)) rows.Add(new("unchanged", path, from, to, null, null, fromAt, toAt, null, null));
         return rows;
     }
-    private record ServerIssue(CdeIssues.Issue Record, string Purpose, string Suitability, string RefName,
-        List<(Zensaren.Package.Remote.TagFile File, byte[] Bytes)> Files, List<string> Documents, List<string> Notes);
 
     // ──── Issuing: the issue's revision → a shared / published tag ────
 
@@ -184,7 +178,7 @@ public sealed partial class EngineDispatcher
         // Only what the server is missing goes up.
         var missing = (await remote.MissingAsync(ids)).ToHashSet(StringComparer.Ordinal);
         foreach (var (f, b) in issue.Files)
-            if (missing.Remove(f.Sha256)) await remote.PutAsync(f.Sha256, b, Zensaren.Package.Remote.ObjectKind.File);
+            if (missing.Remove(f.Sha256)) await remote.PutAsync(f.Sha256, b, Zensaren.Package.Remote.ObjectKind.Blob);
         return sent;
     }
 

@@ -42,7 +42,7 @@ public sealed partial class EngineDispatcher
     private HttpClient Http => (HttpClient?)_remoteHttp ?? SharedHttp.Client;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private Task<(object? result, Diff diff)> RemoteCall(string method, JsonObject p) => RemoteCallAsync(method, p);
+    private Task<(object? result, Diff diff)> RemoteCall(string method, JsonObject p) => CallAsync(method, p);
 
     private async Task<IReadOnlyList<RemoteProject>> ServerProjects(string url, RemoteTokens tokens)
     {
@@ -215,7 +215,7 @@ public sealed partial class EngineDispatcher
         // Commits reachable from any ref seen at the last fetch of any remote count as pushed;
         // refs naming commits this history does not hold are dropped before the closure is taken.
         var onRemote = h.Closure(h.Seen.Values.SelectMany(s => s.Refs.Values).Where(h.HasCommit).ToList())
-            .Where(kv => kv.Value.Kind == ObjectKind.Revision).Select(kv => kv.Key).ToHashSet(StringComparer.Ordinal);
+            .Where(kv => kv.Value.Kind == ObjectKind.Commit).Select(kv => kv.Key).ToHashSet(StringComparer.Ordinal);
         var array = new JsonArray();
         // The limit is held between 1 and MaxQuantityIds, so a limit of zero or less still lists
         // the head commit.

@@ -484,5 +484,5 @@ public sealed partial class EngineDispatcher
 
     private sealed record FragSurveyed(string Key, FragModel Model);
 
-    private sealed partial record BosSurveyed(string Key, BosView View);
+    private sealed partial record BosSurveyed;
 }

@@ -1,7 +1,7 @@
 using Zensaren.Mesh.Bos;
 using Zensaren.Model;
 using Zensaren.Package.Remote;
-using Zensaren.Platform.Cde.CdeIssues;
+using static Zensaren.Platform.Cde.CdeIssues;
 
 namespace Zensaren.Protocol;
 
@@ -10,7 +10,7 @@ public sealed partial class EngineDispatcher
     /// <summary>
     /// A BOS fit, kept with the key of the element it was made for.
     /// </summary>
-    private sealed record BosSurveyed(string Key, BosView View);
+    private sealed partial record BosSurveyed(string Key, BosView View);
 
 
     /// <summary>

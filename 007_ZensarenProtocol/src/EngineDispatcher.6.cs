@@ -23,11 +23,11 @@ namespace Zensaren.Protocol;
 public sealed partial class EngineDispatcher
 {
     /// <summary>
-    /// Serves one message and returns the encoded reply plus any diff the command produced; every
+    /// Serves one parsed message and returns the reply plus any diff the command produced; every
     /// failure is turned into an error reply rather than thrown, and the diff is null on every
     /// error path.
     /// </summary>
-    private async Task<(byte[] Packet, Diff? Diff)> HandleAsync(string text, Caller caller)
+    private async Task<(object Body, Diff? Diff)> OnCommand(Command command, Caller caller)
     {
         // Declared outside the try so every error reply can still echo the request id, or null if
         // the text never parsed far enough to read one.
@@ -35,8 +35,7 @@ public sealed partial class EngineDispatcher
 
         try
         {
-            var message =
-                JsonNode.Parse(text) as JsonObject ?? throw new CommandException("Bad message.");
+            var message = command.Message;
 
             // Cloned because a JSON node can belong to only one parent, and the id is placed into
             // a new reply.
@@ -126,7 +125,7 @@ public sealed partial class EngineDispatcher
                 warnings.AddRange(indexWarnings);
                 warnings.AddRange(engineWarnings);
 
-                var packet = BinaryFrame.Encode(new Reply(id, result, null, warnings.Count > 0 ? warnings : null), ContractsOnly);
+                var packet = new Reply(id, result, null, warnings.Count > 0 ? warnings : null);
 
                 return (packet, diff);
             }
@@ -144,7 +143,7 @@ public sealed partial class EngineDispatcher
         catch (Exception exception) when (exception is ModelException or JsonException or IOException
             or UnauthorizedAccessException or FormatException or InvalidDataException)
         {
-            return (BinaryFrame.Encode(new Reply(id, null, exception.Message, null), ContractsOnly), null);
+            return (new Reply(id, null, exception.Message, null), null);
         }
 
         // A timeout or an unreachable server is answered with a short rejection.
@@ -156,7 +155,7 @@ public sealed partial class EngineDispatcher
                 ? "The server took too long to answer."
                 : $"The server could not be reached: {exception.Message}";
 
-            return (BinaryFrame.Encode(new Reply(id, null, rejection, null), ContractsOnly), null);
+            return (new Reply(id, null, rejection, null), null);
         }
 
         // Any failure the command surface did not class as the caller's own error is reported and the dispatcher keeps serving.
@@ -164,7 +163,7 @@ public sealed partial class EngineDispatcher
         {
             Console.Error.WriteLine($"[engine] {exception}");
 
-            return (BinaryFrame.Encode(new Reply(id, null, $"Internal engine error: {exception.Message}", null)), null);
+            return (new Reply(id, null, $"Internal engine error: {exception.Message}", null), null);
         }
     }
 }

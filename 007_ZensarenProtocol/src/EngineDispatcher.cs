@@ -193,24 +193,24 @@ public sealed partial class EngineDispatcher
         if (r is null) return o;
         var read = o with
         {
-            Dedupe = Bool(r["dedupe"], o.Dedupe),
-            Flat = Bool(r["flat"], o.Flat),
+            Dedupe = BoolOr(r["dedupe"], o.Dedupe),
+            Flat = BoolOr(r["flat"], o.Flat),
             FarAway = Zensaren.Model.Json.Number(r["far"]) is > 0 and var far ? far : null,
-            Duplicates = Bool(r["duplicates"], o.Duplicates),
-            Pseudo = Bool(r["pseudo"], o.Pseudo),
+            Duplicates = BoolOr(r["duplicates"], o.Duplicates),
+            Pseudo = BoolOr(r["pseudo"], o.Pseudo),
             // Clamped, so the engine bounds what it accepts, whoever writes the file.
             Simplify = Math.Clamp(Zensaren.Model.Json.Number(r["simplify"]) ?? 0, 0, 0.1),
-            Numbers = Bool(r["numbers"], o.Numbers),
+            Numbers = BoolOr(r["numbers"], o.Numbers),
             SkipSets = r["skipSets"] is JsonArray sk ? sk.Select(x => (string?)x ?? "").Where(x => x.Length > 0).ToHashSet() : o.SkipSets,
         };
         // The fidelity gate: what the saving must keep. A reading that did not say keeps the
         // options' own fidelity.
-        read.Fidelity = (r["fidelity"] is not null || r["fidelityMm"] is not null || r["fidelityVolume"] is not null)
+        read = read with { Fidelity = (r["fidelity"] is not null || r["fidelityMm"] is not null || r["fidelityVolume"] is not null)
             ? new FidelityOptions(
                 FidelityOptions.ModeOf((string?)r["fidelity"] ?? o.Gate.Mode),
                 Zensaren.Model.Json.Number(r["fidelityMm"]) is > 0 and var pos ? pos : o.Gate.Mm,
                 Zensaren.Model.Json.Number(r["fidelityVolume"]) is > 0 and var pct ? pct / 100 : o.Gate.Volume)
-            : o.Fidelity;
+            : o.Fidelity };
         return read;
     }
 

@@ -457,6 +457,6 @@ public static class LegacyImport
 		if (laid > 0) notes.Add($"{laid} sheet(s) brought over");
 
 		// The result is a diff made by reloading the whole model as it stands at the end.
-		return new Result(session.Load(session.Model.Entities.ToList(), session.Model.Relations.ToList()), notes);
+		return new Result(session.Load(session.Model.Entities.ToList(), session.Model.Relations.ToList(), session.Path), notes);
 	}
 }

@@ -17,12 +17,12 @@ public static class ProjectPackage
             model,
             moduleOf: session.ModuleOf,
             storeyOf: id => Spatial.StoreyOf(model, id)?.Id,
-            producer: $"Zensaren {typeof(ProjectPackage).Assembly.GetName().Version}",
-            productId: session.Product.Id,
+            app: $"Zensaren {typeof(ProjectPackage).Assembly.GetName().Version}",
+            product: session.Product.Id,
             modules: session.Catalog.Modules.Select(m => new PackageModule(m.Id, m.SchemaVersion)).ToList(),
-            config: null,
+            document: null,
             texts: session.Catalog.All<IPackageTexts>().SelectMany(s =>
-                s.Texts(session.Model).Select(t => new ModuleText(t.Key, t.Text, s.Module))));
+                s.Texts(session.Model).Select(t => new ModuleText(t.Path, t.Text, s.Module))));
 
     /// <summary>Write the project as a .zensaren package, EXACTLY as it stands — nothing added,
     /// corrected, reshaped, or defaulted. The packager moves the model as loaded; it does not make it

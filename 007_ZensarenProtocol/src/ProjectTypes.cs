@@ -93,7 +93,7 @@ public static class ProjectTypes
                 // The shared rule's status beside every row — so the panel says what a decline
                 // WOULD skip, not only what this file would take
                 ["status"] = r.ToJson()["status"]!.DeepClone(),
-                ["exists"] = r.Match != MatchKind.NoMatch
+                ["exists"] = r.Match != LibraryMerge.Match.New
             };
             // The differs list is added only for types that conflict with one already here.
             if (conflicts.FirstOrDefault(c => c.Key == t.Ref) is { } cf)

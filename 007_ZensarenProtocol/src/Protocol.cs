@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
-using Zaltanor.IO.Json;
+using Zensaren.IO.Json;
 
 using Zensaren.Platform;
 

@@ -366,14 +366,11 @@ public sealed class Recovery : IRecoveryJournal, IDisposable
         // Link versus Run and the Editable flag.
         IfcImportOptions options = EngineDispatcher.Rules(new IfcImportOptions(
             Mode: mode == "link" || mode == "editable" ? "auto" : mode,
-            WantedKinds: Kinds(source["kinds"]),
-            WantedStoreys: Kinds(source["storeys"]),
+            Kinds: Kinds(source["kinds"]),
+            Storeys: Kinds(source["storeys"]),
             Plan2d: source["plan2d"]?.GetValue<bool>() ?? true,
-            OnlyPlan2d: source["only2d"]?.GetValue<bool>() ?? true,
-            KeepComments: true,
-            SortUnits: false,
+            Only2d: source["only2d"]?.GetValue<bool>() ?? true,
             Group: source["group"]?.GetValue<bool>() ?? false,
-            SingleStorey: null,
             Editable: mode == "editable"),
             source["rules"] as JsonObject);
         Diff d = default;
@@ -383,11 +380,11 @@ public sealed class Recovery : IRecoveryJournal, IDisposable
         {
             if (mode == "link")
             {
-                IfcImport.Link(s, bytes, Path.GetFileName(path), path, options, ref d);
+                IfcImport.Link(s, bytes, Path.GetFileName(path), path, options, out d);
             }
             else
             {
-                IfcImport.Run(s, bytes, Path.GetFileName(path), options with { Source = path }, ref d);
+                IfcImport.Run(s, bytes, Path.GetFileName(path), options with { Source = path }, out d);
             }
         }
     }

@@ -473,7 +473,7 @@ public sealed class ReferenceSync
             if (known is not null)                                  // deleted here
             {
                 var a = await _http!.ApiAsync(HttpMethod.Delete, $"{_r}/{Uri.EscapeDataString(id)}",
-                    etag: (string?)there["etag"]);
+                    ifMatch: (string?)there["etag"]);
                 // A 404 means the document is already gone, which counts as a successful removal.
                 if (a.Ok || a.Status == 404) { _deleted++; return (null, null, false); }
                 if (a.Status == 412)
@@ -543,7 +543,7 @@ public sealed class ReferenceSync
             var conflicted = false;
             if (patch.Count > 0)
             {
-                var a = await _http!.ApiAsync(HttpMethod.Patch, $"{_r}/{Uri.EscapeDataString(id)}", patch, etag: etag);
+                var a = await _http!.ApiAsync(HttpMethod.Patch, $"{_r}/{Uri.EscapeDataString(id)}", patch, ifMatch: etag);
                 if (a.Ok && a.Json is JsonObject j)
                     { rec = j; etag = a.ETag ?? (string?)j["etag"] ?? etag; _updated++; }
                 else if (a.Status == 412) conflicted = true;
@@ -563,7 +563,7 @@ public sealed class ReferenceSync
                         ? new JsonObject { ["by"] = (string?)local["supersededBy"] }
                         : new JsonObject { ["reason"] = (string?)local["reason"] ?? "Withdrawn in Zensaren." };
                     var a = await _http!.ApiAsync(HttpMethod.Post,
-                        $"{_r}/{Uri.EscapeDataString(id)}/{word}", body, etag: etag);
+                        $"{_r}/{Uri.EscapeDataString(id)}/{word}", body, ifMatch: etag);
                     if (a.Ok && a.Json is JsonObject j) { rec = j; etag = a.ETag ?? (string?)j["etag"] ?? etag; _updated++; }
                     else if (a.Status == 412) conflicted = true;
                     else refusal = a;
@@ -635,7 +635,7 @@ public sealed class ReferenceSync
                 ? new JsonObject { ["by"] = (string?)local["supersededBy"] }
                 : new JsonObject { ["reason"] = (string?)local["reason"] ?? "Withdrawn in Zensaren." };
             var r = await _http.ApiAsync(HttpMethod.Post,
-                $"{_r}/{Uri.EscapeDataString(id)}/{word}", body, etag: a.ETag ?? (string?)rec["etag"]);
+                $"{_r}/{Uri.EscapeDataString(id)}/{word}", body, ifMatch: a.ETag ?? (string?)rec["etag"]);
             if (r.Ok && r.Json is JsonObject s) rec = s;
             else Refused(id, mine.Title, r.Code, r.Message);
         }
@@ -691,7 +691,7 @@ public sealed class ReferenceSync
             if (bytes is null || ObjectIds.Of(bytes) != sha)
                 // What is missing, or no longer matches its hash, is not sent.
                 Refused(mine.Id, mine.Title, "file_not_here", $"{rec.Name} is not held in this project nor found on this computer: it cannot be sent to the server.");
-            else { await _http!.PutAsync(sha, bytes); _uploaded++; }
+            else { await _http!.PutAsync(sha, bytes, ObjectKind.Blob); _uploaded++; }
         }
     }
 
@@ -725,7 +725,7 @@ public sealed class ReferenceSync
                 if (bytes is null)                          // the whole-file route, when the object route is off
                 {
                     // Taken only when the bytes hash to what the document names.
-                    var a = await _http.ApiAsync(HttpMethod.Get, $"{_r}/{Uri.EscapeDataString(id)}/files/{Uri.EscapeDataString(name)}", raw: true);
+                    var a = await _http.ApiAsync(HttpMethod.Get, $"{_r}/{Uri.EscapeDataString(id)}/files/{Uri.EscapeDataString(name)}", bytes: true);
                     if (a.Ok && a.Bytes is byte[] b && ObjectIds.Of(b) == sha) bytes = b;
                 }
                 if (bytes is not null)
@@ -834,7 +834,7 @@ public sealed class ReferenceSync
                 else patch[k] = local[k]?.DeepClone();
             if (patch.Count > 0)
             {
-                var a = await _http!.ApiAsync(HttpMethod.Put, $"{_r}/folders", patch, etag: etag);
+                var a = await _http!.ApiAsync(HttpMethod.Put, $"{_r}/folders", patch, ifMatch: etag);
                 if (a.Ok) { etag = a.ETag ?? etag; _settings = "sent"; }
                 else if (a.Status == 412) conflicted = true;
                 else refusal = a;
@@ -847,7 +847,7 @@ public sealed class ReferenceSync
             // answer returned.
             if (!conflicted && refusal is null && patchT.Count > 0)
             {
-                var a = await _http!.ApiAsync(HttpMethod.Put, $"{_r}/types", patchT, etag: etag);
+                var a = await _http!.ApiAsync(HttpMethod.Put, $"{_r}/types", patchT, ifMatch: etag);
                 if (a.Ok) { etag = a.ETag ?? etag; _settings = "sent"; }
                 else if (a.Status == 412) conflicted = true;
                 else refusal = a;

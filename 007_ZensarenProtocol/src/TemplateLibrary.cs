@@ -47,7 +47,7 @@ public sealed class TemplateLibrary
         // A separate session keeps the caller's project and history untouched while the items are
         // put.
         var work = new Session(session.Catalog, session.Product);
-        work.Load(entities, relations);
+        work.Load(entities, relations, null);
         foreach (var item in furniture)
         {
             var library = item as JsonObject ?? throw new CommandException("A library item is an object.");
