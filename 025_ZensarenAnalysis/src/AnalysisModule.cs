@@ -612,7 +612,7 @@ public sealed class AnalysisModule : IZensarenModule, IElementUpdate, IDeletion,
         {
             var flat = UserLoads.Level(m, l.Entity) + l.Z;
             actions.Add(new(l.Entity.Id, l.Entity.Name, l.CaseId!, l.ActionKind,
-                l.Points.Select(p => p.At(flat)).ToList(), l.Dir, l.Value));
+                l.Points.Select(p => p.At(flat)).ToList(), l.Dir, l.Value, l.Entity.Id, false));
         }
         // A derived area is one planar action with its holes; a derived line
         // is one curve per segment.

@@ -10,7 +10,7 @@ using Zensaren.Platform;
 /// which shells to mesh, how fine the mesh, whether second-order and imperfections. The
 /// mesh size is a length in metres.
 /// </summary>
-public sealed record AnalysisSettings(string Shells = "both", double MeshSize = DefaultMesh,
+public sealed record AnalysisSettings(string Shells = "both", double MeshSize = AnalysisSettings.DefaultMesh,
     bool SecondOrder = false, bool Imperfections = false)
 {
     /// <summary>The key the settings rest under, on the project.</summary>

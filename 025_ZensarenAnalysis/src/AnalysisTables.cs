@@ -74,7 +74,7 @@ public static class AnalysisTables
         [
             new("kind", "Kind", "text", false,
                 ["Type", "Tip", "Fel", "Typ", "Art", "Load type", "Tipul"],
-                Hint: "area, line or point (any language); none: read from the coordinates given"),
+                Help: "area, line or point (any language); none: read from the coordinates given"),
             new("case", "Load case", "text", false,
                 ["Case", "Caz", "Ipoteza", "Ipoteză", "Lastfall", "Cas", "LC", "Load case code"]),
             new("storey", "Storey", "text", false,
@@ -87,26 +87,26 @@ public static class AnalysisTables
             new("y2", "y2", "length", false, ["yb", "yend"]),
             new("points", "Outline points", "length", false,
                 ["Points", "Puncte", "Outline", "Contur", "Polygon", "Punkte", "Coordinates", "Coordonate"],
-                Hint: "x y; x y; … (an area load's outline)"),
+                Help: "x y; x y; … (an area load's outline)"),
             new("value", "Value", "load", true,
                 ["Load", "Value", "Valoare", "Wert", "Valeur", "q", "p", "F", "Magnitude", "Intensity", "Intensitate", "Incarcare", "Încărcare"]),
             new("unit", "Unit", "text", false,
                 ["Unit", "UM", "U.M.", "Unitate", "Einheit", "Unité", "Units"],
-                Hint: "kN, kN/m, kN/m², daN/m², kPa, psf… on the row"),
+                Help: "kN, kN/m, kN/m², daN/m², kPa, psf… on the row"),
             new("direction", "Direction", "text", false,
                 ["Dir", "Directie", "Direcție", "Richtung", "Sens"],
-                Hint: string.Join(", ", UserLoads.Directions)),
+                Help: string.Join(", ", UserLoads.Directions)),
             new("z", "Height above the storey", "length", false,
                 ["z", "Height", "Inaltime", "Înălțime", "Höhe", "Hauteur", "dz"]),
             new("caseType", "Case action", "text", false,
                 ["Action", "Actiune", "Acțiune", "Einwirkung"],
-                Hint: "permanent, variable or extraordinary, for a case the project lacks")
+                Help: "permanent, variable or extraordinary, for a case the project lacks")
         ],
         LoadSteps,
-        Records: [["point", "Q-A", "Ground floor", "2.5", "3", "", "", "", "", "", "12", "kN", "down", "", ""],
+        Example: [["point", "Q-A", "Ground floor", "2.5", "3", "", "", "", "", "", "12", "kN", "down", "", ""],
                   ["line", "G", "Ground floor", "", "", "0", "0", "6", "0", "", "4.5", "kN/m", "down", "", ""],
                   ["area", "S", "Ground floor", "", "", "", "", "", "", "0 0; 6 0; 6 4; 0 4", "1,2", "kN/m²", "down", "", "variable"]],
-        Heading: "Point, line and area loads by their coordinates, each in its load case and storey; a case the project lacks is made.");
+        Description: "Point, line and area loads by their coordinates, each in its load case and storey; a case the project lacks is made.");
 
     public static readonly TableTarget Cases = new(
         CasesId,
@@ -119,15 +119,15 @@ public static class AnalysisTables
                 ["Title", "Descriere", "Beschreibung", "Description", "Denumire"]),
             new("action", "Action", "text", false,
                 ["Type", "Tip", "Actiune", "Acțiune", "Einwirkung", "Action type"],
-                Hint: "permanent, variable or extraordinary"),
+                Help: "permanent, variable or extraordinary"),
             new("source", "Source", "text", false,
                 ["Sursa", "Sursă", "Quelle", "Origine", "Action source"],
-                Hint: "dead, completion, live, snow, wind, earthquake, user"),
+                Help: "dead, completion, live, snow, wind, earthquake, user"),
             new("category", "Category of use", "text", false, ["Category", "Categorie", "Kategorie", "Catégorie"])
         ],
         CaseSteps,
-        Records: [["G", "Permanent", "permanent", "dead", ""], ["Q-A", "Imposed, housing", "variable", "live", "A"], ["S", "Snow", "variable", "snow", ""]],
-        Heading: "Load cases made or changed by their code: action, source and category of use.");
+        Example: [["G", "Permanent", "permanent", "dead", ""], ["Q-A", "Imposed, housing", "variable", "live", "A"], ["S", "Snow", "variable", "snow", ""]],
+        Description: "Load cases made or changed by their code: action, source and category of use.");
 
     private static IReadOnlyList<TableStep> CaseSteps(IQueryContext q, TableRow row)
     {
@@ -181,7 +181,7 @@ public static class AnalysisTables
         // value is bare.
         var valueText = row.Need("value", "The value");
         var split = TableUnits.Split(valueText) ?? throw new CommandException($"„{valueText}” is not a number.");
-        var value = split.Value;
+        var value = split.Number;
         // The unit written in the value cell wins over the Unit column, which wins over the
         // column's own unit. With none at all, the factor stays 1 and the value is taken as
         // already in base units.
@@ -190,7 +190,7 @@ public static class AnalysisTables
         if (unit != null)
         {
             var found = TableUnits.Find(unit) ?? throw new CommandException($"„{unit}” is not a unit of loads.");
-            if (found.Dimension != dimension)
+            if (found.Kind != dimension)
                 throw new CommandException($"„{unit}” is not a unit of " +
                     $"{(dimension == "force" ? "force" : dimension == "lineLoad" ? "load per metre" : "load per square metre")} ({kind} load).");
             factor = found.Unit.Factor;
@@ -332,6 +332,3 @@ public static class AnalysisTables
     }
 }
 
-public sealed record UseCategory(string Key, string Label, double Qk)
-{
-}

@@ -162,7 +162,7 @@ public static class ClimateLoads
         if (palement > 0)
             notes.Add($"Snow on {palement} roof plane{(palement == 1 ? "" : "s")} and uncovered floor piece{(palement == 1 ? "" : "s")}: s = γIs·μ1·Ce·Ct·s0,k = {N(site.Importance)} × μ1 × {N(site.Ce)} × {N(site.Ct)} × {N(site.S0k)} kN/m² " +
             $"per m² of plan, μ1 0.8 to 30°, 0.8(60 − α)/30 to 60°, 0 past; drifted with 0.5 μ1 " +
-            $"on the planes facing the wind; {Climate.Advisory}.");
+            $"on the planes facing the wind; {Climate.Indicative}.");
         notes.Add("Not derived yet: snow drifts at parapets and changes of level (EN 1991-1-3 §6.2), " +
             "snow overhanging the eaves (§6.3), the exceptional snow loads.");
     }
@@ -550,7 +550,7 @@ public static class ClimateLoads
         notes.Add($"Wind: qp(ze) = ce(ze)·qb, ce from terrain category {climate.Terrain} " +
             $"(z0 = {N(climate.Z0)} m), qb = {N(climate.Qb)} kN/m², γIw = {N(climate.Importance)}; " +
             $"the building {N(h, 2)} m high from its lowest node, its outline the hull of its walls and " +
-            $"columns; cpe,10 by EN 1991-1-4 Tables 7.1–7.4; {Climate.Advisory}.");
+            $"columns; cpe,10 by EN 1991-1-4 Tables 7.1–7.4; {Climate.Indicative}.");
         notes.Add("Wind on the façades goes to the beams, rails and floor edges in their plane by vertical " +
             "strips (half way to the next), its lowest strip to the ground; wind on a roof to its rafters " +
             "or purlins as the snow does, per area of the roof.");

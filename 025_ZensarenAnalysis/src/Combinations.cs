@@ -70,9 +70,9 @@ public static class Combinations
         {
             // Factors that name a vanished case are kept as ids in Missing and left out of
             // Factors; this makes the combination inactive even when it is enabled.
-            var missing = u.Factors.Where(f => !byId.ContainsKey(f.Id)).Select(f => f.Id).ToList();
-            var factors = u.Factors.Where(f => byId.ContainsKey(f.Id))
-                .Select(f => new Factor(byId[f.Id], R(f.Value))).ToList();
+            var missing = u.Factors.Where(f => !byId.ContainsKey(f.CaseId)).Select(f => f.CaseId).ToList();
+            var factors = u.Factors.Where(f => byId.ContainsKey(f.CaseId))
+                .Select(f => new Factor(byId[f.CaseId], R(f.Factor))).ToList();
             all.Add(new Combination(u.Key, u.Kind, u.Name, factors)
             { Source = "user", Id = u.Id, Enabled = !settings.Disabled.Contains(u.Key), Missing = missing });
             // Only one note per user combination: a missing case takes precedence over the notes

@@ -44,6 +44,25 @@ public static partial class LoadCases
         return [..m.OfClass(Class).Select(e => WithFactors(Read(e), s))];
     }
 
+    /// <summary>A load case as its entity states it: a missing action reads as permanent, a missing
+    /// source as the one its action and category give.</summary>
+    private static LoadCase Read(Model.Entity e)
+    {
+        var action = e.Str("actionType") ?? Permanent;
+        var psi = e.Attrs["psi"] as JsonObject;
+        return new LoadCase(e.Id, e.Str("code") ?? e.Name, e.Name, action,
+            e.Str("actionSource") ?? DefaultSource(action, e.Str("category")),
+            e.Attrs["selfWeight"] is JsonValue w && w.TryGetValue<bool>(out var on) && on,
+            (e.Attrs["derives"] as JsonArray)?.Select(x => (string?)x).OfType<string>().ToList() ?? [],
+            e.Str("category")!,
+            psi is not null && Model.Json.Number(psi["0"]) is { } p0 && Model.Json.Number(psi["1"]) is { } p1
+                && Model.Json.Number(psi["2"]) is { } p2 ? new Psi(p0, p1, p2) : null)
+        {
+            WindDirection = e.Str("windDirection"),
+            RoofCpe = e.Str("roofCpe"),
+        };
+    }
+
     /// <summary>
     /// What ψ the case is taken at, from this job's rules for its category.
     /// </summary>
@@ -79,7 +98,7 @@ public static partial class LoadCases
 
     /// <summary>Makes a load case of this derived kind for a command that needs one, and returns its GUID.</summary>
     public static string Make(Platform.ICommandContext ctx, string code, string name, string category,
-        string derives, string? direction, string? set)
+        string derives, string? direction, string? set = null)
     {
         // A derived case is always variable; its source is snow only when the category is snow,
         // and wind for any other category, so an imposed category passed here would be stored with
@@ -104,7 +123,7 @@ public static partial class LoadCases
     /// case, ψ lies between 0 and 1, and the code is short and free.
     /// </summary>
     public static System.ValueTuple<string, System.Text.Json.Nodes.JsonObject> Write(
-        System.Text.Json.Nodes.JsonObject a, Model.IModelView m, Model.Entity? was)
+        System.Text.Json.Nodes.JsonObject a, Model.IModelView m, Model.Entity? was = null)
     {
         // The case being edited is left out, so it never collides with itself on its code, its
         // self weight or its derived loads; a new case (was null) is checked against every case.
@@ -402,7 +421,7 @@ public static partial class LoadCases
 
     /// <summary>The user loads in the load case with this GUID.</summary>
     public static IEnumerable<Model.Entity> UserLoadsOf(Model.IModelView m, string caseId)
-        => UserLoads.Classes.SelectMany(m.OfClass).Where(e => e.Str(UserLoads.Case) == caseId);
+        => UserLoads.Classes.SelectMany(m.OfClass).Where(e => e.Str("caseId") == caseId);
 
     public const string Class = "IfcStructuralLoadCase";
     /// <summary>The permanent action, spelt as IFC spells it.</summary>

@@ -36,7 +36,7 @@ public sealed class LoadRuleSection : IRuleSection
         ["label"] = s.Label, ["gammaGSup"] = s.GammaGSup, ["gammaGInf"] = s.GammaGInf,
         ["gammaQ"] = s.GammaQ, ["expression"] = s.Expression, ["xi"] = s.Xi,
         ["psi"] = new JsonObject(CombinationSettings.PsiKeys.Select(k => KeyValuePair.Create(k, (JsonNode)(s.Table(k) ?? Categories.Fallback).ToJson()))),
-        ["snowPsi"] = new JsonArray(s.SnowZones.Select(z => (JsonNode)new JsonObject { ["from"] = z.from, ["psi"] = z.psi.ToJson() }).ToArray()),
+        ["snowPsi"] = new JsonArray(s.SnowZones.Select(z => (JsonNode)new JsonObject { ["from"] = z.From, ["psi"] = z.Psi.ToJson() }).ToArray()),
         ["safetyClasses"] = new JsonObject(s.SafetyClasses.Select(x => KeyValuePair.Create(x.Key, (JsonNode)x.Value))),
     };
 

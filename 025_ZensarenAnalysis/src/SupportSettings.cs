@@ -204,7 +204,7 @@ public static class UserCombinations
     /// project's own cases, between −100 and 100 (a seismic combination may end up
     /// with no case in it).
     /// </summary>
-    public static (string Name, JsonObject Attrs) Write(JsonObject a, IModelView m, Entity? was)
+    public static (string Name, JsonObject Attrs) Write(JsonObject a, IModelView m, Entity? was = null)
     {
         var attrs = was?.CloneAttrs() ?? new JsonObject();
         var name = a.ContainsKey("name") ? ((string?)a["name"])?.Trim() : was?.Name;

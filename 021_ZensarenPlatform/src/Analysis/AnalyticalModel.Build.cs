@@ -30,6 +30,8 @@ public sealed class AnalyticalModel
     /// <summary>Groups of elements (by name) that no support holds, joined to nothing that is held.</summary>
     public List<List<string>> Floating { get; } = [];
     public List<string> Notes { get; } = [];
+    /// <summary>Beam ends met to a column's joint by a rigid arm, their own level kept.</summary>
+    public int LevelJoins { get; private set; }
     /// <summary>The storeys in the task, lowest first.</summary>
     public List<Entity> Storeys { get; } = [];
 
@@ -282,6 +284,7 @@ public sealed class AnalyticalModel
                 if (best is not { } b) continue;
                 var at = Node(b.Foot, f.StoreyId);
                 arms[(k, atStart)] = (at, end.At - at.At, _paths[b.Other].Source.Name);
+                if (f.Kind != "column" && _paths[b.Other].Source.Kind == "column") LevelJoins++;
                 if (atStart) path[0] = at; else path[^1] = at;
                 used[at] = used.GetValueOrDefault(at) + 1;
             }

@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
-using Zaltanor.Platform.Persistence.Json;
+using Zensaren.Platform.Persistence.Json;
 
-using Zensaren.Analysis.Compute;
 
 namespace Zensaren.Analysis.Design;
 
@@ -49,7 +48,7 @@ public sealed record MemberDesign(
 [ZaltanorCodec(note: "Exclu du catalogue générique pour l'instant.")]
 public sealed record LengthsInfo(
     double KLy, double KLz, string HowY, string HowZ, bool FromAlpha, bool Informative,
-    [property: JsonConverter(typeof(JsonStringEnumConverter<SetLengths>))] SetLengths Set,
+    SetLengths? Set,
     string Combination, string CombinationName);
 
 

@@ -80,7 +80,7 @@ public static class ConcreteDesign
     return (Max(v, vMin) * bw * d * 1000, k, vMin);
   }
 
-  public static (double AswS, double Cot, double VRdMax, double SwMaxEC2)? Stirrups(
+  public static (double AswS, double Cot, double VRdMax, double MinimumAswS)? Stirrups(
     double vEd, double bw, double d, ConcreteValues c)
   {
     double z = 0.9 * d;

@@ -12,7 +12,7 @@ public sealed record ConcreteMember(
   /// </summary>
   public IReadOnlyList<StirrupZone>? ProvidedStirrups { get; init; }
   public double? ProvidedBars { get; init; }
-  public string LengthsSource { get; init; } = "";
+  public string LengthsSource { get; set; } = "";
 
   public double Ac => B * H;
 }

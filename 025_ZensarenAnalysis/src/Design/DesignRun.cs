@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Combinations;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Analysis.Seismic;

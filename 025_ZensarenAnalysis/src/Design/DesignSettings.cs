@@ -150,7 +150,7 @@ public static class DesignSettings
         a.Remove(Key);
         if (own.Count > 0)
             a[Key] = own;
-        return e.With(a: a);
+        return e.With(attrs: a);
     }
 
     /// <summary>The project's settings, the defaults and the choices, for the panel.</summary>

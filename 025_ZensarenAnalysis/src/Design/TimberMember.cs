@@ -18,12 +18,12 @@ public sealed record TimberMember(
     /// <summary>Member is a cantilever.</summary>
     public bool Cantilever { get; init; }
     /// <summary>Deflection limits as span divisors: instantaneous (span/300) and final (span/250).</summary>
-    public double InstLimit { get; init; } = 300;
+    public double InstLimit { get; set; } = 300;
     /// <summary>
     /// Final limit is a span divisor like InstLimit: with L = 5000 and 250, the final deflection
     /// allowed is 5000 / 250 = 20.
     /// </summary>
-    public double FinLimit { get; init; } = 250;
+    public double FinLimit { get; set; } = 250;
 
     /// <summary>Per-load-set lengths. An entry here replaces LcrY/LcrZ/LengthsSource for that set.</summary>
     public IReadOnlyDictionary<string, SetLengths>? BySet { get; init; }

@@ -48,9 +48,9 @@ public sealed record Spectrum(string Code, double Ag, double S, double TB, doubl
                 tc >= 1.6 - 1e-9 ? 2 : 3, s.Q, s.Gamma);
         }
         // Throws when the spectrum type and ground pair is not one of the ten table keys.
-        var (S, tb, tc, td) = EnTable[(s.SpectrumType, s.Ground)];
+        var (S, tb, tC, td) = EnTable[(s.SpectrumType, s.Ground)];
         // The importance factor goes into Ag here, so Factor stays 1 and Design equals Sd.
-        return new Spectrum(s.Code, G * s.Gamma, S, tb, tc, td, s.Q, 1);
+        return new Spectrum(s.Code, G * s.Gamma, S, tb, tC, td, s.Q, 1);
     }
 
     /// <summary>

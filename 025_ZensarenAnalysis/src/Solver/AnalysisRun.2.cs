@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 using Zensaren.Analysis.Seismic;
-using Zensaren.Analysis.Solver.Combinations;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Platform;
 
 namespace Zensaren.Analysis.Solver;

@@ -44,7 +44,7 @@ public sealed partial class AnalysisRun
         bool env = sel.Kind == "envelope";
         if (env)
         {
-            o["combinations"] = new JsonArray(sel.Sets.Select(s => (JsonNode)s.name).ToArray());
+            o["combinations"] = new JsonArray(sel.Sets.Select(s => (JsonNode)s.Name).ToArray());
         }
 
         JsonArray nodes = new();

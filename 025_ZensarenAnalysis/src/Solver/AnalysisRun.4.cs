@@ -3,8 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
-using Zensaren.Analysis.Combinations;
-using Zensaren.Analysis.Conditions;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Analysis.Design;
 using Zensaren.Analysis.Seismic;
 using Zensaren.Analysis.Solver;
@@ -284,7 +283,7 @@ public sealed partial class AnalysisRun
     public (string Key, int Case)[] ShellKeys() => Keys();
 
     public List<ShellForces[]> UlsShellNodal() =>
-        SetsNodal(Select(new(null, null, "uls", null, null))).Select(x => x.Nodal).ToList();
+        SetsNodal(Select(new(null, null, "uls", null, null))).Select(x => x.Forces).ToList();
 
     /// Result index per converged non-linear set, numbered after the solved cases.
     Dictionary<string, int> NonlinearIndex()

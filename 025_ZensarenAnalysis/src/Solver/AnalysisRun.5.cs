@@ -29,8 +29,22 @@ public sealed partial class AnalysisRun
         foreach (var c in combos)
         {
             // The combination's live terms: a factor on a case removed since is left out.
-            var terms = c.Factors.Select(f => (Index: sp.Model.Cases.FindIndex(x => x.Key == f.Case), Factor: f.Value))
+            var terms = c.Factors.Select(f => (Index: sol.Cases.FindIndex(x => x.Id == f.Case.Id), Factor: f.Value))
                 .Where(x => x.Index >= 0).ToList();
+            // The combination's own loads: each live case's loads at its factor.
+            CaseLoads CaseLoads(FrameProblem fp, string id)
+            {
+                var sum = new Zensaren.Analysis.Solver.CaseLoads(id);
+                foreach (var (index, factor) in terms)
+                {
+                    var one = fp.Cases.First(x => x.Id == sol.Cases[index].Id);
+                    foreach (var (n, f) in one.Nodal) sum.AddNodal(n, f * factor);
+                    foreach (var (n, m) in one.Moments) sum.AddMoment(n, m * factor);
+                    sum.Span.AddRange(one.Span.Select(s => (s.Element, s.Load.Scaled(factor))));
+                    sum.Surface.AddRange(one.Surface.Select(s => (s.Element, s.Traction * factor)));
+                }
+                return sum;
+            }
 
             // The global imperfections (EN 1993-1-1 5.3.2) make an ultimate combination's ±X and ±Y
             // variants, from the combination's first-order axial forces on the columns.
@@ -46,7 +60,7 @@ public sealed partial class AnalysisRun
                     for (int i = 0; i < axial.Length; i++) axial[i] += factor * Nonlinear.AxialOf(member[i]);
                 }
                 sway = Imperfections.Variants
-                    .Select(v => new ImperfectionSet(p, c, v.Name, axial, v.Direction))
+                    .Select(v => Imperfections.Of(p, axial, v.Direction, "imp/" + c.Key + "|" + v.Name))
                     .ToList();
                 // The variants share the combination's axial forces, so the first one's force
                 // stands for all: no compressed column means no variants, and the combination
@@ -61,13 +75,13 @@ public sealed partial class AnalysisRun
                 if (nonlinear)
                 {
                     var loads = CaseLoads(p, "nl/" + c.Key);
-                    tasks.Add((loads, r => new NonlinearSet(c.Name, r, c.Kind, c.Key)));
+                    tasks.Add((loads, r => new NonlinearSet(c.Key, c.Name, c.Kind, [.. terms], loads, r) { Base = c.Key }));
                 }
             }
             else
             {
                 // ΣP across the combination's live terms.
-                var sum = terms.Aggregate(Vec3.Zero, (q, t) => q + (double)t.Factor * p.ETABSLoads(sol.Cases[t.Index]));
+                var sum = terms.Aggregate(Vec3.Zero, (q, t) => q + sol.Cases[t.Index].SumLoads * t.Factor);
                 for (int v = 0; v < sway!.Count; v++)
                 {
                     var (vn, d) = Imperfections.Variants[v];
@@ -80,8 +94,8 @@ public sealed partial class AnalysisRun
                     var imperfection = sway[v];
                     // The variant's imperfection is copied into a local so that each closure holds
                     // its own set rather than reading the list later.
-                    tasks.Add((loads, r => new NonlinearSet(c.Name, r, c.Kind, c.Key, imperfection.Force, imperfection.Susceptibility,
-                        imperfection, vn, h)));
+                    tasks.Add((loads, r => new NonlinearSet(c.Key + "|" + vn, c.Name + " + φ(" + vn + ")", c.Kind, [.. terms], loads, r)
+                        { Base = c.Key, Variant = vn, Imperfection = imperfection, Neglectable = h >= 0.15 * Math.Abs(sum.Z) }));
                 }
             }
         }
@@ -90,7 +104,7 @@ public sealed partial class AnalysisRun
         // factorisation state; the byte estimate sizes the parallelism to the profile and DOF
         // count.
         var results = FemParallel.Map(tasks, () => new FactorStore(),
-            ((CaseLoads Loads, Func<NonlinearResult, NonlinearSet> Make) t, FactorStore store) => Nonlinear.Solve(p, sol.Profile, sol.Dofs, t.Loads, sol.StructuralBytes, store, options: options),
+            ((CaseLoads Loads, Func<NonlinearResult, NonlinearSet> Make) t, FactorStore store) => Nonlinear.Solve(p, t.Loads, options, store),
             FemParallel.BytesFor(sol.Profile, sol.Dofs), cancel);
         // Results come back in task order, so index i pairs each result with the Make closure that
         // was queued for it.
@@ -159,6 +173,14 @@ public sealed partial class AnalysisRun
 
         return sets;
     }
+
+    /// <summary>Bars by their ids, each once.</summary>
+    private JsonArray MembersJson(IEnumerable<int> elements) =>
+        new([.. elements.Distinct().Select(k => (JsonNode)Problem.Problem.Elements[k].Id)]);
+
+    /// <summary>Nodes by their ids, each once.</summary>
+    private JsonArray NodesJson(IEnumerable<int> nodes) =>
+        new([.. nodes.Distinct().Select(n => (JsonNode)Problem.Problem.NodeIds[n])]);
 
     private JsonObject? NonlinearJson()
     {

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
-using Zensaren.Analysis.Combinations;
-using Zensaren.Analysis.Model;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Geometry;
 using Zensaren.Platform;
 using Zensaren.Platform.Analysis;

@@ -1,5 +1,5 @@
 using System.Text.Json.Nodes;
-using Zensaren.Analysis.Combinations;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Analysis.Seismic;
 using Zensaren.Geometry;
 using Zensaren.Platform;
@@ -143,7 +143,7 @@ public sealed partial class AnalysisRun
         (ShellForces[] Forces, double[] Disp)? back = null;
         for (int i = 0; i < sets.Count; i++)
         {
-            var sign = SeismicSign(sel.Sets[i].Kind); if (sign == 0) continue;
+            var sign = SeismicSign(sel.Sets[i].Set); if (sign == 0) continue;
             // The seismic nodal contribution is computed lazily, at most once per call, and only
             // if some set has a nonzero seismic sign.
             back ??= seismic.ShellNodal(Keys(), g => Problem.Surfaces.TryGetValue(g, out var s) ? s.Normal : Vec3.UnitZ);

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
-using Zensaren.Analysis.Combinations;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Analysis.Design;
-using Zensaren.Analysis.Protocol;
 using Zensaren.Analysis.Seismic;
 using Zensaren.Geometry;
 using Zensaren.Model;
@@ -140,7 +139,7 @@ public sealed partial class AnalysisRun
         lo = Math.Min(lo, min[i]);
         hi = Math.Max(hi, max[i]);
       }
-      var g = new JsonObject { ["id"] = surface, ["sourceId"] = p.Source, ["name"] = p.Name,
+      var g = new JsonObject { ["id"] = surface, ["sourceId"] = p.SourceId, ["name"] = p.Name,
         ["kind"] = p.Kind, ["normal"] = V3(p.Normal, 6), ["thickness"] = shells[0].Thickness,
         ["positions"] = positions, ["faces"] = faces };
       if (nodal) { g["min"] = Arr(min, precision); g["max"] = Arr(max, precision); }
@@ -155,23 +154,13 @@ public sealed partial class AnalysisRun
     return o;
   }
 
-  /// <summary>The selection of a result: a kind ("envelope" / "combination" / "case"), its key,
-  /// its display name, and the sets, each naming its section, its source and its weighted case
-  /// terms.</summary>
-  sealed record Selection(string Kind, string Key, string Name,
-    List<(string section, string source, List<(int i, double w)> terms)> Sets)
-  {
-    /// <summary>The seismic solution the selection resolves to.</summary>
-    public SeismicRun Seismic { get; init; }
-  }
-
   /// <summary>What a result is asked of: a case, a combination or an envelope, optionally narrowed
   /// to one element or one shell.</summary>
   public sealed record Ask(string Case, string Combination, string Envelope, string ElementId = null, string ShellId = null);
 
   /// <summary>The sets and the states behind them, and the duration and seismic tag each state
   /// was read under.</summary>
-  sealed partial record DesignSets(List<(string section, string source, List<(int i, double w)> terms)> Sets,
+  sealed partial record DesignSets(List<(string Set, string Name, List<(int Case, double Factor)> Terms)> Sets,
     List<State> States, List<string> Durations, List<bool> Seismic)
   {
   }

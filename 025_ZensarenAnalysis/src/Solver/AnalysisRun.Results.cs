@@ -1,13 +1,9 @@
 using System.Text.Json.Nodes;
 using Zensaren.Geometry;
 using Zensaren.Platform;
-using Zensaren.Analysis.Combinations;
-using Zensaren.Analysis.Geometry;
+using static Zensaren.Analysis.Combinations;
 using Zensaren.Analysis.Seismic;
-using Zensaren.Analysis.Settings;
-using Zensaren.Analysis.Stresses;
-using Zensaren.Model.Entities;
-using LoadCase = Zensaren.Analysis.Loads.LoadCase;
+using LoadCase = Zensaren.Analysis.LoadCase;
 
 namespace Zensaren.Analysis.Solver;
 
@@ -17,12 +13,7 @@ public sealed partial class AnalysisRun
 
     /// <summary>One set of states and where it came from; an envelope when there is more than one.</summary>
     /// <param name="Seismic">The spectral response that was folded into each state, when there was one.</param>
-    private sealed record Selection(string Kind, string Key, string Name, List<(string Solution, string Name, List<(int CaseIndex, double Factor)> Terms)> Sets, SeismicRun? Seismic = null);
-
-    /// <summary>What the caller asked for: a case, a combination or an envelope.</summary>
-    /// <param name="ElementId">A bar of the analysis, by the id of the frame — which may stand for several of them.</param>
-    /// <param name="ShellId">A shell of the analysis, by its id.</param>
-    private sealed record Ask(string? Case, string? Combination, string? Envelope, string? ElementId = null, string? ShellId = null);
+    private sealed record Selection(string Kind, string Key, string Name, List<(string Set, string Name, List<(int Case, double Factor)> Terms)> Sets, SeismicRun? Seismic = null);
 
     private Selection Select(Ask ask)
     {
@@ -49,8 +40,8 @@ public sealed partial class AnalysisRun
             {
                 // The seismic combination keeps only the response sets whose solution lies under
                 // its own id.
-                var (run, response) = SeismicSets(dynamic: true)!.Value;
-                var own = response.Where(x => x.Solution.StartsWith($"seismic/{seismic.Id}/")).ToList();
+                var (run, response) = SeismicSets(required: true)!.Value;
+                var own = response.Where(x => x.Key.StartsWith($"seismic/{seismic.Id}/")).ToList();
                 return new("envelope", seismic.Key, seismic.Name, [.. own]) { Seismic = run };
             }
             var c = Combinations.FirstOrDefault(x => x.Key == key) ?? throw new CommandException($"There is no combination „{key}”.");
@@ -69,13 +60,13 @@ public sealed partial class AnalysisRun
         var kind = ask.Envelope ?? throw new CommandException("Say a case, a combination or an envelope (uls, sls).");
         if (kind == "seismic")
         {
-            var (run, sets) = SeismicSets(dynamic: true)!.Value;
+            var (run, sets) = SeismicSets(required: true)!.Value;
             return new("envelope", kind, "Seismic combination", sets) { Seismic = run };
         }
         var combos = kind switch
         {
-            "uls" => Combinations.Where(x => x.Kind == CombinationKind.Uls).ToList(),
-            "sls" => Combinations.Where(x => x.Kind == CombinationKind.Sls).ToList(),
+            "uls" => Combinations.Where(x => UserCombinations.Ultimate(x.Kind)).ToList(),
+            "sls" => Combinations.Where(x => x.Kind.StartsWith("sls")).ToList(),
             _ => throw new CommandException("An envelope is „uls”, „sls” or „seismic”."),
         };
         // An empty envelope throws rather than return no states.
@@ -84,7 +75,7 @@ public sealed partial class AnalysisRun
 
         var all = combos.SelectMany(SetsOf).ToList();
         // The spectral sets belong to the ULS envelope, too.
-        if (kind == "uls" && SeismicSets(dynamic: false) is (var uls, var sls))
+        if (kind == "uls" && SeismicSets(required: false) is (var uls, var sls))
         {
             all.AddRange(sls);
             return new("envelope", kind, "ULS envelope", all) { Seismic = uls };
@@ -92,7 +83,7 @@ public sealed partial class AnalysisRun
         return new("envelope", kind, kind == "uls" ? "ULS envelope" : "SLS envelope", all);
     }
 
-    private int CaseCount(string id) => Solution.Cases.FindIndex(x => x.Solution == id);
+    private int CaseCount(string id) => Solution.Cases.FindIndex(x => x.Id == id);
 
     /// <summary>One state per set, each folded from its factored cases.</summary>
     /// <remarks>
@@ -107,7 +98,7 @@ public sealed partial class AnalysisRun
             var resp = new Spectral(sr);
             for (int i = 0; i < states.Count; i++)
             {
-                double sign = SeismicSign(sel.Sets[i].Solution);
+                double sign = SeismicSign(sel.Sets[i].Set);
                 // A zero sign leaves the state without its seismic part, so only sets that wear a
                 // sign get the spectral response added.
                 if (sign != 0) { states[i].Seismic = resp; states[i].Sign = sign; }
@@ -244,7 +235,7 @@ public sealed partial class AnalysisRun
         // The section is taken in the piece's own coordinate, then its X is set back to the
         // member's station.
         var s = Stations.At(el, els[i], x - at);
-        s.X = x;
+        s = s with { X = x };
         return s;
     }
 

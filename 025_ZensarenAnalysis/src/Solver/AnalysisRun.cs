@@ -33,16 +33,11 @@ public sealed partial class AnalysisRun
     /// revision number alone recycles and would hand out a run that is not this model's),
     /// and a model dropped collects its run with it.</summary>
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IModelView, Hit> Cache = [];
-    /// <summary>
-    /// The revision is stored with the run because the same view object could otherwise be matched
-    /// after its revision moved on.
-    /// </summary>
-    private readonly record struct Hit(int Revision, AnalysisRun Run);
 
-    public static readonly string[] Quantities;
-    public static readonly string[] Durations;
-    public static readonly string[] ShellQuantities;
-    public static readonly string[] DesignQuantities;
+    public static readonly string[] Quantities = ["deformed", "N", "Vy", "Vz", "T", "My", "Mz"];
+    public static readonly string[] Durations = ["permanent", "long", "medium", "short", "instantaneous"];
+    public static readonly string[] ShellQuantities = ["nx", "ny", "nxy", "mx", "my", "mxy", "vx", "vy", "w"];
+    public static readonly string[] DesignQuantities = Zensaren.Analysis.Design.SurfaceDesign.LayerNames;
 
     private DesignSets _uls;
     private Dictionary<string, int> _nlIndex;

@@ -1,4 +1,3 @@
-using Zensaren.Analysis.Model;
 
 namespace Zensaren.Analysis.Solver;
 

@@ -8,7 +8,7 @@ public enum FactorKind
 }
 
 /// <summary>A symmetric matrix factor: one adds entries to it, factors it, and solves with it.</summary>
-public interface ISymmetricFactor
+public partial interface ISymmetricFactor
 {
     /// <summary>The number of degrees of freedom.</summary>
     int Size { get; }
@@ -22,13 +22,4 @@ public interface ISymmetricFactor
 
     /// <summary>Solves with the factored matrix for <paramref name="b"/>, in <paramref name="b"/>'s place.</summary>
     void Solve(double[] b);
-
-    /// <summary>A new, empty factor of the same scheme.</summary>
-    ISymmetricFactor Fresh();
-
-    /// <summary>A new, empty factor of the same scheme, drawing on <paramref name="store"/>.</summary>
-    ISymmetricFactor Fresh(FactorStore store);
-
-    /// <summary>Gives the spent factor's storage back to <paramref name="store"/>.</summary>
-    void Release(FactorStore store);
 }

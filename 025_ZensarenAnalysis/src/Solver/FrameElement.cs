@@ -702,6 +702,31 @@ public sealed partial class FrameElement
 
     public void Recover(double[] uLocal, double[] pLocal) => Recover(uLocal.AsSpan(), pLocal);
 
+    /// <summary>
+    /// The released end displacements, recovered in place from the held ones and the span loads:
+    /// u_c = Kcc⁻¹·(p_c − Kcp·u_p), so the released forces come out nought.
+    /// </summary>
+    internal void Recover(Span<double> uLocal, double[] pLocal)
+    {
+        if (_kccInv is null) return;
+        var n = _released.Length;
+        Span<double> rhs = stackalloc double[n];
+        for (var i = 0; i < n; i++)
+        {
+            var c = _released[i];
+            var sum = pLocal[c];
+            for (var j = 0; j < 12; j++)
+                if (Array.IndexOf(_released, j) < 0) sum -= _k0[c * 12 + j] * uLocal[j];
+            rhs[i] = sum;
+        }
+        for (var i = 0; i < n; i++)
+        {
+            var u = 0.0;
+            for (var j = 0; j < n; j++) u += _kccInv[i * n + j] * rhs[j];
+            uLocal[_released[i]] = u;
+        }
+    }
+
     public double[] GlobalStiffness()
     {
         Span<double> tk = stackalloc double[12 * 12];

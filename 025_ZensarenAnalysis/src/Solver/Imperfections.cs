@@ -56,7 +56,7 @@ public static class Imperfections
     public static readonly double Vertical = Math.Cos(10 * Math.PI / 180);
 
     /// <summary>The sway directions, each with its case suffix.</summary>
-    public static readonly (string, Vec3)[] Variants =
+    public static readonly (string Name, Vec3 Direction)[] Variants =
     [
         ("+X", new Vec3(1, 0, 0)),
         ("-X", new Vec3(-1, 0, 0)),

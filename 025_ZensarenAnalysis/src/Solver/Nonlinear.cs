@@ -132,7 +132,7 @@ public static class Nonlinear
             // storage can be reused.
             held?.Retire(store);
             held = null;
-            var (sys, msg) = FrameSystem.Build(states, FactorKind.Sparse, reuse: layout, retired: store);
+            var (sys, msg) = FrameSystem.Build(states, FactorKind.Sparse, layout: layout, store: store);
             if (sys is null)
             {
                 if (msg?.Mechanism == null)
@@ -146,7 +146,7 @@ public static class Nonlinear
                 {
                     // A second build without axial loads tells instability apart from a true
                     // mechanism. That probe is retired straight away.
-                    var quite = FrameSystem.Build(InStates(p, active, lifted, null), FactorKind.Sparse, reuse: layout, retired: store).Item1;
+                    var quite = FrameSystem.Build(InStates(p, active, lifted, null), FactorKind.Sparse, layout: layout, store: store).Item1;
                     if (quite is not null)
                     {
                         unstable = true;

@@ -4,7 +4,7 @@ using System.Numerics;
 
 namespace Zensaren.Analysis.Solver;
 
-public interface ISymmetricFactor
+public partial interface ISymmetricFactor
 {
     // A worker's own copy of the profile, for a case in parallel (§14.22,
     // #145) — the factor is destroyed in place, so each worker needs its own.

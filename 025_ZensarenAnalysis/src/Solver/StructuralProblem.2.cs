@@ -153,7 +153,7 @@ public sealed partial class StructuralProblem
         List<Roof> roofs = [];
         foreach (var ar in Model.Roofs)
         {
-            var idx = Enumerable.Range(0, Frames.Count).Where(i => Frames[i].Role is "truss:rafter" or "truss:roofpurlin" or "truss:secondaryrafter").ToList();
+            var idx = Enumerable.Range(0, Frames.Count).Where(i => Frames[i].Source.Role is "truss:rafter" or "truss:roofpurlin" or "truss:secondaryrafter").ToList();
             if (idx.Count == 0) continue;
             List<(int Elem, Vec3 Base, Vec3 End)> Carriers(string[] kinds)
             {
@@ -163,8 +163,8 @@ public sealed partial class StructuralProblem
                     var f = Frames[i];
                     // Members of near-zero length are dropped, and so are members whose kind is
                     // not asked for.
-                    if (!kinds.Contains(RoofRif.KindOfJst(RoleOf(f))) || (f.J.At - f.I.At).SquaredLength < 1e-9) continue;
-                    list.Add((i, Vec3.PointLine(ar.EaveAnchor, f.I.At, f.J.At - f.I.At), Vec3.PointLine(ar.EaveAnchor, f.J.At, f.J.At - f.I.At)));
+                    if (!kinds.Contains(RoofRif.KindOfJst(RoleOf(f.Source))) || (f.J.At - f.I.At).SquaredLength < 1e-9) continue;
+                    list.Add(FrameEnds(i));
                 }
                 return list;
             }
@@ -220,6 +220,15 @@ public sealed partial class StructuralProblem
             }
             var d = groups.MaxBy(x => x.Count)![0].Dir;
             var nrm = d.Perp;
+            // A carrier in the plane's axes: s along d from its start (as Foot reads it), T across d;
+            // none where it runs across d.
+            Placed? Place(Carrier c)
+            {
+                var along = Vec2.Dot(c.Dir, d);
+                if (Math.Abs(along) < 1e-9) return null;
+                var end = c.PlanLength * along;
+                return new Placed(c, Math.Min(0, end), Math.Max(0, end), 0, Vec2.Dot(c.A, nrm), Vec2.Dot(c.Dir, nrm) / along);
+            }
             List<Placed> placed = [.. plane.Carriers.Select(Place).OfType<Placed>()];
             List<double> cuts = [.. placed.SelectMany(x => new[] { x.S0, x.S1 })];
             for (var p = 0; p < placed.Count; p++)
@@ -276,7 +285,7 @@ public sealed partial class StructuralProblem
                         return v < 1e-9 ? c.A : c.A + c.Dir * v;
                     }
                     List<Vec2> strip = [Foot(p0, x), Foot(p1, x), Foot(p1, next), Foot(p0, next)];
-                    List<IReadOnlyList<Vec2>> gran = [..plane.Convex.SelectMany(x => Tributary.Clip(x, strip))];
+                    List<IReadOnlyList<Vec2>> gran = [..plane.Convex.Select(x => Tributary.ClipTo(strip.EnsureCcw().ToList(), x)).Where(x => x.Count >= 3)];
                     var gras = Tributary.Area(gran);
                     if (Math.Abs(gras) < 1e-12) continue;
                     var c2 = x.C;

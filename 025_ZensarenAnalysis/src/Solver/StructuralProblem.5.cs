@@ -14,6 +14,9 @@ public sealed partial class StructuralProblem
     private void SupportSprings(IModelView m)
     {
         var settings = new Dictionary<string, SupportSettings>(); // support source -> what it says
+        // A support's own settings, read once per source.
+        SupportSettings? SupportSettings(string id) =>
+            settings.TryGetValue(id, out var own) ? own : settings[id] = Zensaren.Analysis.SupportSettings.Of(m.Get(id))!;
         var supports = Model.Nodes.Select(n => n.Support).Distinct().OfType<AnalyticalSupport>().Where(s => s.Winkler is double).ToList();
         var underSupport = new Dictionary<AnalyticalSupport, List<int>>();
         if (supports.Count > 0)
@@ -24,7 +27,7 @@ public sealed partial class StructuralProblem
                 if (Problem.Held[n] is null) continue;
                 // The node's own support wins. Otherwise the first Winkler support found
                 // geometrically under it is used.
-                var s = nodeByNum.TryGetValue(n, out var an) && an.Support is { } own ? own : supports.FirstOrDefault(x => Under(x, Problem.Nodes[n].At));
+                var s = nodeByNum.TryGetValue(n, out var an) && an.Support is { } own ? own : supports.FirstOrDefault(x => Under(x, Problem.Nodes[n]));
                 // A node whose own support carries no ks is skipped, even if a Winkler support
                 // lies under it.
                 if (s is null || !supports.Contains(s)) continue;
@@ -49,7 +52,7 @@ public sealed partial class StructuralProblem
                 // Nodes are projected onto the line and clamped to [0, len1] before sorting. With
                 // nodes at s = 0, 2 and 6 on a line of length 8, the shares are 1, 3 and 4, which
                 // sum to the whole length.
-                var byS = nodes.Select(n => (n, s: Math.Clamp(Vec2.Dot(Problem.Nodes[n].At.Xy - la0, dir), 0, len1))).OrderBy(x => x.s).ToList();
+                var byS = nodes.Select(n => (n, s: Math.Clamp(Vec2.Dot(Problem.Nodes[n].Xy - la0, dir), 0, len1))).OrderBy(x => x.s).ToList();
                 for (int i = 0; i < byS.Count; i++) // each node claims the span up to the midpoints either side, and no support juts past the stretch
                 {
                     var from = i == 0 ? 0.0 : (byS[i - 1].s + byS[i].s) / 2;
@@ -117,7 +120,7 @@ public sealed partial class StructuralProblem
             var area = new Dictionary<int, double>(); // each node's share of the slab's area
             foreach (var ring in shells)
             {
-                var p = ring.Nodes.Select(u => Pos3(u)).ToArray();
+                var p = ring.Nodes.Select(u => Problem.Nodes[u]).ToArray();
                 // A quad's area is half the cross product of its diagonals; a triangle's is half
                 // that of two sides. A 2×2 quad gives 4, which is 1 for each of its nodes.
                 var a = 0.5 * (p.Length == 4 ? (Vec3.Cross(p[2] - p[0], p[3] - p[1])) : (Vec3.Cross(p[1] - p[0], p[2] - p[0]))).Length;
@@ -141,7 +144,7 @@ public sealed partial class StructuralProblem
             if (SupportSettings(source) is { Winkler: null }) Notes.Add("„" + label + "”: a slab takes Winkler's ks only; its other support values do nothing.");
         if (underSupport.Count == 0 && slabs == 0) // no springs set: say which beds do nothing
         {
-            var floors = Model.Shells.Where(s => s.Source is Surface { Support: { } s2 } && SupportSettings(s2.SourceId)?.Winkler is not null).Select(s => s.Source.Name).Distinct().ToList();
+            var floors = Model.Shells.Where(s => s.Source is { Kind: "slab" } s2 && SupportSettings(s2.SourceId)?.Winkler is not null).Select(s => s.Source.Name).Distinct().ToList();
             if (floors.Count > 0) Notes.Add("Winkler's bed under " + string.Join(", ", floors.Take(6)) + ": the slab is not analysed as a shell (the analysis options), so the bed does nothing.");
             // It returns before Springs is set, so the summary is left as it was.
             return;
@@ -199,10 +202,10 @@ public sealed partial class StructuralProblem
     /// <summary>Per member, its solving-ready pieces.</summary>
     public List<List<MemberPiece>> PieceMap { get; } = new();
     /// <summary>Per mesh group, the model surface it stands for.</summary>
-    public Dictionary<string, (string Name, string Type, string Material, Vec3 Normal)> Surfaces { get; } = new();
+    public Dictionary<string, (string SourceId, string Name, string Kind, Vec3 Normal)> Surfaces { get; } = new();
     private readonly Dictionary<AShell, List<MeshedFace>> _faces = new();
     private readonly HashSet<int> _shellNodes = new();
-    private readonly List<(int number, Vec3[] outline, Vec3 normal)> _wallFaces = new();
+    private readonly List<(int s, Vec3[] v, Vec3 n)> _wallFaces = new();
     private List<int>[] _paths = Array.Empty<List<int>>();
 
     private static readonly string[] Sloping = { "rafter", "trimmer", "hip", "valley", "topChord" };
@@ -236,7 +239,7 @@ public sealed partial class StructuralProblem
         public Vec2 A;
         public Vec2 Dir;
         public double Length;
-        public required List<(int, double)> Nodes;
+        public required List<(int Node, double S)> Nodes;
         public required List<int> Bars;
         public bool Supported;
     }

@@ -226,7 +226,7 @@ public sealed partial class StructuralProblem
             carried += AreaOnPiece(mc, pc, clipped, direction * factor, source) / factor;
             // Each covered ring is added back with reversed winding so its area cancels the
             // matching part of rest. What remains in rest is the uncovered footprint.
-            foreach (var r in clipped) rest.Add(r.Reverse().ToList());
+            foreach (var r in clipped) rest.Add(r.AsEnumerable().Reverse().ToList());
         }
         // What no piece carried goes to the framed roofs, and only the remainder is counted
         // as unmapped.

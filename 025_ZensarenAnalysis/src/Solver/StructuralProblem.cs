@@ -63,6 +63,9 @@ public sealed partial class StructuralProblem
         FrameProblem problem = new();
         Dictionary<ANode, int> nodes = [];
         Dictionary<string, StructuralMaterial> materials = [];
+        // A material by the id an element names, made once per id.
+        StructuralMaterial? MatOf(string? id) => id is null ? null
+            : materials.TryGetValue(id, out var hit) ? hit : materials[id] = StructuralMaterials.Of(m, StructuralMaterials.EntityOf(m, id));
 
         // Nodes: the analytical model's restraints, plus the translations
         // held at every node of the slabs' shells.
