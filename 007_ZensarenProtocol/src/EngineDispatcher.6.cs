@@ -141,7 +141,7 @@ public sealed partial class EngineDispatcher
             }
         }
         catch (Exception exception) when (exception is ModelException or JsonException or IOException
-            or UnauthorizedAccessException or FormatException or InvalidDataException)
+            or UnauthorizedAccessException or FormatException or InvalidDataException or Zensaren.Package.Remote.RemoteException)
         {
             return (new Reply(id, null, exception.Message, null), null);
         }

@@ -157,7 +157,7 @@ public class RemoteJobsTests
         Assert.Contains("server", Error(e.Send("remote.syncIssues")));
 
         var s = Stub();
-        Assert.Contains("password is wrong", Error(e.Send("remote.signIn", O(("url", s.Url), ("username", s.User), ("password", s.Password + "-wrong")))));
+        Assert.Equal("The user name or password is wrong.", Error(e.Send("remote.signIn", O(("url", s.Url), ("username", s.User), ("password", s.Password + "-wrong")))));
 
         // A closed port on 127.0.0.1: nothing listens there.
         var listener = new TcpListener(IPAddress.Loopback, 0);
