@@ -73,7 +73,7 @@ public static class Analysis
         // 1 m wide.
         double lo = t.Bounds.Min.Z, hi = Math.Max(t.Bounds.Max.Z, t.Bounds.Min.Z + 0.01);
         int n = ElevationColors.Length;
-        string Show(double z) => datum?.Text(z) ?? Platform.LevelDatum.Number(z);
+        string Show(double z) => datum?.Text(z, null) ?? Platform.LevelDatum.Number(z, null);
         // The last band's bound is left open so a sample at or just above the surface's top never
         // falls past it; every band's label still shows its finite range.
         return Enumerable.Range(0, n)

@@ -33,7 +33,7 @@ public sealed class Chain
     /// <summary>Drops each point lying within 1e-6 m of the last kept one, pairing every
     /// kept point with its curve (none where the curves run out).</summary>
     public static (List<Vec2> Path, List<PiCurve> Curves) Clean(
-        IReadOnlyList<Vec2> path, IReadOnlyList<PiCurve>? curves)
+        IReadOnlyList<Vec2> path, IReadOnlyList<PiCurve>? curves = null)
     {
         var kept = new List<Vec2>();
         var kept2 = new List<PiCurve>();
@@ -102,7 +102,7 @@ public sealed class Chain
             .Append(prep.Horizontal.At(prep.Length).P).ToList();
         return (alignment, prep, path,
             [.. prep.Horizontal.Starts, prep.Length],
-            [.. segments.Select(s => s.Type is not HorizontalKind.Line)]);
+            [.. segments.Select(s => s.Type is not HorizontalType.Line)]);
     }
 
     /// <summary>How many runs the chain is: one between each pair of vertices.</summary>

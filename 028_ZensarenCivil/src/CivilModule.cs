@@ -101,7 +101,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         ], "#9aa3ad", "element"));
         // The catalogue: a kind's picture, height, width and group — part of its definition.
         r.Class(new ClassDescriptor("ZensarenEntourageKind", "Entourage kind", [
-            new FieldDescriptor("image", "Picture", "text", Text: true),
+            new FieldDescriptor("image", "Picture", "text"),
             new FieldDescriptor("height", "Height", "length", 0.2, 10),
             new FieldDescriptor("width", "Width", "length", 0.1, 10),
             new FieldDescriptor("category", "Group", "choice", Choices: Entourage.Categories),
@@ -253,7 +253,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                 if (analysis == "none") attrs.Remove("analysis");
                 else attrs["analysis"] = analysis;
             }
-            ((IEdit)ctx).Replace(terrain.With(Attrs: attrs));
+            ((IEdit)ctx).Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -315,7 +315,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
             // The key is removed once the last breakline goes, so no empty array is stored.
             if (lines.Count > 0) attrs["breaklines"] = new JsonArray([.. lines]);
             else attrs.Remove("breaklines");
-            ((IEdit)ctx).Replace(terrain.With(Attrs: attrs));
+            ((IEdit)ctx).Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -379,7 +379,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                     else attrs[key] = slope;
                 }
             }
-            ((IEdit)ctx).Replace(platform.With(Attrs: attrs));
+            ((IEdit)ctx).Replace(platform.With(attrs: attrs));
             return null;
         });
 
@@ -397,7 +397,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                 : Spatial.Require(((IEdit)ctx).Model, id, "IfcEarthworksCut");
             if (Ditches.Is(platform))
                 throw new CommandException("A ditch has no holes.");
-            ((IEdit)ctx).Replace(platform.With(Attrs: OutlineHoles.Added(platform, a)));
+            ((IEdit)ctx).Replace(platform.With(attrs: OutlineHoles.Added(platform, a)));
             return new JsonObject { ["id"] = platform.Id };
         });
 
@@ -406,7 +406,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
             var platform = Spatial.Require(((IEdit)ctx).Model, (string?)a["id"], "IfcEarthworksCut");
             if (OutlineHoles.Index(a, platform) is not { } hole)
                 throw new CommandException("Which hole? Its index, from 0.");
-            ((IEdit)ctx).Replace(platform.With(Attrs: OutlineHoles.Removed(platform, hole)));
+            ((IEdit)ctx).Replace(platform.With(attrs: OutlineHoles.Removed(platform, hole)));
             return null;
         });
 
@@ -522,7 +522,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         // read back from the text after the 5-character "hole:" prefix.
         if (key.StartsWith("hole:", StringComparison.Ordinal))
         {
-            ((IEdit)ctx).Replace(e.With(Attrs: OutlineHoles.Replaced(e,
+            ((IEdit)ctx).Replace(e.With(attrs: OutlineHoles.Replaced(e,
                 int.Parse(key[5..], System.Globalization.CultureInfo.InvariantCulture), corners, rises,
                 "contour", "arcs")));
             return;
@@ -541,7 +541,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         // A hardscape's levels per corner no longer fit a reshaped outline.
         if (Hardscapes.Is(e) && attrs["cornerZ"] is JsonArray)
             attrs.Remove("cornerZ");
-        ((IEdit)ctx).Replace(e.With(Attrs: attrs));
+        ((IEdit)ctx).Replace(e.With(attrs: attrs));
     }
 
     /// <summary>The marks the module adds to a view: terrains, platforms, hardscapes,

@@ -18,7 +18,7 @@ public sealed class CorridorPieces : IPolylinePieces
         CorridorSpec.Of(e).Horizontal is null ? null
         : $"„{e.Name}” runs on an IFC 4.3 alignment of its own segments: its axis is not cut here.";
 
-    public (List<Vec2> Path, double[] Skip) Line(Entity e)
+    public (List<Vec2> points, double[]? rises) Line(Entity e)
     {
         var path = Terrains.Contour(e, "path").ToList();
         return (path, new double[Math.Max(0, path.Count - 1)]);
@@ -64,8 +64,8 @@ public sealed class CorridorPieces : IPolylinePieces
         var piece = spec with
         {
             StationStart = Math.Round(start, 9),
-            Sections = new([.. spec.Sections.Where(s => s >= start - 1e-6 && s <= end + 1e-6)]),
-            JointsAt = new([.. spec.JointsAt.Where(s => s > start + 1e-6 && s < end - 1e-6)]),
+            Sections = [.. spec.Sections.Where(s => s >= start - 1e-6 && s <= end + 1e-6)],
+            JointsAt = [.. spec.JointsAt.Where(s => s > start + 1e-6 && s < end - 1e-6)],
             Curves = curves,
         };
         if (curves.Any(c => !c.IsCorner))

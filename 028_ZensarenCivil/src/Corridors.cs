@@ -271,7 +271,7 @@ public static class Corridors
     {
         var c = ChainOf(e);
         var red = RedLine(m, e, c);
-        var existing = Corridors.GroundOf(m, e, "existing"), proposed = Corridors.GroundOf(m, e, "proposed");
+        var existing = Corridors.GroundOf(m, e, "existing"); var proposed = Corridors.GroundOf(m, e, "proposed");
 
         var redLine = new List<Vec2>();
         var existingPts = new List<Vec2>();

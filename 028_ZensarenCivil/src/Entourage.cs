@@ -227,7 +227,7 @@ public static partial class Entourage
         return new(parts.Select(p => new GeometryPart(
                 p.Key, p.Value.Color, Paths.Combine(p.Value.Solids, "entourage"), null, p.Key)).ToList(),
             plan,
-            [f.At], silhouettes: silhouettes);
+            [f.At], Silhouettes: silhouettes);
     }
 
     /// <summary>Un genre du projet : une planche debout, de sa largeur et de sa
@@ -271,7 +271,7 @@ public static partial class Entourage
             [new SilhouetteStroke(Rectangle(.02, h), true)],
             new(f.Cos, f.Sin), mode)).ToList();
 
-        return new(parts, plan, [f.At], silhouettes: silhouettes);
+        return new(parts, plan, [f.At], Silhouettes: silhouettes);
 
         static List<Vec2> Rectangle(double hw, double height)
             => [new(-hw, 0), new(hw, 0), new(hw, height), new(-hw, height)];

@@ -75,9 +75,9 @@ public static partial class FeatureLines
                 // that can't be computed is skipped.
                 var sec = SectionChange(s, ground);
                 if (sec is null) continue;
-                line = sec.Value.Profile;
+                line = sec.Value.Line;
                 arr.Add(new JsonObject { ["id"] = fl.Id,
-                    ["shift"] = new JsonArray(sec.Value.Shift.Select(d =>
+                    ["shift"] = new JsonArray(sec.Value.Delta.Select(d =>
                         new JsonArray(R(d.X), R(d.Y), R(d.Z))).ToArray<JsonNode>()),
                     ["reach"] = R(sec.Value.Reach),
                     ["tol"] = s.Tolerance });

@@ -121,7 +121,7 @@ public static partial class FeatureLines
         var datum = terrain.Num("datum");
         var lines = new List<IReadOnlyList<Vec3>>();
         foreach (var (e, _, _) in on) lines.Add(e);
-        Split(lines, out var clashes);
+        Split(lines, out List<Clash> clashes);
         // First and Second index into the terrain's line list, in the same order the lines were
         // passed to Split. Both levels are shifted by the datum. The plan point is not.
         return [.. clashes.Select(c => (c with { Held = c.Held - datum, Other = c.Other - datum }, on[c.First].Item3, on[c.Second].Item3))];
@@ -143,7 +143,7 @@ public static partial class FeatureLines
             if (s.Corners.Count < 2) continue;   // a marker has nothing to re-cut
 
             // Corner levels read from the split terrain's base.
-            var corners = CornerZ(s, v => Surface.Z(ground, v));
+            var corners = CornerZ(s, v => ground.ElevationAt(v.X, v.Y));
             var full = Line(s, corners);
 
             // Cut every segment where it crosses the line through p and q,
@@ -236,7 +236,7 @@ public static partial class FeatureLines
         var lines = OnTerrain(terrain);
         if (lines.Count == 0) return 0;
         // Only lines are needed here, so an empty list short-circuits before the areas are read.
-        var near = new Near(lines.Select(l => (l.E, l.Active)));
+        var near = new Near(lines.Select(l => (l.Line, l.Tol)));
         var areas = Areas(terrain);
         // A point counts only when it is near a line and lies in none of the areas.
         return Terrains.Points(terrain).Count(p => near.Within(p.Xy) && !InAreas(areas, p.Xy));
@@ -299,7 +299,7 @@ public static partial class FeatureLines
 
     public static IEnumerable<QuantitySet> Quantities(Entity e, ElementGeometry g, IModelView m)
     {
-        var points = Resolve(m, e).Points;
+        var points = Resolve(m, e).Line;
         // Fewer than two resolved points means there is no length or range to report, so no set is
         // produced.
         if (points.Count < 2) yield break;

@@ -233,7 +233,7 @@ public static partial class FeatureLines
             var f = SpecOf(e);
             var attrs = e.CloneAttrs();
             // The corners are moved in the plan while their Z values stay as they were.
-            attrs["points"] = PointsJson(new(f.Corners.Select(t.Point).ToList()), f.Z);
+            attrs["points"] = PointsJson(f.Corners.Select(t.Point).ToList(), f.Z);
             // A mirror reverses the direction of travel around each arc, so every rise changes
             // sign. Arcs are rewritten only when at least one rise differs from zero.
             if (t.Mirrored && f.Rises.Any(r => Math.Abs(r) > 1e-12))

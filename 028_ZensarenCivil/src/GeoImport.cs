@@ -121,7 +121,7 @@ public static partial class GeoImport
                     for (var i = 0; i < line.Vertices.Count; i++)
                         if ((line.Zs is { } zs && i < zs.Count ? zs[i] : line.Elevation ?? 0) is double z
                             && Math.Abs(z) > 1e-9)
-                            points.Add(new(line.Vertices[i].At.X, line.Vertices[i].At.Y, z));
+                            points.Add(new(line.Vertices[i].Location.X, line.Vertices[i].Location.Y, z));
                     break;
             }
         }
@@ -265,6 +265,22 @@ public static partial class GeoImport
         }
     }
 
+    /// <summary>GeoJSON positions as points; hasZ when any position carries a height. A position
+    /// with fewer than two numbers is skipped.</summary>
+    static List<Vec3> Ring(JsonNode c, out bool hasZ)
+    {
+        hasZ = false;
+        var points = new List<Vec3>();
+        foreach (var p in (c as JsonArray ?? []).OfType<JsonArray>())
+        {
+            if (p.Count < 2 || Json.Number(p[0]) is not double x || Json.Number(p[1]) is not double y) continue;
+            var z = p.Count > 2 ? Json.Number(p[2]) : null;
+            hasZ |= z is not null;
+            points.Add(new Vec3(x, y, z ?? 0));
+        }
+        return points;
+    }
+
     static void Polygon(JsonNode c, string name, JsonObject props, List<Feature> into)
     {
         var rings = new List<List<Vec3>>();
@@ -272,6 +288,8 @@ public static partial class GeoImport
         foreach (var ring in (c as JsonArray ?? []))
         {
             var r = Ring(ring!, out var z);
+            // A GeoJSON ring closes on its first position: the repeat is dropped.
+            if (r.Count > 3 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
             hasZ |= z;
             // Rings under three vertices are dropped, so a dropped outer ring makes the first hole
             // read as the boundary.

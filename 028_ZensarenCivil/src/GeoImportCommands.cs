@@ -138,7 +138,7 @@ public static class GeoImportCommands
                     var attrs = ground.CloneAttrs();
                     attrs["parcel"] = Terrains.ContourJson(
                         SiteFeatures.Points(firstParcel).Select(p => p.Xy).ToList());
-                    ctx.Replace(ground.With(Attrs: attrs));
+                    ctx.Replace(ground.With(attrs: attrs));
                 }
             }
             return new JsonObject { ["ids"] = ids, ["crs"] = Location.Crs(ctx.Model), ["parcel"] = firstParcel?.Id };
@@ -491,7 +491,7 @@ public static class GeoImportCommands
             // The remaining old points and the new ones together.
             var merged = old.Concat(pts).ToList();
             attrs["points"] = Terrains.PointsJson(merged);
-            ctx.Replace(onto.With(Attrs: attrs));
+            ctx.Replace(onto.With(attrs: attrs));
             // Merging keeps the terrain's own datum; no datum is returned here.
             return new JsonObject { ["id"] = onto.Id, ["points"] = pts.Count, ["totalPoints"] = merged.Count };
         }

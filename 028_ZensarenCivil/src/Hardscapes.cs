@@ -192,7 +192,7 @@ public static class Hardscapes
     // paving's top is cut too. Without it the top faces would coincide, and a boolean could leave
     // a sliver of terrain over the paving.
     if (depth > 0 && Slab(Top(e), -CutAbove, depth, "hardscape") is { } body) list.Add(body);
-    if (Kerbs.Of(m, e.Id) is { } k) list.AddRange(Kerbs.Solids(m, k, e).Select(x => x.Body));
+    if (Kerbs.Of(m, e.Id) is { } k) list.AddRange(Kerbs.Solids(m, k, e).Select(x => x.Geometry));
     return list;
   }
 
@@ -230,7 +230,7 @@ public static class Hardscapes
   {
     var list = new List<Solid>();
     list.AddRange(Channels.Over(m, outline).SelectMany(ch => Channels.Cutters(m, ch, 0.3)));
-    list.AddRange(KerbLines.Over(m, outline).SelectMany(k => KerbLines.Solids(m, k).Select(x => x.Body)));
+    list.AddRange(KerbLines.Over(m, outline).SelectMany(k => KerbLines.Solids(m, k).Select(x => x.Solid)));
     return list;
   }
 
@@ -585,8 +585,8 @@ public static class Hardscapes
   {
     r.Class(new ClassDescriptor(Class, "Hardscape", [
       new FieldDescriptor("elevation", "Elevation", "length"),
-      new FieldDescriptor("topMode", "Top", "choice", Options: TopSurface.Modes)], Color, Stroke: "element"));
-    r.Class(new ClassDescriptor(TypeClass, "Hardscape type", [], Color, Stroke: "type"));
+      new FieldDescriptor("topMode", "Top", "choice", Choices: TopSurface.Modes)], Color, Kind: "element"));
+    r.Class(new ClassDescriptor(TypeClass, "Hardscape type", [], Color, Kind: "type"));
     r.Geometry(Class, Geometry);
     r.Quantities(Class, Quantities);
     r.Service<INodeProps>(new Props());

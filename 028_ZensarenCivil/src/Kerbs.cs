@@ -41,8 +41,8 @@ public static class Kerbs
     public static Entity? Of(IModelView m, string hardscapeId) =>
         m.OfClass(Class).FirstOrDefault(k => k.Str(HostKey) == hardscapeId);
 
-    /// Reads the spec off the kerb's attributes; with no edge list it runs on every edge.
-    public static Spec SpecOf(Entity k, int edges)
+    /// Reads the spec off the kerb's attributes; with no edge list it runs on every edge. A kerb along a line has no edges.
+    public static Spec SpecOf(Entity k, int edges = 0)
     {
         bool on;
         var all = k.Attrs["edges"] is not JsonArray;
@@ -384,7 +384,7 @@ public static class Kerbs
             new("height", "Height above the paving", "length", 0, 2),
             new("width", "Width", "length", 0.02, 2),
             new("depth", "Depth below the paving", "length", 0, 2),
-            new("shape", "Shape", "choice", Options: Shapes)], Color, "element"));
+            new("shape", "Shape", "choice", Choices: Shapes)], Color, "element"));
         r.Geometry(Class, Geometry);
         r.Quantities(Class, Quantities);
         r.Command("setHardscapeKerb", "Hardscape kerb", (ctx, a) =>

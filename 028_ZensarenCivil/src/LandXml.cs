@@ -134,7 +134,7 @@ public static class LandXml
             {
                 sb.Append($"        <Line length=\"{F(len)}\"><Start>{NE(p0.X, p0.Y)}</Start><End>{NE(p1.X, p1.Y)}</End></Line>\n");
             }
-            else if (s.Type == HorizontalType.Arc)
+            else if (s.Type == HorizontalType.CircularArc)
             {
                 // Only one end radius may be set on an arc, so either is taken. Positive curvature
                 // bends left (ccw), and the centre lies 1/c along the left normal; a negative c
@@ -188,7 +188,7 @@ public static class LandXml
             sb.Append($"          <PVI>{St(vertical[0].StartDistAlong)} {F(vertical[0].StartHeight)}</PVI>\n");
             foreach (var v in vertical)
             {
-                if (v.Type != VerticalType.Grade)
+                if (v.Type != VerticalType.ConstantGradient)
                 {
                     // The end height comes from the stored profile, not from re-integrating the gradients.
                     double len = v.HorizontalLength, g1 = v.StartGradient, g2 = v.EndGradient;
@@ -203,7 +203,7 @@ public static class LandXml
                     string mid = $"{St(v.StartDistAlong + d)} {F(v.StartHeight + g1 * d)}";
                     // Only a circular curve with a non-zero radius is written as CircCurve;
                     // anything else is written as a parabola.
-                    if (v.Type == VerticalType.Circular && v.RadiusOfCurvature is { } rv && rv != 0)
+                    if (v.Type == VerticalType.CircularArc && v.RadiusOfCurvature is { } rv && rv != 0)
                         sb.Append($"          <CircCurve length=\"{F(len)}\" radius=\"{F(System.Math.Abs(rv))}\">{mid}</CircCurve>\n");
                     else
                         sb.Append($"          <ParaCurve length=\"{F(len)}\">{mid}</ParaCurve>\n");
@@ -374,20 +374,20 @@ public static class LandXml
     {
         [HorizontalType.Clothoid] = "clothoid",
         [HorizontalType.Cubic] = "cubic",
-        [HorizontalType.Bloss] = "bloss",
-        [HorizontalType.Cosine] = "cosine",
-        [HorizontalType.Sinusoid] = "sinusoid",
-        [HorizontalType.BiQuadratic] = "biquadratic",
-        [HorizontalType.WienerBogen] = "weinerBogen",
+        [HorizontalType.BlossCurve] = "bloss",
+        [HorizontalType.CosineCurve] = "cosine",
+        [HorizontalType.SineCurve] = "sinusoid",
+        [HorizontalType.HelmertCurve] = "biquadratic",
+        [HorizontalType.VienneseBend] = "weinerBogen",
     };
     static readonly Dictionary<CantType, string> CantTransitions = new()
     {
-        [CantType.Clothoid] = "clothoid",
-        [CantType.Bloss] = "bloss",
-        [CantType.Cosine] = "cosine",
-        [CantType.Sinusoid] = "sinusoid",
-        [CantType.BiQuadratic] = "biquadraticParabola",
-        [CantType.WienerBogen] = "weinerBogen",
+        [CantType.LinearTransition] = "clothoid",
+        [CantType.BlossCurve] = "bloss",
+        [CantType.CosineCurve] = "cosine",
+        [CantType.SineCurve] = "sinusoid",
+        [CantType.HelmertCurve] = "biquadraticParabola",
+        [CantType.VienneseBend] = "weinerBogen",
     };
 
     /// <summary>One alignment, with everything the writer needs beyond geometry: stationing resets,

@@ -353,7 +353,7 @@ public static class LineProfiles
             // A contour or draped line keeps its kind and writes no heights of its own.
             var body = Rewrite(e, s, corners, s.Elevation is not null || s.Drape ? Enumerable.Range(0, corners.Count).Select(_ => (double?)null).ToList() : z, [.. rises], [.. grades], [.. curves], [.. locked], true);
             FeatureLines.Check(body, TerrainOf(ctx.Model, e));
-            ctx.Replace(e.With(data: body));
+            ctx.Replace(e.With(attrs: body));
             return null;
         });
         r.Command("moveProfilePoint", "Move profile point", (ctx, a) => { Move(ctx, a); return null; });
@@ -367,7 +367,7 @@ public static class LineProfiles
             locked[k] = a["locked"] is not JsonValue v || !v.TryGetValue<bool>(out var on) || on;
             var body = e.CloneAttrs();
             FeatureLines.WriteLocked(body, locked);
-            ctx.Replace(e.With(data: body));
+            ctx.Replace(e.With(attrs: body));
             return null;
         });
         r.Command("setProfileCurve", "Vertical curve", (ctx, a) =>
@@ -384,7 +384,7 @@ public static class LineProfiles
             var body = e.CloneAttrs();
             FeatureLines.WriteCurves(body, curves);
             FeatureLines.Check(body, TerrainOf(ctx.Model, e));
-            ctx.Replace(e.With(data: body));
+            ctx.Replace(e.With(attrs: body));
             return null;
         });
         r.Command("addSectionLine", "Section line", (ctx, a) =>
@@ -417,7 +417,7 @@ public static class LineProfiles
                 cross = m.Get((string)added["id"]!)!;
                 var attrs = cross.CloneAttrs();
                 attrs[CrossKey] = new JsonObject { ["id"] = l.Entity.Id, ["station"] = Math.Round(station, 6), ["width"] = width }; //the line it crosses, where, and the width it reads over
-                ctx.Replace(cross.With(data: attrs));
+                ctx.Replace(cross.With(attrs: attrs));
                 // The entity is read again after each Replace, so that later steps see the new
                 // attrs.
                 cross = m.Get(cross.Id)!;
@@ -426,7 +426,7 @@ public static class LineProfiles
             {
                 var attrs = cross.CloneAttrs();
                 if (Json.Number(a["reach"]) is { } rv && rv > 0) attrs["reach"] = R(rv); else attrs.Remove("reach"); //a reach of 0 or less drops it
-                ctx.Replace(cross.With(data: attrs));
+                ctx.Replace(cross.With(attrs: attrs));
                 cross = m.Get(cross.Id)!;
             }
             // The width stored on the section line wins over the requested one, so that offsets
@@ -462,7 +462,7 @@ public static class LineProfiles
             var attrs = old.CloneAttrs();
             WriteView(attrs, a, old.Str("kind") ?? "long");
             var name = ((string)a["name"])?.Trim();
-            ctx.Replace(old.With(name: name is null or "" ? null : name, data: attrs));
+            ctx.Replace(old.With(name: name is null or "" ? null : name, attrs: attrs));
             return null;
         });
     }
@@ -523,7 +523,7 @@ public static class LineProfiles
         var keepKind = z is null && (s.Elevation is not null || s.Drape);
         var body = Rewrite(e, s, corners2, keepKind ? [.. corners2.Select(_ => (double?)null)] : zz, [.. rises], [.. grades], [.. curves], [.. locked], keepKind);
         FeatureLines.Check(body, TerrainOf(ctx.Model, e));
-        ctx.Replace(e.With(data: body));
+        ctx.Replace(e.With(attrs: body));
         return k + 1;
     }
 
@@ -577,7 +577,7 @@ public static class LineProfiles
         // station alone keeps the kind and writes no heights.
         var body = Rewrite(e, s, corners, z is null && (s.Elevation is not null || s.Drape) ? [.. corners.Select(_ => (double?)null)] : zz, s.Rises, gr, [.. Enumerable.Range(0, n).Select(s.CurveAt)], [.. Enumerable.Range(0, n).Select(s.LockedAt)], draped);
         FeatureLines.Check(body, TerrainOf(ctx.Model, e));
-        ctx.Replace(e.With(data: body));
+        ctx.Replace(e.With(attrs: body));
     }
 
     /// <summary>A profile drawing's options from the arguments, clamped, with the kind's defaults where none is set.</summary>

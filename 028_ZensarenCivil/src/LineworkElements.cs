@@ -38,7 +38,7 @@ public static class LineworkElements
         }
         var layer = e.Str("layer"); var viewId = e.Str("viewId");
         var polylines = ctx.Model.OfClass("IfcAnnotation").Where(x => x.Str("viewId") == viewId && x.Str("layer") == layer)
-            .Select(x => (e: x, pts: Points(x))).Where(x => x.pts is not null).Select(x => (x.e, x.pts!)).ToList();
+            .Select(x => (e: x, pts: Points(x))).Where(x => x.pts is not null).Select(x => (e: x.e, pts: x.pts!)).ToList();
         // Points never returns null for this line, so it is always among the polylines and `at` is
         // never -1.
         var at = polylines.FindIndex(p => p.e.Id == e.Id);

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Zaltanor.Geometry;
+using Zensaren.Geometry;
 
 namespace Zensaren.Civil;
 

@@ -320,7 +320,7 @@ public static class Paths
         var path = Corridors.ChainOf(e);
         if (path.Segments == 0)
             return new ElementGeometry([],
-                Problem: ["The path needs two points at least."]);
+                Diagnostics: ["The path needs two points at least."]);
         var solids = Solids(m, e);
         var parts = new List<GeometryPart>();
         var surface = e.Str("surfaceMaterial");
@@ -363,8 +363,8 @@ public static class Paths
             plan.Add(new("symbol", false, [a, b]));
         }
         return new ElementGeometry(parts, plan,
-            Path: [path.Path[0], path.Path[^1]],
-            Problem: path.Problem is { } p ? [p] : null);
+            Snaps: [path.Path[0], path.Path[^1]],
+            Diagnostics: path.Problem is { } p ? [p] : null);
     }
 
     /// A line at a fixed offset from the centre line.

@@ -89,7 +89,7 @@ public sealed class PlantingSchedule : IScheduleSource
     {
         private static readonly Dictionary<string, int> KindOrder = new() { ["tree"] = 0, ["bush"] = 1, ["grass"] = 2 };
 
-        public IReadOnlyList<(string Key, string Label)> Fields { get; } = new (string, string)[]
+        public IReadOnlyList<(string, string)> Fields { get; } = new (string, string)[]
         {
             ("species", "Species"), ("latinName", "Latin name"), ("romanianName", "Romanian name"),
             ("family", "Family"), ("plantKind", "Kind (tree, bush, grass)"),

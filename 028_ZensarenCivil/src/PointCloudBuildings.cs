@@ -53,7 +53,7 @@ public static class PointCloudBuildings
                 {
                     byte c = pts.Class(i);
                     if (c != 6 && c != 2) continue;
-                    var (x, y, z) = PointCloudLinks.Apply(wt, pts.X(i), pts.Y(i), pts.Z(i));
+                    var (x, y, z) = PointCloudLinks.Apply(wt, pts.PositionX(i), pts.PositionY(i), pts.PositionZ(i));
                     if (!double.IsFinite(x) || !double.IsFinite(y) || !double.IsFinite(z)) continue;
                     // Points outside the transformed box snap to the edge cell instead of indexing
                     // out of bounds.

@@ -87,7 +87,7 @@ public static class PointCloudTerrain
                     if (classes != null) { if (!classes.Contains(np.Class(i))) continue; }
                     else if (groundAuto && np.Class(i) != 2) continue;
 
-                    var (wx, wy, wz) = PointCloudLinks.Apply(xf, np.X(i), np.Y(i), np.Z(i));
+                    var (wx, wy, wz) = PointCloudLinks.Apply(xf, np.PositionX(i), np.PositionY(i), np.PositionZ(i));
                     if (!double.IsFinite(wx) || !double.IsFinite(wy) || !double.IsFinite(wz)) continue;
 
                     // Points beyond the grid are clamped into the edge cells rather than dropped.

@@ -13,5 +13,5 @@ public static class PointLists
     public static List<Vec2> Xy(JsonNode? n) => Args.StoredPoints(n);
 
     /// <summary>An XYZ polyline from a JSON point list (Z optional where not needed).</summary>
-    public static List<Vec3> Xyz(JsonNode? n, bool needZ = true) => Args.StoredPoints3(n, needZ);
+    public static List<Vec3> Xyz(JsonNode? n, bool needZ = false) => Args.StoredPoints3(n, needZ);
 }

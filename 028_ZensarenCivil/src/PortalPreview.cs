@@ -61,6 +61,6 @@ internal sealed class PortalPreview : Zensaren.Platform.ITypePreview
         // plus heel. With toe 1.5 and heel 2.5 the strip runs 8 m each way, 16 m in all.
         double half = 4.0 + Portals.Evaluate(spec, s.Model)["toe"] + Portals.Evaluate(spec, s.Model)["heel"];
         return new Zensaren.Platform.TypePreviewSample(
-            ids: [id], middle - side * half, middle + side * half, resolutionMetres: 1.0);
+            [id], middle - side * half, middle + side * half, 1.0);
     }
 }

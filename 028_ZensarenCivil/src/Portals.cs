@@ -442,7 +442,7 @@ public static class Portals
             var chain = Corridors.Is(road) ? Corridors.ChainOf(road)
                 : new Chain(Terrains.Contour(road, "path") is { Count: >= 2 } swept ? swept : Args.StoredPoints(road.Attrs["points"])!, 0);
             if (chain.Segments == 0) throw new Zensaren.Platform.CommandException("The axis picked has no line to follow.");
-            var u = chain.Project(along).At;
+            var u = chain.Project(along).Station;
             var d = chain.DirectionAt(u);
             if (ax["reverse"] is JsonValue rv && rv.TryGetValue<bool>(out var rev) && rev) d = -d;
             return (chain.PointAt(u), d);

@@ -74,7 +74,7 @@ public sealed class ProfileSheet : ISheetContent
         var line = q.Model.Get(e.Str("line") ?? "");
         if (line is null || !LineProfiles.Has(line))
         {
-            note.Texts.Add(new PenText(new Vec2(0, 6), e.Name, 4, bold: true));
+            note.Texts.Add(new PenText(new Vec2(0, 6), e.Name, 4, Bold: true));
             note.Texts.Add(new PenText(new Vec2(0, 12),
                 "The line this profile was drawn along is gone.", 2.5));
             // The fallback page is just big enough for the two note lines.
@@ -85,7 +85,7 @@ public sealed class ProfileSheet : ISheetContent
         try { l = LineProfiles.Of(q.Model, line); }
         catch (CommandException err)
         {
-            note.Texts.Add(new PenText(new Vec2(0, 6), e.Name, 4, bold: true));
+            note.Texts.Add(new PenText(new Vec2(0, 6), e.Name, 4, Bold: true));
             note.Texts.Add(new PenText(new Vec2(0, 12), err.Message, 2.5));
             const double Wide = 120, High = 16;
             return new[] { (Wide, High, new List<Pen> { note }) };
@@ -297,7 +297,7 @@ public sealed class ProfileSheet : ISheetContent
         if (cross.Count == 0)
         {
             var none = new Pen("TEXT", "#000000");
-            none.Texts.Add(new PenText(new Vec2(0, 5), view.Name, 4, bold: true));
+            none.Texts.Add(new PenText(new Vec2(0, 5), view.Name, 4, Bold: true));
             none.Texts.Add(new PenText(new Vec2(0, 11),
                 "No stations: give an interval or pick stations.", 2.5));
             return new[] { (120.0, 14.0, new List<Pen> { none }) };
@@ -314,7 +314,7 @@ public sealed class ProfileSheet : ISheetContent
             var pts = new Pen("PROFILE-POINT", LineColor, 0.25);
             var pageText = new Pen("TEXT", "#000000");
             pageText.Texts.Add(new PenText(new Vec2(0, 5),
-                view.Name + " · 1:" + F(scale, "0") + (ex > 1 ? " · heights " + F(ex, "0.#") + "×" : ""), 3, bold: true));
+                view.Name + " · 1:" + F(scale, "0") + (ex > 1 ? " · heights " + F(ex, "0.#") + "×" : ""), 3, Bold: true));
             for (int i = 0; i < batch.Count; i++)
             {
                 var (st, s) = batch[i];
@@ -334,7 +334,7 @@ public sealed class ProfileSheet : ISheetContent
                 double gh = band * kv;
                 double X(double off) => cx + topOff + (off + width) * k;
                 double Y(double h) => cy + 6 + (gh - (h - datum) * kv);
-                pageText.Texts.Add(new PenText(new Vec2(X(0), cy + 4), Chain.Label(st), 2.5, anchor: "middle", bold: true));
+                pageText.Texts.Add(new PenText(new Vec2(X(0), cy + 4), Chain.Label(st), 2.5, Anchor: "middle", Bold: true));
                 for (double z = datum; z <= datum + band + 1e-9; z += stepZ)
                 {
                     grid.Segments.Add((new(X(-width), Y(z)), new(X(width), Y(z))));
@@ -345,7 +345,7 @@ public sealed class ProfileSheet : ISheetContent
                 axes.Segments.Add((new(X(0), Y(datum)), new(X(0), Y(datum + band))));   // centreline
                 foreach (double off in new[] { -width, 0, width })
                     pageText.Texts.Add(new PenText(new Vec2(X(off), Y(datum) + 3.2), (off > 0 ? "+" : "") + F(off, "0.0"), 1.8,
-                        anchor: "middle", baseline: "bottom"));
+                        Anchor: "middle", Baseline: "bottom"));
                 void poly(Pen pen, IReadOnlyList<(double, double)> run)
                 {
                     for (int i = 0; i + 1 < run.Count; i++)

@@ -77,7 +77,7 @@ public static class SiteCommands
             var sculpts = attrs["sculpts"] as JsonArray ?? new JsonArray();
             sculpts.Add(dab.ToJson());
             attrs["sculpts"] = sculpts;
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             // The reply counts every stroke now stored, this one included.
             return new JsonObject { ["strokes"] = sculpts.Count };
         });
@@ -90,7 +90,7 @@ public static class SiteCommands
             if (args["last"] is JsonValue last && last.TryGetValue<bool>(out bool one) && one
                 && attrs["sculpts"] is JsonArray all && all.Count > 0) all.RemoveAt(all.Count - 1);
             else attrs.Remove("sculpts");
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -103,7 +103,7 @@ public static class SiteCommands
             spots.Add((at, SpotDatum(args["datum"])));
             JsonObject attrs = terrain.CloneAttrs();
             attrs["spots"] = SpotsJson(spots);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["count"] = spots.Count };
         });
         r.Command("removeSpot", "Remove spot level", (ctx, args) =>
@@ -125,7 +125,7 @@ public static class SiteCommands
             // The key is dropped rather than left as an empty array.
             if (spots.Count > 0) attrs["spots"] = SpotsJson(spots);
             else attrs.Remove("spots");
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
         r.Command("setSpotDatum", "Spot level datum", (ctx, args) =>
@@ -143,7 +143,7 @@ public static class SiteCommands
             else throw new CommandException("Say which spot level (index) or all of them.");
             JsonObject attrs = terrain.CloneAttrs();
             attrs["spots"] = SpotsJson(spots);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -164,7 +164,7 @@ public static class SiteCommands
             if (parcel is not null) attrs["parcel"] = Terrains.ContourJson(parcel.Value.pts);
             else attrs.Remove("parcel");
             ArcOutline.Write(attrs, parcel?.risesLine, "parcelArcs");
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject
             {
                 ["id"] = terrain.Id,
@@ -202,7 +202,7 @@ public static class SiteCommands
             // Runs in every branch, clear included, so the outline's points follow whatever
             // boundary is now stored.
             TerrainOutlines.Follow(attrs, terrain, true, true);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["id"] = terrain.Id };
         });
 
@@ -284,11 +284,11 @@ public static class SiteCommands
                     if (SideOf(other, all) is { Count: > 0 } part) half[key] = part; else half.Remove(key);
                 }
             }
-            ctx.Replace(terrain.With(Attrs: a));
+            ctx.Replace(terrain.With(attrs: a));
             // The new terrain is created from b. It is renamed with " 2" after the original's
             // name.
             Entity second = PathEdits.AddLike(ctx, terrain, b);
-            ctx.Replace(second.With(Name: terrain.Name + " 2"));
+            ctx.Replace(second.With(name: terrain.Name + " 2"));
 
             // A relationship moves to the new piece for what stands on it; one that
             // keeps elements on both pieces is divided.
@@ -432,7 +432,7 @@ public static class SiteCommands
             if (ts.Any(tr => tr.Attrs["existingPoints"] is JsonArray dp && dp.Count >= 3))
                 attrs["existingPoints"] = Terrains.PointsJson(existing);
             else attrs.Remove("existingPoints");
-            ctx.Replace(survivor.With(Attrs: attrs));
+            ctx.Replace(survivor.With(attrs: attrs));
             // The survivor is skipped. Relationships and feature lines are moved off each terrain
             // before it is removed.
             foreach (Entity tr in ts.Skip(1))
@@ -445,7 +445,7 @@ public static class SiteCommands
                 {
                     JsonObject a = line.CloneAttrs();
                     a["terrain"] = survivor.Id;
-                    ctx.Replace(line.With(Attrs: a));
+                    ctx.Replace(line.With(attrs: a));
                 }
                 ctx.Remove(tr.Id);
             }
@@ -474,7 +474,7 @@ public static class SiteCommands
             else slopes.Add(new JsonArray(center.X, center.Y));
             JsonObject attrs = terrain.CloneAttrs();
             attrs["slopes"] = new JsonArray(slopes.ToArray());
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["count"] = slopes.Count };
         });
         r.Command("removeSlope", "Remove slope tag", (ctx, args) =>
@@ -496,7 +496,7 @@ public static class SiteCommands
             if (slopes.Count > 0)
                 attrs["slopes"] = new JsonArray(slopes.Select(s => (JsonNode?)new JsonArray(s.Select(v => (JsonNode?)v).ToArray())).ToArray());
             else attrs.Remove("slopes");
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -518,7 +518,7 @@ public static class SiteCommands
                     new Vec3(p.X, p.Y, p.Z + datum)));
                 attrs["existingFaces"] = Terrains.FacesJson(snapshot.Triangles);
             }
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -540,7 +540,7 @@ public static class SiteCommands
             bool hub = Cage.Indices(terrain).Contains(index);
             // The control points spread the change to neighbouring points. This runs before the
             // point itself is written, and the point is excluded from the spreading.
-            Cage.Follow(terrain, points, new() { [index] = z - old.Z }, [index]);
+            Cage.Follow(terrain, points, new Dictionary<int, double> { [index] = z - old.Z }, new HashSet<int> { index });
             points[index] = new Vec3(x, y, z);
             var attrs = terrain.CloneAttrs();
             attrs["points"] = Terrains.PointsJson(points);
@@ -549,7 +549,7 @@ public static class SiteCommands
                 Cage.Write(attrs, points, Cage.Indices(terrain).Where(i => i != index).Append(index));
             // Only the moved point is settled against the outline.
             TerrainOutlines.Settle(attrs, [index]);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["index"] = index, ["elevation"] = Math.Round(z - datum, 4) };
         });
 
@@ -581,7 +581,7 @@ public static class SiteCommands
             var attrs = terrain.CloneAttrs();
             attrs["points"] = Terrains.PointsJson(pts);
             TerrainOutlines.Settle(attrs, indices);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["count"] = indices.Count };
         });
 
@@ -600,7 +600,7 @@ public static class SiteCommands
             points.Add(new Vec3(at.X, at.Y, z));
             var attrs = terrain.CloneAttrs();
             attrs["points"] = Terrains.PointsJson(points);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["index"] = points.Count - 1, ["points"] = points.Count };
         });
 
@@ -632,7 +632,7 @@ public static class SiteCommands
             }
             // Control point indices are pruned against the shortened list.
             Cage.Prune(attrs, points);
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["points"] = points.Count };
         });
 
@@ -676,7 +676,7 @@ public static class SiteCommands
             }
             // An emptied cage takes its reach too.
             if (attrs["cage"] is null) attrs.Remove("cageReach");
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             // The reply counts the controls actually written.
             return new JsonObject { ["count"] = PointLists.Xy(attrs["cage"]).Count };
         });
@@ -709,7 +709,7 @@ public static class SiteCommands
             subs.Add(sub);
             JsonObject attrs = terrain.CloneAttrs();
             attrs["subregions"] = new JsonArray(subs.ToArray());
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return new JsonObject { ["id"] = id, ["terrainId"] = terrain.Id };
         });
         r.Command("removeSubregion", "Remove subregion", (ctx, args) =>
@@ -726,7 +726,7 @@ public static class SiteCommands
             JsonObject attrs = terrain.CloneAttrs();
             if (subs.Count > 0) attrs["subregions"] = new JsonArray(subs.Cast<JsonNode?>().ToArray());
             else attrs.Remove("subregions");
-            ctx.Replace(terrain.With(Attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -791,7 +791,7 @@ public static class SiteCommands
             if (args["points"] is not null) attrs["path"] = Terrains.ContourJson(Polyline(args));
             foreach (string key in new[] { "depth", "bottomWidth", "slope" })
                 if (Json.Number(args[key]) is double n) attrs[key] = n;
-            ctx.Replace(ditch.With(Attrs: attrs));
+            ctx.Replace(ditch.With(attrs: attrs));
             return null;
         });
 
@@ -811,7 +811,7 @@ public static class SiteCommands
                 if ((string?)args[key] is string name)
                     attrs[key] = Materials.Ensure(ctx, name).Id;
             CorridorCommands.WithTemplate(attrs, args);
-            ctx.Replace(path.With(Attrs: attrs));
+            ctx.Replace(path.With(attrs: attrs));
             PathTypes.Apply(ctx, args, path.Id);
             return null;
         });
@@ -822,12 +822,12 @@ public static class SiteCommands
             string storey = StoreyId(ctx.Model, args);
             var spec = new RetainingWalls.Spec(
                 Thickness: Json.Number(args["thickness"]) ?? 0.3,
-                BackHeight: Json.Number(args["height"]) ?? 1.0,
+                Height: Json.Number(args["height"]) ?? 1.0,
                 TopElevation: Json.Number(args["topElevation"]),
                 Embed: Json.Number(args["embed"]) ?? 0.3,
                 FootingWidth: Json.Number(args["footingWidth"]) ?? 0.8,
                 FootingThickness: Json.Number(args["footingThickness"]) ?? 0.3,
-                SideLeft: (string?)args["side"] != "right");
+                HighOnLeft: (string?)args["side"] != "right");
             Entity material = Materials.Ensure(ctx, (string?)args["material"] ?? "Reinforced concrete", "#a8a8a8");
             int count = ctx.Model.OfClass("ZensarenRetainingWall").Count() + 1;
             JsonObject attrs = RetainingWalls.Attrs(points, spec, material.Id);
@@ -864,7 +864,7 @@ public static class SiteCommands
                 if (args.ContainsKey(key))
                     if (Json.Number(args[key]) is double t) attrs[key] = Math.Max(0, t);
                     else attrs.Remove(key);
-            ctx.Replace(wall.With(Attrs: attrs));
+            ctx.Replace(wall.With(attrs: attrs));
             return null;
         });
         r.Command("setRetainingWallSegment", "Change retaining wall segment", (ctx, args) =>
@@ -914,7 +914,7 @@ public static class SiteCommands
                 segments.RemoveAt(segments.Count - 1);
             if (segments.Count == 0) attrs.Remove("segments");
             else attrs["segments"] = segments;
-            ctx.Replace(wall.With(Attrs: attrs));
+            ctx.Replace(wall.With(attrs: attrs));
             return null;
         });
 
@@ -973,7 +973,7 @@ public static class SiteCommands
                     attrs[key] = key == "density" ? Plantings.Density(n) : n;
             if (args["species"] is JsonArray list)
                 attrs["species"] = Plantings.SpeciesJson(list.Select(Plantings.Parse).OfType<Species>());
-            ctx.Replace(planting.With(Attrs: attrs));
+            ctx.Replace(planting.With(attrs: attrs));
             return null;
         });
     }

@@ -109,7 +109,7 @@ public static class SiteLines
                 // offset feeds TopAt so the edge height follows the template's cross slope.
                 double off = side == "left" ? t.Half : -t.Half;
                 var samples = c.PlanStations();
-                return new Line(samples.Select(s => c.PointAt(s.Station) + c.Across(s.Station, s.Lane) * off).ToList(),
+                return new Line(samples.Select(s => c.PointAt(s.Station) + c.Across(s.Station, s.Segment) * off).ToList(),
                     samples.Select(s => (double?)Paths.TopAt(t, red(s.Station), off)).ToList(), false, x.Name);
             }
             var s0 = c.PlanStations();

@@ -424,7 +424,7 @@ public static class Terrains
             FeatureLines.Near? nearLine = null;
             if (onTerrain.Count > 0)
             {
-                foreach (var line in FeatureLines.Split([.. onTerrain.Select(f => f.Item1)], out _))
+                foreach (var line in FeatureLines.Split([.. onTerrain.Select(f => f.Item1)], out int _))
                     for (int i = 0; i < line.Count; i++)
                     {
                         if (i > 0) tinSeed.Add((seed.Count - 1, seed.Count));

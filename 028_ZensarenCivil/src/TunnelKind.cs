@@ -16,7 +16,7 @@ internal sealed class TunnelKind : ICorridorKind
     /// The chain and its properties go unused; the section is read from the lining's own
     /// cross-section values at the given station.
     /// </summary>
-    public (IReadOnlyList<SectionPart> parts, double width, double height) Section(
+    public (IReadOnlyList<SectionPart> Parts, double Left, double Right) Section(
         IModelView m, Entity e, Chain c, double station)
         => Tunnels.SectionAt(m, e, station);
 
