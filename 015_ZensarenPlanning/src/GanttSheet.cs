@@ -37,7 +37,7 @@ public sealed class GanttSheet : ISheetContent
         IQueryContext q, Entity e, double maxWidth, double? maxHeight)
     {
         var plan = PlanningModule.ReadResolved(q, out var elements);
-        var result = PlanningModule.Solve(plan, useStoredTimes: true).Item1;
+        var result = PlanningModule.Solve(plan, levelled: true).Item1;
         double pageW = Math.Max(200, maxWidth);
         var settings = GanttSettings.Of(plan.Schedule);
         var vals = settings.IsEmpty ? null : TaskFields.All(plan, q.Model, elements, settings.Fields);

@@ -10,7 +10,7 @@ namespace Zensaren.Planning;
 /// <remarks>
 /// Generated relations are replaced; relations that were not generated and whose tasks both remain are kept.
 /// </remarks>
-public static class Generator
+public static partial class Generator
 {
     public const string StylesKey = "scheduleStyles";
     public const string OwnPrefix = "own:";
@@ -119,7 +119,7 @@ public static class Generator
         // An id that names no style is refused instead of quietly adding a new style.
         if (id != null && existing == null) throw new CommandException("The project has no such schedule style.");
         var sid = (string?)existing?["id"] ?? OwnPrefix + ctx.NewId();
-        var style = new JsonObject { ["id"] = sid, ["label"] = label, ["spec"] = spec.ToJson(form: false) };
+        var style = new JsonObject { ["id"] = sid, ["label"] = label, ["spec"] = spec.ToJson(withStart: false) };
         // Other styles are copied so that the new array does not take nodes still owned by the old
         // one.
         List<JsonNode?> list = [.. styles.Select(s => (JsonNode)((string?)s["id"] == sid ? style : s.DeepClone()))];
@@ -585,7 +585,7 @@ public static class Generator
         // starts the Monday after today.
         if (spec.Start is { } start) schedule["start"] = WorkCalendar.Date(start);
         else if (schedule["start"] == null) schedule["start"] = WorkCalendar.Date(Plan.NextMonday(Plan.Today()));
-        schedule["generator"] = spec.ToJson(form: false);
+        schedule["generator"] = spec.ToJson(withStart: false);
         var scheduleEntity = existingSchedule != null ? existingSchedule.With(null, schedule) : new Entity(scheduleId, "IfcWorkSchedule", "Work schedule", schedule, "PLANNED");
 
         // Steps with classes that fell back to default days are reported, except site set-up,

@@ -5,7 +5,7 @@ using Zensaren.Platform;
 namespace Zensaren.Planning;
 
 /// <summary>A dated, linked view of a schedule: tasks reconstructed into a WBS tree, ready for the scheduler.</summary>
-public sealed class Plan
+public sealed partial class Plan
 {
     public const string ScheduleClass = "IfcWorkSchedule";
     public const string TaskClass = "IfcTask";

@@ -93,12 +93,12 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         });
         r.Command("addTask", "New task", (ctx, a) =>
         {
-            var (m, id) = AddTask(ctx);
+            var (m, id) = AddTask(ctx, a);
             return new CommandResult(new JsonObject { ["id"] = id }, m);
         });
         r.Command("updateTask", "Change task", (ctx, a) =>
         {
-            var t = ctx.Task();
+            var t = ctx.Task(a);
             var now = AttrArg(a);
             // Start and finish come out of the critical path solve, so a request that sets them
             // directly is refused instead of being ignored.
@@ -123,7 +123,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         });
         r.Command("moveTask", "Move task", (ctx, a) =>
         {
-            var t = ctx.Task();
+            var t = ctx.Task(a);
             // Rows are 1-based; row 1 puts the task first among its new siblings.
             if (a["row"] is not JsonValue rv || !rv.TryGetValue<int>(out var row) || row < 1)
                 throw new CommandException("Moving a task is to a row: 1 for the first.");
@@ -137,36 +137,36 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                 throw new CommandException("A task's parent cannot be the task itself or one of its subtasks.");
             // The moved task is left out of its siblings, so the row counts as if it had already
             // been taken out; the last valid row is one past the others.
-            var siblings = plan.Rows.Where(x => x.Parent == parent && x.Id != t.Id).OrderBy(x => x.Row).Select(x => x.Id).ToList();
+            var siblings = plan.Rows.Where(x => x.Parent == parent && x.Id != t.Id).OrderBy(x => x.Order).Select(x => x.Id).ToList();
             if (row > siblings.Count + 1) throw new CommandException($"Row {row} is past the end, which is row {siblings.Count + 1}.");
             MoveUnder(ctx, t.Id, parent, siblings, row - 1);
             return new CommandResult(new JsonObject { ["parent"] = parent, ["row"] = row }, "Task moved");
         });
         r.Command("indent", "Indent", (ctx, a) =>
         {
-            var t = ctx.Task();
+            var t = ctx.Task(a);
             var plan = Plan.Read(((IEdit)ctx).Model);
             var parent = plan.ById.GetValueOrDefault(t.Id)?.Parent;
-            var siblings = plan.Rows.Where(x => x.Parent == parent).OrderBy(x => x.Row).Select(x => x.Id).ToList();
+            var siblings = plan.Rows.Where(x => x.Parent == parent).OrderBy(x => x.Order).Select(x => x.Id).ToList();
             var index = siblings.IndexOf(t.Id);
             // Index 0 means there is no task above at this level, and -1 means the task is not in
             // the plan.
             if (index < 1) throw new CommandException("Only a task with another above it at its level can be indented under that one.");
             var above = siblings[index - 1];
-            var under = plan.Rows.Where(x => x.Parent == above).OrderBy(x => x.Row).Select(x => x.Id).ToList();
+            var under = plan.Rows.Where(x => x.Parent == above).OrderBy(x => x.Order).Select(x => x.Id).ToList();
             // An indented task goes last among the children of the task above it.
             MoveUnder(ctx, t.Id, above, under, under.Count);
             return new CommandResult(new JsonObject { ["changed"] = t.Id }, "Indented");
         });
         r.Command("outdent", "Outdent", (ctx, a) =>
         {
-            var t = ctx.Task();
+            var t = ctx.Task(a);
             var plan = Plan.Read(((IEdit)ctx).Model);
             var parent = plan.ById.GetValueOrDefault(t.Id)?.Parent ?? throw new CommandException("The task is at the top level already.");
             var grandparent = plan.ById.GetValueOrDefault(parent)?.Parent;
             // The task is left out of its own list, so the parent's index stays correct even when
             // the task is already a sibling of it.
-            var siblings = plan.Rows.Where(x => x.Parent == grandparent && x.Id != t.Id).OrderBy(x => x.Row).Select(x => x.Id).ToList();
+            var siblings = plan.Rows.Where(x => x.Parent == grandparent && x.Id != t.Id).OrderBy(x => x.Order).Select(x => x.Id).ToList();
             // An outdented task goes right after its former parent.
             MoveUnder(ctx, t.Id, grandparent, siblings, siblings.IndexOf(parent) + 1);
             return new CommandResult(new JsonObject { ["changed"] = t.Id }, "Outdented");
@@ -197,15 +197,15 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         r.Command("updateLink", "Change link", (ctx, a) =>
         {
             if (!ctx.IdArg(a, "link", out var id) || id is null) throw new CommandException("A link has an id.");
-            var entity = ((IEdit)ctx).Model.Get(id) ?? throw new CommandException("There is no such link.");
+            var entity = ((IEdit)ctx).Model.GetRelation(id) ?? throw new CommandException("There is no such link.");
             var link = TaskLink.From(entity) ?? throw new CommandException("There is no such link.");
             var rel = a.ContainsKey("relation") ? RelArg(a["relation"]) : link.Relation;
             // A relation or lag left out of the request keeps its value from the existing link.
             var lag = !a.ContainsKey("lag") ? link.Lag : a["lag"] is JsonValue lv && lv.TryGetValue<int>(out var days) ? days : throw new CommandException("A lag is a whole number of days, backwards when negative.");
-            var attrs = entity.CloneAttrs();
+            var attrs = entity.Attrs?.DeepClone().AsObject() ?? new JsonObject();
             // Pred and succ are kept, so changing a link never moves it to other tasks.
             TaskLink.WriteOnto(attrs, link.Pred, link.Succ, rel, lag);
-            ((IEdit)ctx).Replace(entity.With(null, attrs, null));
+            ((IEdit)ctx).ReplaceRelation(entity with { Attrs = attrs });
             return new CommandResult(new JsonObject { ["link"] = id }, "Link changed");
         });
         r.Command("unlink", "Unlink tasks", (ctx, a) =>
@@ -219,8 +219,8 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                 // Without a link id, the link is looked up by the two tasks it joins.
                 id = TaskLink.Between(plan, pred!, succ!)?.Id;
             }
-            if (id is null || ((IEdit)ctx).Model.Get(id) is null) throw new CommandException("There is no such link.");
-            ((IEdit)ctx).Remove(id);
+            if (id is null || ((IEdit)ctx).Model.GetRelation(id) is null) throw new CommandException("There is no such link.");
+            ((IEdit)ctx).RemoveRelation(id);
             return new CommandResult(new JsonObject { ["link"] = id }, "Unlinked");
         });
         r.Command("setPredecessors", "Predecessors", (ctx, a) => new SetChainEditor().Edit(ctx, a));
@@ -242,7 +242,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         r.Command("importMsp", "Import MS Project XML", (ctx, a) => new CommandResult(ImportInto(ctx, CdeImport.Part(a), string.Equals((string?)a["mode"], "new", StringComparison.OrdinalIgnoreCase))));
         r.Command("assign", "Add to task", (ctx, a) =>
         {
-            var t = ctx.Task();
+            var t = ctx.Task(a);
             var added = IdList(a["elements"]);
             if (added.Count == 0) throw new CommandException("Say what to assign (\"elements\").");
             var work = IdList(t.Attrs["elements"]);
@@ -257,7 +257,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         r.Command("ruleFromSelection", "Task rule", (ctx, a) =>
         {
             var rule = TaskRule.FromSelection(ctx, a);
-            var made = Convert(ctx, rule, TaskElements.Resolve(ctx, null).Match(rule));
+            var made = ApplyRule(ctx, rule, TaskElements.Resolve(ctx, null).Match(rule));
             return new CommandResult(new JsonObject { ["task"] = rule.Task, ["assigned"] = made }, "Schedule includes the task");
         });
 
@@ -282,13 +282,13 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                     {
                         ["task"] = row.Id,
                         ["name"] = row.Name,
-                        ["outline"] = row.Outline,
+                        ["outline"] = g.Wbs[row.Id],
                         ["parent"] = row.Parent,
                         ["plannedStart"] = D(times.Start),
                         ["plannedFinish"] = D(times.Finish),
                     };
                 }).ToArray()),
-                ["start"] = D(solved.Start),
+                ["start"] = D(g.Start),
                 ["error"] = error,
             };
         });
@@ -328,7 +328,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
             return new JsonObject { ["dates"] = new JsonArray(table.Holidays.Select(d => (JsonNode)D(d)).ToArray()) };
         });
         r.Query("exportMsp", (ctx, a) => new JsonObject { ["text"] = MspExport.Write(ctx.Model, ctx.InScope) });
-        r.Query("exportXlsx", (ctx, a) => new JsonObject { ["xlsx"] = System.Convert.ToBase64String(new XlsxExport(ctx.Model, ctx.InScope).Workbook()), ["name"] = "schedule.xlsx" });
+        r.Query("exportXlsx", (ctx, a) => new JsonObject { ["xlsx"] = System.Convert.ToBase64String(new XlsxExport(ctx, ctx.InScope).Workbook()), ["name"] = "schedule.xlsx" });
     }
 
     private static List<string> IdList(JsonNode? n) =>
@@ -446,7 +446,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         var m = q.Model;
         var storeyOrder = Spatial.Storeys(m).Select((s, i) => (s.Id, i)).ToDictionary(x => x.Id, x => x.i);
         JsonObject? Named(string id) => m.Get(id) is { } e ? new JsonObject { ["id"] = id, ["name"] = e.Name } : null;
-        var storeys = OptionList(links.Candidates.Select(f => f.Storey), Named).OfType<JsonObject>()
+        var storeys = Tally(links.Candidates.Select(f => f.Storey), Named).OfType<JsonObject>()
             .OrderBy(o => storeyOrder.GetValueOrDefault((string)o["id"]!, int.MaxValue))
             .Select(o => o.DeepClone())
             .ToArray();
@@ -455,11 +455,11 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
         var defaultPhase = settings.DefaultCreated?.Id ?? "";
         return new JsonObject
         {
-            ["classes"] = OptionList(links.Candidates.Select(f => f.Element.Class), c => new JsonObject { ["id"] = c, ["name"] = c }),
-            ["types"] = OptionList(links.Candidates.Select(f => f.Type), Named),
+            ["classes"] = Tally(links.Candidates.Select(f => f.Element.Class), c => new JsonObject { ["id"] = c, ["name"] = c }),
+            ["types"] = Tally(links.Candidates.Select(f => f.Type), Named),
             ["storeys"] = new JsonArray(storeys),
-            ["materials"] = OptionList(links.Candidates.SelectMany(f => f.Materials), Named),
-            ["groups"] = OptionList(links.Candidates.Select(f => f.Group), Named),
+            ["materials"] = Tally(links.Candidates.SelectMany(f => f.Materials), Named),
+            ["groups"] = Tally(links.Candidates.Select(f => f.Group), Named),
             ["phases"] = new JsonArray(settings.Phases.Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["name"] = p.Name, ["kind"] = p.Kind, ["default"] = p.Id == defaultPhase }).ToArray()),
             ["demolished"] = new JsonArray(settings.Phases
                 .Select(p => (Phase: p, Count: links.Candidates.Count(f => f.Demolished == p.Id)))

@@ -283,7 +283,7 @@ public sealed partial class PlanningModule :
         scheduleOut["nonWorking"] = new JsonArray(plan.Calendar.NonWorking(half, through)
             .Select(x => (JsonNode)new JsonObject
             {
-                ["date"] = D(x.Date), ["why"] = x.Why
+                ["date"] = D(x.Day), ["why"] = x.Name
             }).ToArray());
         scheduleOut["tasks"] = tasksOut;
         scheduleOut["links"] = linksOut;

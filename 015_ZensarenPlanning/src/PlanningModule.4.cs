@@ -144,7 +144,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
     /// "started" | "none".</summary>
     private static JsonObject Mark(ICommandContext ctx, JsonObject a, string state)
     {
-        var ids = Groups.Expand(ctx.Model, IdList(a["ids"])).elements;
+        var ids = Groups.Expand(ctx.Model, IdList(a["ids"])).Members;
         var p = Plan.Read(ctx.Model);
         var links = TaskElements.Resolve(ctx, p);
         var day = MarkDay(a, p);
@@ -172,7 +172,7 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                 var next = state switch
                 {
                     "done" => new ElementMark(prior?.Started is { } d1 && d1 <= day ? d1 : day, day),
-                    "started" => new ElementMark(prior?.Started is { } d0 && d0 <= day ? d0 : day),
+                    "started" => new ElementMark(prior?.Started is { } d0 && d0 <= day ? d0 : day, null),
                     _ => null,
                 };
                 // Re-marking with the same state and day changes nothing and is not counted.

@@ -35,14 +35,14 @@ namespace Zensaren.Planning
             // The heading row is the first row with both a progress column (% complete, actual
             // start or actual finish) and a column that names the task (ID, row or WBS). Rows
             // above it are treated as a preamble.
-            var head = rows.FindIndex(r => r.Select(Canon).Any(c =>
+            var head = rows.FindIndex(r => r.Select(NormalizeHead).Any(c =>
                 CompleteHeads.Contains(c) || ActualStartHeads.Contains(c) || ActualFinishHeads.Contains(c))
-                && r.Select(Canon).Any(c => IdHeads.Contains(c) || RowHeads.Contains(c) || WbsHeads.Contains(c)));
+                && r.Select(NormalizeHead).Any(c => IdHeads.Contains(c) || RowHeads.Contains(c) || WbsHeads.Contains(c)));
             // A missing column (index -1) or a short row gives an empty cell instead of throwing.
             string Cell(List<string> r, int i) => i < 0 || i >= r.Count ? "" : r[i].Trim();
             if (head < 0)
                 throw new CommandException("The table has no headings Zensaren knows: it needs a task's ID, WBS or GlobalId and a % complete, actual start or actual finish column (as Export XLSX writes them).");
-            var heads = rows[head].Select(Canon).ToList();
+            var heads = rows[head].Select(NormalizeHead).ToList();
             int Of(string[] names) => heads.FindIndex(h => names.Contains(h));
             int iId = Of(IdHeads), iRow = Of(RowHeads), iWbs = Of(WbsHeads),
                 iComplete = Of(CompleteHeads), iStart = Of(ActualStartHeads), iFinish = Of(ActualFinishHeads);
@@ -57,7 +57,7 @@ namespace Zensaren.Planning
             // the cell right after the label. If several labels match, the last one read wins.
             foreach (var r in rows.Take(head))
                 for (int i = 0; i + 1 < r.Count; i++)
-                    if (StatusHeads.Contains(Canon(r[i])) && CellDate(r[i + 1]) is { } d) dataDate = d;
+                    if (StatusHeads.Contains(NormalizeHead(r[i])) && CellDate(r[i + 1]) is { } d) dataDate = d;
             foreach (var r in rows.Skip(head + 1))
             {
                 if (r.All(string.IsNullOrWhiteSpace)) continue;
@@ -100,7 +100,7 @@ namespace Zensaren.Planning
             // yet. This happens only when the preamble held a readable date.
             if (dataDate is { } dd)
             {
-                var sched = EnsureSchedule(ctx).e;
+                var sched = EnsureSchedule(ctx).Schedule;
                 var d = sched.CloneAttrs();
                 d["dataDate"] = D(dd);
                 ctx.Replace(sched.With(null, d));
@@ -135,11 +135,11 @@ namespace Zensaren.Planning
         static void RegisterResourceClasses(IModuleRegistry r)
         {
             r.Class(new ClassDescriptor("IfcLaborResource", "Crew", [], Color: "#5b7a99",
-                Group: "resource"));
+                Kind: "resource"));
             r.Class(new ClassDescriptor("IfcConstructionEquipmentResource", "Equipment", [], Color: "#5b7a99",
-                Group: "resource"));
+                Kind: "resource"));
             r.Class(new ClassDescriptor("IfcConstructionProductResource", "Formwork sets", [], Color: "#5b7a99",
-                Group: "resource"));
+                Kind: "resource"));
         }
 
         static void RegisterResources(IModuleRegistry r)
@@ -164,7 +164,7 @@ namespace Zensaren.Planning
                 };
                 if (a["rate"] is not null) attrs["rate"] = ResNum(a["rate"], "rate");
                 var e = new Entity(ctx.NewId(), Resources.ClassOf(kind), name, attrs,
-                    MaterialName: kind == "formwork" ? "FORMWORK" : null);
+                    predefinedType: kind == "formwork" ? "FORMWORK" : null);
                 ctx.Add(e);
                 return new JsonObject { ["id"] = e.Id };
             });
@@ -183,15 +183,15 @@ namespace Zensaren.Planning
             r.Command("assignResource", "Assign resource", static (ctx, a) =>
             {
                 var plan = ReadResolved(ctx.Query);
-                RequireResource(ctx.Model, (string?)a["resource"]);
+                var res = RequireResource(ctx.Model, (string?)a["resource"]);
                 var d = GetAssignments((JsonObject?)a["map"]);
                 var e = ctx.Model.Get((string?)a["task"] ?? "")
                     ?? throw new CommandException("There is no such task.");
-                var m = e.CloneAttrs();
-                // The task's assignments are replaced as a whole by this map, not merged with the
-                // old one.
+                var m = res.CloneAttrs();
+                // The resource's assignments (task → units) are replaced as a whole by this map,
+                // not merged with the old one.
                 m["assign"] = Resources.AssignJson(d);
-                ctx.Replace(e.With(null, m));
+                ctx.Replace(res.With(null, m));
                 return new JsonObject { ["assigned"] = d.Count, ["targets"] = Resources.AssignScope(plan, e) };
             });
             r.Command("formworkResource", "Formwork as a resource", static (ctx, a) =>
@@ -244,7 +244,7 @@ namespace Zensaren.Planning
                     return new JsonObject { ["id"] = ex.Id, ["tasks"] = need.Count, ["formworks"] = forms.Count };
                 }
                 var e = new Entity(ctx.NewId(), "IfcConstructionProductResource", label, attrs,
-                    MaterialName: "FORMWORK");
+                    predefinedType: "FORMWORK");
                 ctx.Add(e);
                 return new JsonObject { ["id"] = e.Id, ["tasks"] = need.Count, ["formworks"] = forms.Count };
             });

@@ -19,7 +19,7 @@ public sealed record ResourceDef(string Id, string Name, string Kind,
 
 public sealed record Assignment(double Units, int Hold = 0);
 
-public static class Resources
+public static partial class Resources
 {
     public const string Labour = "IfcLaborResource", Equipment = "IfcConstructionEquipmentResource",
                         Product = "IfcConstructionProductResource";

@@ -20,8 +20,8 @@ public sealed class ScheduleCompare : IVersionCompare
         var @base = Plan.Read(a); var branch = Plan.Read(b);
         // Two empty plans have nothing to compare, so the section is dropped.
         if (@base.Rows.Count == 0 && branch.Rows.Count == 0) return null;
-        var ba = PlanningModule.Solve(@base, apply: true).Result;
-        var bb = PlanningModule.Solve(branch, apply: true).Result;
+        var ba = PlanningModule.Solve(@base, levelled: true).Result;
+        var bb = PlanningModule.Solve(branch, levelled: true).Result;
         var cal = branch.Calendar;
         DateOnly Finish(Plan p, CpmResult r) =>
             r.Times.Count == 0 ? p.Start : r.Times.Values.Max(t => t.Finish);

@@ -217,7 +217,7 @@ public sealed class ScheduleIfc : IIfcProcesses
         if (baselineSchedule != null)
         {
             saved = baselineSchedule.Tasks.Select(t =>
-                WorkCalendar.ParseDate(t.Properties.FirstOrDefault(pr => pr.Name == "BaselineSaved").Value))
+                WorkCalendar.ParseDate(t.Properties.FirstOrDefault(pr => pr.Key == "BaselineSaved").Value))
                 .FirstOrDefault(d => d.HasValue);
 
             // A baseline task pairs with the task it names; else with the task
@@ -230,7 +230,7 @@ public sealed class ScheduleIfc : IIfcProcesses
             {
                 // A baseline task without both a start and a finish gives no baseline.
                 if (t.Time?.ScheduleStart is not { } baseStart || t.Time.ScheduleFinish is not { } baseFinish) { continue; }
-                var named = t.Properties.FirstOrDefault(x => x.Name == "BaselineOf").Value;
+                var named = t.Properties.FirstOrDefault(x => x.Key == "BaselineOf").Value;
                 // A BaselineOf id is taken only when the main schedule holds that task; duplicate
                 // identifications or names pair with the first task that carries them.
                 var to = named != null && main.Tasks.Any(x => x.Id == named) ? named :
@@ -252,7 +252,7 @@ public sealed class ScheduleIfc : IIfcProcesses
         var containers = main.Tasks.Where(t => t.Parent != null).Select(t => t.Parent!).ToHashSet();
         foreach (var t in main.Tasks)
         {
-            string? Prop(string name) => t.Properties.FirstOrDefault(p => p.Name == name).Value;
+            string? Prop(string name) => t.Properties.FirstOrDefault(p => p.Key == name).Value;
             int duration;
             // The program's own Duration wins; then the file's stated duration; then working days
             // from start to the day after finish; then 0 for a milestone and 1 for anything else.
@@ -411,7 +411,7 @@ public sealed class ScheduleIfc : IIfcProcesses
         // Hours outside above zero up to 24 fall back to 8.
         if (hours is <= 0 or > 24) { hours = 8; }
         var dayStart = c.DayStart.ToString("HH:mm", CultureInfo.InvariantCulture);
-        string? Prop(string name) => c.Properties.FirstOrDefault(p => p.Name == name).Value;
+        string? Prop(string name) => c.Properties.FirstOrDefault(p => p.Key == name).Value;
         // The program's own calendar is rebuilt only when its Holidays value is present; else the
         // file's weekdays and exceptions are used.
         if (c.PropertySet == CalendarSet && Prop("Holidays") is { } holidays)
@@ -435,6 +435,6 @@ public sealed class ScheduleIfc : IIfcProcesses
             return WorkCalendar.Read(calendar)!;
         }
         return WorkCalendar.FromExplicit(days, dayStart, hours,
-            c.Exceptions.Select(x => new CalendarException(x.From, x.To, false, x.Reason)).ToList());
+            c.Exceptions.Select(x => new CalendarException(x.From, x.To, false, x.Kind)).ToList());
     }
 }

@@ -14,7 +14,7 @@ public sealed class ScheduleTimesOf : IWorkSchedules
 		Plan p = PlanningModule.ReadResolved(query, out TaskElements? links);
 		if (p.Rows.Count == 0) return null;
 		// Only early dates are needed for viewing, so the solve skips the late pass.
-		var (r, _) = PlanningModule.Solve(p, earlyOnly: true);
+		var (r, _) = PlanningModule.Solve(p);
 		return Of(p, r, links);
 	}
 

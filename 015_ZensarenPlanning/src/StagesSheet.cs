@@ -35,7 +35,7 @@ public sealed class StagesSheet : ISheetContent
 
     const double LabelH = 13, Gap = 6;
 
-    public IReadOnlyList<(double W, double H, List<Pen> Pens)> Pages(IQueryContext q, Entity e, double maxWidth, double? maxHeight)
+    public IReadOnlyList<(double Width, double Height, List<Pen> Pens)> Pages(IQueryContext q, Entity e, double maxWidth, double? maxHeight)
     {
         var frames = Frames(e);
         var timeline = Timeline.Of(q);
@@ -57,7 +57,7 @@ public sealed class StagesSheet : ISheetContent
             // Each frame renders the same view with its own state date, so the snapshot shows the
             // model as of that day.
             patch["stateDate"] = WorkCalendar.Date(f.Date);
-            var r = Views.Render(q, view.With(id: null, attrs: patch), token: true, compact: true, opaque: true);
+            var r = Views.Render(q, view.With(attrs: patch), print: true, insets: false, withMarks: false);
             // The 1e-6 floor keeps the scale k finite when a render has zero width or height.
             return r.Bounds is var (n, x) ? (W: Math.Max(1e-6, x.X - n.X), H: Math.Max(1e-6, x.Y - n.Y), Picture: null, Rendered: r)
                                           : (W: 4d, H: 3d, Picture: null, Rendered: null);

@@ -8,7 +8,7 @@ namespace Zensaren.Planning;
 /// task of a plan takes. Classes come from the class descriptor, kind element. What an element
 /// asks for is the task rule: the model's fields, the element's type, storey, materials,
 /// groups and phases.</summary>
-public sealed class TaskElements
+public sealed partial class TaskElements
 {
     static readonly HashSet<string> NotBuilt = ["IfcOpeningElement", "IfcSpace", "IfcAnnotation",
         "IfcGrid", "IfcVirtualElement", "ZensarenOrthophoto", "ZensarenSharedBody", "IfcElementAssembly"];

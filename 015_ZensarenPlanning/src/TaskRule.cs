@@ -6,7 +6,7 @@ namespace Zensaren.Planning;
 
 /// <summary>A selection statement — which model elements a task works on:
 /// classes, types, storeys, materials, groups, phases, demolition phases and field conditions.</summary>
-public sealed record TaskRule(
+public sealed partial record TaskRule(
 	System.Collections.Generic.IReadOnlyList<string> Classes,
 	System.Collections.Generic.IReadOnlyList<string> Types,
 	System.Collections.Generic.IReadOnlyList<string> Storeys,

@@ -361,13 +361,13 @@ public sealed class Timeline
 public sealed class StateAtDate : IViewElementFilter, IViewPartFilter
 {
     /// <summary>Without a query context there is no timeline: no verdict.</summary>
-    public (bool Hide, string Style)? For(Model.IModelView model, Model.Entity view, Model.Entity element) => null;
+    public (bool Hide, string Color)? For(Model.IModelView model, Model.Entity view, Model.Entity element) => null;
 
     /// The view's state date, when it has one.
     public static DateOnly? DateOf(Model.Entity view)
         => WorkCalendar.ParseDate(view.Str("stateDate"));
 
-    public (bool Hide, string Style)? For(IQueryContext q, Model.Entity view, Model.Entity element)
+    public (bool Hide, string Color)? For(IQueryContext q, Model.Entity view, Model.Entity element)
     {
         // Elements without a linkId get no verdict at all, even if the timeline has an entry for
         // them.
