@@ -107,7 +107,7 @@ public static class Haunches
         double s0, double s1, List<string> problems)
     {
         // The profile's lowest point.
-        var y0 = ax.Profile.Profile.Min(p => p.Y);
+        var y0 = ax.Profile.Outer.Min(p => p.Y);
         var u = ax.U;
         // The station where a profile point's line along the axis crosses the cut plane.
         double Station(Geometry.Vec2 p) =>
@@ -158,12 +158,12 @@ public static class Haunches
     public static Geometry.Solid Solid(MemberAxis ax, IReadOnlyList<Geometry.Vec2> outline,
         double t, string tag) =>
         Geometry.Prism.Extrude(outline.Select(p => ax.At(new(-t / 2, p.Y), p.X)).ToList(),
-            null, ax.Frame.Across * t, tag);
+            null, ax.Frame.Right * t, tag);
 
     /// <summary>A haunch plate as a swept solid for IFC export: the outline
     /// swept over the plate's thickness.</summary>
     public static Platform.IfcSweep Sweep(MemberAxis ax, IReadOnlyList<Geometry.Vec2> outline, double t) =>
-        new(outline, Array.Empty<IReadOnlyList<Geometry.Vec2>>(), ax.At(new(t / 2, 0), 0), ax.U, -ax.Frame.Across, t);
+        new(outline, Array.Empty<IReadOnlyList<Geometry.Vec2>>(), ax.At(new(t / 2, 0), 0), ax.U, -ax.Frame.Right, t);
 
     /// <summary>The haunch shapes a member carries, at each end that has a
     /// haunch. A haunch too long for the member, or too shallow for its

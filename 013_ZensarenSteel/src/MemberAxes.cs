@@ -71,7 +71,7 @@ public sealed record MemberAxis(Vec3 Start, Vec3 End, Section Section, double Ro
     }
 
     /// <summary>A point of the profile at a distance along the axis.</summary>
-    public Vec3 At(Vec2 p, double station)
+    public Vec3 At(Vec2 p, double station = 0)
     {
         var (right, up) = Frame;
         // Offset is added before the profile point, so top and bottom insertions move the whole

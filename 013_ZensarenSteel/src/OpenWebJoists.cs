@@ -16,7 +16,7 @@ public static class OpenWebJoists
 
     public static void Register(IModuleRegistry r)
     {
-        r.Class(new ClassDescriptor(Class, "Open-web joist", Array.Empty<FieldDescriptor>(), "#8a96a3", Layer: "element"));
+        r.Class(new ClassDescriptor(Class, "Open-web joist", Array.Empty<FieldDescriptor>(), "#8a96a3", Kind: "element"));
         r.Class(new ClassDescriptor(TypeClass, "Joist type", new[]
         {
             new FieldDescriptor("depth", "Depth", "length", 0.05, 3), new FieldDescriptor("gap", "Gap between the angles", "length", 0d),
@@ -27,11 +27,11 @@ public static class OpenWebJoists
             new FieldDescriptor("bottomThickness", "Bottom chord: thickness", "length", 0.001), new FieldDescriptor("bottomFlange", "Bottom chord: flange", "choice", Choices: JoistSpec.Flanges),
             new FieldDescriptor("bottomSetback", "Bottom chord setback", "length", 0d), new FieldDescriptor("seatDepth", "Seat depth", "length", 0d),
             new FieldDescriptor("seatLength", "Seat length", "length", 0d), new FieldDescriptor("webs", "Webs", "choice", Choices: JoistSpec.WebKinds),
-            new FieldDescriptor("webSize", "Web size", "length", 0d, When: [new Dictionary<string, string[]> { ["webs"] = ["rod", "angle"] }]),
-            new FieldDescriptor("webThickness", "Web thickness", "length", 0d, When: [new Dictionary<string, string[]> { ["webs"] = ["angle"] }]),
+            new FieldDescriptor("webSize", "Web size", "length", 0d, ShowIf: [new Dictionary<string, string[]> { ["webs"] = ["rod", "angle"] }]),
+            new FieldDescriptor("webThickness", "Web thickness", "length", 0d, ShowIf: [new Dictionary<string, string[]> { ["webs"] = ["angle"] }]),
             new FieldDescriptor("panel", "Panel", "length", 0.05), new FieldDescriptor("verticals", "Verticals", "bool"),
             new FieldDescriptor("material", "Material", "materialRef")
-        }, "#8a96a3", Layer: "type"));
+        }, "#8a96a3", Kind: "type"));
         r.Geometry(Class, Geometry);
         r.Quantities(Class, Quantities);
         r.Catalog("joistPresets", new JsonArray(JoistSpec.Presets.Select(p => (JsonNode)new JsonObject { ["name"] = p.Key, ["spec"] = p.Value.ToJson() }).ToArray()));

@@ -40,14 +40,14 @@ public sealed class SteelAnalytical: IAnalyticalElements
 															? p.ToLowerInvariant() : null);
 
 				into.Frames.Add(new AnalyticalFrame(
-					Id: c.Id, Name: c.Name, Ifc: "IfcMember", Type: up ? "column" : "beam",
-					CatalogPath: "members",
+					SourceId: c.Id, Name: c.Name, IfcClass: "IfcMember", Kind: up ? "column" : "beam",
+					Category: "members",
 					Points: new[] { a.At(default, 0), a.At(default, a.Length) },
-					Up: o,
-					Section: pressed, Material: type?.Str("material"),
+					DepthDir: o,
+					Section: pressed, MaterialId: type?.Str("material"),
 					StoreyId: Spatial.StoreyOf(m, c.Id)?.Id,
 					Depth: a.Section.Depth, Width: a.Section.Width,
-					Role: role, Flipped: a.Flipped));
+					Role: role, Mirrored: a.Flipped));
 			}
 		}
 

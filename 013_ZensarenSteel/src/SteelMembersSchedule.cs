@@ -184,7 +184,7 @@ public sealed class SteelMembersSchedule : IScheduleSource
         public string Source => "steelMembers";
         public string Label => "Steel members";
 
-        public IReadOnlyList<(string Key, string Label)> Fields => new[]
+        public IReadOnlyList<(string Name, string Unit)> Fields => new[]
         {
             ("steelRow", "Row of the members list"), ("steelHall", "Hall"),
             ("steelMark", "Mark"), ("steelProfile", "Profile"),

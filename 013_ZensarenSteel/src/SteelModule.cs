@@ -27,7 +27,7 @@ public sealed class SteelModule : IZensarenModule, IGeometryFilter, IIfcSweptBod
         LineworkConverters.Register(r);
         r.Class(new ClassDescriptor(Member, "Member", [
             new("rotation", "Rotation", "angle"),
-            new("insertion", "Insertion point", "choice", Options: MemberAxis.Insertions)], "#8a96a3", "element"));
+            new("insertion", "Insertion point", "choice", Choices: MemberAxis.Insertions)], "#8a96a3", "element"));
         r.Class(new ClassDescriptor(MemberType, "Member type", [], "#8a96a3", "type"));
         r.Geometry(Member, (entity, model, services) => Geometry(entity, model, services));
         r.Quantities(Member, Quantities);
@@ -497,7 +497,7 @@ public sealed class SteelModule : IZensarenModule, IGeometryFilter, IIfcSweptBod
     // IStickAxes
     // -------------------------------------------------------------------
 
-    public (Vec3 P0, Vec3 P1)? StickOf(IModelView model, Entity element)
+    public (Vec3 Start, Vec3 End)? StickOf(IModelView model, Entity element)
     {
         if (element.Class is not (Member or "IfcBeam" or "IfcColumn")) return null;
         if (MemberAxes.Of(model, element) is not { } ax) return null;

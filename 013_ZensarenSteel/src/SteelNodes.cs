@@ -187,6 +187,15 @@ public static class SteelNodes
 
     // ------------------------------------------------------------------ finding the joints
 
+    /// <summary>Adds a node at every joint of the model's steel members that no node covers yet;
+    /// answers the new nodes' ids.</summary>
+    public static JsonObject Find(ICommandContext ctx)
+    {
+        var ids = Find(ctx.Model, ctx.Model.Entities.ToList())
+            .Select(f => (JsonNode)Add(ctx, f.Kind, f.Js, NodeParams.None).Id).ToArray();
+        return new JsonObject { ["ids"] = new JsonArray(ids) };
+    }
+
     /// <summary>The joints the steel members in scope make that no node covers yet: bases under
     /// columns, fitted and mitred ends, and square ends butting in line.</summary>
     public static List<(string Kind, List<Joined> Js)> Find(IModelView m, IEnumerable<Entity> scope)

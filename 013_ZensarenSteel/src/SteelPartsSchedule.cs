@@ -63,7 +63,7 @@ public sealed class SteelPartsSchedule : IScheduleSource
     {
         public string Source => "steelParts";
         public string Label => "Steel connection parts";
-        public IReadOnlyList<(string Id, string Label)> Fields =>
+        public IReadOnlyList<(string Name, string Unit)> Fields =>
         [
             ("steelPartRow", "Row of the parts schedule"), ("steelPart", "Part"), ("steelSize", "Size"), ("steelGrade", "Grade"),
             ("steelWeldLength", "Weld length (m)"), ("steelPartWeight", "Weight (kg)"),

@@ -197,16 +197,16 @@ public static class SteelShop
                 // A plane cut with both angles at zero is square and is not listed as a feature.
                 if (cut.Cut == "plane" && (cut.PlanAngle != 0 || cut.ElevAngle != 0))
                     features.Add(new ElementFeature($"cut:{leg}", "cut", new Vec3(x, 0, 0),
-                        new Vec3(leg == "start" ? -1 : 1, 0, 0), 0, Leg: leg, PlanAngle: cut.PlanAngle, ElevAngle: cut.ElevAngle));
+                        new Vec3(leg == "start" ? -1 : 1, 0, 0), 0, End: leg, PlanAngle: cut.PlanAngle, ElevAngle: cut.ElevAngle));
                 if (!cut.Coped) continue;
                 // A notch runs inward from its own end.
                 double face = leg == "start" ? x : x - cut.CopeLength;
                 if (cut.CopeTop) features.Add(new ElementFeature(
                     $"notch:{leg}:top", "notch", new Vec3(face, f.Min.Y, f.Max.Z - cut.CopeDepth),
-                    Vec3.UnitZ, 0, new Vec3(cut.CopeLength, f.Width, cut.CopeDepth), Leg: leg));
+                    Vec3.UnitZ, 0, new Vec3(cut.CopeLength, f.Width, cut.CopeDepth), End: leg));
                 if (cut.CopeBottom) features.Add(new ElementFeature(
                     $"notch:{leg}:bottom", "notch", new Vec3(face, f.Min.Y, f.Min.Z),
-                    -Vec3.UnitZ, 0, new Vec3(cut.CopeLength, f.Width, cut.CopeDepth), Leg: leg));
+                    -Vec3.UnitZ, 0, new Vec3(cut.CopeLength, f.Width, cut.CopeDepth), End: leg));
             }
             return features;
         }
@@ -227,6 +227,6 @@ public static class SteelShop
         }
 
         public IReadOnlyDictionary<string, string> Seeds(IQueryContext q) =>
-            SteelMembersSchedule.Marked(q.Model, q.Geometry, onlyPlaced: false).marks;
+            SteelMembersSchedule.Marked(q.Model, q.Geometry, register: false).MarkOf;
     }
 }

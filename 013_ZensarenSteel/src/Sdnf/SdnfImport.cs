@@ -230,9 +230,9 @@ public static class SdnfImport
                 : DerivedId($"{source}\ngrid\n{set.Number}");
             var axes = new JsonArray(set.Lines.Select(l => (JsonNode)new JsonObject
             {
-                ["tag"] = l.Tag,
-                ["a"] = new JsonArray((JsonNode)Math.Round(l.A.X, 9), Math.Round(l.A.Y, 9)),
-                ["b"] = new JsonArray((JsonNode)Math.Round(l.B.X, 9), Math.Round(l.B.Y, 9)),
+                ["tag"] = l.Label,
+                ["a"] = new JsonArray((JsonNode)Math.Round(l.From.X, 9), Math.Round(l.From.Y, 9)),
+                ["b"] = new JsonArray((JsonNode)Math.Round(l.To.X, 9), Math.Round(l.To.Y, 9)),
             }).ToArray());
             // A grid id held by an element of another class is not taken over. The grid gets a
             // fresh id instead, so a re-import there creates a new grid each time.
@@ -422,9 +422,9 @@ public static class SdnfImport
         var m = material ?? (section.IsProfile || SdnfProfiles.IsPlaceholder(section) ? "Steel" : "Reinforced concrete");
         return typeClass switch
         {
-            "IfcColumnType" => Columns.CreateType(ctx, section: section, material: m),
+            "IfcColumnType" => Columns.CreateType(ctx, null, section, null, m),
             "IfcBeamType" => Beams.CreateType(ctx, section: section, material: m),
-            _ => SteelModule.CreateType(ctx, section: section, material: m),
+            _ => SteelModule.CreateType(ctx, null, section, m),
         };
     }
 
@@ -813,16 +813,16 @@ public static class SdnfImport
                     // differ, since the difference sets the depth. A round hole needs a positive
                     // radius; a polygon needs at least 3 vertices.
                     if (top.Count == 0 || b.Count != top.Count || (top[0] - b[0]).Length < 1e-6
-                        || (h.Periphery == 2 ? !(h.Top[0].Info > 0) : top.Count < 3))
+                        || (h.Periphery == 2 ? !(h.Top[0].Bulge > 0) : top.Count < 3))
                     {
                         notes.Skip("holes with no shape or no depth",
                             $"hole {h.Id} in „{e.Name}”{At(h.Line)}");
                         continue;
                     }
-                    if (h.Top.Any(x => x.Info == 2) && h.Periphery != 2)
+                    if (h.Top.Any(x => x.Bulge == 2) && h.Periphery != 2)
                         notes.Warn("holes whose curved edges came in straight between their vertices",
                             $"hole {h.Id}{At(h.Line)}");
-                    made.Add(new MemberHole(h.Id, h.Periphery == 2 ? h.Top[0].Info : 0,
+                    made.Add(new MemberHole(h.Id, h.Periphery == 2 ? h.Top[0].Bulge : 0,
                         [.. top.Select(p => MemberHoles.Local(ax, origin, p))],
                         [.. b.Select(p => MemberHoles.Local(ax, origin, p))]));
                 }
@@ -874,7 +874,7 @@ public static class SdnfImport
         {
             var c = p.Top[0].Point;
             var other = p.Bottom.Count > 0 ? p.Bottom[0].Point : c;
-            var r = p.Top[0].Info;
+            var r = p.Top[0].Bulge;
             sweep = other - c;
             // A round plate whose two centres coincide falls back to sweeping +Z by its thickness.
             if (sweep.Length < 1e-9) sweep = new Vec3(0, 0, p.Thickness);
@@ -927,7 +927,7 @@ public static class SdnfImport
             List<Vec3> circle;
             if (h.Periphery == 2)
             {
-                if (h.Top.Count == 0 || h.Top[0].Info <= 0)
+                if (h.Top.Count == 0 || h.Top[0].Bulge <= 0)
                 {
                     notes.Skip("round holes with no radius", $"hole {h.Id}{At(h.Line)}");
                     continue;
@@ -935,13 +935,13 @@ public static class SdnfImport
                 var along = h.Bottom.Count > 0 && (h.Bottom[0].Point - h.Top[0].Point).Length > 1e-9
                     ? h.Bottom[0].Point - h.Top[0].Point
                     : sweep;
-                circle = MemberHoles.Ring(h.Top[0].Point, along, h.Top[0].Info);
+                circle = MemberHoles.Ring(h.Top[0].Point, along, h.Top[0].Bulge);
             }
             else
             {
                 circle = Open(h.Top);
                 if (circle.Count < 3) { notes.Skip("holes with fewer than three vertices", $"hole {h.Id}{At(h.Line)}"); continue; }
-                if (h.Top.Any(x => x.Info == 2))
+                if (h.Top.Any(x => x.Bulge == 2))
                     notes.Warn("holes whose curved edges came in straight between their vertices",
                         $"hole {h.Id}{At(h.Line)}");
             }
