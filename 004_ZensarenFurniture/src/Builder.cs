@@ -1,6 +1,5 @@
 using Zensaren.Drawing;
 using Zensaren.Geometry;
-using Zensaren.Mesh.Glb;
 using Zensaren.Model;
 using Zensaren.Platform;
 
@@ -14,12 +13,12 @@ public sealed class Builder
 	public readonly Dictionary<string, List<Solid>> Solids = new();      // role → solids
 	public readonly List<PlanItem> Plan = new();
 	public readonly List<Vec2> Snaps = new();
-	public readonly List<(string Role, double x0, double x1, double z0, double z1, double y0)> Front = new();
+	public readonly List<(string Role, double From, double To, double Bottom, double Top, double y0)> Front = new();
 	public readonly List<string> Warnings = new();
 	public readonly List<KitchenUnitRow> Units = new();
 	public readonly List<BoardRow> Boards = new();
-	public readonly List<(int Sheet, double Area, double Remnant)> Carcasses = new();
-	public readonly List<(string Role, Vec3 a, Vec3 b, Vec3 c)> Elevation = new(); // local
+	public readonly List<(int Index, double X0, double X1)> Carcasses = new();
+	public readonly List<(string Role, Vec3 P0, Vec3 P1, Vec3 P2)> Elevation = new(); // local
 	public Builder(Vec2 at, double z, double rotationDeg, bool mirror)
 	{
 		{ origin=at; baseZ=z; this.mirror=mirror; c = Math.Cos(rotationDeg * Math.PI / 180); s = Math.Sin(rotationDeg * Math.PI / 180); }
@@ -158,6 +157,7 @@ public sealed class Builder
 	/// minDetail is passed to the plan item; the other plan calls leave it at its default.
 	/// </summary>
 	public void LineFrom(int minDetail, string kind, IEnumerable<(double x, double y)> pts) => Plan.Add(new PlanItem(kind, false, pts.Select(p => Q(p.x, p.y)).ToList(), minDetail));
+	public void Loop(string kind, params (double x, double y)[] pts) => Loop(kind, (IEnumerable<(double x, double y)>)pts);
 	public void Loop(string kind, IEnumerable<(double x, double y)> pts) => Plan.Add(new PlanItem(kind, true, pts.Select(p => Q(p.x, p.y)).ToList()));
 	public void PlanRect(string kind, double x0, double x1, double y0, double y1, double r = 0) => Loop(kind, Rect(x0, x1, y0, y1, r));
 	public void Circle(string kind, double cx, double cy, double r, int sides = 24) => Loop(kind, Enumerable.Range(0, sides).Select(i => { double a = 2 * Math.PI * i / sides; return (cx + r * Math.Cos(a), cy + r * Math.Sin(a)); }));

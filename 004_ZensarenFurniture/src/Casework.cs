@@ -4,6 +4,12 @@ using Zensaren.Platform;
 
 namespace Zensaren.Furniture;
 
+/// <summary>A preset of the casework tool: its IFC type and the knobs it sets.</summary>
+public sealed record CaseworkPreset(string Key, string Label, string Predefined, string? ObjectType, JsonObject Values);
+
+/// <summary>A style: a patch of knobs laid over a piece.</summary>
+public sealed record CaseworkStyle(string Key, string Label, JsonObject Patch);
+
 /// <summary>
 /// One casework object: any number of base-cabinet carcasses, each with one zone on the face or
 /// several cut at heights, and the pieces that go with them (a plinth, legs, a top, a knee

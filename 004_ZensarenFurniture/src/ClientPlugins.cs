@@ -9,7 +9,7 @@ namespace Zensaren.Furniture;
 /// its rotation, y up.
 internal sealed class FurnitureFrames : IElementFrames
 {
-    public (Vec3 Origin, Vec3 X, Vec3 Y)? AxesOf(IModelView m, Entity e)
+    public (Vec3, Vec3, Vec3)? AxesOf(IModelView m, Entity e)
     {
         if (e.Class != "IfcFurniture" || Args.TryPoint(e.Attrs["at"]) is not { } at)
             return null;

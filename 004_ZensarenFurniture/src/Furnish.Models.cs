@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Zensaren.Model;
-using Zensaren.Furniture.Models;
 using Zensaren.Mesh;
 using Zensaren.Platform;
 using GeoVec3 = Zensaren.Geometry.Vec3;

@@ -76,7 +76,7 @@ public static class FurnitureKinds
 
     /// <summary>The IFC predefined type and object-type name of a spec: a casework preset's, a
     /// sanitary item's, a furniture model's (its name when USERDEFINED), or else the kind's.</summary>
-    public static (string? Predefined, string? Naming) IfcOf(Spec s)
+    public static (string? Type, string? Label) IfcOf(Spec s)
     {
         // Casework is checked first, then sanitary kinds, then models. Each returns the type of
         // its own preset, item or model instead of the kind's fixed one.
@@ -331,7 +331,7 @@ public static class FurnitureKinds
 
     /// <summary>A new spec of a kind: its size and defaults, each part's standard material, then the
     /// given fields merged in.</summary>
-    public static JsonObject NewSpec(FurnitureKind k, JsonObject given)
+    public static JsonObject NewSpec(FurnitureKind k, JsonObject? given = null)
     {
         // Every spec starts with its kind and the kind's standard size in metres. Models and asks
         // may change the size after this.

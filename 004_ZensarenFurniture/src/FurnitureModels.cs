@@ -201,7 +201,7 @@ public static class FurnitureModels
     /// <summary>
     /// The size a model is asked for, held by the model to its own range.
     /// </summary>
-    public static (double w, double d, double h) SizeOf(Spec s, FurnitureModel m) => (
+    public static (double W, double D, double H) SizeOf(Spec s, FurnitureModel m) => (
         m.Clamp(0, s.W),
         m.Clamp(1, s.D),
         m.Clamp(2, s.H));
@@ -295,7 +295,7 @@ public static class FurnitureModels
         var frame = new ViewFrame(new Vec3(0, 0, h + 1), new Vec3(1, 0, 0), new Vec3(0, 1, 0), new Vec3(0, 0, -1));
         // Segments shorter than 4 mm are dropped as noise from the hidden-line view before
         // joining.
-        return Chain(HiddenLines.Draw(us, frame).Lines.Where(l => (l.B - l.A).Length > 0.004)
+        return Chain(HiddenLines.Draw(us, frame).edges.Where(l => (l.B - l.A).Length > 0.004)
             .Select(l => (l.A, l.B)).ToList());
     }
 

@@ -23,7 +23,7 @@ public sealed class FurnitureModule : IZensarenModule
             new FieldDescriptor("offset", "Above the floor", "length"),
             new FieldDescriptor("mirror", "Mirrored", "bool"),
             new FieldDescriptor("length", "Length (a kitchen)", "length", 0.6, 12),
-        }, color: "#b98b5a"));
+        }, Color: "#b98b5a"));
         r.Class(new ClassDescriptor(TypeClass, "Furniture type", Array.Empty<FieldDescriptor>(), "#b98b5a", "type"));
         r.Geometry(Class, (e, m, _) => Geometry(e, m));
 
@@ -102,7 +102,7 @@ public sealed class FurnitureModule : IZensarenModule
                     var at = rel.CloneAttrs();
                     var was = (string?)at["objectType"];
                     if (ifc.Label != null) at["objectType"] = ifc.Label; else at.Remove("objectType");
-                    if (retyped || was != ifc.Label) ctx.Replace(rel.With(attrs: at, predefined: ifc.Type));
+                    if (retyped || was != ifc.Label) ctx.Replace(rel.With(attrs: at, predefinedType: ifc.Type));
                 }
             // Relations still carrying the type's old name follow the rename. Relations named by
             // hand keep their names.
@@ -213,7 +213,7 @@ public sealed class FurnitureModule : IZensarenModule
                 // A piece that bore its old type's name takes the new type's name. A piece named
                 // by hand keeps its own name.
                 ctx.Replace(e.With(oldType != null && e.Name == oldType.Name ? type.Name : null, attrs,
-                    predefined: ifc));
+                    predefinedType: ifc));
             }
             return null;
         });
@@ -279,7 +279,7 @@ public sealed class FurnitureModule : IZensarenModule
             PlanSymbol(q.Model, b, sp);
             var colors = FurnitureKinds.RoleOrder.ToDictionary(role => role,
                 role => Materials.Find(q.Model, sp.MaterialName(role))?.Str("color")
-                    ?? FurnitureKinds.RoleDefaults[role].Color);
+                    ?? FurnitureKinds.RoleDefaults[role].Colour);
             var handed = FurnitureBodies.Handed(sp);
             return new JsonObject
             {
@@ -493,7 +493,7 @@ public sealed class FurnitureModule : IZensarenModule
             {
                 // A role takes its catalogue material's colour, else the role's default.
                 var mat = Materials.Find(m, spec.MaterialName(role));
-                var color = mat?.Str("color") ?? FurnitureKinds.RoleDefaults[role].Color;
+                var color = mat?.Str("color") ?? FurnitureKinds.RoleDefaults[role].Colour;
                 parts.Add(new GeometryPart($"{char.ToUpperInvariant(role[0])}{role[1..]}", color, Combine(s), mat?.Id, "furniture:" + role));
             }
         if (parts.Count == 0) return new ElementGeometry([], b0.Plan, [at], ["The piece has no body."]);

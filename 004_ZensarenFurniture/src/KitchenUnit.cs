@@ -7,7 +7,7 @@ public sealed record UnitField (
     string Key, string Label, string Kind,
     double? Min = null, double? Max = null,
     string[]? Choices = null,
-    (string Key, string[] On)? When = null );
+    (string Key, string[] Values)? When = null );
 /// <summary>A kind of unit: its placement (Line), its range (Min..Max), its permitted sizes (Sizes), its controls (Fields), and its parameter defaults (Defaults).</summary>
 public sealed record UnitType (
     string Key, string Label, string Line,
@@ -15,3 +15,5 @@ public sealed record UnitType (
     double[] Sizes,
     UnitField[] Fields, JsonObject Defaults,
     bool Tall = false );
+/// <summary>One board of a cuts list: length along the grain, then width, then thickness.</summary>
+public sealed record BoardRow ( string Part, int Carcass, string Role, double Length, double Width, double Thickness, string Grain, bool Front );

@@ -111,7 +111,7 @@ public static class KitchenUnits
     ];
 
     /// <summary>A width, for error messages.</summary>
-    private static string Mm(double v) => v.Mm();
+    private static string Mm(double v) => Numbers.Mm(v);
     /// <summary>Units validated to the kitchen's shape.</summary>
     public static JsonArray Normalise(JsonNode? given, bool upper)
     {

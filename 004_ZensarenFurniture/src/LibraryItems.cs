@@ -136,7 +136,7 @@ public static class LibraryItems
 
         // Without a stored predefined type, the one the kind gives for this spec is used, so the
         // match below compares like with like.
-        string? predefined = (string?)item["predefinedType"] ?? FurnitureKinds.IfcOf(new Spec(spec)).Ifc;
+        string? predefined = (string?)item["predefinedType"] ?? FurnitureKinds.IfcOf(new Spec(spec)).Type;
 
         // the materials it is made of that the model does not have yet, with the pictures that dress them
         if (item["materials"] is JsonArray imats)

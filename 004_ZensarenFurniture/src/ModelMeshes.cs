@@ -8,7 +8,7 @@ using Zensaren.Mesh;
 namespace Zensaren.Furniture
 {
     // Every glTF mesh in a model, converted from Y-up to Z-up.
-    internal sealed record ModelMesh(IReadOnlyList<(string, Vec3[], (int, int, int)[])> Pieces, Vec3 Min, double[] Scale);
+    internal sealed record ModelMesh(IReadOnlyList<(string kind, Vec3[] verts, (int, int, int)[] tris)> Pieces, Vec3 Min, double[] Scale);
 
     /// <summary>
     /// Caches one ModelMesh per model id for the life of the process; a failed load is cached as

@@ -80,7 +80,7 @@ public sealed class CltSchedule : IScheduleSource
     /// A missing property list or key gives an empty string, so cells show blank rather than
     /// failing.
     /// </summary>
-    internal static string P(GeometryPart p, string n) => p.Properties?.FirstOrDefault(x => x.Key == n).Value ?? "";
+    internal static string P(GeometryPart p, string n) => p.Properties?.FirstOrDefault(x => x.Item1 == n).Item2 ?? "";
 
     /// <summary>CLT panel parts as data: per modeled panel, mark, place in the element,
     /// length/width/thickness, ply layup, grade, joint, area, volume.</summary>
@@ -88,7 +88,7 @@ public sealed class CltSchedule : IScheduleSource
     {
         public string Source => "clt";
         public string Label => "CLT panels";
-        public IReadOnlyList<(string Name, string Label)> Fields => new (string, string)[]
+        public IReadOnlyList<(string Name, string Unit)> Fields => new (string, string)[]
         {
             ("cltMark", "Mark"), ("cltIndex", "Place in its element"), ("cltLength", "Length (m)"),
             ("cltWidth", "Width (m)"), ("cltThickness", "Thickness (m)"), ("cltPlies", "Plies"),
@@ -103,7 +103,7 @@ public sealed class CltSchedule : IScheduleSource
                                ?? Array.Empty<GeometryPart>())
             {
                 static string P(string n, in GeometryPart p) =>
-                    p.Properties?.FirstOrDefault(x => x.Key == n).Value ?? "";
+                    p.Properties?.FirstOrDefault(x => x.Item1 == n).Item2 ?? "";
                 // A failed parse leaves area at zero, matching how the grid treats a bad Area.
                 double.TryParse(P("Area", p), NumberStyles.Float, CultureInfo.InvariantCulture, out var area);
                 // The part id and cltIndex are the same zero-based count of clt: parts in this

@@ -50,7 +50,7 @@ public sealed class PanelSchedule : IScheduleSource
                 // Several members can share one opening, so openings are counted as distinct
                 // values and not once per member.
                 rows.Add(new Row(WoodModule.PanelMark(wall, n + 1), wall.Name,
-                    p[n].Right - p[n].Left, members.Max(m => m.Z1), // top of the tallest member
+                    p[n].U1 - p[n].U0, members.Max(m => m.Z1), // top of the tallest member
                     members.Where(m => m.Opening != null).Select(m => m.Opening).Distinct().Count(),
                     members.Count, volume, volume * Density));
             }

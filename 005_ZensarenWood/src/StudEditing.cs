@@ -15,7 +15,7 @@ public static class StudEditing
         r.Command("editStuds", "Edit studs", (ctx, a) =>
         {
             var (wall, f) = Framed(ctx, (string?)a["id"]);
-            double t = f.Spec.Stud.B;
+            double t = f.Spec.Stud.width;
             // A reset starts from no edits; otherwise the arguments apply on top of the wall's edits.
             Framing.StudEdits e = a["reset"] is JsonValue v && v.TryGetValue<bool>(out var rs) && rs
                 ? new(Array.Empty<double>(), Array.Empty<double>())
@@ -34,7 +34,7 @@ public static class StudEditing
         {
             (Entity wall, WoodModule.WallFrame f) = Framed(ctx, (string?)a["id"]);
             string key = (string?)a["key"] ?? throw new CommandException("Which grip?");
-            double t = f.Spec.Stud.B;
+            double t = f.Spec.Stud.width;
             bool rm = a["remove"] is JsonValue v && v.TryGetValue<bool>(out var rv) && rv;
             var part = key.Split(':');
             switch (part[0])
@@ -170,7 +170,7 @@ public static class StudEditing
                 // King grips sit at mid-height of the opening, jack grips at its bottom but at
                 // least 0.3 up.
                 double z = role == "king" ? (z0 + z1) / 2 : Math.Max(z0, 0.3);
-                double b = f.Spec.Stud.B;
+                double b = f.Spec.Stud.width;
                 double jack = role == "jack" ? u0 : u0 - rule.Jacks * b;
                 double jackR = role == "jack" ? u1 : u1 + rule.Jacks * b;
                 // With no member of that role on a side, the grip sits half a stud outside the

@@ -80,7 +80,7 @@ public sealed class ArchitectureAnalytical : IAnalyticalElements
                 // A profile with fewer than two points cannot make a top edge, so the wall keeps
                 // its flat height.
                 if (prof != null && prof.Count >= 2)
-                    wallTop = prof.Select(p => (line[0] + dir * p.Plan).At(z0 + p.Z)).ToList();
+                    wallTop = prof.Select(p => (line[0] + dir * p.X).At(z0 + p.Top)).ToList();
             }
             into.Shells.Add(new AnalyticalShell(w.Id, w.Name, w.Class, "wall",
                 type?.Id ?? $"wall-{System.Math.Round(thickness * 1000)}",
@@ -118,7 +118,7 @@ public sealed class ArchitectureAnalytical : IAnalyticalElements
                 type?.Name ?? $"Floor {System.Math.Round(thickness * 1000)} mm",
                 thickness, band.Material, Spatial.StoreyOf(m, s.Id)?.Id, true, contour, Slabs.Top(m, s) + (band.From + band.To) / 2)
             {
-                Holes = Slabs.Holes(m, s.Id).Select(h => h.Contour).ToList()
+                Holes = Slabs.Holes(m, s.Id).Select(h => h.contour).ToList()
             });
         }
         foreach (var r in m.OfClass("IfcRoof")) RoofOf(m, r, into);

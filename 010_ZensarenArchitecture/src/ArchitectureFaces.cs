@@ -34,11 +34,11 @@ public sealed class ArchitectureFaces : IElementFaces
         var soffit = top + section.Min(b => b.Item1);
         top += section.Max(b => b.Item2);
 
-        var holes = Slabs.Holes(m, slab.Id).Select(h => h.Loop).ToList();
+        var holes = Slabs.Holes(m, slab.Id).Select(h => h.contour).ToList();
         var faces = new List<ElementFace>
         {
-            ElementFaces.Level("Soffit", "Soffit", outlineCcw, soffit, up: true, holes),
-            ElementFaces.Level("Top", "Top", outlineCcw, top, up: false, holes),
+            ElementFaces.Level("Soffit", "Soffit", outlineCcw, soffit, down: true, holes),
+            ElementFaces.Level("Top", "Top", outlineCcw, top, down: false, holes),
         };
         for (var i = 0; i < outlineCcw.Count; i++)
         {
@@ -70,7 +70,7 @@ public sealed class ArchitectureFaces : IElementFaces
             [
                 ElementFaces.Along("Face.Left", "Left face", curve.Line(0, curve.Length, geom.YMax), z0, new Vec3(normal.X, normal.Y, 0)),
                 ElementFaces.Along("Face.Right", "Right face", curve.Line(0, curve.Length, geom.YMin), z0, new Vec3(-normal.X, -normal.Y, 0)),
-                ElementFaces.Level("Top", "Top", curve.Band(_ => 0, a => curve.Length, geom.YMin, geom.YMax), z1, up: false),
+                ElementFaces.Level("Top", "Top", curve.Band(_ => 0, a => curve.Length, geom.YMin, geom.YMax), z1, down: false),
             ];
         }
         var dir = (geom.End - geom.Start).Normalized();
@@ -102,7 +102,7 @@ public sealed class ArchitectureFaces : IElementFaces
                     outline.Add(At(geom.End, y).At(z0));
                     // The roof points are walked back from the end so the outline closes towards
                     // the start without crossing itself.
-                    for (var i = roofTop.Count - 1; i >= 0; i--) outline.Add(At(geom.Start + dir * roofTop[i].Along, y).At(z0 + roofTop[i].Top));
+                    for (var i = roofTop.Count - 1; i >= 0; i--) outline.Add(At(geom.Start + dir * roofTop[i].X, y).At(z0 + roofTop[i].Top));
                 }
                 else
                 {
@@ -110,7 +110,7 @@ public sealed class ArchitectureFaces : IElementFaces
                     outline.Add(At(geom.Start, y).At(z0));
                     // Here the base runs from end to start, so the roof points are taken in their
                     // own order to keep the loop simple.
-                    for (var i = 0; i < roofTop.Count; i++) outline.Add(At(geom.Start + dir * roofTop[i].Along, y).At(z0 + roofTop[i].Top));
+                    for (var i = 0; i < roofTop.Count; i++) outline.Add(At(geom.Start + dir * roofTop[i].X, y).At(z0 + roofTop[i].Top));
                 }
                 // Each opening becomes a rectangle on this side plane, from sill to sill plus
                 // height and centred on its position along the wall.
@@ -129,7 +129,7 @@ public sealed class ArchitectureFaces : IElementFaces
             ElementFaces.Level("Top", "Top",
                 [
                     At(geom.Start, geom.YMin), At(geom.End, geom.YMin), At(geom.End, geom.YMax), At(geom.Start, geom.YMax),
-                ], z1, up: false),
+                ], z1, down: false),
             ElementFaces.Upright("End.Start", "Start", At(geom.Start, geom.YMin), At(geom.Start, geom.YMax), z0, z1, -dir),
             ElementFaces.Upright("End.End", "End", At(geom.End, geom.YMin), At(geom.End, geom.YMax), z0, z1, dir),
         };

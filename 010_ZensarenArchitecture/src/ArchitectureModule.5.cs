@@ -64,7 +64,7 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
     /// Each joinery key maps to one object holding its frame, sash and profile serialized with the
     /// source-generated context.
     /// </summary>
-    private KeyValuePair<string, JsonNode> JoineryEntry(KeyValuePair<string, (JoineryFrame, JoinerySash, JoineryProfile)> kv) =>
+    private KeyValuePair<string, JsonNode?> JoineryEntry(KeyValuePair<string, (JoineryFrame, JoinerySash, JoineryProfile)> kv) =>
         new(kv.Key, new JsonObject
         {
             ["frame"] = JsonSerializer.SerializeToNode(kv.Value.Item1, ArchitectureJson.Default.JoineryFrame),

@@ -263,7 +263,7 @@ public sealed partial class ArchitectureModule
     }),
 
     // A wall's top, base, height and the storey its top is read against, with any problem in it.
-    new ModelCapability("architecture.wall.get_top", "Asks where a wall sits in the levels, and what it still fits.", Query: true, (q, a) =>
+    new ModelCapability("architecture.wall.get_top", "Asks where a wall sits in the levels, and what it still fits.", Query: true, (Func<IQueryContext, JsonObject, JsonNode?>)((q, a) =>
     {
       Entity wall = Spatial.Require(q.Model, (string)a["id"]!, "IfcWall");
       double basis = WallTop.Base(q.Model, wall), height = WallTop.Height(q.Model, wall);
@@ -272,7 +272,7 @@ public sealed partial class ArchitectureModule
       return new JsonObject { ["top"] = WallTop.Of(wall), ["topOffset"] = wall.Num("topOffset", 0),
                               ["height"] = Math.Round(height, 6), ["base"] = Math.Round(basis, 6), ["level"] = Math.Round(basis + height, 6),
                               ["storey"] = WallTop.TargetStorey(q.Model, wall)?.Id, ["problem"] = WallTop.Problem(q.Model, wall) };
-    }),
+    })),
 
     new ModelCapability("architecture.wall.set_compound", "Sets what a wall is made of.",
       Query: false, (ctx, a) =>

@@ -62,7 +62,7 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
     /// <summary>The opening symbols of the view: the door and window operation marks on elevations.</summary>
     /// <remarks>Each opening is drawn on its exterior face when the view looks at that face, unless it or its
     /// wall is hidden or occluded.</remarks>
-    IEnumerable<ViewMark> IViewAnnotations.Marks(ViewContext c)
+    private IEnumerable<ViewMark> OpeningSymbols(ViewContext c)
     {
         // Elevations only, unless the view turns the symbols off.
         if (c.Kind != "elevation" || c.View.Str("openingSymbols") == "hide") yield break;

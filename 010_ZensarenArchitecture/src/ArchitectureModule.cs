@@ -33,7 +33,7 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         return new JsonObject
         {
             ["inner"] = new JsonArray((JsonNode?)inner.X0, inner.X1, inner.Z0, inner.Z1),
-            ["cols"] = bic(band), ["rows"] = bic(rows),
+            ["cols"] = PairsJson(band), ["rows"] = PairsJson(rows),
             ["mullions"] = Numbers(Joinery.MullionWidths(s)),
             ["transoms"] = Numbers(Joinery.TransomWidths(s)),
             ["meetings"] = new JsonArray(Enumerable.Range(0,
@@ -86,13 +86,13 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
 
     /// <summary>Model-less mark gathering: plan views collect floor slopes,
     /// opening markers, rooms, stairs, ramps, balconies and colour legends;
-    /// other views collect elevation symbols and colour legends.</summary>
+    /// other views collect elevation symbols, opening symbols and colour legends.</summary>
     public IEnumerable<ViewMark> Marks(ViewContext c) =>
         (c.Kind == "plan"
             ? FloorSlopes.Marks(c).Concat(OpeningMarkers.Marks(c)).Concat(Rooms.Marks(c))
                 .Concat(StairMarks.Marks(c)).Concat(RampMarks.Marks(c)).Concat(BalconyModule.Marks(c))
                 .Concat(ColorSchemes.Legends(c))
-            : ElevationSymbols(c).Concat(ColorSchemes.Legends(c)))
+            : ElevationSymbols(c).Concat(OpeningSymbols(c)).Concat(ColorSchemes.Legends(c)))
                 // Roof drainage contributes its marks to every view but 3d.
                 .Concat(c.Kind == "3d" ? System.Array.Empty<ViewMark>() : Drainage.Marks(c));
 
@@ -102,40 +102,36 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
     {
         // Only the four cardinal elevations carry symbols; other non-plan kinds yield nothing
         // here, though they still receive legends and, unless 3d, drainage.
-        if (c.Kind is not ("north" or "south" or "east" or "west"))
+        var direction = c.Kind == "elevation" ? c.View.Str("direction") : null;
+        if (direction is not ("north" or "south" or "east" or "west") || c.Geometry is null)
             yield break;
-        var pmin = c.Origin; var pmax = c.Footprint;
-        bool north = c.Kind == "north"; bool west = c.Kind == "west";
-        foreach (var b in c.Document.Elements.OfType<Building>())
+        bool north = direction is "north" or "south";
+        var extent = ElevationMarkers.Extent(c.View);
+        foreach (var b in c.Model.OfClass("IfcBuilding"))
         {
+            // The building's envelope: the box round the bodies of the elements on its storeys.
+            var pts = c.Model.Entities
+                .Where(e => Spatial.StoreyOf(c.Model, e.Id) is { } s && Spatial.ParentOf(c.Model, s.Id)?.Id == b.Id)
+                .SelectMany(e => c.Geometry(e.Id)?.Parts ?? []).SelectMany(part => part.Solid.Vertices).ToList();
+            if (pts.Count == 0) continue;
+            var min = new Vec3(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z));
+            var max = new Vec3(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z));
             // Only the north and west flags are used, so south reads the same edge as north, and
             // east the same as west; the edge is always the building's maximum Y or maximum X.
-            double edge = north ? b.Max.Y : b.Max.X;
-            // Buildings that do not overlap the footprint along the view's horizontal axis are
-            // skipped; the test is strict, so a building that only touches the footprint edge
+            double edge = north ? max.Y : max.X;
+            Vec3 At(double across, double z) => north ? new Vec3(across, edge, z) : new Vec3(edge, across, z);
+            double lo = north ? min.X : min.Y, hi = north ? max.X : max.Y;
+            // Buildings that do not overlap the view's extent along its horizontal axis are
+            // skipped; the test is strict, so a building that only touches the extent's end
             // gives no mark.
-            if (!(north ? b.Max.X > pmin.X && b.Min.X < pmax.X
-                        : b.Max.Y > pmin.Y && b.Min.Y < pmax.Y))
+            double x0 = c.Map(At(lo, min.Z)).X, x1 = c.Map(At(hi, min.Z)).X;
+            if (extent is { } x && !(Math.Max(x0, x1) > x.Min && Math.Min(x0, x1) < x.Max))
                 continue;
-            // For north and south the quad spans Z then X at the Y edge; for the other sides both
-            // spans are taken from Y.
-            var q = new Quad(edge,
-                north ? b.Min.Z : b.Min.Y, north ? b.Max.Z : b.Max.Y,
-                north ? b.Min.X : b.Min.Y, north ? b.Max.X : b.Max.Y);
-            // Each building yields two segments, from corners 0–1 and 2–3 of the quad, drawn in
+            // Each building yields two segments, its foot and its top across the face, drawn in
             // the same weight and colour.
-            yield return new ViewMark
-            {
-                Kind = ViewMark.Segment, X1 = q.Pt(0).X, Y1 = q.Pt(0).Y,
-                X2 = q.Pt(1).X, Y2 = q.Pt(1).Y,
-                Weight = GeometryOps.Weight(2), Color = "#8a8178",
-            };
-            yield return new ViewMark
-            {
-                Kind = ViewMark.Segment, X1 = q.Pt(2).X, Y1 = q.Pt(2).Y,
-                X2 = q.Pt(3).X, Y2 = q.Pt(3).Y,
-                Weight = GeometryOps.Weight(2), Color = "#8a8178",
-            };
+            yield return new ViewMark(b.Id)
+                .Line(c.Map(At(lo, min.Z)), c.Map(At(hi, min.Z)), "ELEVATION", 0.35, "#8a8178")
+                .Line(c.Map(At(lo, max.Z)), c.Map(At(hi, max.Z)), "ELEVATION", 0.35, "#8a8178");
         }
     }
 }

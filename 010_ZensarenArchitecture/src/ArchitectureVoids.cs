@@ -103,7 +103,7 @@ internal sealed class ArchitectureVoids : IOpeningVoids
         var kind = p.Fill is { } fill ? fill.Class == "IfcDoor" ? "door" : "window" : "wall";
         return new OpeningVoid(key, wall.Id, o.Id, p.Fill?.Id, kind,
             !faceted ? "Rectangle" : joinery!.Shape?.Kind == "circle" ? "Round" : "Undefined",
-            p.Width, p.Height, f.YMax - f.YMin, prism, StoreyOf(m, wall.Id)?.Id) { Along = f.Dir };
+            p.Width, p.Height, f.YMax - f.YMin, prism, Spatial.StoreyOf(m, wall.Id)?.Id) { Along = f.Dir };
     }
 
     /// <summary>The slab-side void from one opening and its contour grown by offset, extruded from the
@@ -121,8 +121,8 @@ internal sealed class ArchitectureVoids : IOpeningVoids
         double top = Slabs.Top(m, slab);
         // Section bottoms and tops are relative to the slab top, so the prism spans the whole
         // section even when its layers differ in depth.
-        double zLo = top + profile.Min(b => b.zBot);
-        double zHi = top + profile.Max(b => b.zTop);
+        double zLo = top + profile.Min(b => b.From);
+        double zHi = top + profile.Max(b => b.To);
         var lower = zLo;
         var prism = Prism.ExtrudeFootprint(q, lower, zHi - lower, "void");
         if (prism is null) return null;
@@ -133,7 +133,7 @@ internal sealed class ArchitectureVoids : IOpeningVoids
         // For a rectangle the two edge lengths replace the bounding extents, which would be too
         // large for a rotated hole.
         if (kind == "Rectangle") { var e0 = q[1] - q[0]; var e1 = q[2] - q[1]; w = e0.Length; l = e1.Length; }
-        return new OpeningVoid(opening.Id, slab.Id, opening.Id, null, "slab", kind, w, l, zHi - lower, prism, StoreyOf(m, slab.Id)?.Id);
+        return new OpeningVoid(opening.Id, slab.Id, opening.Id, null, "slab", kind, w, l, zHi - lower, prism, Spatial.StoreyOf(m, slab.Id)?.Id);
     }
 
     /// <summary>Roof-side voids for the openings placed on a pitched, non-barrel roof, grown by offset;
@@ -164,7 +164,7 @@ internal sealed class ArchitectureVoids : IOpeningVoids
             if (prism is not null)
                 yield return new OpeningVoid($"{roof.Id}#{p.Opening.Id}", roof.Id, null, null, "roof",
                     "Rectangle", p.Opening.Width + 2 * offset, p.Opening.Length + 2 * offset, resolved.Thickness,
-                    prism, StoreyOf(m, roof.Id)?.Id);
+                    prism, Spatial.StoreyOf(m, roof.Id)?.Id);
         }
     }
 

@@ -15,7 +15,7 @@ internal sealed class ArchitectureWallOpenings : IWallOpenings
             // Walls with no openings or no section are skipped before any placement is done.
             var held = Architecture.Openings.Of(m, wall.Id).ToList();
             if (held.Count == 0 || Walls.Section(m, wall).Count == 0) continue;
-            var storey = StoreyOf(m, wall.Id)?.Id;
+            var storey = Spatial.StoreyOf(m, wall.Id)?.Id;
             foreach (var o in held)
             {
                 var p = Architecture.Openings.Place(m, o);

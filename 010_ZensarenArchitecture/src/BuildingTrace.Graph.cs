@@ -119,9 +119,9 @@ public static partial class BuildingTrace
         /// </summary>
         static int Use(int w, int end) => w * 2 + end;
 
-        int Node(int wi, JoinSide side, WallJoin j)
-            => side.Connection == Connection.Whole ? Use(wi, 0)
-             : side.Connection == Connection.Domain ? Use(wi, 1)
+        public int Node(int wi, JoinSide side, WallJoin j)
+            => side.Connection == Connection.AtStart ? Use(wi, 0)
+             : side.Connection == Connection.AtEnd ? Use(wi, 1)
              : FindAnchor(wi, j.Point);
     }
 }

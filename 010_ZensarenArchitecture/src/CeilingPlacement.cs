@@ -44,7 +44,7 @@ internal sealed class CeilingPlacement : IElementPlacement
             o -= axis.Perp * g.L;
             // The mirror reverses the j direction, so each fixture's j is negated while its kind
             // and i stay as they are.
-            c["fixtures"] = new JsonArray([.. Ceilings.Fixtures(e).Select(f => (JsonNode)new JsonObject { ["kind"] = f.Kind, ["i"] = f.I, ["j"] = -f.J })]);
+            c["fixtures"] = new JsonArray([.. Ceilings.Fixtures(e).Select(f => (JsonNode)new JsonObject { ["kind"] = f.kind, ["i"] = f.i, ["j"] = -f.j })]);
         }
         // The origin is written only when the ceiling already stores one.
         if (Ceilings.OriginOf(e) is not null) c["origin"] = new JsonArray((JsonNode)Math.Round(o.X, 9), (JsonNode)Math.Round(o.Y, 9));

@@ -354,7 +354,7 @@ public static class ColorSchemes
         {
             var m = q.Model;
             // Each outline is computed once and reused for every field.
-            var rooms = m.OfClass("IfcSpace").Select(r => (r, o: q.Geometry.Outline(r))).ToList();
+            var rooms = m.OfClass("IfcSpace").Select(r => (r, o: Rooms.Of(r, m, q.Geometry))).ToList();
             var values = new JsonObject();
             // One pass per field: the distinct values, each with how many rooms and how
             // much area carry it – the catalogue a fill and a picker need.
@@ -443,9 +443,9 @@ public static class ColorSchemes
                     else foreach (var seg in HatchFill.Segments(rings, h,
                         new(HatchScale.Factor(h, c.Scale, entry.HatchScale), 0, null, 4000))
                             .Segments)
-                        mark.Line(seg.A, seg.B, Legend, Pens.Default.Body, entry.HatchColor ?? "#555555");
+                        mark.Line(seg.A, seg.B, Legend, Pens.Default.Seen, entry.HatchColor ?? "#555555");
                 }
-                mark.Polyline(ring, true, Legend, Pens.Default.Body, colour);
+                mark.Polyline(ring, true, Legend, Pens.Default.Seen, colour);
                 var line = entry.Value + (showArea
                     ? "   " + Rooms.FormatArea(AreaRounding.Sum(here.Select(r => Rooms.NetAreaOf(r, m, c.Geometry)), c.Book.AreaRounding, c.Book.Units), c.Book.Units, c.Book.AreaRounding)
                     : "");

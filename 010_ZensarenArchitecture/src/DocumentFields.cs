@@ -198,7 +198,7 @@ public sealed partial class DocumentFields : IDocumentFields
         yield return new DocField("areas.basement", "Basement area",
             AreaText(Positive(storeys.Where(s => s.Num("elevation") < BasementBelow).Sum(s => foot[s.Id]))));
         yield return new DocField("areas.usable", "Usable area", AreaText(
-            Positive(AreaRounding.Sum(m.OfClass("IfcSpace").Select(r => NetArea(r, m)), f.AreaStep, f.Units))));
+            Positive(AreaRounding.Sum(m.OfClass("IfcSpace").Select(r => Rooms.NetAreaOf(r, m, q.Geometry)), f.AreaStep, f.Units))));
 
         var maxHeight = MaxHeight(q);
         yield return new DocField("height.max", "Maximum height",
@@ -275,7 +275,7 @@ public sealed partial class DocumentFields : IDocumentFields
                 {
                     var rooms = m.RelatedOf(s.Id, "IfcRelContainedInSpatialStructure")
                                  .Where(e => e.Class == "IfcSpace").ToList();
-                    double usable = AreaRounding.Sum(rooms.Select(r => NetArea(r, m)), f.AreaStep, f.Units);
+                    double usable = AreaRounding.Sum(rooms.Select(r => Rooms.NetAreaOf(r, m, q.Geometry)), f.AreaStep, f.Units);
                     return (IReadOnlyDictionary<string, string>)new Dictionary<string, string>
                     {
                         ["id"] = s.Id,

@@ -63,15 +63,15 @@ public static partial class FinishZones
         // paints a finish on the region under a point, on the whole face or on its rest
         r.Command("paintFinish", "Paint finish", (ctx, a) =>
         {
-            var whole = Flag((JsonNode?)a["whole"]);
-            var rest = Flag((JsonNode?)a["rest"]);
+            var whole = IsTrue(a["whole"]);
+            var rest = IsTrue(a["rest"]);
             // A point is required only when the paint targets one region. "whole" and "rest"
             // address the face as a whole.
             var (host, frame, anchor, insideOut) = Resolve(ctx, a, required: !whole && !rest);
             var face = FinishArgs(ctx, a, frame);
             // With "whole" or "rest" no anchor is needed, so the region is null. "rest" prepends
             // the zone, while a plain paint does not.
-            var zone = Paint(ctx, host, frame, whole || rest ? null : OnFace(frame, anchor!.Value, insideOut), face, prepend: rest);
+            var zone = Paint(ctx, host, frame, whole || rest ? null : OnFace(frame, anchor!.Value, insideOut), face, keepRegions: rest);
             return new JsonObject { ["id"] = zone.Id, ["face"] = frame.Face.Role };
         });
 
@@ -91,7 +91,7 @@ public static partial class FinishZones
             }
             else
             {
-                var points = Args.StoredPoints3(a["points"], footprint: false);
+                var points = Args.StoredPoints3(a["points"], needZ: false);
                 if (points.Count < 2) throw new CommandException("A split is two points at least: points [[x, y, z], …].");
                 var plan = points.Select(p => frame.Map(p)).ToList();
                 // Rejects a pick whose every step is under 0.1 mm, so repeated clicks on one spot
@@ -152,7 +152,7 @@ public static partial class FinishZones
             var m = q.Model;
             // Queries never throw: an unknown id or a bad point yields null.
             if (m.Get((string?)a["id"] ?? "") is not { } host0) return null;
-            if (Args.TryPoint3(a["point"], footprint: false) is not { } p) return null;
+            if (Args.TryPoint3(a["point"], needZ: false) is not { } p) return null;
             // a click on a finish zone addresses the face of its host
             var onZone = host0.Class == Class ? host0 : null;
             Entity host = host0;
@@ -162,7 +162,7 @@ public static partial class FinishZones
                 host = zoneHost;
             }
             var faces = Paintable(q.Services, host, m);
-            var normal = Args.TryPoint3(a["normal"], footprint: true);
+            var normal = Args.TryPoint3(a["normal"], needZ: true);
             // Without a normal, a slab defaults to its top, and a wall is limited to its "Face."
             // sides with a looser tolerance (1 instead of 0.3).
             var face = onZone is not null ? faces.FirstOrDefault(x => x.Role == onZone.Str("face"))
@@ -181,7 +181,7 @@ public static partial class FinishZones
             {
                 ["role"] = face.Role, ["label"] = face.Label,
                 ["normal"] = new JsonArray(frame.N.X, frame.N.Y, frame.N.Z),
-                ["outline"] = new JsonArray([.. frame.Trace(outline, (zone is null ? 0 : FinishOf(m, zone).spec.Sum(l => l.Thickness)) + (frame.Arc is null ? 0 : 0.003)).Select(v => (JsonNode)new JsonArray(v.X, v.Y, v.Z))]),
+                ["outline"] = new JsonArray([.. frame.Trace(outline, (zone is null ? 0 : FinishOf(m, zone).Layers.Sum(l => l.Thickness)) + (frame.Arc is null ? 0 : 0.003)).Select(v => (JsonNode)new JsonArray(v.X, v.Y, v.Z))]),
                 // the bare face's own outline, without any finish thickness
                 ["face"] = new JsonArray([.. frame.Trace(frame.Outline).Select(v => (JsonNode)new JsonArray(v.X, v.Y, v.Z))]),
                 ["regions"] = layout.Count

@@ -3,9 +3,7 @@ using System.Text.Json.Nodes;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
-using Zaltanor.Drawing;
-using static Zensaren.Platform.Geom;
-using static Zensaren.Platform.Import;
+using Zensaren.Drawing;
 
 namespace Zensaren.Architecture;
 
@@ -109,7 +107,7 @@ public static partial class FinishZones
         var flags = f.Upright ? "CLADDING" : f.N.Z > 0 ? "FLOORING" : "CEILING";
         // Named after its host, its face and its finish, so two zones on one face read apart.
         var probe = new Entity("", Class, "", attrs);
-        var zone = new Entity(ctx.NewId(), Class, $"{host.Name} · {f.Face.Label} · {FinishOf(m, probe).name}", attrs, flags);
+        var zone = new Entity(ctx.NewId(), Class, $"{host.Name} · {f.Face.Label} · {FinishOf(m, probe).Name}", attrs, flags);
         ctx.Add(zone);
         // Filed in the host's storey, if it has one.
         var storey = Spatial.StoreyOf(m, host.Id);
@@ -155,7 +153,7 @@ public static partial class FinishZones
 
         /// <summary>A traced run's points in the model: on a flat face each point mapped through; on a curved one with every
         /// arc station an edge crosses put in between, so the edges follow the curve.</summary>
-        public List<Vec3> Trace(IReadOnlyList<Vec2> pts, double w, bool closed)
+        public List<Vec3> Trace(IReadOnlyList<Vec2> pts, double w = 0, bool closed = true)
         {
             // A flat face, or fewer than two points, has no edges to bend, so each point maps
             // straight through.

@@ -282,7 +282,7 @@ public static partial class FinishZones
         var built = new ElementGeometry(parts, null, null, notes.Count > 0 ? notes : null, null);
         // One measure per layer, in layer order. Gross and net are shared by all layers, while
         // volume is each layer's own.
-        Built.AddOrUpdate(built, [.. layers.Select((lay, l) => new ZoneMeasure(volumes[l], gross, net))]);
+        Built.AddOrUpdate(built, [.. layers.Select((lay, l) => new ZoneMeasure(l, lay.Material, lay.Thickness, gross, net, volumes[l]))]);
         return built;
     }
 }

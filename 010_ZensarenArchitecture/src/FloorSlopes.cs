@@ -542,7 +542,7 @@ public static class FloorSlopes
                 mk.Line(at + new Vec2(-r, 0), at + new Vec2(r, 0), Layer, Pens.Default.Item4, Green);
                 mk.Line(at + new Vec2(0, -r), at + new Vec2(0, r), Layer, Pens.Default.Item4, Green);
                 mk.Text(new PenText(at + new Vec2(1.2 * c.Mm, 0.6 * c.Mm),
-                    LevelDatum.Text(c, built.Top + level, false), text.Height * 0.75, 0, "start", "bottom", font: text.Font), Green);
+                    LevelDatum.Text(c, built.Top + level, false), text.Height * 0.75, 0, "start", "bottom", Font: text.Font), Green);
                 mk.Snaps.Add(at);
             }
             // A floor that ends up with nothing drawn yields no second mark.

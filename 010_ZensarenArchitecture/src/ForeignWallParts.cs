@@ -98,10 +98,9 @@ internal static class ForeignWallParts {
                 }
             double bottom = BottomAt(prof) - baseZ;
             layers.Add(new LayerSpec(Material: part.Material ?? part.Name ?? "Material",
-                Width: Math.Round(prof.Thickness, 4), Structural: part == outer.part,
-                EndRight: null, EndLeft: null,
-                BottomRise: bottom > Tol ? Math.Round(bottom, 4) : null,
-                TopTaper: height - top > Tol ? Math.Round(top - baseZ, 4) : null));
+                Thickness: Math.Round(prof.Thickness, 4), Core: part == outer.part,
+                From: bottom > Tol ? Math.Round(bottom, 4) : null,
+                To: height - top > Tol ? Math.Round(top - baseZ, 4) : null));
         }
         bool square = Square(profiled.Select(x => x.prof), p => p.Right.Item1, p => p.Left.Item1);
         bool squareY = Square(profiled.Select(x => x.prof), p => p.Right.Item2, p => p.Left.Item2);

@@ -4,11 +4,11 @@
  */
 namespace Zensaren.Architecture;
 
-public sealed record JoineryPanel(int Col, int Row, string Operation, int ColSpan = 1, int RowSpan = 1, bool Glazed = false, string? Infill = null);
+public sealed record JoineryPanel(int Col, int Row, string Operation = "", int ColSpan = 1, int RowSpan = 1, bool Glazed = false, string? Infill = null);
 
 public sealed record JoineryProfile(string System = "custom", double Rebate = 0.015, double Overlap = 0.008, double Bead = 0.018, bool Drip = true);
 
-public sealed record JoineryFrame(double Depth, double Width, double Mullion, double Transom, double Offset);
+public sealed record JoineryFrame(double Depth, double Width, double Mullion, double Transom, double Offset = 0);
 
 /* A meeting joint between two leaves of one opening. */
 public sealed record JoineryMeeting(string Kind = "rebated", string Active = "right", double? Width = null, double? Thickness = null, bool Bolts = true)

@@ -1,5 +1,5 @@
 using System.Linq;
-using Zaltanor.Geometry;
+using Zensaren.Geometry;
 
 namespace Zensaren.Architecture;
 

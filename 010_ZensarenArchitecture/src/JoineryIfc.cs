@@ -90,7 +90,7 @@ public sealed class JoineryIfc : IJoineryIfc
                 spec.IsDoor ? Math.Max(0, spec.Threshold) : 0, alongLining, perpLining);
 
         // A garage door also carries the IFC operation of its mechanism.
-        var operation = GarageDoors.KindOf(spec) is { } kind ? GarageDoors.Operation(kind).Ifc : null;
+        var operation = GarageDoors.KindOf(spec) is { } kind ? GarageDoors.Operation(kind).OperationType : null;
         return new IfcJoineryType(
             spec.IsDoor,
             Hand(panel),

@@ -331,7 +331,7 @@ public static class JoineryOutlineBoard
         // Points are normalized to the box: x from its middle over the width, y from its bottom
         // over the height. For a box x 1..3, y 0..2, the point (3, 1) is stored as (0.5, 0.5).
         JoineryShape? shape = rect ? null : new JoineryShape("outline", null, "none", 5, null, [.. loop.Select(p => new Vec2(Math.Round((p.X - mid) / (x1 - x0), 6), Math.Round((p.Y - y0) / (y1 - y0), 6)))]);
-        JoinerySpec next = spec!.Value with { Width = w, Height = h, Shape = shape };
+        JoinerySpec next = spec! with { Width = w, Height = h, Shape = shape };
         // The type is updated before the board is removed, so a failing update leaves the drawing
         // in place.
         Openings.UpdateType(ctx, type!, next);

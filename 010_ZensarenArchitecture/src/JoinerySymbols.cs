@@ -176,7 +176,7 @@ public static class JoinerySymbols
             if (b.Member is { Upright: true } jamb)     // a shaped member: its outline and holes
             {
                 foreach (var ring in jamb.Outline.Holes.Prepend(jamb.Outline.Outer))
-                    list.Add(new JStroke(ring.Select(q => { var p = jamb.On(b, q); return new Vec2(p.u, p.w); }).ToList(), "cut", true));
+                    list.Add(new JStroke(ring.Select(q => { var p = jamb.On(b, q); return new Vec2(p.C, p.U); }).ToList(), "cut", true));
                 continue;
             }
             foreach (var (a, c2) in JoineryShapes.Spans(b, z, false))
@@ -590,10 +590,11 @@ public static class JoinerySymbols
                         : Rect(b.Min.X, b.Min.Z, b.Max.X, b.Max.Z, "thin"));
             if (pc.Swept is { } sw)
             {
-                if (view == "section" && sw.X0 <= cutX && sw.X1 >= cutX)
-                    list.Add(new JStroke([.. sw.Section.Select(q => new Vec2(q.X, q.Y))], "cut", true));
+                // The sweep runs from Item1 to Item2 along the wall; its section's points are (y, z).
+                if (view == "section" && sw.Item1 <= cutX && sw.Item2 >= cutX)
+                    list.Add(new JStroke([.. sw.Points.Select(q => new Vec2(q.X, q.Z))], "cut", true));
                 else if (view == "exterior")   // the swept piece's extent
-                    list.Add(Rect(-sw.X1, sw.Section.Min(q => q.Y), -sw.X0, sw.Section.Max(q => q.Y), "outline"));
+                    list.Add(Rect(-sw.Item2, sw.Points.Min(q => q.Z), -sw.Item1, sw.Points.Max(q => q.Z), "outline"));
             }
         }
         return list;
@@ -612,8 +613,8 @@ public static class JoinerySymbols
         var list = boxes.Where(b => b.Role is not ("handle" or "hardware" or "muntin") && b.Min.X <= x && b.Max.X >= x)
             .SelectMany(b => b.Member is { Upright: false } jamb            // a horizontal shaped member: its outline and holes
                 ? jamb.Outline.Holes.Prepend(jamb.Outline.Outer).Select(loop =>
-                    { var p = new List<Vec2>(); p.AddRange(loop.Select(q => { var u = jamb.On(b, q); return new Vec2(u.w, u.u); })); return new JStroke(p, "cut", true); })
-                : JoineryShapes.Spans(b, x, true).Select(z => Rect(b.Min.Y, z.a, b.Max.Y, z.b, b.Role == "glass" ? "thin" : "cut")))   // otherwise its spans along the cut
+                    { var p = new List<Vec2>(); p.AddRange(loop.Select(q => { var u = jamb.On(b, q); return new Vec2(u.U, u.C); })); return new JStroke(p, "cut", true); })
+                : JoineryShapes.Spans(b, x, true).Select(z => Rect(b.Min.Y, z.Item1, b.Max.Y, z.Item2, b.Role == "glass" ? "thin" : "cut")))   // otherwise its spans along the cut
             .ToList();
         foreach (var b in boxes.Where(b => b.Role is "handle" or "hardware"))
             list.Add(Rect(b.Min.Y, b.Min.Z, b.Max.Y, b.Max.Z, "outline"));

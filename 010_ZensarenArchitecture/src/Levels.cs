@@ -8,9 +8,9 @@ namespace Zensaren.Architecture;
 internal sealed class Levels : IStoreyLevels
 {
     /// <summary>
-    /// Top tells whether the offset is kept from the storey's top; only the roof's eave offset is.
+    /// Shifts tells whether the offset is kept from the storey's top; only the roof's eave offset is.
     /// </summary>
-    public IEnumerable<(string Key, bool Top)> LevelsOf(Entity e) => e.Class switch
+    public IEnumerable<(string Pset, bool Shifts)> LevelsOf(Entity e) => e.Class switch
     {
         "IfcWall" => [("baseOffset", false)],
         "IfcSlab" => [("offset", false)],

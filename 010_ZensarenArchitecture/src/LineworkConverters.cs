@@ -176,7 +176,7 @@ public static class LineworkConverters
             var storey = Zensaren.Platform.LineworkConversion.PlanStorey(q.Model, view);
             // Roof outlines must be straight-edged. Straight throws on other shapes before any
             // step is built.
-            s.Straight("A roof's outline");
+            Zensaren.Platform.LineworkConversion.Straight(s, "A roof's outline");
             var points = Zensaren.Platform.LineworkConversion.Points(s.Points);
             var args = new JsonObject { ["storeyId"] = storey.Id, ["points"] = points };
             if ((string?)o["style"] is { Length: > 0 } style) args["style"] = style;
@@ -189,7 +189,7 @@ public static class LineworkConverters
         (q, view, s, o) =>
         {
             var storey = Zensaren.Platform.LineworkConversion.PlanStorey(q.Model, view);
-            s.Straight("A balcony's outline");
+            Zensaren.Platform.LineworkConversion.Straight(s, "A balcony's outline");
             var args = new JsonObject { ["storeyId"] = storey.Id, ["contour"] = Zensaren.Platform.LineworkConversion.Points(s.Points) };
             if ((string?)o["typeId"] is { Length: > 0 } tid) args["typeId"] = tid;
             return [new TableStep("architecture.addBalcony", args, $"A balcony of {s.Points.Count} corners on {storey.Name}")];
@@ -272,7 +272,7 @@ public static class LineworkConverters
         (q, view, s, o) =>
         {
             var storey = Zensaren.Platform.LineworkConversion.PlanStorey(q.Model, view);
-            s.Straight("A stair's path");
+            Zensaren.Platform.LineworkConversion.Straight(s, "A stair's path");
             var points = s.Points;
             if (points.Count < 2) throw new CommandException("A stair's path needs two points at least.");
             Vec2 a, b;
@@ -324,7 +324,7 @@ public static class LineworkConverters
         (q, view, s, o) =>
         {
             var storey = Zensaren.Platform.LineworkConversion.PlanStorey(q.Model, view);
-            s.Straight("A skirting");
+            Zensaren.Platform.LineworkConversion.Straight(s, "A skirting");
             var args = new JsonObject { ["storeyId"] = storey.Id, ["points"] = Zensaren.Platform.LineworkConversion.Points(s.Points), ["closed"] = s.Closed };
             if ((string?)o["typeId"] is { Length: > 0 } tid) args["typeId"] = tid;
             // "auto" and any other value send no side, which leaves the side for the skirting step

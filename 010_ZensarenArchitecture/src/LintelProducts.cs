@@ -114,7 +114,7 @@ public static class LintelProducts
         {
             // New types are always recorded as reinforced concrete, with the product code used
             // both as name and code.
-            LintelTypes.Create(ctx, p.Code, p.Width, p.Height, "Reinforced concrete", p.Lengths, null, p.Code, p.Manufacturer);
+            LintelTypes.Create(ctx, p.Code, p.Width, p.Height, "Reinforced concrete", p.Lengths, null, p.Code, p.Manufacturer, null, null);
             return true;
         }
         var a = type.CloneAttrs();

@@ -83,6 +83,14 @@ public static class Lintels {
     return rule is not null && rule.Mode != "none" ? rule : null;
   }
 
+  /// <summary>The range a lintel bridges over one placed opening: its width along the wall and its
+  /// height up from the wall's base, with the rule its joinery names; none where the joinery says none.</summary>
+  public static LintelOpening Of(Zensaren.Model.IModelView m, Openings.Placed o) {
+    var own = o.Spec?.Lintel;
+    return new(o.Opening.Id, o.Along - o.Width / 2, o.Along + o.Width / 2, o.Sill, o.Sill + o.Height,
+      own is not null && own.Mode != "none" ? own.Resolve(m) : null, own?.Mode == "none");
+  }
+
   /// <summary>Lintels needed over one wall's openings.</summary>
   public static List<Lintel> ForWall(IReadOnlyList<LintelOpening> openings,
       IReadOnlyList<ZoneBand> bands, LintelRule? wallRule,

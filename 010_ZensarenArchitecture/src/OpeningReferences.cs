@@ -77,7 +77,7 @@ public static class OpeningReferences
         if (core.IsArc)
         {
             // An arc wall's ends come from its joins, cut per face by the face offsets.
-            var cut = Joins.EndsOf(v, wall, paths, new List<string>()).WithOwnEnds(wall, frame);
+            var cut = Joins.WithOwnEnds(Joins.EndsOf(v, wall, paths, new List<string>()), wall, frame);
             (from, to) = core.Ends(cut[0], cut[1], frame.YMin, frame.YMax);
             r["curved"] = true;
             // The faces of an arc wall are concentric with its core.

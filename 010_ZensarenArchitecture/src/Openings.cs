@@ -67,6 +67,9 @@ public static class Openings
         return wall is null ? spec : spec.Positioned(m, wall, position, fill?.Bool("flipSide") ?? false);
     }
 
+    /// <summary>Whether a fill carries a width or a height of its own.</summary>
+    public static bool HasOwnSize(Entity fill) => fill.NumOrNull(OwnWidthKey) is not null || fill.NumOrNull(OwnHeightKey) is not null;
+
     /// <summary>The fill's own size where it has one, the type's otherwise.</summary>
     public static JoinerySpec Sized(JoinerySpec typeSpec, Entity fill)
         => fill.NumOrNull(OwnWidthKey) is null && fill.NumOrNull(OwnHeightKey) is null

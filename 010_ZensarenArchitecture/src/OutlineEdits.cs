@@ -28,6 +28,6 @@ public static class OutlineEdits
         /// <summary>
         /// Holes in the slab are the hosted elements that move with the outline pieces.
         /// </summary>
-        public IEnumerable<(Entity e, IReadOnlyList<Vec2> outline)> Hosted(IModelView m, Entity e) => Slabs.Holes(m, e.Id);
+        public IEnumerable<(Entity, IReadOnlyList<Vec2> points)> Hosted(IModelView m, Entity e) => Slabs.Holes(m, e.Id);
     }
 }

@@ -30,11 +30,11 @@ public static class RoomDividerElements
         // and can be selected and redrawn instead of vanishing.
         if (paths.Count == 0)
             return new ElementGeometry([], null, null, ["The room separation line has no shape: draw it again."]);
-        var items = paths.Select(p => new PlanItem("symbol", p.Closed, p.Pts,
+        var items = paths.Select(p => new PlanItem("symbol", p.Closed, p.Points,
             0, 2, Dashed)).ToList();
         // No solid and no shapes, only plan symbols; every path point is listed so the element's
         // extent covers all of its paths.
-        return new ElementGeometry([], items, [.. paths.SelectMany(p => p.Pts)]);
+        return new ElementGeometry([], items, [.. paths.SelectMany(p => p.Points)]);
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public sealed class RoomFinishSchedule : IScheduleSource
                 foreach (var part in g.Parts)
                 {
                     double volume = Geometry.Measure.Volume(part.Solid);
-                    double footprint = Slabs.Section(m, slab).Sum(b => b.Hi - b.Lo);
+                    double footprint = Slabs.Section(m, slab).Sum(b => b.To - b.From);
                     rows.Add(new Row(storey, number, finish, "Slab", m.Get(part.Material ?? "")?.Name ?? part.Name,
                         Math.Abs(Polygon2.SignedArea(Slabs.Contour(slab))),
                         footprint > 0 ? volume / footprint : null, null, volume, room.Id));

@@ -15,7 +15,7 @@ public sealed class RoomNameUpgrade : IProjectUpgrade
         // through untouched.
         return (entities.Select(e => e is { Class: "IfcSpace", Name: "Room" }
                 && !string.IsNullOrWhiteSpace(e.Str("function"))
-            ? e.With(Name: Rooms.DefaultName(e.Str("function")))
+            ? e.With(name: Rooms.DefaultName(e.Str("function")))
             : e).ToList(), relations);
     }
 }

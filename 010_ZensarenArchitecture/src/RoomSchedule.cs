@@ -34,7 +34,7 @@ public sealed class RoomSchedule : IScheduleSource
         double total = 0;
         // Resolved from the project's drafting resources, so the footer total agrees with
         // the cells it sums.
-        double step = DraftingResources.Book(m).AreaRounding;
+        double? step = DraftingResources.Book(m).AreaRounding;
 
         var spaces = m.OfClass("IfcSpace").ToList();
         // Measures saved on the spaces, in order of first appearance: a column per name, in the

@@ -370,7 +370,7 @@ public static class RoomOpenings
             // unchanged fill causes no edit.
             if (Openings.OpeningOf(m, fill.Id) is { } cur && (Math.Abs(Openings.Place(m, cur).Along - along) > 1e-6
                 || sill is not null && Math.Abs(Openings.Place(m, cur).OwnSill - sill.Value) > 1e-6))
-            { Openings.Move(ctx, fill, at: along, sill: sill); fill = m.Get(fill.Id)!; } // re-read after the move
+            { Openings.Move(ctx, fill, along: along, sill: sill); fill = m.Get(fill.Id)!; } // re-read after the move
             // While settling, a reused fill is turned back to the stored frame.
             if (settling && hand is (var ah, var af))
                 fill = Turned(ctx, wall, fill, ah, af);

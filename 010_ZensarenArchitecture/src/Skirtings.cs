@@ -157,7 +157,7 @@ public static partial class Skirtings
         // added.
         var e = new Entity(ctx.NewId(), Class, $"Skirting {Numbering.Next(ctx.Model.OfClass(Class))}", attrs, Predefined);
         ctx.Add(e);
-        ctx.Contain(storeyId, e.Id);
+        Spatial.Contain(ctx, storeyId, e.Id);
         ctx.Relate("IfcRelDefinesByType", type.Id, e.Id);
         return e;
     }
@@ -184,6 +184,16 @@ public static partial class Skirtings
             else
                 throw new CommandException("A skirting stands on the walls' faces (wall) or in front of their finish (finish).");
         }
+    }
+
+    // The room's outline as it stands, kept as the board's own closed line (inside on the
+    // left), which it follows when the room has no outline any more.
+    private static void Snapshot(ICommandContext ctx, Entity room, JsonObject attrs)
+    {
+        if (Rooms.Live(room, ctx.Model, ctx.Services) is not { } o) return;
+        attrs["points"] = SectionPaths.PointsJson(Polygon2.EnsureCcw(o.Outer));
+        attrs["closed"] = true;
+        attrs["side"] = "left";
     }
 
     private static bool StartsOnFinishedFloor(Entity s) => s.Str(StartKey) == FinishedFloor;

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Zensaren.Geometry;
-using static Zensaren.Geometry.Tol;
 using J = Zensaren.Model.Json;
 
 namespace Zensaren.Architecture;

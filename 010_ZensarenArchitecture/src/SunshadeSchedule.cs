@@ -15,22 +15,22 @@ public sealed class SunshadeSchedule : IScheduleSource
 	/// <summary>Registers the sunshade derived fields and the shipped sunshade schedule template.</summary>
 	public static void RegisterTemplate(IModuleRegistry r)
 	{
-		_ = DerivedFields.Add("IfcShadingDevice", new DerivedField(
+		DerivedFields.Add("IfcShadingDevice", new DerivedField(
 			"shadeKind", "Sunshade: kind", static (m, e) => Sunshades.SpecOf(m, e).Kind.Label));
-		_ = DerivedFields.Add("IfcShadingDevice", new DerivedField("shadeOn", "Sunshade: on (its window, wall or facade)",
+		DerivedFields.Add("IfcShadingDevice", new DerivedField("shadeOn", "Sunshade: on (its window, wall or facade)",
 			static (m, e) => e.Str("host") is { } h ? m.Get(h)?.Name : (e.Str("wall") is not null ? "wall" : "facade")));
-		_ = DerivedFields.Add("IfcShadingDevice", new DerivedField(
+		DerivedFields.Add("IfcShadingDevice", new DerivedField(
 			"shadeLength", "Sunshade: length (mm)", static (m, e) => Mm(Quantity(m, e, "Length"))));
-		_ = DerivedFields.Add("IfcShadingDevice", new DerivedField(
+		DerivedFields.Add("IfcShadingDevice", new DerivedField(
 			"shadeProjection", "Sunshade: projection (mm)", static (m, e) => Mm(Quantity(m, e, "Width"))));
-		_ = DerivedFields.Add("IfcShadingDevice", new DerivedField(
+		DerivedFields.Add("IfcShadingDevice", new DerivedField(
 			"shadeArea", "Sunshade: area it shades (m²)", static (m, e) => DerivedFields.Number(Quantity(m, e, "Area"))));
-		_ = DerivedFields.Add("IfcShadingDevice", new DerivedField(
+		DerivedFields.Add("IfcShadingDevice", new DerivedField(
 			"shadeMaterial", "Sunshade: material", static (m, e) => Sunshades.SpecOf(m, e).Str("material")));
 
 		// The shipped template reproduces this grid through the generic schedule engine; keep its
 		// grouping, sort and columns in step with Grid.
-		_ = r.Service(ShippedScheduleTemplate.Of("sunshades", "Sunshade schedule", "sunshades", """
+		r.Service(ShippedScheduleTemplate.Of("sunshades", "Sunshade schedule", "sunshades", """
 {
   "filter": { "classes": ["IfcShadingDevice"] },
   "groupBy": ["type", "shadeLength", "shadeProjection"], "groupColumns": false, "count": false, "totals": "always",

@@ -71,7 +71,7 @@ public static partial class Sunshades
                         foreach (var x in Spread(0.15, length - 0.15, cz)) b.Along("support", x - 0.025, x + 0.025, (0, 0), (0.75 * P, -Rise(0.75 * P, tan)), (0, -Math.Min(0.8, 0.6 * P)));
                         break;
                     case "tieRods":
-                        foreach (var x in Spread(0.15, length - 0.15, cz)) b.Rod("support", x, (0.02, T + Math.Min(1.2, 0.8 * P)), (P - 0.05, -Rise(P - 0.05, tan) + T), r: 0.02);
+                        foreach (var x in Spread(0.15, length - 0.15, cz)) b.Rod("support", x, (0.02, T + Math.Min(1.2, 0.8 * P)), (P - 0.05, -Rise(P - 0.05, tan) + T), t: 0.02);
                         break;
                     case "posts":
                     {
@@ -199,7 +199,7 @@ public static partial class Sunshades
                 if (s.Bool("cassette"))
                     b.Along("support", 0, length, (0, -0.06), (0.16, -0.06), (0.16, 0.1), (0, 0.1));
                 if (s.Bool("arms"))
-                    foreach (var x in new[] { 0.15, length - 0.15 }) b.Rod("support", x, (0.03, -Math.Min(0.7, drop + 0.5)), (run - 0.05, -drop - 0.03), r: 0.03);
+                    foreach (var x in new[] { 0.15, length - 0.15 }) b.Rod("support", x, (0.03, -Math.Min(0.7, drop + 0.5)), (run - 0.05, -drop - 0.03), t: 0.03);
                 break;
             }
             case "pergola":
@@ -253,7 +253,7 @@ public static partial class Sunshades
     {
         var s = SpecOf(m, e);
         if (FrameOf(e, m, s) is not { } f) return new ElementGeometry([], null,
-            Notes: new[] { "A sunshade needs a door or window, a wall or a line on a facade to stand on." });
+            Diagnostics: new[] { "A sunshade needs a door or window, a wall or a line on a facade to stand on." });
         var b = new Builder(f);
         Build(b, s, Projection(e, s));
         // One part per role for everything the builder drew.
@@ -278,7 +278,7 @@ public static partial class Sunshades
         // A shade whose dimensions leave every role empty is reported as having no body instead of
         // returning no parts and no notes.
         if (parts.Count == 0) return new ElementGeometry([], null,
-            Notes: new[] { "The sunshade has no body: make it longer or higher." });
+            Diagnostics: new[] { "The sunshade has no body: make it longer or higher." });
         var plan = Plan(b, f);
         // The extent runs along the frame's base line from 0 to its length, at depth and height
         // zero.

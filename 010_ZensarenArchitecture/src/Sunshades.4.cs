@@ -12,9 +12,9 @@ public static partial class Sunshades {
         var access = new Dictionary<string, string[]> { ["wall"] = ["!"] };
         r.Class(new(Class, "Sunshade", [
             new("projection", "Projection (its own)", "length", 0.05, 8),
-            new("z", "Height", "length", -5, 50, when: FieldDescriptor.When("host", "")),
-            new("from", "From (along the wall)", "length", when: [access]),
-            new("to", "To (along the wall)", "length", when: [access]),
+            new("z", "Height", "length", -5, 50, ShowIf: FieldDescriptor.When("host", "")),
+            new("from", "From (along the wall)", "length", ShowIf: [access]),
+            new("to", "To (along the wall)", "length", ShowIf: [access]),
             new("flip", "On the other face", "bool"),
         ], "#8f9aa5", "element"));
         r.Class(new(TypeClass, "Sunshade type", [], "#8f9aa5", "type"));

@@ -22,6 +22,14 @@ public static partial class Sunshades
             Spatial.StoreyOf(m, w.Id)?.Id == storeyId
             && HostedOpenings.Inside(m, w, a) && HostedOpenings.Inside(m, w, b))!;
     }
+    /// <summary>One preview stroke as the shell draws it: its [x, y] points, its weight, and
+    /// whether it is closed and dashed.</summary>
+    static JsonNode Stroke(IEnumerable<Vec2> pts, string weight, bool closed, bool dashed) => new JsonObject
+    {
+        ["pts"] = new JsonArray([.. pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y))]),
+        ["weight"] = weight, ["closed"] = closed, ["dashed"] = dashed,
+    };
+
     public static JsonObject Preview(ShadeSpec s, double? length = null, double? height = null)
     {
         const double ow = 1.2, oh = 1.5;          // typical window width and height for previews

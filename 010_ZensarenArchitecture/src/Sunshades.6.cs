@@ -6,7 +6,7 @@ namespace Zensaren.Architecture;
 /// The catalogue of outdoor shades set against a window opening: their kinds, each with its parameters and defaults,
 /// the named styles built on them, and the names of the roles their parts play.
 /// </summary>
-public static class Sunshades
+public static partial class Sunshades
 {
     // The overhang notches, shared by the kinds that project off a window's jambs and head: the side ones are measured out
     // from a jamb, the top one off the head, so negative means inset.
@@ -142,7 +142,7 @@ public static class Sunshades
     ];
 
     /// <summary>The catalogue's named variants, each a kind with some of its defaults overridden.</summary>
-    public static readonly IReadOnlyList<(string Key, string Name, string Kind, JsonObject Arguments)> Styles =
+    public static readonly IReadOnlyList<(string Id, string Label, string Kind, JsonObject Spec)> Styles =
     [
         S("concrete-canopy", "Concrete canopy", "canopy",
             ("thickness", 0.15), ("projection", 0.9), ("material", "Concrete")),

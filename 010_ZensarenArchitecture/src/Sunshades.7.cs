@@ -242,7 +242,7 @@ public static partial class Sunshades
 
         /// <summary>A solid along the shading line: a profile in (across, vertically),
         /// swept from <c>x0</c> to <c>x1</c>.</summary>
-        public void Along(string role, double x0, double x1, IReadOnlyList<(double, double)> profile)
+        public void Along(string role, double x0, double x1, params IReadOnlyList<(double, double)> profile)
         {
             if (x1 - x0 < 1e-5 || profile.Count < 3) return;
             // The profile is set at x0 and swept by the frame's step from x0 to x1.

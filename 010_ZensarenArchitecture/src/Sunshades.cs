@@ -34,95 +34,6 @@ public static partial class Sunshades
     private static ShadeParam M(string k, string l, (string, string[])? show = null) =>
         new(k, l, "material", null, null, null, show);
 
-    private static readonly ShadeParam[] OverWindow =
-    [
-        C("shape", "Shape", ["Even", "Monopitch"]),
-        C("coveringStyle", "Covering", ["Flat cover", "Sloped cover"]),
-        L("projection", "Projection", 0, 4),
-        L("gap", "Gap above the head", 0, 2),
-        N("overhangLeft", "Overhang left", 0, 1),
-        N("overhangRight", "Overhang right", 0, 1),
-        L("depth", "Depth"),
-        A("pitch", "Pitch along its depth", 0, 30, ("shape", ["Monopitch"])),
-        A("support", "Bar", 20, 90, ("coveringStyle", ["Sloped cover"])),
-        M("fascia", "Fascia"),
-        B("wing", "Wings", ("coveringStyle", ["Sloped cover"]))
-    ];
-
-    private static readonly ShadeParam[] AcrossWindow =
-    [
-        C("profile", "Blade", ["Aerofoil", "Flat plate", "Box section"]),
-        C("where", "On the", ["Inside", "Outside", "Both faces"]),
-        L("below", "Below the sill", 0, 2),
-        L("above", "Above the sill", 0, 2),
-        A("angle", "Bar", 40, 90),
-        L("thick", "Blade thickness", 0.005, 0.1),
-        L("spacing", "Blade spacing", 0.05, 1.5),
-        L("side", "Out from the wall", 0.1, 1.5)
-    ];
-
-    public static readonly IReadOnlyList<ShadeKind> Kinds =
-    [
-        new("canopy", "Sunshade", false, "OVERHANG", "IfcShadingDeviceType.CANOPY", ["hanging"],
-            new()
-            {
-                ["shape"] = null, ["coveringStyle"] = null, ["projection"] = 0.8, ["overhangLeft"] = 0, ["overhangRight"] = 0,
-                ["depth"] = 0.15, ["pitch"] = 7, ["support"] = null, ["fascia"] = null, ["wing"] = false, ["gap"] = 0.2
-            },
-            OverWindow),
-        new("louvre", "Across-window shading", false, "OVERHANG", "IfcShadingDeviceType.LOUVRE", ["across"],
-            new()
-            {
-                ["profile"] = "Aerofoil", ["where"] = "Outside", ["below"] = 0, ["above"] = 0, ["angle"] = 54,
-                ["thick"] = 0.03, ["spacing"] = 0.25, ["side"] = 0.35
-            },
-            AcrossWindow)
-    ];
-
-    /// <summary>
-    /// Every style spec starts with its "kind", ahead of the values, through S, which StyleSpec and
-    /// TypeFor rely on.
-    /// </summary>
-    public static readonly IReadOnlyList<(string Id, string Label, string Kind, JsonObject Spec)> Styles =
-    [
-        S("roof-eave", "Roof eave", "canopy",
-            ("shape", "Even"), ("coveringStyle", null), ("projection", 0.6), ("overhangLeft", 0), ("overhangRight", 0), ("depth", 0.15),
-            ("pitch", 7), ("support", null), ("fascia", null), ("wing", false), ("gap", 0.2)),
-        S("balcony-board", "Balcony projection board", "canopy",
-            ("shape", "Even"), ("coveringStyle", null), ("projection", 1.0), ("overhangLeft", 0), ("overhangRight", 0), ("depth", 0.18),
-            ("pitch", 7), ("support", null), ("fascia", null), ("wing", false), ("gap", 0.25)),
-        S("pergola", "Pergola", "canopy",
-            ("shape", "Even"), ("coveringStyle", null), ("projection", 1.2), ("overhangLeft", 0), ("overhangRight", 0), ("depth", 0.2),
-            ("pitch", 5), ("support", null), ("fascia", null), ("wing", false), ("gap", 0.3)),
-        S("flat-bar", "Bar-top sunshade", "canopy",
-            ("shape", "Even"), ("coveringStyle", "Sloped cover"), ("projection", 0.8), ("overhangLeft", 0), ("overhangRight", 0), ("depth", 0.22),
-            ("pitch", 7), ("support", 45), ("fascia", null), ("wing", false), ("gap", 0.2)),
-        S("mono-pitch", "Sloped sunshade", "canopy",
-            ("shape", "Monopitch"), ("coveringStyle", null), ("projection", 0.9), ("overhangLeft", 0), ("overhangRight", 0), ("depth", 0.18),
-            ("pitch", 20), ("support", null), ("fascia", null), ("wing", false), ("gap", 0.25)),
-        S("aerofoil-fin", "Blade sunshade", "canopy",
-            ("shape", "Even"), ("coveringStyle", "Sloped cover"), ("projection", 0.6), ("overhangLeft", 0.05), ("overhangRight", 0.05),
-            ("depth", 0.34), ("pitch", 7), ("support", 45), ("fascia", "Stationary wind baffle"), ("wing", true), ("gap", 0.2)),
-        S("soflex", "Flexible louvre (across)", "louvre",
-            ("profile", "Aerofoil"), ("where", "Outside"), ("below", 0), ("above", 0), ("angle", 54),
-            ("thick", 0.03), ("spacing", 0.25), ("side", 0.35)),
-        S("flat-plate", "Plate louvre (across)", "louvre",
-            ("profile", "Flat plate"), ("where", "Inside"), ("below", 0), ("above", 0), ("angle", 56),
-            ("thick", 0.02), ("spacing", 0.22), ("side", 0.3)),
-        S("box-blade", "Blade louvre (across)", "louvre",
-            ("profile", "Box section"), ("where", "Both faces"), ("below", 0), ("above", 0), ("angle", 50),
-            ("thick", 0.04), ("spacing", 0.3), ("side", 0.32)),
-        S("horizontal-band", "Continuous fin (across)", "louvre",
-            ("profile", "Aerofoil"), ("where", "Outside"), ("below", 0.1), ("above", 0.1), ("angle", 90),
-            ("thick", 0.04), ("spacing", 0), ("side", 0.3))
-    ];
-
-    private static readonly Dictionary<string, string> RoleNames = new()
-    {
-        ["boards"] = "Sunshade boards", ["stiffeners"] = "Stiffeners", ["fascia"] = "Fascia",
-        ["blades"] = "Sunshade blades", ["bars"] = "Bearing bars"
-    };
-
     private static JsonObject D(params (string, JsonNode)[] v)
     {
         var o = new JsonObject();
@@ -135,7 +46,7 @@ public static partial class Sunshades
 
     public static ShadeKind? Find(string key) => Kinds.FirstOrDefault(k => k.Key == key);
 
-    public static JsonObject NewSpec(ShadeKind kind, JsonObject? given)
+    public static JsonObject NewSpec(ShadeKind kind, JsonObject? given = null)
     {
         // "kind" is written first and is never overwritten by Merge, so the spec always names the
         // kind that built it.

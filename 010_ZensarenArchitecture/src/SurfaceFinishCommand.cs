@@ -31,7 +31,7 @@ public static partial class FinishZones
 		if(face==null)return null;var frame=FrameOf(m,q.Services,e,face.Role);if(frame==null)return null;var rs=Regions(m,frame,e.Id);var at=OnFace(frame,pt,a["point"] is JsonArray de&&de.Count==2);var i=RegionAt(rs,at);
 		var loop=i>=0?rs[i].Loop:frame.Outline;var owner=i>=0?Owners(rs,OnFace(m,e.Id,frame.Face.Role))[i]:null;
 		var o=new JsonObject{["role"]=face.Role,["label"]=face.Label,["normal"]=new JsonArray(frame.N.X,frame.N.Y,frame.N.Z),
-			["outline"]=new JsonArray(frame.Trace(loop,(owner==null?0:FinishOf(m,owner).layers.Sum(l=>l.Thickness))+(frame.Arc!=null?.003:0),true).Select(v=>(JsonNode)new JsonArray(v.X,v.Y,v.Z)).ToArray()),
+			["outline"]=new JsonArray(frame.Trace(loop,(owner==null?0:FinishOf(m,owner).Layers.Sum(l=>l.Thickness))+(frame.Arc!=null?.003:0),true).Select(v=>(JsonNode)new JsonArray(v.X,v.Y,v.Z)).ToArray()),
 			["face"]=new JsonArray(frame.Trace(frame.Outline,0,true).Select(v=>(JsonNode)new JsonArray(v.X,v.Y,v.Z)).ToArray()),
 			["regions"]=rs.Count};
 		if(owner!=null){var (k,ls)=FinishOf(m,owner);o["zoneId"]=owner.Id;o["finish"]=k;o["bare"]=owner.Bool("bare");if(owner.Str("finishType")is{}t)o["finishType"]=t;if(owner.Str("part")is{}p)o["part"]=p;
@@ -40,18 +40,18 @@ public static partial class FinishZones
 	internal JsonNode ListFinishes(IQueryContext q,JsonObject a){var m=q.Model;var o=new JsonArray();
 		foreach(var e in m.OfClass(TypeClass).OrderBy(t=>t.Name,StringComparer.CurrentCulture))
 			if(SurfaceFinishSpec.Read(e.Attrs["spec"])is{}s)o.Add(new JsonObject{["key"]=e.Id,["name"]=e.Name,["kind"]="surface",["typeId"]=e.Id,["use"]=s.Use,
-				["layers"]=bpx(s.Layers.Select(l=>(l.Material,l.Thickness)))});
+				["layers"]=Layers(s.Layers.Select(l=>(l.Material,l.Thickness)))});
 		foreach(var e in m.OfClass("ZensarenRoomFinishType").OrderBy(t=>t.Name,StringComparer.CurrentCulture))
 			if(RoomFinishes.SpecOf(m,e) is{} s)
 			{var sides=new[]{("walls",s.Walls,"walls"),("floor",((IEnumerable<FinishLayer>?)s.Floor)?.Reverse().ToList(),"floors"),("ceiling",s.Ceiling,"ceilings")};
 				foreach(var(name,ls,use)in sides)if(ls is{Count:>0})
 					o.Add(new JsonObject{["key"]=e.Id+"|"+name,["name"]=e.Name+" · "+name,["kind"]="room",["typeId"]=e.Id,["part"]=name,["use"]=use,
-						["layers"]=bpx(ls.Select(l=>(l.Material,l.Thickness)))});}
+						["layers"]=Layers(ls.Select(l=>(l.Material,l.Thickness)))});}
 		// Library finishes are listed only when no type in the model shares the name, ignoring
 		// case.
 		foreach(var s in SurfaceFinishSpec.Library.Where(s=>!m.OfClass(TypeClass).Any(t=>string.Equals(t.Name,s.Name,StringComparison.OrdinalIgnoreCase))))
 			o.Add(new JsonObject{["key"]="library|"+s.Name,["name"]=s.Name,["kind"]="surface",["library"]=true,["use"]=s.Use,
-				["layers"]=bpx(s.Layers.Select(l=>(l.Material,l.Thickness)))});
+				["layers"]=Layers(s.Layers.Select(l=>(l.Material,l.Thickness)))});
 		return o;}
 }
 sealed class FacePlane

@@ -210,7 +210,7 @@ public static class TypeExchange
 		{
 			var differs = (t["differs"] as JsonArray)?.Select(x => (string?)x).OfType<string>().ToList();
 			var match = (bool?)t["exists"] != true ? LibraryMerge.Match.New
-				: differs is { Count: > 0 } ? LibraryMerge.Match.Changed : LibraryMerge.Match.Same;
+				: differs is { Count: > 0 } ? LibraryMerge.Match.Name : LibraryMerge.Match.Same;
 			rows.Add(new LibraryMerge.Row("type:" + (string?)t["name"], (string?)t["kind"] == "floor" ? "Floor type" : "Wall type",
 				(string?)t["name"] ?? "", match, differs, null, "update"));
 		}
@@ -223,7 +223,7 @@ public static class TypeExchange
 		{
 			var differs = materials.GetValueOrDefault(name);
 			var match = Materials.Find(m, name) == null ? LibraryMerge.Match.New
-				: materials.ContainsKey(name) ? LibraryMerge.Match.Changed : LibraryMerge.Match.Same;
+				: materials.ContainsKey(name) ? LibraryMerge.Match.Name : LibraryMerge.Match.Same;
 			rows.Add(new LibraryMerge.Row("material:" + name, "Material", name, match, differs, null, "skip"));
 		}
 		return rows;

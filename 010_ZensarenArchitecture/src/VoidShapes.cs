@@ -21,7 +21,7 @@ internal sealed class VoidShapes : IVoidShapes
         };
     }
 
-    public IEnumerable<(string VoidId, Solid Shape)> Through(Entity element, IModelView m)
+    public IEnumerable<(string Name, Solid Shape)> Through(Entity element, IModelView m)
     {
         // Only walls are cut by through-openings; any other class yields nothing.
         if (element.Class != "IfcWall") yield break;

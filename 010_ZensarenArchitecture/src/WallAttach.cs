@@ -40,7 +40,7 @@ internal sealed class WallAttach : IAttachable
         var attrs = wall.CloneAttrs();
         // A level write returns here, so `roofTop`, `roofIds` and `roofTopGone` are left as they
         // were.
-        if (spec.Level is { } level) { WallTop.Set(m, wall, attrs, level.Storey, level.Offset); return attrs; }
+        if (spec.Level is { } level) { WallTop.Set(m, wall, attrs, level.Storey, level.Offset, null); return attrs; }
         attrs["roofTop"] = "attach";
         // An empty target list is still written; StateOf then reports it as `everyRoof`.
         attrs["roofIds"] = new JsonArray(spec.Targets.Select(x => (JsonNode)x).ToArray());

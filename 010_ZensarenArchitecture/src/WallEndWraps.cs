@@ -72,7 +72,7 @@ public static class WallEndWraps
         var end = ordered.FirstOrDefault(b => b.To - b.From > 1e-9);
         // An end is free only with no join, no corner and no layer extent on that edge.
         bool Free(int end, string edge) => joined[end] is null && corners[end] is null && !extents.Any(x => x.Edge == edge);
-        if (end is null || end.To - end.From <= 1e-9) return null;
+        if (end.To - end.From <= 1e-9) return null;
         var lo = bands.Min(b => b.From); var hi = bands.Max(b => b.To);
         var cover = end.To - end.From;
         // The carrying band must be an outer, non-core, full-height layer no thicker than a

@@ -160,7 +160,7 @@ public static class WallReference
         {
             // A straight line is offset by its own normal.
             var n = (c.End - c.Start).Normalized().Perp * y;
-            return new PathCurve(c.Start + n, c.End + n);
+            return new PathCurve(c.Start + n, c.End + n, 0);
         }
         // An arc whose circle would narrow to nothing is an error.
         if (c.Radius + Math.Sign(c.Rise) * y < 0.001)
@@ -209,7 +209,7 @@ public static class WallReference
             edit.Replace(wall.With(attrs: attrs));
             // Read the wall back after the replace, so the ends are moved on the stored version
             // that carries the new attributes.
-            Joins.MoveEnds(edit, elements, edit.Model.Get(wallId)!, Round(next.Start), Round(next.End), quiet: true);
+            Joins.MoveEnds(edit, elements, edit.Model.Get(wallId)!, Round(next.Start), Round(next.End));
         }
         else
         {
@@ -230,7 +230,7 @@ public static class WallReference
         foreach (var id in ids.Distinct())
         {
             any = true;
-            var wall = Require(edit.Model, id, "IfcWall");
+            var wall = Spatial.Require(edit.Model, id, "IfcWall");
             // The result is discarded. The call runs only so that a layer face the section does
             // not have throws before any wall is written.
             LeftOf(Walls.Section(edit.Model, wall), line);
@@ -299,14 +299,14 @@ public static class WallReference
         // How far to look for a neighbour's end. It scales with the shift: a 0.1 m shift gives 2.5
         // × 0.1 + 0.01 = 0.26 m. The 0.01 keeps the reach above zero for tiny shifts.
         var reach = 2.5 * Math.Abs(left) + 0.01;
-        var storey = StoreyOf(edit.Model, wall.Id)?.Id;
+        var storey = Spatial.StoreyOf(edit.Model, wall.Id)?.Id;
         var lineStart = from;
         var lineEnd = to;
         var self = wall.Id;
         // Arc walls are left out of snapping; the crossing test treats every neighbour as a
         // straight line.
         var others = edit.Model.OfClass("IfcWall")
-            .Where(w => w.Id != self && StoreyOf(edit.Model, w.Id)?.Id == storey && w.Attrs["arc"] == null)
+            .Where(w => w.Id != self && Spatial.StoreyOf(edit.Model, w.Id)?.Id == storey && w.Attrs["arc"] == null)
             .ToList();
         // Each neighbour end can be claimed by only one of this wall's two ends, so both ends
         // cannot pull the same end to different points.

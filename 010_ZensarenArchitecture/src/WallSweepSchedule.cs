@@ -12,6 +12,8 @@ namespace Zensaren.Architecture;
 /// grand total per kind.</summary>
 public sealed partial class WallSweepSchedule : IScheduleSource
 {
+    /// <summary>The schedule kind this source renders.</summary>
+    public const string KindId = "wallSweeps";
     public string Kind => KindId;
     public string Label => "Wall sweeps";
 

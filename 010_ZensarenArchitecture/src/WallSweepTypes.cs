@@ -92,7 +92,7 @@ public static class WallSweepTypes
             if (profileId is { Length: > 0 } && ctx.Model.Get(profileId) is not { Class: "ZensarenProfile" }
                 && ProfileShape.From(g["profile"]) is { } shape)
             {
-                Profiles.Assign(o, shape);
+                Profiles.Assign(o, shape, null);
             }
             else if (Profiles.FromArgs(ctx, g) is (var defined, var profileName))
             {
@@ -102,7 +102,7 @@ public static class WallSweepTypes
             {
                 // A cut defaults to a groove shape and an add to a rectangle, so a definition
                 // always has a profile.
-                var profile = Profiles.Ensure(ctx, mode == "cut" ? "groove" : "rectangle");
+                var profile = Profiles.Ensure(ctx, mode == "cut" ? "groove" : "rectangle", null);
                 Profiles.Assign(o, Profiles.Read(profile)!, profile.Id);
             }
             o["side"] = (string?)g["side"] == "left" ? "left" : "right";
@@ -436,7 +436,7 @@ public static class WallSweepTypes
 
     public sealed class LostSweepsUpgrade : IProjectUpgrade
     {
-        public (IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations) Upgrade(
+        public (IReadOnlyList<Entity> Entities, IReadOnlyList<Relation> Relations) Upgrade(
             IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations)
         {
             var byId = entities.ToDictionary(e => e.Id, e => e);
@@ -503,7 +503,7 @@ public static class WallSweepTypes
                 var t = types.GetValueOrDefault(typeId) ?? byId[typeId];
                 var attrs2 = t.CloneAttrs();
                 // `node as JsonArray` yields null for a non-array; treat that as a missing sweep list.
-                var array = attrs2.TryGetValue(Key, out var sweepNode) ? sweepNode as JsonArray : null;
+                var array = attrs2.TryGetPropertyValue(Key, out var sweepNode) ? sweepNode as JsonArray : null;
                 array ??= [];
                 array.Add(def);
                 attrs2[Key] = array;

@@ -502,11 +502,11 @@ public static class WallSweeps
 
         foreach (var relation in Joins.Of(m, wall.Id))
         {
-            var join = Joins.Compute(m, relation, paths, ref note);
-            if (join is not { Kind: JoinKind.Mitre }) continue;
+            var join = Joins.Compute(m, relation, paths, out note);
+            if (join is not { Style: JoinStyle.Mitre }) continue;
             // Which end of this wall the join is at.
             var own = relation.Relating == wall.Id ? join.A : join.B;
-            int theirEnd = own.Connection switch { Connection.Start => 0, Connection.End => 1, _ => -1 };
+            int theirEnd = own.Connection switch { Connection.AtStart => 0, Connection.AtEnd => 1, _ => -1 };
             if (theirEnd != end) continue;
 
             var other = m.Get(Joins.Other(relation, wall.Id));
@@ -658,7 +658,7 @@ public static class WallSweeps
 
     /// <summary>The length platform computes for a sweep: the plan runs' total.</summary>
     public static double LengthOf(ElementGeometry? g) =>
-        g?.Plan?.Where(p => p.Kind == "hit").Sum(p => p.Points.Zip(p.Points.Skip(1), (a, b) => (b - a).Length)) ?? 0;
+        g?.Plan?.Where(p => p.Kind == "hit").Sum(p => p.Points.Zip(p.Points.Skip(1), (a, b) => (b - a).Length).Sum()) ?? 0;
 
     /// <summary>
     /// The quantities of a sweep: its length, its pieces, its profile's area and
@@ -888,7 +888,7 @@ public static class WallSweeps
 
                 if (reset)
                 {
-                    // Back to the type's values: the element's own choices are
+                    // Back to the type's Choices: the element's own choices are
                     // forgotten and the wall's type sweeps rebuilt.
                     if (sweep.Str("typeSweep") == null)
                         throw new CommandException($"„{sweep.Name}" + "” is the wall's own, not its type's.");

@@ -29,7 +29,7 @@ public static partial class Walls
         // problem.
         if (axis.Length < MinLength)
         {
-            return new(Array.Empty<GeometryPart>(), Problems: new[] {
+            return new(System.Array.Empty<GeometryPart>(), Diagnostics: new[] {
                 "The wall has no length." });
         }
         // A curved wall is one extrusion along its own path, with its own
@@ -65,8 +65,8 @@ public static partial class Walls
         // shortened and cut to meet it.
         var joins = services?.Get<IPathElements>();
         // With no path-element service, both ends stay unjoined.
-        var meets = joins != null ? Joins.EndsOf(m, wall, joins, problems) : new (Vec2 At, EndCut Cut)?[2];
-        var fitted = Joins.WithOwnEnds(meets, wall, Frame(wall, m));
+        (Vec2 At, EndCut Cut)?[] meets = joins != null ? Joins.EndsOf(m, wall, joins, problems) : new (Vec2 At, EndCut Cut)?[2];
+        (Vec2 At, EndCut Cut)?[] fitted = Joins.WithOwnEnds(meets, wall, Frame(wall, m));
         if (fitted[0] is { } cutIn) start = cutIn.At;
         if (fitted[1] is { } cutOf) end = cutOf.At;
         // Ends with no join stay square.
@@ -85,22 +85,14 @@ public static partial class Walls
         var yMax = bands.Max(b => b.To);
         var cutOrder = services?.Get<ICutters>();
 
-        // With no cutter service every neighbour gets CutPriorities.Unknown.
-        int? Priority(Entity other) => cutOrder?.PriorityOf(wall, other) ?? CutPriorities.Unknown;
+        // With no cutter service no neighbour has a priority.
+        int? Priority(Entity other) => cutOrder?.PriorityOf(other, m);
         var corners = joins != null
             ? LayerCorners(m, wall, joins, start, dir, length, bands, Priority)
             : new Func<Band, (double A, double B)>[2];
 
         // A point of the wall's plan, along its run and across it.
         Vec2 PointAt(double along, double across) => start + dir * along + left * across;
-
-        // How far a band reaches past the given end, on its one face or the other.
-        double EndReach(int side, Band band, bool atFrom)
-        {
-            if (corners[side] is not { } corner) return 0;
-            var (fromSide, toSide) = corner(band);
-            return atFrom ? fromSide : toSide;
-        }
 
         // What the walls crossing this one carry: a cell held back within its
         // height, extended along its length past the surface it ends at.
@@ -109,12 +101,23 @@ public static partial class Walls
             : _ => new List<Crossing>();
         var extents = LayerExtents.Effective(wall, m);
         var wrap = WallEndWraps.Of(m, wall, bands, meets, corners, extents, length,
-            (n, h) => EndOffset(m, wall, n, h), PointAt);
+            (n, y) => n == 0 ? -CutReach(startCut, y, yMin, yMax) : length + CutReach(endCut, y, yMin, yMax), PointAt);
+
+        // How far a band reaches past the given end, on its one face or the other: as the layer
+        // corner there has it, else as the end is cut; held back where its layer stops short of
+        // the end, or where a free end's wrap covers it.
+        double EndReach(int side, Band band, bool atFrom)
+        {
+            var back = LayerExtents.Short(extents, band.Index, side == 0 ? "start" : "end") - (wrap?.Short(side, band) ?? 0);
+            if (corners[side] is not { } corner) return CutReach(side == 0 ? startCut : endCut, atFrom ? band.From : band.To, yMin, yMax) + back;
+            var (fromSide, toSide) = corner(band);
+            return (atFrom ? fromSide : toSide) + back;
+        }
 
         var hostType = TypeOf(m, wall.Id);
         var zoneBands = hostType != null
             ? WallZones.Bands(WallZones.Of(hostType), height)
-            : Array.Empty<ZoneBand>();
+            : System.Array.Empty<ZoneBand>();
         var parts = new List<GeometryPart>();
         var planItems = new List<PlanItem>();
         // The axis is taken again from the wall's own ends, not the shortened ones, because the
@@ -124,20 +127,18 @@ public static partial class Walls
         var wallDir = axis.Normalized();
         var roofTop = WallTops.Profile(wall,
             new RoofTop.WallAxis(Start(wall), wallDir, axis.Length, z, height, yMax - yMin), m, services);
-        var built = roofTop == null ? height : Math.Max(height, roofTop.Max(p => p.TopZ));
+        var built = roofTop == null ? height : Math.Max(height, roofTop.Max(p => p.Top));
         var openings = Openings.PlacedOn(m, wall.Id);
         var framed = new Openings.WallFrame(start, dir, left, z, yMin, yMax);
 
         // The wall's own openings and the ones passing through it, as one
         // ordered run, so a shared lintel can be told which opening it serves.
-        var passing = ThroughOpenings.Into(m, wall).Select(x => x.Placed).ToList();
+        var passing = ThroughOpenings.Into(m, wall).Select(x => x.Cut).ToList();
 
         // The opened cutters every cell is cut by: each opening's own.
-        var cutters = openings.SelectMany(p =>
-                p.Element.Num("sillHeight") != null
-                    ? new[] { (Placed: p, Solid: Openings.Cutter(framed, p)) }
-                    : Enumerable.Empty<(Openings.Placed, Solid)>())
-            .Select(c => (c.Placed, Cutter: c.Solid))
+        // Like the through-runs below, each is laid from the wall's own start.
+        var cutters = openings.SelectMany(p => Openings.Cutters(m, wall, framed, p with { Along = p.Along - Vec2.Dot(start - Start(wall), dir) }))
+            .Select(c => (Placed: c.Opening, c.Cutter))
             .ToList();
         foreach (var p in passing)
         {
@@ -168,7 +169,8 @@ public static partial class Walls
         var shift = Vec2.Dot(start - Start(wall), dir);
         var lintelBoxes = new List<(Lintel Lintel, int Piece, Solid Solid)>();
         var lintelPieces = LintelPieces(wall, m, services, passing);
-        foreach (var r in LintelJoins.Resolve(wall, lintelPieces, m, services, out var intoCore))
+        List<(double S0, double S1, Solid Box)> intoCore;
+        foreach (var r in LintelJoins.Resolve(wall, lintelPieces, m, services, out intoCore))
         {
             var p = r.Piece;
             var box = p.Box();
@@ -194,6 +196,21 @@ public static partial class Walls
                     lintelBoxes.Add((p.Lintel, p.Piece, box));
                 }
             }
+        }
+
+        // What each part is cut with: the openings reaching into it, and in the core the lintel boxes
+        // and the other walls' lintels cutting into it.
+        var above = PlanCutAbove(m, wall);
+        var opened = new akh { booleans = cutSolids, cutters = cutters, lintelBoxes = lintelBoxes, intoCore = intoCore,
+            z = z, problems = problems, planCut = above, shift = shift, height = height, start = start, dir = dir };
+        // A part cut by the openings, then by the crossing walls' cells that strike it within its heights.
+        GeometryPart Joined(GeometryPart part, double z0, double z1, bool core, List<(Solid Cut, double Z0, double Z1)>? whole)
+        {
+            part = opened.Cut(part, z0, z1, core);
+            var strikes = whole?.Where(g => g.Z0 < z1 - 1e-9 && g.Z1 > z0 + 1e-9).Select(g => g.Cut).ToList();
+            if (strikes is not { Count: > 0 } || cutSolids is null) return part;
+            try { return part with { Solid = cutSolids.Difference(part.Solid, strikes, part.Solid.Tag) }; }
+            catch (InvalidOperationException e) { problems.Add($"{part.Name}: a crossing wall could not be cut ({e.Message})."); return part; }
         }
 
         var layerBands = LayerSets.BandsOf(m, wall.Id);
@@ -228,7 +245,6 @@ public static partial class Walls
                 PointAt(length + EndReach(1, band, atFrom: false) + dropped, band.To),
                 PointAt(-EndReach(0, band, atFrom: false) - raised, band.To) } : footprint;
             var crossings = crossingsOf(band);
-            var above = PlanCutAbove(m, wall);
             {
                 var clipped = WithFill(footPast, band, nodeFill, wrap);
                 // The walls crossing this row at the plan cut break its plan pieces.
@@ -239,7 +255,7 @@ public static partial class Walls
                 // wall crossing each finished face where it strikes.
                 var whole = cutSolids is null ? new List<(Solid, double, double)>() : crossings
                     .Where(g => !g.Whole)
-                    .Select(g => g.Cut(band, cutSolids))
+                    .Select(g => (Cut: GapBody(g, band, start, dir, length, z, built), At: g.Z0, Strike: g.Z1))
                     .Where(g => g.Cut is not null)
                     .Select(g => (g.Cut!, g.At, g.Strike))
                     .ToList();
@@ -296,15 +312,15 @@ public static partial class Walls
                     {
                         var span = LayerSpan(band, built, hLo, hHi);
                         if (span != null)
-                        foreach (var piece in HeightPieces(m, band, span.Value.Lo, span.Value.Hi))
+                        foreach (var piece in HeightPieces(m, band, span.Value.Z0, span.Value.Z1))
                         {
-                            var part = Prism.ExtrudeFootprint(pts, z + piece.From, piece.To - piece.From,
+                            var part = Prism.ExtrudeFootprint(pts, z + piece.Z0, piece.Z1 - piece.Z0,
                                 piece.Name);
                             if (part != null)
                             {
                                 parts.Add(Joined(new(piece.Name, Materials.ColorOf(m, piece.Material),
                                         part, piece.Material, "layer:" + band.Index),
-                                    piece.From, piece.To, band.Core, whole));
+                                    piece.Z0, piece.Z1, band.Core, whole));
                             }
                         }
                     }
@@ -326,9 +342,8 @@ public static partial class Walls
                         // Clips with fewer than three points have no area and are dropped.
                         if (cut.Count >= 3)
                         {
-                            planItems.Add(new("cut", true, cut,
-                                Anchor: 0, LocalAnchor: 2,
-                                Sub: layerBands is not null && band.Index < layerBands.Count
+                            planItems.Add(new("cut", true, cut, 0, 2, null, null,
+                                layerBands is not null && band.Index < layerBands.Count
                                     ? LayerSets.SubOf(m, layerBands[band.Index])
                                     : null));
                         }
@@ -350,9 +365,18 @@ public static partial class Walls
                 // This cache is shared across all parts, so each height is cut from the roof only
                 // once.
                 var aboveBy = new Dictionary<double, Solid>();
+                // The wall's roof line closed over the wall's whole depth, from its own start.
+                Solid? Clipped(Solid s)
+                {
+                    if (!aboveBy.TryGetValue(0, out var over))
+                        aboveBy[0] = over = AboveRoof([.. roofTop], 0, Start(wall), wallDir, wallDir.Perp, z, yMin, yMax, built)!;
+                    if (over is null) return s;
+                    try { return cutSolids.Difference(s, [over], s.Tag); }
+                    catch (InvalidOperationException e) { problems.Add($"The roof could not be cut ({e.Message})."); return s; }
+                }
                 parts = parts.Select(p =>
                 {
-                    var clippedSolid = Roofs.RoofTop.Clipped(p.Solid, roofTop, cutSolids!, aboveBy);
+                    var clippedSolid = Clipped(p.Solid);
                     // The part is replaced only when the clip gave a different solid. A null
                     // result passes through the cast and drops out at OfType.
                     return clippedSolid is { } solid && solid != p.Solid ? p with { Solid = solid } : p;
@@ -407,7 +431,7 @@ public static partial class Walls
             else parts.Add(piece);
         }
 
-        foreach (var piece in ExtentPieces(wall, m, services))
+        foreach (var piece in ExtentPieces(wall, m, services, false))
         {
             LayerExtents.AddJoined(parts, Joined(new(piece.Name, Materials.ColorOf(m, piece.Material),
                     piece.Solid, piece.Material, piece.Key), piece.Z0 - z, piece.Z1 - z, piece.Core, null), cutSolids);

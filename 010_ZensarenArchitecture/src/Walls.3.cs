@@ -72,11 +72,11 @@ public static partial class Walls
 		var dir = (End(wall) - Start(wall)).Normalized();
 		var roofTop = WallTops.Profile(wall, new Roofs.RoofTop.WallAxis(Start(wall), dir, (End(wall) - Start(wall)).Length,
 				lay.Z, lay.Height, sMax - sMin), m, services);
-		var top = roofTop == null ? lay.Height : Math.Max(lay.Height, roofTop.Max(p => p.Z));
+		var top = roofTop == null ? lay.Height : Math.Max(lay.Height, roofTop.Max(p => p.Top));
 		// The skew line is placed from the wall's orientation, not stored: derive its heights along
 		// the same axis and place them where the line actually starts.
 		var shift = Vec2.Dot(lay.Start - Start(wall), lay.Dir);
-		var roofLine = roofTop?.Select(p => (At: p.At - shift, p.Z)).ToList();
+		var roofLine = roofTop?.Select(p => (At: p.X - shift, Z: p.Top)).ToList();
 		return new ExtentFrame(
 			new PathCurve(lay.Start, lay.End, 0),
 			(end, b, atFrom) => end == 0 ? -baseReach(0, b, atFrom) : lay.Length + baseReach(1, b, atFrom),
@@ -156,7 +156,8 @@ public static partial class Walls
 	{
 		var pieces = new List<LayerExtents.Piece>();
 		var xs = LayerExtents.Effective(wall, m);
-		var past = xs.Where(x => cuttingOnly && LayerExtents.Cuts(x) || which is { } keep && keep(x)).ToList();
+		// Every extent, or with cuttingOnly only those that cut (and that which accepts).
+		var past = xs.Where(x => !cuttingOnly || x.Cuts && (which?.Invoke(x) ?? true)).ToList();
 		if (past.Count == 0) return pieces;
 		var f = ExtentFrameOf(wall, m, services);
 		if (f == null) return pieces;
@@ -167,10 +168,12 @@ public static partial class Walls
 		{
 			// A band of no thickness makes no solid and would divide by zero in Edge.
 			if (band.To - band.From <= 1e-9) continue;
-			double s = LayerExtents.Short(past, band.Index, "start"), e = LayerExtents.Short(past, band.Index, "end");
+			double s = Reach("start"), e = Reach("end");
 			// A band that follows the roof takes no top extent here: its top is the roof, which
 			// the cut further down handles instead.
-			double b = LayerExtents.Short(past, band.Index, "bottom"), t = roofed && FollowsRoof(band, height) ? 0 : LayerExtents.Short(past, band.Index, "top");
+			double b = Reach("bottom"), t = roofed && FollowsRoof(band, height) ? 0 : Reach("top");
+			// How far the band reaches past an edge, where it reaches past it at all.
+			double Reach(string edge) => Math.Max(0, LayerExtents.Offset(past, band.Index, edge));
 			// No extent in any direction means no piece for this band.
 			if (s + e + b + t <= 1e-9) continue;
 			var (below, above) = HeightExtents(xs, band, height, roofed);
@@ -213,8 +216,8 @@ public static partial class Walls
 			{
 				if (d1 <= 1e-9) continue;
 				// The band's end across its thickness, between where its two faces end.
-				double Edge(double y) => f.Along(end, band, true)
-					+ (f.Along(end, band, false) - f.Along(end, band, true)) * (y - band.From) / (band.To - band.From);
+				double Edge(double y) => f.EndAt(end, band, true)
+					+ (f.EndAt(end, band, false) - f.EndAt(end, band, true)) * (y - band.From) / (band.To - band.From);
 				var foot = end == 0
 					? d.Band(y => Edge(y) - d1, Edge, band.From, band.To)
 					: d.Band(Edge, y => Edge(y) + d1, band.From, band.To);
@@ -241,11 +244,9 @@ public static partial class Walls
 			void Add(IReadOnlyList<Vec2> foot, double z0, double z1, (double, double, string, string, string) h)
 			{
 				if (z1 - z0 <= 1e-9) return;
-				var prism = Footing.Block(foot, band.Material, z + z0, z1 - z0);
+				var prism = Prism.ExtrudeFootprint(foot, z + z0, z1 - z0, h.Item4);
 				if (prism == null) return;
-				var positive = Cuboid.FromSolid(prism);
-				positive.Label = h.Item4; positive.Tag = h.Item5; positive.Material = h.Item3;
-				mine.Add(new LayerExtents.Piece(prism, "", LayerExtents.LabelOf(h.Item5), positive));
+				mine.Add(new LayerExtents.Piece(prism, h.Item3, h.Item4, h.Item5, band.Core, z + z0, z + z1));
 			}
 		}
 		return pieces;

@@ -25,12 +25,13 @@ public static partial class Walls
         // A wall-to-wall joint at an end no node has claimed.
         foreach (var r in Joins.Of(m, wall.Id))
         {
-            var join = Joins.Compute(m, r, paths);
-            if (join is null or { Kind: JoinKind.No or JoinKind.Unknown }) continue;
+            var join = Joins.Compute(m, r, paths, out _);
+            // A join with no resolution gives no corner.
+            if (join is null or { A: null } or { B: null }) continue;
             // The relating element takes side A of the joint and the other element takes side B.
             int side = r.Relating == wall.Id ? 0 : 1;
             var end = side == 0 ? join.A : join.B;
-            int e = end.Connection switch { Connection.Start => 0, Connection.End => 1, _ => -1 };
+            int e = end!.Connection switch { Connection.AtStart => 0, Connection.AtEnd => 1, _ => -1 };
             // An end already claimed by a node keeps its node corner. A joint that touches neither
             // start nor end is skipped.
             if (e < 0 || corner[e] is not null) continue;
@@ -38,7 +39,7 @@ public static partial class Walls
             // The rank is only -1, 0 or 1. An unranked wall counts as rank 0, so it ties with a
             // ranked 0.
             int rank = Math.Sign((ranked(wall) ?? 0) - (ranked(other) ?? 0));
-            corner[e] = LayerCorner(m, start, dir, length, e == 0, bands, other, join.Style, end.RunsThrough, join.Kind == JoinKind.Union, rank);
+            corner[e] = LayerCorner(m, start, dir, length, e == 0, bands, other, join.Style, end.RunsThrough, join.Kind == JoinKind.T, rank);
         }
         return corner;
     }
@@ -99,6 +100,30 @@ public static partial class Walls
         var loSide = sign > 0 ? loEdge : hiEdge;
         var hiSide = sign > 0 ? hiEdge : loEdge;
         return EdgeAt;
+
+        // Beyond the core a face runs to the neighbour's face on its side; across the core the end
+        // runs straight between the two core corners.
+        double EdgeAt(double y) => y >= hi ? hiSide(y) : y <= lo ? loSide(y)
+            : hi - lo < 1e-12 ? loSide(lo) : loSide(lo) + (hiSide(hi) - loSide(lo)) * (y - lo) / (hi - lo);
+
+        // How far a face of this wall at offset y reaches past the node to meet the face of a
+        // neighbouring leg (lying on the ySign side of this wall) that faces it, on that leg's own
+        // side `side`; nothing for a leg running in line, and at most twice the wall's thickness.
+        Func<double, double> SideEdge((Entity a, int index, Vec2 d, double angle) leg, int ySign, int side)
+        {
+            var theirs = Section(m, leg.a);
+            var face = side > 0 ? theirs.Max(b => b.To) : theirs.Min(b => b.From);
+            var node = end == 0 ? start : start + dir * length;
+            var q = (leg.index == 0 ? Start(leg.a) : End(leg.a)) + leg.d.Perp * face;
+            var cross = Vec2.Cross(dir, leg.d);
+            return y =>
+            {
+                if (Math.Abs(cross) < 1e-4) return 0;
+                var p = node + left * y;
+                var t = Vec2.Cross(q - p, leg.d) / cross;
+                return Math.Min(end == 0 ? -t : t, 2 * thickness);
+            };
+        }
     }
 
     /// <summary>Every leg meeting at a node: its span (a wall running through is cut at the node), direction, section, end edge function and the angle it leaves the node at; null when any leg is degenerate.</summary>

@@ -108,19 +108,27 @@ public static partial class Walls
         var me = new CornerEdges(bands, side);
         var them = new CornerEdges(theirBands, theirs);
         var through = CoreThrough(bands, theirBands, elements,
-            byElement: style == JoinStyle.Tee, fallback: style == JoinStyle.Tee ? runsThrough : null);
+            byElement: tee, fallback: tee ? runsThrough : null);
+        // A joint neither wall holds is cut as the join itself cuts it.
+        if (through is null) return null;
         return band =>
         {
             // A band of zero width yields (0, 0) and takes no corner stop.
             if (band.To - band.From < 1e-12) return default;
-            // A band holding the joint reaches to the other wall's face; one that does not stops
-            // at the core.
-            return through == true
-                ? (band.Rank < me.CoreHi - 1e-9 ? me.FaceHi(band.Rank, side) : me.CoreLo + side * band.From,
-                   band.Rank < them.CoreHi - 1e-9 ? them.FaceHi(band.Rank, theirs) : them.CoreLo + theirs * band.From)
-                : (band.Rank >= me.CoreHi - 1e-9 ? me.CoreLo + side * band.From : me.FaceHi(band.Rank, side),
-                   band.Rank >= them.CoreHi - 1e-9 ? them.CoreLo + theirs * band.From : them.FaceHi(band.Rank, theirs));
+            // A band holding the joint reaches to the other wall's far face; one that does not stops
+            // at the other wall's core, on the face towards this wall.
+            var face = through == true ? them.Outer[^1] : them.Inner[0];
+            return (Reach(band.From, face), Reach(band.To, face));
         };
+
+        // How far this wall's face at offset y runs past its end to the other wall's face at
+        // offset f.
+        double Reach(double y, double f)
+        {
+            var p = jointHere + left * y;
+            var s = Vec2.Cross(os + od.Value.Perp * f - p, od.Value) / cross;
+            return atStart ? -s : s;
+        }
     }
 
     // Per band, the gaps where joined walls cross this wall: each lies between
@@ -148,18 +156,18 @@ public static partial class Walls
         foreach (var rel in Joins.Of(m, wall.Id))
         {
             z0 = double.NegativeInfinity; z1 = double.PositiveInfinity;
-            var join = Joins.Compute(m, rel, paths, ref detail, null);
-            if (join is not { Kind: JoinKind.Elbow or JoinKind.Beam }) continue;
+            var join = Joins.Compute(m, rel, paths, out detail, null);
+            if (join is not { Kind: JoinKind.L or JoinKind.X, A: not null, B: not null }) continue;
             var onA = rel.Relating == wall.Id;
-            var mySide = onA ? join.A : join.B;
+            var mySide = (onA ? join.A : join.B)!;
             // An elbow gives gaps only when this wall is the one running through.
-            if (join.Kind == JoinKind.Elbow && !mySide.RunsThrough) continue;
+            if (join.Kind == JoinKind.L && !mySide.RunsThrough) continue;
             var other = m.Get(Joins.Other(rel, wall.Id));
             if (other == null || PathCurve.Of(other).IsArc) continue;
-            var otherEnd = onA ? join.B : join.A;
-            var otherWhich = otherEnd.Connection == Connection.Start ? 0
-                : otherEnd.Connection == Connection.End ? 1 : -1;
-            if (join.Kind == JoinKind.Elbow && otherWhich >= 0)
+            var otherEnd = (onA ? join.B : join.A)!;
+            var otherWhich = otherEnd.Connection == Connection.AtStart ? 0
+                : otherEnd.Connection == Connection.AtEnd ? 1 : -1;
+            if (join.Kind == JoinKind.L && otherWhich >= 0)
             {
                 var node = Joins.NodeOf(m, other, otherWhich);
                 // Exactly two other ends at the node, not counting this wall's start, make it a
@@ -180,6 +188,8 @@ public static partial class Walls
             if (od == null) continue;
             if (System.Math.Abs(Vec2.Cross(dir, od.Value)) < 1e-6) continue;
             System.Func<double, Cutter> cut = offset => new Cutter(os + od.Value.Perp * offset, od.Value);
+            // Where the other wall's face at an offset crosses this wall's axis, along it.
+            double Along(double offset) => Vec2.Cross(os + od.Value.Perp * offset - start, od.Value) / Vec2.Cross(dir, od.Value);
             var otherBands = Section(m, other);
             var otherBase = Spatial.Base(m, other);
             var otherTop = otherBase + HeightOf(m, other);
@@ -192,7 +202,7 @@ public static partial class Walls
             // Sign of the difference: +1, 0 or -1; walls with no ranking count as 0.
             var elements = System.Math.Sign(myRank - otherRank);
             // An elbow always runs through; at a beam joint the wall holding it does.
-            var through = join.Kind == JoinKind.Elbow ? true
+            var through = join.Kind == JoinKind.L ? true
                 : CoreThrough(bands, otherBands, elements, byElement: true, mySide.RunsThrough) == true;
             if (!through)
             {
@@ -206,7 +216,7 @@ public static partial class Walls
                 continue;
             }
             // A beam crosses both faces; an elbow only the face towards the other wall's far end.
-            var sides = join.Kind == JoinKind.Beam
+            var sides = join.Kind == JoinKind.X
                 ? new[] { 1, -1 }
                 : new[] { System.Math.Sign(Vec2.Dot(((os - join.Point).Length
                     > (oe - join.Point).Length ? os : oe) - join.Point, reach)) };
@@ -246,20 +256,22 @@ public static partial class Walls
         double length, double z, double built)
     {
         var left = dir.Perp;
+        Vec2 P(double along, double across) => start + dir * along + left * across;
         // Wide enough to reach both end faces through the wall's own skew.
         var far = length + 10.0;
         IReadOnlyList<Vec2> quad = [P(-10, band.From - 0.01), P(far, band.From - 0.01),
                                     P(far, band.To + 0.01), P(-10, band.To + 0.01)];
         var mid = start + left * ((band.From + band.To) / 2.0);
+        double AlongOf(Cutter c) => Vec2.Cross(c.Point - mid, c.Dir) / Vec2.Cross(dir, c.Dir);
         // Skew either way, whichever end meets it first.
         var lo = mid - dir * (length + 20.0);
         var hi = mid + dir * (2.0 * length + 20.0);
         var (first, second) = AlongOf(g.A) <= AlongOf(g.B) ? (g.A, g.B) : (g.B, g.A);
         // Signs are taken at points past each end so the clip keeps the side facing the other
         // cutter, whichever way each cutter's direction points.
-        var sa = System.Math.Sign(Ceq(first, lo));
-        var sb = System.Math.Sign(Ceq(second, hi));
-        quad = Polygon2.ClipHalf(Polygon2.ClipHalf(quad, p => sa * Ceq(first, p), 0), p => sb * Ceq(second, p), 0);
+        var sa = System.Math.Sign(Ces(first, lo));
+        var sb = System.Math.Sign(Ces(second, hi));
+        quad = Polygon2.ClipHalf(Polygon2.ClipHalf(quad, p => sa * Ces(first, p), 0), p => sb * Ces(second, p), 0);
         if (quad.Count < 3 || System.Math.Abs(Polygon2.SignedArea(quad)) < 1e-8) return null;
         // Open ends stand in 100 below the base and 100 above the built height.
         var g0 = double.IsNegativeInfinity(g.Z0) ? -100 : g.Z0;
@@ -292,9 +304,20 @@ public static partial class Walls
             // Bands on the core's far side from the node are skipped; a side of zero counts as the
             // low side.
             if (side > 0 && b.From < me.CoreHi - 1e-9 || side <= 0 && b.To > me.CoreLo + 1e-9) continue;
-            if (cer(round[0], b) is not { } a || cer(round[1], b) is not { } c) continue;
+            if (EndCutter(round[0], b) is not { } a || EndCutter(round[1], b) is not { } c) continue;
             gap(b, a, c);
         }
+    }
+
+    // Which side of a cutter's line a point lies on, and how far: positive to the cutter's left.
+    private static double Ces(Cutter c, Vec2 p) => Vec2.Cross(c.Dir, p - c.Point);
+
+    // The cutter along a node leg's end edge across one band, or null where the edge has no length.
+    private static Cutter? EndCutter((Entity Element, int End, bool RunsThrough, Vec2 Start, Vec2 Dir, double Length, double Angle, IReadOnlyList<Band> Bands, Func<double, double> Edge) leg, Band b)
+    {
+        var a = NodePoint(leg, b.From);
+        var d = NodePoint(leg, b.To) - a;
+        return d.Length < 1e-9 ? null : new Cutter(a, d.Normalized());
     }
 
     // The footprint cut at each gap: the parts before its first cutter and after

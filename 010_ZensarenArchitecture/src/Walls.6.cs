@@ -32,13 +32,13 @@ public static partial class Walls
         var despiteTop = steps.Any(x => x.Item5 != null);
         var extents = LayerExtents.Effective(wall, m);
         var type = TypeOf(m, wall.Id);
-        var zones = type == null ? (IReadOnlyList<ZoneBand>)Array.Empty<ZoneBand>() : WallZones.Bands(WallZones.Of(type), height);
+        var zones = type == null ? (IReadOnlyList<ZoneBand>)System.Array.Empty<ZoneBand>() : WallZones.Bands(WallZones.Of(type), height);
         var hosted = Openings.PlacedOn(m, wall.Id);
         var booleans = services?.Get<ISolidBooleans>();
         // Opening cutters are built unless the options turn them off, even when no boolean library
         // is present; that case is reported below.
         var cutters = services?.Get<GeometryOptions>()?.CutOpenings ?? true
-            ? hosted.SelectMany(o => OpeningCutters(m, wall, c, o)).Select(x => (x.Item1, x.Item2)).ToList()
+            ? hosted.SelectMany(o => Openings.ArcCutters(m, wall, c, z, yMin, yMax, o)).Select(x => (x.Item1, x.Item2)).ToList()
             : new List<(Openings.Placed, Solid)>();
         if (cutters.Count > 0 && booleans == null)
             problems.Add("Openings need the boolean library (manifold), missing here: the wall is drawn uncut.");
@@ -63,6 +63,15 @@ public static partial class Walls
                 }
             }
         }
+        // The openings, lintel boxes and lintel cuts each part is cut by.
+        var cut = new akh { booleans = booleans, cutters = cutters, lintelBoxes = lintelBoxes, z = z, problems = problems };
+        GeometryPart Cut(GeometryPart part, double z0, double z1, bool isCore = false) => cut.Cut(part, z0, z1, isCore);
+        // How far a band's face runs from the start, or to the end, of the arc at offset y.
+        Func<double, double> AboveOf(Band band, string edge) => edge == "start"
+            ? y => from(y) - LayerExtents.Short(extents, band.Index, "start")
+            : y => to(y) + LayerExtents.Short(extents, band.Index, "end");
+        // A band's end as its middle has it.
+        double BandEnd(Band band, string edge) => AboveOf(band, edge)((band.From + band.To) / 2);
         var cutAt = PlanCutAbove(m, wall);
         // Only openings the plan cut height passes through break the plan line; they are ordered
         // by start for the sweep below.
@@ -73,8 +82,8 @@ public static partial class Walls
         foreach (var band in bands)
         {
             if (band.To - band.From <= 1e-9) continue;
-            var s0 = BandEnd(m, wall, band, "start");
-            var s1 = BandEnd(m, wall, band, "end");
+            var s0 = BandEnd(band, "start");
+            var s1 = BandEnd(band, "end");
             var footprint = c.Band(_ => s0, _ => s1, band.From, band.To);
             var (bottom, top) = HeightExtents(extents, band, height, despiteTop);
             if (band.Core && zones.Count > 0)
@@ -113,8 +122,8 @@ public static partial class Walls
                     }
             }
             // The band's cut in plan, broken at the openings.
-            var s00 = AboveOf(m, wall, band, "start");
-            var s10 = AboveOf(m, wall, band, "end");
+            var s00 = AboveOf(band, "start");
+            var s10 = AboveOf(band, "end");
             var extentAbove = double.NegativeInfinity;
             // A sentinel gap at positive infinity closes the last run, so the piece after the
             // final opening is still emitted.
@@ -133,7 +142,7 @@ public static partial class Walls
                         setBands != null && band.Index < setBands.Count ? LayerSets.SubOf(m, setBands[band.Index]) : null));
                 // Taking the maximum keeps overlapping openings from reopening a stretch already
                 // covered by an earlier, wider one.
-                extentAbove = Math.Max(extentAbove, g.End);
+                extentAbove = Math.Max(extentAbove, g.Item2);
             }
         }
         if (despiteTop)
@@ -147,7 +156,26 @@ public static partial class Walls
                 var reach = 0.05 + (yMax - yMin) * 0.1;
                 var aboveBy = new Dictionary<double, List<Solid>>();
                 // A part the roof leaves nothing of drops out.
-                parts = parts.Select(part => UnderRoof(part, wall, c, m, steps, reach, aboveBy)).OfType<GeometryPart>().ToList();
+                parts = parts.Select(part => UnderRoof(part)).OfType<GeometryPart>().ToList();
+                // A part with the roof over each step of the arc taken off it; null when nothing is
+                // left, whole when the cut fails.
+                GeometryPart? UnderRoof(GeometryPart part)
+                {
+                    if (!aboveBy.TryGetValue(0, out var over))
+                        aboveBy[0] = over = [.. steps.Select(x => AboveRoof(x.Line ?? [(0, height), (x.Len, height)], 0,
+                            x.Centre, x.Across, x.Across.Perp, z, yMin, yMax, built, reach)).OfType<Solid>()];
+                    if (over.Count == 0) return part;
+                    try
+                    {
+                        var under = booleans.Difference(part.Solid, over, part.Solid.Tag);
+                        return under is null || Measure.Volume(under) <= 1e-9 ? null : part with { Solid = under };
+                    }
+                    catch (InvalidOperationException e)
+                    {
+                        problems.Add($"{part.Name}: the roof could not be cut ({e.Message}).");
+                        return part;
+                    }
+                }
             }
         }
         // Cut priorities come before the extent pieces and lintels are added, so those are not
@@ -186,9 +214,9 @@ public static partial class Walls
         var extended = new List<(double, double)> { (profile[0].Item1 - reach, top) };
         // The first slope is carried out to the reach point but capped half a metre under the top,
         // so the outline never folds over its own closing edge.
-        extended.Add((profile[0].Item1 - reach, profile.Count > 1 ? Math.Min(top - 0.5, Crossing(profile[0], profile[1], profile[0].Item1 - reach)) : profile[0].Item2));
+        extended.Add((profile[0].Item1 - reach, profile.Count > 1 ? Math.Min(top - 0.5, HeightAt(profile[0], profile[1], profile[0].Item1 - reach)) : profile[0].Item2));
         extended.AddRange(profile);
-        extended.Add((profile[^1].Item1 + reach, profile.Count > 1 ? Math.Min(top - 0.5, Crossing(profile[^2], profile[^1], profile[^1].Item1 + reach)) : profile[^1].Item2));
+        extended.Add((profile[^1].Item1 + reach, profile.Count > 1 ? Math.Min(top - 0.5, HeightAt(profile[^2], profile[^1], profile[^1].Item1 + reach)) : profile[^1].Item2));
         extended.Add((profile[^1].Item1 + reach, top));
         var points = extended.Select(P =>
         {
@@ -199,6 +227,63 @@ public static partial class Walls
         }).ToList();
         var depth = left * (yMax - yMin + 0.1);
         return Prism.Extrude(points, null, new Vec3(depth.X, depth.Y, 0), "roof");
+    }
+
+    /// <summary>The height at <paramref name="x"/> on the line through two profile points.</summary>
+    private static double HeightAt((double X, double Z) a, (double X, double Z) b, double x)
+        => Math.Abs(b.X - a.X) < 1e-12 ? a.Z : a.Z + (b.Z - a.Z) * (x - a.X) / (b.X - a.X);
+
+    /// <summary>The plan cut's height above the wall's base.</summary>
+    internal static double PlanCutAbove(IModelView m, Entity wall) => Openings.PlanCut - wall.Num("baseOffset", 0);
+
+    /// <summary>Whether the plan cut passes through an opening.</summary>
+    private static bool CutAtPlan(Openings.Placed o, double cut) => o.Sill < cut && o.Sill + o.Height > cut;
+
+    /// <summary>Where a band's plan piece stops: at its own end, or where the next opening starts.</summary>
+    private static double PlanUntil(double y, Func<double, double> end, (double Start, double End) gap) => Math.Min(end(y), gap.Start);
+
+    /// <summary>Where a band's plan piece starts again: at its own start, or after the openings passed.</summary>
+    private static double PlanSince(double y, Func<double, double> start, double after) => Math.Max(start(y), after);
+
+    /// <summary>The rule a wall's type sets for the lintels over its openings, resolved against the
+    /// model's lintel types; null where the type sets none.</summary>
+    public static LintelRule? LintelRuleOf(IModelView m, Entity wall)
+        => LintelRule.From(TypeOf(m, wall.Id)?.Attrs["lintels"])?.Resolve(m);
+
+    /// <summary>The runs of the lintels over a straight wall's openings and those passing through
+    /// it: each lintel's slices across the core, laid from the wall's own start, at their heights;
+    /// a run reaching a joined end is free to extend into the wall met there.</summary>
+    public static List<LintelPiece> LintelPieces(Entity wall, IModelView m, IServices? services,
+        IReadOnlyList<Openings.Placed>? passing = null)
+    {
+        var pieces = new List<LintelPiece>();
+        var start = Start(wall);
+        var axis = End(wall) - start;
+        if (axis.Length < MinLength || PathCurve.Of(wall).IsArc) return pieces;
+        var dir = axis.Normalized();
+        var core = Section(m, wall).FirstOrDefault(b => b.Core);
+        if (core.To - core.From <= 1e-9) return pieces;
+        var height = HeightOf(m, wall);
+        var z = Spatial.Base(m, wall);
+        var type = TypeOf(m, wall.Id);
+        var zones = type == null ? (IReadOnlyList<ZoneBand>)System.Array.Empty<ZoneBand>() : WallZones.Bands(WallZones.Of(type), height);
+        // The lintels are held between the wall's ends as its joins leave them.
+        double a = 0, b = axis.Length;
+        if (services?.Get<IPathElements>() is { } paths)
+        {
+            var ends = Joins.WithOwnEnds(Joins.EndsOf(m, wall, paths, [], null), wall, Frame(wall, m));
+            if (ends[0] is { } s) a = Vec2.Dot(s.Item1 - start, dir);
+            if (ends[1] is { } e) b = Vec2.Dot(e.Item1 - start, dir);
+        }
+        var openings = Openings.PlacedOn(m, wall.Id).Concat(passing ?? []).Select(o => Lintels.Of(m, o)).ToList();
+        foreach (var lintel in Lintels.ForWall(openings, zones, LintelRuleOf(m, wall), (a, b, height)))
+        {
+            var slices = lintel.Kind == "downstand" ? [(core.From, core.To)] : Lintels.Slices(lintel.Rule, core.From, core.To, true);
+            for (var i = 0; i < slices.Count; i++)
+                pieces.Add(new LintelPiece(lintel, i, start, dir, lintel.X0, lintel.X1, slices[i].A, slices[i].B,
+                    z + lintel.Z0, z + lintel.Z1, lintel.X0 <= a + 1e-6, lintel.X1 >= b - 1e-6));
+        }
+        return pieces;
     }
 
     public static Solid? Envelope(Entity wall, IModelView m)

@@ -23,6 +23,11 @@ public static partial class Walls
         bool ExtendDown = false,
         bool ExtendUp = false);
 
+    /// <summary>The part of a plan piece between <paramref name="lo"/> and <paramref name="hi"/> along
+    /// the run from <paramref name="start"/>.</summary>
+    private static List<Vec2> ClipX(IReadOnlyList<Vec2> pts, Vec2 start, Vec2 dir, double lo, double hi)
+        => Polygon2.ClipHalf(Polygon2.ClipHalf(pts, q => Vec2.Dot(q - start, dir) - lo), q => hi - Vec2.Dot(q - start, dir));
+
     /// <summary><paramref name="b"/> rotated so that its corners start where they best match
     /// <paramref name="a"/>'s, corner by corner; unchanged when it already does.</summary>
     private static IReadOnlyList<Vec2> Aligned(IReadOnlyList<Vec2> a, IReadOnlyList<Vec2> b)

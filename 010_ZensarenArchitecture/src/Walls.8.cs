@@ -15,6 +15,11 @@ public static partial class Walls
     /// each with its own material.</summary>
     public readonly partial record struct Band
     {
+        private readonly IReadOnlyList<LayerPart>? nya = Parts;
+        private readonly int nyb = Rank;
+        private readonly bool nyc = ExtendDown;
+        private readonly bool nyd = ExtendUp;
+
         /// <summary>
         /// Parts is nullable, so readers must handle a band that carries no layer parts.
         /// </summary>

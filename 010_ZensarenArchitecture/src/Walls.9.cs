@@ -1,9 +1,8 @@
 using System.Text.Json.Nodes;
 using Zensaren.Drawing;
 using Zensaren.Geometry;
+using Zensaren.Model;
 using Zensaren.Platform;
-using static Zensaren.Drawing.Drawing;
-using static Zensaren.Geometry.Compose;
 using static System.Math;
 
 namespace Zensaren.Architecture;
@@ -11,6 +10,52 @@ namespace Zensaren.Architecture;
 public static partial class Walls
 {
     public sealed partial record ExtentFrame;
+
+    /// <summary>
+    /// A wall's quantities: its length, height and thickness, its side areas and volumes, gross over
+    /// its whole section and net as built; then one set for each layer as built, and one for each
+    /// zone of its core.
+    /// </summary>
+    public static IEnumerable<QuantitySet> Quantities(Entity wall, ElementGeometry g, IModelView m)
+    {
+        if (g == null || g.Parts.Count == 0) yield break;
+        var bands = SectionPlumb(m, wall);
+        var thickness = bands.Max(b => b.To) - bands.Min(b => b.From);
+        var length = PathCurve.Of(wall).Length;
+        var height = HeightOf(m, wall);
+        // The wall's own parts: its layers and zones, not the lintels and linings it carries.
+        var own = g.Parts.Where(p => p.Key is { } k && (k.StartsWith("layer:", StringComparison.Ordinal) || k.StartsWith("zone:", StringComparison.Ordinal))).ToList();
+        var net = own.Sum(p => Measure.Volume(p.Solid));
+        yield return new QuantitySet("Qto_WallBaseQuantities",
+        [
+            new("Length", length, "LENGTH"),
+            new("Height", height, "LENGTH"),
+            new("Width", thickness, "LENGTH"),
+            new("GrossSideArea", length * height, "AREA", "Gross side area"),
+            new("NetSideArea", thickness > 0 ? net / thickness : 0, "AREA", "Net side area"),
+            new("GrossVolume", length * height * thickness, "VOLUME", "Gross volume"),
+            new("NetVolume", net, "VOLUME", "Net volume"),
+        ]);
+        foreach (var b in bands)
+        {
+            var width = b.To - b.From;
+            var volume = own.Where(p => p.Key == $"layer:{b.Index}").Sum(p => Measure.Volume(p.Solid));
+            // A layer whose parts were all cut away, or that lies in zones, reports no set of its own.
+            if (width <= 1e-9 || volume <= 0) continue;
+            yield return new QuantitySet("Zensaren_WallLayerQuantities",
+            [
+                new("Width", width, "LENGTH"),
+                new("NetSideArea", volume / width, "AREA", "Net side area"),
+                new("NetVolume", volume, "VOLUME", "Net volume"),
+            ], $"layer:{b.Index}", b.Name, b.Material);
+        }
+        if (TypeOf(m, wall.Id) is not { } type || bands.FirstOrDefault(b => b.Core) is not { Core: true } core) yield break;
+        foreach (var zb in WallZones.Bands(WallZones.Of(type), height))
+        {
+            var volume = own.Where(p => p.Key == "zone:" + zb.Zone.Key).Sum(p => Measure.Volume(p.Solid));
+            yield return WallZones.Quantities(zb.Zone, zb.Z0, zb.Z1, length, core.To - core.From, volume);
+        }
+    }
 
     readonly record struct Cutter(Vec2 Point, Vec2 Dir);
 

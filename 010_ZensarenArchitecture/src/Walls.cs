@@ -71,7 +71,7 @@ public static partial class Walls
     /// and joined to whatever it meets.
     /// </summary>
     public static Entity Add(IEdit edit, IPathElements paths, string storeyId, Vec2 start, Vec2 end,
-        double height, double baseOffset, Entity? type, JoinStyle joinStyle = JoinStyle.Miter)
+        double height, double baseOffset, Entity? type, JoinStyle joinStyle = JoinStyle.Mitre)
     {
         var wall = AddUnjoined(edit, storeyId, start, end, height, baseOffset, type);
         Joins.Auto(edit, paths, wall.Id, joinStyle);
@@ -224,7 +224,7 @@ public static partial class Walls
         Func<Band, List<Crossing>> crossings = paths is null ? _ => new List<Crossing>()
             : LayerCrossings(m, wall, paths, start, dir, sectioned, abovePlan);
         // What this wall keeps of its own run, in its own units.
-        double[] extents = LayerExtents.Effective(wall, m);
+        var extents = LayerExtents.Effective(wall, m);
         var wrap = WallEndWraps.Of(m, wall, sectioned, joined, corners, extents, length,
             (ei, bandTo) => ei == 0 ? bandTo : length - bandTo,
             (deltaSum, n) => start + left * (yMin * n) - dir * deltaSum);
@@ -232,9 +232,43 @@ public static partial class Walls
             : [NodeFill(m, wall, 0, abovePlan), NodeFill(m, wall, 1, abovePlan)];
 
         return new Layout(start, end, dir, length, baseZ, HeightOf(m, wall), sectioned,
-            b => WallCorners.BandFootprints(m, wall, b, start, dir, left, length, yMin, yMax,
+            b => BandFootprints(b, start, dir, left, length, yMin, yMax,
                 startCut, endCut, crossings, extents, wrap, fills),
-            (ei, b, outer) => WorldBands.Corner(m, wall, ei, b, outer, ends, corners, startCut, endCut));
+            (ei, b, outer) => BandReach(ei, b, outer, corners, ei == 0 ? startCut : endCut, yMin, yMax));
+    }
+
+    /// <summary>How far a cut end reaches past its point at offset <paramref name="y"/>: from its
+    /// reach at the face at <paramref name="yMin"/> to its reach at the face at <paramref name="yMax"/>.</summary>
+    private static double CutReach(EndCut cut, double y, double yMin, double yMax)
+        => yMax - yMin < 1e-12 ? cut.Right : cut.Right + (cut.Left - cut.Right) * (y - yMin) / (yMax - yMin);
+
+    /// <summary>How far one face of a band reaches past an end: as the layer corner there has it,
+    /// else as the end's cut.</summary>
+    private static double BandReach(int end, Band b, bool atFrom, Func<Band, (double, double)>[] corners, EndCut cut, double yMin, double yMax)
+    {
+        if (corners[end] is { } corner)
+        {
+            var (from, to) = corner(b);
+            return atFrom ? from : to;
+        }
+        return CutReach(cut, atFrom ? b.From : b.To, yMin, yMax);
+    }
+
+    /// <summary>
+    /// A band's footprints: its run between the wall's cut ends, each end moved back by how far the
+    /// layer stops short of it and by a free end's wrap, the caps of its joints filled in, and broken
+    /// where walls cross it over the whole height. None for a band of no thickness.
+    /// </summary>
+    private static List<IReadOnlyList<Vec2>> BandFootprints(Band b, Vec2 start, Vec2 dir, Vec2 left, double length,
+        double yMin, double yMax, EndCut startCut, EndCut endCut, Func<Band, List<Crossing>> crossings,
+        IReadOnlyList<LayerExtents.Extent> extents, WallEndWraps.Wrapping? wrap, (int, Vec2[])?[] fills)
+    {
+        if (b.To - b.From <= 1e-9) return [];
+        double From(double y) => -CutReach(startCut, y, yMin, yMax) - LayerExtents.Short(extents, b.Index, "start") + (wrap?.Short(0, b) ?? 0);
+        double To(double y) => length + CutReach(endCut, y, yMin, yMax) + LayerExtents.Short(extents, b.Index, "end") - (wrap?.Short(1, b) ?? 0);
+        Vec2 P(double along, double across) => start + dir * along + left * across;
+        var whole = new[] { P(From(b.From), b.From), P(To(b.From), b.From), P(To(b.To), b.To), P(From(b.To), b.To) };
+        return Pieces(WithFill(whole, b, fills, wrap), [.. crossings(b).Where(g => g.Whole).Select(g => g.Lines)], start, dir, length);
     }
 
     /// <summary>

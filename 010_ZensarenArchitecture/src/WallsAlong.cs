@@ -155,8 +155,8 @@ public static class WallsAlong
             // Slabs need an outline, which only closed polylines and circles return.
             if (hull == null) throw new CommandException("A bottom or a top needs a closed shape.");
         }
-        if (atZ(a["bottom"])) slabs.Add(Slabs.Add(ctx, storeyId, hull, baseOffset).Id);
-        if (atZ(a["top"])) slabs.Add(Slabs.Add(ctx, storeyId, hull, baseOffset + height).Id);
+        if (atZ(a["bottom"])) slabs.Add(Slabs.Add(ctx, storeyId, hull, baseOffset, null).Id);
+        if (atZ(a["top"])) slabs.Add(Slabs.Add(ctx, storeyId, hull, baseOffset + height, null).Id);
         return new JsonObject { ["ids"] = ids, ["slabs"] = slabs };
     }
 }

@@ -96,7 +96,7 @@ public static class WallsFromSolids
         // These are per-wall operator choices, matched to the found walls by position. Walls
         // beyond the list get none.
         var given = (a["walls"] as JsonArray)?.Select(x => x as JsonObject).ToList() ?? [];
-        var nested = Groups.Expand(m, ids).Ids;
+        var nested = Groups.Expand(m, ids).Members;
         var left = new List<(Entity Owner, string Why)>();
         var members = new List<Member>();
         foreach (var id in nested)
@@ -184,8 +184,8 @@ public static class WallsFromSolids
                     // group is ignored.
                     for (var i = 0; i + 2 < mesh.V.Length; i += 3)
                         verts.Add(new Vec3(mesh.V[i], mesh.V[i + 1], mesh.V[i + 2]));
-                    for (var i = 0; i + 2 < mesh.T.Length; i += 3)
-                        tris.Add((mesh.T[i] + off, mesh.T[i + 1] + off, mesh.T[i + 2] + off));
+                    for (var i = 0; i + 2 < mesh.I.Length; i += 3)
+                        tris.Add((mesh.I[i] + off, mesh.I[i + 1] + off, mesh.I[i + 2] + off));
                 }
                 else
                 {

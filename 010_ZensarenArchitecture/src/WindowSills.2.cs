@@ -1,7 +1,6 @@
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
-using static Zensaren.Geometry.Geo;
 
 namespace Zensaren.Architecture
 {
@@ -19,7 +18,7 @@ namespace Zensaren.Architecture
             /// The keys are what each part's values are looked up by, so renaming one breaks any
             /// schedule that refers to it.
             /// </summary>
-            public IReadOnlyList<(string Key, string Label)> Fields =>
+            public IReadOnlyList<(string, string)> Fields =>
                 [
                     ("sillSide", "Side (interior, exterior)"), ("sillMaterial", "Material"), ("sillLength", "Length (m)"),
                     ("sillDepth", "Depth across the wall (m)"), ("sillProjection", "Projection past the wall's face (m)"),

@@ -9,10 +9,9 @@ namespace Zensaren.Rebar;
 /// <summary>Bars whose host a deletion is taking with it go with it.</summary>
 internal sealed class RebarHosts : IDeletionFollowers
 {
-    public void Followers(ICommandContext ctx, IReadOnlyList<Entity> deleted)
+    public void Deleting(ICommandContext ctx, IReadOnlySet<string> deleting)
     {
         // Bars being deleted in the same operation are skipped so they are not removed twice.
-        IReadOnlySet<string> deleting = deleted.Select(d => d.Id).ToHashSet();
         var bars = ctx.Model.OfClass("ZensarenRebar").Concat(ctx.Model.OfClass("ZensarenRebarRun"))
             .Concat(ctx.Model.OfClass("ZensarenRebarSet"))
             .Where(b => b.Str("host") is { } h && deleting.Contains(h) && !deleting.Contains(b.Id));
@@ -20,8 +19,8 @@ internal sealed class RebarHosts : IDeletionFollowers
         {
             // Only bars with a view that still exists are logged; all matching bars are removed.
             if (Views.Find(ctx.Model, bar.Str("viewId") ?? "") != null)
-                ctx.Log(ctx.Services.Resolve<INotation>().Format("rebar.log.followed", _ => null));
-            ctx.Remove(bar);
+                ctx.Query.Warn(RebarSettings.Of(ctx.Model).Notation.Format("log.followed", _ => null));
+            ctx.Remove(bar.Id);
         }
     }
 }

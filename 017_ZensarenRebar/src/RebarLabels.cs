@@ -51,7 +51,7 @@ public static class RebarLabels
     {
         // Places the user has set are claimed before any label is drawn, so a label placed
         // automatically moves off them whatever order the labels are drawn in.
-        var taken = requests.Where(r => r.Placed is { At.HasValue: true }).Select(r => r.Placed!.At!.Value).ToList();
+        var taken = requests.Where(r => r.Placed is { At: not null }).Select(r => r.Placed!.At!.Value).ToList();
         // Unnumbered marks (MarkNo <= 0) go last; the rest sort by the mark text's non-digit part,
         // ordinally, then by number, then by request order, so "B2" comes before "B10" and equal
         // requests keep the order they were given in.

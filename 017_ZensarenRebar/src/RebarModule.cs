@@ -929,15 +929,15 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations, IElementPla
                 {
                     case "top":
                         // Seen from above the bar is a line across its width.
-                        mark.Line(RebarShapes.Place(s, at, new(min.X, 0)) + off,
-                                  RebarShapes.Place(s, at, new(max.X, 0)) + off,
+                        mark.Line(RebarShapes.Place(s, at, new Vec2(min.X, 0)) + off,
+                                  RebarShapes.Place(s, at, new Vec2(max.X, 0)) + off,
                                   layer, w, name);
                         // A top, side or section view draws no nominal axis, so the loop moves on
                         // to the next copy.
                         continue;
                     case "side":
-                        mark.Line(RebarShapes.Place(s, at, new(0, min.Y)) + off,
-                                  RebarShapes.Place(s, at, new(0, max.Y)) + off,
+                        mark.Line(RebarShapes.Place(s, at, new Vec2(0, min.Y)) + off,
+                                  RebarShapes.Place(s, at, new Vec2(0, max.Y)) + off,
                                   layer, w, name);
                         continue;
                     case "section":
@@ -978,8 +978,8 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations, IElementPla
         // The label's candidates: the bar's lines on its layer. Placed after
         // every bar in the view, so the label never crosses a line or another label.
         var lines = mark.Lines
-            .Where(l => l.layer == layer)
-            .Select(l => (l.from, l.to)).ToList();
+            .Where(l => l.Layer == layer)
+            .Select(l => (l.A, l.B)).ToList();
         {
             var loc = RebarLabels.StyleOf(e);
             var style = LabelStyle.Resolve("bars", st, null, loc);
@@ -1091,8 +1091,8 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations, IElementPla
             // The same requests a bar's go through, so a run's label places
             // around the bars in the view and not across them.
             var lines = mark.Lines
-                .Where(l => l.layer == layer)
-                .Select(l => (l.from, l.to)).ToList();
+                .Where(l => l.Layer == layer)
+                .Select(l => (l.A, l.B)).ToList();
             labels.Add(new LabelRequest(mark, e.Id, "label", style, text, Rebars.Mark(e), name,
                 lines, System.Array.Empty<Vec2>(), curve.TangentAt(curve.Length / 2).Normalized(), Rebars.LabelPlaceOf(e))
                 { Own = true, MarkText = RebarMarks.TextOf(st, e),

@@ -47,6 +47,8 @@ public static class RebarNotation
             new NotationKey("heading.note", "Heading: note", "Note", Array.Empty<string>(), "template"),
             new NotationKey("schedule.total", "Total row", "Total", Array.Empty<string>(), "template"),
             new NotationKey("schedule.differs", "Note: a mark that differs", "{symbol} or length differs", ["symbol"], "template"),
+            // The note when a deletion takes bars with their host.
+            new NotationKey("log.followed", "Note: bars deleted with their host", "Bars were deleted with their host.", Array.Empty<string>(), "template"),
         ],
         [
             new NotationPreset("ro", "Romania, Eurocode (Zensaren's)", "SR EN 1992-1-1, Romanian practice",

@@ -140,12 +140,20 @@ public sealed class RebarSchedule : IScheduleSource
         /// </summary>
         public IEnumerable<ElementPart> PartsOf(IQueryContext q, Entity element) => Array.Empty<ElementPart>();
 
-        public IEnumerable<(Entity Element, ElementPart Part)> LooseParts(IQueryContext q)
+        public IEnumerable<(Entity Assembly, ElementPart Part)> LooseParts(IQueryContext q)
         {
             var mark = new Dictionary<string, int>();   // ONE set of mark numbers
             foreach (var (e, x) in Owned(q.Model, q.Geometry))   // one ownership source: bars + sets
-                yield return (e, new ElementPart(mark.TryGetValue(x.Written, out var k) ? k : mark[x.Written] = mark.Count + 1, x));
+                yield return (e, Part(mark.TryGetValue(x.Written, out var k) ? k : mark[x.Written] = mark.Count + 1, x));
         }
+
+        /// <summary>One entry as a part keyed by its mark's number, with the source's fields.</summary>
+        static ElementPart Part(int n, Entry x) => ElementPart.Of(n.ToString(CultureInfo.InvariantCulture),
+            ("rebarMark", x.Written), ("rebarMarkNumber", x.Mark), ("rebarMarkLetters", x.Letters),
+            ("rebarDiameter", Math.Round(x.Diameter * 1000, 1)), ("rebarShape", x.Shape), ("rebarCount", x.Count),
+            ("rebarLength", x.Length), ("rebarTotal", x.Count * x.Length),
+            ("rebarMass", x.Count * x.Length * RebarShapes.MassPerMetre(x.Diameter)),
+            ("rebarPartition", x.Partition), ("rebarVariant", VariantKey(x)));
     }
 
     /// <summary>Renders the schedule grid; the column headings are the model's rebar notation.</summary>

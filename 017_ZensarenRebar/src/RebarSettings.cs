@@ -167,9 +167,9 @@ public sealed record RebarSettings
         // The labels from ToJson hold only the authored kinds, so they are replaced with every
         // kind resolved against these settings.
         var res = ToJson();
-        // The project argument is null, so only these settings feed the resolution.
+        // No type or element style is given, so only these settings feed the resolution.
         res["labels"] = new JsonObject(LabelStyle.Kinds.Select(k => KeyValuePair.Create(
-            k, (JsonNode?)LabelStyle.Resolve(k, this, project: null).ToJson())));
+            k, (JsonNode?)LabelStyle.Resolve(k, this).ToJson())));
         return res;
     }
 

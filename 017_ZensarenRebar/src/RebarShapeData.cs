@@ -341,7 +341,7 @@ public static class RebarShapeData
         => shapes.Select(def => Mine(m, def) is not { } mine
             ? new LibraryMerge.Row((string?)def["code"], "barShape", NameOf(def), LibraryMerge.Match.New, null, null, null)
             : new LibraryMerge.Row((string?)def["code"], "barShape", NameOf(def),
-                JsonNode.DeepEquals(mine.Attrs["def"], def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Changed,
+                JsonNode.DeepEquals(mine.Attrs["def"], def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Id,
                 LibraryMerge.Differs((JsonObject)mine.Attrs["def"]!, def, null), ["update", "skip"], null)).ToList();
 
     private static JsonObject Import(ICommandContext ctx, string text, JsonObject? choices, string all)

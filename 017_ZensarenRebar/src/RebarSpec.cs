@@ -8,8 +8,8 @@ public sealed record RebarSpec(
     IReadOnlyDictionary<string, double> Params,   // 형상별 치수(빈 값은 기본값으로 보충)
     IReadOnlyList<Vec2> Vertices,                 // 경로 정점
     double Diameter,                              // D
-    Hook Start,
-    Hook End,
+    Hook? Start = null,
+    Hook? End = null,
     // 배치
     double Rotation = 0,
     bool MirrorX = false,

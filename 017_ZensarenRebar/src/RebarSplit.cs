@@ -182,13 +182,9 @@ public static class RebarSplit
         // pieces, and the second one starts at x 2.5.
         if (s.Shape == "straight")
         {
-            RebarSpec first = s with { }, second = s with { };
-
-            first.Params = new Dictionary<string, double>(s.Params) { ["length"] = Math.Round(end, 6) };
-            first.End = new Hook(0.0, 0.0, false);
-            second.Params = new Dictionary<string, double>(s.Params) { ["length"] = Math.Round(length - start, 6) };
             // The cut ends carry no hooks. Only the bar's original outer ends keep theirs.
-            second.Start = new Hook(0.0, 0.0, false);
+            RebarSpec first = s with { Params = new Dictionary<string, double>(s.Params) { ["length"] = Math.Round(end, 6) }, End = new Hook(0.0, 0.0, false) },
+                second = s with { Params = new Dictionary<string, double>(s.Params) { ["length"] = Math.Round(length - start, 6) }, Start = new Hook(0.0, 0.0, false) };
             return (first, second, new Vec2(start, 0.0));
         }
 

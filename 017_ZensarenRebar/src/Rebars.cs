@@ -115,7 +115,7 @@ public static class Rebars
         // The run label's quantity is positions along the path times the per-position count.
         return (path, positions, stepText,
             LabelStyle.Default("runs").Text(new LabelFacts(
-                (positions.Count * Count(e)).ToString(CultureInfo.InvariantCulture), s.Diameter, stepText), n));
+                (positions.Count * Count(e)).ToString(CultureInfo.InvariantCulture), s.Diameter, stepText, null, "", ""), n));
     }
 
     /// <summary>次の印(部材指定と接頭辞ごと)。</summary>

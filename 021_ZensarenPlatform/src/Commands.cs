@@ -8,6 +8,12 @@ namespace Zensaren.Platform;
 /// Arguments the user typed, read (or refused) uniformly by every command.
 public static class Args
 {
+    /// Lengths (m) closer than this count as equal.
+    public const double LengthEps = Tolerance.Distance;
+
+    /// Numbers closer than this count as equal.
+    public const double Eps = 1e-9;
+
     public static double Number(JsonObject a, string key)
     {
         if (a[key] is null)

@@ -157,7 +157,7 @@ public sealed class TransportModule : IZensarenModule
             Normalize(attrs, null);
 
             EnsureMaterials(ctx, attrs);
-            var e = new Model.Entity(ctx.NewId(), Class, "Elevator", attrs, predefined: Predefined);
+            var e = new Model.Entity(ctx.NewId(), Class, "Elevator", attrs, predefinedType: Predefined);
             ctx.Add(e);
             Spatial.Contain(ctx, storey.Id, e.Id);
 
@@ -625,7 +625,7 @@ public sealed class TransportModule : IZensarenModule
         {
             type = new Model.Entity(ctx.NewId(), TypeClass, label,
                 new JsonObject { ["key"] = key, ["kind"] = e.Str("kind") ?? "" },
-                predefined: Predefined);
+                predefinedType: Predefined);
             ctx.Add(type);
         }
         ctx.Relate("IfcRelDefinesByType", type.Id, e.Id);
@@ -739,7 +739,7 @@ public sealed class TransportModule : IZensarenModule
     public static ElementGeometry Geometry(Model.Entity e, IModelView m)
     {
         var lay = ElevatorLayout.Resolve(m, e, out string? problem);
-        if (lay == null) return new ElementGeometry([], Errors: [problem ?? "The elevator cannot be built."]);
+        if (lay == null) return new ElementGeometry([], Diagnostics: [problem ?? "The elevator cannot be built."]);
         if (lay.Spec.Vacuum) return VacuumGeometry(e, m, lay);
 
         var parts = new List<GeometryPart>();

@@ -248,9 +248,9 @@ public static class ProjectProfiles
             // by name or entity id.
             var found = Find(m, (string?)def["id"]);
             return found is null
-                ? new LibraryMerge.Row((string?)def["id"]!, "panelProfile", (string?)def["name"])
+                ? new LibraryMerge.Row((string?)def["id"]!, "panelProfile", (string?)def["name"], LibraryMerge.Match.New)
                 : new LibraryMerge.Row((string?)def["id"]!, "panelProfile", (string?)def["name"],
-                    JsonNode.DeepEquals(DefOf(found), def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Changed,
+                    JsonNode.DeepEquals(DefOf(found), def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Id,
                     LibraryMerge.Differs(DefOf(found), def));
         })];
 

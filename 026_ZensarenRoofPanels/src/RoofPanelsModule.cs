@@ -276,7 +276,7 @@ public sealed class RoofPanelsModule : IZensarenModule
                 ("itemOrder", (double)k), ("panelProfile", l.Profile.Name)));
         }
 
-        public IReadOnlyList<(string Field, string Label)> Fields { get; } =
+        public IReadOnlyList<(string Name, string Unit)> Fields { get; } =
         [
             ("itemCode", "Item code"), ("itemName", "Item"), ("itemGroup", "Group"), ("itemQuantity", "Quantity"),
             ("itemUnit", "Unit"), ("itemNeed", "Needed"), ("itemNeedUnit", "Needed in"), ("itemOrder", "Order"), ("panelProfile", "Profile"),
@@ -306,7 +306,7 @@ public sealed class RoofPanelsModule : IZensarenModule
             });
         }
 
-        public IReadOnlyList<(string Field, string Label)> Fields { get; } =
+        public IReadOnlyList<(string Name, string Unit)> Fields { get; } =
         [
             ("panelCode", "Panel code"), ("panelProfile", "Profile"), ("panelColor", "Colour"), ("panelFace", "Roof plane"),
             ("panelLength", "Length (mm)"), ("panelBought", "Bought"), ("panelDonor", "Cut from"), ("panelArea", "Area cut (m²)"),

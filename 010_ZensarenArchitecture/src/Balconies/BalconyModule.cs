@@ -18,10 +18,10 @@ public static class BalconyModule
     {
         r.Class(new ClassDescriptor(Class, "Balcony",
             [.. BalconySpec.StyleFields, .. BalconySpec.PlaceFields],
-            Color: "#b8b4ac", Group: "element"));
+            Color: "#b8b4ac", Kind: "element"));
 
         r.Class(new ClassDescriptor(TypeClass, "Balcony type",
-            [], Color: "#b8b4ac", Group: "type"));
+            [], Color: "#b8b4ac", Kind: "type"));
 
         r.Geometry(Class, (Model.Entity e, IModelView m, IServices _)
             => BalconyBuilder.Geometry(e, m));

@@ -32,7 +32,7 @@ internal sealed class BalconyPlacement : IElementPlacement
             attrs.Remove("balconyId");      // the copies are a new element, settled afresh
             // An empty moving set means the host never counts as moving, so the copy is always
             // reprojected against it.
-            Settle(ctx, b.With(Model: null, Attrs: attrs), new HashSet<string>());
+            Settle(ctx, b.With(attrs: attrs), new HashSet<string>());
         }
         return id;
     }
@@ -72,7 +72,7 @@ internal sealed class BalconyPlacement : IElementPlacement
                 attrs.Remove("wallId");
                 attrs.Remove("along");
             }
-            b = b.With(Model: null, Attrs: attrs);
+            b = b.With(attrs: attrs);
         }
         BalconyModule.Settle(ctx, b);
     }

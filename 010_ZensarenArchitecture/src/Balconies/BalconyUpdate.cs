@@ -21,7 +21,7 @@ internal sealed class BalconyUpdate : IElementUpdate
             var attrs = after.CloneAttrs();
             // A missing kind is looked up as the empty string.
             attrs["support"] = BalconySpec.SupportOf(after.Str("kind") ?? "");
-            e = after.With(Model: null, Attrs: attrs);
+            e = after.With(attrs: attrs);
         }
         // Settle always runs, whether or not the support was reset.
         BalconyModule.Settle(ctx, e);

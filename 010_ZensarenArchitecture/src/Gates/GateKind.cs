@@ -150,7 +150,7 @@ public static class GateKinds
 
 	/// A gate spec built from the gate's own defaults (`kind` already settled), with the
 	/// default material of each role, and what the caller gave merged in
-	public static JsonObject NewSpec(GateKind kind, JsonObject? given)
+	public static JsonObject NewSpec(GateKind kind, JsonObject? given = null)
 	{
 		var spec = new JsonObject { ["kind"] = kind.Key };
 		// Defaults are deep-cloned so editing a spec never changes the shared catalogue entry.

@@ -56,7 +56,7 @@ public sealed class GateSpec(JsonObject? spec)
 
     /// <summary>Looked-up material name for a role (falls through to the role's default name).</summary>
     public string MaterialName(string role) => o["materials"] is JsonObject mats && mats[role] is JsonValue v && v.TryGetValue<string>(out string n) && n.Length > 0
-        ? n : GateKinds.RoleDefaults[role].Catalog;
+        ? n : GateKinds.RoleDefaults[role].Material;
 
     /// <summary>Horizontal run of a single closed leaf — width + pier clearance (sliding); cantilever leaf = 1.45 × width + margin.</summary>
     public double LeafLength => Kind.Key switch { "sliding" => Width + 0.2, "cantilever" => (Width * 1.45) + 0.1, _ => 0 };

@@ -235,12 +235,12 @@ public static class Gates
 			var name = s.MaterialName(role);
 			if (Platform.Materials.Find(edit.Model, name) is null)
 				Platform.Materials.Ensure(edit, name,
-					GateKinds.RoleDefaults.Values.FirstOrDefault(v => v.Material == name).Color
+					GateKinds.RoleDefaults.Values.FirstOrDefault(v => v.Material == name).Colour
 						?? GateKinds.KnownColors.GetValueOrDefault(name));
 		}
 	}
 
-	public static Model.Entity CreateType(Model.IEdit edit, GateKind kind, string? name, JsonObject? given)
+	public static Model.Entity CreateType(Model.IEdit edit, GateKind kind, string? name, JsonObject? given = null)
 	{
 		var config = given?.DeepClone() as JsonObject;
 		// The kind is set by the kind argument, so any kind in the given values is dropped before
@@ -407,7 +407,7 @@ public static class Gates
 		{
 			if (!b.Solids.TryGetValue(role, out var list) || list.Count == 0) continue;
 			var mat = Platform.Materials.Find(m, s.MaterialName(role));
-			var color = mat?.Str("color") ?? GateKinds.RoleDefaults[role].Color;
+			var color = mat?.Str("color") ?? GateKinds.RoleDefaults[role].Colour;
 			parts.Add(new(char.ToUpperInvariant(role[0]) + role[1..], color,
 				Platform.LocalBuilder.Combine(list, "gate"), mat?.Id, $"gate:{role}"));
 		}
@@ -677,10 +677,10 @@ public static class Gates
 	{
 		var colors = GateKinds.Roles.ToDictionary(role => role,
 			role => Platform.Materials.Find(m, s.MaterialName(role))?.Str("color")
-				?? GateKinds.KnownColors.GetValueOrDefault(s.MaterialName(role)) ?? GateKinds.RoleDefaults[role].Color);
+				?? GateKinds.KnownColors.GetValueOrDefault(s.MaterialName(role)) ?? GateKinds.RoleDefaults[role].Colour);
 		// DefaultIfEmpty(0) keeps Max and Min from failing when nothing is drawn in front view.
-		var xs = b.Front.SelectMany(f => f.Points.Select(p => p.Item1)).DefaultIfEmpty(0).ToList();
-		var zs = b.Front.SelectMany(f => f.Points.Select(p => p.Item2)).DefaultIfEmpty(0).ToList();
+		var xs = b.Front.SelectMany(f => f.Outline.Select(p => p.Item1)).DefaultIfEmpty(0).ToList();
+		var zs = b.Front.SelectMany(f => f.Outline.Select(p => p.Item2)).DefaultIfEmpty(0).ToList();
 		return new JsonObject
 		{
 			["plan"] = new JsonArray([.. b.Plan.Where(i => i.Kind != "hit").Select(i => (JsonNode)new JsonObject
@@ -691,7 +691,7 @@ public static class Gates
 			["front"] = new JsonArray([.. b.Front.Select((f, i) => (F: f, I: i)).OrderByDescending(x => x.F.Item3).Select(x => (JsonNode)new JsonObject
 			{
 				["role"] = x.F.Role, ["color"] = colors.GetValueOrDefault(x.F.Role, "#999999"),
-				["points"] = new JsonArray([.. x.F.Points.SelectMany<(double, double), JsonNode?>(p => [Round5(p.Item1), Round5(p.Item2)])]),
+				["points"] = new JsonArray([.. x.F.Outline.SelectMany<(double, double), JsonNode?>(p => [Round5(p.Item1), Round5(p.Item2)])]),
 				["holes"] = b.FrontHoles.TryGetValue(x.I, out var holes)
 					? new JsonArray([.. holes.Select(h => (JsonNode)new JsonArray([.. h.SelectMany<(double, double), JsonNode?>(p => [Round5(p.Item1), Round5(p.Item2)])]))]) : null,
 			})]),

@@ -19,7 +19,7 @@ public static partial class Drainage
 
     /// <summary>The length a part records, if any.</summary>
     public static double? BuiltLength(GeometryPart part) =>
-        double.TryParse(part.Properties?.FirstOrDefault(x => x.Name == "Length").Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : null;
+        double.TryParse(part.Properties?.FirstOrDefault(x => x.Item1 == "Length").Item2, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : null;
 
 
     /// <summary>A downpipe's tubes, with its foot and any sloping stretches in plan, in its roof's gutter colour.</summary>

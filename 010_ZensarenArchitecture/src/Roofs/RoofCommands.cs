@@ -15,7 +15,7 @@ public static partial class Roof
     /// read.
     /// </summary>
     public static readonly (double Width, double Depth) RidgeBeam = (0.14, 0.20);
-    public static readonly (double Width, double Depth) HipRafter = (0.10, 0.20);
+    public static readonly (double W, double D) HipRafter = (0.10, 0.20);
     public static readonly (double Width, double Depth) Purlin = (0.14, 0.16);
 
     /// <summary>The sections offered for rafters and for beams: `WxH` in centimetres, or in

@@ -256,7 +256,7 @@ public sealed class RoofBuildUps: IElementBuildUps
             // Framing under a layered set adds one more layer holding the rafter or top-chord
             // depth.
             if (r.Framed)
-                layers.Add(new BuildupLayer(i, null, r.Rafter.Thickness, true, RoofParts.RoleLabel(r.Scheme == "trusses" ?
+                layers.Add(new BuildupLayer(i, null, r.Rafter.Depth, true, RoofParts.RoleLabel(r.Scheme == "trusses" ?
                         "topChord" : "rafter") + "s " + (r.Roof.Str("rafterSection") ?? "8x16"), null, null, FramingKeys));
             return new BuildUp(layers, true);
         }
@@ -276,6 +276,6 @@ public sealed class RoofBuildUps: IElementBuildUps
 
         // Battens are a fixed 0.04 layer with no material and no keys.
         return new BuildUp([covering, new BuildupLayer(1, null, 0.04, false, "Battens and counter-battens", null, null, Array.Empty<string>()), 
-        new BuildupLayer(2, null, r.Rafter.Thickness, true, RoofParts.RoleLabel(r.Scheme == "trusses" ? "topChord" : "rafter") + "s " + (r.Roof.Str("rafterSection") ?? "8x16"), null, null, FramingKeys)], true);
+        new BuildupLayer(2, null, r.Rafter.Depth, true, RoofParts.RoleLabel(r.Scheme == "trusses" ? "topChord" : "rafter") + "s " + (r.Roof.Str("rafterSection") ?? "8x16"), null, null, FramingKeys)], true);
     }
 }

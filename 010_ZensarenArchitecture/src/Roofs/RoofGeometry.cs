@@ -328,6 +328,44 @@ public static partial class Roof
         return band.Count > 0 ? Openings.Combine(band, "covering") : null;
     }
 
+    /// <summary>The roof's quantities: its areas along the slopes (less the roof openings) and in
+    /// plan, its openings, timber and gutters; then its layers, or its covering, deck and dormer
+    /// covering, each with its material.</summary>
+    public static IEnumerable<QuantitySet> Quantities(Entity roof, ElementGeometry? geometry, IModelView m)
+    {
+        var r = Resolve(roof, m);
+        if (r is null) yield break;
+        double projected = Math.Abs(Polygon2.SignedArea(EaveOutline(r)));
+        double gross = projected, gutters = 0;
+        IReadOnlyList<RoofOpenings.Placed> holes = [];
+        if (!r.Flat && Solve(r).Shape is { } shape)
+        {
+            gross = shape.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length);
+            if (!r.Barrel) holes = RoofOpenings.Place(roof, shape, m, []);
+            gutters = RoofParts.Gutters(r, shape).Sum(x => x.Length);
+        }
+        double net = Math.Max(0, gross - holes.Sum(h => VecMath.NewellNormal(h.Hole).Length));
+        yield return new("Qto_RoofBaseQuantities", [
+            new Quantity("GrossArea", gross, "AREA", "Gross area"),
+            new Quantity("NetArea", net, "AREA", "Net area"),
+            new Quantity("ProjectedArea", projected, "AREA", "Area in plan")
+        ]);
+        double timber = geometry?.Parts.Where(p => p.Key is { } k && (k.StartsWith("timber:", StringComparison.Ordinal)
+            || k.StartsWith("truss:", StringComparison.Ordinal))).Sum(p => Measure.Volume(p.Solid)) ?? 0;
+        List<Quantity> more = [.. RoofOpenings.Quantities(holes)];
+        if (timber > 0) more.Add(new Quantity("TimberVolume", timber, "VOLUME", "Timber"));
+        if (gutters > 0) more.Add(new Quantity("GutterLength", gutters, "LENGTH", "Gutters"));
+        if (more.Count > 0) yield return new("Zensaren_RoofQuantities", more);
+        if (r.HasLayers)
+            foreach (var set in LayerQuantities(r, m, gross, net, geometry)) yield return set;
+        else
+        {
+            if (CoveringSet(roof, r, m, gross, net) is { } covering) yield return covering;
+            if (!r.Framed && DeckSet(roof, r, m, gross, net, geometry) is { } deck) yield return deck;
+        }
+        if (DormerSet(roof, r, m, holes) is { } dormers) yield return dormers;
+    }
+
     /// <summary>The covering's quantity set; `null` without a covering material.</summary>
     private static QuantitySet? CoveringSet(Entity roof, Resolved r, IModelView m, double gross, double net)
     {

@@ -51,7 +51,7 @@ public static class RoofJunctions
             bool under = dz > Stacked;
             var eaves = Roof.EaveOutline(p);
             if (!Overlap(me, eaves)) continue;
-            var them = BodyOf(p, p.Flat ? null : Roof.Solve(p).shape);
+            var them = BodyOf(p, p.Flat ? null : Roof.Solve(p).Shape);
             if (them == null) continue;
             foreach (var a in me.Pieces)
             foreach (var b in them.Pieces)

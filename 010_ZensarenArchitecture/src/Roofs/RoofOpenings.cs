@@ -112,7 +112,7 @@ public static class RoofOpenings
         // frame.
         var gl = Prism.Extrude(ring.Select((q, i) => q + nrm * 0.096 + (ring[(i + 2) % 4] - q).Normalized() * 0.07).ToArray(), null, nrm * 0.02, "glass");
         if (gl is not null) g.Add(gl);
-        return (m, g, new("overhead", true, [.. p.Hole.Select(q => q.Xy)], LineHidden: 2));
+        return (m, g, new("overhead", true, [.. p.Hole.Select(q => q.Xy)], MaxDetail: 2));
     }
 
     /// <summary>En kvist på takflaten: en sarg for åpningen og den vesle gavlveggen med takflaten på seg.</summary>
@@ -207,7 +207,7 @@ public static class RoofOpenings
             var gl = Prism.Extrude(dr.FrontWindow.Select(q => q + back * 0.4).ToArray(), null, back * 0.2, "glass");
             if (gl is not null) g.Add(gl);
         }
-        return (m, flater, g, new("overhead", true, [.. dr.Notch.Select(q => q.Xy)], LineHidden: 2));
+        return (m, flater, g, new("overhead", true, [.. dr.Notch.Select(q => q.Xy)], MaxDetail: 2));
     }
 
     public static IEnumerable<Quantity> Quantities(IReadOnlyList<Placed> placed)

@@ -235,9 +235,9 @@ public static class RoofParts {
     // Wall plates along the sloped edges.
     double plateZ = r.PlateZ + td / 2;
     for (int j = 0; j < s.Outline.Count; j++)
-      if (s.Rules[j].Kind == EdgeVolume.Sloped && chainOf[j] < 0)
+      if (s.Rules[j].Kind == EdgeKind.Eave && chainOf[j] < 0)
         o.Add(new Member("plate", s.Outline[j].At(plateZ), s.Outline[(j + 1) % s.Outline.Count].At(plateZ), tw, td));
-    foreach (var c in chains) if (s.Rules[c[0]].Kind == EdgeVolume.Sloped) o.Add(Level("plate", [.. c.Select(j => s.Outline[j].At(plateZ)), s.Outline[(c[^1] + 1) % s.Outline.Count].At(plateZ)], tw, td));
+    foreach (var c in chains) if (s.Rules[c[0]].Kind == EdgeKind.Eave) o.Add(Level("plate", [.. c.Select(j => s.Outline[j].At(plateZ)), s.Outline[(c[^1] + 1) % s.Outline.Count].At(plateZ)], tw, td));
 
     // Members of 0.05 or less are dropped.
     return o.Where(m => m.Length > .05).ToList();

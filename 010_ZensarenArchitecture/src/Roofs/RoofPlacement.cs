@@ -73,7 +73,7 @@ internal sealed class RoofPlacement : IElementPlacement
         // moved roof; the count is unchanged by the move.
         var teeth = t.Mirrored ? RoofEdges.Mirrored(Roof.Contour(after).Count) : null;
         if (teeth != null) RoofEdges.Renumber(json, teeth);
-        var roof = after.With(changed: json);
+        var roof = after.With(attrs: json);
         ctx.Replace(roof);
 
         // Pipes are re-read from the model so that edge reassignment sees their added state.

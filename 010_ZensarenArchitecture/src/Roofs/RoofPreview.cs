@@ -85,7 +85,7 @@ public static class RoofPreview
             var g = gutters[x.Gutter];
             // Outlets are placed along their gutter by distance, then pushed outward by the
             // downpipe spec's R so the marker sits off the gutter line.
-            var p = (g.A + (g.B - g.A) * (x.At / g.Length)).Xy + g.Out * Drainage.Spec.Of(roof).R;
+            var p = (g.A + (g.B - g.A) * (x.Station / g.Length)).Xy + g.Out * Drainage.Spec.Of(roof).R;
             return (JsonNode?)Pt(p);
         }).ToArray());
         result["downpipes"] = r.Roof.Str("downpipes") ?? "auto";

@@ -7,7 +7,7 @@ namespace Zensaren.Architecture.Roofs;
 /// <paramref name="Outline"/> is the roof footprint.
 /// </summary>
 public sealed record RoofShape(IReadOnlyList<RoofPlane> Planes,
-                               IReadOnlyList<(int PlaneIndex, Vec3[] Corners)> Gables,
+                               IReadOnlyList<(int Edge, Vec3[] Points)> Gables,
                                IReadOnlyList<RoofLine> Lines,
                                IReadOnlyList<Vec2> Outline,
                                IReadOnlyList<EdgeRule> Rules,

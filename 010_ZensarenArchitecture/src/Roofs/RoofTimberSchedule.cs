@@ -30,7 +30,7 @@ public sealed class RoofTimberSchedule : IScheduleSource
                 continue; // nothing framed to count
             }
 
-            var shape = Roof.Solve( r ).shape;
+            var shape = Roof.Solve( r ).Shape;
             if ( shape == null )
             {
                 continue;
@@ -81,7 +81,7 @@ public sealed class RoofTimberSchedule : IScheduleSource
             var r = Roof.Resolve( roof, m );
             if ( r != null && r.Framed )
             {
-                var shape = Roof.Solve( r ).shape;
+                var shape = Roof.Solve( r ).Shape;
                 if ( shape == null )
                 {
                     yield break;
@@ -112,7 +112,7 @@ public sealed class RoofTimberSchedule : IScheduleSource
     {
         public string Source => "roofTimber";
         public string Label => "Roof timber members";
-        public IReadOnlyList<( string Field, string Label )> Fields => PartFields;
+        public IReadOnlyList<( string, string )> Fields => PartFields;
         public IEnumerable<ElementPart> PartsOf( IQueryContext q, Entity element ) => RoofTimberSchedule.MemberParts( q.Model, element );
     }
 

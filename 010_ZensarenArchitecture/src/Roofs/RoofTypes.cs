@@ -56,7 +56,7 @@ public static class RoofTypes
         if (ps is { Count: > 0 }) a["params"] = ps;
         var t = new Entity(ctx.NewId(), Class,
             string.IsNullOrWhiteSpace(name) ? $"Roof type {Numbering.Next(ctx.Model.OfClass(Class))}" : name.Trim(),
-            a, PredefinedType: "NOTDEFINED");
+            a, predefinedType: "NOTDEFINED");
         ctx.Add(t);
         // The source roof gets the new type's own build-up back, so its values pass through the
         // check like any other assignment.

@@ -215,7 +215,7 @@ public static class RoofUnfold
 
         JsonObject p = new()
         {
-            ["kind"] = "drafting", ["scale"] = 50, ["discipline"] = nameof(Discipline.Architecture),
+            ["kind"] = "drafting", ["scale"] = 50, ["discipline"] = "Architecture",
             [ViewKey] = roof.Id,
         };
         var view = new Entity(ctx.NewId(), "ZensarenView", $"Unfolded covering · {roof.Name}", p);

@@ -1,6 +1,5 @@
 using Zensaren.Geometry;
 using Zensaren.Model;
-using Zensaren.Model.Data;
 using Zensaren.Platform;
 
 namespace Zensaren.Architecture.Roofs;

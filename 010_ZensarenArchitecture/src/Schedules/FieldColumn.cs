@@ -9,11 +9,11 @@ using Zensaren.Platform;
 /// unit, a number of decimals, a format and a grouping level.</summary>
 public sealed record FieldColumn(
     string Field,
-    string? Formula,
-    string? Heading,
-    string? Aggregate,
-    string? Unit,
-    int? Decimals,
+    string? Formula = null,
+    string? Heading = null,
+    string? Aggregate = null,
+    string? Unit = null,
+    int? Decimals = null,
     string? Format = null,
     string? Level = null)
 {

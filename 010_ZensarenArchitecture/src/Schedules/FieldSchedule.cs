@@ -10,6 +10,12 @@ namespace Zensaren.Architecture.Schedules;
 /// <summary>A tabular schedule of model fields per element: filtered, grouped, sorted, subtotalled and totalled as the schedule's options say.</summary>
 public sealed partial class FieldSchedule : IScheduleSource
 {
+    /// <summary>The schedule kind, and the key its options are stored under.</summary>
+    public const string KindId = "fields";
+    public const string Title = "Field schedule";
+    /// <summary>The library format of a schedule template (.lapinschedule).</summary>
+    public const string FileFormat = "zensaren-schedule";
+
     public string Kind => KindId;
     public string Label => Title;
 

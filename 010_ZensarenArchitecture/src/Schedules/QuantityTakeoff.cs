@@ -12,6 +12,12 @@ public sealed partial class QuantityTakeoff : IScheduleSource
     /// <summary>The dimensions the takeoff groups by itself; any other grouping is read from the element's fields.</summary>
     internal static readonly string[] Dimensions = ["kind", "type", "storey", "material"];
 
+    public const string KindId = "takeoff";
+    public const string Title = "Quantity takeoff";
+    /// <summary>The count of boards a by-piece material takes: a measure's heading and its quantity's name.</summary>
+    const string Pieces = "Pieces";
+    const string NotCatalogue = "not a catalogue thickness";
+
     public string Kind => KindId;
     public string Label => Title;
 

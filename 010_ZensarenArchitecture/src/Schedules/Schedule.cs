@@ -51,8 +51,8 @@ public static class TypeBuildUps
     public static List<Card> Cards(IModelView m)
         => [.. TypeExchange.Types(m).Select(x =>
         {
-            var layers = LayerSets.LayersOf(m, x.e.Id);
-            return new Card(x.kind, x.e.Name, x.e.Str("mark") ?? "",
+            var layers = LayerSets.LayersOf(m, x.Type.Id);
+            return new Card(x.Kind, x.Type.Name, x.Type.Str("mark") ?? "",
                 [.. layers.Select((l, i) =>
                 {
                     var mt = m.Get(l.Material);
@@ -146,7 +146,7 @@ public static class TypeBuildUps
                         {
                             // Batt patterns draw through their own segment generator.
                             var hr = BattHatch.Is(pat)
-                                ? BattHatch.Segments(new[] { loop }, 0, 4000, null, 1, false)
+                                ? (Segments: BattHatch.Segments(new[] { loop }, 0, 4000, null, 1, false), Truncated: false)
                                 : HatchFill.Segments(new[] { loop }, pat, new HatchOptions(
                                     mat.HatchScale, mat.HatchAngle, new Vec2(x, ztb),
                                     4000));

@@ -79,7 +79,7 @@ public static class ScheduleCharts
 {
     /// <summary>One number from a cell, or null.</summary>
     public static double? Number(string? text) =>
-        Numbers.Parse(text, NumberMode.GroupsValues);
+        Numbers.Parse(text, NumberMode.Grouped);
 
     /// <summary>The row that adds up the others: „Total ...".</summary>
     public static bool IsTotal(IReadOnlyList<string> row) =>

@@ -47,7 +47,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
     /// <summary>The schedule as one xlsx workbook (IDEA 314): one sheet
     /// per table from <see cref="Tables"/>, each its <see cref="Grid"/>.</summary>
     public static byte[] ToXlsx(Entity s, ScheduleData data) => XlsxWriter.Write(Tables(s, data)
-        .Select(t => (t.Name, (IReadOnlyList<IReadOnlyList<string>>)Grid(s, t.Data).Select(r => (IReadOnlyList<string>)r.ToList()).ToList())).ToList());
+        .Select(t => (t.Title, (IReadOnlyList<IReadOnlyList<string>>)Grid(s, t.Data).Select(r => (IReadOnlyList<string>)r.ToList()).ToList())).ToList());
 
     /// <summary>The schedule as evaluated header + data rows — one shared
     /// value for <see cref="ToCsv"/> and <see cref="ToXlsx"/> (IDEA 314)
@@ -79,22 +79,24 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
         // The operation column reuses the layout's "operation" row by running the table with only
         // that row; with none it prints empty.
         var operation = ScheduleLayout.Rows(data, table with { Rows = ["operation"] }).FirstOrDefault();
+        // A cell entered in the table for the entry and column, else the computed value.
+        string Cell(ScheduleEntry e, string id, string computed) => table.Cells.GetValueOrDefault(e.Key)?.GetValueOrDefault(id) ?? computed;
         List<IEnumerable<string>> lines = [header];
         foreach (var e in rows)
         {
             var manual = e.Kind == "manual";
-            // Cells go through rez with a column key, so an authored value can stand in for the
+            // Cells go through Cell with a column key, so an authored value can stand in for the
             // computed one; the order here must match the header built above.
-            List<string> row = [e.Mark, rez(e, "name", e.Name),
-                manual ? rez(e, "size", "") : mm(e.Width), manual ? "" : mm(e.Height),
+            List<string> row = [e.Mark, Cell(e, "name", e.Name),
+                manual ? Cell(e, "size", "") : mm(e.Width), manual ? "" : mm(e.Height),
                 operation?.Value(e) ?? "",
-                rez(e, "sill", e.Kind == "window" && e.Spec is not null ? mm(e.Spec.SillHeight) : ""),
-                .. data.Levels.Select(l => rez(e, "level:" + l, Levels.MarksOn(e.Mark, l))),
-                rez(e, "total", manual ? "" : e.Total.ToString(CultureInfo.InvariantCulture)),
-                rez(e, "uValue", ScheduleLayout.UValue(e) ?? ""),
-                rez(e, "fire", ScheduleLayout.FireRating(e) ?? ""),
-                .. paramRows.Select(p => rez(e, p, data.Evaluated.TryGetValue((e.Mark, p), out var v) ? v : "")),
-                .. table.CustomRows.Select(c => rez(e, "custom:" + c.Key, data.Evaluated.TryGetValue((e.Mark, "custom:" + c.Key), out var v) ? v : ""))];
+                Cell(e, "sill", e.Kind == "window" && e.Spec is not null ? mm(e.Spec.SillHeight) : ""),
+                .. data.Levels.Select(l => Cell(e, "level:" + l, e.Counts.TryGetValue(l, out var n) ? n.ToString(CultureInfo.InvariantCulture) : "")),
+                Cell(e, "total", manual ? "" : e.Total.ToString(CultureInfo.InvariantCulture)),
+                Cell(e, "uValue", ScheduleLayout.UValue(e) ?? ""),
+                Cell(e, "fire", ScheduleLayout.FireRating(e) ?? ""),
+                .. paramRows.Select(p => Cell(e, p, e.Params?.GetValueOrDefault(p[ScheduleLayout.ParamPrefix.Length..]) ?? "")),
+                .. table.CustomRows.Select(c => Cell(e, "custom:" + c.Id, ""))];
             lines.Add(row);
         }
         return lines;
@@ -134,7 +136,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
         var name = TemplateName(t);
         var current = FieldScheduleNamed(m, name);
         if (current is null)
-            return new(name, "schedule", name, LibraryMerge.Match.Added);
+            return new(name, "schedule", name, LibraryMerge.Match.New);
         // Kind and scale are left out of the comparison, as update never copies them onto an
         // existing schedule.
         var scalars = TemplateAttrs(t);
@@ -144,7 +146,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
         foreach (var k in new[] { "kind", "scale" })
             scalars.Remove(k);
         var diff = LibraryMerge.Differs(project, scalars);
-        return new(name, "schedule", name, diff.Count == 0 ? LibraryMerge.Match.Same : LibraryMerge.Match.Changed, diff);
+        return new(name, "schedule", name, diff.Count == 0 ? LibraryMerge.Match.Same : LibraryMerge.Match.Name, diff);
     }
 
     /// <summary>Import one template payload (overwrite named, rename
@@ -234,7 +236,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
         // Lintel schedules start from the lintel row set, all others from the joinery rows, and
         // custom rows are always appended.
         List<string> rows = [.. s.Str("kind") == "lintel" ? ScheduleLayout.LintelRows : ScheduleLayout.JoineryRows];
-        rows.AddRange(t.CustomRows.Select(c => "custom:" + c.Key));
+        rows.AddRange(t.CustomRows.Select(c => "custom:" + c.Id));
         return rows;
     }
 

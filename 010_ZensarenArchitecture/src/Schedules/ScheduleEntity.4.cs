@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Zensaren.Model;
 using Zensaren.Platform;
 using Zensaren.Platform.Documents;
-using Zensaren.Platform.Plugins;
 using static Zensaren.Model.Json;
 
 namespace Zensaren.Architecture.Schedules;
@@ -20,7 +19,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
         ["length"] = "Length", ["openings"] = "Openings", ["concrete"] = "Concrete", ["steel"] = "Steel",
     };
 
-    private static readonly (string kind, string label)[] KindLabels =
+    private static readonly (string Value, string Label)[] KindLabels =
     {
         ("all", "Joinery schedule"), ("door", "Door schedule"), ("window", "Window schedule"),
         ("lintel", "Lintel schedule"),
@@ -41,7 +40,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
             // When an external source exists, page size and pens still come from the first page
             // layout, so the sheet frame matches the native schedule path; maxWidth falls back to
             // 380 when absent or not a number.
-            var (w, h, pens) = Pages(q, e, Number(a["maxWidth"]) ?? 380)[0];
+            var (w, h, pens) = Pages(q, e, Number(a["maxWidth"]) ?? 380, null)[0];
             var table = grid.ToGrid();
             // This branch returns every key the native path returns, filled with empty arrays,
             // zero counts or cloned attributes, so callers can read the same shape whichever path
@@ -69,7 +68,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
         // Native path: entries, pages and the duplicate, unlisted and mark checks all derive from
         // the same data snapshot, so counts and the check list agree.
         var data = Data(q, e);
-        var pages = Pages(q, e, Number(a["maxWidth"]) ?? 380);
+        var pages = Pages(q, e, Number(a["maxWidth"]) ?? 380, null);
         var (dup, none, marks) = Check(e, data);
         var (w0, h0, pens0) = pages[0];
         return new JsonObject
@@ -95,7 +94,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
             ["unusedCount"] = e.Str("kind") == "lintel"
                 ? 0 : Schedules.Of(q, e.Str("kind") ?? "all").Entries.Count(x => x.Total == 0),
             ["charts"] = ChartsJson(e),
-            ["chartColumns"] = new JsonArray(ChartGrid(q, e).columns.Select(c => (JsonNode)c).ToArray()),
+            ["chartColumns"] = new JsonArray(ChartGrid(q, e).Columns.Select(c => (JsonNode)c).ToArray()),
             ["problems"] = new JsonObject
             {
                 ["twice"] = dup.Count, ["none"] = none.Count,
@@ -105,9 +104,9 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
             {
                 // The "order" key below falls back to every available row id when the table
                 // defines no explicit row order.
-                ["id"] = r.id, ["label"] = r.label,
+                ["id"] = r.Id, ["label"] = r.Label,
             }).ToArray()),
-            ["order"] = new JsonArray((ScheduleTable.Of(e).Rows ?? Available(e, data).Select(r => r.id).ToList())
+            ["order"] = new JsonArray((ScheduleTable.Of(e).Rows ?? Available(e, data).Select(r => r.Id).ToList())
                 .Select(x => (JsonNode)x).ToArray()),
             ["drawings"] = new JsonArray(Drawings(e).Select(x => (JsonNode)x).ToArray()),
             ["parts"] = e.Attrs["parts"]?.DeepClone() ?? new JsonArray(),

@@ -213,14 +213,14 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
                 ["source"] = g.Key,
                 ["label"] = g.First().Label,
                 ["fields"] = new JsonArray([.. g.SelectMany(p => p.Fields)
-                    .DistinctBy(f => f.Key, StringComparer.OrdinalIgnoreCase)
-                    .Select(f => (JsonNode)new JsonObject { ["key"] = f.Key, ["label"] = f.Label })]),
+                    .DistinctBy(f => f.Item1, StringComparer.OrdinalIgnoreCase)
+                    .Select(f => (JsonNode)new JsonObject { ["key"] = f.Item1, ["label"] = f.Item2 })]),
             });
         return new JsonArray([.. groups]);
     }
 
     private static JsonNode? MetaClasses(IQueryContext q, JsonObject a) =>
-        new JsonArray([.. QuantityTakeoff.Classes(q).Select(c => (JsonNode)new JsonObject { ["class"] = c.Key, ["label"] = c.Label, ["count"] = c.Count })]);
+        new JsonArray([.. QuantityTakeoff.Classes(q).Select(c => (JsonNode)new JsonObject { ["class"] = c.Class, ["label"] = c.Kind, ["count"] = c.Count })]);
 
     // A field schedule as a template: its text, a file name for it, and the template itself.
     private static JsonNode? AsTemplate(IQueryContext q, JsonObject a)

@@ -113,6 +113,31 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
                 .Where(t => t.Item2.Entries.Count > 0).ToList();
     }
 
+    /// <summary>
+    /// What one part of a combined schedule lists: each entry's occurrences that the part takes
+    /// (its kind, levels, outside or inside and types, with the ids it includes or excludes by
+    /// hand), recounted per level; entries left with none are dropped.
+    /// </summary>
+    public static ScheduleData PartData(ScheduleData data, SchedulePart p)
+    {
+        bool Takes(ScheduleEntry e, Occurrence o) =>
+            p.Exclude?.Contains(o.Id) != true
+            && (p.Include?.Contains(o.Id) == true
+                || (p.Kind is null || e.Kind == p.Kind)
+                && (p.Levels is null || p.Levels.Contains(o.Level))
+                && (p.External is null || o.External == p.External)
+                && (p.Types is null || p.Types.Contains(e.TypeKey)));
+        var entries = new List<ScheduleEntry>();
+        foreach (var e in data.Entries)
+        {
+            var kept = e.Occurrences.Where(o => Takes(e, o)).ToList();
+            if (kept.Count == 0) continue;
+            var counts = kept.GroupBy(o => o.Level).ToDictionary(g => g.Key, g => g.Count());
+            entries.Add(e with { Occurrences = kept, Counts = counts, Total = kept.Count });
+        }
+        return data with { Entries = entries };
+    }
+
     public static (Dictionary<string, List<string>> Listing, List<string> Review,
         List<(string Table, string Mark, int Count)> Clashes) Check(Entity s, ScheduleData data)
     {
@@ -189,7 +214,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
     public static string TitleOf(IScheduleSource source, Entity s) =>
         source is FieldSchedule ? s.Name?.Trim() is { Length: > 0 } n ? n : "Field schedule" : source.Label;
 
-    public IReadOnlyList<(double Width, double Height, List<Pen> List)> Pages(
+    public IReadOnlyList<(double Width, double Height, List<Pen> Pens)> Pages(
         IQueryContext q, Entity e, double maxWidth, double? maxHeight)
     {
         // A kind that names a provider's schedule is laid out from the provider's grid, and the

@@ -1,6 +1,5 @@
 using System.Collections;
 using Zensaren.Platform;
-using Zensaren.Platform.FileIO;
 using Zensaren.Model;
 using System.Text.Json.Nodes;
 

@@ -192,6 +192,14 @@ public static class ScheduleLayout
         return rows.Select(r => r.FromModel ? r with { Value = e => table.Cells.GetValueOrDefault(e.Key)?.GetValueOrDefault(r.Id) ?? (e.Kind == "manual" ? "" : r.Value(e)) } : r).ToList();
     }
 
+    /// <summary>A chart of the table as a band: its drawing, or a line saying why there is none.</summary>
+    public static ScheduleBand Chart(ScheduleChart c, IReadOnlyList<string> columns,
+        IReadOnlyList<IReadOnlyList<string>> rows, double maxWidth)
+    {
+        try { return ScheduleCharts.Draw(c, ScheduleCharts.Values(c, columns, rows), maxWidth); }
+        catch (CommandException ex) { return ScheduleCharts.Message(ex.Message); }
+    }
+
     /// Nested parameter tables: one row per distinct parameter name any
     /// joinery carries, ordered by first appearance. The U-value and a
     /// fire-rating fact already have columns of their own, so neither gets a

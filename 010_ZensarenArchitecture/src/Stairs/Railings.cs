@@ -400,7 +400,7 @@ public static class Railings
             new("postSize", "Post size", "length", 0.01, 0.15),
             new("postSpacing", "Post spacing", "length", 0.3, 3),
             new("balusterSpacing", "Baluster spacing", "length", 0.05, 0.3),
-        ], color: "#4a4a4a"));
+        ], Color: "#4a4a4a"));
         r.Geometry(Class, (e, m, _) => Geometry(e, m));
         r.Quantities(Class, (e, _, m) => Quantities(e, m));
         r.Service<IElementPlacement>(new Placed());
@@ -707,7 +707,7 @@ public static class Railings
     sealed class Pieces : IPolylinePieces
     {
         public bool Handles(Entity e) => e.Class == Class && e.Attrs["points"] is JsonArray;
-        public (List<Vec2> Points, double[] Rises) Line(Entity e)
+        public (List<Vec2> points, double[] rises) Line(Entity e)
         {
             var pts = Railings.Points(e);
             return (pts, Railings.Rises(e, pts.Count));

@@ -49,7 +49,7 @@ public static class RampBuilder
     {
         var resolved = Resolve(m, ramp);
         if (resolved is null)
-            return new ElementGeometry(Array.Empty<GeometryPart>(), warnings: ["The ramp stands on no storey."]);
+            return new ElementGeometry(Array.Empty<GeometryPart>(), Diagnostics: ["The ramp stands on no storey."]);
         var (r, place, spec) = resolved.Value;
         double tread = spec.Finish.TreadThickness;
         string? concrete = Zensaren.Platform.Materials.Find(m, spec.Construction.Concrete)?.Id;
@@ -86,7 +86,7 @@ public static class RampBuilder
                 profile[3] = (Math.Min(w / fl.Slope, fl.Length - 0.01), -tread);
             var flight = Profile(fl, place, profile, "flight");
             if (flight is not null) parts.Add(new GeometryPart($"Flight {i + 1}", colour,
-                flight, material: concrete, key: $"flight:{i}"));
+                flight, Material: concrete, Key: $"flight:{i}"));
             else warnings.Add($"Flight {i + 1} could not be built.");
             // The finish is a band of the tread thickness laid along the flight's slope, between
             // the lowered structure top and the walking surface.
@@ -95,19 +95,19 @@ public static class RampBuilder
         for (int i = 0; i < r.Landings.Count; i++)
         {
             var lz = r.Landings[i];
-            var outline = lz.Outline.Select(place.World).ToArray();
+            var outline = lz.Outline.Select(p => place.World(p)).ToArray();
             // A solid ramp fills each landing down to zero, so its thickness is the landing's own
             // height; a landing at zero then gets no slab, only its finish.
             double thickness = solid ? lz.Z : spec.Construction.LandingThickness;
             if (thickness > 1e-6)
             { var slab = Prism.ExtrudeFootprint(outline, place.Z0 + lz.Z - tread - thickness, thickness, "landing");
-              if (slab is not null) parts.Add(new GeometryPart($"Landing {i + 1}", colour, slab, material: concrete, key: $"landing:{i}")); }
+              if (slab is not null) parts.Add(new GeometryPart($"Landing {i + 1}", colour, slab, Material: concrete, Key: $"landing:{i}")); }
             if (tread > 0) { var f = Prism.ExtrudeFootprint(outline, place.Z0 + lz.Z - tread, tread, "finish"); if (f is not null) finishes.Add(f); }
         }
         // All finish pieces are merged into one part so the finish is scheduled and coloured as a
         // single element.
         if (finishes.Count > 0)
-            parts.Add(new GeometryPart("Finish", finish_colour, Openings.Combine(finishes, "finish"), material: tread_mat, key: "finish"));
+            parts.Add(new GeometryPart("Finish", finish_colour, Openings.Combine(finishes, "finish"), Material: tread_mat, Key: "finish"));
         StairRailing rail = StairBuilder.RailingOf(ramp, spec);
         foreach (string side in new[] { "left", "right" })
         {
@@ -115,9 +115,9 @@ public static class RampBuilder
             var path = RailingPath(r, place, rail, side == "left").Select(p => place.World(p.Item1, p.Item2)).ToList();
             var (uprights, glass) = Railings.Solids(path, rail, null, null);
             if (uprights.Count > 0) parts.Add(new GeometryPart("Railing (" + side + ")",
-                rail.Color ?? "#4a4a4a", Openings.Combine(uprights, "railing"), key: "railing:" + side));
+                rail.Color ?? "#4a4a4a", Openings.Combine(uprights, "railing"), Key: "railing:" + side));
             if (glass.Count > 0) parts.Add(new GeometryPart("Railing glass (" + side + ")", "#9cc8e8",
-                Openings.Combine(glass, "glass"), key: "railing-glass:" + side));
+                Openings.Combine(glass, "glass"), Key: "railing-glass:" + side));
         }
         // The axis runs across the foot of the first flight, from its right edge to its left, then
         // to the ramp's top; this assumes at least one flight.
@@ -214,7 +214,7 @@ public static class RampBuilder
         foreach (var fl in r.Flights)
         {
             items.Add(new PlanItem("symbol", true,
-                fl.Outline().Select(place.World).ToArray(), lineType: 2));
+                fl.Outline().Select(p => place.World(p)).ToArray(), MaxDetail: 2));
             // The walking line begins a little way up the first flight.
             path.Add(place.World(path.Count == 0
                 ? fl.Start + fl.Dir * Math.Min(0.3, fl.Length / 4)
@@ -222,22 +222,22 @@ public static class RampBuilder
             path.Add(place.World(fl.End));
         }
         foreach (var lz in r.Landings)
-            items.Add(new PlanItem("symbol", true, lz.Outline.Select(place.World).ToArray(), lineType: 2));
+            items.Add(new PlanItem("symbol", true, lz.Outline.Select(p => place.World(p)).ToArray(), MaxDetail: 2));
         if (path.Count >= 2)
         {
-            items.Add(new PlanItem("symbol", false, path.ToArray(), lineType: 2));
+            items.Add(new PlanItem("symbol", false, path.ToArray(), MaxDetail: 2));
             var tip = path[^1];
             var dir = (path[^1] - path[^2]).Normalized();
             // The arrowhead is at most 0.3 m and shrinks to a quarter of the width on narrow
             // ramps, so a 1.0 m ramp gets 0.25 m.
             double o = Math.Min(0.3, r.Width * 0.25);
             items.Add(new PlanItem("symbol", false,
-                new[] { tip - dir * o + dir.Perp * (o / 2), tip, tip - dir * o - dir.Perp * (o / 2) }, lineType: 2));
+                new[] { tip - dir * o + dir.Perp * (o / 2), tip, tip - dir * o - dir.Perp * (o / 2) }, MaxDetail: 2));
             var beg = path[0];
             items.Add(new PlanItem("symbol", true, new[]
             {
                 beg + new Vec2(0.04, 0), beg + new Vec2(0, 0.04), beg - new Vec2(0.04, 0), beg - new Vec2(0, 0.04),
-            }, lineType: 2));
+            }, MaxDetail: 2));
         }
         return items;
     }
@@ -265,7 +265,7 @@ public static class RampBuilder
                 // A flight has no opening of its own, so its gross and net volumes are the one number.
                 new Quantity("GrossVolume", Volume($"flight:{i}"), "VOLUME"),
                 new Quantity("NetVolume", Volume($"flight:{i}"), "VOLUME"),
-            }, key: $"flight:{i}", name: $"Flight {i + 1}", material: MaterialOf($"flight:{i}")));
+            }, Part: $"flight:{i}", PartName: $"Flight {i + 1}", Material: MaterialOf($"flight:{i}")));
         }
         // Landings are grouped by key so that a landing whose slab came out of several solids
         // still gives one volume.
@@ -277,7 +277,7 @@ public static class RampBuilder
             {
                 new Quantity("GrossVolume", v, "VOLUME"),
                 new Quantity("NetVolume", v, "VOLUME"),
-            }, key: lz.Key, name: lz.First().Name, material: MaterialOf(lz.Key!)));
+            }, Part: lz.Key, PartName: lz.First().Name, Material: MaterialOf(lz.Key!)));
         }
 
         // The finish area takes each flight's sloped length times its width, plus each landing's

@@ -13,6 +13,58 @@ public sealed record StairPlanLine(Vec2[] Points, bool Closed, bool Above);
 /// <summary>Where a stair's step numbers go in plan and how large they are.</summary>
 public static class StairMarks
 {
+    /// <summary>
+    /// The plan symbol of each stair shown on the view's storey, in the stairs' pens: its lines cut
+    /// at the view's cut height with the part above dashed, hidden or whole as its type asks, the
+    /// walking line with its arrow, the break, and the step numbers where the type shows them.
+    /// </summary>
+    public static IEnumerable<ViewMark> Marks(ViewContext c)
+    {
+        if (c.Kind != "plan") yield break;
+        var m = c.Model;
+        string? storeyId = c.View.Str("storeyId");
+        var hidden = (c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
+            ?.Select(x => (string?)x).OfType<string>().ToHashSet() ?? [];
+        var graphics = VisibilityGraphics.Of(m, c.View);
+        var filters = c.Services?.All<IViewElementFilter>().ToList() ?? [];
+        var stairs = new List<(Entity Stair, string? Color)>();
+        foreach (var s in m.OfClass("IfcStair"))
+        {
+            if (hidden.Contains(s.Id) || graphics.Hides(s) || Spatial.StoreyOf(m, s.Id)?.Id != storeyId) continue;
+            var look = filters.Select(f => f.For(m, c.View, s)).FirstOrDefault(x => x is not null);
+            if (look is { Hide: true }) continue;
+            stairs.Add((s, look?.Color));
+        }
+        if (stairs.Count == 0) yield break;
+        var pens = new StairPens(c, graphics, stairs.Select(x => x.Stair));
+        double cut = c.View.NumOrNull("cutHeight") ?? Views.DefaultCut;
+        foreach (var (stair, filter) in stairs)
+        {
+            if (StairBuilder.Resolve(m, stair) is not var (r, place, spec)) continue;
+            var symbols = spec.Symbols ?? new StairPlanSymbols();
+            var plan = StairPlan.Of(r, cut - stair.Num("baseOffset", 0), symbols.AboveCut, symbols.Break);
+            var mark = new ViewMark(stair.Id);
+            Vec2[] Map(IEnumerable<Vec2> pts) => [.. pts.Select(p => c.Map(place.World(p), place.Z0))];
+            void Draw(IEnumerable<Vec2> pts, bool closed, bool above)
+            {
+                var (width, color, dash) = pens.Of(stair, above ? "overhead" : "projection", filter);
+                mark.Polyline(Map(pts), closed, above ? "STAIR-OVERHEAD" : "STAIR", width, color, dash);
+            }
+            foreach (var line in plan.Lines) Draw(line.Points, line.Closed, line.Above);
+            if (symbols.Up) foreach (var line in plan.Walk) Draw(line.Points, line.Closed, line.Above);
+            foreach (var b in plan.Breaks) Draw(b, false, false);
+            if (symbols.Numbers)
+            {
+                var (size, gap) = NumberSize(r, 2.0 * c.Mm, c.Mm);
+                var (_, color, _) = pens.Of(stair, "projection", filter);
+                foreach (var (at, number) in NumberSpots(r, size / 2, gap, plan.Paths))
+                    mark.Text(new PenText(Map([at])[0], number.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                        size / c.Mm, 0, "middle", "middle"), color);
+            }
+            yield return mark;
+        }
+    }
+
     /// <summary>The number mark's size and the gap kept around it: the wanted size, capped by the
     /// tread and by the narrowest flight's width, with the gap capped at a tenth of that width.</summary>
     public static (double Size, double Margin) NumberSize(Resolved r, double wanted, double gap)

@@ -4,23 +4,6 @@ using Zensaren.Platform;
 
 namespace Zensaren.Architecture.Stairs;
 
-/// <summary>Une pièce tracée : un segment de A à B, cintré selon Rise.</summary>
-public sealed record SketchPiece(Vec2 A, Vec2 B, double Rise)
-{
-    /// <summary>Le même segment, dans l'autre sens et avec la flèche opposée.</summary>
-    public SketchPiece Reversed => new(B, A, -Rise);
-}
-
-/// <summary>
-/// L'escalier tracé : les pièces du contour, celles des contremarches, celles de la ligne de
-/// foulée, et le sens de montée inversé ou non.
-/// </summary>
-public sealed record StairSketchData(
-    IReadOnlyList<SketchPiece> Boundary,
-    IReadOnlyList<SketchPiece> Riser,
-    IReadOnlyList<SketchPiece> Path,
-    bool Flip);
-
 /// <summary>
 /// L'escalier tracé : deux côtés, et des contremarches tracées ou également réparties, d'où se
 /// déduisent les marches, les paliers et les contrôles.

@@ -128,7 +128,7 @@ public sealed record StairSpec(string Kind, string Name, string Shape, string Tu
         Kind: "stair", Name: name, Shape: "straight", Turn: "landing",
         Winders: 3, Width: 1.0, Gap: 0.0, LandingLength: 0.0,
         Rules: StairRules.Residential,
-        Construction: new StairConstruction("rc", Thickness: 0.15, WaistThickness: 0.15, Material: "Reinforced concrete"),
+        Construction: new StairConstruction("rc", LandingThickness: 0.15, Waist: 0.15, Concrete: "Reinforced concrete"),
         Finish: new StairFinish(0.03, "Stone", 0.02),
         Railing: new StairRailing("left", 0.9, 0.04, 0.03, 1.2),
         Slope: 0.06);
@@ -138,7 +138,7 @@ public sealed record StairSpec(string Kind, string Name, string Shape, string Tu
         Kind: "stair", Name: name, Shape: "straight", Turn: "landing",
         Winders: 3, Width: 2.0, Gap: 0.0, LandingLength: 0.0,
         Rules: StairRules.Entrance,
-        Construction: new StairConstruction("solid", Thickness: 0.15, WaistThickness: 0.15, Material: "Concrete"),
+        Construction: new StairConstruction("solid", LandingThickness: 0.15, Waist: 0.15, Concrete: "Concrete"),
         Finish: new StairFinish(0.03, "Stone", 0.02),
         Railing: new StairRailing("none", 0.9, 0.04, 0.03, 1.2),
         Slope: 0.06, Rise: 0.45);
@@ -148,7 +148,7 @@ public sealed record StairSpec(string Kind, string Name, string Shape, string Tu
         Kind: "ramp", Name: name, Shape: "straight-landing", Turn: "landing",
         Winders: 3, Width: 1.2, Gap: 0.1, LandingLength: 1.5,
         Rules: StairRules.Ramp,
-        Construction: new StairConstruction("rc", Thickness: 0.2, WaistThickness: 0.2, Material: "Reinforced concrete"),
+        Construction: new StairConstruction("rc", LandingThickness: 0.2, Waist: 0.2, Concrete: "Reinforced concrete"),
         Finish: new StairFinish(0.03, "Stone", 0.0),
         Railing: new StairRailing("both", 0.9, 0.04, 0.03, 1.2, "bar", "square", 0.11, 0.05, 0.3),
         Slope: 0.06);

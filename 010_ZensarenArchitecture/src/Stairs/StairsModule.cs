@@ -516,7 +516,9 @@ public static class StairsModule
             // footprint gives the stair its height and a floor to land on
             if (spec.Rise is null || spec.RiseFrom == "level")
             {
-                var above = (string)Clv("storey.create", new JsonObject { ["name"] = "Above", ["elevation"] = height, ["height"] = 3.0 })["id"]!;
+                var above = "";
+                session.Edit("Storey above", edit => above = Spatial.AddStorey(edit, Spatial.Building(edit.Model)
+                    ?? throw new CommandException("The preview has no building."), null, "Above", height, 3.0).Id);
                 Clv("architecture.addSlab", new JsonObject { ["storeyId"] = above,
                     ["points"] = new JsonArray { new JsonArray { x0, y0 }, new JsonArray { x1, y0 }, new JsonArray { x1, y1 }, new JsonArray { x0, y1 } } });
             }
@@ -593,11 +595,11 @@ public static class StairsModule
 
         var outlines = new JsonArray();
         foreach (var f in r.Flights)
-            outlines.Add(new JsonObject { ["kind"] = "flight", ["points"] = Pts(r.FlightOutline(f).Select(place.World)), ["risers"] = f.Risers });
+            outlines.Add(new JsonObject { ["kind"] = "flight", ["points"] = Pts(r.FlightOutline(f).Select(p => place.World(p))), ["risers"] = f.Risers });
         foreach (var l in r.Landings)
-            outlines.Add(new JsonObject { ["kind"] = "landing", ["points"] = Pts(l.Outline.Select(place.World)) });
+            outlines.Add(new JsonObject { ["kind"] = "landing", ["points"] = Pts(l.Outline.Select(p => place.World(p))) });
         foreach (var w in r.Winders)
-            outlines.Add(new JsonObject { ["kind"] = "winder", ["points"] = Pts(w.Outline.Select(place.World)) });
+            outlines.Add(new JsonObject { ["kind"] = "winder", ["points"] = Pts(w.Outline.Select(p => place.World(p))) });
 
         var risersLines = new JsonArray();
         foreach (var f in r.Flights)
@@ -628,7 +630,7 @@ public static class StairsModule
         var checks = new JsonArray([.. r.Checks.Select(c => (JsonNode)new JsonObject
             { ["key"] = c.Key, ["label"] = c.Label, ["value"] = c.Value, ["min"] = c.Min, ["max"] = c.Max, ["ok"] = c.Ok })]);
 
-        var top = place.World(r.Top.top);
+        var top = place.World(r.Top.Point);
         return new JsonObject
         {
             ["risers"] = r.Risers,
@@ -647,7 +649,7 @@ public static class StairsModule
             ["sketch"] = r.Sketch is not null,
             ["sweep"] = r.Arc is { } ar ? Math.Abs(ar.Step * ar.Steps) * 180 / Math.PI : null,
             ["numbers"] = new JsonArray([.. StairMarks.StepCentres(r).Select(x =>
-                { var z = place.World(x.at); return (JsonNode)new JsonArray(z.X, z.Y, x.number); })]),
+                { var z = place.World(x.At); return (JsonNode)new JsonArray(z.X, z.Y, x.Number); })]),
             ["ok"] = r.Ok,
             ["checks"] = checks,
             ["outlines"] = outlines,
@@ -668,14 +670,14 @@ public static class StairsModule
 
         var outlines = new JsonArray();
         foreach (var f in r.Flights)
-            outlines.Add(new JsonObject { ["kind"] = "flight", ["points"] = Pts(f.Outline().Select(place.World)) });
+            outlines.Add(new JsonObject { ["kind"] = "flight", ["points"] = Pts(f.Outline().Select(p => place.World(p))) });
         foreach (var l in r.Landings)
-            outlines.Add(new JsonObject { ["kind"] = "landing", ["points"] = Pts(l.Outline.Select(place.World)) });
+            outlines.Add(new JsonObject { ["kind"] = "landing", ["points"] = Pts(l.Outline.Select(p => place.World(p))) });
 
         var checks = new JsonArray([.. r.Checks.Select(c => (JsonNode)new JsonObject
             { ["key"] = c.Key, ["label"] = c.Label, ["value"] = c.Value, ["min"] = c.Min, ["max"] = c.Max, ["ok"] = c.Ok })]);
 
-        var top = place.World(r.Top.top);
+        var top = place.World(r.Top.Point);
         // A resolved ramp is assumed to have at least one flight; its profile is a single slope.
         var f0 = r.Flights[0];
         return new JsonObject

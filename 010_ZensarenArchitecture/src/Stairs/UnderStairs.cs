@@ -39,7 +39,7 @@ public static class UnderStairs
             new FieldDescriptor("start", "Starts at", "length", Min: 0, Max: 20),
             new FieldDescriptor("end", "Ends at", "length", Min: 0, Max: 20),
             new FieldDescriptor("depth", "Depth", "length", Min: 0.2, Max: 5),
-        ], Symbol: "element", Color: "#c99a5b"));
+        ], Kind: "element", Color: "#c99a5b"));
         r.Geometry(Class, (e, m, _) => Geometry(e, m));
         r.Quantities(Class, Quantities);
         r.Service<IScheduleSource>(new UnderStairSchedule());
@@ -48,7 +48,7 @@ public static class UnderStairs
         {
             ["presets"] = new JsonArray(UnderStairSpec.Presets.Select(p => (JsonNode)new JsonObject
             {
-                ["id"] = p.Id, ["label"] = p.Spec.Name, ["description"] = p.Description, ["spec"] = p.Spec.ToJson(),
+                ["id"] = p.Id, ["label"] = p.Spec.Name, ["description"] = p.Summary, ["spec"] = p.Spec.ToJson(),
             }).ToArray()),
             ["fronts"] = new JsonArray(UnderStairSpec.FrontKinds.Select(x => (JsonNode)x).ToArray()),
             ["features"] = new JsonArray(UnderStairSpec.Features.Select(x => (JsonNode)x).ToArray()),
@@ -73,7 +73,7 @@ public static class UnderStairs
             // unchanged.
             if (Space(ctx.Model, stair, e).Problem is { } why) throw new CommandException(why);
             ctx.Add(e);
-            var storey = StoreyOf(ctx.Model, stair.Id);
+            var storey = Spatial.StoreyOf(ctx.Model, stair.Id);
             if (storey is not null) Contain(ctx, storey.Id, e.Id);
             return new JsonObject { ["id"] = e.Id };
         });
@@ -865,7 +865,7 @@ public static class UnderStairs
             elev.Add(((i - 1) * sp.Stair.Tread, fl.Z0 + (i * sp.Stair.RiserHeight)));            // Up the riser
             if (i < fl.Risers) elev.Add((i * sp.Stair.Tread, fl.Z0 + (i * sp.Stair.RiserHeight)));   // Along the tread
         }
-        elev.AddRange(sp.Soffit.AsEnumerable().Reverse().Select(p => (p.S, p.Z + Clearance)));     // The soffit, back down
+        elev.AddRange(sp.Soffit.AsEnumerable().Reverse().Select(p => (p.S, p.Top + Clearance)));     // The soffit, back down
         JsonArray elevation = [new JsonObject { ["role"] = "stair", ["pts"] = Pts(elev) }];
         JsonArray plan = [new JsonObject { ["role"] = "stair", ["pts"] =
             Pts([(0, 0), (sp.Run, 0), (sp.Run, sp.Width), (0, sp.Width)]) }];

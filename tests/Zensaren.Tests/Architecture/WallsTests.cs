@@ -1,0 +1,110 @@
+using System.Text.Json.Nodes;
+using Xunit;
+using Zensaren.Architecture;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Tests.Architecture;
+
+public class WallsTests
+{
+    static JsonObject Line(double x1, double y1, double x2, double y2) => new() { ["x1"] = x1, ["y1"] = y1, ["x2"] = x2, ["y2"] = y2 };
+
+    [Fact]
+    public void WallFlow()
+    {
+        var s = ArchitectureSession.Open();
+        string type = s.Run("createWallType", new() { ["name"] = "Brick 0.3", ["layers"] = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.3 }) }).Id();
+        var a = Line(0, 0, 5, 0); a["typeId"] = type; a["height"] = 2.8;
+        string w1 = s.Run("addWall", a).Id();
+        string w2 = s.Run("addWall", Line(5, 0, 5, 4)).Id();
+        Assert.Equal(2.8, (double)s.Ask("wallTop", new() { ["id"] = w1 })!["height"]!, 6);
+        Assert.NotEmpty(s.Quantities(w1));
+
+        s.Run("updateWall", new() { ["id"] = w1, ["x1"] = -1.0 });
+        Assert.Equal(-1, Walls.Start(s.Get(w1)).X, 6);
+        s.Run("setWallThickness", new() { ["ids"] = new JsonArray(w2), ["thickness"] = 0.2 });
+        Assert.Equal(0.2, LayerSets.LayersOf(s.Model, Walls.TypeOf(s.Model, w2)!.Id).Sum(l => l.Thickness), 6);
+        s.Run("flipWall", new() { ["ids"] = new JsonArray(w1) });
+        var j = s.Run("joinWalls", new() { ["a"] = w1, ["b"] = w2, ["style"] = "butt" })!;
+        Assert.Equal("butt", (string)j["style"]!);
+        Assert.True((int)s.Run("restyleJoins", new() { ["ids"] = new JsonArray(w1, w2), ["style"] = "mitre" })!["corners"]! > 0);
+        s.Undo();
+        s.Run("setWallTop", new() { ["ids"] = new JsonArray(w2), ["top"] = "unconnected", ["height"] = 2.0 });
+        Assert.Equal(2.0, (double)s.Ask("wallTop", new() { ["id"] = w2 })!["height"]!, 6);
+        var lines = (JsonArray)s.Ask("wallLines", new() { ["id"] = w2 })!["walls"]!;
+        Assert.Equal(2, lines.Count);
+        Assert.Equal(0.2, (double)lines.Single(l => (string)l!["id"]! == w2)!["faces"]![1]! - (double)lines.Single(l => (string)l!["id"]! == w2)!["faces"]![0]!, 6);
+        s.Run("attachToRoof", new() { ["ids"] = new JsonArray(w1) });
+        Assert.Equal("attach", (string)s.Get(w1).Attrs["roofTop"]!);
+        s.Run("detachFromRoof", new() { ["ids"] = new JsonArray(w1) });
+        Assert.Equal("none", (string)s.Get(w1).Attrs["roofTop"]!);
+    }
+
+    [Fact]
+    public void CornersTrimAndExtend()
+    {
+        var s = ArchitectureSession.Open();
+        string w1 = s.Run("addWall", Line(0, 0, 4, 0).Also("join", false)).Id();
+        string w2 = s.Run("addWall", Line(6, 2, 6, 6).Also("join", false)).Id();
+        s.Run("filletWalls", new() { ["a"] = w1, ["b"] = w2, ["radius"] = 1.0 });
+        Assert.True(s.Model.Entities.Count(e => e.Class == "IfcWall") >= 3);
+        s.Undo();
+        s.Run("chamferWalls", new() { ["a"] = w1, ["b"] = w2, ["distance"] = 1.0 });
+        s.Undo();
+        string w3 = s.Run("addWall", Line(2, -2, 2, 2).Also("join", false)).Id();
+        s.Run("trimWall", new() { ["id"] = w3, ["at"] = new JsonArray(2, -1.5) });
+        Assert.Equal(0, Math.Min(Walls.Start(s.Get(w3)).Y, Walls.End(s.Get(w3)).Y), 1);
+        s.Run("extendWall", new() { ["id"] = w1, ["at"] = new JsonArray(3.5, 0) });
+        Assert.Equal(6, Walls.End(s.Get(w1)).X, 1);
+    }
+
+    [Fact]
+    public void WallsAlongClosedShape()
+    {
+        var s = ArchitectureSession.Open();
+        var r = s.Run("wallsAlong", new() { ["shape"] = new JsonObject { ["type"] = "polyline", ["closed"] = true, ["pts"] = ArchitectureSession.Pts([0, 0], [4, 0], [4, 3], [0, 3]) } })!;
+        Assert.Equal(4, s.Model.Entities.Count(e => e.Class == "IfcWall"));
+    }
+
+    [Fact]
+    public void WallRulesRefuse()
+    {
+        var s = ArchitectureSession.Open();
+        Assert.Throws<CommandException>(() => s.Run("addWall", Line(1, 1, 1, 1)));
+        string w = s.Run("addWall", Line(0, 0, 3, 0)).Id();
+        Assert.Throws<CommandException>(() => s.Run("updateWall", new() { ["id"] = w, ["height"] = -1.0 }));
+        Assert.Throws<CommandException>(() => s.Run("restyleJoins", new() { ["ids"] = new JsonArray(w) }));
+        Assert.Throws<CommandException>(() => s.Run("detachFromRoof", new() { ["ids"] = new JsonArray(w), ["mode"] = "sky" }));
+    }
+
+    [Fact]
+    public void WallTypesAndShape()
+    {
+        var s = ArchitectureSession.Open();
+        string type = s.Run("createWallType", new() { ["name"] = "Two leaves", ["layers"] = new JsonArray(
+            new JsonObject { ["material"] = "Brick", ["thickness"] = 0.1 }, new JsonObject { ["material"] = "Block", ["thickness"] = 0.15 }) }).Id();
+        string w = s.Run("addWall", Line(0, 0, 6, 0).Also("storeyId", s.Storey())).Id();
+        s.Run("setWallType", new() { ["ids"] = new JsonArray(w), ["typeId"] = type });
+        Assert.Equal(type, Walls.TypeOf(s.Model, w)!.Id);
+        s.Run("updateWallType", new() { ["id"] = type, ["layers"] = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.3 }) });
+        Assert.Equal(0.3, LayerSets.LayersOf(s.Model, type).Sum(l => l.Thickness), 6);
+        s.Run("setWallTypeTop", new() { ["id"] = type, ["top"] = "unconnected", ["height"] = 2.5 });
+        Assert.Equal("unconnected", s.Get(type).Str(WallTop.TypeTopKey));
+        Assert.Throws<CommandException>(() => s.Run("setWallTypeTop", new() { ["id"] = type, ["top"] = "roof" }));
+        s.Run("setWallReference", new() { ["ids"] = new JsonArray(w), ["kind"] = "exteriorFace" });
+        Assert.Contains("exterior", s.Get(w).Attrs[WallReference.Key]!.ToJsonString());
+
+        s.Run("setWallProfile", new() { ["ids"] = new JsonArray(w), ["top"] = ArchitectureSession.Pts([0, 3], [3, 4], [6, 3]) });
+        Assert.NotNull(s.Get(w).Attrs["topProfile"]);
+        Assert.Throws<CommandException>(() => s.Run("setWallProfile", new() { ["ids"] = new JsonArray(w), ["top"] = ArchitectureSession.Pts([3, 3], [1, 4]) }));
+
+        var sweep = s.Run("addWallSweep", new() { ["wallId"] = w, ["height"] = 0.3 })!;
+        Assert.True(FloorsTests.Qty(s, (string)sweep["id"]!, "Length") > 5);
+    }
+}
+
+static class JsonAlso
+{
+    public static JsonObject Also(this JsonObject o, string k, JsonNode? v) { o[k] = v; return o; }
+}
