@@ -29,7 +29,7 @@ public sealed partial class ArchitectureModule
     {
         var typeArgs = NewTypeArgs.Read(a, "IfcWallType");
         var type = WallTypes.Create(ctx, (string?)a["name"], WallTypes.ParseLayers(a["layers"]), null,
-            a["zones"], a["lintels"], a["sweeps"] as JsonArray);
+            a["zones"], a["lintels"], a["sweeps"] is null ? null : WallSweepTypes.Parse(ctx, null, a["sweeps"]));
         return NewTypeArgs.Made(ctx, type, typeArgs);
     }
 
@@ -37,7 +37,7 @@ public sealed partial class ArchitectureModule
     {
         var type = Spatial.Require(ctx.Model, (string?)a["id"], "IfcWallType");
         WallTypes.Update(ctx, type, (string?)a["name"], a["layers"] is null ? null : WallTypes.ParseLayers(a["layers"]),
-            a["zones"], a["lintels"], a["sweeps"] as JsonArray);
+            a["zones"], a["lintels"], a["sweeps"] is null ? null : WallSweepTypes.Parse(ctx, type, a["sweeps"]));
         NewTypeArgs.Apply(ctx, type, NewTypeArgs.Read(a, "IfcWallType"));
         return null;
     }

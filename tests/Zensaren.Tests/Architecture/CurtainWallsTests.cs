@@ -40,4 +40,27 @@ public class CurtainWallsTests
         // Unfitted, the default door is taller than its cell and is refused.
         Assert.Throws<CommandException>(() => s.Run("updateCurtainDoor", new() { ["ids"] = new JsonArray(door), ["fit"] = false }));
     }
+
+    [Fact]
+    public void CurtainDoorTypeMembersAndProfile()
+    {
+        var s = ArchitectureSession.Open();
+        string w = s.Run("addCurtainWall", new() { ["x1"] = 0.0, ["y1"] = 0.0, ["x2"] = 6.0, ["y2"] = 0.0, ["height"] = 3.0 }).Id();
+        string door = s.Run("createCurtainDoorType", new() { ["name"] = "Pair", ["leaves"] = 2 }).Id();
+        Assert.Equal("IfcDoorType", s.Get(door).Class);
+        Assert.Equal(1.8, Zensaren.Architecture.JoinerySpec.From(s.Get(door).Attrs["spec"])!.Width, 6);
+        Assert.Throws<CommandException>(() => s.Run("createCurtainDoorType", new() { ["leaves"] = 3 }));
+
+        string key = (string)((JsonArray)s.Ask("curtainMembers", new() { ["id"] = w })!["pieces"]!)[0]!["key"]!;
+        s.Run("setCurtainMembers", new() { ["id"] = w, ["keys"] = new JsonArray(key), ["profile"] = new JsonObject { ["width"] = 0.08, ["depth"] = 0.2 } });
+        var piece = ((JsonArray)s.Ask("curtainMembers", new() { ["id"] = w })!["pieces"]!).First(p => (string)p!["key"]! == key)!;
+        Assert.True((bool)piece["own"]!);
+        Assert.Throws<CommandException>(() => s.Run("setCurtainMembers", new() { ["id"] = w, ["keys"] = new JsonArray("mullion:99") }));
+
+        s.Run("setCurtainWallProfile", new() { ["ids"] = new JsonArray(w), ["top"] = ArchitectureSession.Pts([0, 3], [3, 4], [6, 3]) });
+        Assert.Equal(4, (double)s.Ask("curtainMembers", new() { ["id"] = w })!["height"]!, 6);
+        Assert.Throws<CommandException>(() => s.Run("setCurtainWallProfile", new() { ["ids"] = new JsonArray(w), ["top"] = ArchitectureSession.Pts([4, 3], [1, 4]) }));
+        s.Run("setCurtainWallProfile", new() { ["ids"] = new JsonArray(w) });
+        Assert.Null(s.Get(w).Attrs["topProfile"]);
+    }
 }

@@ -104,4 +104,23 @@ public class FloorsTests
         var names = (JsonArray)s.Run("importBeamBlockTypes", new() { ["csv"] = (string)s.Ask("beamBlockPresets")!["csvTemplate"]! })!["names"]!;
         Assert.Single(names);
     }
+
+    [Fact]
+    public void FloorSlopeRegionsAndUpdate()
+    {
+        var s = ArchitectureSession.Open();
+        string slab = s.Run("addSlab", new() { ["points"] = Square(0, 0, 6, 4) }).Id();
+        s.Run("addFloorSlope", new() { ["id"] = slab, ["kind"] = "point", ["at"] = new JsonArray(3, 2), ["offset"] = -0.02 });
+        s.Run("updateFloorSlope", new() { ["id"] = slab, ["kind"] = "point", ["index"] = 0, ["offset"] = -0.05 });
+        Assert.Equal(-0.05, (double)s.Get(slab).Attrs["surface"]!["points"]![0]!["offset"]!, 6);
+        Assert.Throws<CommandException>(() => s.Run("updateFloorSlope", new() { ["id"] = slab, ["kind"] = "point", ["index"] = 4, ["offset"] = 0.0 }));
+
+        int region = (int)s.Run("addFloorSlopeRegion", new() { ["id"] = slab, ["points"] = Square(1, 1, 2, 2), ["elevation"] = -0.1 })!["region"]!;
+        Assert.Equal(0, region);
+        Assert.Single((JsonArray)s.Get(slab).Attrs["surface"]!["regions"]!);
+        Assert.Throws<CommandException>(() => s.Run("addFloorSlopeRegion", new() { ["id"] = slab, ["points"] = ArchitectureSession.Pts([0, 0], [1, 1]) }));
+        s.Run("removeFloorSlopeRegion", new() { ["id"] = slab, ["region"] = 0 });
+        Assert.Null(s.Get(slab).Attrs["surface"]!["regions"]);
+        Assert.Throws<CommandException>(() => s.Run("removeFloorSlopeRegion", new() { ["id"] = slab, ["region"] = 0 }));
+    }
 }

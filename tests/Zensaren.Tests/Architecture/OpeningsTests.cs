@@ -77,6 +77,40 @@ public class OpeningsTests
     }
 
     [Fact]
+    public void BayStylesMaterialsAndSymbols()
+    {
+        var (s, wall) = WallSession();
+        string window = s.Run("addWindow", new() { ["wallId"] = wall, ["along"] = 3.0 }).Id();
+        var type = s.Model.RelatingOf(window, "IfcRelDefinesByType")!;
+        var spec = (JsonObject)type.Attrs["spec"]!.DeepClone();
+        Assert.Throws<CommandException>(() => s.Run("saveBayStyle", new() { ["name"] = "Flat", ["spec"] = spec.DeepClone() }));
+        spec["bay"] = new JsonObject { ["kind"] = "box" };
+        string style = (string)s.Run("saveBayStyle", new() { ["name"] = "Box bay", ["spec"] = spec.DeepClone() })!["styleId"]!;
+        s.Run("renameBayStyle", new() { ["styleId"] = style, ["name"] = "Deep box" });
+        Assert.Equal("Deep box", (string)ProjectStyles.Of(s.Model, "bayStyles", style)!["label"]!);
+        s.Run("deleteBayStyle", new() { ["styleId"] = style });
+        Assert.Empty(ProjectStyles.All(s.Model, "bayStyles"));
+        Assert.Throws<CommandException>(() => s.Run("deleteBayStyle", new() { ["styleId"] = style }));
+
+        s.Run("joineryMaterials", new() { ["id"] = type.Id, ["materials"] = new JsonObject { ["frame"] = "Oak" } });
+        Assert.Equal("Oak", Openings.SpecOf(s.Model, window)!.Materials!.Frame);
+        s.Run("joinerySymbols", new() { ["convention"] = "hinge", ["windowSwing"] = "dashed" });
+        Assert.Equal("dashed", Joinery.WindowSwing(s.Model));
+        Assert.Throws<CommandException>(() => s.Run("joinerySymbols", new() { ["convention"] = "knob" }));
+
+        string hole = Openings.OpeningOf(s.Model, window)!.Id;
+        s.Run("setCutThrough", new() { ["ids"] = new JsonArray(window), ["cutThrough"] = false });
+        Assert.False((bool)s.Get(hole).Attrs["cutThrough"]!);
+        s.Run("setCutThrough", new() { ["ids"] = new JsonArray(window) });
+        Assert.Null(s.Get(hole).Attrs["cutThrough"]);
+        Assert.Throws<CommandException>(() => s.Run("setReachStructure", new() { ["ids"] = new JsonArray(window), ["reachStructure"] = true }));
+        s.Run("setOpeningDefaults", new() { ["sillFrom"] = "finished" });
+        string low = s.Run("addWindow", new() { ["wallId"] = wall, ["along"] = 1.0 }).Id();
+        s.Run("setReachStructure", new() { ["ids"] = new JsonArray(low), ["reachStructure"] = true });
+        Assert.True(OpeningSills.ReachesStructure(Openings.OpeningOf(s.Model, low)!));
+    }
+
+    [Fact]
     public void TagOpeningsOnPlan()
     {
         // Tags are drafting annotations, so the drafting module joins the session.

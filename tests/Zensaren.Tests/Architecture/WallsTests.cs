@@ -102,6 +102,56 @@ public class WallsTests
         var sweep = s.Run("addWallSweep", new() { ["wallId"] = w, ["height"] = 0.3 })!;
         Assert.True(FloorsTests.Qty(s, (string)sweep["id"]!, "Length") > 5);
     }
+
+    static JsonObject Box(double x0, double y0, double x1, double y1, double h) => new()
+    {
+        ["positions"] = new JsonArray(x0, y0, 0, x1, y0, 0, x1, y1, 0, x0, y1, 0, x0, y0, h, x1, y0, h, x1, y1, h, x0, y1, h),
+        ["indices"] = new JsonArray(0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7),
+    };
+
+    [Fact]
+    public void WallFromSolids()
+    {
+        var s = ArchitectureSession.Open();
+        string Solid(string name, double y0, double y1) =>
+            s.Run("element.createBody", new() { ["name"] = name, ["storeyId"] = s.Storey(), ["body"] = Box(0, y0, 4, y1, 2.5) }).Id();
+        var ids = new JsonArray(Solid("Brick", 0, 0.1), Solid("Concrete", 0.1, 0.3));
+        var plan = (JsonObject)((JsonArray)s.Ask("wallFromSolids", new() { ["ids"] = ids.DeepClone() })!["walls"]!)[0]!;
+        Assert.Equal(4, (double)plan["length"]!, 3);
+        Assert.Equal(0.3, (double)plan["thickness"]!, 3);
+        Assert.Equal(2, ((JsonArray)plan["layers"]!).Count);
+        Assert.Empty(s.Model.OfClass("IfcWall"));
+
+        var made = (JsonArray)s.Run("wallFromSolids", new() { ["ids"] = ids.DeepClone() })!["made"]!;
+        string wall = (string)made.Single()!["id"]!;
+        Assert.Equal(0.3, LayerSets.LayersOf(s.Model, Walls.TypeOf(s.Model, wall)!.Id).Sum(l => l.Thickness), 6);
+        Assert.Equal(4, Walls.End(s.Get(wall)).X - Walls.Start(s.Get(wall)).X, 3);
+        Assert.Equal(2, (int)s.Run("showOriginalSolids", new() { ["id"] = wall })!["shown"]!);
+        Assert.Throws<CommandException>(() => s.Run("showOriginalSolids", new() { ["id"] = wall }));
+        Assert.Throws<CommandException>(() => s.Run("wallFromSolids", new() { ["ids"] = ids.DeepClone(), ["originals"] = "burn" }));
+    }
+
+    [Fact]
+    public void WallSweepChangesAndRestores()
+    {
+        var s = ArchitectureSession.Open();
+        string type = s.Run("createWallType", new() { ["name"] = "Plinth", ["layers"] = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.3 }),
+            ["sweeps"] = new JsonArray(new JsonObject { ["height"] = 0.3 }) }).Id();
+        string w = s.Run("addWall", Line(0, 0, 6, 0).Also("storeyId", s.Storey()).Also("typeId", type)).Id();
+        string Sweep() => s.Model.Entities.First(e => e.Str("typeSweep") != null).Id;
+        string sweep = Sweep();
+        var side = s.Get(sweep).Str("side");
+        s.Run("updateWallSweep", new() { ["ids"] = new JsonArray(sweep), ["side"] = "flip" });
+        Assert.NotEqual(side, s.Get(sweep).Str("side"));
+        s.Run("updateWallSweep", new() { ["ids"] = new JsonArray(sweep), ["reset"] = true });
+        Assert.Equal(side, s.Get(Sweep()).Str("side"));
+        s.Run("updateWallSweep", new() { ["ids"] = new JsonArray(Sweep()), ["off"] = true });
+        Assert.DoesNotContain(s.Model.Entities, e => e.Str("typeSweep") != null);
+        s.Run("restoreWallSweeps", new() { ["wallId"] = w });
+        Assert.Single(s.Model.Entities, e => e.Str("typeSweep") != null);
+        string own = s.Run("addWallSweep", new() { ["wallId"] = w, ["height"] = 1.0 }).Id();
+        Assert.Throws<CommandException>(() => s.Run("updateWallSweep", new() { ["ids"] = new JsonArray(own), ["off"] = true }));
+    }
 }
 
 static class JsonAlso
