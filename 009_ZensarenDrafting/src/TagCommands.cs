@@ -14,7 +14,7 @@ public static partial class Tags
 
     /// <summary>Places a tag on a view at <c>at</c>, naming <c>element</c> or saying <c>text</c>. Without a
     /// type named, the element's tag rules pick one, else the book's type for its class.</summary>
-    static Entity Add(ICommandContext ctx, JsonObject a)
+    public static Entity Add(ICommandContext ctx, JsonObject a)
     {
         var m = ctx.Model;
         var view = Views.Find(m, (string?)a["viewId"] ?? "") ?? throw new CommandException("A tag is placed on a view.");

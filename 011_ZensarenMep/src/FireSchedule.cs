@@ -45,7 +45,7 @@ public sealed class FireSchedule : IScheduleSource
             // 2) Pipes by material and diameter; bends and tees are summed over the runs of the same diameter and material;
             //    for the loop — the cable length.
             foreach (IGrouping<(string mat, double d), Entity> g in Runs.Of(m, system.Id).GroupBy(r =>
-                         (Runs.SettingOf(m, r).Material ?? "", System.Math.Round(Runs.SettingOf(m, r).Size * 1000.0))).OrderBy(g => g.Key.mat).ThenBy(g => g.Key.d))
+                         (mat: Runs.SettingOf(m, r).Material ?? "", d: System.Math.Round(Runs.SettingOf(m, r).Size * 1000.0))).OrderBy(g => g.Key.mat).ThenBy(g => g.Key.d))
             {
                 string matLabel = RunMaterials.Get(g.Key.mat)?.Label ?? g.Key.mat;
                 double L = 0, Lt = 0;

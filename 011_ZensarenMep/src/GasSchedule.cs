@@ -94,7 +94,7 @@ public sealed class GasSchedule : IScheduleSource
             System.Collections.Generic.List<Entity> lines = [.. Runs.Of(m, system.Id)];
             // Pipes by material and diameter; bends and tees are summed over the runs of the same diameter and material.
             foreach (IGrouping<(string mat, double d), Entity> g in lines.GroupBy(r =>
-                         (Runs.SettingOf(m, r).Material ?? "", System.Math.Round(Runs.SettingOf(m, r).Size * 1000.0))).OrderBy(g => g.Key.mat).ThenBy(g => g.Key.d))
+                         (mat: Runs.SettingOf(m, r).Material ?? "", d: System.Math.Round(Runs.SettingOf(m, r).Size * 1000.0))).OrderBy(g => g.Key.mat).ThenBy(g => g.Key.d))
             {
                 string matLabel = RunMaterials.Get(g.Key.mat)?.Label ?? g.Key.mat;
                 string size = Fmt(g.Key.d, "0");

@@ -92,7 +92,7 @@ public static class GasSupply
         // This also rejects an end station before the start station. Once both are clamped, a
         // range lying wholly past one end collapses to a single station and is rejected as well.
         if (to - from < 1e-6) throw new CommandException("The main needs a length: its end station after its start.");
-        var kept = new List<Vec2> { Pipes.AtStation(pts, from).At };
+        var kept = new List<Vec2> { Pipes.AtStation(pts, from).P };
         double s = 0;
         for (int i = 1; i < pts.Count; i++)
         {
@@ -101,7 +101,7 @@ public static class GasSupply
             // skipped, because that station's point is added on its own.
             if (s > from + 1e-6 && s < to - 1e-6) kept.Add(pts[i]);
         }
-        kept.Add(Pipes.AtStation(pts, to).At);
+        kept.Add(Pipes.AtStation(pts, to).P);
         return SectionPaths.Clean(kept);
     }
 

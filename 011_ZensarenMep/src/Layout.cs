@@ -7,10 +7,6 @@ using Zensaren.Platform;
 
 namespace Zensaren.Mep;
 
-/// <summary>How each system is placed in a plan from one source node: which terminal
-/// to put there and which terminals it serves. <see cref="Layout.PlaceSystem"/> reads the list.</summary>
-public sealed record SystemTemplate(string Service, string Source, string Endpoint, string[] Terminals);
-
 /// <summary>Routing, branching and plan placement for systems built on the generic
 /// node/run model.</summary>
 public static class Layout
@@ -126,10 +122,10 @@ public static class Layout
             // becomes where the branch starts.
             var (run, at) = Runs.Of(m, system.Id).Where(r => Spatial.StoreyOf(m, r.Id)?.Id == storey)
                 .Select(r => (Run: r, At: Pipes.Nearest(Runs.Points(r), to)))
-                .OrderBy(x => x.At.Distance).FirstOrDefault();
+                .OrderBy(x => x.At.Dist).FirstOrDefault();
             // With no run on this floor there is nothing to branch from, so no run is made.
             if (run is null) return null;
-            from = Pipes.AtStation(Runs.Points(run), at.Station).Point;
+            from = Pipes.AtStation(Runs.Points(run), at.Station).P;
             other = new JsonObject { ["runId"] = run.Id, ["at"] = new JsonArray(from.X, from.Y) };
         }
         return Draw(ctx, system, storey, from, to, other, new JsonObject { ["nodeId"] = node.Id, ["port"] = port.Port.Key }, drain);
@@ -203,7 +199,7 @@ public static class Layout
         attrs["points"] = Runs.J(pts);
         // Levels are only replaced when RemapLevels returns something. Otherwise the run keeps its
         // existing attributes.
-        if (Runs.RemapLevels(before, Runs.PointLevelsOf(run), pts, Runs.SettingOf(ctx.Model, run).Elevation, keep: false) is { } stepped)
+        if (Runs.RemapLevels(before, Runs.PointLevelsOf(run), pts, Runs.SettingOf(ctx.Model, run).Elevation, loop: false) is { } stepped)
             attrs["levels"] = stepped;
         ctx.Replace(run.With(attrs: attrs));
     }

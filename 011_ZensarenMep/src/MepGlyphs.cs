@@ -1,3 +1,7 @@
+using Zensaren.Geometry;
+using Zensaren.Model;
+using Zensaren.Platform;
+
 namespace Zensaren.Mep;
 
 /// <summary>
@@ -17,7 +21,7 @@ public static class MepGlyphs
         Role role = key == "drop" ? Roles.Require("rise")! : Roles.Require(key)!;
         MepSymbolChoice choice = setId != null ? MepSymbols.For(m, key, setId) : MepSymbols.For(m, key);
         List<PlanItem> items = Nodes.SymbolItems(m, role, choice, role.Size, (x, y) => new Vec2(x, y),
-                                     includeVertical: key != "drop", angle: 0);
+                                     up: key != "drop", angleDeg: 0);
         // The symbol was laid in sheet millimetres at the drawing's scale; ink is that ×1000/scale.
         double k = 1000.0 / (choice.Paper ? 50.0 : Math.Max(1.0, scale));
         return items

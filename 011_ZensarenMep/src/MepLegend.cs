@@ -1,3 +1,8 @@
+using Zensaren.Drafting;
+using Zensaren.Drawing;
+using Zensaren.Model;
+using Zensaren.Platform;
+
 namespace Zensaren.Mep;
 
 /// <summary>

@@ -61,7 +61,7 @@ public sealed class MepModule : IZensarenModule
         r.Service<IIfcNetwork>(new MepNetwork());
 
         r.Service<IPolylinePieces>(new RunPieces());
-        foreach (var cls in Runs.Classes) r.Cutter(cls);
+        foreach (var cls in Runs.Classes) r.Cutter(cls, 70, null);
         r.Service<Platform.Coordination.IProvisionOpenings>(new MepProvisions());
         r.Service<IScheduleSource>(new MepEquipmentSchedule());
         MepEquipmentSchedule.RegisterTemplate(r);

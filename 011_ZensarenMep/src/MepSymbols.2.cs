@@ -254,7 +254,7 @@ public static class MepSymbols
 	/// <summary>An .lapinsymbols file, read: its set's name, draws and role choices.</summary>
 	public static (string Name, string? Standard, string? Base, Dictionary<string, string> Roles) ReadSet(string text)
 	{
-		LibraryFile file = LibraryFile.Read(text, Symbols.Spec);
+		LibraryFile.Doc file = LibraryFile.Read(text, Symbols.Spec);
 		var spec = file.Root[FileKey] as JsonObject ?? throw new CommandException(
 			"This symbols file holds no MEP symbol set: import it in Manage → Symbols….");
 		var roles = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -272,7 +272,7 @@ public static class MepSymbols
 		// Every row is decided with the same choices and `all` that Symbols.Import gets, so this
 		// list lines up with the ids it returns.
 		List<string> decided = read.Select(s => LibraryMerge.Decide(Symbols.Rows(((IEdit)ctx).Model, [s], "")[0], choices, all)).ToList();
-		JsonObject result = Symbols.Import(ctx, text, choices, all);
+		JsonObject result = Symbols.Import(ctx, text, choices, all, null);
 		var names = ((result["ids"] as JsonArray) ?? []).Select(x => (string?)x).ToList();
 		var wanted = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		// read and decided run one for one. Symbols.Import only returns ids for rows that were not

@@ -27,8 +27,8 @@ public static class MepTags
     {
         new(RunType, "MEP run", "{mepSize}|{mepSlope}", [], "box", "", "mm", 6,
             "standard", "across", null, null, null, null, null, null, null, "elbow", "none"),
-        new(RiseType, "MEP rise / drop", "{mepRise}", [], "box", "", "mm", 6, "standard", "across") { AttachEnd = "elbow" },
-        new(TerminalType, "MEP terminal", "{mepDutyText}", [], "box", "", "mm", 6, "standard", "across") { AttachEnd = "elbow" }
+        new(RiseType, "MEP rise / drop", "{mepRise}", [], "box", "", "mm", 6, "standard", "across"),
+        new(TerminalType, "MEP terminal", "{mepDutyText}", [], "box", "", "mm", 6, "standard", "across")
     };
 
     /// <summary>The run's size band, `PP-R 20, Ø125` or `Ø200×300`: an air run with a height of its own is
@@ -350,7 +350,7 @@ public static class MepTags
         Views.Rendered rendered;
         try
         {
-            rendered = Views.Render(q, view, artwork: false, derived: true, openings: true);
+            rendered = Views.Render(q, view);
         }
         catch (CommandException)
         {

@@ -95,7 +95,7 @@ public static class Pipes
     /// <summary>2D offset of an open centerline with miter joins (miter
     /// limit 5).</summary>
     public static List<Vec2> Offset(IReadOnlyList<Vec2> pts, double offset) =>
-        Polyline2.Offset(pts, offset, closed: false, miterLimit: 5);
+        Polyline2.Offset(pts, offset, closed: false, maxMitre: 5);
 
     /// <summary>Intersection of the lines a+t*u and b+s*v (null if parallel).</summary>
     public static Vec2? Intersect(Vec2 a, Vec2 u, Vec2 b, Vec2 v) => Polyline2.LineIntersection(a, u, b, v);

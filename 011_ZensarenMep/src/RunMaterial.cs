@@ -58,7 +58,7 @@ public sealed class RunPieces : IPolylinePieces
 {
     public bool Handles(Entity e) => Runs.IsRun(e);
 
-    public (List<Vec2> Points, double[] Values) Line(Entity e)
+    public (List<Vec2> points, double[]? rises) Line(Entity e)
     {
         var p = Runs.Points(e);
         // One value per segment, all zero; an empty or one-point run gets none.

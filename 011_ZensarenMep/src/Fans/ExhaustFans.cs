@@ -30,11 +30,11 @@ public static class ExhaustFans {
             new FieldDescriptor("mounting", "Mounting", "text", ReadOnly: true),
             new FieldDescriptor("height", "Height above the floor", "length", 0, 20),
             new FieldDescriptor("rotation", "Rotation (°)", "number"),
-            new FieldDescriptor("outlet", "Outlet", "choice", Choices: new[] { "wall", "roof" }, When: When("ductId", "!")),
-            new FieldDescriptor("outletRise", "Outlet above the duct", "length", 0.2, 6, When: When("outlet", "roof")),
-        }, Color: "#9fb3c8", Symbol: "element"));
+            new FieldDescriptor("outlet", "Outlet", "choice", Choices: new[] { "wall", "roof" }, ShowIf: When("ductId", "!")),
+            new FieldDescriptor("outletRise", "Outlet above the duct", "length", 0.2, 6, ShowIf: When("outlet", "roof")),
+        }, Color: "#9fb3c8", Kind: "element"));
         r.Class(new ClassDescriptor(TypeClass, "Exhaust fan type", Array.Empty<FieldDescriptor>(),
-            Color: "#9fb3c8", Symbol: "type"));
+            Color: "#9fb3c8", Kind: "type"));
         r.Geometry(Class, (e, m, _) => Geometry(e, m));
         IfcSchema.Subtype(Class, "IfcFan");
         r.Quantities(Class, (_, _, _) => new[] { new QuantitySet("Zensaren_FanQuantities",
@@ -469,7 +469,7 @@ public static class ExhaustFans {
             // The part's name is the role with its first letter capitalised: "grille" gives
             // "Grille".
             parts.Add(new GeometryPart($"{char.ToUpperInvariant(role[0])}{role[1..]}",
-                mat?.Str("color") ?? fallback, LocalBuilder.Combine(pool, "fan"), MaterialId: mat?.Id, StyleKey: $"fan:{role}"));
+                mat?.Str("color") ?? fallback, LocalBuilder.Combine(pool, "fan"), Material: mat?.Id, Key: $"fan:{role}"));
         }
         return new ElementGeometry(parts, b.Plan, new[] { at });
     }
