@@ -14,7 +14,7 @@ public sealed class FamilyPartUpgrade : IProjectUpgrade
 {
     public const string OldClass = "ZensarenFamily", OldInstanceClass = "ZensarenFamilyInstance";
 
-    public (IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations) Upgrade(
+    public (IReadOnlyList<Entity> Entities, IReadOnlyList<Relation> Relations) Upgrade(
         IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations)
     {
         // Nothing old to rewrite returns the same lists, so running the upgrade twice is harmless.

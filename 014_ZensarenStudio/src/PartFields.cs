@@ -75,7 +75,7 @@ public static class PartFields
             {
                 if (r.Texts.TryGetValue(key, out var text))
                     fields.Add(new NamedField(key, label, kind, null, text,
-                        ClassName: "Zensaren_PartParameters", Description: description));
+                        Set: "Zensaren_PartParameters", Description: description));
             }
             else if (r.Numbers.TryGetValue(key, out var v))
             {

@@ -9,7 +9,7 @@ namespace Zensaren.Studio;
 /// </summary>
 internal sealed class PartFrames : Zensaren.Platform.IElementFrames
 {
-    public (Vec3 origin, Vec3 x, Vec3 z)? AxesOf(IModelView m, Entity e)
+    public (Vec3, Vec3, Vec3)? AxesOf(IModelView m, Entity e)
     {
         // Only part instances of a studio class, or with an explicit exportAs, get a frame; all
         // others report none.

@@ -36,8 +36,8 @@ public sealed class PartIfc : IIfcTypeShapes, IIfcElementSets
         // Faces without a material of their own fall back to the type's own material.
         var own = StudioModule.OwnMaterial(model, type);
         // The body stays in local coordinates; each occurrence's own transform places it.
-        var local = set.Local(model, fallbackMaterial: own);
-        return local.Count > 0 ? new IfcTypeBody(set.KeyOf(fallbackMaterial: own), local) : null;   // a recipe reading nothing (all hidden) has no type to ship
+        var local = set.Local(model, false, fallback: own);
+        return local.Count > 0 ? new IfcTypeBody(set.KeyOf(false, fallback: own), local) : null;   // a recipe reading nothing (all hidden) has no type to ship
     }
 
     public IfcStandardSet? TypeSet(IModelView model, Entity type)

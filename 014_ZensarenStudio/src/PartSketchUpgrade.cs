@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Zensaren.Model;
 using Zensaren.Platform;
 
 namespace Zensaren.Studio;
@@ -10,7 +11,7 @@ namespace Zensaren.Studio;
 /// </summary>
 public sealed class PartSketchUpgrade : IProjectUpgrade
 {
-    public (IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations) Upgrade(
+    public (IReadOnlyList<Entity> Entities, IReadOnlyList<Relation> Relations) Upgrade(
         IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations)
     {
         bool needs(Entity e) => e.Class == "ZensarenSolidType" &&

@@ -63,7 +63,7 @@ public static class Parts
     /// A placed instance's values resolved into numbers to build with: the definition's parameters, the instance's
     /// own answers and the caller's <paramref name="over"/> for per-placement overrides. A problem in resolving them
     /// is a command's failure.
-    public static Dictionary<string, double> Values(JsonObject def, JsonObject? own, JsonObject? over = null)
+    public static Dictionary<string, double> Values(JsonObject def, JsonObject? own = null, JsonObject? over = null)
     {
         var resolved = PartParams.Resolve(def, own, over);
         // Only the first problem is reported.
@@ -665,8 +665,8 @@ public static class Parts
         var name = NameIn(file);
         var def = Sketched(Check(file["def"]));
         var existing = m.OfClass(TypeClass).FirstOrDefault(e => DefOf(e) is not null && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
-        var match = existing is null ? LibraryMerge.Match.New : JsonNode.DeepEquals(DefOf(existing), def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Differs;
-        return new(name, Operation, name, match, match == LibraryMerge.Match.Differs ? LibraryMerge.Differs(DefOf(existing), def) : null);
+        var match = existing is null ? LibraryMerge.Match.New : JsonNode.DeepEquals(DefOf(existing), def) ? LibraryMerge.Match.Same : LibraryMerge.Match.Name;
+        return new(name, Operation, name, match, match == LibraryMerge.Match.Name ? LibraryMerge.Differs(DefOf(existing), def) : null);
     }
 
     /// Imports a parts file: a part the library lacks is added; one it holds is kept, skipped or updated as chosen.

@@ -190,7 +190,7 @@ public static class ProfileBoards
         attrs["hiddenElements"] = new JsonArray(wall.Id);                     // the board is where the wall is designed
         var view = new Entity(ctx.NewId(), "ZensarenView", (curtain ? "Boundary" : "Profile") + ": " + wall.Name, attrs);
         ctx.Add(view);
-        var shapes = new List<string> { CadClass.Add(ctx, view.Id, "0", new Zensaren.Drafting.Cad.Polyline(top), role: "profile").Id };
+        var shapes = new List<string> { CadClass.Add(ctx, view.Id, "0", new Zensaren.Drafting.Cad.Polyline(top, false), role: "profile").Id };
         // The side frame lines reach half a unit above the highest top point, and never below 1 in
         // all: a top at 3 gives frames 3.5 high.
         var height = Math.Max(top.Max(p => p.Y), 0.5) + 0.5;                  // a frame no profile stands outside of

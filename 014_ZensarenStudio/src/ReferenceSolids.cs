@@ -38,6 +38,6 @@ internal sealed class ReferenceSolids : IReferenceEditor
         JsonObject? body = StoredBodies.InstanceOf(e) is (var source, _) ? m.Get(source)?.Attrs["body"] as JsonObject : e.Attrs["body"] as JsonObject;
         // Three indices make one triangle.
         return body?["parts"] is JsonArray parts
-            ? parts.OfType<JsonObject>().Sum(p => StoredBodies.ReadPart(p).Indices.Length / 3) : 0;
+            ? parts.OfType<JsonObject>().Sum(p => StoredBodies.ReadPart(p).T.Length / 3) : 0;
     }
 }

@@ -97,7 +97,7 @@ public static partial class SketchConstraints
 
         // The first reference being an end means the pattern matched ends for tangent; after a
         // swap this holds for whichever order the caller gave.
-        if (kind == "tangent" && items[0].kind == RefKind.End)
+        if (kind == "tangent" && items[0].kind == RefKind.Point)
         {
             if (items.Any(f => f.part == "center"))
             {
@@ -370,6 +370,9 @@ public static partial class SketchConstraints
         // The direction of a vector, in degrees counter-clockwise from east.
         static double Deg(Vec2 v) => Math.Atan2(v.Y, v.X) * 180 / Math.PI;
         var shapes = new List<(Shape shape, string part)>();
+        // The i-th reference as a point, or as a segment (none gives a zero segment).
+        Vec2? Point(int i) => i < shapes.Count ? PointOf(shapes[i].shape, shapes[i].part) : null;
+        (Vec2 A, Vec2 B) Segment(int i) => i < shapes.Count && SegmentOf(shapes[i].shape, shapes[i].part) is { } sg ? sg : default;
         foreach (var (id, normal) in Refs(c))
         {
             if (m.Get(id) is not { } e || Drafts.ShapeOf(e) is not { } shape)

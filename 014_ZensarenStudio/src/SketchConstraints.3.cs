@@ -10,12 +10,6 @@ namespace Zensaren.Studio;
 /// <see cref="Class"/>, not on the geometry, and are evaluated here against the sketch's params.</summary>
 public static partial class SketchConstraints
 {
-    public const string Class = "ZensarenSketch";
-    /// <summary>What a context's commands dropped, added or copied, and how much of it was told.
-    /// A <c>ConditionalWeakTable</c> rather than a property on the context, so that the context's
-    /// own contract stays as it is.</summary>
-    private static readonly ConditionalWeakTable<ICommandContext, Outcome> Outcomes = [];
-
     /// <summary>Attach what the commands of this context dropped, added or copied since it was last told
     /// to the result: into the result if it is an object, into a new object if there is none, or into the
     /// last element of an array when that is an object or null.</summary>

@@ -54,19 +54,19 @@ public static partial class SketchConstraints
             {
                 var refs = Refs(c);
                 // A constraint touching no removed or changed shape is kept exactly as stored.
-                if (!refs.Any(r => removed.Contains(r.sid) || changed.Contains(r.sid))) { kept.Add(c); continue; }
+                if (!refs.Any(r => removed.Contains(r.Shape) || changed.Contains(r.Shape))) { kept.Add(c); continue; }
 
                 var (r, why) = mode switch
                 {
                     Mode.Reshape => Reshaped(c, was, now, removed, changed, candidates),
                     Mode.Transform when carry is not null =>
-                        Carried(c, carry, changed, r => (r.sid, Swap(was, r, carry.T))),
+                        Carried(c, carry, changed, r => (r.Id, Swap(was, r, carry.T))),
                     _ => Geometric(c, was, now, removed, changed, candidates),
                 };
                 // Placement is carried only when every reference moved with the transform, so the
                 // constraint moves rigidly with its shapes.
                 if (r is not null && mode == Mode.Transform && carry is not null &&
-                    refs.All(r => changed.Contains(r.sid)))
+                    refs.All(r => changed.Contains(r.Shape)))
                     CarryPlace(c, r, id => was.TryGetValue(id, out var v) ? v.Item1 : null,
                         id => now.TryGetValue(id, out var v) ? v.Item1 : null, carry.T, carry.Scale);
                 if (r is not null) kept.Add(r);
@@ -76,7 +76,7 @@ public static partial class SketchConstraints
             Write(ctx, view, kept);
             // If every kept reference lies on a moved shape, the transform carried everything
             // together, and this is passed on so the follow-up step can treat it differently.
-            var redirected = mode == Mode.Transform && kept.SelectMany(c => Refs(c)).All(r => changed.Contains(r.sid));
+            var redirected = mode == Mode.Transform && kept.SelectMany(c => Refs(c)).All(r => changed.Contains(r.Shape));
             AfterChange(ctx, view, changed.ToDictionary(id => id, id => was[id].Item1), lenient, !redirected);
         }
     }
@@ -179,8 +179,8 @@ public static partial class SketchConstraints
     {
         // All references must survive with the same shape type and point count; one failing
         // reference sends the whole constraint through geometric remapping.
-        if (!Refs(c).All(r => !removed.Contains(r.sid) &&
-            (!changed.Contains(r.sid) || was[r.sid].Item1.GetType() == now[r.sid].Item1.GetType() && PointCount(was[r.sid].Item1) == PointCount(now[r.sid].Item1))))
+        if (!Refs(c).All(r => !removed.Contains(r.Shape) &&
+            (!changed.Contains(r.Shape) || was[r.Shape].Item1.GetType() == now[r.Shape].Item1.GetType() && PointCount(was[r.Shape].Item1) == PointCount(now[r.Shape].Item1))))
             return Geometric(c, was, now, removed, changed, candidates);
         return (c, null);
     }
@@ -199,7 +199,7 @@ public static partial class SketchConstraints
             if (now.TryGetValue(id, out var shape) && shape.Item1 is Polyline) continue;
             // Only outlines that some constraint referred to get joins, so unconstrained splits
             // stay free.
-            if (!before.Any(c => Refs(c).Any(r => r.sid == id))) continue;
+            if (!before.Any(c => Refs(c).Any(r => r.Shape == id))) continue;
 
             var lines = candidates.Where(sid => now[sid].Item1 is Line).ToList();
             string? Seg(Vec2 a, Vec2 b) => lines.FirstOrDefault(sid =>
@@ -237,7 +237,7 @@ public static partial class SketchConstraints
     static (string sid, string sub, bool flipped, bool longer)? FindEdge(
         Vec2 a, Vec2 b, List<string> order, Dictionary<string, (Shape, string)> now)
     {
-        foreach (var (sid, sub, ref_a, ref_b) in order.SelectMany(id => Parts(now[id].Item1).Select((pp, i) => (id, pp.sub, pp.a, pp.b))))
+        foreach (var (sid, sub, ref_a, ref_b) in order.SelectMany(id => EdgeSegments(now[id].Item1).Select((pp, i) => (id, pp.sub, pp.a, pp.b))))
             if ((ref_a - a).Length <= 1e-6 && (ref_b - b).Length <= 1e-6) return (sid, sub, false, false);
             else if ((ref_a - b).Length <= 1e-6 && (ref_b - a).Length <= 1e-6) return (sid, sub, true, false);
 
@@ -247,12 +247,12 @@ public static partial class SketchConstraints
         u *= 1.0 / lu;
         (string sid, string sub, bool flipped, bool longer)? hit = null;
         double best = 0;
-        foreach (var (sid, sub, ref_a, ref_b) in order.SelectMany(id => Parts(now[id].Item1).Select((pp, i) => (id, pp.sub, pp.a, pp.b))))
+        foreach (var (sid, sub, ref_a, ref_b) in order.SelectMany(id => EdgeSegments(now[id].Item1).Select((pp, i) => (id, pp.sub, pp.a, pp.b))))
         {
             // Both ends of the edge must lie within 1e-6 of the run's line (u is unit length, so
             // the cross product is the perpendicular distance), or it is not on the same run.
-            if (Math.Abs((ref_a - a).Cross(u)) > 1e-6 || Math.Abs((ref_b - a).Cross(u)) > 1e-6) continue;
-            var x = (ref_a - a).Dot(u); var y = (ref_b - a).Dot(u);
+            if (Math.Abs(Vec2.Cross(ref_a - a, u)) > 1e-6 || Math.Abs(Vec2.Cross(ref_b - a, u)) > 1e-6) continue;
+            var x = Vec2.Dot(ref_a - a, u); var y = Vec2.Dot(ref_b - a, u);
             // This is the overlap of the edge's span [min(x,y), max(x,y)] with the run's span [0,
             // lu]. For example, with lu = 10, x = 4 and y = 14, the overlap is min(14,10) −
             // max(4,0) = 6.

@@ -24,7 +24,7 @@ public static partial class SketchConstraints
         // A constraint that also references unmoved geometry is kept unchanged apart from its
         // remapped refs, since the relation between moved and unmoved parts isn't a rigid
         // transform of the whole.
-        if (!refs.All(r => moved.Contains(r.Id))) return (b, null);
+        if (!refs.All(r => moved.Contains(r.Shape))) return (b, null);
         var T = carry.T;
         var was = (string?)c["kind"]; var ax = new Vec2(1, 0); var ay = new Vec2(0, 1);
         var formula = (string?)c["formula"];
@@ -184,7 +184,7 @@ public static partial class SketchConstraints
         {
             // Only constraints whose every ref was copied are duplicated; one touching an uncopied
             // entity would tie the copy back to the original.
-            if (!Refs(c).All(r => pairs.ContainsKey(r.Id))) continue;
+            if (!Refs(c).All(r => pairs.ContainsKey(r.Shape))) continue;
             // All paired sources count as moved, so every copied constraint is carried through the
             // transform.
             var (copy, reason) = Carried(c, carry, pairs.Keys.ToHashSet(),

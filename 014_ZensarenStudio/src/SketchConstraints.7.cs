@@ -46,9 +46,9 @@ public static partial class SketchConstraints
         ["midpoint"] = new[] { new[] { "P", "L" } }
     };
 
-    /// <summary>
-    /// Outcomes are keyed weakly by command context, so an entry goes away with its context.
-    /// </summary>
+    /// <summary>What a context's commands dropped, added or copied, and how much of it was told.
+    /// A <c>ConditionalWeakTable</c> rather than a property on the context, so that the context's
+    /// own contract stays as it is; an entry goes away with its context.</summary>
     private static readonly ConditionalWeakTable<ICommandContext, Outcome> Outcomes = new();
 
     private static readonly string[] Replacing = { "drafting.trim", "drafting.extend",

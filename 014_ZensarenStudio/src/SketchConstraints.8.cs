@@ -186,7 +186,7 @@ public static partial class SketchConstraints
                         false);
                 else
                     Remap(ctx, snap,
-                        Replacing.Contains(command) ? Mode.Replace : Mode.Keep,
+                        Replacing.Contains(command) ? Mode.Reshape : Mode.Geometric,
                         null, command == "element.delete");
             }
 

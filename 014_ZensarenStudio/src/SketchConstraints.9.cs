@@ -48,11 +48,11 @@ public static partial class SketchConstraints
         /// Pairs share the (string, string) key shape of the private point map, so a stored pair
         /// can be used to look up that map.
         /// </summary>
-        public readonly List<(string, string)> PointParts = new();
+        public readonly List<(string Shape, string Part)> PointParts = new();
         /// <summary>
         /// Same key shape as the private entity map.
         /// </summary>
-        public readonly List<(string, string)> EntityParts = new();
+        public readonly List<(string Shape, string Part)> EntityParts = new();
         public readonly List<string> Order = new();
         public readonly Dictionary<string, Shape> Now = new();
         public readonly Dictionary<string, string> Names = new();

@@ -28,7 +28,7 @@ public static class Sketches
         // storey at 3. When no storey qualifies, the first storey is used.
         string storey = view.Str("kind") is "" or null or "plan"
             ? m.Get(view.Str("storeyId") ?? "")?.Id
-            : (Spatial.Storeys(m).LastOrDefault(s => s.Num("elevation") <= p.Origin.Z + IfcDxfWriter.Eps) ?? Spatial.Storeys(m).FirstOrDefault())?.Id;
+            : (Spatial.Storeys(m).LastOrDefault(s => s.Num("elevation") <= p.Origin.Z + 1e-6) ?? Spatial.Storeys(m).FirstOrDefault())?.Id;
         return new SketchPlane(p.Origin, p.Right, p.Up, p.Normal, storey);
     }
 
@@ -81,7 +81,7 @@ public static class Sketches
         // Joining needs at least two open pieces, so a single loose line or arc never forms an
         // outline here.
         if (open.Count < 2) return closedOutlines; // nothing to join
-        foreach (var ch in Joins.Chains(open.Select(x => (IReadOnlyList<Vec2>)x.Pts).ToList(), 1e-06))
+        foreach (var ch in Zensaren.Drafting.Cad.Joins.Chains(open.Select(x => (IReadOnlyList<Vec2>)x.Pts).ToList(), 1e-06))
         {
             if (!ch.Closed) continue; // an OPEN run isn't an outline
             var ring = ch.Pts.ToList();

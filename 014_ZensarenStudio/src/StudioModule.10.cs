@@ -146,7 +146,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         if (tris.Count == 0) return null;
         Solid? made;
         // A mesh that cannot be made into a solid counts as no body, not an error.
-        try { made = SolidFromMesh.Build(points, tris, id: "studio"); }
+        try { made = SolidFromMesh.Build(points, tris, tag: "studio"); }
         catch (InvalidOperationException) { made = null; }
 
         if (made is null || made.Faces.Length == 0) return null;
@@ -188,7 +188,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
             // or pulled.
             if (a["outline"] is null && a["circle"] is null && a["arc"] is null)
                 return new JsonObject { ["planeId"] = plane.Id, ["name"] = plane.Name };
-            sketch = Drafts.Add(ctx, plane.Id, shape: ShapeOnPlane(plane, a));
+            sketch = Drafts.Add(ctx, plane.Id, "0", shape: ShapeOnPlane(plane, a));
         }
 
         var result = new JsonObject { ["planeId"] = plane.Id, ["sketchId"] = sketch.Id };
@@ -345,7 +345,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
             var shape = Drafts.ShapeOf(d);
             if (shape is not null && d.Attrs["hatch"] is null)
                 foreach (var poly in Drafts.Flatten(shape))
-                    AddLoop(segments, poly, false);
+                    AddSegments(segments, poly, false);
         }
         // A face with nothing drawn on it has no region to offer.
         if (segments.Count == 0) return null;
@@ -353,21 +353,21 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         // found only among what was drawn.
         var blockers = segments.ToList();
         // The face's outline and its holes, as closed edge loops.
-        AddLoop(segments, face.Outer.Select(Project).ToList(), true);
+        AddSegments(segments, face.Outer.Select(Project).ToList(), true);
         var holeOutlines = face.Holes.Select(h => h.Select(Project).ToList()).ToList();
-        foreach (var hole in holeOutlines) AddLoop(segments, hole, true);
+        foreach (var hole in holeOutlines) AddSegments(segments, hole, true);
         var region = SketchRegions.RegionAt(segments, Project(p));
         if (region is null) return null;
         // A loop counts as inside the region when it is strictly smaller and the middle of its
         // bounding box lies in the region.
         bool Within(List<Vec2> q) =>
             Math.Abs(Polygon2.SignedArea(q)) < Math.Abs(Polygon2.SignedArea(region)) - 1e-9 &&
-            SolidModel.PointInPolygon(Vec2Mid(q), region);
+            Polygon2.Contains(region, Vec2Mid(q));
         // The regions of the drawn shapes alone that lie in the picked region are islands to leave out of it.
         var regions = SketchRegions.Regions(blockers);
         var islands = regions.Where(Within).ToList();
         // An island inside another island is already left out with it.
-        islands = islands.Where(q => !islands.Any(b => !ReferenceEquals(b, q) && SolidModel.PointInPolygon(Vec2Mid(q), b))).ToList();
+        islands = islands.Where(q => !islands.Any(b => !ReferenceEquals(b, q) && Polygon2.Contains(b, Vec2Mid(q)))).ToList();
         // The face's own holes that lie in the region are cut out of it too.
         var cut = holeOutlines.Where(Within).ToList();
         var areas = Math.Abs(Polygon2.SignedArea(face.Outer.Select(Project).ToList()));

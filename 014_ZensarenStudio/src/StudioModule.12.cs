@@ -244,9 +244,9 @@ public sealed partial class StudioModule
         {
             return SubDCages.PointsOf(
                 cage,
-                Ints(a["vertices"]),
+                IndicesOf(a["vertices"]),
                 Pairs(a["edges"]),
-                Ints(a["faces"]));
+                IndicesOf(a["faces"]));
         }
         catch (ArgumentException e)
         {
@@ -431,7 +431,7 @@ public sealed partial class StudioModule
         {
             case "extrude":
             {
-                var faces = Ints(a["faces"]);
+                var faces = IndicesOf(a["faces"]);
                 var distance = Json.Number(a["distance"])
                     ?? throw new CommandException(
                         "How far to extrude: a distance (negative: in).");
@@ -455,7 +455,7 @@ public sealed partial class StudioModule
             }
             case "delete":
             {
-                var faces = Ints(a["faces"]);
+                var faces = IndicesOf(a["faces"]);
                 picked = Selected(cage, new JsonObject { ["faces"] = new JsonArray(faces.Select(x => (JsonNode?)x).ToArray()) });
                 made = SubDCages.DeleteFaces(cage, faces);
                 break;

@@ -14,7 +14,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
     /// </summary>
     public void Register(IModuleRegistry r)
     {
-        foreach (string cls in Classes)
+        foreach (string cls in Classes.Where(c => c != TypeClass))   // the solid type is registered as a type below
         {
             // The label comes from the matching Offered entry; when none matches, the class name
             // minus its first three characters is used instead.
@@ -35,7 +35,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
                 new FieldDescriptor("rise", "Rise along the path", "length"),
                 new FieldDescriptor("turns", "Turns (a rising ring)", "number", Min: 0.1, Max: 100),
                 new FieldDescriptor("smooth", "Smooth through the profiles", "bool"),
-                new FieldDescriptor("shape", "Primitive", "choice", Choices: Solids.Primitives, Advanced: true),
+                new FieldDescriptor("shape", "Primitive", "choice", Choices: Solids.Primitives),
                 new FieldDescriptor("width", "Width", "length", Min: 0),
                 new FieldDescriptor("length", "Length", "length", Min: 0),
                 new FieldDescriptor("radius", "Radius", "length", Min: 0),
@@ -294,6 +294,6 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
             ctx.Replace(e.With(null, attrs, null));
             return new JsonObject { ["shown"] = show };
         });
-        r.Query("studio.feature", Studio.Query);
+        r.Query("studio.feature", FormInfo);
     }
 }

@@ -90,7 +90,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         if (op == "box")
         {
             // The bottom and top default to the wall's thickness.
-            slot["bottom"] = SideKind(args["bottom"]); slot["top"] = SideKind(args["top"]);
+            slot["bottom"] = args["bottom"] is { } b && IsTrue(b); slot["top"] = args["top"] is { } t && IsTrue(t);
             slot["bottomThickness"] = Json.Number(args["bottomThickness"]) ?? thickness;
             slot["topThickness"] = Json.Number(args["topThickness"]) ?? thickness;
             if ((bool)slot["bottom"]! || (bool)slot["top"]!)
@@ -152,7 +152,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         var shift = plane.Normal * owner.Num("offset", 0);
         // An outline laid on the plane, moved by the offset and then `at` along the normal.
         IReadOnlyList<Vec3> Lay(IReadOnlyList<Vec2> ring, double at)
-            => ring.Select(p => plane!.ToWorld(p) + plane.Normal * at + shift).ToList();
+            => ring.Select(p => plane!.World(p) + plane.Normal * at + shift).ToList();
         Solid? body;
         IReadOnlyList<Vec2> outline;
         IReadOnlyList<IReadOnlyList<Vec2>> holes;
@@ -205,14 +205,14 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         if (IsOpenSurface(e))
         {
             yield return new QuantitySet(setName, new[]
-                { new Quantity("GrossSurfaceArea", g.Parts.Sum(p => Geometry.Measure.SurfaceArea(p.Solid)), "AREA", "Surface area") });
+                { new Quantity("GrossSurfaceArea", g.Parts.Sum(p => Zensaren.Geometry.Measure.SurfaceArea(p.Solid)), "AREA", "Surface area") });
             yield break;
         }
-        var v = g.Parts.Sum(p => Geometry.Measure.Volume(p.Solid));
+        var v = g.Parts.Sum(p => Zensaren.Geometry.Measure.Volume(p.Solid));
         var list = new List<Quantity>
         {
             new("NetVolume", v, "VOLUME", "Net volume"),
-            new("GrossSurfaceArea", g.Parts.Sum(p => Geometry.Measure.SurfaceArea(p.Solid)), "AREA", "Surface area")
+            new("GrossSurfaceArea", g.Parts.Sum(p => Zensaren.Geometry.Measure.SurfaceArea(p.Solid)), "AREA", "Surface area")
         };
         var (section, length, width, height) = Measure2(e, m);
         switch (ifc)

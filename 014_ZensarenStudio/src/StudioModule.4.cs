@@ -102,17 +102,16 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         if (booleans is null) return g with { Diagnostics = (g.Diagnostics ?? System.Array.Empty<string>()).Concat(new[] { "Booleans need the boolean library (manifold), missing here." }).ToArray() };
         var producers = services.Get<IGeometryProducers>();
         // Each interfering element is taken as its own bodies where it makes some, and otherwise as its own shape.
-        Solid?[] toolOf(Entity t) => producers?.Bodies(t, m) ?? [producers?.Of(t, m) ?? m.Registry.ForClass(t.Class)?.Geometry(t, m)];
+        Solid?[] toolOf(Entity? t) => t is not null && producers?.Geometry(t.Class) is { } make ? [.. make(t, m, services).Parts.Select(p => p.Solid)] : [];
         var parts = g.Parts.ToList();
         var fails = new List<string>();
         // Relations are applied in ordinal id order so the same model always gives the same
         // result, whatever order the view returns them in.
         foreach (var r in ops.OrderBy(x => x.Id, StringComparer.Ordinal))
         {
-            // Owner decides direction: when this element owns the geometry its tool is the
-            // relating element, otherwise the related one, so each side of one relation is cut by
-            // the other.
-            var tools = toolOf(e == g.Owner ? m.Get(r.Relating) : m.Get(r.Related)).OfType<Solid>().ToList();
+            // Each side of one relation is cut by the other: the related element by the relating
+            // one, and the relating element by the related one.
+            var tools = toolOf(e.Id != r.Relating ? m.Get(r.Relating) : m.Get(r.Related[0])).OfType<Solid>().ToList();
             if (tools.Count == 0) continue;
             try
             {
@@ -139,7 +138,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
                         break;
                     // A subtract here only drops parts whose solid is empty; the `null!` entries
                     // are removed by the filter on the same line.
-                    default: parts = parts.OfType<GeometryPart>().Select(p => p.Solid.IsEmpty ? null! : p).Where(p => p is not null).ToList(); break;
+                    default: parts = parts.OfType<GeometryPart>().Select(p => p.Solid.Faces.Length == 0 ? null! : p).Where(p => p is not null).ToList(); break;
                 }
             }
             catch (System.InvalidOperationException ex) { fails.Add("The boolean could not be done: " + ex.Message); }
@@ -210,7 +209,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
     private static JsonNode FaceJson(IModelView m, BrepFace f, Vec3 p)
     {
         var j = f.ToJson().AsObject();
-        if (RegionOnFace(m, f, p) is { } r) { j["outline"] = PointsJson(r.Outline); j["holes"] = new JsonArray(r.Holes.Select(h => (JsonNode)PointsJson(h)).ToArray()); j["region"] = true; }
+        if (RegionOnFace(m, f, p) is { } r) { j["outline"] = PointArray(r.Outline); j["holes"] = new JsonArray(r.Holes.Select(h => (JsonNode)PointArray(h)).ToArray()); j["region"] = true; }
         return j;
     }
 

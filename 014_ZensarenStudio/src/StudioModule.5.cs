@@ -218,7 +218,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         // The profile sketch is tried first, then the hole sketches on the same plane, so an inner
         // hole side can be pushed as well as an outer side.
         foreach (var s in Sketches.HoleOutlines(ctx.Model, planeEntity, ProfileIds(ctx.Model))
-            .Where(x => x.Sketch.Id != planeEntity.Id).Select(x => x.Sketch.Id).Prepend(planeEntity.Id))
+            .Where(x => x.Ids[0] != planeEntity.Id).Select(x => x.Ids[0]).Prepend(planeEntity.Id))
         {
             var sketch = ctx.Model.Get(s);
             if (sketch is null) continue;

@@ -18,7 +18,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
     {
         // Guides: a point, or a line between two points.
         r.Class(new ClassDescriptor(GuideClass, "Guide",
-            Array.Empty<FieldDescriptor>(), Color: "#7a5cc2", Icon: "resource", Schedulable: false));
+            Array.Empty<FieldDescriptor>(), Color: "#7a5cc2"));
         r.Command("followMe", "Follow Me", FollowMe);
         r.Command("addGuide", "Guide", (ctx, a) =>
         {
@@ -139,7 +139,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
                     return (null, "a shell needs a thickness.");
                 var open = (string?)attrs["open"] ?? "none";
                 var (baseSolid, _, baseIssue) = Base(e, m, services,
-                    new ProfileOptions(th, open is "start" or "both", open is "end" or "both"));
+                    new Inner(th, open is "start" or "both", open is "end" or "both"));
                 return (baseSolid, baseIssue);
             });
             // A null result means the chain left no solid. The issues it gathered are reported

@@ -13,8 +13,8 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
 {
 	/// <summary>The solid an element's operation builds, with its plan outlines, or why
 	/// it could not be built. A non-null <paramref name="inner"/> hollows it into walls.</summary>
-	private static (Solid?, List<PlanItem>?, string?) Base(Entity e, IModelView m,
-		IServices services, Inner? inner)
+	private static (Solid? Solid, List<PlanItem>? Plan, string? Problem) Base(Entity e, IModelView m,
+		IServices services, Inner? inner = null)
 	{
 		string? operation = e.Str("operation");
 		switch (operation)

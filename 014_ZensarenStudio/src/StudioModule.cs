@@ -9,6 +9,7 @@ using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
 using static Zensaren.Model.Json;
+using Cad = Zensaren.Drafting.Cad;
 
 namespace Zensaren.Studio;
 
@@ -31,11 +32,11 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
 {
     /// <summary>The classes the studio's solids are declared in.</summary>
     public static readonly string[] Classes =
-        ["Revit.ExtrusionSolid", "Revit.RevolvedSolid", "Revit.SweptSolid", TypeClass];
+        ["IfcBuildingElementProxy", "Revit.ExtrusionSolid", "Revit.RevolvedSolid", "Revit.SweptSolid", TypeClass];
 
     /// <summary>The studio's own classes, offered as one "extrusion" vocabulary over
     /// <c>Ifc.IfcProduct</c>.</summary>
-    public static readonly System.ValueTuple<string, string, string[]>[] Offered =
+    public static readonly (string ifcClass, string label, string[] predefined)[] Offered =
     [
         new(
             "extrusion",

@@ -202,7 +202,7 @@ public static class Thick
         }
     }
 
-    private static List<Vec2> CirclePts(Vec2 c, double r) => Chords.Ring(c, r, closed: false);
+    private static List<Vec2> CirclePts(Vec2 c, double r) => Chords.Ring(c, r);
 
     /// <summary>
     /// How a thickness splits between the two sides of a shape's line for a justification:
