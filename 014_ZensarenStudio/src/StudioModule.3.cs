@@ -78,7 +78,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         var bandProblem = Thick.Build(shape, thickness, justify).Problem;
         if (bandProblem is not null) throw new CommandException(bandProblem);
         var plane = PlaneFor(ctx, draft);
-        var (cls, asIfc) = ClassOf((string?)args["class"] ?? "WALL");
+        var (cls, asIfc) = ClassOf((string?)args["class"] ?? "IfcWall");
         var slot = new JsonObject
         {
             ["operation"] = op, ["profile"] = draft.Id, ["thickness"] = thickness,

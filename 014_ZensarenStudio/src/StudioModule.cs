@@ -88,7 +88,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
 
     public const string SubDOperation = "subd";
 
-    public static readonly string[] SubDShapes = ["sphere", "ball", "polyhedron", "icosahedron", "octahedron",
+    public static readonly string[] SubDShapes = ["box", "cylinder", "plane", "sphere", "ball", "polyhedron", "icosahedron", "octahedron",
         "tetrahedron", "cube"];
 
     public static readonly string[] SubDSides = ["2", "3", "4"];
