@@ -70,13 +70,6 @@ public record struct Vec3(double X, double Y, double Z = 0)
         new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
     public static double DistanceSquared(Vec3 a, Vec3 b) => (a - b).SquaredLength;
 
-    /// <summary>The foot of p on the infinite line through origin along dir; origin when dir is zero.</summary>
-    public static Vec3 PointLine(Vec3 p, Vec3 origin, Vec3 dir)
-    {
-        double l2 = dir.SquaredLength;
-        return l2 > 0 ? origin + dir * (Dot(p - origin, dir) / l2) : origin;
-    }
-
     public static Vec3 operator +(Vec3 a, Vec3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vec3 operator -(Vec3 a, Vec3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vec3 operator -(Vec3 a) => new(-a.X, -a.Y, -a.Z);
