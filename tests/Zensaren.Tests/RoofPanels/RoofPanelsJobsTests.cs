@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Xunit;
+using Zensaren.Cost;
 using Zensaren.Platform;
 using Zensaren.RoofPanels;
 using Zensaren.Tests.Architecture;
@@ -9,9 +10,9 @@ namespace Zensaren.Tests.RoofPanels;
 /// <summary>The roof panel jobs through Session, with the architecture module for the roofs they cover.</summary>
 public class RoofPanelsJobsTests
 {
-    static (Session, string) Roof()
+    static (Session, string) Roof(params IZensarenModule[] more)
     {
-        var s = ArchitectureSession.Open(new RoofPanelsModule());
+        var s = ArchitectureSession.Open([new RoofPanelsModule(), .. more]);
         var r = s.Run("addRoof", new JsonObject { ["storeyId"] = s.Storey(), ["points"] = ArchitectureSession.Pts([0, 0], [10, 0], [10, 8], [0, 8]) }).Id();
         return (s, r);
     }
@@ -141,5 +142,22 @@ public class RoofPanelsJobsTests
         var reused = PanelLayout.Lay([Face("A01", 1.035, 3.5), Face("A02", 1.035, 0.4)], [], p);
         Assert.Equal(("A01-01-1", 3500), reused.Reuse["A02-01-1"]);
         Assert.Equal(400, reused.Panels.Single(x => x.Id == "A02-01-1").Length);
+    }
+
+    [Fact]
+    public void TheBilkaPriceListPricesARoofsPanelsFromItsRows()
+    {
+        var (s, r) = Roof(new CostModule());
+        Assert.Equal(["zensaren", PanelCost.BilkaTemplate.TemplateId], s.Ask("cost.templates")!.AsArray().Select(t => (string)t!["id"]!));
+        s.Run("cost.addPriceList", new() { ["template"] = PanelCost.BilkaTemplate.TemplateId });
+        s.Run("roofpanels.setRoofPanels", new() { ["id"] = r, ["profile"] = "tile-350", ["color"] = "7016" });
+
+        var cost = Layout(s, r)["cost"]!;
+        Assert.Equal(0, (int)cost["toQuote"]!);
+        var panels = cost["lines"]!.AsArray().Where(x => (string?)x!["code"] == "tile-350/7016").ToList();
+        Assert.NotEmpty(panels);
+        // The list's 42.5 RON a m² of the chosen sheet, each line's amount rounded to the cent.
+        Assert.All(panels, x => Assert.Equal((double)x!["quantity"]! * 42.5, (double)x["amount"]!, 0.01));
+        Assert.True((double)cost["subtotal"]!["RON"]! > panels.Sum(x => (double)x!["amount"]!));
     }
 }
