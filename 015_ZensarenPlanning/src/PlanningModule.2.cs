@@ -313,6 +313,9 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                 result.Add(new JsonObject { ["id"] = f.Id, ["field"] = f.Field, ["kind"] = f.Kind, ["blob"] = f.BlobRef });
             return new JsonObject { ["fields"] = result };
         });
+        // The on-screen Gantt's data with its field values, and the values behind the planner's @field columns.
+        r.Query("scheduleOf", (q, a) => ScheduleJson(q));
+        r.Query("tasksOf", (q, a) => TaskFields.Query(q, a));
         r.Query("ruleOptions", (ctx, a) => RuleOptions(ctx));
         r.Query("unlinked", (ctx, a) =>
         {

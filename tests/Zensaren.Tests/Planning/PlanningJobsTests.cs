@@ -4,6 +4,7 @@ using Zensaren.Model;
 using Zensaren.Phases;
 using Zensaren.Planning;
 using Zensaren.Platform;
+using Zensaren.Tests.Architecture;
 
 namespace Zensaren.Tests.Planning;
 
@@ -154,5 +155,23 @@ public class PlanningJobsTests
         Run(s, "setSimulation", new JsonObject { ["layers"] = true });
         Assert.Single(Run(s, "ganttSheet", [])!["ids"]!.AsArray());
         Assert.NotEmpty(Ask(s, "holidays")!["dates"]!.AsArray());
+    }
+
+    [Fact]
+    public void ThePlannersFieldQueriesAnswerForTasksLinkedToWalls()
+    {
+        var s = ArchitectureSession.Open(new PhasesModule(), new PlanningModule());
+        var walls = new[] { 0.0, 4.0 }.Select(y => s.Run("addWall", new JsonObject { ["x1"] = 0, ["y1"] = y, ["x2"] = 6, ["y2"] = y }).Id()).ToArray();
+        Run(s, "updateSchedule", new JsonObject { ["gantt"] = new JsonObject { ["columns"] = new JsonArray("class") } });
+        var tasks = new[] { Add(s, "South wall", 3), Add(s, "North wall", 2) };
+        for (var i = 0; i < 2; i++) Run(s, "updateTask", new JsonObject { ["task"] = tasks[i], ["add"] = new JsonArray(walls[i]) });
+
+        var values = Ask(s, "tasksOf", new JsonObject { ["fields"] = new JsonArray("task.name", "class") })!["tasks"]!.AsArray();
+        Assert.Equal(["South wall", "North wall"], values.Select(t => (string)t!["fields"]!["task.name"]!["value"]!));
+        Assert.All(values, t => Assert.Equal("Wall", (string?)t!["fields"]!["class"]!["value"]));
+        // The Gantt's rows carry each task's walls and the values of its columns.
+        var rows = Ask(s, "scheduleOf")!["tasks"]!.AsArray();
+        Assert.Equal(walls, rows.Select(t => (string)t!["elements"]!.AsArray().Single()!));
+        Assert.All(rows, t => Assert.Equal("Wall", (string?)t!["fields"]!["class"]));
     }
 }
