@@ -27,26 +27,28 @@ public static partial class Views
 		var north = Location.Base(q.Model).NorthAngle ?? 0;
 		Func<Vec2, Vec2> place = coords switch
 		{
-			"map" => w => Turning.Turn(w, -north * Math.PI / 180) + basePt, // the model's metres, turned to north, above the base point
-			"project" => w => w * 1000, // millimetres from the project base point
+			"map" => w => { var (e, n) = GeoRef.ToMap(q.Model, w); return new(e, n); }, // the model's metres on the map, turned to north
+			"project" => w => (w - basePt) * 1000, // millimetres from the project base point
 			_ => w => w,
 		};
-		// Text height is scaled with the coordinates: outside map output, a height of 0.0025 is
-		// written as 2.5.
-		var unit = coords == "map" ? 1.0 : 1000.0; // map: metres; otherwise millimetres
+		// The rendering gives text heights in paper millimetres: drawn at the view's scale, they are
+		// written in metres (internal and map) or millimetres (project), as the coordinates are.
+		var unit = r.Scale / (coords == "project" ? 1.0 : 1000.0);
 		var turn = coords == "map" ? -north : 0.0;
 		// Only internal coordinates turn the drawing by the view's turn. Project and map output
 		// leave it unturned before placing it.
 		var viewTurn = coords == "internal" ? Turn(q.Model, view) : 0.0; // a plan shows the model turned true north
 		// Each segment is turned first and then placed, so map output applies the north turn on
 		// top of the unturned drawing.
+		// DxfWriter.Page turns paper y (down) over; the view's drawing has y up, so it is turned over
+		// here first to come out upright.
 		var pens = r.Pens.Select(p => viewTurn == 0 ? p : PaperViews.Map(p, v => Turning.Turn(v, viewTurn), p.Clip))
-			.Select(p => PaperViews.Map(p, place, p.Clip)).ToList();
+			.Select(p => PaperViews.Map(p, v => { var w = place(v); return new(w.X, -w.Y); }, p.Clip)).ToList();
 		foreach (var p in pens)
 			for (var i = 0; i < p.Texts.Count; i++) p.Texts[i] = p.Texts[i] with { Height = p.Texts[i].Height * unit, Angle = p.Texts[i].Angle + turn };
 		var title = $"Zensaren · {view.Name} · 1:{r.Scale:0}{coords switch { "map" => $" · {Location.Crs(q.Model) ?? "map"} coordinates, metres", "project" => " · from the project base point, mm", _ => "" }}";
-		// Map coordinates are written in metres (DXF units 6), the other outputs in millimetres (4).
-		return DxfWriter.Page(new(0, 0, pens), title, units: coords == "map" ? 6 : 4);
+		// Project coordinates are written in millimetres (DXF units 4), internal and map ones in metres (6).
+		return DxfWriter.Page(new(0, 0, pens), title, units: coords == "project" ? 4 : 6);
 	}
 
 	/// <summary>A view's rendering shaped into its output for documents and sheets. Kind: the kind drawn; scale: the drawing's 1:N; lineCap and units: from the drafting standard; marks: what each owned mark occupies, hits and snaps to; pens: what the backend strokes. Problem: why there is nothing to draw.</summary>
