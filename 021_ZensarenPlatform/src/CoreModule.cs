@@ -96,6 +96,15 @@ public sealed class CoreModule : IZensarenModule
         ViewStyles.Register(r);
         Views.Register(r);
         r.Command("element.delete", "Delete", Delete);
+        // The element's own edits, the batch, and the property table they fill (ElementEdits).
+        r.Command("element.update", "Edit element", ElementEdits.Update);
+        r.Command("element.rename", "Rename", ElementEdits.Rename);
+        r.Command("element.setParam", "Set parameter", ElementEdits.SetParam);
+        r.Command("element.setMark", "Set mark", ElementEdits.SetMark);
+        r.Command("element.removePset", "Remove property set", ElementEdits.RemovePset);
+        r.Command("element.removeParam", "Remove parameter", ElementEdits.RemoveParam);
+        r.Command("edit.batch", "Edit", ElementEdits.Batch);
+        r.Service<TableTarget>(PropertyTable.Target);
 
         // The platform's own placers and capabilities.
         var fills = new ReferenceFills();
