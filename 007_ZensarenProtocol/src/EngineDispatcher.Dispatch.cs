@@ -42,6 +42,10 @@ public sealed partial class EngineDispatcher
                 return (_session.Query((string?)p["name"] ?? throw new CommandException("Which query?"), p["args"] as JsonObject ?? []), null);
             case "doc.undo": return (null, _session.Undo());
             case "doc.redo": return (null, _session.Redo());
+            // A script's step: the edits between begin and commit undo as one.
+            case "doc.begin": return (new JsonObject { ["nested"] = _session.Begin((string?)p["label"]) }, null);
+            case "doc.commit": return (null, _session.Commit());
+            case "doc.rollback": return (null, _session.Rollback());
             case "doc.snapshot": return (_session.Snapshot(), null);
 
             case "view.caps":
