@@ -96,6 +96,39 @@ public sealed class CoreModule : IZensarenModule
         ViewStyles.Register(r);
         Views.Register(r);
         r.Command("element.delete", "Delete", Delete);
+        // Move, copy, rotate, mirror, align, pin, and the storeys: the shared cores as commands.
+        // element.transform re-joins what moved or was made, and says what moved and what was made.
+        r.Command("element.transform", "Transform", (ctx, a) =>
+        {
+            var t = ElementTransform.Run(ctx, a);
+            ElementTransform.JoinWhatMeets(ctx, t);
+            return new JsonObject
+            {
+                ["moved"] = new JsonArray([.. t.Moved.Select(x => (JsonNode)x)]), ["made"] = t.Made,
+                ["copies"] = new JsonObject(t.Copies.Select(c => KeyValuePair.Create(c.Key, (JsonNode?)c.Value))),
+                ["kept"] = new JsonArray([.. t.Kept.Select(x => (JsonNode)x)]),
+            };
+        });
+        r.Command("element.align", "Align", ElementAlign.Run);
+        // element.pin { ids, pinned }: a missing flag pins.
+        r.Command("element.pin", "Pin", (ctx, a) => new JsonObject
+            { ["changed"] = Pins.Set(ctx, Args.Ids(a), a["pinned"] is not JsonValue v || !v.TryGetValue(out bool p) || p) });
+        r.Command("storey.create", "New storey", (ctx, a) => new JsonObject
+        {
+            ["id"] = Spatial.AddStorey(ctx, Spatial.EnsureBuilding(ctx), null,
+                (string?)a["name"] ?? $"Storey {Spatial.Storeys(ctx.Model).Count() + 1}",
+                Args.Number(a, "elevation"), a["height"] is null ? 3.0 : Args.Number(a, "height")).Id,
+        });
+        // storey.update { id, name?, elevation?, height? }: what is given replaces the storey's own.
+        r.Command("storey.update", "Change storey", (ctx, a) =>
+        {
+            var s = Spatial.Require(ctx.Model, (string?)a["id"], "IfcBuildingStorey");
+            var attrs = s.CloneAttrs();
+            foreach (var k in new[] { "elevation", "height" })
+                if (a[k] is not null) attrs[k] = Args.Number(a, k);
+            ctx.Replace(s.With((string?)a["name"], attrs));
+            return new JsonObject { ["id"] = s.Id };
+        });
 
         // The platform's own placers and capabilities.
         var fills = new ReferenceFills();
