@@ -413,6 +413,7 @@ public static class Arrays
         r.Class(new(Class, "Array", Array.Empty<FieldDescriptor>(), Color: "#8a94a6", Kind: "resource", Template: false));
         r.Service<IDrivenElements>(new Watch());
 
+        r.Command("array.make", "Array", Make);
         r.Command("array.update", "Change array", (ctx, a) =>
         {
             var arr = Get(ctx.Model, a);

@@ -78,6 +78,17 @@ public class GroupAndArrayJobsTests
     }
 
     [Fact]
+    public void AnArrayIsMadeOfFourAtThreeMetresAndUpdatedToSix()
+    {
+        var (s, a, _) = TwoBodies();
+        s.Execute("array.make", new JsonObject { ["ids"] = new JsonArray(a), ["count"] = 4, ["step"] = new JsonArray(3, 0, 0) }, out var r);
+        Assert.Equal(3, r!["ids"]!.AsArray().Count);
+        s.Execute("array.update", new JsonObject { ["id"] = (string)r["array"]!, ["count"] = 6 }, out _);
+        var ids = s.Query("array.of", new JsonObject { ["id"] = a })!["ids"]!.AsArray();
+        Assert.Equal([0.0, 3, 6, 9, 12, 15], ids.Select(id => (double)s.Query("element.frame", new JsonObject { ["id"] = (string)id! })!["origin"]![0]!));
+    }
+
+    [Fact]
     public void APreviewPlacesARowAndRefusesAStepOfNothing()
     {
         var s = CoreSessionTests.NewSession();
