@@ -228,7 +228,8 @@ public static class Runs
     /// <c>start</c>/<c>end</c> ({nodeId, port} or {runId, station | at}).</summary>
     public static Entity Draw(ICommandContext ctx, Entity system, string storeyId, JsonObject a)
     {
-        var pts = Args.StoredPoints(a["points"]);
+        // A point given twice in a row is kept once.
+        var pts = SectionPaths.Clean(Args.StoredPoints(a["points"]));
         if (pts.Count < 2) throw new CommandException("A run needs at least two points.");
         var attrs = new JsonObject();
         foreach (var (k, v) in a)
@@ -276,23 +277,29 @@ public static class Runs
         ctx.Add(rest);
         if (Spatial.StoreyOf(m, run.Id) is { } storey) Spatial.Contain(ctx, storey.Id, rest.Id);
 
+        var ports = Nodes.Ports(m, node).Where(p => Roles.Takes(p.Port, SettingOf(m, run).Service)).ToList();
+        var inlet = ports.FirstOrDefault(p => p.Port.Flow == Flow.In) ?? ports.FirstOrDefault();
+        var outlet = ports.FirstOrDefault(p => p.Port.Flow == Flow.Out && p != inlet) ?? ports.FirstOrDefault(p => p != inlet);
+        // Where the pieces end up on the run: the first ends at the inlet, the second starts at the outlet.
+        double firstEnd = inlet is null ? station : Pipes.Nearest(pts, inlet.At.Xy).Station;
+        double restStart = outlet is null ? station : Pipes.Nearest(pts, outlet.At.Xy).Station;
+
         // The far end now belongs to the second piece.
         if (Connection(m, run.Id, "end") is { } endRel) ctx.ReplaceRelation(endRel with { Relating = rest.Id });
         foreach (var rel in m.RelationsOf(run.Id, Connects)
                      .Where(r => r.Related.Contains(run.Id) && r.Relating != run.Id && r.Attrs?["port"] is null).ToList())
         {
             var s = Json.Number(rel.Attrs?["station"]) ?? 0;
-            if (s <= station) continue;
+            // A branch's station is measured along the piece it falls on, and held within it.
+            bool onRest = s > station;
+            if (!onRest && s <= firstEnd) continue;
             var attrs = rel.Attrs?.DeepClone() as JsonObject ?? new JsonObject();
-            attrs["station"] = Math.Round(s - station, 5);
-            ctx.ReplaceRelation(rel with { Related = [.. rel.Related.Select(x => x == run.Id ? rest.Id : x)], Attrs = attrs });
+            attrs["station"] = Math.Round(onRest ? Math.Max(0, s - restStart) : firstEnd, 5);
+            ctx.ReplaceRelation(rel with { Related = onRest ? [.. rel.Related.Select(x => x == run.Id ? rest.Id : x)] : rel.Related, Attrs = attrs });
         }
 
-        var ports = Nodes.Ports(m, node).Select(p => p.Port).Where(p => Roles.Takes(p, SettingOf(m, run).Service)).ToList();
-        var inlet = ports.FirstOrDefault(p => p.Flow == Flow.In) ?? ports.FirstOrDefault();
-        var outlet = ports.FirstOrDefault(p => p.Flow == Flow.Out && p != inlet) ?? ports.FirstOrDefault(p => p != inlet);
-        if (inlet is not null) Connect(ctx, ctx.Model.Get(run.Id)!, "end", node, inlet.Key);
-        if (outlet is not null) Connect(ctx, ctx.Model.Get(rest.Id)!, "start", ctx.Model.Get(node.Id)!, outlet.Key);
+        if (inlet is not null) Connect(ctx, ctx.Model.Get(run.Id)!, "end", node, inlet.Port.Key);
+        if (outlet is not null) Connect(ctx, ctx.Model.Get(rest.Id)!, "start", ctx.Model.Get(node.Id)!, outlet.Port.Key);
         Refollow(ctx, run.Id);
         Refollow(ctx, rest.Id);
     }

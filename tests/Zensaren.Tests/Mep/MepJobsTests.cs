@@ -56,6 +56,21 @@ public class MepJobsTests
     }
 
     [Fact]
+    public void AValveDroppedOnARunLeavesItsBranchOnThePieceItNames()
+    {
+        var s = Open();
+        var r = Run(s, "placeSystem", new() { ["service"] = "heating", ["x"] = 0.0, ["y"] = 0.0, ["to"] = P(6, 0) })!;
+        var (sys, trunk) = ((string)r["id"]!, (string)r["runId"]!);
+        var branch = (string)Run(s, "placeNode", new() { ["systemId"] = sys, ["role"] = "radiator", ["x"] = 4.1, ["y"] = 3.0, ["connect"] = true })!["runId"]!;
+        // The valve's inlet stops the first piece short of the branch.
+        Run(s, "placeNode", new() { ["systemId"] = sys, ["role"] = "valve", ["x"] = 4.091, ["y"] = -0.175, ["onRunId"] = trunk });
+        var on = Runs.EndOf(s.Model, s.Get(branch), "start")!;
+        Assert.InRange(on.Station, 0, Pipes.Length(Runs.Points(s.Get(on.RunId!))) + 1e-6);
+        var pts = Runs.Points(s.Get(branch));
+        Assert.All(pts.Zip(pts.Skip(1)), q => Assert.True((q.First - q.Second).Length > 1e-6));
+    }
+
+    [Fact]
     public void CarriersAreTypedDrawnJoinedAndFilled()
     {
         var s = Open();
