@@ -26,11 +26,7 @@ public static class Runs
 
     /// <summary>What a run is drawn with: its system's defaults with the run's own values in their stead.</summary>
     public sealed record Setting(string Service, double Size, string? Material, double Elevation, bool Pair,
-        double Separation, double Slope, double BendRadius)
-    {
-        /// <summary>The size as a schedule shows it, in millimetres.</summary>
-        public string SizeLabel => $"Ø{Math.Round(Size * 1000)}";
-    }
+        double Separation, double Slope, double BendRadius);
 
     public static string Label(string cls) => cls switch
     {
