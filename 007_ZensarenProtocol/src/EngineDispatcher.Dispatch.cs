@@ -317,7 +317,9 @@ public sealed partial class EngineDispatcher
             for (var page = 0; page < 1000; page++)
             {
                 var a = await remote.ApiAsync(HttpMethod.Get, $"atrium/1.0/projects/{Uri.EscapeDataString(entry.Project)}/events?after={after}&limit=1000");
-                if (!a.Ok) throw new RemoteException(a.Status, (string?)a.Json?["code"] ?? "http_" + a.Status, "The server keeps no journal of this project.", a.Json as JsonObject);
+                // A 404 is a server without a journal of this project; any other refusal is the server's own.
+                if (!a.Ok) throw new RemoteException(a.Status, (string?)a.Json?["code"] ?? "http_" + a.Status,
+                    a.Status == 404 ? "The server keeps no journal of this project." : (string?)a.Json?["message"] ?? "The server answered " + a.Status + ".", a.Json as JsonObject);
                 foreach (var e in (a.Json?["events"] as JsonArray ?? []).OfType<JsonObject>())
                     if ((string?)e["topicGuid"] is { } guid)
                         journal.Add(new((long?)e["seq"] ?? 0, (string?)e["date"] ?? "", (string?)e["authorName"] ?? Name((string?)e["author"] ?? ""),

@@ -74,6 +74,6 @@ public class RemoteMoreJobsTests
         Assert.True((int)report["journal"]! >= 1);
         Assert.Equal("PK"u8.ToArray(), Convert.FromBase64String((string)report["data"]!)[..2]);
         // A token the server does not know: the server's refusal is the caller's error, not the engine's.
-        Assert.Equal("The server keeps no journal of this project.", Error(e.Send("remote.handoverReport", O(("token", "not-a-token")))));
+        Assert.Equal("Sign in to the server again.", Error(e.Send("remote.handoverReport", O(("token", "not-a-token")))));
     }
 }
