@@ -348,13 +348,15 @@ public sealed partial class EngineDispatcher
                 if (history.Unreadable is { } reason)
                     throw new CommandException("The project's history could not be read (" + reason
                         + "): it is kept as it is and cannot take a commit.");
-                // The package is built from the live engine, and its manifest is what the commit
-                // records.
+                // The package is built from the live engine; the commit records the manifest of the
+                // model as it keeps it (Kept), and the parts of that the save does not write go into the history.
                 var build = ProjectPackage.Build(this.engine);
+                var kept = ProjectPackage.Build(this.engine, Kept(history, this.engine.Model));
                 Zensaren.Package.Remote.CommitObject commit;
                 try
                 {
-                    commit = history.CommitLive(build.Manifest, author, committed,
+                    foreach (var (part, bytes) in kept.Parts) history.Add(part.Sha256, bytes, Zensaren.Package.Remote.ObjectKind.Blob);
+                    commit = history.CommitLive(kept.Manifest, author, committed,
                         this.engine.Model.Entities.Count(), now, IssuesApart(history));
                 }
                 catch (InvalidDataException ex) { throw new CommandException(ex.Message); }

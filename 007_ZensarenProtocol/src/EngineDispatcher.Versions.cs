@@ -161,15 +161,16 @@ public sealed partial class EngineDispatcher
 	// name and info last committed for it, whatever is open on this machine.
 	private PackageManifest Compared(PackageHistory h)
 	{
+		IModelView model = Kept(h, this.iz.Model);
 		JsonObject committed = h.Remotes.Where(r => r.Kind == "server")
 			.Select(r => h.ProjectInfo.GetValueOrDefault(r.Name)?["committed"] as JsonObject).FirstOrDefault(x => x is not null);
-		Entity project = committed is null ? null : Spatial.Project(this.iz.Model);
-		if (project is null) return ProjectPackage.Build(this.iz).Manifest;
+		Entity project = committed is null ? null : Spatial.Project(model);
+		if (project is null) return ProjectPackage.Build(this.iz, model).Manifest;
 		JsonObject attrs = project.CloneAttrs();
 		if (committed["info"] is JsonObject c) attrs["info"] = c.DeepClone(); else attrs.Remove("info");
 		// A committed record without a name falls back to the name open here.
 		var shown = new Entity(project.Id, project.Class, (string)committed["name"] ?? project.Name, attrs, project.PredefinedType);
-		return ProjectPackage.Build(this.iz, new OneEntityView(this.iz.Model, shown)).Manifest;
+		return ProjectPackage.Build(this.iz, new OneEntityView(model, shown)).Manifest;
 	}
 
 	private static JsonObject KeepProjectInfo(JsonObject attrs, Entity here)
@@ -239,6 +240,12 @@ public sealed partial class EngineDispatcher
 	// parts of the package are left out when looking for uncommitted changes.
 	private static Func<string, bool> IssuesApart(PackageHistory h)
 		=> h.Remotes.Any(r => r.Kind == "server") ? IsIssuePart : null;
+
+	// The model as a commit keeps it: with issues kept apart, without its remarks and references, so
+	// every other part counts its entities' order ranks without them, as a clone (which has none) does.
+	private static IModelView Kept(PackageHistory h, IModelView model)
+		=> IssuesApart(h) is null ? model
+			: new ModelSnapshot(model.Entities.Where(e => e.Class is not ("ZensarenRemark" or "ZensarenReference")), model.Relations);
 
 	/// <summary>
 	/// Matches model parts under a ZensarenRemark or ZensarenReference folder, for example

@@ -123,6 +123,33 @@ public class RemoteJobsTests
     }
 
     [Fact]
+    public void AServerCloneOfAProjectWithARemarkIsNotUncommitted()
+    {
+        var s = Stub();
+        var a = Saved();
+        var token = SignIn(a, s);
+        JsonObject T(params (string, JsonNode?)[] more) => O([("token", token), .. more]);
+        JsonObject Issue(string revision) => O(("command", "cde.recordIssue"), ("args", O(("name", "Plans"), ("revision", revision),
+            ("status", "S2"), ("container", "Shared"), ("files", new JsonArray(O(("name", $"Plan_S2_{revision}.pdf"), ("kind", "pdf")))))));
+        var project = (string)a.Ok("remote.add", T(("kind", "server"), ("url", s.Url), ("create", true),
+            ("projectName", "Test " + Guid.NewGuid().ToString("N"))))!["remotes"]![0]!["project"]!;
+        // The remark, kept apart from commits, stands before the issue record in the model's order.
+        a.Ok("doc.execute", O(("command", "remarks.create"), ("args", O(("title", "Door too narrow")))));
+        a.Ok("doc.execute", Issue("P01"));
+        a.Ok("history.commit", O(("message", "V1")));
+        a.Ok("remote.push", T());
+
+        var b = new ProtocolEngine();
+        b.Ok("remote.clone", T(("kind", "server"), ("url", s.Url), ("project", project), ("path", NewPath())));
+        Assert.False((bool)b.Ok("history.status")!["uncommitted"]!);
+        Assert.Equal("upToDate", (string?)b.Ok("remote.pull", T())!["kind"]);
+        b.Ok("doc.execute", Issue("P02"));
+        b.Ok("history.commit", O(("message", "V2")));
+        b.Ok("remote.push", T());
+        Assert.True((bool)b.Ok("remote.submitIssue", T())!["ok"]!);
+    }
+
+    [Fact]
     public void ThePasswordChangesAndChangesBackAndBrowserSignInStartsAndCancels()
     {
         var s = Stub();
