@@ -207,4 +207,22 @@ public class SteelJobsTests
         Assert.NotNull(s.Model.Get(blob));
         Assert.Throws<CommandException>(() => Run(s, "convertSketch", Ids(blob)));
     }
+
+    [Fact]
+    public void TwoMembersGetTheirShopDrawingsAndAConcreteColumnIsRefused()
+    {
+        var s = Open();
+        var beam = Id(Run(s, "addMember", Member(0, 0, 6, 0)));
+        var post = Id(Run(s, "addMember", new JsonObject { ["x1"] = 0, ["y1"] = 2, ["z1"] = 0, ["x2"] = 0, ["y2"] = 2, ["z2"] = 4, ["section"] = "HEA 200" }));
+        s.Execute("shopDrawing.create", Ids(beam, post), out var made);
+        var sheets = made!["sheets"]!.AsArray().Select(n => Get(s, (string)n!)).ToList();
+        // Front, top and the iso, each placed and drawn, on a sheet named by the member's mark.
+        Assert.All(sheets, sheet => Assert.Equal(3, s.Query("sheet.drawing", new JsonObject { ["id"] = sheet.Id })!["viewports"]!.AsArray().Count));
+        Assert.Equal(["Member M1", "Member M2"], sheets.Select(x => x.Name).Order());
+        Assert.Equal([beam, post], s.Model.OfClass(ShopDrawings.Class).Select(d => d.Str("element")!).Order().ToArray(), StringComparer.Ordinal);
+        Assert.Equal(2, Marks.Register(s.Model).Count);
+
+        s.Execute("structure.addColumn", new JsonObject { ["storeyId"] = Spatial.Storeys(s.Model).First().Id, ["x"] = 3, ["y"] = 3 }, out var column);
+        Assert.Contains("no drawing rule", Assert.Throws<CommandException>(() => s.Execute("shopDrawing.create", new JsonObject { ["id"] = Id(column) }, out _)).Message);
+    }
 }
