@@ -219,7 +219,7 @@ public class SteelJobsTests
         // Front, top and the iso, each placed and drawn, on a sheet named by the member's mark.
         Assert.All(sheets, sheet => Assert.Equal(3, s.Query("sheet.drawing", new JsonObject { ["id"] = sheet.Id })!["viewports"]!.AsArray().Count));
         Assert.Equal(["Member M1", "Member M2"], sheets.Select(x => x.Name).Order());
-        Assert.Equal([beam, post], s.Model.OfClass(ShopDrawings.Class).Select(d => d.Str("element")!).Order().ToArray(), StringComparer.Ordinal);
+        Assert.Equal(new HashSet<string> { beam, post }, s.Model.OfClass(ShopDrawings.Class).Select(d => d.Str("element")!).ToHashSet());
         Assert.Equal(2, Marks.Register(s.Model).Count);
 
         s.Execute("structure.addColumn", new JsonObject { ["storeyId"] = Spatial.Storeys(s.Model).First().Id, ["x"] = 3, ["y"] = 3 }, out var column);
