@@ -163,7 +163,7 @@ public sealed partial class EngineDispatcher
         // Without one, the current name and info are taken as committed only when there is a head
         // commit and the package has no uncommitted changes.
         if (committed is null && history.HeadCommit != null
-            && !history.Uncommitted(ProjectPackage.Build(iz).Manifest, IssuesApart(history)))
+            && !history.Uncommitted(Compared(history), IssuesApart(history)))
         {
             if (Zensaren.Platform.Spatial.Project(model) is Entity project)
             {
