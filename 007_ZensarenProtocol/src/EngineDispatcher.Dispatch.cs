@@ -111,6 +111,55 @@ public sealed partial class EngineDispatcher
                 return (Deliver(bytes, name), null);
             }
 
+            // ---- the work a crash left, templates, links, and what other files bring
+            case "recovery.list":
+                return (JsonSerializer.SerializeToNode(Journal.List(), ProtocolJson.Default.IReadOnlyListRecoverableWork), null);
+            case "recovery.restore":
+            {
+                var restored = Journal.Restore((string?)p["file"] ?? throw new CommandException("Which journal?"));
+                _files.Recovered(_session, Journal.RestoredFrom);
+                return (null, restored);
+            }
+            case "recovery.discard":
+                Journal.Discard((string?)p["file"] ?? throw new CommandException("Which journal?"));
+                return (null, null);
+            case "project.templates": return (Library.List(), null);
+            case "project.saveTemplate":
+                return (new JsonObject { ["id"] = Library.Keep((string?)p["name"] ?? "", TemplateLibrary.Make(_session, p["furniture"] as JsonArray), BoolOr(p["overwrite"], false)) }, null);
+            case "project.importTemplate":
+            {
+                var (bytes, name, _, _) = IfcBytes(p);
+                return (new JsonObject { ["id"] = Library.Import(_session, Path.GetFileNameWithoutExtension(name), bytes, BoolOr(p["overwrite"], false)) }, null);
+            }
+            case "project.renameTemplate":
+                return (new JsonObject { ["id"] = Library.Rename((string?)p["id"] ?? "", (string?)p["name"] ?? "") }, null);
+            case "project.deleteTemplate":
+                Library.Delete((string?)p["id"] ?? "");
+                return (null, null);
+            case "project.link":
+            {
+                var (bytes, name, path, _) = IfcBytes(p);
+                var result = HotLinks.Link(_session, bytes, name, path, HotLinks.Placing.Of(p), out var linked, (string?)p["id"]);
+                return (result.ToJson(), linked);
+            }
+            case "project.readTypes":
+            {
+                var (bytes, name, _, _) = IfcBytes(p);
+                return (ProjectTypes.Preview(_session, bytes, name), null);
+            }
+            case "project.optimizeIfc":
+            {
+                var path = HostFiles.Check((string?)p["path"] ?? throw new CommandException("The file's path is missing."));
+                var options = IfcOptimizeOptions.FromJson(p["options"] as JsonObject);
+                var target = IfcOptimize.Target(path, IfcOptimize.CleanSuffix((string?)p["suffix"]) ?? throw new CommandException("Give the copy an ending a file name can hold."),
+                    (string?)p["folder"] is { Length: > 0 } folder ? HostFiles.Check(folder) : "", options.Zip);
+                var report = IfcOptimize.RunFile(path, target, options, ReportProgress, _session.Cancellation).ToJson();
+                report["path"] = target;
+                return (report, null);
+            }
+            case "cde.scanPdfRemarks": return (CdePdfRemarks.Scan(_session, p), null);
+            case "cde.readPdfRemarks": return (CdePdfRemarks.Read(_session, p), null);
+
             // ---- imports
             case "project.survey": return Survey(p);
             case "project.importIfc": return ImportIfc(p);
@@ -234,6 +283,10 @@ public sealed partial class EngineDispatcher
                 throw new CommandException("Unknown method „" + method + "”.");
         }
     }
+
+    /// <summary>The recovery journal and the template library the engine's start gave, or a refusal where it gave none.</summary>
+    private IRecoveryJournal Journal => _recovery ?? throw new CommandException("This engine keeps no recovery journal.");
+    private TemplateLibrary Library => Templates ?? throw new CommandException("This engine keeps no templates.");
 
     /// <summary>A file the call made, handed over: written where <c>path</c> says, copied to a
     /// named file to open with <c>open</c>, or else its bytes in the frame's buffer.</summary>

@@ -23,15 +23,23 @@ internal sealed class ProtocolEngine
 {
     public readonly EngineDispatcher Dispatcher;
     public Session Session => Dispatcher.Session;
+    /// <summary>The recovery journal, with a user folder: dispose it to end the run.</summary>
+    public readonly Recovery? Recovery;
     int _id;
 
-    public ProtocolEngine()
+    /// <summary>With a user folder, the journal and the template library are kept there, as the start keeps them;
+    /// the modules named join the core.</summary>
+    public ProtocolEngine(string? userDir = null, params IZensarenModule[] modules)
     {
-        var session = new Session(ModuleCatalog.Create([]), new ProductManifest("test", "Test", ["core"]));
+        var session = new Session(ModuleCatalog.Create(modules), new ProductManifest("test", "Test", ["core", .. modules.Select(m => m.Id)]));
         var files = ProjectFiles.Reporting(
             (s, path) => { var c = ZensarenPackage.Read(path); return s.Load(c.Entities, c.Relations, path, c.Classes); },
             (s, path, v, i, f) => ProjectPackage.Write(s, path, v, i, f));
-        Dispatcher = new EngineDispatcher(session, files);
+        Recovery = userDir is null ? null : new Recovery(userDir, session);
+        Dispatcher = new EngineDispatcher(session, files, Recovery)
+        {
+            Templates = userDir is null ? null! : new TemplateLibrary(Path.Combine(userDir, "templates")),
+        };
         session.New();
     }
 
