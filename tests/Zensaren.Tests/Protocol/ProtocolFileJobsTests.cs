@@ -55,4 +55,34 @@ public class ProtocolFileJobsTests
         e.Ok("project.deleteTemplate", O(("id", "Office 2")));
         Assert.Empty(e.Ok("project.templates")!.AsArray());
     }
+
+    /// <summary>A box of 4 × 0.2 × 3 m from the origin along x, as a wall's own body.</summary>
+    static JsonObject Box(double x) => O(("command", "element.createBody"), ("args", O(("ifcClass", "IfcWall"), ("body", O(
+        ("positions", new JsonArray(x, 0, 0, x + 4, 0, 0, x + 4, 0.2, 0, x, 0.2, 0, x, 0, 3, x + 4, 0, 3, x + 4, 0.2, 3, x, 0.2, 3)),
+        ("indices", new JsonArray(0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7)))))));
+
+    [Fact]
+    public void AnotherProjectIsLinkedTurnedToItsPlaceAndRelinkedAfterItChanges()
+    {
+        var path = Path.Combine(Folder(), "b.zensaren");
+        var other = new ProtocolEngine();
+        other.Ok("doc.execute", Box(0));
+        other.Ok("project.save", O(("path", path)));
+
+        var e = new ProtocolEngine();
+        var at = O(("path", path), ("x", 10), ("y", 0), ("rotation", 90));
+        var link = (string)e.Ok("project.link", (JsonObject)at.DeepClone())!["linkId"]!;
+        var wall = Assert.Single(e.Session.Model.Entities, x => x.Str("linkId") == link);
+        // The box from (0, 0) to (4, 0.2), turned a quarter about the origin and moved 10 m along x.
+        var (v, _) = StoredBodies.ReadPart(wall.Attrs["body"]!["parts"]![0]!.AsObject());
+        var (xs, ys) = (v.Where((_, i) => i % 3 == 0).ToList(), v.Where((_, i) => i % 3 == 1).ToList());
+        Assert.Equal((9.8, 10, 0, 4), (Math.Round(xs.Min(), 6), Math.Round(xs.Max(), 6), Math.Round(ys.Min(), 6), Math.Round(ys.Max(), 6)));
+
+        other.Ok("doc.execute", Box(6));
+        other.Ok("project.save");
+        at["id"] = link;
+        Assert.Equal(link, (string?)e.Ok("project.link", at)!["linkId"]);
+        Assert.Equal(2, e.Session.Model.OfClass("IfcWall").Count(x => x.Str("linkId") == link));
+        Assert.NotNull(e.Session.Model.Get(wall.Id));
+    }
 }
