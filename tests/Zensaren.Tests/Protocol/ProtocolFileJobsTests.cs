@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
 using Zensaren.Architecture;
@@ -84,5 +83,65 @@ public class ProtocolFileJobsTests
         Assert.Equal(link, (string?)e.Ok("project.link", at)!["linkId"]);
         Assert.Equal(2, e.Session.Model.OfClass("IfcWall").Count(x => x.Str("linkId") == link));
         Assert.NotNull(e.Session.Model.Get(wall.Id));
+    }
+
+    [Fact]
+    public void AnIssuedPdfThatCameBackMarkedUpIsFoundByTheScanAndItsRemarksRead()
+    {
+        var e = new ProtocolEngine();
+        e.Ok("doc.execute", Info("author", "Ana"));
+        var sheet = (string)e.Ok("doc.execute", O(("command", "sheet.create"), ("args", O(("paper", "A3"), ("name", "Plan")))))!["id"]!;
+        e.Ok("doc.execute", O(("command", "cde.setFolder"), ("args", O(("path", Folder())))));
+        var issued = Assert.Single(e.Ok("cde.issue", O(("sheets", new JsonArray(sheet)), ("revision", "P01"), ("status", "S2")))!["files"]!.AsArray(),
+            f => (string?)f!["kind"] == "pdf" && (string?)f["sheetId"] == sheet)!;
+
+        // The reviewer's copy comes back under the same name, later, with a note on it.
+        var path = Path.Combine((string)e.Ok("doc.query", O(("name", "cde.settings")))!["folder"]!, "Shared", (string)issued["name"]!);
+        File.WriteAllBytes(path, CdeTests.PdfWith("Plan", "/Annots [6 0 R]"));
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(5));
+        var found = Assert.Single(e.Ok("cde.scanPdfRemarks")!.AsArray())!;
+        Assert.Equal((sheet, true, true), ((string?)found["sheetId"], (bool)found["newer"]!, (bool)found["unread"]!));
+
+        var read = e.Ok("cde.readPdfRemarks", O(("path", path)))!;
+        Assert.Equal(("issue", "P01"), ((string?)read["by"], (string?)read["revision"]));
+        Assert.Equal("Move this door", (string?)Assert.Single(read["remarks"]!.AsArray())!["text"]);
+    }
+
+    [Fact]
+    public void TheTypesOfAnotherProjectAreReadAndImported()
+    {
+        var path = Path.Combine(Folder(), "other.zensaren");
+        var other = new ProtocolEngine(null, new ArchitectureModule());
+        other.Ok("doc.execute", O(("command", "architecture.createWallType"), ("args", O(("name", "Brick 0.3"),
+            ("layers", new JsonArray(O(("material", "Brick"), ("thickness", 0.3))))))));
+        other.Ok("project.save", O(("path", path)));
+
+        var e = new ProtocolEngine(null, new ArchitectureModule());
+        var read = e.Ok("project.readTypes", O(("path", path)))!;
+        Assert.Equal("Brick 0.3", (string?)Assert.Single(read["types"]!.AsArray())!["name"]);
+        var imported = e.Ok("doc.execute", O(("command", "library.importProjectTypes"), ("args", O(("text", read["text"]!.DeepClone())))))!;
+        Assert.Equal(1, (int)imported["created"]!);
+        Assert.Contains(e.Session.Model.OfClass("IfcWallType"), t => t.Name == "Brick 0.3");
+    }
+
+    [Fact]
+    public void AnIfcIsOptimizedIntoASmallerCopyThatOpens()
+    {
+        var e = new ProtocolEngine(null, new ArchitectureModule());
+        foreach (var y in new[] { 0, 3 })
+            e.Ok("doc.execute", O(("command", "architecture.addWall"), ("args", O(("x1", 0), ("y1", y), ("x2", 6), ("y2", y), ("height", 3)))));
+        var path = Path.Combine(Folder(), "a.ifc");
+        e.Ok("project.exportIfc", O(("path", path)));
+
+        var steps = new List<JsonObject>();
+        e.Dispatcher.Progress = steps.Add;
+        var report = e.Ok("project.optimizeIfc", O(("path", path), ("options", O(("preset", "fast")))))!;
+        var copy = (string)report["path"]!;
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(path)!, "a.optimized.ifc"), copy);
+        Assert.True(new FileInfo(copy).Length < new FileInfo(path).Length);
+        Assert.Equal(new FileInfo(copy).Length, (long)report["bytesAfter"]!);
+        Assert.NotEmpty(steps);
+
+        Assert.Equal(2, (int)new ProtocolEngine().Ok("project.survey", O(("path", copy)))!["products"]!);
     }
 }
