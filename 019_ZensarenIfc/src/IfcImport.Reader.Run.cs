@@ -236,7 +236,7 @@ public static partial class IfcImport
 
         int? typeOfProduct(int id) => Rels.TypeOf[id].Select(r => (int?)Ref(r[5])).FirstOrDefault();
 
-        /// <summary>An element of the project's own, written back with its intent, its storey, type, material, openings and fills.</summary>
+        /// <summary>An element of the project's own, written back with its intent, its storey, type, material, joins, openings and fills.</summary>
         void Native(IEdit edit, StepEntity e, Intent intent)
         {
             string gid = Str(e[0])!;
@@ -254,15 +254,26 @@ public static partial class IfcImport
             {
                 var relId = Str(rel[0]);
                 if (stepFile.Get(rel[5]) is not { } m) continue;
-                // A layer set usage carries its set; a single material is the element's material.
+                // A layer set usage comes back as the element's usage of its set; a single material is the element's material.
                 string? materialId = m.Type switch
                 {
                     "IFCMATERIAL" => MaterialId(edit, m.Id),
-                    "IFCMATERIALLAYERSETUSAGE" when stepFile.Get(m[0]) is { } set => LayerSet(edit, set.Id, gid),
+                    "IFCMATERIALLAYERSETUSAGE" when stepFile.Get(m[0]) is { } set => Usage(edit, m, LayerSet(edit, set.Id, gid), gid),
                     "IFCMATERIALLAYERSET" => LayerSet(edit, m.Id, gid),
                     _ => null,
                 };
                 if (materialId is not null) relations.Add(x => Relate(x, relId, "IfcRelAssociatesMaterial", materialId, gid));
+            }
+            // The file's path joins to the project's own elements, kept as the platform keeps them.
+            foreach (var join in Rels.JoinsOf[e.Id])
+            {
+                if (stepFile.Get(join[6]) is not { } other || Str(other[0]) is not { } otherId
+                    || IntentOf(other.Id, null) is not { } oi || oi.Attrs["reference"] is not null) continue;
+                var joinId = Str(join[0]);
+                var attrs = new JsonObject { ["relatingConnection"] = Enum(join[10]), ["relatedConnection"] = Enum(join[9]), ["kind"] = Str(join[2]) };
+                if (Str(join[3]) == Joins.StopsOn) attrs[Joins.StopsOn] = true;
+                else attrs["style"] = Str(join[3]);
+                relations.Add(x => Relate(x, joinId, Joins.Class, gid, otherId, attrs));
             }
             foreach (var voids in Rels.VoidsOf[e.Id])
             {
@@ -281,6 +292,14 @@ public static partial class IfcImport
                     }
             }
             if (options.Gate.On) gated.Add(new Gated(e, gid, ClassName(e.Type), false, [], []) { Native = true });
+        }
+
+        /// <summary>An element's use of a layer set, made as the platform makes it, with the file's direction, sense and offset.</summary>
+        string Usage(IEdit edit, StepEntity usage, string setId, string ownerId)
+        {
+            var attrs = Layers.WriteUsage(new LayerUsage(setId, Enum(usage[2]) == "NEGATIVE", Length(usage[3])));
+            attrs["layerSetDirection"] = Enum(usage[1]) ?? "AXIS2";
+            return Put(edit, Step.Guid(ownerId, "layerusage"), "IfcMaterialLayerSetUsage", "", attrs, null, false).Id;
         }
 
         /// <summary>The file's cost schedules, their items nested as the file nests them, handed to every control importer.</summary>
