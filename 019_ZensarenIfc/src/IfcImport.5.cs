@@ -303,39 +303,7 @@ public static partial class IfcImport
                 catch (CommandException ex) { recognition!.Skip(ex.Message); continue; }
                 // A null id means this recognizer does not handle the element.
                 if (id is null) continue;
-                Entity? made = edit.Model.Get(id!);
-                // The counts below are taken even when the returned id does not resolve.
-                if (made is not null)
-                {
-                    // The made element keeps what the file said of it.
-                    JsonObject a = made.CloneAttrs();
-                    a["imported"] = new JsonObject
-                    {
-                        ["ifcClass"] = f.IfcClass, ["name"] = f.Name, ["objectType"] = f.ObjectType,
-                        ["typeName"] = f.TypeName,
-                        ["properties"] = f.Properties.DeepClone(),
-                        ["shape"] = model.Describe(e.Id),
-                    };
-                    edit.Replace(made.With(attrs: a));
-                    seen.Add(id!);
-                }
-                recognized++;
-                if (taken) updated++;
-                recognizedByClass[f.IfcClass] = recognizedByClass.GetValueOrDefault(f.IfcClass) + 1;
-                var madeIds = new List<(string Id, string Class)>();
-                // madeSeen is a cursor over recognition.Made kept across elements. Elements made
-                // since the last call, other than the main one, are counted and tied to this
-                // element's gate entry.
-                while (madeSeen < recognition!.Made.Count)
-                {
-                    var made2 = edit.Model.Get(recognition.Made[madeSeen]);
-                    if (made2 is not null && made2.Id != id)
-                    {
-                        recognizedByClass[made2.Class] = recognizedByClass.GetValueOrDefault(made2.Class) + 1;
-                        madeIds.Add((made2.Id, made2.Class));
-                    }
-                    madeSeen++;
-                }
+                var madeIds = Recorded(edit, e, id, taken, f.IfcClass, f.Name, f.ObjectType, f.TypeName, f.Properties);
                 // The fills of the element's openings, as the file lists them.
                 var fillIds = new List<int>();
                 foreach (var op in f.Openings)
@@ -347,6 +315,49 @@ public static partial class IfcImport
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Records what a recognizer made of this file's element: the made element keeps what the
+        /// file said of it and is counted. Returns the other elements made with it.
+        /// </summary>
+        List<(string Id, string Class)> Recorded(Zensaren.Model.IEdit edit, StepEntity e, string id, bool taken,
+            string ifcClass, string? name, string? objectType, string? typeName, JsonObject? properties)
+        {
+            Entity? made = edit.Model.Get(id);
+            // The counts below are taken even when the returned id does not resolve.
+            if (made is not null)
+            {
+                // The made element keeps what the file said of it.
+                JsonObject a = made.CloneAttrs();
+                a["imported"] = new JsonObject
+                {
+                    ["ifcClass"] = ifcClass, ["name"] = name, ["objectType"] = objectType,
+                    ["typeName"] = typeName,
+                    ["properties"] = properties.DeepClone(),
+                    ["shape"] = model.Describe(e.Id),
+                };
+                edit.Replace(made.With(attrs: a));
+                seen.Add(id);
+            }
+            recognized++;
+            if (taken) updated++;
+            recognizedByClass[ifcClass] = recognizedByClass.GetValueOrDefault(ifcClass) + 1;
+            var madeIds = new List<(string Id, string Class)>();
+            // madeSeen is a cursor over recognition.Made kept across elements. Elements made
+            // since the last call, other than the main one, are counted and tied to this
+            // element's gate entry.
+            while (madeSeen < recognition!.Made.Count)
+            {
+                var made2 = edit.Model.Get(recognition.Made[madeSeen]);
+                if (made2 is not null && made2.Id != id)
+                {
+                    recognizedByClass[made2.Class] = recognizedByClass.GetValueOrDefault(made2.Class) + 1;
+                    madeIds.Add((made2.Id, made2.Class));
+                }
+                madeSeen++;
+            }
+            return madeIds;
         }
 
         /// <summary>

@@ -194,7 +194,7 @@ public static partial class IfcImport
                 if (typeOfProduct(e.Id) is { } t && typeIds.ContainsKey(t)) sketched.Add(e.Id);
             // Fills come after their hosts, so a host recognised with its fills takes them along.
             others = others.OrderBy(e => e.Type is "IFCDOOR" or "IFCWINDOW" or "IFCDOORSTANDARDCASE" or "IFCWINDOWSTANDARDCASE" ? 1 : 0).ToList();
-            bool recognize = !options.ReferenceOnly && session2.Catalog.All<IIfcRecognizer>().Count > 0;
+            bool recognize = !options.ReferenceOnly && session2.Catalog.All<IIfcRecognizer>().Count + session2.Catalog.All<IBodyRecognizer>().Count > 0;
             if (recognize) PrepareForeign(edit, others);
 
             model.Warm();
@@ -213,7 +213,7 @@ public static partial class IfcImport
             foreach (var e in others)
             {
                 if (recognizedFills.Contains(e.Id)) { prepared.TryRemove(e.Id, out _); continue; }
-                if (recognize && Recognize(edit, e)) { prepared.TryRemove(e.Id, out _); continue; }
+                if (recognize && (RecognizeBody(edit, e) || Recognize(edit, e))) { prepared.TryRemove(e.Id, out _); continue; }
                 int before = references;
                 Reference(edit, e, booleans);
                 if (references > before) referenced.Add(Str(e[0])!);
@@ -232,6 +232,48 @@ public static partial class IfcImport
             if (left2d > 0) notes.Add($"{left2d} drawing-only element(s) left out: 2D-only import is off.");
             if (without2d > 0) notes.Add($"{without2d} element(s) kept their bodies without their 2D symbols.");
             if (unreadable.Count > 0) notes.Add($"{unreadable.Count} element(s) could not be read: {unreadable.Values.First()}");
+        }
+
+        /// <summary>
+        /// Asks the body recognizers that take the element's class, in catalog order, with its body as the file
+        /// gives it; the first to make something keeps it, recorded as <see cref="Recognize"/> records it.
+        /// </summary>
+        bool RecognizeBody(IEdit edit, StepEntity e)
+        {
+            string cls = ClassName(e.Type), guid = Str(e[0]) ?? "";
+            var takers = session2.Catalog.All<IBodyRecognizer>().Where(b => b.Takes(cls)).ToList();
+            if (takers.Count == 0 || !GlobalId.IsValid(guid)) return false;
+            if (recognition is null) PrepareRecognition();
+            var type = typeOf!.GetValueOrDefault(e.Id);
+            // The body as the file gives it: its shells as solids, the lines riding along with them.
+            var body = Guarded(e, () => new ForeignBody(guid, cls, Str(e[2]) ?? "", type is null ? "" : Str(type[2]) ?? "", Str(e[4]) ?? "",
+                StoreyFor(e.Id) ?? DefaultStorey(edit) ?? "",
+                OwnBody(e, session2.Catalog.Get<ISolidBooleans>()).Select(p => SolidFromMesh.Build(p.Vertices, p.Triangles, null, 1e-06, 1e-07)).OfType<Solid>().ToList(),
+                model.BodyLines(e.Id), PropertiesJson(e.Id)));
+            if (body is null) return false;
+            takers = takers.Where(b => b.Takes(body)).ToList();
+            if (takers.Count == 0) return false;
+            // As in Recognize: an id made earlier in this import is kept, a native one is never replaced,
+            // one an earlier import placed is removed and a success counts as an update.
+            bool taken = false;
+            if (edit.Model.Get(guid) is { } placed && !seen.Contains(guid))
+            {
+                if (placed.Attrs["imported"] is null) return false;
+                edit.Remove(guid);
+                taken = true;
+            }
+            foreach (var rz in takers)
+            {
+                string? id;
+                try { id = rz.Recognize(edit, body, recognition!); }
+                catch (CommandException ex) { recognition!.Skip(ex.Message); continue; }
+                if (id is null) continue;
+                var madeIds = Recorded(edit, e, id, taken, cls, body.Name, body.ObjectType, body.TypeName, body.Properties);
+                if (options is { Gate.On: true })
+                    gated.Add(new Gated(e, id, cls, model.Prisms(e.Id, out _).Any(p => p.Clipped), madeIds, []));
+                return true;
+            }
+            return false;
         }
 
         int? typeOfProduct(int id) => Rels.TypeOf[id].Select(r => (int?)Ref(r[5])).FirstOrDefault();

@@ -172,6 +172,29 @@ namespace Zensaren.Ifc
             return null;
         }
 
+        /// <summary>The line edges riding along with the product's body: the curves among its body
+        /// items, as segments in the world.</summary>
+        public List<(Vec3 A, Vec3 B)> BodyLines(int product)
+        {
+            var lines = new List<(Vec3 A, Vec3 B)>();
+            if (!File.Entities.TryGetValue(product, out StepEntity e)) return lines;
+            Affine3 place = Placement(e[5]);
+            foreach (StepEntity rep in Items(File.Get(e[6])?[2]))
+            {
+                // Representations named in NotBody are skipped, as for the body itself.
+                if (rep[1] is string identifier && NotBody.Contains(identifier.ToUpperInvariant())) continue;
+                foreach (StepEntity item in Items(rep[3]))
+                    foreach (StepEntity curve in item.Type is "IFCGEOMETRICCURVESET" or "IFCGEOMETRICSET" ? Items(item[0]) : [item])
+                    {
+                        // A solid reads as no curve and gives no segment.
+                        List<Vec3> pts = Curve(curve, out bool closed).Select(place.Apply).ToList();
+                        for (int i = 1; i < pts.Count; i++) lines.Add((pts[i - 1], pts[i]));
+                        if (closed) lines.Add((pts[^1], pts[0]));
+                    }
+            }
+            return lines;
+        }
+
         /// <summary>The loops of the product's FootPrint representation in plan, the largest
         /// first; null when the product carries none.</summary>
         public List<List<Vec2>> FootprintLoops(int product)
