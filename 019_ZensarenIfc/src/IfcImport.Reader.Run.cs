@@ -194,7 +194,7 @@ public static partial class IfcImport
                 if (typeOfProduct(e.Id) is { } t && typeIds.ContainsKey(t)) sketched.Add(e.Id);
             // Fills come after their hosts, so a host recognised with its fills takes them along.
             others = others.OrderBy(e => e.Type is "IFCDOOR" or "IFCWINDOW" or "IFCDOORSTANDARDCASE" or "IFCWINDOWSTANDARDCASE" ? 1 : 0).ToList();
-            bool recognize = !options.ReferenceOnly && session2.Catalog.All<IIfcRecognizer>().Count > 0;
+            bool recognize = !options.ReferenceOnly && session2.Catalog.All<IIfcRecognizer>().Count + session2.Catalog.All<IBodyRecognizer>().Count > 0;
             if (recognize) PrepareForeign(edit, others);
 
             model.Warm();
@@ -213,7 +213,7 @@ public static partial class IfcImport
             foreach (var e in others)
             {
                 if (recognizedFills.Contains(e.Id)) { prepared.TryRemove(e.Id, out _); continue; }
-                if (recognize && Recognize(edit, e)) { prepared.TryRemove(e.Id, out _); continue; }
+                if (recognize && (RecognizeBody(edit, e) || Recognize(edit, e))) { prepared.TryRemove(e.Id, out _); continue; }
                 int before = references;
                 Reference(edit, e, booleans);
                 if (references > before) referenced.Add(Str(e[0])!);
@@ -234,9 +234,51 @@ public static partial class IfcImport
             if (unreadable.Count > 0) notes.Add($"{unreadable.Count} element(s) could not be read: {unreadable.Values.First()}");
         }
 
+        /// <summary>
+        /// Asks the body recognizers that take the element's class, in catalog order, with its body as the file
+        /// gives it; the first to make something keeps it, recorded as <see cref="Recognize"/> records it.
+        /// </summary>
+        bool RecognizeBody(IEdit edit, StepEntity e)
+        {
+            string cls = ClassName(e.Type), guid = Str(e[0]) ?? "";
+            var takers = session2.Catalog.All<IBodyRecognizer>().Where(b => b.Takes(cls)).ToList();
+            if (takers.Count == 0 || !GlobalId.IsValid(guid)) return false;
+            if (recognition is null) PrepareRecognition();
+            var type = typeOf!.GetValueOrDefault(e.Id);
+            // The body as the file gives it: its shells as solids, the lines riding along with them.
+            var body = Guarded(e, () => new ForeignBody(guid, cls, Str(e[2]) ?? "", type is null ? "" : Str(type[2]) ?? "", Str(e[4]) ?? "",
+                StoreyFor(e.Id) ?? DefaultStorey(edit) ?? "",
+                OwnBody(e, session2.Catalog.Get<ISolidBooleans>()).Select(p => SolidFromMesh.Build(p.Vertices, p.Triangles, null, 1e-06, 1e-07)).OfType<Solid>().ToList(),
+                model.BodyLines(e.Id), PropertiesJson(e.Id)));
+            if (body is null) return false;
+            takers = takers.Where(b => b.Takes(body)).ToList();
+            if (takers.Count == 0) return false;
+            // As in Recognize: an id made earlier in this import is kept, a native one is never replaced,
+            // one an earlier import placed is removed and a success counts as an update.
+            bool taken = false;
+            if (edit.Model.Get(guid) is { } placed && !seen.Contains(guid))
+            {
+                if (placed.Attrs["imported"] is null) return false;
+                edit.Remove(guid);
+                taken = true;
+            }
+            foreach (var rz in takers)
+            {
+                string? id;
+                try { id = rz.Recognize(edit, body, recognition!); }
+                catch (CommandException ex) { recognition!.Skip(ex.Message); continue; }
+                if (id is null) continue;
+                var madeIds = Recorded(edit, e, id, taken, cls, body.Name, body.ObjectType, body.TypeName, body.Properties);
+                if (options is { Gate.On: true })
+                    gated.Add(new Gated(e, id, cls, model.Prisms(e.Id, out _).Any(p => p.Clipped), madeIds, []));
+                return true;
+            }
+            return false;
+        }
+
         int? typeOfProduct(int id) => Rels.TypeOf[id].Select(r => (int?)Ref(r[5])).FirstOrDefault();
 
-        /// <summary>An element of the project's own, written back with its intent, its storey, type, material, openings and fills.</summary>
+        /// <summary>An element of the project's own, written back with its intent, its storey, type, material, joins, openings and fills.</summary>
         void Native(IEdit edit, StepEntity e, Intent intent)
         {
             string gid = Str(e[0])!;
@@ -254,15 +296,26 @@ public static partial class IfcImport
             {
                 var relId = Str(rel[0]);
                 if (stepFile.Get(rel[5]) is not { } m) continue;
-                // A layer set usage carries its set; a single material is the element's material.
+                // A layer set usage comes back as the element's usage of its set; a single material is the element's material.
                 string? materialId = m.Type switch
                 {
                     "IFCMATERIAL" => MaterialId(edit, m.Id),
-                    "IFCMATERIALLAYERSETUSAGE" when stepFile.Get(m[0]) is { } set => LayerSet(edit, set.Id, gid),
+                    "IFCMATERIALLAYERSETUSAGE" when stepFile.Get(m[0]) is { } set => Usage(edit, m, LayerSet(edit, set.Id, gid), gid),
                     "IFCMATERIALLAYERSET" => LayerSet(edit, m.Id, gid),
                     _ => null,
                 };
                 if (materialId is not null) relations.Add(x => Relate(x, relId, "IfcRelAssociatesMaterial", materialId, gid));
+            }
+            // The file's path joins to the project's own elements, kept as the platform keeps them.
+            foreach (var join in Rels.JoinsOf[e.Id])
+            {
+                if (stepFile.Get(join[6]) is not { } other || Str(other[0]) is not { } otherId
+                    || IntentOf(other.Id, null) is not { } oi || oi.Attrs["reference"] is not null) continue;
+                var joinId = Str(join[0]);
+                var attrs = new JsonObject { ["relatingConnection"] = Enum(join[10]), ["relatedConnection"] = Enum(join[9]), ["kind"] = Str(join[2]) };
+                if (Str(join[3]) == Joins.StopsOn) attrs[Joins.StopsOn] = true;
+                else attrs["style"] = Str(join[3]);
+                relations.Add(x => Relate(x, joinId, Joins.Class, gid, otherId, attrs));
             }
             foreach (var voids in Rels.VoidsOf[e.Id])
             {
@@ -281,6 +334,14 @@ public static partial class IfcImport
                     }
             }
             if (options.Gate.On) gated.Add(new Gated(e, gid, ClassName(e.Type), false, [], []) { Native = true });
+        }
+
+        /// <summary>An element's use of a layer set, made as the platform makes it, with the file's direction, sense and offset.</summary>
+        string Usage(IEdit edit, StepEntity usage, string setId, string ownerId)
+        {
+            var attrs = Layers.WriteUsage(new LayerUsage(setId, Enum(usage[2]) == "NEGATIVE", Length(usage[3])));
+            attrs["layerSetDirection"] = Enum(usage[1]) ?? "AXIS2";
+            return Put(edit, Step.Guid(ownerId, "layerusage"), "IfcMaterialLayerSetUsage", "", attrs, null, false).Id;
         }
 
         /// <summary>The file's cost schedules, their items nested as the file nests them, handed to every control importer.</summary>
