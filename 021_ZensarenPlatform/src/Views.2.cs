@@ -155,13 +155,21 @@ public static partial class Views
         var lod = ViewDetail.Of(m, view, vg);
         var planDetail = PlanDetail.Of(view.NumOrNull("scale") ?? 100);
         var scale = view.NumOrNull("scale") ?? 100;
+        // On a plan: the storey it shows and its cut, metres above that storey, for the services that re-make plan items.
+        var storey = plan ? m.Get(view.Str("storeyId") ?? "") : null;
+        var cut = view.NumOrNull("cutHeight") ?? DefaultCut;
+        var spans = q.Services.All<IStoreySpans>();
+        var atCut = q.Services.All<IPlanAtCut>();
+        var inView = q.Services.All<IPlanInView>();
         List<DrawPart> parts = []; List<DrawSymbol> symbols = []; List<DFill> fills = []; List<DText> texts = [];
         foreach (var e in m.Entities)
         {
             // Openings are voids and spaces are rooms: neither is drawn as a body.
             if (e.Class is "IfcOpeningElement" or "IfcSpace" || hidden.Contains(e.Id) || vg.Hides(e)) continue;
             if (filters.Any(f => f.For(q, view, e) is { Hide: true })) continue;
-            if (plan && ShowsByStorey(m, view, e) is null) continue;
+            // An element spanning storeys (a lift) belongs to every storey it crosses.
+            var span = storey is null ? null : spans.FirstOrDefault(x => x.Handles(e) && x.On(m, e, storey));
+            if (plan && span is null && ShowsByStorey(m, view, e) is null) continue;
             if (vg.Shaped(q, e.Id, q.Geometry(e.Id)) is not { } g) continue;
             var bySilhouette = silhouettes is not null && !plan && g.Silhouettes is { Count: > 0 };
             if (bySilhouette) silhouettes!.AddRange(g.Silhouettes!.Select(x => new DrawSilhouette(x, e.Id, e.Class)));
@@ -176,15 +184,26 @@ public static partial class Views
             foreach (var line in g.Lines ?? [])
                 symbols.Add(new DrawSymbol([], false, e.Id, e.Class, "projection") { Points3 = line });
             if (!plan) continue;
-            foreach (var item0 in g.Plan ?? [])
+            // Its plan on this storey, else at this cut, else its own; then as each service re-makes it for this view.
+            var planItems = span?.PlanOn(m, e, storey!) ?? atCut.FirstOrDefault(x => x.Handles(e))?.PlanAt(m, e, cut) ?? g.Plan ?? [];
+            foreach (var x in inView.Where(x => x.Handles(e))) planItems = x.PlanIn(m, view, e, planItems);
+            foreach (var item0 in planItems)
             {
                 if (!item0.At(planDetail)) continue;
                 var item = item0.OnPaper(scale);
                 switch (item.Kind)
                 {
-                    case "symbol" or "outline" or "cut" or "heavy" or "overhead" when item.Points.Count >= 2:
-                        symbols.Add(new DrawSymbol(item.Points, item.Closed, e.Id, e.Class,
-                            item.Kind switch { "cut" or "heavy" => "cut", "overhead" => "overhead", _ => "projection" }, item.Style));
+                    // Contours (the major ones heavy) and the terrain's edge, a coverage's reach, a lift's tube walls (cut)
+                    // and landing door, a run's centre line: each a line like a symbol's.
+                    case "symbol" or "outline" or "cut" or "heavy" or "overhead" or "contour" or "contourMajor" or "terrainEdge"
+                        or "reach" or "wall" or "door" or "line" when item.Points.Count >= 2:
+                        var symbol = new DrawSymbol(item.Points, item.Closed, e.Id, e.Class,
+                            item.Kind switch { "cut" or "heavy" or "wall" or "contourMajor" => "cut", "overhead" => "overhead", _ => "projection" }, item.Style);
+                        symbols.Add(symbol);
+                        // An outline is also handed over as the element's outline.
+                        if (item.Kind == "outline")
+                            outlines?.AddRange(Enumerable.Range(0, item.Closed ? item.Points.Count : item.Points.Count - 1).Select(i =>
+                                new DLine(item.Points[i], item.Points[(i + 1) % item.Points.Count], symbol.Role, e.Id, e.Class, Own: item.Style)));
                         break;
                     case "fill" when item.Points.Count >= 3:
                         fills.Add(new DFill([[.. item.Points]], e.Id, e.Class, item.Style?.Color ?? g.LineColor ?? "#d0d0d0"));

@@ -95,6 +95,19 @@ public class CivilTerrainTests
     }
 
     [Fact]
+    public void ATerrainsContoursShowOnTheSitePlan()
+    {
+        var s = CivilSession.Open();
+        var t = CivilSession.Terrain(s);
+        s.Run("updateTerrain", new JsonObject { ["id"] = t, ["interval"] = 0.25 });
+        s.Execute("view.create", new JsonObject { ["kind"] = "plan", ["site"] = "situation" }, out var v);
+        var pens = s.Query("view.drawing", new JsonObject { ["id"] = CivilSession.Id(v) })!["pens"]!.AsArray();
+        // The ground rises 0.1 m a metre eastwards: its 100.25 m contour runs north–south 2.5 m in.
+        var seen = pens.Single(p => (string?)p!["layer"] == "SEEN")!["segments"]!.AsArray().Select(x => (double)x!).Chunk(4);
+        Assert.Contains(seen, g => Math.Abs(g[0] - 2.5) < 1e-6 && Math.Abs(g[2] - 2.5) < 1e-6);
+    }
+
+    [Fact]
     public void APlatformIsCutIntoTheTerrainAndItsOutlineDressed()
     {
         var s = CivilSession.Open();

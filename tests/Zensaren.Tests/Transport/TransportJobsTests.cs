@@ -56,6 +56,15 @@ public class TransportJobsTests
     }
 
     [Fact]
+    public void AnElevatorShowsOnThePlanOfEveryStoreyItCrosses()
+    {
+        var s = Open();
+        string lift = Place(s);
+        s.Execute("view.create", new JsonObject { ["kind"] = "plan", ["storeyId"] = StoreyNamed(s, "First floor") }, out var v);
+        Assert.Contains(s.Query("view.drawing", new JsonObject { ["id"] = v.Id() })!["marks"]!.AsArray(), m => (string?)m!["id"] == lift);
+    }
+
+    [Fact]
     public void PreviewShowsTheShaftAndTheEn81ChecksWithoutWriting()
     {
         var s = Open();
