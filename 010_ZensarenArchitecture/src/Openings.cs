@@ -911,6 +911,10 @@ public static class Openings
         int sy = fill.Bool("flipSide") ? -1 : 1;
         var cutZ = CutOverSill(wall, placed, cut);
         if (BayWindows.Projecting(spec)) return BayPlan(spec, wall, f, placed, sx, sy, cutZ);
+        // A cut under the sill or over the head cuts nothing: the fill is seen overhead, or below the cut.
+        if (cutZ < 0 || cutZ > spec.Height)
+            return [.. Symbol(spec, f, placed, sx, sy, !PathCurve.Of(wall).IsArc, Joinery.WindowSwing(m), fill.Str("openMode") ?? "auto", cutZ)
+                .Select(i => i.Kind == "hit" ? i : i with { Kind = cutZ < 0 ? "overhead" : "symbol" })];
         // Only a straight wall's dressed fill changes with the cut height.
         if (PathCurve.Of(wall).IsArc
             || !DressingPlan(spec, f.YMax - f.YMin, cutZ).Any()) return null;

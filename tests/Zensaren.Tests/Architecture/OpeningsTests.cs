@@ -123,4 +123,19 @@ public class OpeningsTests
         Assert.Equal(2, (int)s.Run("tagOpenings", new() { ["viewId"] = plan.Id })!["tagged"]!);
         Assert.Throws<CommandException>(() => s.Run("tagOpenings", new() { ["viewId"] = wall }));
     }
+
+    [Fact]
+    public void APlanCutUnderAWindowsSillSeesItOverheadAndOneThroughItCutsIt()
+    {
+        var s = ArchitectureSession.Open();
+        string wall = s.Run("addWall", new() { ["x1"] = 0.0, ["y1"] = 0.0, ["x2"] = 8.0, ["y2"] = 0.0, ["storeyId"] = s.Storey() }).Id();
+        s.Run("addWindow", new() { ["wallId"] = wall, ["along"] = 4.0, ["sill"] = 0.9, ["width"] = 1.2, ["height"] = 1.4 });
+        IEnumerable<string?> Layers(double cut)
+        {
+            s.Execute("view.create", new JsonObject { ["kind"] = "plan", ["storeyId"] = s.Storey(), ["cutHeight"] = cut }, out var v);
+            return s.Query("view.drawing", new JsonObject { ["id"] = v.Id() })!["pens"]!.AsArray().Select(p => (string?)p!["layer"]);
+        }
+        Assert.Contains("OVERHEAD", Layers(0.5));
+        Assert.DoesNotContain("OVERHEAD", Layers(1.2));
+    }
 }
