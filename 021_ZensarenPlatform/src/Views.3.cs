@@ -182,7 +182,7 @@ public static partial class Views
         bool paper = spec.Kind == "paper";
         List<ViewMark> marks = paper ? PaperViews.Marks(q, context)
             : spec.Kind == "3d" ? []   // the model as seen, traced bare — its annotations are drawings
-            : [.. Marks(context).Concat(Location.Marks(context)).Concat(SitePlans.Marks(context))
+            : [.. Marks(context).Concat(TagMarks(context)).Concat(Location.Marks(context)).Concat(SitePlans.Marks(context))
                 .Concat(insets ? Insets.Marks(q, context, print) : [])
                 .Concat(Callouts.Marks(context))];
         if (!paper && modelled)

@@ -104,6 +104,20 @@ public class ViewsTests
     }
 
     [Fact]
+    public void APlanThatReceivesViewTagsDrawsItsRoomTags()
+    {
+        var (s, ground) = NewProject();
+        var plan = Create(s, new JsonObject { ["kind"] = "plan", ["storeyId"] = ground.Id });
+        // A room number's strokes, in paper millimetres from its point.
+        var tag = new JsonObject { ["owner"] = plan, ["on"] = "rooms", ["at"] = new JsonArray(2, 1), ["lines"] = new JsonArray(new JsonArray(0, 0, 10, 0)) };
+        s.Edit("tag", e => e.Add(new Entity(e.NewId(), "IfcAnnotation", "101", tag)));
+        Assert.DoesNotContain(Drawing(s, plan)["marks"]!.AsArray(), m => (string?)m!["id"] == plan);
+
+        s.Edit("tags", e => e.Add(new Entity(e.NewId(), "IfcAnnotation", "Tags", new JsonObject { ["owner"] = plan, ["component"] = "tags", ["receives"] = "view" })));
+        Assert.Contains(Drawing(s, plan)["marks"]!.AsArray(), m => (string?)m!["id"] == plan);
+    }
+
+    [Fact]
     public void ViewCreateRefusesWhatIsNoView()
     {
         var (s, _) = NewProject();
