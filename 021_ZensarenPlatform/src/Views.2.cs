@@ -194,11 +194,11 @@ public static partial class Views
                 switch (item.Kind)
                 {
                     // Contours (the major ones heavy) and the terrain's edge, a coverage's reach, a lift's tube walls (cut)
-                    // and landing door, a run's centre line: each a line like a symbol's.
+                    // and landing door, a run's centre line: each a line like a symbol's; a dashed one hidden.
                     case "symbol" or "outline" or "cut" or "heavy" or "overhead" or "contour" or "contourMajor" or "terrainEdge"
-                        or "reach" or "wall" or "door" or "line" when item.Points.Count >= 2:
+                        or "reach" or "wall" or "door" or "line" or "dashed" when item.Points.Count >= 2:
                         var symbol = new DrawSymbol(item.Points, item.Closed, e.Id, e.Class,
-                            item.Kind switch { "cut" or "heavy" or "wall" or "contourMajor" => "cut", "overhead" => "overhead", _ => "projection" }, item.Style);
+                            item.Kind switch { "cut" or "heavy" or "wall" or "contourMajor" => "cut", "overhead" => "overhead", "dashed" => "hidden", _ => "projection" }, item.Style);
                         symbols.Add(symbol);
                         // An outline is also handed over as the element's outline.
                         if (item.Kind == "outline")

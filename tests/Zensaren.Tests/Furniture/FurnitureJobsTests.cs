@@ -147,4 +147,14 @@ public class FurnitureJobsTests
         g.Write((uint)bin.Length); g.Write(0x004E4942u); g.Write(bin.ToArray());
         return o.ToArray();
     }
+
+    [Fact]
+    public void AWardrobesHangingRailIsDrawnDashedOnThePlan()
+    {
+        var s = Open();
+        Run(s, "place", new() { ["kind"] = "wardrobe", ["x"] = 2.0, ["y"] = 2.0, ["storeyId"] = s.Storey() });
+        s.Execute("view.create", new JsonObject { ["kind"] = "plan", ["storeyId"] = s.Storey() }, out var plan);
+        var pens = s.Query("view.drawing", new JsonObject { ["id"] = plan.Id() })!["pens"]!.AsArray();
+        Assert.Contains(pens, p => (string?)p!["layer"] == "HIDDEN");
+    }
 }
