@@ -255,8 +255,57 @@ public sealed class SolidBooleans : ISolidBooleans
             else
                 faces.AddRange(group.Select(i => new FaceInput(rings[i], null, first.N, first.Tag)));
         }
+        Heal(pts, faces);
         var solid = SolidBuilder.Make(pts, faces, tag, Eps);
         return solid.Faces.Length == 0 ? null! : solid;
+    }
+
+    /// <summary>
+    /// Where a corner of one face lies on an edge of another, that edge takes the corner too, so
+    /// that the faces meet edge to edge and the shell closes. The corners near an edge are sought
+    /// along the axis the edge runs least along.
+    /// </summary>
+    static void Heal(List<Vec3> pts, List<FaceInput> faces)
+    {
+        var used = faces.SelectMany(f => f.Outer.Concat(f.Holes?.SelectMany(h => h) ?? [])).Distinct().ToArray();
+        static double At(Vec3 p, int k) => k == 0 ? p.X : k == 1 ? p.Y : p.Z;
+        var order = new int[3][];
+        var keys = new double[3][];
+        for (int k = 0; k < 3; k++)
+        {
+            order[k] = [.. used.OrderBy(i => At(pts[i], k))];
+            keys[k] = [.. order[k].Select(i => At(pts[i], k))];
+        }
+        int[] Ring(int[] r)
+        {
+            var o = new List<int>(r.Length);
+            for (int i = 0; i < r.Length; i++)
+            {
+                int a = r[i], b = r[(i + 1) % r.Length];
+                o.Add(a);
+                var d = pts[b] - pts[a];
+                double len2 = d.SquaredLength;
+                if (len2 == 0) continue;
+                int k = Math.Abs(d.X) <= Math.Abs(d.Y) && Math.Abs(d.X) <= Math.Abs(d.Z) ? 0 : Math.Abs(d.Y) <= Math.Abs(d.Z) ? 1 : 2;
+                double lo = Math.Min(At(pts[a], k), At(pts[b], k)) - Eps, hi = Math.Max(At(pts[a], k), At(pts[b], k)) + Eps;
+                int j = Array.BinarySearch(keys[k], lo);
+                if (j < 0) j = ~j;
+                List<(double T, int V)>? on = null;
+                for (; j < keys[k].Length && keys[k][j] <= hi; j++)
+                {
+                    int c = order[k][j];
+                    if (c == a || c == b) continue;
+                    double t = Vec3.Dot(pts[c] - pts[a], d) / len2;
+                    if (t > 0 && t < 1 && (pts[a] + d * t - pts[c]).SquaredLength < Eps * Eps) (on ??= []).Add((t, c));
+                }
+                if (on is null) continue;
+                on.Sort();
+                o.AddRange(on.Select(x => x.V));
+            }
+            return [.. o];
+        }
+        for (int i = 0; i < faces.Count; i++)
+            faces[i] = faces[i] with { Outer = Ring(faces[i].Outer), Holes = faces[i].Holes?.Select(Ring).ToArray() };
     }
 
     /// <summary>
