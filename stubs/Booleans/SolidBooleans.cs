@@ -85,7 +85,16 @@ public sealed class SolidBooleans : ISolidBooleans
             foreach (var (i, j, k) in Triangulator.Face(s.Vertices, f.Outer, f.Holes, n))
             {
                 Vec3 p = s.Vertices[i], q = s.Vertices[j], r = s.Vertices[k];
-                list.Add(new(Vec3.Dot(Vec3.Cross(q - p, r - p), n) < 0 ? [p, r, q] : [p, q, r], n, w, id, f.Tag));
+                var t = Vec3.Cross(q - p, r - p);
+                if (t.Length < 1e-12) continue;
+                Vec3[] tri = Vec3.Dot(t, n) < 0 ? [p, r, q] : [p, q, r];
+                // A face that is not quite flat gives each triangle off its plane its own.
+                if (tri.All(x => Math.Abs(Vec3.Dot(n, x) - w) <= Eps)) list.Add(new(tri, n, w, id, f.Tag));
+                else
+                {
+                    var tn = Vec3.Cross(tri[1] - tri[0], tri[2] - tri[0]).Normalized();
+                    list.Add(new(tri, tn, Vec3.Dot(tn, tri[0]), id, f.Tag));
+                }
             }
         }
         return list;
@@ -223,10 +232,12 @@ public sealed class SolidBooleans : ISolidBooleans
             {
                 var (x, ps) = stack.Pop();
                 if (ps.Count == 0) continue;
-                if (!x.split) { x.n = ps[0].N; x.w = ps[0].W; x.split = true; }
+                int from = 0;
+                // A new node takes its first piece whole, so each node holds at least one.
+                if (!x.split) { x.n = ps[0].N; x.w = ps[0].W; x.split = true; x.polys.Add(ps[0]); from = 1; }
                 var f = new List<Poly>();
                 var b = new List<Poly>();
-                foreach (var p in ps) Split(x.n, x.w, p, x.polys, x.polys, f, b);
+                for (int i = from; i < ps.Count; i++) Split(x.n, x.w, ps[i], x.polys, x.polys, f, b);
                 if (f.Count > 0) stack.Push((x.front ??= new Node(), f));
                 if (b.Count > 0) stack.Push((x.back ??= new Node(), b));
             }
