@@ -36,6 +36,11 @@ public sealed class SolidBooleans : ISolidBooleans
 
     public Solid Union(IReadOnlyList<Solid> solids, string? tag = null)
     {
+        // A solid turned inside out counts against the others, as a winding number does: it is
+        // taken away from the union of the rest.
+        var inverted = solids.Where(s => Measure.SignedVolume(s) < 0).ToList();
+        if (inverted.Count > 0 && inverted.Count < solids.Count)
+            return Union([.. solids.Except(inverted)], tag) is { } rest ? Difference(rest, [.. inverted.Select(SolidBuilder.Flip)], tag) : null!;
         if (solids.Count == 0) return null!;
         int src = 0;
         var polys = Polygons(solids[0], ref src);
@@ -82,18 +87,27 @@ public sealed class SolidBooleans : ISolidBooleans
             n = n.Normalized();
             if (Vec3.Dot(n, f.Normal) < 0) n = -n;
             double w = ring.Sum(p => Vec3.Dot(n, p)) / ring.Length;
-            foreach (var (i, j, k) in Triangulator.Face(s.Vertices, f.Outer, f.Holes, n))
+            // The triangles must tile the face, all turned one way; where a face with holes comes
+            // out of the triangulator with some turned back (overlapping), it is cut again as seen
+            // from its other side.
+            bool Tiles(List<(int A, int B, int C)> ts, Vec3 along) => ts.All(t =>
+                Vec3.Dot(Vec3.Cross(s.Vertices[t.B] - s.Vertices[t.A], s.Vertices[t.C] - s.Vertices[t.A]), along) >= -1e-9);
+            var tris = Triangulator.Face(s.Vertices, f.Outer, f.Holes, n);
+            if (!Tiles(tris, n) && Triangulator.Face(s.Vertices, f.Outer, f.Holes, -n) is var back && Tiles(back, -n)) tris = back;
+            else if (!Tiles(tris, n)) throw new InvalidOperationException("a face with holes could not be cut into triangles.");
+            foreach (var (i, j, k) in tris)
             {
                 Vec3 p = s.Vertices[i], q = s.Vertices[j], r = s.Vertices[k];
                 var t = Vec3.Cross(q - p, r - p);
                 if (t.Length < 1e-12) continue;
                 Vec3[] tri = Vec3.Dot(t, n) < 0 ? [p, r, q] : [p, q, r];
-                // A face that is not quite flat gives each triangle off its plane its own.
+                // A face that is not quite flat gives each triangle off its plane its own plane, and
+                // its own face.
                 if (tri.All(x => Math.Abs(Vec3.Dot(n, x) - w) <= Eps)) list.Add(new(tri, n, w, id, f.Tag));
                 else
                 {
                     var tn = Vec3.Cross(tri[1] - tri[0], tri[2] - tri[0]).Normalized();
-                    list.Add(new(tri, tn, Vec3.Dot(tn, tri[0]), id, f.Tag));
+                    list.Add(new(tri, tn, Vec3.Dot(tn, tri[0]), src++, f.Tag));
                 }
             }
         }
@@ -266,6 +280,17 @@ public sealed class SolidBooleans : ISolidBooleans
             else
                 faces.AddRange(group.Select(i => new FaceInput(rings[i], null, first.N, first.Tag)));
         }
+        // Two faces on the same corners facing opposite ways, where a solid closes on itself, cancel out.
+        var seen = new Dictionary<string, int>();
+        var gone = new HashSet<int>();
+        for (int i = 0; i < faces.Count; i++)
+        {
+            if (faces[i].Holes is { Length: > 0 }) continue;
+            var key = string.Join(",", faces[i].Outer.Order());
+            if (seen.Remove(key, out var j) && Vec3.Dot(faces[i].Normal!.Value, faces[j].Normal!.Value) < 0) { gone.Add(i); gone.Add(j); }
+            else seen[key] = i;
+        }
+        faces = [.. faces.Where((_, i) => !gone.Contains(i))];
         Heal(pts, faces);
         var solid = SolidBuilder.Make(pts, faces, tag, Eps);
         return solid.Faces.Length == 0 ? null! : solid;
