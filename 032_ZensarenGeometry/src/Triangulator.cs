@@ -385,12 +385,14 @@ public static class Triangulator
 
         Func<Vec2, bool> clear = c =>
         {
-            // The 1e-9 margin keeps edges that only touch the bridge's box as candidates; Crosses
-            // makes the final decision.
+            // The 1e-9 margin keeps edges that only touch the bridge's box as candidates; Crosses and
+            // the corner test make the final decision.
             double x0 = Math.Min(m.X, c.X) - 1e-9, x1 = Math.Max(m.X, c.X) + 1e-9;
             double y0 = Math.Min(m.Y, c.Y) - 1e-9, y1 = Math.Max(m.Y, c.Y) + 1e-9;
             for (int e = 0; e < edges; e++)
-                if (ex1[e] >= x0 && ex0[e] <= x1 && ey1[e] >= y0 && ey0[e] <= y1 && Crosses(m, c, from[e], to[e])) return false;
+                if (ex1[e] >= x0 && ex0[e] <= x1 && ey1[e] >= y0 && ey0[e] <= y1 && (Crosses(m, c, from[e], to[e])
+                    // A bridge that runs through a ring corner other than its own two ends is not clear either.
+                    || Math.Abs(Cross2(m, c, from[e])) <= 1e-12 && Vec2.Dot(from[e] - m, c - m) > 1e-12 && Vec2.Dot(from[e] - c, m - c) > 1e-12)) return false;
 
             // The bridge's middle must lie inside the outer ring and outside every hole still waiting.
             var mid = (m + c) * 0.5;

@@ -87,14 +87,7 @@ public sealed class SolidBooleans : ISolidBooleans
             n = n.Normalized();
             if (Vec3.Dot(n, f.Normal) < 0) n = -n;
             double w = ring.Sum(p => Vec3.Dot(n, p)) / ring.Length;
-            // The triangles must tile the face, all turned one way; where a face with holes comes
-            // out of the triangulator with some turned back (overlapping), it is cut again as seen
-            // from its other side.
-            bool Tiles(List<(int A, int B, int C)> ts, Vec3 along) => ts.All(t =>
-                Vec3.Dot(Vec3.Cross(s.Vertices[t.B] - s.Vertices[t.A], s.Vertices[t.C] - s.Vertices[t.A]), along) >= -1e-9);
             var tris = Triangulator.Face(s.Vertices, f.Outer, f.Holes, n);
-            if (!Tiles(tris, n) && Triangulator.Face(s.Vertices, f.Outer, f.Holes, -n) is var back && Tiles(back, -n)) tris = back;
-            else if (!Tiles(tris, n)) throw new InvalidOperationException("a face with holes could not be cut into triangles.");
             foreach (var (i, j, k) in tris)
             {
                 Vec3 p = s.Vertices[i], q = s.Vertices[j], r = s.Vertices[k];

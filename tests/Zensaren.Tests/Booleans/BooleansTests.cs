@@ -42,6 +42,37 @@ public class BooleansTests
     }
 
     [Fact]
+    public void FloorOpeningOneMetreInFromTwoSidesIsDrawnOpen()
+    {
+        // Seen from below, the hole's bridge to the outline runs along the hole's own diagonal.
+        var s = ArchitectureSession.Open(Module.Value);
+        string slab = s.Run("addSlab", new() { ["points"] = ArchitectureSession.Pts([0, 0], [6, 0], [6, 4], [0, 4]) }).Id();
+        s.Run("addSlabOpening", new() { ["points"] = ArchitectureSession.Pts([1, 1], [2, 1], [2, 2], [1, 2]) });
+        Assert.Equal(23, FloorsTests.Qty(s, slab, "NetArea"), 6);
+        var flat = s.Geometry(slab)!.Parts.Select(p => p.Tessellate()).SelectMany(m =>
+        {
+            Vec3 At(int i) => new(m.Positions[3 * i], m.Positions[3 * i + 1], m.Positions[3 * i + 2]);
+            return Enumerable.Range(0, m.Indices.Length / 3).Select(t => (A: At(m.Indices[3 * t]), B: At(m.Indices[3 * t + 1]), C: At(m.Indices[3 * t + 2])));
+        }).Where(t => Math.Abs(t.A.Z - t.B.Z) + Math.Abs(t.A.Z - t.C.Z) < 1e-6 && Math.Abs(Vec3.Cross(t.B - t.A, t.C - t.A).Z) > 1e-9)
+          // Each face: its height and the way it looks.
+          .GroupBy(t => (Math.Round(t.A.Z, 4), Math.Sign(Vec3.Cross(t.B - t.A, t.C - t.A).Z))).ToList();
+        Assert.True(flat.Count >= 2);
+        foreach (var face in flat)
+        {
+            int Over(double x, double y) => face.Count(t =>
+            {
+                double Side(Vec3 a, Vec3 b) => (b.X - a.X) * (y - a.Y) - (b.Y - a.Y) * (x - a.X);
+                double u = Side(t.A, t.B), v = Side(t.B, t.C), w = Side(t.C, t.A);
+                return u > 1e-9 && v > 1e-9 && w > 1e-9 || u < -1e-9 && v < -1e-9 && w < -1e-9;
+            });
+            Assert.Equal(0, Over(1.5, 1.5));
+            for (double x = 0.21; x < 6; x += 0.5)
+                for (double y = 0.07; y < 4; y += 0.5)
+                    if (!(x > 1 && x < 2 && y > 1 && y < 2)) Assert.Equal(1, Over(x, y));
+        }
+    }
+
+    [Fact]
     public void DifferenceTakesTheOverlapAwayAndKeepsTheFacesTags()
     {
         var cut = Booleans.Difference(A, [B], "cut");
