@@ -12,12 +12,7 @@ var product = ModuleLoader.ReadProduct(Path.Combine(baseDir, "product.json"));
 var catalog = ModuleCatalog.Create(ModuleLoader.Load(Path.Combine(baseDir, "modules"), product.Modules));
 var session = new Session(catalog, product);
 var files = ProjectFiles.Reporting(
-    (s, path) =>
-    {
-        // A package in the older format comes in through LegacyImport, as ProjectFiles.OpenBytes reads one.
-        if (LegacyPackage.Is(path)) return LegacyImport.Run(s, LegacyPackage.Read(path)).Diff;
-        var c = ZensarenPackage.Read(path); return s.Load(c.Entities, c.Relations, path, c.Classes);
-    },
+    (s, path) => { var c = ZensarenPackage.Read(path); return s.Load(c.Entities, c.Relations, path, c.Classes); },
     (s, path, v, i, f) => ProjectPackage.Write(s, path, v, i, f));
 var userDir = Environment.GetEnvironmentVariable("ZENSAREN_USER_DIR")
     ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Zensaren");

@@ -76,8 +76,8 @@ public static class LegacyImport
 
 	public static Result Run(Session session, LegacyProject old)
 	{
-		// the import starts from an empty project
-		session.New();
+		// the import starts from an empty project, with the one storey its lowest level takes over
+		session.New(storeys: [Spatial.DefaultStorey(session.Product)]);
 
 		var notes = new List<string>(old.Skipped);
 		var has = session.Catalog.Commands.Select(c => c.Name).ToHashSet();

@@ -219,6 +219,14 @@ public sealed class ProjectFiles
             LastNotes = new List<string>();
             return OpenPage(session, path, File.ReadAllBytes(path));
         }
+        // A package in the older format comes in through LegacyImport, as OpenBytes reads one.
+        if (File.Exists(path) && LegacyPackage.Is(path))
+        {
+            var legacy = LegacyImport.Run(session, LegacyPackage.Read(path));
+            LastNotes = legacy.Notes;
+            Adopt(null, null);
+            return legacy.Diff;
+        }
 
         var diff = _open(session, path);
         // When the session now has this path, keep its bytes as the base before a save replaces them.

@@ -245,12 +245,13 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
             var t = ctx.Task(a);
             var added = IdList(a["elements"]);
             if (added.Count == 0) throw new CommandException("Say what to assign (\"elements\").");
-            var work = IdList(t.Attrs["elements"]);
+            var work = IdList(t.Attrs["add"]);
             // Elements already on the task are skipped, so assigning the same element twice keeps
             // a single entry.
             work.AddRange(added.Where(id => !work.Contains(id)).ToList());
             var attrs = t.CloneAttrs();
-            WriteIds(attrs, "elements", work);
+            WriteIds(attrs, "add", work);
+            WriteIds(attrs, "remove", IdList(t.Attrs["remove"]).Except(added).ToList());
             ((IEdit)ctx).Replace(t.With(null, attrs, null));
             return new CommandResult(new JsonObject { ["task"] = t.Id }, "Added to task");
         });

@@ -30,6 +30,7 @@ public static class ElementEdits
         if (a["attrs"] is not JsonObject given) throw new CommandException("What to change? attrs.");
         foreach (var before in Own(ctx, "element.update", a))
         {
+            Pins.RefuseMove(before, given.Select(p => p.Key));
             var attrs = before.CloneAttrs();
             foreach (var (key, value) in given)
                 if (value is null) attrs.Remove(key); else attrs[key] = value.DeepClone();

@@ -158,6 +158,18 @@ public class PlanningJobsTests
     }
 
     [Fact]
+    public void WallsAssignedToATaskAreItsElements()
+    {
+        var s = ArchitectureSession.Open(new PhasesModule(), new PlanningModule());
+        var walls = new[] { 0.0, 4.0 }.Select(y => s.Run("addWall", new JsonObject { ["x1"] = 0, ["y1"] = y, ["x2"] = 6, ["y2"] = y }).Id()).ToArray();
+        var task = Add(s, "Walls", 3);
+        Run(s, "assign", new JsonObject { ["task"] = task, ["elements"] = new JsonArray(walls[0], walls[1]) });
+        var of = Ask(s, "tasksOf", new JsonObject { ["fields"] = new JsonArray("class") })!["tasks"]!.AsArray().Single()!;
+        Assert.Equal(2, (int)of["fields"]!["class"]!["count"]!);
+        Assert.Equal(walls, Ask(s, "scheduleOf")!["tasks"]!.AsArray().Single()!["elements"]!.AsArray().Select(x => (string)x!));
+    }
+
+    [Fact]
     public void ThePlannersFieldQueriesAnswerForTasksLinkedToWalls()
     {
         var s = ArchitectureSession.Open(new PhasesModule(), new PlanningModule());

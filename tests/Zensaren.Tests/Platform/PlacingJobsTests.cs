@@ -76,8 +76,13 @@ public class PlacingJobsTests
         JsonObject Move() => new() { ["ids"] = new JsonArray(w), ["op"] = "move", ["by"] = new JsonArray(0, 2) };
         s.Run("element.pin", new() { ["ids"] = new JsonArray(w), ["pinned"] = true });
         Assert.Contains("is pinned", Assert.Throws<CommandException>(() => s.Run("element.transform", Move())).Message);
+        JsonObject Shift() => new() { ["id"] = w, ["attrs"] = new JsonObject { ["start"] = new JsonArray(1.0, 0.0), ["end"] = new JsonArray(7.0, 0.0) } };
+        Assert.Contains("is pinned", Assert.Throws<CommandException>(() => s.Run("element.update", Shift())).Message);
+        s.Run("element.rename", new() { ["id"] = w, ["name"] = "North" });
+        Assert.Equal("North", s.Get(w).Name);
         s.Run("element.pin", new() { ["ids"] = new JsonArray(w), ["pinned"] = false });
+        s.Run("element.update", Shift());
         s.Run("element.transform", Move());
-        Assert.Equal([0.0, 2, 6, 2], Ends(s, w));
+        Assert.Equal([1.0, 2, 7, 2], Ends(s, w));
     }
 }
