@@ -139,13 +139,7 @@ public sealed class ProjectFiles
         }
 
         using var stream = new MemoryStream(bytes, false);
-        if (LegacyPackage.Is(stream))
-        {
-            var legacy = LegacyImport.Run(session, LegacyPackage.Read(stream));
-            LastNotes = legacy.Notes;
-            Adopt(null, null);
-            return legacy.Diff;
-        }
+        if (LegacyPackage.Is(stream)) return OpenLegacy(session, LegacyPackage.Read(stream));
 
         var content = ZensarenPackage.Read(stream);
         var diff = session.Load(content.Entities, content.Relations, name, content.Classes);
@@ -154,6 +148,15 @@ public sealed class ProjectFiles
         KeepIssues(name, PackageIssues.Of(bytes), PackageIssues.ReferencesOf(bytes));
         KeepForeign(name, PackageForeign.Of(bytes));
         return diff;
+    }
+
+    /// <summary>An older-format package, brought in through LegacyImport, with its notes kept.</summary>
+    private Diff OpenLegacy(Session session, LegacyProject old)
+    {
+        var legacy = LegacyImport.Run(session, old);
+        LastNotes = legacy.Notes;
+        Adopt(null, null);
+        return legacy.Diff;
     }
 
     /// <summary>Packages the model and returns the bytes the host writes.</summary>
@@ -220,13 +223,7 @@ public sealed class ProjectFiles
             return OpenPage(session, path, File.ReadAllBytes(path));
         }
         // A package in the older format comes in through LegacyImport, as OpenBytes reads one.
-        if (File.Exists(path) && LegacyPackage.Is(path))
-        {
-            var legacy = LegacyImport.Run(session, LegacyPackage.Read(path));
-            LastNotes = legacy.Notes;
-            Adopt(null, null);
-            return legacy.Diff;
-        }
+        if (File.Exists(path) && LegacyPackage.Is(path)) return OpenLegacy(session, LegacyPackage.Read(path));
 
         var diff = _open(session, path);
         // When the session now has this path, keep its bytes as the base before a save replaces them.

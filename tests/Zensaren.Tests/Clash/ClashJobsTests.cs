@@ -5,6 +5,7 @@ using Zensaren.Clash;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
+using Zensaren.Tests.Platform;
 
 namespace Zensaren.Tests.Clash;
 
@@ -24,16 +25,6 @@ public class ClashJobsTests
         return r;
     }
 
-    static string Box(Session s, string cls, double x0, double y0, double z0, double x1, double y1, double z1)
-    {
-        var body = new JsonObject
-        {
-            ["positions"] = new JsonArray(x0, y0, z0, x1, y0, z0, x1, y1, z0, x0, y1, z0, x0, y0, z1, x1, y0, z1, x1, y1, z1, x0, y1, z1),
-            ["indices"] = new JsonArray(0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7),
-        };
-        return (string)Run(s, "element.createBody", new JsonObject { ["ifcClass"] = cls, ["storeyId"] = Spatial.Storeys(s.Model).First().Id, ["body"] = body })!["id"]!;
-    }
-
     static string Set(Session s, string name, params string[] classes)
         => (string)Run(s, "clash.setSet", new JsonObject { ["name"] = name, ["rules"] = new JsonArray(
             new JsonObject { ["field"] = "class", ["op"] = "isOneOf", ["values"] = new JsonArray(classes.Select(c => (JsonNode)c).ToArray()) }) })!["id"]!;
@@ -44,7 +35,7 @@ public class ClashJobsTests
     public void SetsAndTestsAreMadeListedRenamedAndDeletedAndAUsedSetStays()
     {
         var s = Open();
-        Box(s, "IfcWall", 0, 0, 0, 4, 0.3, 3);
+        CoordinationTests.Box(s, "IfcWall", 0, 0, 0, 4, 0.3, 3);
         var walls = Set(s, "Walls", "IfcWall");
         var pipes = Set(s, "Pipes", "IfcPipeSegment");
         var test = Test(s, new JsonObject { ["setA"] = walls, ["setB"] = pipes });
@@ -84,9 +75,9 @@ public class ClashJobsTests
     public void MembersAndValuesReadTheElements()
     {
         var s = Open();
-        var wall = Box(s, "IfcWall", 0, 0, 0, 4, 0.3, 3);
-        Box(s, "IfcWall", 0, 5, 0, 4, 5.3, 3);
-        Box(s, "IfcPipeSegment", 1.9, -0.5, 1, 2.1, 0.8, 1.2);
+        var wall = CoordinationTests.Box(s, "IfcWall", 0, 0, 0, 4, 0.3, 3);
+        CoordinationTests.Box(s, "IfcWall", 0, 5, 0, 4, 5.3, 3);
+        CoordinationTests.Box(s, "IfcPipeSegment", 1.9, -0.5, 1, 2.1, 0.8, 1.2);
         var walls = Set(s, "Walls", "IfcWall");
 
         Assert.Equal(2, (int)s.Query("clash.members", new JsonObject { ["id"] = walls })!["count"]!);
@@ -104,9 +95,9 @@ public class ClashJobsTests
     public void ARunFindsThePipeThroughTheWallAndTheClashIsTrackedReportedAndRemarked()
     {
         var s = Open();
-        var wall = Box(s, "IfcWall", 0, 0, 0, 4, 0.3, 3);
-        var pipe = Box(s, "IfcPipeSegment", 1.9, -0.5, 1, 2.1, 0.8, 1.2);
-        Box(s, "IfcPipeSegment", 1.9, 2, 1, 2.1, 3, 1.2);
+        var wall = CoordinationTests.Box(s, "IfcWall", 0, 0, 0, 4, 0.3, 3);
+        var pipe = CoordinationTests.Box(s, "IfcPipeSegment", 1.9, -0.5, 1, 2.1, 0.8, 1.2);
+        CoordinationTests.Box(s, "IfcPipeSegment", 1.9, 2, 1, 2.1, 3, 1.2);
         var test = Test(s, new JsonObject { ["setA"] = Set(s, "Walls", "IfcWall"), ["setB"] = Set(s, "Pipes", "IfcPipeSegment") });
 
         var run = Run(s, "clash.run", [])![0]!;
@@ -143,8 +134,8 @@ public class ClashJobsTests
     {
         var s = Open();
         // Faces on values a float holds exactly: the bodies' boxes are exact, their tessellated triangles float.
-        Box(s, "IfcWall", 0, 0, 0, 4, 0.25, 3);
-        var pipe = Box(s, "IfcPipeSegment", 1.9, 0.28125, 1, 2.1, 0.8, 1.2);
+        CoordinationTests.Box(s, "IfcWall", 0, 0, 0, 4, 0.25, 3);
+        var pipe = CoordinationTests.Box(s, "IfcPipeSegment", 1.9, 0.28125, 1, 2.1, 0.8, 1.2);
         var test = Test(s, new JsonObject { ["setA"] = Set(s, "Walls", "IfcWall"), ["setB"] = Set(s, "Pipes", "IfcPipeSegment"), ["kind"] = "clearance" });
 
         Run(s, "clash.run", []);
@@ -153,7 +144,7 @@ public class ClashJobsTests
         Assert.InRange((double)c["d"]!, 0.03, 0.0313);
 
         Run(s, "element.delete", new JsonObject { ["ids"] = new JsonArray(pipe) });
-        Box(s, "IfcPipeSegment", 1.9, 0.375, 1, 2.1, 0.8, 1.2);
+        CoordinationTests.Box(s, "IfcPipeSegment", 1.9, 0.375, 1, 2.1, 0.8, 1.2);
         Assert.True((bool)s.Query("clash.list", [])!["tests"]![0]!["stale"]!);
         var run = Run(s, "clash.run", [])![0]!;
         Assert.Equal((0, 1), ((int)run["found"]!, (int)run["resolved"]!));
@@ -180,8 +171,8 @@ public class ClashJobsTests
     public void ASelfTestReportsABodyBuriedInAnotherOnceAtItsThickness()
     {
         var s = Open();
-        var wall = Box(s, "IfcWall", 0, 0, 0, 4, 0.25, 3);
-        var pipe = Box(s, "IfcPipeSegment", 1.875, 0.0625, 1, 2.125, 0.1875, 1.25);
+        var wall = CoordinationTests.Box(s, "IfcWall", 0, 0, 0, 4, 0.25, 3);
+        var pipe = CoordinationTests.Box(s, "IfcPipeSegment", 1.875, 0.0625, 1, 2.125, 0.1875, 1.25);
         var test = Test(s, new JsonObject { ["setA"] = Set(s, "All", "IfcWall", "IfcPipeSegment") });
 
         Run(s, "clash.run", []);

@@ -60,14 +60,14 @@ public class IfcJobsTests
         END-ISO-10303-21;
         """;
 
-    static Session NewSession()
+    internal static Session NewSession()
     {
         var s = new Session(ModuleCatalog.Create([]), new ProductManifest("test", "Test", ["core"]));
         s.New();
         return s;
     }
 
-    static IfcImportResult Import(Session s, string text, IfcImportOptions? options = null) =>
+    internal static IfcImportResult Import(Session s, string text, IfcImportOptions? options = null) =>
         IfcImport.Run(s, Encoding.UTF8.GetBytes(text), "t.ifc", options ?? new IfcImportOptions(), out _);
 
     static (Vec3 Lo, Vec3 Hi) Box(Session s, string id)

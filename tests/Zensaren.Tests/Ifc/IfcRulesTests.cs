@@ -1,4 +1,3 @@
-using System.Text;
 using Xunit;
 using Zensaren.Ifc;
 using Zensaren.Platform;
@@ -19,21 +18,11 @@ public class IfcRulesTests
         #205=IFCRELCONTAINEDINSPATIALSTRUCTURE('1ZvctVUKr0kugbFTf53O9L',$,$,$,(#200),#50);
         """);
 
-    static Session NewSession()
-    {
-        var s = new Session(ModuleCatalog.Create([]), new ProductManifest("test", "Test", ["core"]));
-        s.New();
-        return s;
-    }
-
-    static IfcImportResult Import(Session s, string text, IfcImportOptions? options = null) =>
-        IfcImport.Run(s, Encoding.UTF8.GetBytes(text), "t.ifc", options ?? new IfcImportOptions(), out _);
-
     [Fact]
     public void AnElementWithTheProjectsIntentComesBackNativeBesideTheReferences()
     {
-        var s = NewSession();
-        var r = Import(s, Native);
+        var s = IfcJobsTests.NewSession();
+        var r = IfcJobsTests.Import(s, Native);
 
         Assert.Equal((1, 1), (r.Elements, r.References));
         var block = s.Model.Get(Block)!;
@@ -45,8 +34,8 @@ public class IfcRulesTests
     [Fact]
     public void ReferenceModeKeepsEvenAnIntentElementAReference()
     {
-        var s = NewSession();
-        var r = Import(s, Native, new IfcImportOptions("reference"));
+        var s = IfcJobsTests.NewSession();
+        var r = IfcJobsTests.Import(s, Native, new IfcImportOptions("reference"));
 
         Assert.Equal((0, 2), (r.Elements, r.References));
         Assert.Equal("IfcBuildingElementProxy", s.Model.Get(Block)!.Class);
@@ -55,14 +44,14 @@ public class IfcRulesTests
     [Fact]
     public void TheStoreyFilterTakesOnlyTheElementsOnTheChosenStoreys()
     {
-        Assert.Equal(1, Import(NewSession(), IfcJobsTests.File(), new IfcImportOptions(Storeys: new HashSet<string> { "0SvctVUKr0kugbFTf53O9L" })).References);
-        Assert.Equal(0, Import(NewSession(), IfcJobsTests.File(), new IfcImportOptions(Storeys: new HashSet<string> { "3SvctVUKr0kugbFTf53O9L" })).References);
+        Assert.Equal(1, IfcJobsTests.Import(IfcJobsTests.NewSession(), IfcJobsTests.File(), new IfcImportOptions(Storeys: new HashSet<string> { "0SvctVUKr0kugbFTf53O9L" })).References);
+        Assert.Equal(0, IfcJobsTests.Import(IfcJobsTests.NewSession(), IfcJobsTests.File(), new IfcImportOptions(Storeys: new HashSet<string> { "3SvctVUKr0kugbFTf53O9L" })).References);
     }
 
     [Fact]
     public void OpeningAFileSeedsTheProjectWithTheFilesStoreysAtTheirElevations()
     {
-        var s = NewSession();
+        var s = IfcJobsTests.NewSession();
         IfcImport.Open(s, StepFile.Parse(IfcJobsTests.File()), "t.ifc", new IfcImportOptions(), out _);
 
         var storey = Assert.Single(Spatial.Storeys(s.Model));
@@ -106,9 +95,9 @@ public class IfcRulesTests
     [Fact]
     public void AFileWithoutADataSectionIsRefusedAndLeavesTheModelAsItWas()
     {
-        var s = NewSession();
+        var s = IfcJobsTests.NewSession();
         var before = s.Model.Entities.Count();
-        Assert.Throws<FormatException>(() => Import(s, "ISO-10303-21;\nHEADER;\nENDSEC;\nEND-ISO-10303-21;\n"));
+        Assert.Throws<FormatException>(() => IfcJobsTests.Import(s, "ISO-10303-21;\nHEADER;\nENDSEC;\nEND-ISO-10303-21;\n"));
         Assert.Equal(before, s.Model.Entities.Count());
     }
 }

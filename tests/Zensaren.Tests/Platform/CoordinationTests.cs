@@ -35,7 +35,7 @@ public class CoordinationTests
         return r;
     }
 
-    static string Box(Session s, string cls, double x0, double y0, double z0, double x1, double y1, double z1)
+    internal static string Box(Session s, string cls, double x0, double y0, double z0, double x1, double y1, double z1)
     {
         var body = new JsonObject
         {

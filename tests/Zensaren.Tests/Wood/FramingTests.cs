@@ -39,16 +39,7 @@ public class FramingTests
     [Fact]
     public void SplitWallKeepsEachPiecesStudEdits()
     {
-        var s = ArchitectureSession.Open(new WoodModule());
-        string type = s.Run("createWallType", new() { ["name"] = "Timber frame", ["layers"] = new JsonArray(new JsonObject { ["material"] = "Timber", ["thickness"] = 0.145 }) }).Id();
-        s.Edit("frame", e =>
-        {
-            var t = e.Model.Get(type)!;
-            var attrs = t.CloneAttrs();
-            attrs[FrameSpec.Key] = FrameSpec.Nordic.ToJson();
-            e.Replace(t.With(attrs: attrs));
-        });
-        string wall = s.Run("addWall", new() { ["x1"] = 0.0, ["y1"] = 0.0, ["x2"] = 6.0, ["y2"] = 0.0, ["height"] = 2.7, ["top"] = "unconnected", ["typeId"] = type }).Id();
+        var (s, wall) = WoodJobsTests.FramedWall();
         s.Run("wood.editStuds", new() { ["id"] = wall, ["remove"] = new JsonArray(1.2), ["add"] = new JsonArray(4.5) });
         s.Run("element.split", new() { ["id"] = wall, ["at"] = new JsonArray(3.0, 0.0) });
 

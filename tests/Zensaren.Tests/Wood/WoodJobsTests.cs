@@ -11,7 +11,7 @@ namespace Zensaren.Tests.Wood;
 public class WoodJobsTests
 {
     /// <summary>A session with a 6 m wall whose type is framed with 45×145 studs at 600 mm.</summary>
-    static (Session, string) FramedWall(bool framed = true)
+    internal static (Session, string) FramedWall(bool framed = true)
     {
         var s = ArchitectureSession.Open(new WoodModule());
         string type = s.Run("createWallType", new() { ["name"] = "Timber frame", ["layers"] = new JsonArray(new JsonObject { ["material"] = "Timber", ["thickness"] = 0.145 }) }).Id();
