@@ -228,10 +228,12 @@ public static class IfcCurves
                 ];
             }))(),
             CantType.BlossCurve => One(Spiral(TC(Ds, 0), null, TC(3 * DD, 2), TC(-2 * DD, 3))),
-            CantType.CosineCurve =>
-                One(new("cosine", 0, default, 0, null, null, null, TermOne(Ds + .5 * DD, L * L), null, TermOne(-.5 * DD, L * L)!.Value)),
-            CantType.SineCurve =>
-                One(new("sine", 0, default, 0, null, null, null, TermOne(Ds, L * L), TC(DD, 1), TermOne(-DD / (2 * Math.PI), L * L)!.Value)),
+            CantType.CosineCurve => DD != 0
+                ? One(new("cosine", 0, default, 0, null, null, null, TermOne(Ds + .5 * DD, L * L), null, TermOne(-.5 * DD, L * L)!.Value))
+                : Flat(),
+            CantType.SineCurve => DD != 0
+                ? One(new("sine", 0, default, 0, null, null, null, TermOne(Ds, L * L), TC(DD, 1), TermOne(-DD / (2 * Math.PI), L * L)!.Value))
+                : Flat(),
             CantType.VienneseBend =>
                 One(Spiral(new[] { Ds, 0, 0, 0, 35 * DD, -84 * DD, 70 * DD, -20 * DD }
                     .Select((v, i) => TC(v, i)).ToArray())),

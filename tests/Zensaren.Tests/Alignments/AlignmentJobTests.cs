@@ -132,7 +132,8 @@ public class AlignmentJobTests
             new(VerticalType.ParabolicArc, 200, 100, 0, -0.02, 0.01),
             new(VerticalType.ConstantGradient, 300, 30, 0, 0.01, 0.01),
         ];
-        var cant = new CantLayer(1.5, [new(CantType.ConstantCant, 0, 150, 0, null, 0, null), new(CantType.BlossCurve, 150, 60, 0, 0, 0, 0.1), new(CantType.CosineCurve, 210, 60, 0, 0, 0.1, 0)]);
+        var cant = new CantLayer(1.5, [new(CantType.ConstantCant, 0, 150, 0, null, 0, null), new(CantType.BlossCurve, 150, 60, 0, 0, 0, 0.1), new(CantType.CosineCurve, 210, 60, 0, 0, 0.1, 0),
+            new(CantType.SineCurve, 270, 60, 0, 0.05, 0, -0.05)]);
         var alignment = new Alignment(Chaining.Horizontal(h), Chaining.Vertical(v), cant);
 
         var curves = IfcCurves.Of(alignment);
