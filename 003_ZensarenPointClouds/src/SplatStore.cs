@@ -123,10 +123,15 @@ public sealed class SplatStore
                 if (shOut is not null)
                 {
                     // A batch whose splats carry another number of coefficients than the store's degree
-                    // is written splat by splat, each with at most the store's number.
+                    // is written splat by splat, each with at most the store's number and zero-filled up to it.
                     int coefficients = Splat.ShCoeffs(sh) * 3;
                     if (b.ShCoeffs * 3 == coefficients) shOut.Write(b.ShBytes, 0, b.Count * coefficients);
-                    else for (int i = 0; i < b.Count; i++) shOut.Write(b.ShBytes, i * b.ShCoeffs * 3, Math.Min(coefficients, b.ShCoeffs * 3));
+                    else
+                    {
+                        int own = Math.Min(coefficients, b.ShCoeffs * 3);
+                        var pad = new byte[coefficients - own];
+                        for (int i = 0; i < b.Count; i++) { shOut.Write(b.ShBytes, i * b.ShCoeffs * 3, own); shOut.Write(pad, 0, pad.Length); }
+                    }
                 }
                 done += b.Count;
                 progress?.Invoke(Math.Min(1, (double)done / total));
