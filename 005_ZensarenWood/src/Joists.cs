@@ -255,6 +255,7 @@ public static class Joists
                     // The t margin keeps blocking out of the header plies; bays narrower than 2 cm
                     // clear get none.
                     if (!holeInfo.Any(h => uc > h.uMin - t && uc < h.uMax + t && vb > h.vMin && va < h.vMax)
+                        && !trim.Any(tv => tv > va && tv < vb)
                         && vb - va - t >= 0.02)
                     {
                         Add("blocking", Tile(uc - t / 2, uc + t / 2, va + t / 2, vb - t / 2));
