@@ -40,9 +40,9 @@ public sealed class PackageVersions
             if (entry == null) { return new PackageVersions([], open); } // no version is a fact
             using var doc = entry.Open();
             var read = JsonSerializer.Deserialize(doc, PackageJson.Default.PackageVersionIndex)?.Versions;
-            // One version lacking a manifest or its parts makes the whole list refused, not just
+            // One version lacking a manifest, its parts or its revisions makes the whole list refused, not just
             // that version, so no write can drop it.
-            return read == null || read.Any(v => v?.Manifest?.Parts == null)
+            return read == null || read.Any(v => v?.Manifest?.Parts == null || v.Revisions == null)
                 ? new PackageVersions([], open) { Unreadable = "its index is empty" }
                 : new PackageVersions(read, open);
         }
