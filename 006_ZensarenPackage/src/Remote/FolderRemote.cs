@@ -257,17 +257,27 @@ public sealed class FolderRemote : IRemote, IDisposable
         if (!File.Exists(CommitPath(from))) throw new RemoteException(404, "object_missing", "The remote has no commit " + from[..12] + "….");
         var post = new List<(string, byte[])>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        void Visit(string id)
+        void Visit(string start)
         {
-            // Stop ids are neither returned nor walked past, so history the caller already holds
-            // is never read.
-            if (stops.Contains(id) || !seen.Add(id)) return;
-            byte[]? b = Get(id);
-            // An unreadable commit still has its slice left out of the result, and its parents are
-            // not visited through it.
-            if (b == null) return;                                     // its parents cannot be followed: it stays as its own slice
-            foreach (string p in RemoteObjects.ReadCommit(b, id).Parents) Visit(p);
-            post.Add((id, b));
+            var stack = new Stack<(string Id, byte[] B, IEnumerator<string> Ps)>();
+            void Enter(string id)
+            {
+                // Stop ids are neither returned nor walked past, so history the caller already holds
+                // is never read.
+                if (stops.Contains(id) || !seen.Add(id)) return;
+                byte[]? b = Get(id);
+                // An unreadable commit still has its slice left out of the result, and its parents are
+                // not visited through it.
+                if (b == null) return;                                     // its parents cannot be followed: it stays as its own slice
+                stack.Push((id, b, RemoteObjects.ReadCommit(b, id).Parents.AsEnumerable().GetEnumerator()));
+            }
+            Enter(start);
+            while (stack.Count > 0)
+            {
+                var top = stack.Peek();
+                if (top.Ps.MoveNext()) Enter(top.Ps.Current);
+                else { stack.Pop(); post.Add((top.Id, top.B)); }
+            }
         }
         Visit(from);
         // Visit adds each commit after its parents, so after the reverse the tip comes first and
@@ -578,11 +588,15 @@ public sealed class FolderRemote : IRemote, IDisposable
                     if (r._now() - at > StaleLock)
                     {
                         // Deletion first, then the next creation: if a third machine renewed it meanwhile, the spelling is its own.
-                        try { File.Delete(_path); } catch (IOException) { }
-                        r.Notes.Add($"The remote's lock from {who} on {host} was older than 10 minutes and was broken.");
-                        // Breaking a stale lock does not count toward the tries, since the next
-                        // creation is expected to succeed.
-                        continue;
+                        bool broken;
+                        try { File.Delete(_path); broken = true; } catch (IOException) { broken = false; }
+                        if (broken)
+                        {
+                            r.Notes.Add($"The remote's lock from {who} on {host} was older than 10 minutes and was broken.");
+                            // Breaking a stale lock does not count toward the tries, since the next
+                            // creation is expected to succeed.
+                            continue;
+                        }
                     }
                     // Twenty waits of 250 ms give about five seconds before the call reports
                     // locked with 423.
