@@ -126,9 +126,10 @@ public sealed partial class EngineDispatcher
         {
             var uploaded = Convert.FromBase64String(data);
             var uploadedName = (string?)p["name"] ?? "file.ifc";
-            // The key for uploaded bytes is the name and length, e.g. "data:wall.ifc:48213"; two
-            // different uploads of the same name and size share a key.
-            return (uploaded, uploadedName, null, $"data:{uploadedName}:{uploaded.Length}");
+            // The key for uploaded bytes is the name, length and a hash of the contents, e.g.
+            // "data:wall.ifc:48213:<hash>"; different uploads of the same name and size get
+            // different keys.
+            return (uploaded, uploadedName, null, $"data:{uploadedName}:{uploaded.Length}:{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(uploaded))}");
         }
         var path = HostFiles.Check((string?)p["path"]
             ?? throw new CommandException("The file's path is missing."));
@@ -195,11 +196,11 @@ public sealed partial class EngineDispatcher
         {
             Dedupe = BoolOr(r["dedupe"], o.Dedupe),
             Flat = BoolOr(r["flat"], o.Flat),
-            FarAway = Zensaren.Model.Json.Number(r["far"]) is > 0 and var far ? far : null,
+            FarAway = r["far"] is null ? o.FarAway : Zensaren.Model.Json.Number(r["far"]) is > 0 and var far ? far : null,
             Duplicates = BoolOr(r["duplicates"], o.Duplicates),
             Pseudo = BoolOr(r["pseudo"], o.Pseudo),
             // Clamped, so the engine bounds what it accepts, whoever writes the file.
-            Simplify = Math.Clamp(Zensaren.Model.Json.Number(r["simplify"]) ?? 0, 0, 0.1),
+            Simplify = Math.Clamp(Zensaren.Model.Json.Number(r["simplify"]) ?? o.Simplify, 0, 0.1),
             Numbers = BoolOr(r["numbers"], o.Numbers),
             SkipSets = r["skipSets"] is JsonArray sk ? sk.Select(x => (string?)x ?? "").Where(x => x.Length > 0).ToHashSet() : o.SkipSets,
         };

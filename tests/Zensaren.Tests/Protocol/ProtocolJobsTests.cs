@@ -84,6 +84,13 @@ public class ProtocolJobsTests
         // A wall of triangles comes in as a reference: its body kept, not rebuilt.
         Assert.Equal(1, (int)read.Result!["referencesByClass"]!["IfcWall"]!);
         Assert.Contains(read.Diff!.Nodes, n => n.Id == id && n.Type == "IfcWall");
+
+        // Another file of the same name and size is read for itself, not taken for the one surveyed before.
+        var third = new ProtocolEngine();
+        third.Ok("project.survey", (JsonObject)file.DeepClone());
+        var slab = Encoding.UTF8.GetString(ifc.Data).Replace("IFCWALL(", "IFCSLAB(");
+        read = third.Send("project.importIfc", O(("data", Base64(slab)), ("name", "out.ifc")));
+        Assert.Equal(1, (int)read.Result!["referencesByClass"]!["IfcSlab"]!);
     }
 
     [Fact]
