@@ -310,7 +310,9 @@ public static class HtmlExport
             // With explicit ids every drawing that renders is kept even when it has nothing to
             // pick; with defaults only taken ones survive. Null from Drawing (3D view, unknown id,
             // empty render) always skips the id.
-            if (Drawing(q, id) is not (var svg, var w, var h, var taken) || (o.Drawings == null && !taken)) continue;
+            (string Svg, double W, double H, bool Taken)? drawn;
+            try { drawn = Drawing(q, id); } catch (CommandException) { continue; }
+            if (drawn is not (var svg, var w, var h, var taken) || (o.Drawings == null && !taken)) continue;
             // A default drawing's item is cloned so adding w and h does not change the dictionary
             // entry; an id that is neither default, entity nor view still gets a plan item named
             // by its id.
