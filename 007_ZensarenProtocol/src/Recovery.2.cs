@@ -158,7 +158,19 @@ public sealed class Recovery : IRecoveryJournal, IDisposable
             {
                 List<string> lines = [.. _store.ReadLines(name).Where(l => l.Length > 0)];
                 JsonObject start = lines.Count > 0 ? JsonNode.Parse(lines[0]) as JsonObject : null;
-                List<JsonObject> edits = lines.Skip(1).Select(l => JsonNode.Parse(l) as JsonObject).OfType<JsonObject>().ToList();
+                List<JsonObject> edits = [];
+                foreach (string l in lines.Skip(1))
+                {
+                    try
+                    {
+                        if (JsonNode.Parse(l) is JsonObject o) edits.Add(o);
+                    }
+                    catch (System.Text.Json.JsonException)
+                    {
+                        // As in Restore: the interrupted last write ends the journal there.
+                        break;
+                    }
+                }
                 // A start with no edits after it, or an unparsable start, is not offered; it is
                 // deleted only once past Grace, so a run that has just created its journal keeps
                 // it.

@@ -24,6 +24,8 @@ public class ProtocolFileJobsTests
         ended.Ok("doc.execute", Info("number", "R-1"));
         ended.Ok("doc.execute", Info("name", "House"));
         ended.Recovery!.Dispose();
+        // The run ended in the middle of writing a third edit.
+        File.AppendAllText(Directory.GetFiles(Path.Combine(user, "recovery")).Single(), "{\"op\":\"tx\",\"lab");
 
         var next = new ProtocolEngine(user);
         var work = Assert.Single(next.Ok("recovery.list")!.AsArray())!;
