@@ -1178,9 +1178,9 @@ public static class DxfImport
         return f.Flips ? new HatchLineFamily(R(-along), new Vec2(R(-at.X), R(at.Y)), R(-from.X), R(from.Y), dashes)
                        : new HatchLineFamily(R(along), new Vec2(R(at.X), R(at.Y)), R(from.X), R(from.Y), dashes);
       }).ToList();
-      // The scale is in sheet millimetres: the hatch's scale, times the drawing's unit and scale,
-      // divided by the view scale in metres per millimetre.
-      return (Register(h.Pattern, families), h.Scale * factor * o.Scale / _mm, f.Flips ? angle - h.AngleDeg : angle + h.AngleDeg);
+      // The scale is in sheet millimetres: the hatch's scale, times the scale of the frame it is
+      // placed by, divided by the view scale in metres per millimetre.
+      return (Register(h.Pattern, families), h.Scale * f.Factor / _mm, f.Flips ? angle - h.AngleDeg : angle + h.AngleDeg);
     }
 
     private static double R(double v) => Math.Round(v, 6);
