@@ -358,7 +358,7 @@ public static class Geo
         => s switch
         {
             Circle ci => new Circle(c + (ci.C - c) * k, ci.R * Math.Abs(k)),
-            Arc a => new Arc(c + (a.C - c) * k, a.R * Math.Abs(k), a.Start, a.End),
+            Arc a => new Arc(c + (a.C - c) * k, a.R * Math.Abs(k), k < 0 ? NormAngle(a.Start + Math.PI) : a.Start, k < 0 ? NormAngle(a.End + Math.PI) : a.End),
             Ellipse e => e with { C = c + (e.C - c) * k, M = e.M * k },
             _ => Map(s, p => c + (p - c) * k)
         };
