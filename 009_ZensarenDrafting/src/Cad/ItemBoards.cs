@@ -434,7 +434,7 @@ public static class ItemBoards
             return o;
         }
 
-        var width = item["w"]?.DeepClone() ?? item["stroke"]?.DeepClone();
+        var width = (type is "rect" ? null : item["w"]?.DeepClone()) ?? item["stroke"]?.DeepClone();
         if (e.Attrs["hatch"] is JsonObject pat)
         {
             // a fill follows its outline: an outline that moved is written back
@@ -450,10 +450,12 @@ public static class ItemBoards
             if (then?.Solid ?? true)
             {
                 o.Remove("hatch");
-                // An existing fill colour other than "none" is kept over the entity's colour;
-                // black is the last fallback.
-                o["fill"] = (string?)item["fill"] is { Length: > 0 } f && f != "none"
-                    ? f : e.Str("color") ?? "#000000";
+                // An entity colour that differs from the one laid is a recolour; otherwise an
+                // existing fill colour other than "none" is kept; black is the last fallback.
+                var ec = e.Str("color");
+                o["fill"] = ec != null && ec != (FillOf(item)?.Color ?? (string?)item["color"]) ? ec
+                    : (string?)item["fill"] is { Length: > 0 } f && f != "none"
+                    ? f : ec ?? "#000000";
             }
             else
             {
