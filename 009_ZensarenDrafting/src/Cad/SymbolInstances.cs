@@ -456,9 +456,10 @@ public static class SymbolInstances
 			var p0 = pos - dir * sx - outc * sy;
 			var o = new JsonObject
 			{
-				["viewId"] = viewId, ["at"] = J(p0), ["text"] = t.Text, ["angle"] = Math.Round(rot, 6),
+				["viewId"] = viewId, ["layer"] = layer, ["at"] = J(p0), ["text"] = t.Text, ["angle"] = Math.Round(rot, 6),
 				["textHeight"] = R(h),
 			};
+			if (color != null) o["color"] = color;
 			var je = new Entity(ctx.NewId(), "IfcAnnotation", "Text", o, "TEXT");
 			ctx.Add(je);
 			made.Add(je.Id);
