@@ -273,6 +273,7 @@ public static class DimensionStrings
         foreach (var p in run.Skip(1)) Append(stations, texts, offsets, p);
         var b = run[0].Dim.CloneAttrs();
         Dimensions.Write(b, stations, texts);
+        Dimensions.WriteOffsets(b, offsets);
         // dir is pinned only when the dim has none and the first piece yields a direction.
         if (b["dir"] is not JsonArray && Along(run[0]) is { } along)
             b["dir"] = new JsonArray(along.X, along.Y);
