@@ -108,9 +108,9 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
             // amount moves them exactly. Rotating the axis about its midpoint moves them not at
             // all.
             Vec2 shift = (p1 + p2) * 0.5 - (current.A + current.B) * 0.5;
-            // Pins are looked up under the new tag, which runs before the retag below. This order
+            // Pins are looked up under the old tag, since this runs before the retag below. This order
             // is kept as it stands.
-            Pins.FollowAxis(ctx, grid.Id, tag, Placement2D.Move(shift));
+            Pins.FollowAxis(ctx, grid.Id, current.Tag, Placement2D.Move(shift));
             if (tag != current.Tag)
                 Grids.Retag(ctx, grid.Id, new Dictionary<string, string> { [current.Tag] = tag });
             return null;

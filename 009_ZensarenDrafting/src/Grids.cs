@@ -379,7 +379,7 @@ public static class Grids
     /// Retags every element that refers to an axis of this grid, so a retag cannot leave one
     /// reading an axis by a tag the grid no longer has: any string in its attributes that is
     /// the id of a moved axis (see <see cref="AxisId"/>), and the "tag" of an object of kind
-    /// "grid" set against this grid. Returns the number of elements it patched.
+    /// "grid" or "axis" set against this grid. Returns the number of elements it patched.
     /// </summary>
     public static int Retag(ICommandContext ctx, string gridId, IReadOnlyDictionary<string, string> map)
     {
@@ -400,10 +400,11 @@ public static class Grids
             JsonNode at;
             if (n is JsonObject o)
             {
-                // An object of kind "grid" names its axis by the bare tag under "tag", with
-                // its grid under "grid": that tag is rewritten here, and not again below.
-                if ((string)(o["kind"] as JsonValue) == "grid"
-                    && o["grid"] is JsonValue gv && gv.TryGetValue<string>(out var g) && g == gridId
+                // An object of kind "grid" (or a pin's "axis") names its axis by the bare tag under
+                // "tag", with its grid under "grid" ("gridId"): that tag is rewritten here, and not
+                // again below.
+                if ((string)(o["kind"] as JsonValue) is "grid" or "axis"
+                    && o[(string)o["kind"] == "grid" ? "grid" : "gridId"] is JsonValue gv && gv.TryGetValue<string>(out var g) && g == gridId
                     && o["tag"] is JsonValue tv && tv.TryGetValue<string>(out var tag) && moved.TryGetValue(tag, out var to))
                 {
                     if (!apply) return true;

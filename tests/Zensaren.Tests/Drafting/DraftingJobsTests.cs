@@ -16,7 +16,13 @@ public class DraftingJobsTests
     {
         var s = Open();
         var grid = s.Run("drafting.addAxis", new JsonObject { ["x1"] = 0, ["y1"] = 0, ["x2"] = 0, ["y2"] = 8 }).Id("gridId");
+        var pinned = s.Run("probe.member", new JsonObject { ["start"] = P(0, 1), ["end"] = P(0, 5) }).Id();
+        s.Run("element.align", new JsonObject { ["ids"] = new JsonArray(pinned), ["referenceId"] = grid + "#1", ["lock"] = true,
+            ["reference"] = new JsonArray(P(0, 0), P(0, 8)), ["line"] = new JsonArray(P(0, 1), P(0, 5)) });
         s.Run("drafting.updateAxis", new JsonObject { ["gridId"] = grid, ["tag"] = "1", ["newTag"] = "9", ["y2"] = 9 });
+        // A member locked to the axis follows it through the retag, and under its new tag after.
+        s.Run("drafting.updateAxis", new JsonObject { ["gridId"] = grid, ["tag"] = "9", ["x1"] = 1, ["x2"] = 1 });
+        Assert.Equal("[1,1.5]", s.Model.Get(pinned)!.Attrs["start"]!.ToJsonString());
         var made = s.Run("drafting.makeGrid", new JsonObject { ["x"] = new JsonArray(5, 5), ["origin"] = P(10, 0) })!;
         // With spacings one way only, one axis runs across them.
         Assert.Equal("[\"1\",\"2\",\"3\",\"A\"]", made["tags"]!.ToJsonString());
