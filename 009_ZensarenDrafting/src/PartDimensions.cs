@@ -225,7 +225,7 @@ public static class PartDimensions
             acrossPts.AddRange(rows.Select(y => new Vec2(min.X, y)));
             acrossPts.Add(new Vec2(min.X, max.Y));
             var across = String(c, Owner(v, "holes:across"), acrossPts, new Vec2(0, 1),
-                MoveOf(v, "holes:across") + new Vec2(below - (features.Any(x => x.Kind == "notch" && x.End == "start") ? FirstOffset * mm : 0), 0));
+                MoveOf(v, "holes:across") + new Vec2(below - (features.Any(x => x.Kind == "notch" && x.End == "start") ? 2 * FirstOffset * mm : 0), 0));
             if (across is not null) yield return across;
             // each group's Ø, a tag per group ("6× Ø3.5") beside its first hole
             var tags = new ViewMark(Owner(v, "holes:tags"));
