@@ -671,6 +671,7 @@ public static class TableEdits
                 // span 2..5 with rows 2..3 deleted puts rs=2 on old row 4. The original object
                 // goes with its row.
                 int left = start + span - end;
+                if (left <= 0) continue;
                 var stub = (JsonObject)o.DeepClone();
                 stub[key] = left;
                 if (rows) CellsOf(t, end)[c] = stub; else CellsOf(t, r)[end] = stub;

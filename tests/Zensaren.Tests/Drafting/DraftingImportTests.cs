@@ -164,6 +164,11 @@ public class DraftingImportTests
         Assert.Equal("10", (string?)s.Query("drafting.tableTry", new JsonObject { ["id"] = other, ["cell"] = "B1", ["text"] = "{= A1}" })!["shown"]);
         var suggested = s.Query("drafting.tableSuggest", new JsonObject { ["id"] = other, ["cell"] = "B1", ["text"] = "{= table.", ["caret"] = 9 })!;
         Assert.Contains("table.costs.", suggested["items"]!.ToJsonString());
+        // Rows deleted with the whole of a merged cell take it along, and the cell below stays.
+        var notes = s.Run("probe.table", new JsonObject { ["viewId"] = plan, ["name"] = "notes" }).Id();
+        s.Run("drafting.editTable", new JsonObject { ["id"] = notes, ["ops"] = new JsonArray(new JsonObject { ["op"] = "insertRows", ["at"] = 2 },
+            Set("B1", "merged"), Set("B3", "kept"), new JsonObject { ["op"] = "merge", ["range"] = "B1:B2" }, new JsonObject { ["op"] = "deleteRows", ["at"] = 0, ["count"] = 2 }) });
+        Assert.Equal("kept", (string?)Attrs(s, notes)["table"]!["rows"]![0]!["cells"]![1]!["t"]);
         Assert.Throws<CommandException>(() => s.Run("drafting.editTable", new JsonObject { ["id"] = table, ["ops"] = new JsonArray(new JsonObject { ["op"] = "spin" }) }));
     }
 }
