@@ -332,7 +332,7 @@ public static partial class Tags
         Dictionary<string, string> fields = FieldsOf(part);
         // The seen material is looked up only when the field or text actually reads a material
         // key, since it needs a hit test on the view.
-        string seenMat = e is null || !MaterialKeys.Reads(t.Str("field"), t.Str("template") ?? FreeText(t) ?? type?.Written)
+        string seenMat = e is null || !MaterialKeys.Reads(t.Str("field"), FreeText(t) ?? (t.Str("template") is { Length: > 0 } ownT ? ownT : type?.Written))
             ? null : SeenMaterial(c, t, e, near0);
         if (seenMat is { } m)
             if (c.Model.Get(m) is { } mat && MaterialKeys.KeyOf(c.Model, m) is { } key)
