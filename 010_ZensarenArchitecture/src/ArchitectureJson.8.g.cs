@@ -457,7 +457,11 @@ namespace Zensaren.Architecture
             writer.WriteNumber(PropName_length, value.Length);
 
             writer.WritePropertyName(PropName_perp);
-            Vec2SerializeHandler(writer, value.Perp);
+            global::Zensaren.Geometry.Vec2 __value_Perp = value.Perp;
+            writer.WriteStartObject();
+            writer.WriteNumber(PropName_x, __value_Perp.X);
+            writer.WriteNumber(PropName_y, __value_Perp.Y);
+            writer.WriteEndObject();
 
             writer.WriteEndObject();
         }
