@@ -430,7 +430,7 @@ public static class FloorSlopes
         // Elements hidden in this view, graphics overrides and slabs on other storeys are all
         // skipped before any solving.
         var hidden = c.View.Attrs["hiddenElements"] is JsonArray hid
-            ? hid.Select(x => (string?)x).OfType<string>().ToHashSet() : [];
+            ? hid.OfType<JsonValue>().Select(x => x.TryGetValue(out string? h) ? h : null).OfType<string>().ToHashSet() : [];
         var graphics = VisibilityGraphics.Of(m, c.View);
 
         var text = Standards.ResolveText(c.Book, new JsonObject());

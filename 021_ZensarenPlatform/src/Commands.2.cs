@@ -35,7 +35,7 @@ public static class ViewHiding
 
 
     public static HashSet<string> Hidden(Entity view) =>
-        (view.Attrs[Key] as JsonArray)?.Select(x => (string?)x).OfType<string>().ToHashSet() ?? [];
+        (view.Attrs[Key] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
 
     /// <summary>
     /// Null, empty and repeated ids are dropped; a non-array gives an empty list.
@@ -99,7 +99,7 @@ public static class ViewHiding
                 throw new CommandException("The project's 3D view hides for now (HH): save it as a 3D view of its own to keep what it hides.");
             var vid = Views.OwnView(ctx, v, attrs =>
             {
-                var set = (attrs[Key] as JsonArray)?.Select(x => (string?)x).OfType<string>().ToList() ?? [];
+                var set = (attrs[Key] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToList() ?? [];
                 // Keeps the stored order and appends only new ids, so hiding the same element
                 // twice adds no duplicate.
                 set.AddRange(ids.Where(i => !set.Contains(i)));
@@ -120,7 +120,7 @@ public static class ViewHiding
             if (all ? hidden.Count == 0 : !hidden.Overlaps(ids)) return new JsonObject { ["id"] = v.Id };
             var vid = Views.OwnView(ctx, v, attrs =>
             {
-                var kept = all ? [] : (attrs[Key] as JsonArray)?.Select(x => (string?)x).OfType<string>().Where(x => !ids.Contains(x)).ToList() ?? [];
+                var kept = all ? [] : (attrs[Key] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().Where(x => !ids.Contains(x)).ToList() ?? [];
                 // An empty set removes the key rather than storing an empty array, so Hidden reads
                 // it as empty either way.
                 if (kept.Count == 0) attrs.Remove(Key);

@@ -47,7 +47,7 @@ public sealed record MeshScene(
                 : throw new CommandException("A 3D export takes a 3D view, or the whole model.");
         var vg = view == null ? null : VisibilityGraphics.Of(m, view);
         var hiddenInView = (view?.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)?
-                               .Select(x => (string)x!).OfType<string>().ToHashSet()
+                               .OfType<System.Text.Json.Nodes.JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet()
                            ?? new HashSet<string>();
         // Elements hidden by the options are left out alongside those the view hides.
         if (o.Hidden != null) hiddenInView.UnionWith(o.Hidden);

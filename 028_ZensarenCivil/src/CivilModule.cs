@@ -594,7 +594,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         // Which elements the view hides: those listed on it, and those its visibility settings hide.
         var view = c.View;
         var hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .Select(x => (string?)x).OfType<string>().ToHashSet() ?? new HashSet<string>();
+            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
         var visibility = VisibilityGraphics.Of(m, view);
         var hatches = DraftingResources.Patterns(m);
         var standard = MaterialStandards.Of(m);
@@ -674,7 +674,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         var site = SitePlans.Of(c.View) is not null;
         var view = c.View;
         var hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .Select(x => (string?)x).OfType<string>().ToHashSet() ?? new HashSet<string>();
+            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
         var visibility = VisibilityGraphics.Of(m, view);
         var hatches = DraftingResources.Patterns(m);
         var standard = MaterialStandards.Of(m);
@@ -767,7 +767,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         var site = SitePlans.Of(c.View) is not null;
         var view = c.View;
         var hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .Select(x => (string?)x).OfType<string>().ToHashSet() ?? new HashSet<string>();
+            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
         var visibility = VisibilityGraphics.Of(m, view);
         foreach (var e in m.OfClass("ZensarenChannel"))
         {

@@ -18,7 +18,7 @@ public sealed partial class CivilModule
         var m = c.Model;
         var site = SitePlans.Of(c.View) is not null;
         var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)?
-            .Select(x => (string?)x).OfType<string>().ToHashSet() ?? new HashSet<string>();
+            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
         var visibility = VisibilityGraphics.Of(m, c.View);
         var text = ViewTexts.Notation(c);
         foreach (var e in Terrains.All(m))
@@ -108,7 +108,7 @@ public sealed partial class CivilModule
         var m = c.Model;
         var site = SitePlans.Of(c.View) is not null;
         var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)?
-            .Select(x => (string?)x).OfType<string>().ToHashSet() ?? new HashSet<string>();
+            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
         var visibility = VisibilityGraphics.Of(m, c.View);
         var text = ViewTexts.Notation(c);
         foreach (var terrain in Terrains.All(m))

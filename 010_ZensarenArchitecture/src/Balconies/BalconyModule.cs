@@ -742,7 +742,7 @@ public static class BalconyModule
         }
         var above = storeys[at + 1].Id;
         var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)
-            ?.Select(x => (string?)x).OfType<string>().ToHashSet() ?? [];
+            ?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
         foreach (var b in m.OfClass(Class))
         {
             // Only balconies on the next storey up, not hidden and not a loggia or mezzanine, are

@@ -22,7 +22,7 @@ public static class RampMarks
         string storeyId = c.View.Str("storeyId");
         // A view without a hiddenElements array hides nothing.
         var hidden = (c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
-            ?.Select(x => (string)x!)
+            ?.OfType<System.Text.Json.Nodes.JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null)
             .OfType<string>()
             .ToHashSet() ?? [];
         var graphics = VisibilityGraphics.Of(m, c.View);

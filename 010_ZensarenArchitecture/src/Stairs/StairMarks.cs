@@ -24,7 +24,7 @@ public static class StairMarks
         var m = c.Model;
         string? storeyId = c.View.Str("storeyId");
         var hidden = (c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
-            ?.Select(x => (string?)x).OfType<string>().ToHashSet() ?? [];
+            ?.OfType<System.Text.Json.Nodes.JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
         var graphics = VisibilityGraphics.Of(m, c.View);
         var filters = c.Services?.All<IViewElementFilter>().ToList() ?? [];
         var stairs = new List<(Entity Stair, string? Color)>();

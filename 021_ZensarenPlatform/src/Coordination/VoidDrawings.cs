@@ -174,7 +174,7 @@ public static class VoidDrawings
         List<OpeningVoid> voids = OpeningVoids.Of(q, VoidOptions.From(m, null));
         if (voids.Count == 0) return result;
         HashSet<string> hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .Select(x => (string?)x).OfType<string>().ToHashSet() ?? [];
+            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
         var hides = VisibilityGraphics.Of(m, view);
         var display = Views.StoreyDisplay.Of(view);
         string? levelId = view.Str("storeyId");
