@@ -95,7 +95,7 @@ public static class BeamBlock
             return (a, b, c, e);
         }).ToList();
         IEnumerable<(double, double)> Cuts(double v0, double v1)
-            => boxes.Where(b => v1 > b.Item4 == false && v1 > b.Item3 && v0 < b.Item4).Select(b => (b.Item1, b.Item2));
+            => boxes.Where(b => v1 > b.Item3 && v0 < b.Item4).Select(b => (b.Item1, b.Item2));
 
         // Joist lines: as many as fit at the spacing, the leftover split evenly between both edges.
         var joistV = new List<double>();

@@ -97,6 +97,13 @@ public class FloorsTests
         string type = s.Run("createSlabType", new() { ["name"] = "Beam and block", ["layers"] = new JsonArray(new JsonObject { ["material"] = "Concrete", ["thickness"] = 0.2 }), ["beamBlock"] = preset.DeepClone() }).Id();
         string slab = s.Run("addSlab", new() { ["points"] = Square(0, 0, 5, 4), ["typeId"] = type }).Id();
         Assert.True(Qty(s, slab, "JoistCount") > 0);
+        // No block is laid over an opening, even one narrower than the space between two joists.
+        s.Run("addSlabOpening", new() { ["points"] = Square(2.3, 1.5, 2.6, 2.5) });
+        var laid = BeamBlock.Of(s.Model, s.Get(slab))!.Result;
+        Zensaren.Geometry.Vec2[] corners = [new(2.3, 1.5), new(2.6, 2.5)];
+        var us = corners.Select(p => Zensaren.Geometry.Vec2.Dot(p, laid.Along)).ToList();
+        var vs = corners.Select(p => Zensaren.Geometry.Vec2.Dot(p, laid.Across)).ToList();
+        Assert.DoesNotContain(laid.Blocks, b => b.U0 < us.Max() && b.U1 > us.Min() && b.V0 < vs.Max() && b.V1 > vs.Min());
         s.Run("setFloorSpan", new() { ["ids"] = new JsonArray(slab), ["edge"] = 1 });
         Assert.Throws<CommandException>(() => s.Run("setFloorSpan", new() { ["ids"] = new JsonArray(slab), ["edge"] = 7 }));
         s.Run("setBeamBlock", new() { ["id"] = type });
