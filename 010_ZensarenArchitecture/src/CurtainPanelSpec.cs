@@ -51,11 +51,11 @@ public sealed record CurtainPanelSpec(
         if (n is not JsonObject o) { return have; }
         // A missing, non-string or unlisted kind keeps the fallback's kind rather than failing the
         // parse.
-        string kind = (string)o["kind"] is string ks && Kinds.Contains(ks) ? ks : have.Kind;
+        string kind = o["kind"] is JsonValue kv && kv.TryGetValue(out string ks) && Kinds.Contains(ks) ? ks : have.Kind;
         return new(kind, Json.Number(o["thickness"]) ?? have.Thickness, Json.Number(o["offset"]) ?? have.Offset,
             Json.Number(o["frameWidth"]) ?? have.FrameWidth, Json.Number(o["frameDepth"]) ?? have.FrameDepth,
             Json.Number(o["inset"]) ?? have.Inset,
-            (string)o["infill"] is string fs && Infills.Contains(fs) ? fs : have.Infill,
+            o["infill"] is JsonValue fv && fv.TryGetValue(out string fs) && Infills.Contains(fs) ? fs : have.Infill,
             o.ContainsKey("material") ? Word(o["material"]) : have.Material,
             o.ContainsKey("frameMaterial") ? Word(o["frameMaterial"]) : have.FrameMaterial);
     }
