@@ -50,7 +50,7 @@ public sealed record CurtainSpec(
             Section(o["transom"], d.Transom),
             o["edge"] is JsonValue e && e.TryGetValue(out bool edge) ? edge : d.Edge,
             Json.Number(p?["thickness"]) ?? d.PanelThickness,
-            (string?)p?["kind"] is "glass" or "opaque" ? (string)p!["kind"]! : d.PanelKind,
+            p?["kind"] is JsonValue k && k.TryGetValue(out string? kind) && kind is "glass" or "opaque" ? kind : d.PanelKind,
             Colour(o["frameColor"], d.FrameColor),
             Colour(o["glassColor"], d.GlassColor),
             Colour(o["opaqueColor"], d.OpaqueColor),
