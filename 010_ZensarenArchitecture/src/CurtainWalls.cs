@@ -621,8 +621,8 @@ public static class CurtainWalls
         // from yb.
         var x = ua + (ub - ua) * (z - ya) / (yb - ya);
         // Left end below z: the triangle is on the right; otherwise on the left.
-        if (ya < z) return [new(ua, z), new(x, z), new(ua, ya)];
-        return [new(x, z), new(ub, z), new(ub, yb)];
+        if (ya < z) return [new(x, z), new(ub, z), new(ub, yb)];
+        return [new(ua, z), new(x, z), new(ua, ya)];
     }
 
     /// <summary>A piece with an outline, extruded across the wall: the outline's run along
