@@ -233,8 +233,8 @@ namespace Zensaren.Architecture
             double left = g.WicketSide switch
             {
                 "centre" => -g.WicketWidth / 2 + (r.X0 + r.X1) / 2,
-                "right" => r.X0 + Radius,
-                _ => r.X1 - Radius - g.WicketWidth,
+                "right" => r.X1 - Radius - g.WicketWidth,
+                _ => r.X0 + Radius,
             };
             // The wicket starts 0.1 m above the curtain's bottom. Its top is 2.05 m above that
             // bottom, or 0.2 m below the curtain's top if that is lower.
