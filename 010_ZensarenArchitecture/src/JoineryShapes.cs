@@ -465,9 +465,9 @@ public static class JoineryShapes
 
             case "prairie":
             {
-                // The margin is kept between 30 mm and a third of the shorter side, so the four
-                // bars never cross each other.
-                double margin = Math.Clamp(m.Margin, 0.03, Math.Min(w, h) / 3);
+                // The margin is kept between 30 mm and a third of the shorter side, the third
+                // winning on a small cell, so the four bars never cross each other.
+                double margin = Math.Min(Math.Max(m.Margin, 0.03), Math.Min(w, h) / 3);
                 lines.Add((new Vec2(r.X0 + margin, r.Z0), new Vec2(r.X0 + margin, r.Z1)));
                 lines.Add((new Vec2(r.X1 - margin, r.Z0), new Vec2(r.X1 - margin, r.Z1)));
                 lines.Add((new Vec2(r.X0, r.Z0 + margin), new Vec2(r.X1, r.Z0 + margin)));
