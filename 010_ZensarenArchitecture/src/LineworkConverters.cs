@@ -339,8 +339,12 @@ public static class LineworkConverters
         (q, view, s, _) =>
         {
             var storey = Zensaren.Platform.LineworkConversion.PlanStorey(q.Model, view);
-            var args = new JsonObject { ["storeyId"] = storey.Id, ["points"] = Zensaren.Platform.LineworkConversion.Points(s.Points) };
-            return [new TableStep("architecture.addRoom", args, $"A room of {s.Points.Count} corners on {storey.Name}")];
+            var (pts, arcs) = s.Outline();
+            var args = new JsonObject { ["storeyId"] = storey.Id, ["points"] = Zensaren.Platform.LineworkConversion.Points(pts) };
+            if (arcs is not null) args["arcs"] = new JsonArray([.. arcs.Select(r => (JsonNode)Math.Round(r, 9))]);
+            var ellipses = s.Ellipses();
+            if (ellipses is not null) args["ellipses"] = ellipses;
+            return [new TableStep("architecture.addRoom", args, $"A room of {pts.Count} corners on {storey.Name}")];
         }, "A room bounded by each closed outline.");
 
     /// <summary>The railings a drawing asks for: one per line, arc or polyline, joined where they meet end to end when asked</summary>

@@ -35,6 +35,13 @@ public class RoomsTests
         string drawn = s.Run("addRoom", new() { ["points"] = ArchitectureSession.Pts([10, 0], [12, 0], [12, 3], [10, 3]) }).Id();
         Assert.Equal(6, FloorsTests.Qty(s, drawn, "GrossFloorArea"), 6);
         Assert.NotEqual((string)s.Get(room).Attrs["number"]!, (string)s.Get(drawn).Attrs["number"]!);
+
+        // A circle drawn on a plan becomes a round room.
+        var d = ArchitectureSession.Open(new Zensaren.Drafting.DraftingModule());
+        string plan = d.Run("view.create", new() { ["kind"] = "plan", ["storeyId"] = d.Storey(), ["name"] = "P" }).Id();
+        string circle = (string)d.Run("drafting.draw", new() { ["viewId"] = plan, ["shape"] = new JsonObject { ["type"] = "circle", ["c"] = new JsonArray(0, 0), ["r"] = 2.0 } })!["ids"]![0]!;
+        string round = (string)d.Run("drafting.convert", new() { ["viewId"] = plan, ["converter"] = "room", ["ids"] = new JsonArray(circle) })!["ids"]![0]!;
+        Assert.Equal(4 * Math.PI, FloorsTests.Qty(d, round, "GrossFloorArea"), 4);
     }
 
     [Fact]
