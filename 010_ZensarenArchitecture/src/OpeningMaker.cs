@@ -139,12 +139,13 @@ internal sealed class OpeningMaker : Platform.Coordination.IOpeningMaker
         }
         // Kept within the wall's length and height.
         double span = PathCurve.Of(wall).Length, si = Walls.HeightOf(m, wall);
-        // The centre is clamped so the hole stays within the wall's ends; when the hole is longer
-        // than the wall, Max keeps the upper bound from dropping below the lower.
+        // The centre is clamped so the hole stays within the wall's ends; the width is capped to
+        // the wall's first, so the upper bound never drops below the lower.
+        width = Math.Min(width, span);
         cu = Math.Clamp(cu, width / 2, Math.Max(width / 2, span - width / 2));
         double sill2 = Math.Clamp(cz - height / 2, 0, Math.Max(0, si - height));
-        // Width and height are capped after the centre is clamped, so a hole longer than the wall
-        // is centred at half its uncapped width.
+        // The width is capped before the centre is clamped, so a hole as long as the wall is
+        // centred at half the wall's length.
         return (cu, sill2, Math.Min(width, span), Math.Min(height, si), round);
     }
 
