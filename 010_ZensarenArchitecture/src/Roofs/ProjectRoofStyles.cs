@@ -124,10 +124,11 @@ public static class ProjectRoofStyles {
     foreach (var r in ctx.Model.OfClass("IfcRoof").Where(r => r.Id == roof.Id || r.Str("style") == sid).ToList()) {
       // The roof being saved uses the passed entity, which may carry changes not yet in the model;
       // the others use their stored state.
-      var a = (r.Id == roof.Id ? roof : r).CloneAttrs();
+      var src = r.Id == roof.Id ? roof : r;
+      var a = src.CloneAttrs();
       // Each roof's own contour is passed so a barrel's rise fits that roof's span.
-      Apply(a, style, Roof.Contour(r));
-      ctx.Replace(check(r.With(attrs: a)));
+      Apply(a, style, Roof.Contour(src));
+      ctx.Replace(check(src.With(attrs: a)));
     }
     return sid;
   }
