@@ -57,5 +57,5 @@ public sealed class RoofRuleSection : IRuleSection
     /// <summary>A covering's least pitch under <paramref name="m"/>'s Rule Pack — bundled when it does not name the covering.</summary>
     /// <remarks>Equal to <see cref="RoofCatalog.Covering.MinPitch"/> for every id this Edition bundles, until a Pack says otherwise.</remarks>
     public static double MinPitch(IModelView m, RoofCatalog.Covering c) =>
-        Json.Number(RulePacks.RawSection(m, SectionKey)?["minPitch"]?[c.Id]) is { } v && v is >= 0 and < 90 ? v : c.MinPitch;
+        Json.Number((RulePacks.RawSection(m, SectionKey)?["minPitch"] as JsonObject)?[c.Id]) is { } v && v is >= 0 and < 90 ? v : c.MinPitch;
 }
