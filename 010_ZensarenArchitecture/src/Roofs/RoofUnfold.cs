@@ -128,7 +128,7 @@ public static class RoofUnfold
             // applies only after the first sheet in a row (cx > 0). Each new row drops below the
             // tallest sheet of the previous one, plus a fixed 1.5 m.
             if (cx > 0 && cx + d.Width > targetRow) { cx = 0; cy -= rowHeight + 1.5; rowHeight = 0; }
-            var offset = new Vec2(cx, cy);
+            var offset = new Vec2(cx, cy - d.Depth);
             var outerPlaced = d.Outer.Select(p => p + offset).ToList();
             var holesPlaced = d.Holes.Select(h => h.Select(p => p + offset).ToList()).ToList();
             laidOut.Add(new Sheet(i + 1, d.Barrel, d.Pitch, d.Width, d.Depth, d.Gross, d.Net,
