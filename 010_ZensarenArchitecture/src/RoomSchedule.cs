@@ -77,7 +77,7 @@ public sealed class RoomSchedule : IScheduleSource
             var mes = Rooms.MeasuresOf(r.r, q0, m);
             // The total adds each area as shown after rounding, not the raw area, so the footer
             // equals the sum of the visible cells.
-            total += AreaRounding.Shown(mes.NetArea, step, "mm");
+            total += AreaRounding.Shown(mes.NetArea, step, "m");
             rows.Add(new[] { picked[0], picked[1], picked[2], picked[3], picked[4],
                 Round(mes.NetArea),
                 N(mes.Perimeter), N(height),
