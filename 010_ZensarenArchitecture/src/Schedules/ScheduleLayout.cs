@@ -549,15 +549,15 @@ public static class ScheduleLayout
     {
         var pages = new List<(double W, double H, List<Pen> Pens)>();
         var cur = new List<Pen>();
-        double y = 0, w = 0;
+        double y = 0, w = 0, gap = 0;
         var text = new Pen("TEXT", "#000000", 0);        // title runs, hung per page
         void Flush()
         {
             if (text.Texts.Count > 0) cur.Add(text);
             // The height leaves out the gap that the last band added. Each page's width is that of
             // its widest band.
-            pages.Add((w, Math.Max(0, y - TableGap), cur));
-            cur = new List<Pen>(); text = new Pen("TEXT", "#000000", 0); y = 0; w = 0;
+            pages.Add((w, Math.Max(0, y - gap), cur));
+            cur = new List<Pen>(); text = new Pen("TEXT", "#000000", 0); y = 0; w = 0; gap = 0;
         }
         foreach (var (title, bands) in tables)
         {
@@ -589,9 +589,11 @@ public static class ScheduleLayout
                 }
                 w = Math.Max(w, band.W);
                 y += band.H + BandGap;
+                gap = BandGap;
             }
             // A further 2 mm separates tables on top of the band gap.
             y += 2;
+            gap += 2;
         }
         // There is always at least one page, even when there are no tables.
         if (cur.Count > 0 || text.Texts.Count > 0 || pages.Count == 0) Flush();
