@@ -22,7 +22,7 @@ public sealed record SchedulePart(
     /// </summary>
     private static System.Collections.Generic.List<string>? Strings(JsonNode? n) =>
         n is JsonArray a
-            ? a.Select(x => (string?)x).OfType<string>().Where(s => s.Length > 0).ToList() is { Count: > 0 } v ? v : null
+            ? a.Select(x => x is JsonValue jv && jv.TryGetValue<string>(out var str) ? str : null).OfType<string>().Where(s => s.Length > 0).ToList() is { Count: > 0 } v ? v : null
             : null;
 
     /// <summary>Parse one schedule object; null if it lacks an id.</summary>
