@@ -25,7 +25,7 @@ public sealed record ScheduleTable(IReadOnlyList<string> Rows,
             foreach (var (eid, node) in co)
                 if (node is System.Text.Json.Nodes.JsonObject cm)
                     cells[eid] = cm.Where(x => x.Value is System.Text.Json.Nodes.JsonValue)
-                        .ToDictionary(x => x.Key, x => (string?)x.Value ?? "");
+                        .ToDictionary(x => x.Key, x => x.Value!.ToString());
         // Lintel is never null here: it is true only when kind equals "lintel".
         return new ScheduleTable(rows!, cr, cells, schedule.Str("sort"), schedule.Str("kind") == "lintel");
     }
