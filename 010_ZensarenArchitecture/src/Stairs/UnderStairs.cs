@@ -814,8 +814,8 @@ public static class UnderStairs
             var (material, color) = Look(m, layout.Spec, p.Role);
             parts.Add(new GeometryPart(p.Name, color, Openings.Combine(solids, p.Key), material, p.Key));
         }
-        // The footprint corners come as front pair then back pair; their order is kept as given.
-        Vec2[] footprint = [sp.Plan(sp.S0, 0), sp.Plan(sp.S1, 0), sp.Plan(sp.S0, sp.Depth), sp.Plan(sp.S1, sp.Depth)];
+        // The footprint corners run around the outline: the front pair, then the back pair in reverse.
+        Vec2[] footprint = [sp.Plan(sp.S0, 0), sp.Plan(sp.S1, 0), sp.Plan(sp.S1, sp.Depth), sp.Plan(sp.S0, sp.Depth)];
         return new ElementGeometry(parts, [], footprint, layout.Notes.Count > 0 ? layout.Notes : null);
     }
 
