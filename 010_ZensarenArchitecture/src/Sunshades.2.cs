@@ -37,10 +37,10 @@ public static partial class Sunshades
                         break;
                     case "louvred":
                     {
-                        // The frame width stays between 0.02 and the smaller of 0.3 and a third of
-                        // the projection, so the two frame sides never meet across the louvre
-                        // field.
-                        var fw = Math.Clamp(s.Num("frameWidth", 0), 0.02, Math.Min(0.3, P / 3));
+                        // The frame width is at least 0.02 and at most the smaller of 0.3 and a
+                        // third of the projection, the upper bound winning on a short projection,
+                        // so the two frame sides never meet across the louvre field.
+                        var fw = Math.Min(Math.Max(s.Num("frameWidth", 0), 0.02), Math.Min(0.3, P / 3));
                         b.Along("main", 0, length, (0, 0), (fw, -Rise(fw, tan)), (fw, -Rise(fw, tan) + T), (0, T));
                         b.Along("main", 0, length, (P - fw, -Rise(P - fw, tan)), (P, -Rise(P, tan)), (P, -Rise(P, tan) + T), (P - fw, -Rise(P - fw, tan) + T));
                         foreach (var x in new[] { 0.0, length - fw })
