@@ -96,6 +96,8 @@ public static partial class Sunshades
         // Solving rise - d*tanTilt = d*slope puts the sun's ray through the cover's tip exactly.
         // With rise 2, slope 1 and no tilt the depth is 2. A tilt of -1 against a slope of 1 makes
         // the divisor zero.
+        // A cover rising as steeply as the sun comes down never meets the ray: no depth will do.
+        if (slope + tanTilt <= 0) return (double.PositiveInfinity, double.PositiveInfinity, Math.Atan(slope) * 180 / Math.PI);
         var depth = rise / (slope + tanTilt); // out from the wall, the cover dropping as it goes
         // This is the drop left at the tip, carried sideways by the sun's run along the wall for
         // each unit it falls.
@@ -116,9 +118,9 @@ public static partial class Sunshades
                 "Full shade at noon needs the sunshade on a window: put it on one.");
 
         var (lon, lat, known) = Platform.Sun.Place(m);
-        // Midsummer is fixed at 21 June of the current UTC year, which holds for the northern
-        // hemisphere only.
-        var noon = Noon(new DateOnly(DateTime.UtcNow.Year, 6, 21), lat, lon);
+        // Midsummer is fixed at 21 June of the current UTC year in the northern hemisphere,
+        // and at 21 December in the southern.
+        var noon = Noon(new DateOnly(DateTime.UtcNow.Year, lat < 0 ? 12 : 6, 21), lat, lon);
         var sun = Platform.Sun.Direction(m, noon.Max);
 
         // The cover, where it runs: the slope of a canopy and the drop of an awning, and for
@@ -135,6 +137,8 @@ public static partial class Sunshades
         // The rise is measured from the sill, so the sill is the lowest point the sun must not
         // reach.
         var (depth, offSide, profile) = DepthFor(sun, f.N, f.U, rise - f.Sill, tilt);
+        if (double.IsPositiveInfinity(depth)) throw new CommandException(
+            "At this tilt no depth of cover keeps the noon sun off the window.");
 
         return new System.Text.Json.Nodes.JsonObject
         {
