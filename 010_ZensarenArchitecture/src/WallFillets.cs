@@ -397,13 +397,19 @@ public static class WallFillets {
             }
         }
         double segFrom = stops[seg], segTo = stops[seg + 1];
+        bool middle = segFrom > 1e-4 && segTo < len - 1e-4;
+        var farJoins = new List<(string, JoinStyle, char)>();
         // Joins at the removed ends go: they pointed at the piece that is no longer there.
         foreach (Relation rel in Joins.Of(m, w.Id).ToList()) {
             string key = (string?)rel.Attrs?[rel.Relating == w.Id ? "relatingConnection"
                                                                   : "relatedConnection"] ?? "";
-            // Only the ends that are actually cut away lose their joins. A middle pick keeps both
-            // ends.
+            // Only the ends that are actually cut away lose their joins. A middle pick hands the
+            // old end's joins on to the far piece.
             if (segFrom <= 1e-4 && key == "ATSTART" || segTo >= len - 1e-4 && key == "ATEND") {
+                ctx.RemoveRelation(rel.Id);
+            } else if (middle && key == "ATEND") {
+                farJoins.Add((rel.Relating == w.Id ? rel.Related.First() : rel.Relating,
+                              Joins.StyleOf(rel), rel.Relating == w.Id ? 'a' : 'b'));
                 ctx.RemoveRelation(rel.Id);
             }
         }
@@ -412,7 +418,9 @@ public static class WallFillets {
             if (len - segTo < MinLength) {
                 throw new CommandException("The remaining wall would be too short.");
             }
+            var placed = Openings.PlacedOn(m, w.Id).ToList();
             ctx.Replace(Trimmed(w, 0, s + u * segTo));
+            Shift(ctx, placed, -segTo);
             Joins.Refresh(ctx, paths, [w.Id]);
             return new JsonObject { ["ids"] = new JsonArray(w.Id) };
         }
@@ -434,7 +442,20 @@ public static class WallFillets {
         // they are now, apart from the own-line keys it removes.
         Entity extra = Twin(ctx, w, s + u * segTo, e, 0);
         Joins.Refresh(ctx, paths, [w.Id, extra.Id]);
+        foreach ((string other, JoinStyle js, char lead) in farJoins) {
+            Joins.Join(ctx, paths, ctx.Model.Get(extra.Id), ctx.Model.Get(other), js, lead);
+        }
         return new JsonObject { ["ids"] = new JsonArray(w.Id, extra.Id) };
+    }
+
+    /// <summary>Moves each placed opening's offset along its wall by <paramref name="by"/>.</summary>
+    private static void Shift(ICommandContext ctx, List<Openings.Placed> placed, double by) {
+        foreach (Openings.Placed pl in placed) {
+            Entity now = ctx.Model.Get(pl.Opening.Id)!;
+            var oa = now.CloneAttrs();
+            oa["along"] = pl.Along + by;
+            ctx.Replace(now.With(attrs: oa));
+        }
     }
 
     /// <summary>wall.extend: carries the wall's end nearer where it was picked on to the nearest
@@ -510,7 +531,11 @@ public static class WallFillets {
                 ctx.RemoveRelation(rel.Id);
             }
         }
+        var openings = Openings.PlacedOn(m, w.Id).ToList();
         ctx.Replace(Trimmed(w, movedEnd, end + dir * reach.Value));
+        if (movedEnd == 0) {
+            Shift(ctx, openings, reach.Value);
+        }
         Joins.Refresh(ctx, paths, [w.Id]);
         return new JsonObject { ["id"] = w.Id };
     }

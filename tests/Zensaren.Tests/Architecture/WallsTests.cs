@@ -53,8 +53,11 @@ public class WallsTests
         s.Run("chamferWalls", new() { ["a"] = w1, ["b"] = w2, ["distance"] = 1.0 });
         s.Undo();
         string w3 = s.Run("addWall", Line(2, -2, 2, 2).Also("join", false)).Id();
+        s.Run("addWindow", new() { ["wallId"] = w3, ["along"] = 3.0, ["sill"] = 0.2, ["width"] = 1.2, ["height"] = 1.0 });
         s.Run("trimWall", new() { ["id"] = w3, ["at"] = new JsonArray(2, -1.5) });
         Assert.Equal(0, Math.Min(Walls.Start(s.Get(w3)).Y, Walls.End(s.Get(w3)).Y), 1);
+        // The window stays where it stood, 1 m along the trimmed wall.
+        Assert.Equal(1, Openings.PlacedOn(s.Model, w3).Single().Along, 6);
         s.Run("extendWall", new() { ["id"] = w1, ["at"] = new JsonArray(3.5, 0) });
         Assert.Equal(6, Walls.End(s.Get(w1)).X, 1);
     }
