@@ -61,6 +61,7 @@ public static class WallTaper
         if (wall.Class != "IfcWall" || TopOf(m, wall) is not { } top)
             return false;
         var bands = Walls.SectionPlumb(m, wall);
+        if (bands.Count == 0) return false;
         // The section's own thickness runs from its lowest edge to its highest; a top thickness
         // equal to it within 1e-9 means there is no taper.
         return Math.Abs(top - (bands.Max(b => b.To) - bands.Min(b => b.From)))
