@@ -379,7 +379,8 @@ public static partial class Walls
                     var clippedSolid = Clipped(p.Solid);
                     // The part is replaced only when the clip gave a different solid. A null
                     // result passes through the cast and drops out at OfType.
-                    return clippedSolid is { } solid && solid != p.Solid ? p with { Solid = solid } : p;
+                    return clippedSolid is not { } solid ? (GeometryPart?)null
+                        : solid != p.Solid ? p with { Solid = solid } : p;
                 }).OfType<GeometryPart>().ToList();
             }
         }
