@@ -489,9 +489,9 @@ public static class WallsFromSolids
         foreach (var l in withAir) l.Thickness = Math.Max(Tol, Math.Round(l.Thickness, 3));
         var names = choice?["materials"] as JsonArray;
         if (names != null) for (var i = 0; i < Math.Min(names.Count, withAir.Count); i++)
-            if ((string?)names[i] is { } text && text.Trim().Length > 0) { withAir[i].Material = text.Trim(); withAir[i].Named = true; }
+            if ((string?)names[i] is { } text && text.Trim().Length > 0) { withAir[i].Source ??= withAir[i].Material; withAir[i].Material = text.Trim(); withAir[i].Named = true; }
         // Layers with no name get a numbered placeholder, so every layer has a material name.
-        for (var i = 0; i < withAir.Count; i++) if (withAir[i].Material.Length == 0) withAir[i].Material = $"Material {i + 1}";
+        for (var i = 0; i < withAir.Count; i++) if (withAir[i].Material.Length == 0) { withAir[i].Source = ""; withAir[i].Material = $"Material {i + 1}"; }
         w.Layers = withAir;
         var studded = withAir.FindIndex(l => l.Inside.Count > 0 && l.StudWidth != null);
         w.Frame = frame && studded >= 0;
@@ -978,6 +978,8 @@ public static class WallsFromSolids
     {
         public double C0, C1;
         public string Material = "";
+        /// <summary>The material its members were read with, when a chosen name or a placeholder replaced it.</summary>
+        public string? Source;
         public bool Named;
         public string Kind = "solid";
         public List<Placed> Members = [];
@@ -988,7 +990,7 @@ public static class WallsFromSolids
         public double Rc0, Rc1;
         public List<Hole> Holes = [];
         /// <summary>Its plates of its own material.</summary>
-        public IEnumerable<Placed> Own => Members.Where(p => p.M.Plate && p.M.Material == Material);
+        public IEnumerable<Placed> Own => Members.Where(p => p.M.Plate && p.M.Material == (Source ?? Material));
     }
 
     sealed record Opening(double S0, double S1, double Sill, double Head, Member? Fill, string Kind);
