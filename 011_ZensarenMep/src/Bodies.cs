@@ -70,8 +70,8 @@ public static class Bodies
             case "basin" or "sink": {
                 // shallow open box: bowl rim with a recessed floor, tap up behind the rim
                 ROpen(-hx, hx, -hy, hy, 0, hz, 0.03);
-                // This stub runs from the origin down to z = -0.25, below the floor of the bowl.
-                Stick(detail, new Vec3(0, 0, 0), new Vec3(0, 0, -0.25), 0.02, 10);
+                // This stub rises 0.25 from the top of the back rim wall.
+                Stick(detail, new Vec3(0, hy - 0.015, hz), new Vec3(0, hy - 0.015, hz + 0.25), 0.02, 10);
                 bodyColor = White;
                 break;
             }
