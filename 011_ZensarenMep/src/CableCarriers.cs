@@ -312,12 +312,14 @@ public static class CableCarriers
         // Fewer than two points leaves no ends to move, and the end case below needs a
         // second-to-last level.
         if (pts.Count < 2) return (pts, lv);
+        bool startOn = false;
         foreach (var end in new[] { "start", "end" })
         {
             if (EndOf(m, e, end) is not { } on || m.Get(on.CarrierId) is not { } trunk) continue;
             var at = OnTrunk(trunk, on.Station);
-            if (end == "start") { pts[0] = at.At; lv[0] = at.Z; }
-            else { pts[^1] = at.At; lv[^1] = at.Z; lv[^2] = at.Z; }
+            if (end == "start") { pts[0] = at.At; lv[0] = at.Z; startOn = true; }
+            // The last step runs at the trunk's level, unless that step's level is a joined start's.
+            else { pts[^1] = at.At; lv[^1] = at.Z; if (pts.Count > 2 || !startOn) lv[^2] = at.Z; }
         }
         return (pts, lv);
     }

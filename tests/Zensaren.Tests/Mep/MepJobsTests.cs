@@ -96,6 +96,15 @@ public class MepJobsTests
         var other = Run(s, "createCarrierType", new() { ["kind"] = "perforated" }).Id();
         Run(s, "setCarrierType", new() { ["typeId"] = other, ["ids"] = new JsonArray(leg) });
         Assert.Equal(other, CableCarriers.TypeOf(s.Model, s.Get(leg))!.Id);
+
+        // A two-point link joined to trunks at two levels keeps each end on its own trunk.
+        var low = Run(s, "drawCarrier", new() { ["typeId"] = type, ["points"] = new JsonArray(P(0, 10), P(6, 10)) }).Id();
+        var high = Run(s, "drawCarrier", new() { ["typeId"] = type, ["points"] = new JsonArray(P(0, 14), P(6, 14)) }).Id();
+        Run(s, "setCarrierLevels", new() { ["id"] = high, ["levels"] = new JsonArray(3.0, 3.0) });
+        var link = Run(s, "drawCarrier", new() { ["typeId"] = type, ["points"] = new JsonArray(P(3, 10.1), P(3, 13.9)) }).Id();
+        Run(s, "connectCarrier", new() { ["id"] = link, ["end"] = "start", ["carrierId"] = low });
+        Run(s, "connectCarrier", new() { ["id"] = link, ["end"] = "end", ["carrierId"] = high });
+        Assert.Equal([CableCarriers.Levels(s.Get(low))[0], 3.0], CableCarriers.Followed(s.Model, s.Get(link)).Levels);
     }
 
     [Fact]
