@@ -83,7 +83,7 @@ public sealed class FanRoomCheck : IScheduleSource
         var n = room.Name.ToLowerInvariant();
         // Names are matched as lowercase substrings, so "Baie 2" or "Dus" counts as wet.
         return n.Contains("bath") || n.Contains("baie") || n.Contains("wc") || n.Contains("toilet")
-            || n.Contains("shower") || n.Contains("dus");
+            || n.Contains("shower") || n.Contains("dus") || n.Contains("kitchen") || n.Contains("bucat");
     }
 
     private static string? Function(Entity room)
