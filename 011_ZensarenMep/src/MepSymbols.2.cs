@@ -214,7 +214,7 @@ public static class MepSymbols
 		{
 			// Drawing on a built-in set makes a set of the project's own first.
 			target = Create(ctx, builtin.Pending ? builtin.Name : "Project symbols",
-					null, builtin.Pending ? builtin.Id : null,
+					builtin.Pending ? null : builtin.Id, builtin.Pending ? builtin.Id : null,
 					builtin.Pending ? builtin.Standard : null, true).Id;
 		}
 
