@@ -22,6 +22,9 @@ public sealed record MepSymbolSet(
         var o = new JsonObject { ["id"] = Id, ["name"] = Name };
         if (Standard is { Length: > 0 }) o["standard"] = Standard;
         if (Base != null) o["base"] = Base;
+        if (Pending) o["pending"] = true;
+        if (Description != null) o["description"] = Description;
+        if (Needs != null) o["needs"] = new JsonArray(Needs.Select(x => (JsonNode?)JsonValue.Create(x)).ToArray());
         var symbols = new JsonObject();
         // Keys are written in ordinal order so the output is stable across runs.
         foreach (var (k, e) in Symbols.OrderBy(x => x.Key, StringComparer.Ordinal))
