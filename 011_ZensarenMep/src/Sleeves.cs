@@ -88,11 +88,11 @@ public static class Sleeves
                 if (z < bottom || z > top) continue;
 
                 // The sleeve spans the wall's thickness, proud of each face.
-                double tA = frame.YMin / m0 - Proud / Math.Abs(m0);
+                double tA = (frame.YMin - Proud) / m0;
                 // Thickness offsets across the wall are divided by m0 to become distances along
-                // the run, since an oblique run crosses a longer path. Proud is divided by |m0| so
-                // it always lies outside the faces.
-                double tB = frame.YMax / m0 + Proud / Math.Abs(m0);
+                // the run, since an oblique run crosses a longer path. Proud is added beyond each
+                // face before dividing, so it always lies outside the faces.
+                double tB = (frame.YMax + Proud) / m0;
                 // A negative m0 reverses the order of the two ends.
                 if (tA > tB) (tA, tB) = (tB, tA);
 
