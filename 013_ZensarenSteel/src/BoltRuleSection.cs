@@ -38,7 +38,7 @@ public sealed class BoltRuleSection: IRuleSection, IRuleCheck
 		{
 			// Blank, non-string and over-long grades are dropped and repeats removed, so a list of
 			// only such entries fails as empty.
-			gs = g.Select(x => ((string)x)?.Trim()).OfType<string>()
+			gs = g.Select(x => x is JsonValue v && v.TryGetValue<string>(out var sv) ? sv.Trim() : null).OfType<string>()
 				.Where(x => x.Length is > 0 and <= 20)
 				.Distinct()
 				.ToList();
