@@ -140,6 +140,10 @@ public class SteelJobsTests
         Assert.Throws<CommandException>(() => Run(s, "updateJoist", new JsonObject { ["id"] = joist, ["x2"] = 0.05 }));
         Run(s, "setJoistType", new JsonObject { ["typeId"] = deep, ["ids"] = new JsonArray(joist) });
         Assert.Equal(deep, TypeOf(s, joist));
+        // On a storey at 3 m a joist without heights stands at that storey's top, 3 m above it.
+        s.Execute("storey.create", new JsonObject { ["elevation"] = 3 }, out var up);
+        var high = Id(Run(s, "addJoist", new JsonObject { ["storeyId"] = Id(up), ["x1"] = 0, ["y1"] = 0, ["x2"] = 8, ["y2"] = 0 }));
+        Assert.Equal(3, (double)Get(s, high).Attrs["start"]![2]!);
     }
 
     [Fact]
