@@ -103,7 +103,7 @@ public sealed class SteelAnalytical: IAnalyticalElements
 				string why = $"steel column base „{n.Name}”: {how}";
 
 				into.Supports.Add(new AnalyticalSupport(n.Id, n.Name,
-					how == "fixed" ? SupportSpec.Fixed(why) : SupportSpec.Pinned(why), MemberEnd: b.Id, AtStart: b.End == "end"));
+					how == "fixed" ? SupportSpec.Fixed(why) : SupportSpec.Pinned(why), MemberEnd: b.Id, AtStart: b.End != "end"));
 			}
 		}
 	}
