@@ -58,7 +58,7 @@ public static class SteelDrawings
         var spec = Halls.SpecOf(hall);
         // An explicit frame number wins; otherwise the named member's own frame, then index 1 (the
         // second gridline) when there are two or more bays, else 0.
-        var i = frame ?? (id is not null && ctx.Model.Get(id)?.Str("hallRole") is { } role
+        var i = (frame - 1) ?? (id is not null && ctx.Model.Get(id)?.Str("hallRole") is { } role
             && Halls.FrameOf(role) is { } onFrame ? onFrame
             : spec.Bays.Count >= 2 ? 1 : 0);
         // Indices run 0 to Bays.Count, one station per gridline, so a hall of n bays has n + 1

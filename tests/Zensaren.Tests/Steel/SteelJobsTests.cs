@@ -124,7 +124,7 @@ public class SteelJobsTests
         Assert.Equal(plan, Id(Run(s, "anchorPlan", new JsonObject { ["id"] = rafter })));
         var view = Id(Run(s, "frameView", new JsonObject { ["id"] = hall, ["frame"] = 2 }));
         Assert.Equal("section", Get(s, view).Str("kind"));
-        Assert.Throws<CommandException>(() => Run(s, "frameView", new JsonObject { ["id"] = hall, ["frame"] = 3 }));
+        Assert.Throws<CommandException>(() => Run(s, "frameView", new JsonObject { ["id"] = hall, ["frame"] = 4 }));
     }
 
     [Fact]
