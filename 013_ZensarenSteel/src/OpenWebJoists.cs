@@ -42,7 +42,7 @@ public static class OpenWebJoists
         {
             var storey = Spatial.Require(ctx.Model, (string?)a["storeyId"] ?? Spatial.Storeys(ctx.Model).FirstOrDefault()?.Id, "IfcBuildingStorey");
             var elevation = storey.Num("elevation") + storey.Num("height", 3);
-            var start = new Vec3(Args.Number(a, "x1"), Args.Number(a, "y1"), Json.Number(a["z1"]) ?? elevation);
+            var start = new Vec3(Args.Number(a, "x1"), Args.Number(a, "y1"), Json.Number(a["z1"]) ?? Json.Number(a["z2"]) ?? elevation);
             var end = new Vec3(Args.Number(a, "x2"), Args.Number(a, "y2"), Json.Number(a["z2"]) ?? Json.Number(a["z1"]) ?? elevation);
             if ((end - start).Length < 0.1) throw new CommandException("A joist is 100 mm long at least.");
             Entity type;

@@ -82,7 +82,7 @@ public sealed class SteelModule : IZensarenModule, IGeometryFilter, IIfcSweptBod
             // `z1` and `z2` may be omitted: a missing height falls back to the
             // other end's, then to the storey level.
             bool defaultZ = a["z1"] == null && a["z2"] == null;
-            var start = new Vec3(Args.Number(a, "x1"), Args.Number(a, "y1"), Json.Number(a["z1"]) ?? level);
+            var start = new Vec3(Args.Number(a, "x1"), Args.Number(a, "y1"), Json.Number(a["z1"]) ?? Json.Number(a["z2"]) ?? level);
             var end = new Vec3(Args.Number(a, "x2"), Args.Number(a, "y2"),
                 Json.Number(a["z2"]) ?? Json.Number(a["z1"]) ?? level);
             // Ends closer than 0.001 give no usable axis; the same limit guards updateMember.
