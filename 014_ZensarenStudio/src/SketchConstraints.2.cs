@@ -161,6 +161,7 @@ public static partial class SketchConstraints
         if (f2 is { Length: 0, })
         {
             f2 = null;
+            c.Remove("formula");
         }
 
         if (f2 is not null && c["value"] is not null)

@@ -150,7 +150,7 @@ public static partial class SketchConstraints
 
         string? formula = ((string?)c["formula"])?.Trim();
         // A formula of blanks only counts as no formula at all.
-        if (formula is { Length: 0 }) formula = null;
+        if (formula is { Length: 0 }) { formula = null; c.Remove("formula"); }
         if (formula is not null && c["value"] is not null)
             throw new CommandException("A dimension takes a value or a formula, not both.");
         if (formula is not null)
