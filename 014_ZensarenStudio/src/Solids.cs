@@ -250,6 +250,8 @@ public static class Solids
         // Distance along the path to each point, for spreading twist, scale and rise.
         var arc = new double[n];
         for (var i = 1; i < n; i++) arc[i] = arc[i - 1] + (pts[i] - pts[i - 1]).Length;
+        // A closed ring spreads them over its closing side as well.
+        var span = arc[^1] + (closed ? (pts[0] - pts[^1]).Length : 0);
         // With a side the profile's min X edge is laid on the path and its width runs to that
         // side; without one its middle is centred on the path. The offset moves it across either
         // way, and min Y always rests on the path.
@@ -265,7 +267,7 @@ public static class Solids
             // At a closed corner that turns straight back the two directions cancel, so the
             // direction falls back to the outgoing side.
             if (dir.Length < 1e-9) dir = dirs[i % segs];
-            var slidePer = arc[^1] < 1e-12 ? 0.0 : arc[i] / arc[^1];
+            var slidePer = span < 1e-12 ? 0.0 : arc[i] / span;
             var turn = slidePer * shape.Twist * Math.PI / 180;
             var sin = Math.Sin(turn);
             var cos = Math.Cos(turn);
