@@ -384,7 +384,7 @@ public sealed partial class StudioModule
                 // is not edited twice.
                 if (before * side < -1e-6 && partnerOf[i] >= 0 && !picked.Contains(partnerOf[i]))
                 {
-                    moved[partnerOf[i]] = Reflect(Edit(Reflect(cage.Points[i])));
+                    moved[partnerOf[i]] = Reflect(Edit(cage.Points[i]));
                 }
                 else if (before * side >= -1e-6)
                 {

@@ -184,6 +184,19 @@ public class StudioSolidsTests
         s.Run("subdSet", new JsonObject { ["id"] = id, ["levels"] = 2 });
         Assert.Equal(2, s.Model.Get(id)!.Num("levels"));
         Assert.True(Volume(s, id) > 0);
+
+        // Mirrored across x, a point picked on the far side moves its partner, and each stays on its own side.
+        var m = s.Run("subdCreate", new JsonObject { ["shape"] = "box", ["at"] = new JsonArray(10, 0) }).Id();
+        double[][] Pts() => [.. ((JsonArray)s.Ask("studio.subdCage", new JsonObject { ["id"] = m })!["points"]!).Select(p => ((JsonArray)p!).Select(v => (double)v!).ToArray())];
+        s.Run("subdSet", new JsonObject { ["id"] = m, ["symmetry"] = new JsonObject { ["point"] = new JsonArray(Pts().Min(p => p[0]), 0, 0), ["normal"] = new JsonArray(1, 0, 0) } });
+        var pts = Pts();
+        var mid = pts.Average(p => p[0]);
+        bool Pair(double[] p, double[] q) => Math.Abs(p[0] + q[0] - 2 * mid) < 1e-6 && Math.Abs(p[1] - q[1]) < 1e-6 && Math.Abs(p[2] - q[2]) < 1e-6;
+        var near = Enumerable.Range(0, pts.Length).Where(i => pts[i][0] > mid + 1e-6).Take(2).ToArray();
+        var far = Enumerable.Range(0, pts.Length).First(i => pts[i][0] < mid - 1e-6 && !near.Any(n => Pair(pts[n], pts[i])));
+        s.Run("subdEdit", new JsonObject { ["id"] = m, ["vertices"] = new JsonArray(near[0], near[1], far), ["translate"] = new JsonArray(0, 0, 0.5) });
+        Assert.True(Pts()[far][0] < mid);
+        Assert.Equal(pts[far][2] + 0.5, Pts()[far][2], 6);
     }
 
     [Fact]
