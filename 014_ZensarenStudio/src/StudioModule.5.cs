@@ -27,8 +27,9 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         {
             var (origin, cutFace) = cut.Value;
             // A face of a cut is a face of the cutting solid seen from the host, so pushing it out
-            // makes the cut shallower: the distance flips sign.
-            return PushStudio(ctx, origin, cutFace, p, -d);         // the cut, pushed the other way
+            // makes the cut shallower: the distance flips sign, except for a prism, whose negative
+            // depth already moves toward zero as the distance is added.
+            return PushStudio(ctx, origin, cutFace, p, origin.Str("operation") == "prism" ? d : -d);         // the cut, pushed the other way
         }
         // A drawn region on top of a body or a planar surface pushes as such.
         var region = RegionOnFace(ctx.Model, face, p);
