@@ -48,9 +48,9 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
             case "fillet":
                 {
                     Positive(op == "chamfer" ? "distance" : "radius", op);
-                    // Steps that already carry both edge ends are taken as resolved, so a saved
-                    // chamfer or fillet is not picked again when it is updated.
-                    if (Features.P(f["a"]) is not null && Features.P(f["b"]) is not null) break;
+                    // Steps that already carry both edge ends, or the edges of a picked face, are
+                    // taken as resolved, so a saved chamfer or fillet is not picked again when it is updated.
+                    if ((Features.P(f["a"]) is not null && Features.P(f["b"]) is not null) || f["edges"] is JsonArray) break;
                     if (Features.P(f["point"]) is not { } p || Features.P(f["normal"]) is not { } n)
                         throw new CommandException("Pick the edge, or the face whose edges all go.");
                     var body = Body();

@@ -258,5 +258,10 @@ public class StudioSolidsTests
         s.Run("removeFeature", new JsonObject { ["id"] = id, ["index"] = 0 });
         s.Run("removeFeature", new JsonObject { ["id"] = id, ["index"] = 0 });
         Assert.Null(s.Model.Get(id)!.Attrs["features"]);
+        // A chamfer on every edge of a picked face keeps its edges when its distance is changed.
+        s.Run("addFeature", new JsonObject { ["id"] = id, ["feature"] = new JsonObject { ["op"] = "chamfer", ["distance"] = 0.1, ["face"] = true, ["point"] = new JsonArray(1.0, 1.0, 2.0), ["normal"] = new JsonArray(0, 0, 1) } });
+        s.Run("updateFeature", new JsonObject { ["id"] = id, ["index"] = 0, ["set"] = new JsonObject { ["distance"] = 0.2 } });
+        Assert.Equal(0.2, (double)steps()[0]!["distance"]!);
+        Assert.Equal(4, ((JsonArray)steps()[0]!["edges"]!).Count);
     }
 }
