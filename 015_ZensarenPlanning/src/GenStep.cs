@@ -116,10 +116,10 @@ public sealed record GenStep(string Key, string Name,
     {
         if (n is not JsonObject o) return null;
         // Keys and names are trimmed; a blank name falls back to the key.
-        var key = ((string?)o["key"])?.Trim() is { Length: > 0 } k ? k : $"step{i + 1}";
-        var name = ((string?)o["name"])?.Trim() is { Length: > 0 } nm ? nm : key;
+        var key = Text(o["key"]) ?? $"step{i + 1}";
+        var name = Text(o["name"]) ?? key;
         var classes = o["classes"] is JsonArray arr
-            ? arr.Select(x => (string?)x ?? "").Where(s => s.Length > 0).Distinct().ToList() : new List<string>();
+            ? arr.Select(x => x is JsonValue xv && xv.TryGetValue<string>(out var xs) ? xs : "").Where(s => s.Length > 0).Distinct().ToList() : new List<string>();
         // A plan that lists the old MEP classes one by one reads as the one distribution class.
         if (classes.Count == LegacyMep.Count && LegacyMep.SetEquals(classes))
             classes = ["IfcDistributionElement"];
@@ -129,16 +129,16 @@ public sealed record GenStep(string Key, string Name,
         catch (CommandException) { part = null; }
         // An unknown split, or one in another case, reads as "once", since the match against
         // Splits is case-sensitive.
-        var split = (string?)o["split"] is { } s && Splits.Contains(s) ? s : "once";
+        var split = o["split"] is JsonValue sv && sv.TryGetValue<string>(out var s) && Splits.Contains(s) ? s : "once";
         // Link types are matched and stored upper-case, so "ss" reads as "SS"; anything unknown
         // reads as "FS".
-        var link = (string?)o["link"] is { } L && Plan.LinkTypes.Contains(L.ToUpperInvariant()) ? L.ToUpperInvariant() : "FS";
-        var kind = (string?)o["kind"] is { } kd && Plan.Kinds.Contains(kd) ? kd : null;
+        var link = o["link"] is JsonValue lv && lv.TryGetValue<string>(out var L) && Plan.LinkTypes.Contains(L.ToUpperInvariant()) ? L.ToUpperInvariant() : "FS";
+        var kind = o["kind"] is JsonValue kv && kv.TryGetValue<string>(out var kd) && Plan.Kinds.Contains(kd) ? kd : null;
         // Days are rounded and kept at least 1, so 0.4 or -3 both read as 1 and a missing value
         // reads as 5. Crew is kept at least 0; lag is rounded but may be negative.
         return new GenStep(key, name, classes, part, split,
             Math.Max(1, (int)Math.Round(Json.Number(o["days"]) ?? 5)),
-            ((string?)o["norm"])?.Trim() is { Length: > 0 } nn ? nn : null,
+            Text(o["norm"]),
             Math.Max(0, (int)Math.Round(Json.Number(o["crew"]) ?? 0)),
             o["wet"] is JsonValue { } wv && wv.TryGetValue<bool>(out var wet) && wet,
             link, (int)Math.Round(Json.Number(o["lag"]) ?? 0),
