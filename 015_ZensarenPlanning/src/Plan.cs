@@ -168,10 +168,12 @@ public sealed partial class Plan
             var p = t.Parent;
             while (p != null)
             {
-                // Stops when the parent id is not in the plan or has already been seen on this
-                // walk, so a dangling parent or a parent cycle such as A→B→A ends the loop and the
-                // task becomes a root instead of looping forever.
-                if (!plan.ById.ContainsKey(p) || !seen.Add(p)) return null; // → promote
+                // A dangling direct parent, or a walk that comes back to this task, makes the task a
+                // root. A dangling or cyclic chain further up keeps the task under its existing
+                // parent; the walk stops on a repeated id instead of looping forever.
+                if (p == t.Id) return null; // → promote
+                if (!plan.ById.ContainsKey(p)) return p == t.Parent ? null : t.Parent;
+                if (!seen.Add(p)) return t.Parent;
                 p = plan.ById.TryGetValue(p, out var up) ? up.Parent : null;
             }
             return t.Parent;
@@ -261,7 +263,8 @@ public sealed partial class Plan
         var p = ById.GetValueOrDefault(id)?.Parent;
         // Stops at the first parent id that is not in the plan, so a dangling chain yields only
         // the ancestors that exist.
-        while (p != null && ById.ContainsKey(p)) { yield return p; p = ById[p].Parent; }
+        var seen = new HashSet<string>();
+        while (p != null && ById.ContainsKey(p) && seen.Add(p)) { yield return p; p = ById[p].Parent; }
     }
 
     /// <summary>A link between a task and its own ancestor or descendant: relationships
