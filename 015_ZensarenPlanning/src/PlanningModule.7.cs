@@ -319,6 +319,8 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                 foreach (var link in plan.Links.Where(l => l.Before == under && l.After == id))
                     ctx.RemoveRelation(link.Id);
                 Set(ctx, ctx.Model.Get(id), attrs => attrs["parent"] = under);
+                underSiblings.Add(id);
+                Renumber(ctx, underSiblings);
                 DropNestedLinks(ctx, nested);
                 done++;
             }
@@ -354,10 +356,12 @@ public sealed partial class PlanningModule : IZensarenModule, IDeletion
                 foreach (var (moved, k) in siblings.Skip(index + 1).ToList().Select((x, k) => (x, k)))
                 {
                     // Links are recorded where their two ends share a context.
-                    foreach (var link in now.Links.Where(l => l.Before == moved && l.After == id))
+                    foreach (var link in now.Links.Where(l => l.Before == id && l.After == moved))
                         ctx.RemoveRelation(link.Id);
                     Set(ctx, ctx.Model.Get(moved), attrs => attrs["parent"] = id);
+                    own.Add(moved);
                 }
+                Renumber(ctx, own);
 
                 var grand = ParentIn(now, parent);
                 var outer = SiblingsOf(now, grand);
