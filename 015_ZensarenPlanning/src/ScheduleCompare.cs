@@ -100,7 +100,7 @@ public sealed class ScheduleDraft(
     /// <summary>Relations this version owns outright; they replace the model's sequences.</summary>
     private readonly Dictionary<string, Relation> relations =
         links.GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.Last());
-    private readonly List<Entity> order = [.. entities];
+    private readonly List<Entity> order = [.. entities.GroupBy(e => e.Id).Select(g => g.Last())];
 
     /// <summary>
     /// A model schedule or task that the draft does not carry reads as absent, not as the model's
