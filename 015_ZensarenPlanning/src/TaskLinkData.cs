@@ -72,7 +72,8 @@ public static class TaskLinkData
             if (links[key] is not JsonArray arr) continue;
             // Non-string entries are dropped and duplicates removed, keeping the order of first
             // appearance.
-            var ids = arr.Select(x => (string?)x).OfType<string>().Distinct().ToList();
+            var ids = arr.Select(x => x is JsonValue v && v.TryGetValue<string>(out var s) ? s : null)
+                .OfType<string>().Distinct().ToList();
             // An empty result does not overwrite the key that is already there.
             if (ids.Count > 0) attrs[key] = new JsonArray(ids.Select(x => (JsonNode?)x).ToArray());
         }
