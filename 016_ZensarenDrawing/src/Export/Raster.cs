@@ -50,6 +50,7 @@ public sealed record Raster(int W, int H, string ColorSpace, byte[] Data, bool J
       for (int i = 8; i + 8 <= b.Length;)
       {
          int len = Be(b, i);
+         if (len < 0) return null;
          string type_ = Encoding.ASCII.GetString(b, i + 4, 4);
          int d = i + 8;
          switch (type_)
