@@ -12,7 +12,7 @@ public static class DxfReader
     private sealed record Pair(int Code, string Value);
     private sealed record Raw(string Type, List<Pair> Pairs);
 
-    private static readonly Regex Controls = new(@"\\[ACcFfHhTtQqWwpOoLlKkX][^;\\{}]*;|\\[OoLlKkX]", RegexOptions.Compiled);
+    private static readonly Regex Controls = new(@"\\[ACcFfHhTtQqWwp][^;\\{}]*;|\\[OoLlKkX]", RegexOptions.Compiled);
     private static readonly Regex Stack = new(@"\\S([^;]*?)[\^/#]([^;]*?);", RegexOptions.Compiled);
     private static readonly Regex Unicode = new(@"\\U\+([0-9A-Fa-f]{4})", RegexOptions.Compiled);
     private static readonly Regex Mif = new(@"\\M\+[0-9A-Fa-f]{5}", RegexOptions.Compiled);
@@ -285,10 +285,6 @@ public static class DxfReader
                 case "LINE":
                 {
                     Vec2 start = Pt(r, 10), end = Pt(r, 11);
-                    if (Mirrored(r))
-                    {
-                        start.X = -start.X; end.X = -end.X;
-                    }
                     list.Add(With(r, new DxfLine(start, end) { ZA = Num(r, 30), ZB = Num(r, 31) }));
                     break;
                 }
@@ -381,8 +377,7 @@ public static class DxfReader
                     double start = Num(r, 41) ?? 0, end = Num(r, 42) ?? (2 * Math.PI);
                     if (Mirrored(r))
                     {
-                        c.X = -c.X; major.X = -major.X;
-                        (start, end) = (Math.PI - end, Math.PI - start);
+                        (start, end) = (2 * Math.PI - end, 2 * Math.PI - start);
                     }
                     if (major.Length <= 0) break;
                     // The minor/major ratio is clamped to (0, 1] so a missing or broken 40 can't
@@ -453,7 +448,7 @@ public static class DxfReader
                     Vec2[] pts = [Pt(r, 10), Pt(r, 11), Pt(r, 13), Pt(r, 12)];
                     // With no fourth corner the shape is a triangle. Duplicate corners, often
                     // written for triangles, are dropped just after.
-                    if (Num(r, 32) is null && Num(r, 13) is null) pts = pts[..3];
+                    if (Num(r, 32) is null && Num(r, 13) is null) pts = [pts[0], pts[1], pts[3]];
                     List<Vec2> loop = [];
                     foreach (Vec2 p in pts)
                         if (loop.All(q => (q - p).Length > 1e-12)) loop.Add(p);

@@ -96,6 +96,13 @@ public class DrawingJobTests
         Assert.NotEmpty(doc.Entities.OfType<DxfSolid>());
         Assert.Contains(doc.Entities.OfType<DxfText>(), t => t.Value.StartsWith("Plan (1:50)"));
         Assert.True(doc.Layers.ContainsKey("FILL"));
+        // A solid of three corners is the triangle on them; a line's points are world points under
+        // any extrusion.
+        var more = DxfReader.Read(string.Join("\n", "0", "SECTION", "2", "ENTITIES",
+            "0", "SOLID", "10", "0", "20", "0", "11", "4", "21", "0", "12", "0", "22", "3",
+            "0", "LINE", "10", "1", "20", "2", "11", "5", "21", "2", "230", "-1", "0", "ENDSEC", "0", "EOF", ""));
+        Assert.Equal([new Vec2(0, 0), new Vec2(4, 0), new Vec2(0, 3)], more.Entities.OfType<DxfSolid>().Single().Pts);
+        Assert.Equal(new Vec2(1, 2), more.Entities.OfType<DxfLine>().Single().A);
     }
 
     [Fact]
