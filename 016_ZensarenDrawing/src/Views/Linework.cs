@@ -69,7 +69,7 @@ public static class Linework
                 // pieces outside the edit's range survive.
                 switch (e.Action)
                 {
-                    case "show": next.Add(mid.Role == "hidden" ? mid : mid with { Role = "projection" }); break;
+                    case "show": next.Add(mid.Role == "hidden" ? mid with { Role = "projection" } : mid); break;
                     case "style": next.Add(mid with { Style = LineStyles.Merge(e.Style ?? new(null, null, null), mid.Style) }); break;
                 }
                 if (q < 0.9999) next.Add(Piece(l, q, 1));

@@ -61,6 +61,9 @@ public class DrawingRulesTests
         Assert.Equal(new LineStyleSpec(7, "#ff0000", "dashed"), drawn.Lines[1].Style);
         var (_, missed) = Linework.Apply(d, [edit with { Element = "other" }]);
         Assert.Equal(["e1"], missed);
+        // Shown, a hidden line's covered middle is drawn as projection.
+        var (shown, _) = Linework.Apply(d with { Lines = [d.Lines[0] with { Role = "hidden" }] }, [edit with { Action = "show" }]);
+        Assert.Equal(["hidden", "projection", "hidden"], shown.Lines.Select(l => l.Role));
     }
 
     [Fact]
