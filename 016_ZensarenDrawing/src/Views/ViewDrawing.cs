@@ -22,7 +22,8 @@ public sealed record ViewDrawing(
             Cuts.Select(c => c with { Loops = c.Loops.Select(l => l.Select(p => p + d).ToArray()).ToList() }).ToList(),
             Lines.Select(l => l with { A = l.A + d, B = l.B + d }).ToList(),
             Fills?.Select(f => f with { Loops = f.Loops.Select(l => l.Select(p => p + d).ToArray()).ToList() }).ToList(),
-            Texts?.Select(t => t with { At = t.At + d }).ToList());
+            Texts?.Select(t => t with { At = t.At + d }).ToList(),
+            Outlines?.Select(l => l with { A = l.A + d, B = l.B + d }).ToList());
     }
 
     /// <summary>Combine pieces into one drawing, concatenating layers (for a longitudinal section of several spans).</summary>
@@ -37,7 +38,8 @@ public sealed record ViewDrawing(
             pieces.SelectMany(p => p.Cuts).ToList(),
             pieces.SelectMany(p => p.Lines).ToList(),
             pieces.Any(p => p.Fills != null) ? pieces.SelectMany(p => p.Fills ?? new List<DFill>()).ToList() : null,
-            pieces.Any(p => p.Texts != null) ? pieces.SelectMany(p => p.Texts ?? new List<DText>()).ToList() : null);
+            pieces.Any(p => p.Texts != null) ? pieces.SelectMany(p => p.Texts ?? new List<DText>()).ToList() : null,
+            pieces.Any(p => p.Outlines != null) ? pieces.SelectMany(p => p.Outlines ?? new List<DLine>()).ToList() : null);
     }
 
     /// <summary>Bounding box over everything in the drawing.</summary>
