@@ -172,10 +172,10 @@ public sealed record LabelStyle
                     case "leader":
                         if (v is JsonValue jl && jl.TryGetValue<bool>(out var on))
                         {
-                            // Leader yes removes the key rather than storing a value, so Apply
+                            // Leader yes is stored as true rather than a name, so Apply
                             // later resolves it to the kind's built-in leader.
                             if (on)
-                                s.Remove(k);
+                                s[k] = true;
                             else
                                 s[k] = "none";
                         }
