@@ -128,7 +128,8 @@ public static class RebarBvbs
             sets.Add((RebarMarks.TextOf(settings, e), Rebars.Mark(e), spec, positions.Count * Rebars.Count(e), e));
         }
         // A set with several piece shapes gives each its own suffixed row: 204a, 204b, …
-        foreach (var e in m.OfClass("ZensarenRebarSet"))
+        // A set is laid in its host, not drawn in a view, so only its own flag leaves it out.
+        foreach (var e in m.OfClass("ZensarenRebarSet").Where(x => !x.Bool("excludeSchedule")))
         {
             var pieces = RebarSets.PieceSpecs(m, settings, e, geometry);
             string mark = RebarMarks.TextOf(settings, e);

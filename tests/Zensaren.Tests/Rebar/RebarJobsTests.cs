@@ -214,6 +214,8 @@ public class RebarJobsTests
         Assert.Throws<CommandException>(() => Run(s, "addSet", new JsonObject { ["host"] = set }));
         Assert.NotEmpty(Ask(s, "bendingSchedule")["rows"]!.AsArray());
         Assert.StartsWith("BF2D@", (string)Ask(s, "exportBvbs")["text"]!);
+        Run(s, "updateSet", new JsonObject { ["id"] = set, ["excludeSchedule"] = true });
+        Assert.Empty(Ask(s, "bendingSchedule")["rows"]!.AsArray());
     }
 
     [Fact]
