@@ -242,7 +242,7 @@ public static class RebarShapes
             segs.AddRange(HalfTurnHook(pts[^1], (pts[^1] - pts[^2]).Normalized(), r, hei));
         if (hs is { Angle: >= HalfTurn } hsi)
             segs.InsertRange(0, HalfTurnHook(pts[0], (pts[0] - pts[1]).Normalized(), r, hsi with { Flip = !hsi.Flip })
-                .AsEnumerable().Reverse());
+                .AsEnumerable().Reverse().Select(Reversed));
         return segs;
     }
 
@@ -306,6 +306,15 @@ public static class RebarShapes
             new SegArc(c, r, a0, h.Flip ? -System.Math.PI : System.Math.PI),
             new SegLine(end, end - u * h.Length)
         };
+    }
+
+    // The same segment traversed from its end back to its start.
+    static Seg Reversed(Seg seg)
+    {
+        if (seg is SegLine l) return new SegLine(l.B, l.A);
+        if (seg is not SegArc a) return seg;
+        var e = a.At(1);
+        return new SegArc(a.C, a.R, System.Math.Atan2(e.Y - a.C.Y, e.X - a.C.X), -a.Sweep);
     }
 
     // Geometric length along the actual centreline, hooks included (drawing units).
