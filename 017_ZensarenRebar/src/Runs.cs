@@ -33,7 +33,9 @@ public static class Runs
     public static string StepText(double length, double step, IReadOnlyList<Zone>? zones)
     {
         if (zones is not { Count: > 0 })
-            return RebarShapes.Mm(step);
+            return RebarShapes.Mm(length <= Args.LengthEps ? step
+                : step <= Args.LengthEps ? length
+                : length / (Count(length, step) - 1));
         var steps = new List<double>();
         double done = 0;
 
