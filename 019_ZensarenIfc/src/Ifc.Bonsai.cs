@@ -60,14 +60,15 @@ public static class BonsaiStyles
             double Paper(HatchPattern m, HatchUnits? over, double r) => HatchScale.UnitsOf(m, over) == HatchUnits.Model ? r / Scale : r;
             var ink = ownFill ? MaterialGraphics.FillInk(g) : null;
             var over = ink ?? background;
+            string? solid = null;
             var layers = new List<(HatchPattern pattern, double scale, double angle, string ink, double weight)>();
             if (g.Background is { } bh)
             {
                 var pg = Pattern(bh.Hatch);
                 if (pg is not null)
                 {
-                    if (pg.Solid) return ResolvedMaterial.Ink(bh.HatchColor ?? "#000000", g.Halftone, g.HatchOpacity);
-                    layers.Add((pg, Paper(pg, null, Positive(bh.HatchScale ?? g.HatchScale)), bh.HatchAngle ?? 0,
+                    if (pg.Solid) over = solid = ResolvedMaterial.Ink(bh.HatchColor ?? "#000000", g.Halftone, g.HatchOpacity);
+                    else layers.Add((pg, Paper(pg, null, Positive(bh.HatchScale ?? g.HatchScale)), bh.HatchAngle ?? 0,
                         ResolvedMaterial.Ink(bh.HatchColor ?? "#000000", g.Halftone, g.HatchOpacity), bh.HatchWeight ?? pen));
                 }
             }
@@ -77,7 +78,7 @@ public static class BonsaiStyles
                 if (drawn.Solid) return g.HatchColor is null ? "black" : g.HatchInk("#000000");
                 layers.Add((drawn, Paper(drawn, g.HatchUnits, Positive(g.HatchScale)), g.HatchAngle, g.HatchInk("#000000"), g.HatchWeight ?? pen));
             }
-            if (layers.Count == 0) return ink;
+            if (layers.Count == 0) return solid ?? ink;
             var id = "zensaren-" + string.Join("-", layers.Select(l => ClassName(l.pattern.Name).ToLowerInvariant()
                 + (Math.Abs(l.scale - 1) > 1e-9 ? "-x" + N(l.scale).Replace('.', '_') : "")
                 + (Math.Abs(l.angle) > 1e-9 ? "-a" + N(l.angle).Replace('.', '_').Replace('-', 'm') : "")
