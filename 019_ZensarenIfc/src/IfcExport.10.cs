@@ -420,7 +420,8 @@ public static partial class IfcExport
             foreach (var p in b.Parts)
             {
                 var items = p.Items.Select(w => Sweep(w, fr)).ToList();
-                foreach (var it in items) StepFile.Add("IFCSTYLEDITEM", it, Step.L(Style(hex)), "$");
+                if (hex is not null)
+                    foreach (var it in items) StepFile.Add("IFCSTYLEDITEM", it, Step.L(Style(hex)), "$");
                 var o = StepFile.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", Step.L(
                     StepFile.Add("IFCSHAPEREPRESENTATION", body, Step.S("Body"), Step.S("SweptSolid"),
                         Step.L([.. items]))));
