@@ -288,7 +288,7 @@ public static partial class IfcExport
             plan2dContext ??= StepFile.Add("IFCGEOMETRICREPRESENTATIONSUBCONTEXT",
                 Step.S("Annotation"), Step.S("Plan"), "*", "*", "*", "*", model!, "$", Step.E("PLAN_VIEW"), "$");
 
-            // Footprint items go to a FootPrint curve set, the rest to an Annotation one.
+            // Footprint items go to a FootPrint representation, the rest to an Annotation one.
             var sets = new (string identifier, string type, bool footprint)[]
             {
                 ("FootPrint", "GeometricCurveSet", true), ("Annotation", "Annotation2D", false),
@@ -297,22 +297,26 @@ public static partial class IfcExport
             {
                 // Items that cannot be drawn, such as a line with under two points or text without
                 // a string, become null and are dropped.
-                List<string> records = [.. items.Where(i => i.Footprint == footprint).Select(i => i.Kind switch
+                List<(string? id, bool curve)> parts = [.. items.Where(i => i.Footprint == footprint).Select<Plan2dItem, (string? id, bool curve)>(i => i.Kind switch
                 {
-                    "line" when i.Points.Count >= 2 => AddPolyline(i.Points, i.Closed),
-                    "fill" => StepFile.Add("IFCANNOTATIONFILLAREA", AddPolyline(i.Loops[0], true),
-                        i.Loops.Count > 1 ? Step.L(i.Loops.Skip(1).Select(l => AddPolyline(l, true)).ToArray()) : "$"),
-                    "text" when i.Text != null => StepFile.Add("IFCTEXTLITERAL", Step.S(i.Text),
+                    "line" when i.Points.Count >= 2 => (AddPolyline(i.Points, i.Closed), true),
+                    "fill" => (StepFile.Add("IFCANNOTATIONFILLAREA", AddPolyline(i.Loops[0], true),
+                        i.Loops.Count > 1 ? Step.L(i.Loops.Skip(1).Select(l => AddPolyline(l, true)).ToArray()) : "$"), false),
+                    "text" when i.Text != null => (StepFile.Add("IFCTEXTLITERAL", Step.S(i.Text),
                         StepFile.Add("IFCAXIS2PLACEMENT2D", Point2D(i.Points[0]),
                             StepFile.Add("IFCDIRECTION", Step.L(new[] { Step.R(Math.Cos(i.Angle * Math.PI / 180.0)), Step.R(Math.Sin(i.Angle * Math.PI / 180.0)) }))),
-                        Step.E("RIGHT")),
-                    _ => null,
-                }).OfType<string>()];
+                        Step.E("RIGHT")), false),
+                    _ => (null, false),
+                }).Where(p => p.id != null)];
+                List<string> records = [.. parts.Select(p => p.id!)];
+                // Fill areas and text cannot sit in a curve set, so with any of them every item is
+                // its own, in the drawing's order.
+                bool loose = parts.Any(p => !p.curve);
                 // An empty set writes no representation, so an element can have only FootPrint or
                 // only Annotation.
                 if (records.Count == 0) continue;
-                string set = StepFile.Add("IFCGEOMETRICCURVESET", Step.L(records));
-                all.Add(StepFile.Add("IFCSHAPEREPRESENTATION", plan2dContext, Step.S(identifier), Step.S(type), Step.L(new[] { set })));
+                if (!loose) records = [StepFile.Add("IFCGEOMETRICCURVESET", Step.L(records))];
+                all.Add(StepFile.Add("IFCSHAPEREPRESENTATION", plan2dContext, Step.S(identifier), Step.S(loose ? "Annotation2D" : type), Step.L(records)));
             }
             return all;
         }
