@@ -174,7 +174,7 @@ public static partial class IfcExport
                 var relating = modelView.RelatingOf(type.Id, "IfcRelAssociatesMaterial");
                 if (relating is { Class: "IfcMaterialLayerSet" })
                 {
-                    StepFile.Add("IFCRELASSOCIATESMATERIAL", Gid(type.Id, "material"), "$", "$", "$",
+                    StepFile.Add("IFCRELASSOCIATESMATERIAL", Gid(key, "material"), "$", "$", "$",
                         Step.L(new[] { created }), LayerSet(relating));
                 }
                 else if (type.Str("material") is { } materialId
@@ -184,7 +184,7 @@ public static partial class IfcExport
                 }
                 else if (ModuleLayers(x => x.TypeLayers(modelView, type)) is { } moduleLayers)
                 {
-                    StepFile.Add("IFCRELASSOCIATESMATERIAL", Gid(type.Id, "material"), "$", "$", "$",
+                    StepFile.Add("IFCRELASSOCIATESMATERIAL", Gid(key, "material"), "$", "$", "$",
                         Step.L(new[] { created }), ModuleLayerSet(moduleLayers));
                 }
             }
