@@ -359,7 +359,7 @@ public static partial class IfcExport
                     {
                         bool b => Step.Typed(p.Measure, b ? ".T." : ".F."),
                         double d => Step.Typed(p.Measure, Step.R(d)),
-                        int i => Step.Typed(p.Measure, Step.R(i)),
+                        int i => Step.Typed(p.Measure, i.ToString(System.Globalization.CultureInfo.InvariantCulture)),
                         var o => Step.Typed(p.Measure, Step.S(o.ToString()))
                     }, null)).ToList();
                     // Sets with no properties are not written.
