@@ -93,7 +93,7 @@ public static partial class IfcExport {
 					var members = sys.Members.Where(written.ContainsKey).Select(x => written[x]).ToList();
 					// A building system is written only when it has at least one written member.
 					if (members.Count == 0) continue;
-					var id = StepFile.Add("IFCBUILDINGSYSTEM", new[] { Gid(sys.Id), "$", Step.S(sys.Name), "$", "$", Step.E(sys.Predefined), "$" });
+					var id = StepFile.Add("IFCBUILDINGSYSTEM", new[] { Gid(sys.Id), "$", Step.S(sys.Name), "$", "$", Step.E(sys.Predefined.Length > 0 ? sys.Predefined : "NOTDEFINED"), "$" });
 					StepFile.Add("IFCRELASSIGNSTOGROUP", new[] { Gid(sys.Id, "members"), "$", "$", "$", Step.L(members), "$", id });
 					StepFile.Add("IFCRELSERVICESBUILDINGS", new[] { Gid(sys.Id, "serves"), "$", "$", "$", id, Step.L(new[] { buildingRef }) });
 					if (sys.Properties.Count > 0) Define(id, StepFile.Add("IFCPROPERTYSET", new[] { Gid(sys.Id, "pset"), "$", Step.S(sys.PropertySet), "$", Step.L(sys.Properties.Select(x => Single(x.Item1, Step.Typed("IFCLABEL", Step.S(x.Item2)), null)).ToArray()) }), Gid(sys.Id, "pset-rel"));
