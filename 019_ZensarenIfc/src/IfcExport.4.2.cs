@@ -94,7 +94,7 @@ public static partial class IfcExport
                 "$", "$", Step.Typed("IFCMONETARYMEASURE", Step.R(v.UnitValue)),
                 CostItem.Quantity is not null ? ItemRefs.Units.Owner.StepFile.Add("IFCMEASUREWITHUNIT", Step.Typed(MeasureOf(kind), Step.R(1)),
                     ItemRefs.Units.GetOrCreateUnit(kind)) : "$",
-                "$", "$", "$", Step.S(v.Category), "$", "$", "$");
+                "$", "$", Step.S(v.Category), "$", "$", "$");
         }
     }
 }
