@@ -43,7 +43,7 @@ public static partial class IfcExport
         {
             // The unit solid is written at the map origin; each copy's placement moves it into
             // position.
-            var rep = StepFile.Add("IFCSHAPEREPRESENTATION", body, Step.S("Body"), Step.S("Brep"), Step.L(new[] { Brep(unit, hex, Frame.AtZ(0)) }));
+            var rep = StepFile.Add("IFCSHAPEREPRESENTATION", body, Step.S("Body"), Step.S(options.FaceSet ? "Tessellation" : "Brep"), Step.L(new[] { Brep(unit, hex, Frame.AtZ(0)) }));
             var map = StepFile.Add("IFCREPRESENTATIONMAP",
                 StepFile.Add("IFCAXIS2PLACEMENT3D", StepFile.Add("IFCCARTESIANPOINT", "(0.,0.,0.)"), "$", "$"), rep);
             // One map is shared by all copies, each placed by its own instance placement relative
