@@ -173,15 +173,10 @@ public sealed partial class IfcModel
             // With no direction given the line runs along +X. The vector's magnitude scales it, in
             // model units.
             var dir = (Direction(vector?[0]) ?? new Vec3(1, 0, 0)) * (Num(vector?[1]) * _len);
-            Vec3? ResolveTrimPoint(object value)
-            {
-                double v = Num(value);
-                // A parameter trim lies along the unit direction at v times the length unit.
-                // Otherwise the trim is read as a reference to a point, whatever the master
-                // setting names.
-                return master == "PARAMETER_VALUE" ? origin + Vec3.Unit(dir) * (v * _len) : Point(File.Get(((StepRef)value).Id));
-            }
-            var ends = new[] { ResolveTrimPoint(c[1]), ResolveTrimPoint(c[2]) }.OfType<Vec3>().Where(p => double.IsFinite(p.X) && double.IsFinite(p.Y) && double.IsFinite(p.Z)).ToList();
+            // A parameter trim lies that many direction vectors, magnitude included, from the
+            // origin; a trim with a point alone, or preferring it, is read as that point.
+            var ray = new AxisRay { origin = origin, dir = dir };
+            var ends = new[] { ResolveTrimPoint(c[1], ref trims, ref ray), ResolveTrimPoint(c[2], ref trims, ref ray) }.OfType<Vec3>().Where(p => double.IsFinite(p.X) && double.IsFinite(p.Y) && double.IsFinite(p.Z)).ToList();
             // Both ends must resolve to finite points, or the trimmed line is dropped entirely.
             return ends.Count == 2 ? ends : [];
         }

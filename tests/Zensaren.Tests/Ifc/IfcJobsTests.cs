@@ -99,6 +99,22 @@ public class IfcJobsTests
         var (lo, hi) = Box(s, Wall);
         Near(new(1, 0, 3), lo);
         Near(new(5, 0.2, 5.5), hi);
+
+        // A plan line trimmed at parameters 0 and 2 of a 1000 mm vector is 2 m long.
+        var drawn = NewSession();
+        Import(drawn, File("""
+            #200=IFCBUILDINGELEMENTPROXY('0YvctVUKr0kugbFTf53O9L',$,'Mark',$,$,#101,#201,$,$);
+            #201=IFCPRODUCTDEFINITIONSHAPE($,$,(#202));
+            #202=IFCSHAPEREPRESENTATION(#20,'FootPrint','Curve2D',(#203));
+            #203=IFCTRIMMEDCURVE(#204,(IFCPARAMETERVALUE(0.)),(IFCPARAMETERVALUE(2.)),.T.,.PARAMETER.);
+            #204=IFCLINE(#205,#206);
+            #205=IFCCARTESIANPOINT((0.,0.));
+            #206=IFCVECTOR(#207,1000.);
+            #207=IFCDIRECTION((1.,0.));
+            #208=IFCRELCONTAINEDINSPATIALSTRUCTURE('1YvctVUKr0kugbFTf53O9L',$,$,$,(#200),#50);
+            """));
+        var line = Assert.Single(Plan2d.Read(drawn.Model.Get("0YvctVUKr0kugbFTf53O9L")!)).Points;
+        Assert.Equal(2, (line[1] - line[0]).Length, 6);
     }
 
     [Fact]
