@@ -86,6 +86,7 @@ public sealed partial class IfcModel
             // the stored sweep has a non-negative Z.
             var (found, normal) = sweep.Z < -1e-9 && !truncationCap ? (faces[j], -sweep) : (faces[i], sweep);
             prisms.Add(new ShapePrism([.. found.Outer], [.. found.Holes.Select(hole => (IReadOnlyList<Vec3>)[.. hole])], normal, clipped, "brep"));
+            break;
             }
         }
         return prisms;
