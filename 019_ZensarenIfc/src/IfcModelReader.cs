@@ -117,7 +117,7 @@ namespace Zensaren.Ifc
             if (V("perimeter") is { } g) values2["paint"] = g;
             if (V("It") is { } t) values2["It"] = t;
             // A warping constant at or below zero is read as not known and left out.
-            if (V("Iw") is { } w) { if (w > Unknown) values2["Iw"] = w; }
+            if (V("Iw") is { } w) { if (w > Unknown && values["Iw"].Value > Unknown) values2["Iw"] = w; }
 
             // which given second moment belongs to which axis is decided by the closer fit
             // to the computed ones
