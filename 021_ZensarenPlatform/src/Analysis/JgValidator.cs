@@ -22,6 +22,9 @@ public static class JgValidator
 
     static readonly string[] UnitKeys = ["length", "force", "mass", "temperature", "stress", "weight_density"];
 
+    // The string in a node, or null when it is absent or not a string.
+    static string? Text(JsonNode? n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+
     /// <summary>
     /// Resolves a reference to an entity's id set; the singular in the message is the plural minus
     /// its last letter, so "nodes" gives "node". A present reference is returned even when unknown,
@@ -56,7 +59,7 @@ public static class JgValidator
         a.errors = [];
 
         // The version must match exactly; a missing or non-string value also fails here.
-        if ((string?)doc["schema_version"] != "1.0.0")
+        if (Text(doc["schema_version"]) != "1.0.0")
             a.errors.Add("schema_version is not 1.0.0.");
 
         if (doc["units"] is not JsonObject units)
@@ -102,7 +105,7 @@ public static class JgValidator
                 }
                 // An item whose id is missing or empty is still checked for its other keys, and is
                 // reported with "?" when the id is absent.
-                var id = (string?)o["id"];
+                var id = Text(o["id"]);
                 foreach (var k in Required[entity])
                     if (!o.ContainsKey(k))
                         a.errors.Add($"{entity} {id ?? "?"}: {k} is missing.");
@@ -116,7 +119,7 @@ public static class JgValidator
         // Items that are not objects were reported above and are skipped from here on.
         foreach (var n in (doc["nodes"] as JsonArray)?.OfType<JsonObject>() ?? [])
         {
-            var id = (string?)n["id"];
+            var id = Text(n["id"]);
             if ((n["coordinates"] as JsonArray) is not { Count: 3 })
                 a.errors.Add($"Node {id}: coordinates are not exactly [X, Y, Z].");
             else if (n["coordinates"]!.AsArray().Any(x => x is not JsonValue))
@@ -136,7 +139,7 @@ public static class JgValidator
 
         foreach (var f in (doc["frames"] as JsonArray)?.OfType<JsonObject>() ?? [])
         {
-            var id = (string?)f["id"];
+            var id = Text(f["id"]);
             var i = Ref("nodes", f["node_i"], $"Frame {id} node_i", false, ref a);
             var j = Ref("nodes", f["node_j"], $"Frame {id} node_j", false, ref a);
             // a frame that connects a node to itself has no length and is not an element.
@@ -167,7 +170,7 @@ public static class JgValidator
 
         foreach (var s in (doc["shells"] as JsonArray)?.OfType<JsonObject>() ?? [])
         {
-            var id = (string?)s["id"];
+            var id = Text(s["id"]);
             if (s["node_ids"] is not JsonArray ids)
                 a.errors.Add($"Shell {id}: node_ids is not a list.");
             else
@@ -188,7 +191,7 @@ public static class JgValidator
 
         foreach (var s in (doc["sections"] as JsonArray)?.OfType<JsonObject>() ?? [])
         {
-            var id = (string?)s["id"];
+            var id = Text(s["id"]);
             var status = (string?)s["property_status"];
             // A missing status fails here, and none of the checks below that depend on it then
             // run.
