@@ -25,7 +25,7 @@ public static class SectionProperties
     }
     /// <summary>
     /// A shape's properties about its centroid. Null when the width or depth isn't positive
-    /// and finite — there is no section to speak of among the holes alone.
+    /// and finite, a user's outline aside — there is no section to speak of among the holes alone.
     /// </summary>
     public static SectionProps? Of(SectionShape s)
     {
@@ -85,7 +85,7 @@ public static class SectionProperties
     /// </summary>
     private static SectionProps? Core(SectionShape s)
     {
-        if (s.Width <= 0 || s.Depth <= 0 || !double.IsFinite(s.Width) || !double.IsFinite(s.Depth)) return null;
+        if ((s.Width <= 0 || s.Depth <= 0 || !double.IsFinite(s.Width) || !double.IsFinite(s.Depth)) && s.Kind != "outline") return null;
         // the catalogue section's standard, family and root radius, if it is one; the shape's
         // own values override those
         var named = CatalogueOf(s.Designation);
