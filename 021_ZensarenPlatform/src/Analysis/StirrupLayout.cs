@@ -31,7 +31,7 @@ public sealed record StirrupLayout(bool Enabled, double Diameter, double Cover,
         // zones.
         var zones = o["zones"] is System.Text.Json.Nodes.JsonArray arr
             ? arr.OfType<System.Text.Json.Nodes.JsonObject>()
-                .Select(z => (Json.Number(z["share"]) ?? 1.0 / 3, Json.Number(z["step"]) ?? d.Step))
+                .Select(z => (Json.Number(z["share"]) ?? 1.0 / 3, Json.Number(z["step"]) ?? Json.Number(o["step"]) ?? d.Step))
                 .ToList()
             : null;
         // "enabled" counts only as a JSON boolean true; a string or number reads as off.
