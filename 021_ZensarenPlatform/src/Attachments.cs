@@ -71,15 +71,19 @@ public static class Attachments
         r.Query("element.attachPreview", (q, a) =>
         {
             AttachSpec spec = Spec(a);
+            bool add = a["add"] is JsonValue v && v.TryGetValue(out bool b) && b;
             var arr = new JsonArray();
             foreach (var (e, x) in Elements(q.Model, q.Services, Args.Ids(a), spec.End))
             {
                 // The same refusals as the command throw here too, so one bad element fails the
                 // whole preview.
-                Check(q.Model, q.Services, e, x, spec);
+                AttachSpec s = add && spec.Level == null && x.StateOf(q.Model, e, spec.End) is { } state
+                    ? spec with { Targets = state.Targets.Where(t => q.Model.Get(t) != null).Concat(spec.Targets).Distinct().ToList() }
+                    : spec;
+                Check(q.Model, q.Services, e, x, s);
                 // Passing the spec asks the module for the result as if attached; Describe passes
                 // null for the current state.
-                JsonObject r = x.Result(q.Model, q.Services, e, spec.End, spec)!;
+                JsonObject r = x.Result(q.Model, q.Services, e, spec.End, s)!;
                 r["id"] = e.Id;
                 r["end"] = spec.End;
                 arr.Add(r);
@@ -111,7 +115,7 @@ public static class Attachments
         string end = End((string)a["end"]!);
         // Non-string entries are dropped and repeated ids kept once, so ["a", 3, "a"] becomes
         // ["a"].
-        var targets = a["targets"] is JsonArray t ? t.Select(n => (string?)n).OfType<string>().Distinct().ToList() : [];
+        var targets = a["targets"] is JsonArray t ? t.Select(n => n is JsonValue jv && jv.TryGetValue(out string? id) ? id : null).OfType<string>().Distinct().ToList() : [];
         AttachLevel? level = null;
         if (a["level"] is JsonObject lv)
         {
