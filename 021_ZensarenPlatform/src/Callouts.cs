@@ -277,8 +277,8 @@ public static class Callouts
         // The next scale down the drawing standard — but never less than
         // doubling on the parent's (a parent at 1:2.5 cannot step down to 1:2),
         // and always marked larger than the parent's, not equal to it.
-        double cap = Math.Min(20, parentScale / 2);
-        // The cap is half the parent's scale, and never above 20. Example: a parent at 1:100 caps
+        double cap = parentScale / 2;
+        // The cap is half the parent's scale. Example: a parent at 1:100 caps
         // at 50, so the largest standard scale at or under 50 is taken. A parent at 1:2.5 caps at
         // 1.25, so 1:2 is never chosen.
         double next = scales.LastOrDefault(s => s <= cap + 1e-9);
