@@ -297,11 +297,11 @@ public static class Cde
                 cde["naming"] = naming.ToJson();
                 // When "requiredProps" is absent, the stored list is left as it is. When it is
                 // present but not an array, the list is removed. When it is an array, its entries
-                // are trimmed, blanks are dropped and duplicates removed.
+                // are trimmed, non-strings and blanks are dropped and duplicates removed.
                 if (a.ContainsKey("requiredProps"))
                     if (a["requiredProps"] is JsonArray req)
                         cde["requiredProps"] = new JsonArray(req.OfType<JsonNode>()
-                            .Select(x => (string?)x).OfType<string>()
+                            .Select(x => x is JsonValue v && v.TryGetValue<string>(out var str) ? str : null).OfType<string>()
                             .Select(x => x.Trim()).Where(x => x.Length > 0).Distinct()
                             .Select(x => (JsonNode)x).ToArray());
                     else cde.Remove("requiredProps");

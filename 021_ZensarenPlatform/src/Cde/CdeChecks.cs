@@ -39,7 +39,7 @@ public static class CdeChecks
         {
             // An entry that is not a string becomes null and is dropped, so a malformed entry is
             // skipped rather than failing the run.
-            foreach (var n in list.Select(x => (string)x!).OfType<string>())
+            foreach (var n in list.Select(x => x is JsonValue v && v.TryGetValue<string>(out var str) ? str : null).OfType<string>())
             {
                 // A name found among the defaults keeps the default classes; any other name gets
                 // every class of each standard property set that carries it, and a name no set
