@@ -54,7 +54,7 @@ public static class Bcf {
     /// Null nodes, non-strings and empty strings are dropped, and a missing or non-array node gives
     /// an empty list; order and duplicates are kept.
     /// </summary>
-    public static List<string> Strings (JsonNode n) => [.. (n as JsonArray ?? []).Select (x => (string)x).OfType<string> ().Where (s => s.Length > 0)];
+    public static List<string> Strings (JsonNode n) => [.. (n as JsonArray ?? []).Select (x => x is JsonValue v && v.TryGetValue (out string t) ? t : null).OfType<string> ().Where (s => s.Length > 0)];
 
     /// <summary>A BCF number, in the invariant culture.</summary>
     public static string Num (double v) => Math.Round (v, 6).ToString ("0.######", CultureInfo.InvariantCulture);
