@@ -182,9 +182,8 @@ public static class Classifications
         {
             var s = Require(ctx.Model, (string)a["id"] ?? (string)a["system"]!);
             var items = Items(s);
-            // ToDictionary throws on duplicate codes, so this relies on the stored list holding
-            // each code once, which addItems keeps.
-            var at = items.Select((x, i) => (x.Code, i)).ToDictionary(p => p.Code, p => p.i);
+            // A code stored more than once (a paste at create may repeat one) maps to its first row.
+            var at = items.Select((x, i) => (x.Code, i)).DistinctBy(p => p.Code).ToDictionary(p => p.Code, p => p.i);
             foreach (var it in ParseItems(a["items"]))
                 if (at.TryGetValue(it.Code, out var i)) items[i] = it;  // Replace the row, keep its place
                 else { at[it.Code] = items.Count; items.Add(it); }

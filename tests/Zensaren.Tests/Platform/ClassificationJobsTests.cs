@@ -34,6 +34,11 @@ public class ClassificationJobsTests
         s.Execute("classification.delete", new JsonObject { ["id"] = id }, out _);
         Assert.Null(s.Model.Get(id));
         Assert.Empty(Classifications.RefsOf(s.Model.Get(wall)));
+
+        // A paste at create may repeat a code; adding items to that system still works.
+        s.Execute("classification.create", new JsonObject { ["name"] = "Pasted", ["items"] = new JsonArray(Item("A", "One"), Item("A", "Again")) }, out _);
+        s.Execute("classification.addItems", new JsonObject { ["system"] = "Pasted", ["items"] = new JsonArray(Item("A", "First"), Item("B", "Two")) }, out r);
+        Assert.Equal(3, (int)r!["count"]!);
     }
 
     [Fact]
