@@ -768,7 +768,7 @@ public static class Components
             if (m.Get(Joins.Other(r, member)) is not { } o || Groups.Of(m, o.Id)?.Id == group) continue;
             // A join created by this edit is a limit on its own. An older join counts only if its
             // other wall was also changed.
-            if (!changed.Any(x => x.Id == r.Id && x.Before is null)) return o;
+            if (changed.Any(x => x.Id == r.Id && x.Before is null)) return o;
             if (edit.EntityChanges.Any(x => x.Id == o.Id)) return o;
         }
         return null;
