@@ -42,7 +42,7 @@ public sealed record ViewContext(IModelView Model, Entity View, string Kind,
                     var o = s.Vertices[f.Outer[0]];
                     // Only faces nearer the viewer than the point count; the 1e-3 margin keeps the
                     // face a point lies on from hiding that point.
-                    if (Vec3.Dot(f.Normal, o - eye) / toward > depth - 1e-3) continue;
+                    var t = Vec3.Dot(f.Normal, o - eye) / toward; if (t < 0 || t > depth - 1e-3) continue;
                     // The face and its holes are laid into view coordinates as rings, first the
                     // outline, then each hole, so a point inside a hole stays seen.
                     var rings = new Vec2[1 + f.Holes.Length][]; rings[0] = f.Outer.Select(i => Map(s.Vertices[i])).ToArray();
