@@ -14,12 +14,13 @@ using System.Text.Json.Nodes;
 public sealed record CropBox( double[] Center, double[] Size, double Rotation ) {
 
     /// <summary>
-    /// Re-declared as init properties so a with-copy can replace Center, Size or Rotation, but the
-    /// cached _c and _s keep the original angle.
+    /// Re-declared as init properties so a with-copy can replace Center, Size or Rotation; replacing
+    /// Rotation also refreshes the cached _c and _s.
     /// </summary>
     public double[] Center { get; init; } = Center;
     public double[] Size { get; init; } = Size;
-    public double Rotation { get; init; } = Rotation;
+    private readonly double _rotation = Rotation;
+    public double Rotation { get => _rotation; init { _rotation = value; _c = Math.Cos( value * Math.PI / 180 ); _s = Math.Sin( value * Math.PI / 180 ); } }
 
     // Cos/sin hoisted once: Inside is the per-point test run across the
     // whole cloud on a crop change.
