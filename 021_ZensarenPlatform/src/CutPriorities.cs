@@ -19,7 +19,9 @@ public static class CutPriorities
         if (cutters is null) return parts;
 
         // One box covering every part, to ask about cutters with.
-        List<(Vec3 Min, Vec3 Max)> bounds = parts.Select(p => Measure.Bounds(p.Solid)!.Value).ToList();
+        List<(Vec3 Min, Vec3 Max)?> own = parts.Select(p => Measure.Bounds(p.Solid)).ToList();
+        List<(Vec3 Min, Vec3 Max)> bounds = [.. own.Where(b => b.HasValue).Select(b => b!.Value)];
+        if (bounds.Count == 0) return parts;
         (Vec3 Min, Vec3 Max) first = (
             new Vec3(bounds.Min(b => b.Min.X), bounds.Min(b => b.Min.Y), bounds.Min(b => b.Min.Z)),
             new Vec3(bounds.Max(b => b.Max.X), bounds.Max(b => b.Max.Y), bounds.Max(b => b.Max.Z)));
@@ -44,7 +46,8 @@ public static class CutPriorities
         {
             GeometryPart part = parts[i];
             // Only the cutters whose box overlaps this part's box.
-            List<Solid> nearby = [.. everything.Where((_, k) => boxes[k] is var b && b.HasValue && Meets(b.Value, bounds[i]))];
+            if (own[i] is not { } box) { result.Add(part); continue; }
+            List<Solid> nearby = [.. everything.Where((_, k) => boxes[k] is var b && b.HasValue && Meets(b.Value, box))];
             if (nearby.Count == 0) { result.Add(part); continue; }
             try
             {
