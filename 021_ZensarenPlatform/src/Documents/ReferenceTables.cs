@@ -107,11 +107,12 @@ public static class ReferenceTables
             foreach (var fol in folders.Values)
             {
                 var p = fol.Parent;
-                while (p is not null)
+                var seen = new HashSet<string>(StringComparer.Ordinal);
+                while (p is not null && seen.Add(p))
                 {
                     if (p == fo) { folder_f.Add(fol.Id); break; }
-                    // A parent missing from the index ends the walk; nothing here limits the climb
-                    // when parents form a cycle.
+                    // A parent missing from the index ends the walk; a parent already visited ends
+                    // it too, so parents that form a cycle stop the climb.
                     p = folders.GetValueOrDefault(p)?.Parent;
                 }
             }
