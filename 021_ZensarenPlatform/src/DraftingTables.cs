@@ -146,7 +146,7 @@ public static partial class DraftingTables
                 // the start of another merge, so two merges never overlap; the cell at k keeps its
                 // own span and this one shrinks to k columns.
                 for (int k = 1; k < cs; k++) if (cells[r, c + k].Covered || cells[r, c + k].RowSpan > 1 || cells[r, c + k].ColSpan > 1) { cs = k; break; }
-                cells[r, c] = new Cell(o["t"]?.GetValue<string>() ?? "", rs, cs, o);
+                cells[r, c] = new Cell(o["t"] is JsonValue tv && tv.TryGetValue<string>(out string? tt) && tt != null ? tt : "", rs, cs, o);
                 // Every cell the merge covers becomes blank and covered and points back at this
                 // cell in the master grid; the master cell alone keeps the text and the style
                 // object.
