@@ -33,7 +33,7 @@ public static class DrawOrder
 
     /// <summary>
     /// The notes of a diagram, in the order they are drawn: first those ranked below zero, then
-    /// those ranked above zero, each by rank, then the unranked working marks by kind. Ties keep
+    /// the unranked working marks by kind, then those ranked above zero, each by rank. Ties keep
     /// the order the model holds them in. <c>BelowFrom</c> is the number of notes ranked below zero.
     /// </summary>
     public static (List<Entity> Notes, int BelowFrom) Stack(IModelView m, string viewId)
@@ -45,16 +45,16 @@ public static class DrawOrder
         // A non-finite or absent rank counts as 0 through Of, so such notes land in the working
         // group, never here.
         List<Entity> below = [..g.Where(x => Of(x.e) < 0).OrderBy(x => Of(x.e)).ThenBy(x => x.i).Select(x => x.e)];
-        // The ranked-above group is placed before the working group, so unranked notes are drawn
-        // last, after every positively ranked note.
+        // The ranked-above group is placed after the working group, so positively ranked notes are
+        // drawn last, in front of every unranked note.
         List<Entity> on_top = [..g.Where(x => Of(x.e) > 0).OrderBy(x => Of(x.e)).ThenBy(x => x.i).Select(x => x.e)];
         // The working marks are ordered by kind first and then by original position. For example,
         // a TAG at index 0 and a DRAFT at index 3 come out as DRAFT then TAG.
         List<Entity> working = [..g.Where(x => Of(x.e) == 0).OrderBy(x => KindRank(x.e)).ThenBy(x => x.i).Select(x => x.e)];
 
-        // BelowFrom is the count of the first group, which is also the index where the positively
-        // ranked notes start. With no negative ranks it is 0.
-        return ([..below, ..on_top, ..working], below.Count);
+        // BelowFrom is the count of the first group, which is also the index where the working
+        // marks start. With no negative ranks it is 0.
+        return ([..below, ..working, ..on_top], below.Count);
     }
 
     /// <summary>
