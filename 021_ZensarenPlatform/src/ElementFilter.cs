@@ -50,7 +50,7 @@ public sealed record ElementFilter(IReadOnlyList<string> Classes, IReadOnlyList<
     /// non-array value gives an empty list, so an absent key means the filter does not restrict by
     /// it.
     /// </summary>
-    private static List<string> Strings(JsonNode? n) => (n as JsonArray)?.Select(x => ((string?)x)?.Trim())
+    private static List<string> Strings(JsonNode? n) => (n as JsonArray)?.Select(x => x is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim() : null)
         .OfType<string>().Where(s => s.Length > 0).Distinct().ToList() ?? new();
 
     private IEnumerable<(string Key, IReadOnlyList<string> List)> Lists() => new[]
