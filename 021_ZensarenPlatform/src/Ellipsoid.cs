@@ -52,7 +52,8 @@ public sealed record Ellipsoid(string Name, double A, double InvF)
             if (Math.Abs(next - lat) < 1e-14) { lat = next; break; }
             lat = next;
         }
-        // Height through the cosine blows up near the poles, where cos(lat) nears zero.
-        return (lat, lon, p / Math.Cos(lat) - n);
+        // Height by projecting onto the normal, which stays sound at the poles as well.
+        var sl = Math.Sin(lat);
+        return (lat, lon, p * Math.Cos(lat) + z * sl - A * Math.Sqrt(1.0 - E2 * sl * sl));
     }
 }
