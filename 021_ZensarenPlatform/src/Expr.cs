@@ -133,14 +133,17 @@ public static class Expr
         var found = new List<string>();
         try
         {
-            // Every name resolves to 1 so evaluation runs on and reaches later names; no range
+            // Every name resolves to 1 so evaluation runs on and reaches later names, and a value
+            // that cannot be computed, such as a division by zero, stands as 1 as well; no range
             // resolver is passed, so a formula with a range stops at the range and keeps only the
             // names read before it.
-            EvalValue(formula, n =>
+            if (formula.Length > MaxLength) return found;
+            var p = new Parser(formula, n =>
             {
                 if (!found.Contains(n)) found.Add(n);
                 return XValue.Of(1);
-            });
+            }, null) { Lenient = true };
+            p.Expression(0);
         }
         catch (ExprException) { /* the names read before the error are kept */ }
         return found;
@@ -180,6 +183,16 @@ public static class Expr
         public int Pos => i;
         public bool End => i >= s.Length;
 
+        /// <summary>Where set, an operator or function that cannot compute its value gives 1 instead of failing.</summary>
+        public bool Lenient { get; init; }
+
+        private XValue Safe(Func<XValue> f)
+        {
+            if (!Lenient) return f();
+            try { return f(); }
+            catch (ExprException) { return XValue.Of(1); }
+        }
+
         public void SkipSpace() { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
 
         private bool Eat(string tok)
@@ -217,7 +230,7 @@ public static class Expr
                 // Right-associative "^" parses its right side at its own level, so 2^3^2 is 2^9 =
                 // 512; a left-associative operator parses it one level higher, so 8-3-2 is 3.
                 var rhs = Expression(b.right ? b.prec : b.prec + 1);
-                v = Apply(b.op, v, rhs);
+                v = Safe(() => Apply(b.op, v, rhs));
             }
             depth--;
             return v;
@@ -381,7 +394,7 @@ public static class Expr
                         } while (Eat(";") || Eat(","));
                         if (!Eat(")")) throw new ExprException($"{word}(…) is not closed.");
                     }
-                    return Call(word.ToLowerInvariant(), args);
+                    return Safe(() => Call(word.ToLowerInvariant(), args));
                 }
                 // These constants are matched in any case, after the function check, so "pi(" is
                 // still reported as not a function.
