@@ -81,6 +81,12 @@ public static class Marks
     public const string DefaultPrefix = "E";
     public const double Quantum = 0.0005;
 
+    private static double Snap(double x)
+    {
+        var r = Math.Round(x / Quantum);
+        return r == 0 ? 0 : r;
+    }
+
     /// The shape, for identity: the part's vertices in its own frame, rounded
     /// to the quantum, with its materials, export class and finish.
     ///
@@ -110,7 +116,7 @@ public static class Marks
                 // Coordinates become integer multiples of the quantum, so float noise below half a
                 // quantum does not change the signature. For example, 0.00124 / 0.0005 = 2.48,
                 // which rounds to 2.
-                return $"{Math.Round(v.X / Quantum)},{Math.Round(v.Y / Quantum)},{Math.Round(v.Z / Quantum)}";
+                return $"{Snap(v.X)},{Snap(v.Y)},{Snap(v.Z)}";
             }).Distinct().Order(StringComparer.Ordinal))).Min(StringComparer.Ordinal);
         var faces = string.Join(",",
             g.Parts.Select(p => p.Material == null ? "" : q.Model.Get(p.Material)?.Name ?? p.Material)
