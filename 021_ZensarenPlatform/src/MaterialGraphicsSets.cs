@@ -332,15 +332,16 @@ public static class MaterialGraphicsSets
     {
         var json = (JsonObject)s.Json.DeepClone();
         var entries = json["entries"] as JsonArray ?? [];
-        foreach (var e in entries.OfType<JsonObject>())
+        foreach (var e in entries.OfType<JsonObject>().ToList())
         {
             if (e["match"] is not JsonObject match) continue;
             if ((string?)match["material"] is not { } id) continue;
-            match.Remove("material");
-            // A material missing from this model loses its match condition entirely, so the entry
-            // then matches more widely than before; only an existing material becomes an anchored,
+            // An entry for a material missing from this model is left out of the file, as it would
+            // otherwise match more widely than before; only an existing material becomes an anchored,
             // escaped name.
-            if (m.Get(id) is { } material) match["materialName"] = "^" + Regex.Escape(Fold(material.Name)) + "$";
+            if (m.Get(id) is not { } material) { entries.Remove(e); continue; }
+            match.Remove("material");
+            match["materialName"] = "^" + Regex.Escape(Fold(material.Name)) + "$";
         }
         return json;
     }
