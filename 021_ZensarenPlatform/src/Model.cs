@@ -37,7 +37,24 @@ public sealed record Diff(
                                       Later(Render, next.Render, next.RenderRemoved, r => r.NodeId), [],
                                       next.State,
                                       Later(Relations, next.Relations, next.RemovedRelations, r => r.Id), [],
-                                      Later(Meshes ?? [], next.Meshes ?? [], next.MeshesRemoved ?? [], m => m.Id), []) : next;
+                                      Later(Meshes ?? [], next.Meshes ?? [], next.MeshesRemoved ?? [], m => m.Id), [])
+        : next.Reset ? next
+        : new(next.Version, false,
+              Later(Nodes, next.Nodes, next.RemovedNodes, n => n.Id),
+              Gone(RemovedNodes, next.Nodes, next.RemovedNodes, n => n.Id),
+              Later(Edges, next.Edges, next.RemovedEdges, e => e.Id),
+              Gone(RemovedEdges, next.Edges, next.RemovedEdges, e => e.Id),
+              Later(Render, next.Render, next.RenderRemoved, r => r.NodeId),
+              Gone(RenderRemoved, next.Render, next.RenderRemoved, r => r.NodeId),
+              next.State,
+              Later(Relations, next.Relations, next.RemovedRelations, r => r.Id),
+              Gone(RemovedRelations, next.Relations, next.RemovedRelations, r => r.Id),
+              Later(Meshes ?? [], next.Meshes ?? [], next.MeshesRemoved ?? [], m => m.Id),
+              Gone(MeshesRemoved ?? [], next.Meshes ?? [], next.MeshesRemoved ?? [], m => m.Id));
+
+    /// <summary>Ids removed by either batch, except those the later batch adds back.</summary>
+    private static List<string> Gone<T>(IEnumerable<string> first, IEnumerable<T> then, IEnumerable<string> removed, System.Func<T, string> id) =>
+        [.. first.Except(then.Select(id)).Union(removed)];
 
     /// <summary>Later wins per id, in first-sighted order; removed ids drop out.</summary>
     internal static List<T> Later<T>(IEnumerable<T> first, IEnumerable<T> then, IEnumerable<string> removed, System.Func<T, string> id)
