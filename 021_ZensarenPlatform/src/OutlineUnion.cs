@@ -125,8 +125,8 @@ public static class OutlineUnion
             }
 
         // 3. Survivors: an edge another ring runs back along is interior and
-        // drops; an edge other rings share in the same direction is kept once,
-        // by the lowest ring; any other edge stays unless its midpoint lies
+        // drops; an edge other rings share in the same direction is judged once,
+        // by the lowest ring; an edge stays unless its midpoint lies
         // inside another ring.
         var kept = new List<Edge>();
         foreach (var e in all)
@@ -140,17 +140,16 @@ public static class OutlineUnion
             var same = others.Where(o => o.From == e.From && o.To == e.To && Close(o.Rise, e.Rise)).ToList();
             if (same.Count > 0)
             {
-                // Among coincident same-direction edges, only the lowest owner keeps it, so the
+                // Among coincident same-direction edges, only the lowest owner may keep it, so the
                 // boundary appears once.
-                if (same.All(o => o.Owner > e.Owner))
-                    kept.Add(e);
-                continue;
+                if (!same.All(o => o.Owner > e.Owner))
+                    continue;
             }
             var curve = new PathCurve(points[e.From], points[e.To], e.Rise);
             var mid = curve.PointAt(curve.Length / 2);
             // The test uses the curve midpoint, not the chord midpoint, so arced edges are judged
             // on their true path.
-            if (!Enumerable.Range(0, rings.Count).Any(j => j != e.Owner && Polygon2.Contains(built[j], mid)))
+            if (!Enumerable.Range(0, rings.Count).Any(j => j != e.Owner && !same.Any(o => o.Owner == j) && Polygon2.Contains(built[j], mid)))
                 kept.Add(e);
         }
 
