@@ -31,7 +31,8 @@ public sealed class OverlayModel(IModelView inner, IEnumerable<Entity> put, IEnu
         inner.OfClass(@class).Where(e => !removed.Contains(e.Id))
             .Select(e => over.TryGetValue(e.Id, out var o) ? o : e)
             .Where(e => e.Class == @class)
-            .Concat(over.Values.Where(e => e.Class == @class && inner.Get(e.Id) is null));
+            .Concat(over.Values.Where(e => e.Class == @class
+                && (inner.Get(e.Id) is not { } i || (i.Class != @class && !removed.Contains(e.Id)))));
     public IEnumerable<Relation> RelationsOf(string id, string? relationClass = null) => inner.RelationsOf(id, relationClass);
     public IEnumerable<Relation> RelatedBy(string id, string? relationClass = null) => inner.RelatedBy(id, relationClass);
     /// <summary>
