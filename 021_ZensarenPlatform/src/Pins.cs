@@ -75,11 +75,12 @@ public static class Pins
         foreach (var id in ids)
         {
             var e = ctx.Model.Get(id);
-            // Ids that no longer resolve and copies that came out unpinned are skipped, so no
-            // revision is written for them.
-            if (e == null || !Is(e)) continue;
+            // Ids that no longer resolve and copies that came out unpinned and unlocked are skipped,
+            // so no revision is written for them.
+            if (e == null || (!Is(e) && e.Attrs[LockedToKey] == null)) continue;
             var a = e.CloneAttrs();
             a.Remove(Key);
+            a.Remove(LockedToKey);   // a copy does not follow the original's axis or plane
             ctx.Replace(e.With(null, a, null));
         }
     }

@@ -66,6 +66,9 @@ public class PlacingJobsTests
         });
         Assert.Equal([3.0, 0, 3, 6], Ends(s, w));
         Assert.Equal("axis", (string?)s.Get(w).Attrs[Pins.LockedToKey]!["kind"]);
+        // A copy comes out free: neither pinned nor locked to the axis.
+        var copy = (string)s.Run("element.transform", new() { ["ids"] = new JsonArray(w), ["op"] = "copy", ["by"] = new JsonArray(2, 0) })!["copies"]![w]!;
+        Assert.Null(s.Get(copy).Attrs[Pins.LockedToKey]);
     }
 
     [Fact]
