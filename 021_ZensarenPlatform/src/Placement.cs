@@ -178,7 +178,7 @@ public static class Placement
                         // Only ends lying on this element's path, within 1e-6, are moved; an end
                         // elsewhere on the neighbour stays put, so the neighbour stretches rather
                         // than shifts.
-                        if (d < 1e-6) { attrs[key] = J(t.Point(p)); changed = true; }
+                        if (d < 1e-6) { var q = t.Point(p); attrs[key] = attrs[key] is JsonArray pt && pt.Count >= 3 && Json.Number(pt[2]) is { } z ? new JsonArray(q.X, q.Y, z) : J(q); changed = true; }
                     }
                     if (changed) ctx.Replace(o.With(attrs: attrs));
                 }
