@@ -39,7 +39,7 @@ public static class QuantityNames
     /// missing here names no quantity.</summary>
     private static readonly System.Collections.Generic.Dictionary<string, string[]> Common = new()
     {
-        ["area"] = [.. NetArea, "Area", .. GrossArea],
+        ["area"] = [.. NetArea, .. GrossArea],
         ["netarea"] = [.. NetArea, "Area"],
         ["grossarea"] = GrossArea,
         ["perimeter"] = Perimeter,
