@@ -177,7 +177,7 @@ public static class ReferenceLayers
                     var xa = x["a"] as JsonArray;
                     var mat = xa?.ElementAtOrDefault(2) as JsonObject;
                     var ma = mat?["a"]?.AsArray();
-                    return SubOf(Text(xa?.ElementAtOrDefault(3)) ?? Text(ma?.ElementAtOrDefault(2)),
+                    return SubOf(Text(xa?.ElementAtOrDefault(4)) ?? Text(ma?.ElementAtOrDefault(2)),
                         Text(ma?.ElementAtOrDefault(0)) ?? "", Text(xa?.ElementAtOrDefault(0)));
                 }).Distinct().ToList();
                 // A constituent set or list counts only when every constituent falls in the same
