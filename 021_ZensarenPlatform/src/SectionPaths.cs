@@ -312,9 +312,9 @@ public static class SectionPaths
         }
         if (a.ContainsKey("stations"))
         {
-            // Zero, a negative or a non-numeric value removes the spacing, which means no ticks
-            // unless the section follows an element.
-            if (Json.Number(a["stations"]) is { } v && v > 0) attrs["stations"] = v;
+            // Zero is kept and means no ticks; a negative or a non-numeric value removes the
+            // spacing, which means no ticks unless the section follows an element.
+            if (Json.Number(a["stations"]) is { } v && v >= 0) attrs["stations"] = v;
             else attrs.Remove("stations");
         }
         if (pts != null)
