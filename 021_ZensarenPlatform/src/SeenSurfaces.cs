@@ -76,7 +76,7 @@ public sealed class SeenSurfaces(Drawing.Views.ViewDrawing drawing, IReadOnlyLis
             var window = SurfaceHatches.WindowOf(p.Spec);
             // The owner bound is checked before indexing parts, so faces with an out-of-range
             // owner never reach the loop body.
-            foreach (var (f, view) in s.VisibleAll(f => f.Face.Owner < parts.Count ? !string.IsNullOrEmpty(parts[f.Face.Owner].Material) : false, visibility))
+            foreach (var (f, view) in s.VisibleAll(f => f.Face.Owner >= 0 && f.Face.Owner < parts.Count ? !string.IsNullOrEmpty(parts[f.Face.Owner].Material) : false, visibility))
             {
                 var material = parts[f.Face.Owner].Material!;
                 if (seenMat.Contains(material)) continue;
