@@ -45,14 +45,15 @@ public sealed record SheetViewport(
 
     /// <summary>
     /// Returns null unless the node is an object with string "id" and "viewId"; missing numbers
-    /// fall back to 0 and page to 1, and "pinned" counts only when it is a JSON true.
+    /// fall back to 0 and page, missing or below one, to 1, and "pinned" counts only when it is a
+    /// JSON true.
     /// </summary>
     public static SheetViewport? From(JsonNode? n)
         => n is JsonObject o && (string?)o["id"] is { } id && (string?)o["viewId"] is { } vid
             ? new SheetViewport(id, vid,
                 Json.Number(o["x"]) ?? 0, Json.Number(o["y"]) ?? 0,
                 Json.Number(o["width"]) ?? 0, Json.Number(o["height"]) ?? 0, Args.TryPoint(o["center"]),
-                (int?)Json.Number(o["page"]) ?? 1, (string?)o["boundary"],
+                Math.Max(1, (int?)Json.Number(o["page"]) ?? 1), (string?)o["boundary"],
                 o["pinned"] is JsonValue pp && pp.TryGetValue<bool>(out var b) && b)
             : null;
 }

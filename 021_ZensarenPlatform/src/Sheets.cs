@@ -711,8 +711,8 @@ public static class Sheets
     public static SheetViewport AddViewport(ICommandContext ctx, JsonObject a, Entity sheet)
     {
         var viewId = (string?)a["viewId"] ?? throw new CommandException("Which view?");
-        // Pages count from one.
-        var page = (int)(Json.Number(a["page"]) ?? 1);
+        // Pages count from one; a page below one is the first, as the stored form reads it.
+        var page = Math.Max(1, (int)(Json.Number(a["page"]) ?? 1));
         var ent = ctx.Model.Get(viewId);
         // Any view, and any entity a sheet-content provider draws.
         var provider = ent is not null && ctx.Services.All<ISheetContent>().Any(c => c.Handles(ent));

@@ -57,6 +57,7 @@ public class SheetsTests
         var (s, view, sheet) = SheetWithPlan();
         var other = (string)Run(s, "sheet.create", new() { ["name"] = "More" })["id"]!;
         Assert.Contains("already", Assert.Throws<CommandException>(() => Run(s, "sheet.addViewport", new() { ["id"] = other, ["viewId"] = view })).Message);
+        Assert.Contains("already", Assert.Throws<CommandException>(() => Run(s, "sheet.addViewport", new() { ["id"] = other, ["viewId"] = view, ["page"] = 0 })).Message);
         Assert.Throws<CommandException>(() => Run(s, "sheet.create", new() { ["paper"] = "B7" }));
         Assert.Throws<CommandException>(() => Run(s, "sheet.removeViewport", new() { ["id"] = sheet, ["viewportId"] = "none" }));
         Assert.Throws<CommandException>(() => Run(s, "sheet.placeAtScale", new() { ["viewId"] = view, ["scale"] = 20000 }));
