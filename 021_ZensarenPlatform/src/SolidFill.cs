@@ -17,7 +17,7 @@ public static class SolidFill
         // decides.
         BackgroundHatch? back = background ? look?.Background : null;
         if (look?.HatchColor is not null || back?.HatchColor is not null)
-            return back is null
+            return back?.HatchColor is null
                 ? look!.HatchInk(ink)
                 : ResolvedMaterial.Ink(back.HatchColor ?? ink, look!.Halftone, look.HatchOpacity);
         // A look with no hatch colour still applies its halftone and opacity to the fill colour.
