@@ -135,9 +135,17 @@ public static class StoredBodies
         if (e.Attrs[Key] is not JsonObject body_) return null;
         var own = _shared.GetValue(body_, body => Parts(body));
         if (!layers) return new ElementGeometry(own, Plan2d.Has(e) ? Plan2d.PlanItems(e) : null);
-        // The split is cached per stored body object. Its entry lives as long as that JsonObject,
-        // so replacing the object gives a fresh split.
-        return new ElementGeometry(_layered.GetValue(body_, _ => new(ReferenceLayers.Split(model, e, own, services))).Parts,
+        // The split is cached per stored body object together with the layers, direction and sense
+        // it was split by. Its entry lives as long as that JsonObject; replacing the object or
+        // changing the layers gives a fresh split.
+        var set = ReferenceLayers.Of(model, e);
+        object[] refs = set is null ? [] : [.. set.Layers, set.Direction, set.Negative];
+        if (!_layered.TryGetValue(body_, out var split_) || !split_.Layers.SequenceEqual(refs))
+        {
+            split_ = new LayeredParts(ReferenceLayers.Split(model, e, own, services), refs);
+            _layered.AddOrUpdate(body_, split_);
+        }
+        return new ElementGeometry(split_.Parts,
             Plan2d.Has(e) ? Plan2d.PlanItems(e) : null);
     }
 
@@ -147,7 +155,7 @@ public static class StoredBodies
     /// The list is wrapped because the cache's value must be a reference type it can hold weakly
     /// alongside the key.
     /// </summary>
-    private sealed record LayeredParts(IReadOnlyList<GeometryPart> Parts);
+    private sealed record LayeredParts(IReadOnlyList<GeometryPart> Parts, object[] Layers);
 
     /// Parts cache, keyed by the stored body.
     private static readonly ConditionalWeakTable<JsonObject, List<GeometryPart>> _shared = new();
