@@ -165,7 +165,7 @@ public static class StoreyMove
       var shifted = e.CloneAttrs();
       // Datums take the opposite sign to the world case, keeping the same absolute position
       // relative to the moved storey.
-      foreach (var key in shift) shifted[key] = e.Num(key) + from.Num("elevation", 0) - target.Num("elevation", 0);
+      foreach (var key in shift) shifted[key] = e.Num(key) + target.Num("elevation", 0) - from.Num("elevation", 0);
       return shifted;
     }
     return null;
