@@ -152,13 +152,9 @@ public static class StructuralUsage
         // Any Pset_ set, or none named at all.
         if (((string?)o["pset"])?.StartsWith("Pset_", StringComparison.Ordinal) == false)
           continue;
-        // Unlike Bool, this never yields null for a present parameter. Any unrecognised value,
-        // including "t" or ".T.", reads as false.
-        return o["value"] is System.Text.Json.Nodes.JsonValue v && (
-            v.TryGetValue<bool>(out var b)
-              ? b
-              : v.TryGetValue<string>(out var s)
-                && s.Trim().ToLowerInvariant() is "true" or "yes" or "1");
+        // Read as Bool reads, but this never yields null for a present parameter. Any
+        // unrecognised value reads as false.
+        return o["value"] is System.Text.Json.Nodes.JsonValue v && Bool(v) == true;
       }
     return null;
   }
@@ -223,19 +219,20 @@ public static class StructuralUsage
   public static Usage ForViews(IModelView m, Entity e)
   {
     // Classes outside Classes are reported as bearing in views, though nothing can be said on
-    // them.
-    if (!Classes.Contains(e.Class))
+    // them. Type classes are judged as their occurrence class.
+    var cls = e.Class.EndsWith("Type", StringComparison.Ordinal) ? e.Class[..^4] : e.Class;
+    if (!Classes.Contains(cls))
       return new Usage(null, true, "rule:class");
-    if (Never.Contains(e.Class))
+    if (Never.Contains(cls))
       return new Usage(null, false, "rule:class");
     if (SaidOf(m, e) is { } said)
       return new Usage(said.Said, said.Said, said.Source, said.Conflict);
-    if (IsWall(e.Class))
+    if (IsWall(cls))
       // PredefinedType may live on the occurrence or its type.
       return Partition(m, e) ? new Usage(null, false, "rule:partition") : new Usage(null, true, "rule:class");
     // Classes that may be asked but are not in BearingUnlessSaid, such as IfcCurtainWall,
     // IfcMember and IfcPlate, do not bear by default in views.
-    return new Usage(null, BearingUnlessSaid.Contains(e.Class), "rule:class");
+    return new Usage(null, BearingUnlessSaid.Contains(cls), "rule:class");
   }
 
   /// <summary>
