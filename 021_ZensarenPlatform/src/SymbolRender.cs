@@ -59,7 +59,7 @@ public static class SymbolRender
             }
             // "stroke" wins over "w" here, while arcs read "w" first. A width of zero or less
             // gives a fill or hatch with no outline.
-            double w = Json.Number(item["stroke"]) ?? Json.Number(item["w"]) ?? 0.25;
+            double w = Json.Number(item["stroke"]) ?? ((string?)item["type"] == "rect" ? null : Json.Number(item["w"])) ?? 0.25;
             if (w > 0) o.Strokes.Add(new(loop, closed, w, (string?)item["color"], Dash(item["dash"]), alpha));
         }
         foreach (var item in d.Items.OfType<JsonObject>())
