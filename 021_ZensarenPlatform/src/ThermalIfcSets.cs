@@ -16,9 +16,9 @@ public sealed class ThermalIfcSets : IIfcElementSets
             yield break;
         }
         var thermal = Thermal.Of(model, element);
-        // Both a U-value and a non-null Typed result are required; otherwise the element yields no
+        // A U-value is required; otherwise the element yields no
         // set.
-        if (thermal is not { U: { } u, Typed: not null })
+        if (thermal is not { U: { } u })
         {
             yield break;
         }
