@@ -83,6 +83,7 @@ public static class TypePreviews
         // The key is the raw argument text, so the same request with properties in another order
         // or other spacing counts as a different entry.
         var key = a.ToJsonString();
+        (List<Entity> entities, List<Relation> relations) seed;
         lock (cache)
         {
             // A revision change empties the cache, so no answer built against an older model is
@@ -111,12 +112,13 @@ public static class TypePreviews
 
             // The model's resources, read once per revision.
             cache.Seed ??= Seed(q.Model, catalog);
+            seed = cache.Seed.Value;
         }
 
         JsonObject answer;
-        // Seed is read after the lock is released; it was set inside the lock for this revision
+        // Seed was taken inside the lock for this revision
         // and is only ever replaced with a fresh list, so the lists read here stay intact.
-        try { answer = Make(q, a, catalog, maker, cache.Seed.Value); }
+        try { answer = Make(q, a, catalog, maker, seed); }
         // A command's refusal is the previewer's to show, not the server's.
         catch (CommandException e) { answer = new JsonObject { ["problem"] = e.Message }; }
 
