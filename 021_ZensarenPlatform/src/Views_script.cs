@@ -40,7 +40,7 @@ public static partial class Views
             // Non-string entries in ids are dropped and duplicates collapse in the set; a missing
             // or non-array ids yields null here and an empty set below.
             var ids = (node["ids"] as JsonArray)?
-                .Select(x => (string?) x)
+                .Select(x => x is JsonValue jv && jv.TryGetValue<string>(out var s) ? s : null)
                 .OfType<string>()
                 .ToHashSet();
             // A present but non-boolean value, such as a string or a number, also falls back to
