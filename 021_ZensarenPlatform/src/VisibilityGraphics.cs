@@ -551,7 +551,7 @@ public sealed class VisibilityGraphics
         ViewId != null
         && AnnotationOf(e, mk) != null
         // Component-detail copies count as the view's own.
-        && e.Str("viewId") is var vv && vv != ViewId && vv != "component-detail"
+        && e.Str("viewId") is { } vv && vv != ViewId && vv != "component-detail"
         && mk.Data?["via"] == null;
 
     /// <summary>
