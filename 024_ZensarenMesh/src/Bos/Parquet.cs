@@ -44,9 +44,9 @@ public static partial class Parquet
         var schema = metadata.Items(2).OfType<Fields>().ToList();   // repeated SchemaElement (2): element 0 is the root
         if (schema.Count == 0) throw new InvalidDataException("it has no schema");
         var leaves = schema.Skip(1).ToList();
-        // A schema element with children (field 5) makes the file nested, and this reader refuses
-        // the whole file rather than reading only part of it.
-        if (leaves.Any(s => s.Int(5) > 0)) throw new InvalidDataException("it has nested columns, which Zensaren does not read");
+        // A schema element with children (field 5), or a REPEATED one (field 3 is 2), makes the file
+        // nested, and this reader refuses the whole file rather than reading only part of it.
+        if (leaves.Any(s => s.Int(5) > 0 || s.Int(3) == 2)) throw new InvalidDataException("it has nested columns, which Zensaren does not read");
         var columns = leaves.Select(s => new ParquetColumn(s.Text(4) ?? "")).ToList();  // num_children 0: a leaf
         // Each leaf gets one list of per-row-group arrays, and the lists are joined once every row
         // group has been read.
@@ -68,8 +68,8 @@ public static partial class Parquet
             for (int i = 0; i < rowChunks.Count && i < leaves.Count; i++)
             {
                 var md = rowChunks[i].Sub(3) ?? throw new InvalidDataException("a column chunk has no metadata");
-                // Only OPTIONAL columns carry definition levels. REQUIRED and REPEATED columns are
-                // read as if every slot were present.
+                // Only OPTIONAL columns carry definition levels. REQUIRED columns are read as if
+                // every slot were present; REPEATED ones were refused earlier.
                 chunks[i].Add(ReadChunk(file, md, leaves[i].Int(3) == 1, budget));   // field 3 of SchemaElement: its repetition, 1 OPTIONAL
             }
         }
