@@ -51,7 +51,7 @@ public static class ColladaWriter
         // Six floats are two XYZ points, the smallest edge list that makes one line segment. The
         // same threshold is used everywhere edges are checked, so the material list, the bindings
         // and the geometry stay in step.
-        bool edges = scene.Groups.Any(g => g.Elements.Any(e => e.Edges.Length >= 6));
+        bool edges = scene.Groups.Any(g => g.Elements.SelectMany(x => x.Flatten()).Any(e => e.Edges.Length >= 6));
         // The id m{i} is the material's index in scene.Materials. Geometry writes triangles with
         // material m{Part.Material}, so this list's order must match the scene order.
         var materials = scene.Materials.Select((m, i) => (id: $"m{i}", name: Name(m.Name), m.R, m.G, m.B, m.Alpha, m.Pbr)).ToList<(string id, string name, float R, float G, float B, float Alpha, MaterialLook Pbr)>();
