@@ -80,7 +80,7 @@ public sealed record FragModel(
                 // parents, and the parsed array still owns it.
                 if (JsonNode.Parse(pair) is JsonArray kv && kv.Count >= 2 && (string?)kv[0] is { } key) map[key] = kv[1]?.DeepClone();
             }
-            catch (JsonException) { }
+            catch (Exception e) when (e is JsonException or InvalidOperationException) { }
         }
         return map;
     }
@@ -106,7 +106,7 @@ public sealed record FragModel(
                 // their targets.
                 map[name] = targets;
             }
-            catch (JsonException) { }
+            catch (Exception e) when (e is JsonException or InvalidOperationException) { }
         }
         return map;
     }
