@@ -40,7 +40,7 @@ public sealed class ClimateRuleSection : IRuleSection
         // An absent label falls back to the default; a present but blank or non-string one is an
         // error.
         var label = o["regionLabel"] is { } l
-            ? (((string?)l)?.Trim() is { Length: > 0 and <= 40 } t
+            ? ((l is JsonValue lv && lv.TryGetValue<string>(out var ls) ? ls.Trim() : null) is { Length: > 0 and <= 40 } t
                 ? t : throw new CommandException(
                     "The regions' label (Kommun, County) is 1 to 40 characters."))
             : DefaultRegionLabel;
@@ -107,7 +107,7 @@ public sealed class ClimateRuleSection : IRuleSection
             throw new CommandException("A region is {name, sk, vb0}.");
         // The name is trimmed before the length test, so "  Lund " is stored as "Lund" and
         // whitespace-only names are rejected.
-        var name = (string?)o["name"] is { } name0 && name0.Trim() is { Length: > 0 and <= 80 } name1
+        var name = o["name"] is JsonValue nv && nv.TryGetValue<string>(out var name0) && name0.Trim() is { Length: > 0 and <= 80 } name1
             ? name1 : throw new CommandException("A region's name is 1 to 80 characters.");
         string what(string x) => name + ": " + x;
         var sk = Opt(o, "sk", 0, 20, what("sk (kN/m²)"));
@@ -122,7 +122,7 @@ public sealed class ClimateRuleSection : IRuleSection
             throw new CommandException(what("a region gives sk, vb,0 or qb."));
         // An empty or blank note is kept as absent rather than as an empty string.
         var note = o["note"] is null ? null
-            : (string?)o["note"] is { } n0 && n0.Trim() is var n1 && n1.Length <= 200
+            : o["note"] is JsonValue tv && tv.TryGetValue<string>(out var n0) && n0.Trim() is var n1 && n1.Length <= 200
                 ? (n1.Length > 0 ? n1 : null)
                 : throw new CommandException(what("a note is at most 200 characters."));
         return new Region(name, sk, vb0, qb, note);
