@@ -21,7 +21,7 @@ public sealed record ConcreteValues(
 
   public double Fctm => FckMpa <= 50 ? 0.3 * Pow(FckMpa, 2.0 / 3.0) : 2.12 * Log(1 + (FckMpa + 8) / 10);
   public double Edge => Cover + Stirrup + Bar / 2;
-  public double EpsYd => Fyd / Es;
+  public double EpsYd => Fyd * 1000 / Es;
   public double Lambda => FckMpa <= 50 ? 0.8 : 0.8 - (FckMpa - 50) / 400;
   public double Eta => FckMpa <= 50 ? 1.0 : 1.0 - (FckMpa - 50) / 200;
   public double BlockRatio => Eta * AlphaCc / GammaC;
@@ -121,7 +121,7 @@ public static class ConcreteDesign
 
   public static double? MomentResistance(double n, double b, double h, double d2, double asTotal, ConcreteValues c)
   {
-    double fcd = c.Fcd, fyd = c.Fyd, es = ConcreteValues.Es, half = asTotal / 2.0;
+    double fcd = c.Fcd, fyd = c.Fyd, es = ConcreteValues.Es / 1000, half = asTotal / 2.0;
     double top0 = b * h * fcd + asTotal * Min(fyd, 0.002 * es);
     double bot0 = -asTotal * fyd;
     // Axial load at or beyond full compression or full tension capacity leaves no moment, so the

@@ -196,6 +196,9 @@ public class AnalysisJobsTests
         Assert.Equal(3, checks["members"]!.AsArray().Count);
         Assert.NotNull(Ask(s, "check", new JsonObject { ["id"] = beam })["members"]![0]!["governing"]);
         Assert.NotNull(Ask(s, "reinforcement", new JsonObject { ["id"] = beam }));
+        // A 30×30 C30/37 column with 20 cm² of B500 squashes at 1800 + 800 kN: at a strain of 0.002
+        // its steel carries 400 MPa, short of its design yield.
+        Assert.Null(Zensaren.Analysis.Design.ConcreteDesign.MomentResistance(2640, 0.3, 0.3, 0.05, 0.002, new Zensaren.Analysis.Design.ConcreteValues(30e6)));
         Assert.True((bool)Ask(s, "walls")["ok"]!);
         Run(s, "setDesign", new JsonObject { ["cover"] = 0.035 });
         Assert.Equal(0.035, (double)Ask(s, "designOptions")["project"]!["cover"]!);
