@@ -129,8 +129,8 @@ public static class SteelDesign
             case "I":
             {
                 double hb = s.Depth / s.Width, tf = s.Flange;
-                // fy is in N/m²; 420e6 is the grade from which Table 6.2 gives the better curves.
-                bool high = fy >= 420e6;
+                // fy is in N/m²; 460e6 is the grade from which Table 6.2 gives the better curves.
+                bool high = fy >= 460e6;
                 if (hb > 1.2)
                 {
                     if (tf <= 0.04) return high ? ("a0", "a0") : ("a", "b");
@@ -149,7 +149,7 @@ public static class SteelDesign
                 // "cold", take curve c whatever the grade.
                 bool cold = (s.Standard ?? "").Contains("10219") || (s.Family ?? "").Contains("cold", StringComparison.OrdinalIgnoreCase);
                 if (cold) return ("c", "c");
-                return fy >= 420e6 ? ("a0", "a0") : ("a", "a");
+                return fy >= 460e6 ? ("a0", "a0") : ("a", "a");
             }
             case "L":
                 return ("b", "b");
@@ -184,7 +184,7 @@ public static class SteelDesign
         if (ms >= m.EndMax)
         {
             double k = ms > 1e-12 ? m.EndMax / ms * (Math.Sign(m.Ms) == Math.Sign(e2) ? 1 : -1) : 0;
-            double q = psi >= 0 ? 1 : 1 + 2 * psi;
+            double q = psi >= 0 || k >= 0 ? 1 : 1 + 2 * psi;
             return m.Uniform ? 0.95 + 0.05 * k * q : 0.9 + 0.1 * k * q;
         }
         double e = Math.Abs(m.Ma) >= Math.Abs(m.Mb) ? m.Ma : m.Mb;

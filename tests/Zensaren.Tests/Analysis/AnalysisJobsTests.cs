@@ -199,6 +199,8 @@ public class AnalysisJobsTests
         // A 30×30 C30/37 column with 20 cm² of B500 squashes at 1800 + 800 kN: at a strain of 0.002
         // its steel carries 400 MPa, short of its design yield.
         Assert.Null(Zensaren.Analysis.Design.ConcreteDesign.MomentResistance(2640, 0.3, 0.3, 0.05, 0.002, new Zensaren.Analysis.Design.ConcreteValues(30e6)));
+        // S420 buckles on the curves of S355; only S460 takes the better ones (Table 6.2).
+        Assert.Equal(("a", "b"), Zensaren.Analysis.Design.SteelDesign.Curves(new SectionShape("I", 0.15, 0.3, 0.0071, 0.0107), 420e6));
         Assert.True((bool)Ask(s, "walls")["ok"]!);
         Run(s, "setDesign", new JsonObject { ["cover"] = 0.035 });
         Assert.Equal(0.035, (double)Ask(s, "designOptions")["project"]!["cover"]!);
