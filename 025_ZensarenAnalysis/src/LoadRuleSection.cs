@@ -97,14 +97,14 @@ public sealed class LoadRuleSection : IRuleSection
         var d = ToJson(base_);   // the defaults, for every number that was left out
 
         string label = s["label"] is JsonNode l
-            ? (string)l! is { } x && x.Trim() is { Length: > 0 and <= 120 } t ? t : throw new CommandException(what("the label is 1 to 120 characters."))
+            ? l is JsonValue lv && lv.TryGetValue(out string? x) && x.Trim() is { Length: > 0 and <= 120 } t ? t : throw new CommandException(what("the label is 1 to 120 characters."))
             : BuiltinSets.ContainsKey(name) ? base_.Label : name;
         double gSup = RulePacks.Num(s, d, "gammaGSup", 1, 2, what("γG,sup"));
         double gInf = RulePacks.Num(s, d, "gammaGInf", 0, 1.5, what("γG,inf"));
         double gq = RulePacks.Num(s, d, "gammaQ", 1, 2, what("γQ"));
         double xi = RulePacks.Num(s, d, "xi", 0.5, 1, what("ξ"));
         string expr = s["expression"] is JsonNode e
-            ? (string)e! is { } ex && Array.IndexOf(CombinationSettings.Expressions, ex) >= 0 ? ex
+            ? e is JsonValue ev && ev.TryGetValue(out string? ex) && Array.IndexOf(CombinationSettings.Expressions, ex) >= 0 ? ex
               : throw new CommandException(what("the expression is 6.10 or 6.10ab (6.10a and 6.10b)."))
             : base_.Expression;
 
