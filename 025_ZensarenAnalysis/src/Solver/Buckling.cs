@@ -62,6 +62,8 @@ public static class Buckling
             .ToList();
         if (candidates.Count == 0) // no compression on a diagonal: a general one
             candidates = Enumerable.Range(0, n).Where(i => gDiag[i] != 0).ToList();
+        if (candidates.Count == 0) return new(true, Array.Empty<double>(), Array.Empty<double[]>(), 0,
+            true, true, "No buckling mode: the compressed bars are held by what is round them.");
         p = Math.Max(1, Math.Min(p, candidates.Count));
         // The subspace is at least p+1 vectors where n allows, and at most min(2p, p+8): for p = 3
         // that is 6 vectors, for p = 10 it is 18.
