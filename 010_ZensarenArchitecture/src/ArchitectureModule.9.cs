@@ -70,7 +70,7 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         var (symbols, _) = Joinery.SymbolSettings(m);
         // Non-string entries in hiddenElements are dropped; without the array nothing is hidden by
         // id.
-        var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? s) ? s : null).OfType<string>().ToHashSet() ?? [];
+        var hidden = ViewHiding.Hidden(c.View);
         VisibilityGraphics vis = VisibilityGraphics.Of(m, c.View);
         foreach (Entity e in m.OfClass("IfcDoor").Concat(m.OfClass("IfcWindow")))
         {

@@ -390,8 +390,7 @@ public static class ColorSchemes
         // A view with no legends costs no room lookups.
         if (legends.Count == 0) yield break;
         var storeyId = c.View.Str("storeyId");
-        var hiddenElements = c.View.Attrs["hiddenElements"] is JsonArray hx
-            ? hx.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() : [];
+        var hiddenElements = ViewHiding.Hidden(c.View);
         // Rooms the view hides are left out; a plan keeps its own storey's only.
         var rooms = m.OfClass("IfcSpace")
             .Where(r => !hiddenElements.Contains(r.Id) && (c.Kind != "plan" || Spatial.StoreyOf(m, r.Id)?.Id == storeyId)).ToList();

@@ -429,8 +429,7 @@ public static class FloorSlopes
         if (storey == null) yield break;
         // Elements hidden in this view, graphics overrides and slabs on other storeys are all
         // skipped before any solving.
-        var hidden = c.View.Attrs["hiddenElements"] is JsonArray hid
-            ? hid.OfType<JsonValue>().Select(x => x.TryGetValue(out string? h) ? h : null).OfType<string>().ToHashSet() : [];
+        var hidden = ViewHiding.Hidden(c.View);
         var graphics = VisibilityGraphics.Of(m, c.View);
 
         var text = Standards.ResolveText(c.Book, new JsonObject());

@@ -515,7 +515,7 @@ public static class Rooms
         if (c.Kind != "plan") yield break;
         var m = c.Model;
         var storeyId = c.View.Str("storeyId");
-        var hiddenElements = (c.View.Attrs["hiddenElements"] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
+        var hiddenElements = ViewHiding.Hidden(c.View);
         var graphics = VisibilityGraphics.Of(m, c.View);
         var scheme = ColorSchemes.OfView(m, c.View);
         var patterns = DraftingResources.Patterns(m);
@@ -635,7 +635,7 @@ public static class Rooms
         if (c.Kind != "plan") return boxes;
         var m = c.Model;
         var storeyId = c.View.Str("storeyId");
-        var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
+        var hidden = ViewHiding.Hidden(c.View);
         var graphics = VisibilityGraphics.Of(m, c.View);
         var fallback = Standards.TagTypeOf(c.Book, null, Class) is { Shape: "room" } booked ? booked : Standards.DefaultRoomTag;
         foreach (var room in m.OfClass(Class))

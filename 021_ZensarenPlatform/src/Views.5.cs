@@ -143,7 +143,7 @@ public static partial class Views
         if (all.Count == 0)
             return marks;
         IModelView m = q.Model;
-        HashSet<string> hidden = (view.Attrs["hiddenElements"] as JsonArray)?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
+        HashSet<string> hidden = ViewHiding.Hidden(view);
         // For each section piece, the drawn segments of each source element.
         List<ILookup<string, DLine>> drawnIn = [.. pieces.Select(static p =>
             p.Drawing.Lines.Where(static l => l.Role is not ("hidden" or "overhead")).ToLookup(static l => l.Element))];

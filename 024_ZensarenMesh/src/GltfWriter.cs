@@ -84,7 +84,7 @@ public static class GltfWriter
       Views.Add((offset, bytes.Length, target));
       return Views.Count - 1;
     }
-    public int Vec3(float[] zUp, bool bounds)
+    public int Vec3(float[] zUp, bool bounds, bool yUp = true)
     {
       // z-up 的三元组转成 y-up 再存为 float;bounds 时访问器带 min/max。
       int n = zUp.Length / 3;
@@ -93,7 +93,8 @@ public static class GltfWriter
       var m = new float[n * 3];
       for (int i = 0; i < n; i++)
       {
-        var (x, y, z) = MeshMath.ToYUp(zUp[i * 3], zUp[i * 3 + 1], zUp[i * 3 + 2]);
+        // Per-point colours pass yUp false and are stored as they are, with no axis change.
+        var (x, y, z) = yUp ? MeshMath.ToYUp(zUp[i * 3], zUp[i * 3 + 1], zUp[i * 3 + 2]) : (zUp[i * 3], zUp[i * 3 + 1], zUp[i * 3 + 2]);
         m[i * 3] = (float)x; m[i * 3 + 1] = (float)y; m[i * 3 + 2] = (float)z;
       }
       // Bounds are taken after the axis change, so min/max are in y-up like the data. They are
@@ -118,21 +119,6 @@ public static class GltfWriter
     }
     /// <summary>原样的字节(图像)进一个不带 target 的缓冲视图。</summary>
     public int Raw(byte[] bytes) => View(bytes, 0);
-    /// <summary>逐点颜色:VEC3 float 原样存入,不做轴变换。</summary>
-    public int Color3(float[] rgb)
-    {
-      var bytes = new byte[rgb.Length * 4];
-      for (int i = 0; i < rgb.Length; i++) BinaryPrimitives.WriteSingleLittleEndian(bytes.AsSpan(i * 4), rgb[i]);
-      int view = View(bytes, ArrayBuffer);
-      Accessors.Add(w =>
-      {
-        w.WriteNumber("bufferView", view);
-        w.WriteNumber("componentType", Float);
-        w.WriteNumber("count", rgb.Length / 3);
-        w.WriteString("type", "VEC3");
-      });
-      return Accessors.Count - 1;
-    }
     public int Vec2Flip(float[] uv)
     {
       // IfcIndexedTriangleTextureMap 的 UV 左下角原点——glTF 的 UV 左上角原点(翻 v)。
@@ -200,7 +186,7 @@ public static class GltfWriter
       // Colours are stored as a VEC3 float array, so three bytes per point become three linear
       // floats. For example, 128 gives 128/255 ≈ 0.502, which linearises to ≈ 0.216.
       for (int i = 0; i < colors.Length; i++) colors[i] = Linear(c.Colors[i] / 255f);
-      return (c.Name, buffers.Vec3(c.Positions, true), buffers.Color3(colors));
+      return (c.Name, buffers.Vec3(c.Positions, true), buffers.Vec3(colors, false, yUp: false));
     }).ToList();
 
     // 材料的图像:每份颜色图、法线图、粗糙度图与遮蔽图各一个图像,纹理按这个表的下标。

@@ -46,9 +46,7 @@ public sealed record MeshScene(
                 ? v2
                 : throw new CommandException("A 3D export takes a 3D view, or the whole model.");
         var vg = view == null ? null : VisibilityGraphics.Of(m, view);
-        var hiddenInView = (view?.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)?
-                               .OfType<System.Text.Json.Nodes.JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet()
-                           ?? new HashSet<string>();
+        var hiddenInView = view is null ? new HashSet<string>() : ViewHiding.Hidden(view);
         // Elements hidden by the options are left out alongside those the view hides.
         if (o.Hidden != null) hiddenInView.UnionWith(o.Hidden);
         var cuts = MeshClip.Unit(o.Planes ?? Array.Empty<ClipPlane>());

@@ -593,8 +593,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         var site = SitePlans.Of(c.View) is not null;
         // Which elements the view hides: those listed on it, and those its visibility settings hide.
         var view = c.View;
-        var hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
+        var hidden = ViewHiding.Hidden(view);
         var visibility = VisibilityGraphics.Of(m, view);
         var hatches = DraftingResources.Patterns(m);
         var standard = MaterialStandards.Of(m);
@@ -673,8 +672,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         var m = c.Model;
         var site = SitePlans.Of(c.View) is not null;
         var view = c.View;
-        var hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
+        var hidden = ViewHiding.Hidden(view);
         var visibility = VisibilityGraphics.Of(m, view);
         var hatches = DraftingResources.Patterns(m);
         var standard = MaterialStandards.Of(m);
@@ -766,8 +764,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         var m = c.Model;
         var site = SitePlans.Of(c.View) is not null;
         var view = c.View;
-        var hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
+        var hidden = ViewHiding.Hidden(view);
         var visibility = VisibilityGraphics.Of(m, view);
         foreach (var e in m.OfClass("ZensarenChannel"))
         {

@@ -17,8 +17,7 @@ public sealed partial class CivilModule
     {
         var m = c.Model;
         var site = SitePlans.Of(c.View) is not null;
-        var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)?
-            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
+        var hidden = ViewHiding.Hidden(c.View);
         var visibility = VisibilityGraphics.Of(m, c.View);
         var text = ViewTexts.Notation(c);
         foreach (var e in Terrains.All(m))
@@ -107,8 +106,7 @@ public sealed partial class CivilModule
     {
         var m = c.Model;
         var site = SitePlans.Of(c.View) is not null;
-        var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)?
-            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? new HashSet<string>();
+        var hidden = ViewHiding.Hidden(c.View);
         var visibility = VisibilityGraphics.Of(m, c.View);
         var text = ViewTexts.Notation(c);
         foreach (var terrain in Terrains.All(m))

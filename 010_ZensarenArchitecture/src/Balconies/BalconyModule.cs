@@ -741,8 +741,7 @@ public static class BalconyModule
             yield break;
         }
         var above = storeys[at + 1].Id;
-        var hidden = (c.View.Attrs["hiddenElements"] as JsonArray)
-            ?.OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
+        var hidden = ViewHiding.Hidden(c.View);
         foreach (var b in m.OfClass(Class))
         {
             // Only balconies on the next storey up, not hidden and not a loggia or mezzanine, are

@@ -21,10 +21,7 @@ public static class RampMarks
         var m = c.Model;
         string storeyId = c.View.Str("storeyId");
         // A view without a hiddenElements array hides nothing.
-        var hidden = (c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
-            ?.OfType<System.Text.Json.Nodes.JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null)
-            .OfType<string>()
-            .ToHashSet() ?? [];
+        var hidden = ViewHiding.Hidden(c.View);
         var graphics = VisibilityGraphics.Of(m, c.View);
         var style = Standards.TextOf(c.Book, Standards.DefaultRoomTag.TextStyle);
         foreach (var ramp in m.OfClass("IfcRamp"))

@@ -23,8 +23,7 @@ public static class StairMarks
         if (c.Kind != "plan") yield break;
         var m = c.Model;
         string? storeyId = c.View.Str("storeyId");
-        var hidden = (c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
-            ?.OfType<System.Text.Json.Nodes.JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
+        var hidden = ViewHiding.Hidden(c.View);
         var graphics = VisibilityGraphics.Of(m, c.View);
         var filters = c.Services?.All<IViewElementFilter>().ToList() ?? [];
         var stairs = new List<(Entity Stair, string? Color)>();

@@ -173,8 +173,7 @@ public static class VoidDrawings
             || spec.Kind == "plan" && SitePlans.Of(view) is not null) return result;
         List<OpeningVoid> voids = OpeningVoids.Of(q, VoidOptions.From(m, null));
         if (voids.Count == 0) return result;
-        HashSet<string> hidden = (view.Attrs["hiddenElements"] as JsonArray)?
-            .OfType<JsonValue>().Select(x => x.TryGetValue(out string? hid) ? hid : null).OfType<string>().ToHashSet() ?? [];
+        HashSet<string> hidden = ViewHiding.Hidden(view);
         var hides = VisibilityGraphics.Of(m, view);
         var display = Views.StoreyDisplay.Of(view);
         string? levelId = view.Str("storeyId");
