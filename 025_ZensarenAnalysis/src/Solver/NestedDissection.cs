@@ -107,16 +107,25 @@ public static class NestedDissection
             var (reached, boundaries) = Breadth(verts[0], tag);
             if (reached < verts.Length)
             {
-                // The part is not connected within itself. Treat the connected piece as a part
-                // and carve the rest on its own.
+                // The part is not connected within itself. Treat each connected piece as a part
+                // and carve it on its own.
                 var first = queue.Take(reached).ToArray();
-                // Both pieces are unmarked before recursing, so a nested Carve can tag its own
+                // Each piece is unmarked before recursing, so a nested Carve can tag its own
                 // nodes without stale marks from this part.
                 foreach (var v in first) { inSet[v] = -1; }
                 var rest = verts.Where(v => inSet[v] == tag).ToArray();
-                foreach (var v in rest) { inSet[v] = -1; }
                 Carve(first);
-                Carve(rest);
+                foreach (var s in rest)
+                {
+                    if (inSet[s] != tag)
+                    {
+                        continue;
+                    }
+                    var (count, _) = Breadth(s, tag);
+                    var piece = queue.Take(count).ToArray();
+                    foreach (var w in piece) { inSet[w] = -1; }
+                    Carve(piece);
+                }
                 return;
             }
 
