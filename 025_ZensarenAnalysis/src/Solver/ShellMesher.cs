@@ -332,6 +332,9 @@ public static class ShellMesher
                     if (Cross(p, q, r) <= Scale * ((q - p).Length + (r - q).Length)) continue; // flat
                     // If a and c lie on one side, the cut a–c would run along that straight side.
                     if (rem.Count > 3 && OneSide(a, c)) continue;  // both neighbors on one side
+                    // An ear must hold no other remaining boundary node, or it would leave the polygon.
+                    if (rem.Any(x => x != a && x != b && x != c && Cross(p, q, Points[x]) >= 0 &&
+                        Cross(q, r, Points[x]) >= 0 && Cross(r, p, Points[x]) >= 0)) continue;
 
                     var angle = MinAngle(p, q, r);
                     if (angle > bestAngle) { bestAngle = angle; bestI = i; }
@@ -573,13 +576,16 @@ public static class ShellMesher
     /// <summary>Inside the polygon and at least `margin` from each side.</summary>
     private static bool Inside(List<Vec2> p, int nb, Vec2 q, double margin)
     {
+        var inside = false;
         for (var a = 0; a < nb; a++)
         {
             var (s, t) = (p[a], p[(a + 1) % nb]);
             var d = t - s;
+            if ((s.Y > q.Y) != (t.Y > q.Y) && q.X < s.X + (q.Y - s.Y) * (t.X - s.X) / (t.Y - s.Y)) inside = !inside;
             if (d.Length < 1e-12) continue;
-            if (Vec2.Cross(d, q - s) / d.Length < margin) return false;
+            var u = Math.Clamp(Vec2.Dot(q - s, d) / (d.Length * d.Length), 0, 1);
+            if ((q - (s + d * u)).Length < margin) return false;
         }
-        return true;
+        return inside;
     }
 }
