@@ -196,7 +196,7 @@ public sealed partial class StructuralProblem
             }
             if (got.Count == 0) continue;
             // The height band covers both the carrier ends and the plane corners.
-            List<double> zs = [.. idx.SelectMany(i => new[] { Frames[i].I.At.Z, Frames[i].J.At.Z }), .. ar.Planes.SelectMany(x => x.Select(q => q.Z))];
+            List<double> zs = [.. got.SelectMany(p => p.Carriers).SelectMany(c => new[] { Frames[c.Element].I.At.Z, Frames[c.Element].J.At.Z }), .. ar.Planes.SelectMany(x => x.Select(q => q.Z))];
             roofs.Add(new Roof { Id = ar.SourceId, Planes = got, ZMin = zs.Min(), ZMax = zs.Max() });
         }
         return roofs;

@@ -21,7 +21,7 @@ public class AnalysisJobsTests
         public void Register(IModuleRegistry r)
         {
             r.Service<IAnalyticalElements>(this);
-            foreach (var c in new[] { "IfcColumn", "IfcBeam", "IfcFooting", "IfcSlab", "IfcSpace" }) r.Class(new(c, c, []));
+            foreach (var c in new[] { "IfcColumn", "IfcBeam", "IfcFooting", "IfcSlab", "IfcSpace", "IfcRoof" }) r.Class(new(c, c, []));
             r.Command("place", "Place", (ctx, a) =>
             {
                 var e = new Entity(ctx.NewId(), (string)a["class"]!, (string)a["name"]!, (JsonObject)a["at"]!.DeepClone());
@@ -36,7 +36,9 @@ public class AnalysisJobsTests
             Vec3 P(Entity e, string k) => new(Json.Number(e.Attrs[k]![0]) ?? 0, Json.Number(e.Attrs[k]![1]) ?? 0, Json.Number(e.Attrs[k]![2]) ?? 0);
             foreach (var e in m.OfClass("IfcColumn").Concat(m.OfClass("IfcBeam")))
                 into.Frames.Add(new AnalyticalFrame(e.Id, e.Name, e.Class, e.Class == "IfcColumn" ? "column" : "beam", "frames",
-                    [P(e, "a"), P(e, "b")], e.Class == "IfcColumn" ? Vec3.UnitX : Vec3.UnitZ, square, "Concrete C25/30", null, 0.3, 0.3));
+                    [P(e, "a"), P(e, "b")], e.Class == "IfcColumn" ? Vec3.UnitX : Vec3.UnitZ, square, "Concrete C25/30", null, 0.3, 0.3, e.Str("role")));
+            foreach (var e in m.OfClass("IfcRoof"))
+                into.Roofs.Add(new AnalyticalRoof(e.Id, [[.. e.Attrs["plane"]!.AsArray().Select(p => new Vec3(Json.Number(p![0]) ?? 0, Json.Number(p[1]) ?? 0, Json.Number(p[2]) ?? 0))]]));
             foreach (var e in m.OfClass("IfcFooting"))
             {
                 var c = P(e, "a");
@@ -277,6 +279,31 @@ public class AnalysisJobsTests
         // A square plate on its corners: w = 0.0249·q·a⁴/D at the middle, D = E·t³/(12(1 − ν²)).
         var d = 31.476e6 * 0.2 * 0.2 * 0.2 / (12 * (1 - 0.2 * 0.2));
         Assert.Equal(0.0249 * 5 * 256 / d, -sag.Min(), 0.05 * 0.0249 * 5 * 256 / d);
+    }
+
+    [Fact]
+    public void EachFramedRoofTakesTheLoadOnIt()
+    {
+        // Two framed roofs apart, one rising from 3 to 4 m, the other from 10 to 11 m, each on two
+        // rafters and four columns: a load on the lower one at its ridge goes to its rafters.
+        var s = Open();
+        foreach (var (x, z) in new[] { (0.0, 3.0), (20.0, 10.0) })
+        {
+            foreach (var (dx, y) in new[] { (0.0, 0.0), (4.0, 0.0), (0.0, 4.0), (4.0, 4.0) })
+            {
+                Place(s, "IfcColumn", "C", new JsonObject { ["a"] = V(x + dx, y, 0), ["b"] = V(x + dx, y, z + y / 4) });
+                Place(s, "IfcFooting", "F", new JsonObject { ["a"] = V(x + dx, y, 0) });
+            }
+            foreach (var dx in new[] { 0.0, 4.0 })
+                Place(s, "IfcBeam", "R", new JsonObject { ["a"] = V(x + dx, 0, z), ["b"] = V(x + dx, 4, z + 1), ["role"] = "truss:rafter" });
+            Place(s, "IfcRoof", "Roof", new JsonObject { ["plane"] = new JsonArray(V(x, 0, z), V(x + 4, 0, z), V(x + 4, 4, z + 1), V(x, 4, z + 1)) });
+        }
+        Run(s, "defaultCases", []);
+        var q = Case(s, "Q-A");
+        Run(s, "addAreaLoad", new JsonObject { ["storeyId"] = Storey(s), ["points"] = new JsonArray(new JsonArray(0, 0), new JsonArray(4, 0), new JsonArray(4, 4), new JsonArray(0, 4)), ["z"] = 4, ["value"] = 2, ["caseId"] = q });
+        var run = Ask(s, "run");
+        Assert.True((bool)run["ok"]!);
+        Assert.Equal(0, (double)CaseOf(run, q)["unmapped"]!, 6);
     }
 
     [Fact]
