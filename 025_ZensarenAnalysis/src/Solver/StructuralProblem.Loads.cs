@@ -221,7 +221,7 @@ public sealed partial class StructuralProblem
             // For example, with nz = 0.8 the factor is 1.25, so 10 m² of plan at 2 kN/m² places 25
             // kN. Dividing by the factor afterwards brings the count back to plan terms (20 kN),
             // so it can be compared with total.
-            var factor = a.Projected is false && Math.Abs(pc.Normal.Z) > 1e-9
+            var factor = (a.Projected ?? mc.Snow) is false && Math.Abs(pc.Normal.Z) > 1e-9
                 ? 1 / Math.Abs(pc.Normal.Z) : 1.0;
             carried += AreaOnPiece(mc, pc, clipped, direction * factor, source) / factor;
             // Each covered ring is added back with reversed winding so its area cancels the

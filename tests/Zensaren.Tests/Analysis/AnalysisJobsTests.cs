@@ -48,7 +48,7 @@ public class AnalysisJobsTests
             }
             foreach (var e in m.OfClass("IfcSlab"))
                 into.Shells.Add(new AnalyticalShell(e.Id, e.Name, "IfcSlab", "slab", "S20", "Slab 20", 0.2, "Concrete C25/30", null, true,
-                    [.. e.Attrs["outline"]!.AsArray().Select(p => new Vec2(Json.Number(p![0]) ?? 0, Json.Number(p[1]) ?? 0))], e.Num("z")));
+                    [.. e.Attrs["outline"]!.AsArray().Select(p => new Vec2(Json.Number(p![0]) ?? 0, Json.Number(p[1]) ?? 0))], e.Num("z")) { Gradient = new Vec2(0, e.Num("rise")) });
         }
     }
 
@@ -279,6 +279,22 @@ public class AnalysisJobsTests
         // A square plate on its corners: w = 0.0249·q·a⁴/D at the middle, D = E·t³/(12(1 − ν²)).
         var d = 31.476e6 * 0.2 * 0.2 * 0.2 / (12 * (1 - 0.2 * 0.2));
         Assert.Equal(0.0249 * 5 * 256 / d, -sag.Min(), 0.05 * 0.0249 * 5 * 256 / d);
+    }
+
+    [Fact]
+    public void ASlopedSlabTakesAnAreaLoadOnItsSlope()
+    {
+        // A slab rising 3 m over 4 m, so nz = 0.8: 5 kN/m² of imposed load, stated neither way, is
+        // taken on the slope as a framed roof takes it, 5 · 16 / 0.8 = 100 kN.
+        var s = Open();
+        var square = new JsonArray(new JsonArray(0, 0), new JsonArray(4, 0), new JsonArray(4, 4), new JsonArray(0, 4));
+        Place(s, "IfcSlab", "S1", new JsonObject { ["outline"] = square, ["z"] = 3, ["rise"] = 0.75 });
+        Run(s, "defaultCases", []);
+        var q = Case(s, "Q-A");
+        Run(s, "addAreaLoad", new JsonObject { ["storeyId"] = Storey(s), ["points"] = square.DeepClone(), ["z"] = 3, ["value"] = 5, ["caseId"] = q });
+        var run = Ask(s, "run");
+        Assert.True((bool)run["ok"]!);
+        Assert.Equal(100, (double)CaseOf(run, q)["sumReactions"]![2]!, 3);
     }
 
     [Fact]
