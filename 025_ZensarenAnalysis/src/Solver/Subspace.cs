@@ -80,7 +80,7 @@ public static class Subspace
             FemParallel.For(sub, n, j =>
             {
                 y[j] = new double[n];
-                for (int i = 0; i < n; i++) y[j][i] = mass[i] * x[j][i];
+                for (int i = 0; i < n; i++) y[j][i] = mass[i] > 0.0 ? mass[i] * x[j][i] : 0.0;
                 xb[j] = (double[])y[j].Clone();
                 solve(xb[j]);
             });
