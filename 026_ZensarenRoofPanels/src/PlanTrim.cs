@@ -31,6 +31,14 @@ public static class PlanTrim
             .Where(c => c.Count >= 3 && Math.Abs(Polygon2.SignedArea(c)) > 1e-9
                         && Overlaps(c, min, max))
             .Select(Ccw)
+            // Each cut is split into triangles, which are convex, and those are subtracted one
+            // after another.
+            .SelectMany(c => Zensaren.Geometry.Triangulator
+                .Face(c.Select(p => new Vec3(p.X, p.Y, 0)).ToList(),
+                      Enumerable.Range(0, c.Count).ToArray(),
+                      null, Vec3.UnitZ, 1e-14)
+                .Select(t => Ccw(new[] { c[t.Item1], c[t.Item2], c[t.Item3] }))
+                .Where(t => Math.Abs(Polygon2.SignedArea(t)) > 1e-12))
             .ToList();
         // With no cut to apply, the outline comes back whole without being triangulated.
         if (todo.Count == 0) return ([outline], []);
