@@ -146,6 +146,28 @@ public static class ProjectProfiles
             ["summary"] = summary, ["problem"] = problem, ["def"] = def.DeepClone() };
     }
 
+    /// <summary>A roof on a changed profile: pointed at its id, and whatever it chose that the profile no longer offers removed.</summary>
+    private static void Follow(ICommandContext ctx, Entity roof, PanelProfile profile)
+    {
+        var attrs = roof.CloneAttrs();
+        var panels = (JsonObject)attrs["panels"]!;
+        panels["profile"] = profile.Id;
+        // Whatever the roof chose and the changed profile no longer offers is removed, so
+        // the roof falls back to the profile's own default rather than naming a colour,
+        // support or ridge that is gone.
+        if ((string?)panels["color"] is { } color && !profile.Colors.Any(c => c.Code == color)) panels.Remove("color");
+        // A kept length must be one the changed profile still orders; a profile bought in
+        // stock lengths drops every chosen maximum length.
+        if (Json.Number(panels["maxLength"]) is { } m && (!profile.OnOrder || !profile.MaxLengths.Contains((int)m))) panels.Remove("maxLength");
+        if ((string?)panels["support"] is { } support && !profile.Support.Any(x => x.Id == support)) panels.Remove("support");
+        if ((string?)panels["ridge"] is { } ridge && !profile.Ridges.Contains(ridge)) panels.Remove("ridge");
+        ctx.Replace(roof.With(null, attrs));
+        // The material is ensured for the colour left after the clean-up above, so a
+        // removed colour falls back to the profile's first colour, or null when it has
+        // none.
+        RoofPanels.EnsureMaterial(ctx, profile, (string?)panels["color"] ?? profile.Colors.FirstOrDefault()?.Code);
+    }
+
     /// <summary>Queries and commands on the project's profiles.</summary>
     public static void Register(IModuleRegistry r)
     {
@@ -187,26 +209,7 @@ public static class ProjectProfiles
             var uses = Uses(ctx.Model, id);
             ctx.Replace(e.With((string)def["name"]!, new JsonObject { ["def"] = def }));
             var profile = PanelProfile.Read(def);
-            foreach (var roof in uses)
-            {
-                var attrs = roof.CloneAttrs();
-                var panels = (JsonObject)attrs["panels"]!;
-                panels["profile"] = profile.Id;
-                // Whatever the roof chose and the changed profile no longer offers is removed, so
-                // the roof falls back to the profile's own default rather than naming a colour,
-                // support or ridge that is gone.
-                if ((string?)panels["color"] is { } color && !profile.Colors.Any(c => c.Code == color)) panels.Remove("color");
-                // A kept length must be one the changed profile still orders; a profile bought in
-                // stock lengths drops every chosen maximum length.
-                if (Json.Number(panels["maxLength"]) is { } m && (!profile.OnOrder || !profile.MaxLengths.Contains((int)m))) panels.Remove("maxLength");
-                if ((string?)panels["support"] is { } support && !profile.Support.Any(x => x.Id == support)) panels.Remove("support");
-                if ((string?)panels["ridge"] is { } ridge && !profile.Ridges.Contains(ridge)) panels.Remove("ridge");
-                ctx.Replace(roof.With(null, attrs));
-                // The material is ensured for the colour left after the clean-up above, so a
-                // removed colour falls back to the profile's first colour, or null when it has
-                // none.
-                RoofPanels.EnsureMaterial(ctx, profile, (string?)panels["color"] ?? profile.Colors.FirstOrDefault()?.Code);
-            }
+            foreach (var roof in uses) Follow(ctx, roof, profile);
             return null;
         });
 
@@ -255,7 +258,7 @@ public static class ProjectProfiles
         })];
 
     /// <summary>Brings a file's profiles into the project. Each one is added, updated over the one it changed, added beside it under a new id and name, or left out.
-    /// When a profile is updated, the roofs that use it get their material made for their colour.</summary>
+    /// When a profile is updated, the roofs that use it follow it as they do on <c>updateProfile</c>.</summary>
     private static JsonObject Import(ICommandContext ctx, string? text, JsonObject? choices, string? all)
     {
         var profiles = ReadFile(text);
@@ -281,7 +284,7 @@ public static class ProjectProfiles
                     ctx.Replace(e.With((string)def["name"]!, new JsonObject { ["def"] = def }));
                     var profile = PanelProfile.Read(def);
                     foreach (var roof in Uses(ctx.Model, profile.Id))
-                        RoofPanels.EnsureMaterial(ctx, profile, RoofPanels.ChoiceOf(roof)?.Color ?? profile.Colors.FirstOrDefault()?.Code);
+                        Follow(ctx, roof, profile);
                     t.Updated++;
                     break;
                 }

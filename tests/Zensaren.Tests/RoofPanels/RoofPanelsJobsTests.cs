@@ -102,6 +102,26 @@ public class RoofPanelsJobsTests
         Assert.Equal(2, s.Ask("roofpanels.projectProfiles")!["project"]!.AsArray().Count);
     }
 
+    [Fact]
+    public void AnImportedChangeOfAProfileTakesFromItsRoofsTheColourItDropped()
+    {
+        var (s, r) = Roof();
+        var def = PanelProfiles.Raw("tile-350")!;
+        def["id"] = "my-tile";
+        var whole = def.DeepClone();
+        s.Run("roofpanels.createProfile", new() { ["def"] = whole.DeepClone() });
+        // The file holds the profile without 8017, the project the profile with it, on a roof in 8017.
+        def["colors"]!.AsArray().RemoveAt(1);
+        s.Run("roofpanels.updateProfile", new() { ["id"] = "my-tile", ["def"] = def.DeepClone() });
+        var text = (string)s.Ask("roofpanels.exportProfiles")!["text"]!;
+        s.Run("roofpanels.updateProfile", new() { ["id"] = "my-tile", ["def"] = whole });
+        s.Run("roofpanels.setRoofPanels", new() { ["id"] = r, ["profile"] = "my-tile", ["color"] = "8017" });
+
+        s.Run("roofpanels.importProfiles", new() { ["text"] = text, ["all"] = "update" });
+        Assert.Null(s.Get(r).Attrs["panels"]!["color"]);
+        Assert.Equal("7016", (string?)Layout(s, r)["color"]);
+    }
+
     static RoofFace Face(string id, double w, double h)
     {
         var f = new RoofFace
