@@ -52,9 +52,9 @@ public static class RoofFaces
             if (n.Length < 1e-9) continue;
 
             n = n.Normalized();
-            // The normal is turned upward so the slope test and the frame below can rely on n.Z >
-            // 0, whichever way the ring winds.
-            if (n.Z < 0) n = -n;
+            // The normal is turned upward, and the ring with it, so the slope test, the frame below
+            // and the edges' inward sense can rely on n.Z > 0, whichever way the ring winds.
+            if (n.Z < 0) { n = -n; pts.Reverse(); }
 
             // only sloped planes: flat ones and near-vertical ones are skipped
             if (!(n.Z > 0.05 && n.Z < 0.995)) continue;
@@ -75,8 +75,7 @@ public static class RoofFaces
                 e0 = eaves.A;
                 x = (eaves.B - eaves.A).Normalized();
                 // The frame is right-handed with y = n × x. With x following the ring's own eave
-                // direction, y rises only for one winding sense; the other makes y.Z negative and
-                // throws below.
+                // direction, y rises, as the ring winds anticlockwise about n.
                 y = Vec3.Cross(n, x);
             }
             else
