@@ -906,7 +906,7 @@ public static partial class BatteredWalls
             return (n3 * (1 / m), d / m);
         }
         // The stem's plane leans with z; at the crown height z it passes through the end station.
-        var n = new Vec3(dir.X, dir.Y, s * lean);
+        var n = new Vec3(dir.X, dir.Y, lean);
         double dd = Vec2.Dot(dir, g.A) + s * x + z * lean;
         double mm = n.Length;
         return (n * (1 / mm), dd / mm);

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Xunit;
 using Zensaren.Civil;
+using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
 using static Zensaren.Tests.Civil.CivilSession;
@@ -90,6 +91,19 @@ public class CivilWorksTests
         Assert.Equal(18, s.Quantity(channel, "Length"), 6);
         s.Run("updateChannel", new JsonObject { ["id"] = channel, ["name"] = "Gutter" });
         Assert.Equal("Gutter", s.Get(channel).Name);
+    }
+
+    [Fact]
+    public void ALeaningFreeEndIsCutThroughItsCrownWithItsFootOut()
+    {
+        // A leg 10 m along x, its crown at 103 over a stem standing at 100, both ends leaning 1 in 5.
+        var g = new BatteredWalls.Leg { A = new(0, 0), B = new(10, 0), D = new(1, 0), H = new(0, 1), L = 10, Z0 = 103, Z1 = 103, Zf = 100, StartLean = 0.2, EndLean = 0.2 };
+        foreach (var (atEnd, x, foot) in new[] { (false, 0.0, -0.6), (true, 10.0, 10.6) })
+        {
+            var (n, d) = BatteredWalls.EndPlane(g, atEnd, false);
+            Assert.Equal(d, Vec3.Dot(n, new Vec3(x, 0, 103)), 9);
+            Assert.Equal(d, Vec3.Dot(n, new Vec3(foot, 0, 100)), 9);
+        }
     }
 
     [Fact]
