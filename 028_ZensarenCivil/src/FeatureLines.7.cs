@@ -109,10 +109,9 @@ public static partial class FeatureLines
                         throw new CommandException($"There is no contour at {z:0.00} near the point grabbed.");
                     var (kept, closed) = Within(nearest.ring, from, reach);
                     if (kept.Count < 2) throw new CommandException("The contour grabbed has too little within the reach.");
-                    // The new contour is placed back by the drag so the reshape below carries it
-                    // forward onto where the ground ends up, the same way an existing line is
-                    // shifted.
-                    var pts = kept.Select(q => q - drag).ToList();
+                    // The new contour is placed forward by the drag onto where the ground ends up,
+                    // the same way an existing line is shifted.
+                    var pts = kept.Select(q => q + drag).ToList();
                     var attrs = new JsonObject
                     {
                         [TerrainKey] = land.Id,
@@ -136,7 +135,7 @@ public static partial class FeatureLines
             {
                 var spec = Densified(SpecOf(curve), from, reach);
                 var attrs = curve.CloneAttrs();
-                attrs["points"] = PointsJson([.. spec.Corners.Select(v => v - drag)], spec.Z);
+                attrs["points"] = PointsJson([.. spec.Corners.Select(v => v + drag)], spec.Z);
                 if (spec.Rises.Any(r => Math.Abs(r) > 1e-12)) attrs["arcs"] = new JsonArray([.. spec.Rises.Select(r => (JsonNode?)r)]);
                 else attrs.Remove("arcs");
                 WriteGrades(attrs, spec.Grades);
@@ -167,9 +166,9 @@ public static partial class FeatureLines
                 if (signed <= 0 || surface.ElevationAt(q.X, q.Y) is not { } onRidge) continue;
                 // The ground here takes the height found upstream along the drag, scaled by how
                 // far inside the reach it lies: a point 1 m from the grab with reach 6 m and drag
-                // (2, 0) reads the surface 10 m back, one at the edge reads its own height and
-                // does not move.
-                var upstream = q - drag * signed;
+                // (2, 0) reads the surface five sixths of 2 m back, one at the edge reads its own
+                // height and does not move.
+                var upstream = q - drag * (signed / reach);
                 if (surface.ElevationAt(upstream.X, upstream.Y) is not { } wasThere) continue;
                 // Rounding to nine places keeps numeric noise from counting as a move; such
                 // changes are skipped and do not add to the count.

@@ -226,4 +226,21 @@ public class CivilTerrainTests
         Assert.Contains("10.0 %", texts);
         Assert.Contains("+103.00", texts);
     }
+
+    [Fact]
+    public void ADraggedContourCarriesTheGroundForward()
+    {
+        var s = CivilSession.Open();
+        var t = CivilSession.Terrain(s);
+        // The 102 contour runs along x = 20. Dragged 2 m east within 6 m, it is stored 2 m on, the
+        // ground at the grab takes the height from 2 m back, and 5 m out from one sixth of 2 m back.
+        JsonNode Drag(double x0, double x1) => s.Run("dragContour", new JsonObject { ["id"] = t, ["elevation"] = 102, ["from"] = new JsonArray(x0, 20), ["to"] = new JsonArray(x1, 20), ["reach"] = 6 })!;
+        var line = CivilSession.Id(Drag(20, 22));
+        Assert.All(FeatureLines.SpecOf(s.Get(line)).Corners, c => Assert.Equal(22, c.X, 6));
+        Assert.Equal(101.8, CivilSession.Z(s, t, 20, 20), 6);
+        Assert.Equal(102.5 - 0.2 / 6, CivilSession.Z(s, t, 25, 20), 6);
+        // Dragged on, the stored contour moves with the ground.
+        Assert.Equal(line, CivilSession.Id(Drag(22, 23)));
+        Assert.All(FeatureLines.SpecOf(s.Get(line)).Corners, c => Assert.Equal(23, c.X, 6));
+    }
 }
