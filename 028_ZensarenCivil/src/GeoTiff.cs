@@ -539,6 +539,28 @@ public static class GeoTiff
                         }
                     }
                 }
+                else if (bytesPerSample == 4)
+                {
+                    var stride = samples * 4;
+                    for (var i = stride; i + 3 < rowBytes && row + i + 3 < buf.Length; i += 4)
+                    {
+                        var prev = info.LittleEndian
+                            ? BinaryPrimitives.ReadUInt32LittleEndian(buf.AsSpan(row + i - stride, 4))
+                            : BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(row + i - stride, 4));
+                        var cur = info.LittleEndian
+                            ? BinaryPrimitives.ReadUInt32LittleEndian(buf.AsSpan(row + i, 4))
+                            : BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(row + i, 4));
+                        var v = unchecked(prev + cur);
+                        if (info.LittleEndian)
+                        {
+                            BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(row + i, 4), v);
+                        }
+                        else
+                        {
+                            BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(row + i, 4), v);
+                        }
+                    }
+                }
             }
         }
         else if (info.Predictor == 3)

@@ -116,4 +116,21 @@ public class CivilImportTests
         Assert.Equal(20, (long)blocks["sourcePoints"]!);
         Assert.All(blocks["ids"]!.AsArray(), id => Assert.Equal("building", SiteFeatures.Kind(s.Get((string)id!))));
     }
+
+    [Fact]
+    public void AGeoTiffOf32BitHeightsDeflatedWithAPredictorReadsItsHeights()
+    {
+        // Two rows of heights, 100 101 and 200 198, stored as differences along each row and deflated.
+        var px = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(px, System.IO.Compression.CompressionLevel.Optimal, true))
+            foreach (var v in new[] { 100, 1, 200, -2 }) z.Write(BitConverter.GetBytes(v));
+        // Width, height, bits, deflate, strip offset, one band, rows a strip, strip size, predictor 2, signed;
+        // a short sits in the low half of its value field.
+        (ushort, ushort, uint)[] tags = [(256, 3, 2), (257, 3, 2), (258, 3, 32), (259, 3, 8), (273, 4, 134), (277, 3, 1), (278, 3, 2), (279, 4, (uint)px.Length), (317, 3, 2), (339, 3, 2)];
+        var tif = new MemoryStream(); var w = new BinaryWriter(tif);
+        w.Write("II"u8); w.Write((ushort)42); w.Write(8u); w.Write((ushort)tags.Length);
+        foreach (var (tag, type, v) in tags) { w.Write(tag); w.Write(type); w.Write(1u); w.Write(v); }
+        w.Write(0u); w.Write(px.ToArray());
+        Assert.Equal([100, 101, 200, 198], GeoTiff.ReadDem(tif.ToArray(), [1, 0, 0, -1, 0, 0]).Heights);
+    }
 }
