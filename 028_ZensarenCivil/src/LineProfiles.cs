@@ -552,7 +552,8 @@ public static class LineProfiles
             var (from, to) = (corners[(k - 1 + n) % n], corners[(k + 1) % n]);
             // The corner is placed by linear interpolation between its neighbours in plan. This
             // holds only because Movable requires both runs to be straight and collinear.
-            corners[k] = from + (to - from) * ((st - at0) / (at1 - at0));
+            var o0 = k == 0 ? cs[n - 1] - FeatureLines.Stations(FeatureLines.Flat(s), p => p)[^1] : at0;
+            corners[k] = from + (to - from) * ((st - o0) / (at1 - o0));
         }
         var zz = Own(s);
         var gr = s.Grades.ToArray();
