@@ -43,7 +43,8 @@ public static class LineworkElements
         // never -1.
         var at = polylines.FindIndex(p => p.e.Id == e.Id);
         var chains = Chains(polylines.Select(p => (IReadOnlyList<Vec3>)p.pts).ToList(), a["tolerance"].Number() ?? 0.001);
-        var pts = chains.First(c => c.Members.Contains(at)).Pts;    // the chain holding this line, level included
+        var chain = chains.First(c => c.Members.Contains(at));    // the chain holding this line, level included
+        var pts = chain.Closed ? chain.Pts.Append(chain.Pts[0]).ToList() : chain.Pts;
         if (pts.Count < 2) throw new CommandException("The line has one point.");
         var plan = pts.Select(p => new Vec2(p.X, p.Y)).ToList();
         // Heights are kept when any point has a level; points without one stay NaN and are skipped

@@ -99,6 +99,10 @@ public class CivilProfileTests
         Assert.Equal("IfcPavement", road.Class);
         Assert.Equal("design", (string)road.Attrs["corridor"]!["profile"]!["mode"]!);
         Assert.Throws<CommandException>(() => s.Run("fromLinework", new JsonObject { ["id"] = "ann", ["as"] = "bridge" }));
+        // Two pieces closing a ring become one path the whole way round.
+        foreach (var (id, pts) in new[] { ("r1", Pts([5, 5], [35, 5], [35, 35])), ("r2", Pts([35, 35], [5, 35], [5, 5])) })
+            s.Edit("line", e => e.Add(new Entity(id, "IfcAnnotation", "Line", new JsonObject { ["layer"] = "RING", ["shape"] = new JsonObject { ["type"] = "polyline", ["pts"] = pts } })));
+        Assert.Equal(120, s.Quantity(Id(s.Run("fromLinework", new JsonObject { ["id"] = "r1", ["as"] = "path" })), "Length"), 6);
     }
 
     [Fact]
