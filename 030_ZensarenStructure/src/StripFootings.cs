@@ -450,7 +450,6 @@ public static class StripFootings
         // На дуге направление соседа берётся в проекции нашего начала на неё.
         double c = curve.IsArc ? curve.Project(Joins.Start(me)) : 0;
         Vec2 theirAxis = curve.IsArc ? curve.TangentAt(c) : (theirs.End - theirs.Start).Normalized();
-        Vec2 theirStart = curve.IsArc ? curve.PointAt(c) : theirs.Start;
         double cross = Math.Abs(Vec2.Cross(axis, theirAxis));
         // Near-parallel runs (sine of the angle under 0.1, about 5.7°) get no extension, since
         // dividing by a tiny cross product would push the end far past the neighbour.
@@ -458,14 +457,10 @@ public static class StripFootings
         {
             return 0;
         }
-        // The endpoint farther from the neighbour's reference point decides which side of the
-        // neighbour we approach from.
-        Vec2 here = ((Joins.Start(me) - theirStart).Length > (Joins.End(me) - theirStart).Length
-            ? Joins.Start(me) : Joins.End(me)) - theirStart;
-        // Picks whichever of the neighbour's two faces lies on the far side from our farther
-        // endpoint; dividing by the sine of the crossing angle turns that perpendicular offset
-        // into a length along our axis, e.g. a 0.3 face at 30° gives 0.3 / 0.5 = 0.6.
-        return Math.Abs(Vec2.Dot(here, theirAxis.Perp) >= 0 ? theirs.YMax : theirs.YMin) / cross;
+        // The join cuts the end at the neighbour's near face, so it runs on across the
+        // neighbour's whole width to the far face; dividing by the sine of the crossing angle
+        // turns that width into a length along our axis, e.g. 0.3 at 30° gives 0.3 / 0.5 = 0.6.
+        return theirs.Thickness / cross;
     }
 
     /// <summary>Геометрия профильного ленточного: протяжка профиля вдоль оси с торцами по стыкам.</summary>

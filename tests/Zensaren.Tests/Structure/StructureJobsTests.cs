@@ -161,4 +161,16 @@ public class StructureJobsTests
         Assert.Throws<CommandException>(() => Run(s, "setType", new JsonObject { ["typeId"] = pad, ["id"] = f1 }));
         Assert.Null(Level(f1));
     }
+
+    [Fact]
+    public void AProfiledStripEndingAgainstAnotherRunsOnToItsFarFace()
+    {
+        var s = Open();
+        var st = Storey(s);
+        // The layered run's layers lie off its axis, more of them on the side the other comes from.
+        var run = Id(Run(s, "addStripFooting", new JsonObject { ["storeyId"] = st, ["stem"] = true, ["x1"] = -3, ["y1"] = 0, ["x2"] = 3, ["y2"] = 0 }));
+        var ending = Id(Run(s, "addStripFooting", new JsonObject { ["storeyId"] = st, ["stem"] = false, ["x1"] = 0, ["y1"] = -3, ["x2"] = 0, ["y2"] = 0 }));
+        var far = StripFootings.Frame(Get(s, run), s.Model)!.YMax;
+        Assert.Equal(far, s.Geometry(ending)!.Plan!.Single(p => p.Kind == "outline").Points.Max(p => p.Y), 6);
+    }
 }
