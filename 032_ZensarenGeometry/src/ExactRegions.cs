@@ -157,10 +157,11 @@ public static class ExactRegions
                 if (corner(v) || across(u, v) != across(v, w)) termAt.Add(i);
             }
             // With no cuts, a ring would become one piece starting and ending at the same vertex.
-            // Cutting at 0 and n/2 gives two pieces with distinct ends. For n = 8, the pieces run
-            // over indices 0..4 and 4..8.
-            if (termAt.Count == 0) termAt = new List<int> { 0, n / 2 };
-            if (termAt.Count == 1) termAt.Add((termAt[0] + n / 2) % n);
+            // Cutting at the lowest vertex index and about half-way round gives two pieces with
+            // distinct ends, and both sides of the seam pick the same two vertices.
+            int opp(int i) { int p = (i + n / 2) % n, q = (i + (n + 1) / 2) % n; return ring[p] <= ring[q] ? p : q; }
+            if (termAt.Count == 0) { int m = ring.IndexOf(ring.Min()); termAt = new List<int> { m, opp(m) }; }
+            if (termAt.Count == 1) termAt.Add(opp(termAt[0]));
             termAt.Sort();
             var chains = new List<List<int>>();
             for (int k = 0; k < termAt.Count; k++)

@@ -116,4 +116,15 @@ public class GeometryRulesTests
         Assert.True(r.Indices.Length < idx.Count);
         Assert.True(r.Stray <= 1e-3);
     }
+
+    [Fact]
+    public void ExactRegionsShareASmoothSeamBetweenWallAndCap()
+    {
+        // A 48-sided prism on a cylinder: each cap meets the wall along a ring with no corner,
+        // which both sides must cut into the same two edges.
+        var s = Prism.Cylinder(new Vec2(0, 0), 0, 1, 1, 48)!;
+        var body = ExactRegions.Of(s, [new CylinderSurface(Frame3.Of(Vec3.Zero, Vec3.UnitZ, Vec3.UnitX), 1)]);
+        Assert.NotNull(body);
+        Assert.Equal(4, body.Edges.Count);
+    }
 }
