@@ -319,7 +319,7 @@ public static class HiddenLines
             foreach (var o in grid.Near(ap, aq))
             {
                 // The edge's own faces always contain it and must never hide it.
-                if (o.Solid == k && (o.Face == fa || o.Face == fb)) continue;
+                if (o.Solid == k && (o.Face == fa || (fb >= 0 && o.Face == fb))) continue;
                 if (own != null && SameImagePart(k, o.Solid) && Coplanar(o, own, (ap + aq) * 0.5))
                     // A coplanar face of the same part hides the edge where it covers the offset line.
                     Polygon2.InsideIntervals(o.Rings, pap, paq, 0, 1, intervals);
@@ -343,7 +343,7 @@ public static class HiddenLines
             if (own != null)
                 foreach (var o in grid.Near(ap, aq))
                 {
-                    if (o.Solid == k && (o.Face == fa || o.Face == fb)) continue;
+                    if (o.Solid == k && (o.Face == fa || (fb >= 0 && o.Face == fb))) continue;
                     if (SameImagePart(k, o.Solid) && Coplanar(o, own, (ap + aq) * 0.5))
                         Polygon2.InsideIntervals(o.Rings, pap, paq, 0, 1, coplanar);
                 }

@@ -127,4 +127,21 @@ public class GeometryRulesTests
         Assert.NotNull(body);
         Assert.Equal(4, body.Edges.Count);
     }
+
+    [Fact]
+    public void CutAreaHidesBorderEdgesBehindIt()
+    {
+        // A block with a shaft through it, each face on its own copy of its corners, so every
+        // edge is a border edge. The shaft's far wall lies behind the cut and under its area.
+        Vec2[] outer = [new(-1, -1), new(1, -1), new(1, 1), new(-1, 1)];
+        Vec2[] shaft = [new(-0.5, 0.25), new(-0.5, 0.75), new(0.5, 0.75), new(0.5, 0.25)];
+        var s0 = Prism.ExtrudeFootprint(outer, [shaft], -1, 2)!;
+        var vs = new List<Vec3>();
+        int[] Copy(int[] r) => [.. r.Select(i => { vs.Add(s0.Vertices[i]); return vs.Count - 1; })];
+        var faces = s0.Faces.Select(f => f with { Outer = Copy(f.Outer), Holes = [.. f.Holes.Select(Copy)] }).ToArray();
+        var (edges, cuts, _) = HiddenLines.Draw([(new Solid([.. vs], faces), 0)], ViewFrame.Horizontal(Vec3.Zero, new Vec2(0, 1)), cut: true);
+        Assert.Single(cuts);
+        // Only the wall's top and bottom, on the cut's own outline, may show.
+        Assert.All(edges, e => Assert.Equal(1, Math.Abs(e.A.Y + e.B.Y) / 2, 9));
+    }
 }
