@@ -12,6 +12,13 @@ public sealed record SplineSurface(BSplineSurface Surface) : ExactSurface
     /// </summary>
     private (List<double> Us, List<double> Vs, Vec3[,] P)? _grid;
 
+    public bool Equals(SplineSurface? other)
+        => other is not null && base.Equals(other)
+           && EqualityComparer<BSplineSurface>.Default.Equals(Surface, other.Surface);
+
+    public override int GetHashCode()
+        => System.HashCode.Combine(base.GetHashCode(), Surface);
+
     private (List<double> Us, List<double> Vs, Vec3[,] P) Grid()
     {
         if (_grid is { } cached) return cached;
