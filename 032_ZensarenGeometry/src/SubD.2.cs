@@ -40,6 +40,15 @@ public static class SubD
     {
         var (net, why) = Net.Make(cage.Points, cage.Faces, cage.Creases, validate: true);
         if (net is null) throw new System.ArgumentException(why);
+        if (net.F.Any(fc => fc.Length != 4))
+        {
+            // One step makes every face a quad; its first points are the cage's own points,
+            // whose limit positions are the same.
+            var fine = Step(net);
+            var fineLim = Limits(fine);
+            var cnt = net.P.Length;
+            return (fineLim[..cnt], Normals(fine, fineLim)[..cnt]);
+        }
         var lim = Limits(net);
         return (lim, Normals(net, lim));
     }

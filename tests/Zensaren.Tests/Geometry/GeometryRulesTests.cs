@@ -144,4 +144,20 @@ public class GeometryRulesTests
         // Only the wall's top and bottom, on the cut's own outline, may show.
         Assert.All(edges, e => Assert.Equal(1, Math.Abs(e.A.Y + e.B.Y) / 2, 9));
     }
+
+    [Fact]
+    public void SubDLimitTakesATriangleCage()
+    {
+        // A regular tetrahedron: every point is smooth and every face a triangle. Its limit points
+        // lie on the rays to the cage points, pulled inwards.
+        Vec3[] p = [new(1, 1, 1), new(1, -1, -1), new(-1, 1, -1), new(-1, -1, 1)];
+        var (lim, nl) = SubD.Limit(new SubDCage(p, [[0, 1, 2], [0, 3, 1], [0, 2, 3], [1, 3, 2]]));
+        Assert.Equal(4, lim.Length);
+        for (int k = 0; k < 4; k++)
+        {
+            Assert.Equal(0, Vec3.Cross(lim[k], p[k]).Length, 9);
+            Assert.InRange(lim[k].Length, 0.1, p[k].Length - 0.1);
+            Assert.True(Vec3.Dot(nl[k], p[k]) > 0);
+        }
+    }
 }
