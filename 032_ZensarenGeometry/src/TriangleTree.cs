@@ -13,6 +13,7 @@ namespace Zensaren.Geometry;
 public sealed class TriangleTree
 {
     readonly Tri[] _tris;
+    readonly int[] _order;
     Vec3[] _min;
     Vec3[] _max;
     int[] _first;
@@ -22,6 +23,7 @@ public sealed class TriangleTree
     public TriangleTree(IReadOnlyList<Tri> triangles)
     {
         _tris = triangles.ToArray();
+        _order = Enumerable.Range(0, _tris.Length).ToArray();
         // A first guess at the node count; Build doubles the arrays when it runs past this.
         int cap = Math.Max(1, 2 * (_tris.Length / LeafSize + 1));
         _min = new Vec3[cap];
@@ -81,7 +83,7 @@ public sealed class TriangleTree
                 : span.Y >= span.Z ? 1 : 2;
             // Sorting the range on box-centre sums along the widest axis and halving it keeps each
             // child's triangles next to each other in _tris.
-            Array.Sort(_tris, start, count,
+            Array.Sort(_tris, _order, start, count,
                 Comparer<Tri>.Create((a, b) => Key(a, axis).CompareTo(Key(b, axis))));
             int half = count / 2;
             // A count of zero marks an inner node; _first then holds the left child, not a
@@ -196,7 +198,7 @@ public sealed class TriangleTree
             {
                 for (int i = _first[node]; i < _first[node] + _count[node]; i++)
                 {
-                    if (skip != null && skip(i)) continue;
+                    if (skip != null && skip(_order[i])) continue;
                     // Nearer hits win; with the less-or-equal test, an equally near later one also
                     // replaces it.
                     if (Collisions.RayDistance(origin, direction, _tris[i]) is { } d && d <= (best ?? far))

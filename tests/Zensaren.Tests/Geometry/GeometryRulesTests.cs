@@ -160,4 +160,15 @@ public class GeometryRulesTests
             Assert.True(Vec3.Dot(nl[k], p[k]) > 0);
         }
     }
+
+    [Fact]
+    public void TriangleTreeSkipsByTheCallersIndex()
+    {
+        // Twenty walls across the x axis, given farthest first: index 19 is the nearest, at x = 1.
+        var tris = Enumerable.Range(0, 20).Select(i => 20.0 - i)
+            .Select(x => Tri.Make(new Vec3(x, -1, -1), new Vec3(x, 1, -1), new Vec3(x, 0, 1))).ToList();
+        var tree = new TriangleTree(tris);
+        Assert.Equal(1, tree.Cast(Vec3.Zero, Vec3.UnitX)!.Value, 9);
+        Assert.Equal(2, tree.Cast(Vec3.Zero, Vec3.UnitX, skip: i => i == 19)!.Value, 9);
+    }
 }
