@@ -205,7 +205,7 @@ public static class ExactBuild
                             // height of 4 gives k = 0.5 and a half angle of atan 0.5.
                             var k = (q1 - q) / (d1 - d0);
                             // The cone's frame sits at the end with the larger radius, and its
-                            // axis points the way the radius shrinks.
+                            // axis points the way the radius grows.
                             var ap = q >= q1 ? p : s.End;
                             var aw = k > 0 ? z : -z;
                             surf = new ConeSurface(Frame3.Of(OnAxis(ap), aw, outward), Radius(ap), Math.Atan(Math.Abs(k)));
