@@ -47,8 +47,7 @@ public static class OutlineSketches
 
     static IReadOnlyList<Vec2> Corners(Entity e)
     {
-        var pts = Args.StoredPoints(e.Attrs["contour"]);
-        return pts;
+        return Args.StoredPoints(e.Attrs["contour"]);
     }
 
     /// <summary>

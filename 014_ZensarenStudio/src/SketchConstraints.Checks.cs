@@ -359,8 +359,7 @@ public static partial class SketchConstraints
 
     private static JsonArray J(Vec2 p)
     {
-        var a = new JsonArray { double.Round(p.X, 9), double.Round(p.Y, 9), };
-        return a;
+        return new JsonArray { double.Round(p.X, 9), double.Round(p.Y, 9), };
     }
 
     /// <summary>

@@ -59,8 +59,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
                 // quantities are returned unchanged; otherwise its set is appended after them.
                 var own = PartFields.Quantities(_, e);
                 if (own is null) return Quantities(e, g, _);
-                var list = new List<QuantitySet>(Quantities(e, g, _)) { own };
-                return list;
+                return new List<QuantitySet>(Quantities(e, g, _)) { own };
             });
             // Furnishing elements register their cutter with 10, every other class with 40.
             r.Cutter(cls, cls == "IfcFurnishingElement" ? 10 : 40, (e, m) =>

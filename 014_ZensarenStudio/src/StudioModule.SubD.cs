@@ -119,7 +119,7 @@ public sealed partial class StudioModule
             foreach (var ((va, vb), n) in count)
                 if (n == 1) borders.Add(new JsonArray(va, vb));
 
-            var result = new JsonObject
+            return new JsonObject
             {
                 ["id"] = e.Id,
                 ["points"] = new JsonArray(cage.Points.Select(p => (JsonNode?)Features.J(World(p, at, rot))).ToArray()),
@@ -149,7 +149,6 @@ public sealed partial class StudioModule
                 ["side"] = e.Str("side") ?? "out",
                 ["problem"] = built.Problem
             };
-            return result;
         });
     }
 

@@ -186,8 +186,7 @@ public sealed partial class TaskElements
             })];
         foreach (var l in built?.Layers ?? []) Add(l.Material);
         // Else one core layer named after its first material, or after the element
-        List<LayerFact> layers = [new(0, true, materials.Count > 0 ? MaterialName(materials[0]) : e.Name, materials, null)];
-        return layers;
+        return [new(0, true, materials.Count > 0 ? MaterialName(materials[0]) : e.Name, materials, null)];
     }
 
     /// <summary>Each element field a filter reads, decoded once per element and field.</summary>

@@ -334,7 +334,7 @@ public sealed class Timeline
                     ["duration"] = ct.Duration,
                 });
 
-        var root = new JsonObject
+        return new JsonObject
         {
             ["start"] = WorkCalendar.Date(Start), ["finish"] = WorkCalendar.Date(Finish),
             ["dataDate"] = Plan.DataDate is { } dd ? WorkCalendar.Date(dd) : null,
@@ -348,7 +348,6 @@ public sealed class Timeline
                 ["months"] = new JsonArray([.. StageDates("months").Select(x => (JsonNode)WorkCalendar.Date(x))]),
             },
         };
-        return root;
     }
 }
 

@@ -385,10 +385,9 @@ public static partial class SdnfReader
             else if (contour == 2) { vs = ReadVertices(1, true); cs = ReadVertices(1, true); }
             else { vs = ReadVertices(m, false); cs = ReadVertices(m, false); }
             if (contoured) cursor.Skip(4); // the four records after a contoured plate's vertices: Zensaren keeps none
-            var plate = new SdnfPlate(Id(line, 0), I(line, 1), S(line, 4), S(column, 0), S(column, 1),
+            return new SdnfPlate(Id(line, 0), I(line, 1), S(line, 4), S(column, 0), S(column, 1),
                 N(column, 2, "its thickness") * thicknessScale, contour,
                 vs, cs) { Status = I(line, 2), Class = I(line, 3), Revision = I(line, 5), Line = lineNo };
-            return plate;
         }
 
         List<(Vec3 point, double metric)> ReadVertices(int m, bool scaledFlag) =>
