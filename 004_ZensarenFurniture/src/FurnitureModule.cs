@@ -701,7 +701,7 @@ public sealed class FurnitureModule : IZensarenModule
         foreach (var w in WallsOn(m, storeyId))
         {
             if (Math.Abs(Vec2.Dot(w.U, axis)) > Math.Sin(12 * Math.PI / 180)) continue;
-            var reach = w.Corners.Select(q => ((double)Vec2.Dot(q - centre, axis), (double)Vec2.Dot(q - centre, across))).ToList();
+            var reach = w.Corners.Select(q => (Vec2.Dot(q - centre, axis), Vec2.Dot(q - centre, across))).ToList();
             if (Math.Min(reach.Max(q => q.Item2), depth / 2) - Math.Max(reach.Min(q => q.Item2), -depth / 2) < 0.2) continue;
             double min = reach.Min(q => q.Item1), max = reach.Max(q => q.Item1);
             // A closed end is moved only when its gap to the wall is between 0.1 mm and 500 mm. A
