@@ -63,8 +63,8 @@ public sealed class PanelSchedule : IScheduleSource
         var rows = Rows(q);
         var body = rows.Select(r => (IReadOnlyList<string>)new[]
         {
-            r.Mark, r.Wall, gm(r.Length), gm(r.Height), r.Openings.ToString(CultureInfo.InvariantCulture),
-            r.Members.ToString(CultureInfo.InvariantCulture), gm(r.Volume, "0.000"), gm(r.Mass, "0"),
+            r.Mark, r.Wall, FormatNumber(r.Length), FormatNumber(r.Height), r.Openings.ToString(CultureInfo.InvariantCulture),
+            r.Members.ToString(CultureInfo.InvariantCulture), FormatNumber(r.Volume, "0.000"), FormatNumber(r.Mass, "0"),
         }).ToList();
         // The height cell is left blank in the totals row because adding panel heights together
         // gives no useful figure.
@@ -73,8 +73,8 @@ public sealed class PanelSchedule : IScheduleSource
             // A totals line whenever there is at least one panel.
             body.Add(new[]
             {
-                "Total", $"{rows.Count} panels", gm(rows.Sum(r => r.Length)), "", rows.Sum(r => r.Openings).ToString(CultureInfo.InvariantCulture),
-                rows.Sum(r => r.Members).ToString(CultureInfo.InvariantCulture), gm(rows.Sum(r => r.Volume), "0.000"), gm(rows.Sum(r => r.Mass), "0"),
+                "Total", $"{rows.Count} panels", FormatNumber(rows.Sum(r => r.Length)), "", rows.Sum(r => r.Openings).ToString(CultureInfo.InvariantCulture),
+                rows.Sum(r => r.Members).ToString(CultureInfo.InvariantCulture), FormatNumber(rows.Sum(r => r.Volume), "0.000"), FormatNumber(rows.Sum(r => r.Mass), "0"),
             });
         }
         return new ScheduleGrid(Label, new[] { "Panel", "Wall", "Length (m)", "Height (m)", "Openings", "Members", "Timber (m³)", "Timber mass (kg)" }, body);
@@ -84,5 +84,5 @@ public sealed class PanelSchedule : IScheduleSource
     /// Invariant culture always writes a '.' decimal point whatever the host locale is. For
     /// example, 2.456 with the default format gives "2.46".
     /// </summary>
-    internal static string gm(double v, string f = "0.00") => v.ToString(f, CultureInfo.InvariantCulture);
+    internal static string FormatNumber(double v, string f = "0.00") => v.ToString(f, CultureInfo.InvariantCulture);
 }
