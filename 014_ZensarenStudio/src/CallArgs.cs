@@ -9,7 +9,7 @@ namespace Zensaren.Studio;
 public sealed partial class StudioModule
 {
     /// <summary>A feature call: its context, the element it works on and the feature's arguments.</summary>
-    private struct lq
+    private struct FeatureCall
     {
         public ICommandContext ctx;
         public Entity e;
@@ -17,7 +17,7 @@ public sealed partial class StudioModule
     }
 
     /// <summary>A SubD primitive call: its shape's name, its sizes and its segment counts.</summary>
-    private struct ko
+    private struct SubDPrimitiveCall
     {
         public string shape;
         public List<double?> sizes;

@@ -84,7 +84,7 @@ public sealed partial class StudioModule
         => new([.. l.Select(q => (JsonNode?)new JsonArray(q.X, q.Y, q.Z))]);
 
     /// <summary>The solids of the element's geometry — none when it has no geometry.</summary>
-    private static List<Solid> SolidsOf(ref lq a)
+    private static List<Solid> SolidsOf(ref FeatureCall a)
     {
         var geo = a.ctx.Query.Geometry(a.e.Id);
         // An element with no geometry yields an empty list rather than an error.
@@ -92,7 +92,7 @@ public sealed partial class StudioModule
     }
 
     /// <summary>A positive number from the call — <paramref name="what"/> names it for the error.</summary>
-    private static double PositiveNumber(string key, string what, ref lq a)
+    private static double PositiveNumber(string key, string what, ref FeatureCall a)
     {
         // The bound 1e-6 treats tiny values as zero, so 0.0000005 is refused like 0.
         if (Zensaren.Model.Json.Number(a.f[key]) is { } v && v > 1e-6)
@@ -123,7 +123,7 @@ public sealed partial class StudioModule
 
     /// <summary>The size named <paramref name="key"/> — the one given, else the call's size at
     /// <paramref name="at"/>, else <paramref name="fallback"/>; it must be more than 0.</summary>
-    private static double SizeAt(string key, double? given, int at, double fallback, ref ko a)
+    private static double SizeAt(string key, double? given, int at, double fallback, ref SubDPrimitiveCall a)
     {
         // An explicit value wins over the positional size, which wins over the fallback; with
         // sizes [2] and at 1 the fallback is used.
@@ -139,7 +139,7 @@ public sealed partial class StudioModule
 
     /// <summary>The number of rings, spans or sides at <paramref name="i"/> — else the only one
     /// given, else <paramref name="fallback"/> — clamped to 1 to 64.</summary>
-    private static int CountAt(int i, int fallback, ref ko a)
+    private static int CountAt(int i, int fallback, ref SubDPrimitiveCall a)
         => Math.Clamp(i < a.segs.Count ? a.segs[i]
             : a.segs.Count == 1 ? a.segs[0] : fallback, 1, 64);
 
