@@ -32,7 +32,7 @@ public static partial class SketchConstraints
         {
             case "horizontal" or "vertical":
                 // Whichever view axis the old direction now lies on names the kind.
-                var axis = Pd(T.Dir(was == "horizontal" ? ax : ay)).Letter;
+                var axis = AxisOfNormalized(T.Dir(was == "horizontal" ? ax : ay)).Letter;
                 if (axis == '-') return (null, "turned off the view's axes");
                 b["kind"] = axis == 'x' ? "horizontal" : "vertical";
                 return (b, null);
@@ -50,14 +50,14 @@ public static partial class SketchConstraints
                         // A formula only holds where the transform keeps the axis it measures from
                         // and its unit length.
                         var ok = Math.Abs(Across(T.Point(default))) < 1e-9
-                            && Math.Abs(Across(T.Point(acrossX ? ax : ay)) - 1) < 1e-9 && Pd(T.Dir(acrossX ? ay : ax)).Letter == (acrossX ? 'y' : 'x');
+                            && Math.Abs(Across(T.Point(acrossX ? ax : ay)) - 1) < 1e-9 && AxisOfNormalized(T.Dir(acrossX ? ay : ax)).Letter == (acrossX ? 'y' : 'x');
                         return ok ? (b, null) : (null, "moved: its formula no longer holds");
                     }
                     // The literal value is read as a point on the measured axis, e.g. distanceX 5
                     // is (5, 0); the transform carries that point and its new coordinate becomes
                     // the value.
                     var across = T.Point(acrossX ? new Vec2(t.Value, 0) : new Vec2(0, t.Value));
-                    var axis2 = Pd(T.Dir(acrossX ? ay : ax)).Letter;
+                    var axis2 = AxisOfNormalized(T.Dir(acrossX ? ay : ax)).Letter;
                     if (axis2 == '-') return (null, "turned off the view's axes");
                     // After a quarter turn the perpendicular axis lands on x, so a distanceX
                     // becomes a distanceY and takes the carried point's y.
@@ -69,7 +69,7 @@ public static partial class SketchConstraints
                 }
                 // Between points: the kind follows the axis the measured direction now lies on, and
                 // its sign flips the value.
-                var spelled = Pd(T.Dir(was == "distanceX" ? ax : ay));
+                var spelled = AxisOfNormalized(T.Dir(was == "distanceX" ? ax : ay));
                 if (spelled.Letter == '-') return (null, "turned off the view's axes");
                 b["kind"] = spelled.Letter == 'x' ? "distanceX" : "distanceY";
                 var value = Zensaren.Model.Json.Number(c["value"]);

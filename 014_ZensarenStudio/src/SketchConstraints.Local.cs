@@ -308,9 +308,9 @@ public static partial class SketchConstraints
     {
         var sketches = m.OfClass(Class).ToList();
         if (sketches.Count == 0) return null;
-        // Only changes where pb holds before or after matter; with none there is nothing to
+        // Only changes where IsExistingDraft holds before or after matter; with none there is nothing to
         // snapshot and null is returned.
-        var changes = edit.EntityChanges.Where(c => pb(c.Before) || pb(c.After)).ToList();
+        var changes = edit.EntityChanges.Where(c => IsExistingDraft(c.Before) || IsExistingDraft(c.After)).ToList();
         if (changes.Count == 0) return null;
         var sets = new Dictionary<string, Dictionary<string, (Shape Shape, string Name)>>();
         var cons = new Dictionary<string, List<JsonObject>>();
@@ -327,7 +327,7 @@ public static partial class SketchConstraints
                 // only when it lay in this view and was not a hatch, so a shape the edit created
                 // is left out.
                 geometry.Remove(c.Id);
-                if (pb(c.Before) && c.Before.Str("viewId") == view && c.Before.Attrs["hatch"] is null
+                if (IsExistingDraft(c.Before) && c.Before.Str("viewId") == view && c.Before.Attrs["hatch"] is null
                     && Drafts.ShapeOf(c.Before) is var s and not null)
                     geometry[c.Id] = (s, c.Before.Name);
             }

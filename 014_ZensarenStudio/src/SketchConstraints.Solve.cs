@@ -31,7 +31,7 @@ public static partial class SketchConstraints
     }
 
     /// <summary>Whether an entity is a drafted shape (the predicate of <see cref="Take"/>).</summary>
-    private static bool pb(Entity? e) => e is not null && IsDraft(e);
+    private static bool IsExistingDraft(Entity? e) => e is not null && IsDraft(e);
 
     /// <summary>Two shapes pair up point for point: the same kind with as many points.</summary>
     private static bool Pairs(Shape a, Shape b) => a.GetType() == b.GetType() && PointCount(a) == PointCount(b);
@@ -48,7 +48,7 @@ public static partial class SketchConstraints
     private static Vec2 V2(JsonNode? n) => n is null ? new Vec2(0, 0) : PointArg(n);
 
     /// <summary>The view axis a direction lies on (x, y or '-') and its sign along it.</summary>
-    private static (char Letter, int Sign) Pd(Vec2 d) => AxisOf(d.Length > 0 ? d * (1 / d.Length) : d);
+    private static (char Letter, int Sign) AxisOfNormalized(Vec2 d) => AxisOf(d.Length > 0 ? d * (1 / d.Length) : d);
 
     /// <summary>What a reference class letter is called in a message.</summary>
     private static string Noun(char k) => k switch
