@@ -363,7 +363,7 @@ public static class SteelNodes
         // plus 0.75 bolt diameters plus 12 mm. For example, a 7 mm web and M20 bolts give at least
         // 0.0035 + 0.015 + 0.012 = 0.0305 m.
         var gauge = Math.Max(spec.Gauge / 2, twx / 2 + 0.75 * bolt + 0.012);
-        var rabbit = Math.Max(0.040, D / 2 - tf - (bolt + 0.015));
+        var rowOffset = Math.Max(0.040, D / 2 - tf - (bolt + 0.015));
         // Fixed-base anchors sit outside the section's depth, a rounded bolt-plus-30 mm beyond the
         // flange face.
         var pairOut = D / 2 + Up5(bolt + 0.030);
@@ -372,7 +372,7 @@ public static class SteelNodes
         switch (fixedBase, spec.Anchors)
         {
             case (false, 2): cols.AddRange(new Vec2[] { new(-gauge, 0), new(gauge, 0) }); break;
-            case (false, _): cols.AddRange(new Vec2[] { new(-gauge, -rabbit), new(gauge, -rabbit), new(-gauge, rabbit), new(gauge, rabbit) }); break;
+            case (false, _): cols.AddRange(new Vec2[] { new(-gauge, -rowOffset), new(gauge, -rowOffset), new(-gauge, rowOffset), new(gauge, rowOffset) }); break;
             // Eight anchors make two rows per side, one pitch apart. Any other count on a fixed
             // base gives four anchors, or six when six are asked for.
             case (true, 8):
