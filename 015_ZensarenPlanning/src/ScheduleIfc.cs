@@ -273,7 +273,7 @@ public sealed class ScheduleIfc : IIfcProcesses
             DateOnly? actualFinish = mine ? WorkCalendar.ParseDate(Prop("ActualFinish"))
                 : !container && t.Time?.ActualFinish is { } af ? DateOnly.FromDateTime(af) : null;
             double? complete = mine
-                ? (double.TryParse(Prop("Complete"), NumberStyles.Float, CultureInfo.InvariantCulture, out var deed) ? deed : null)
+                ? (double.TryParse(Prop("Complete"), NumberStyles.Float, CultureInfo.InvariantCulture, out var percent) ? percent : null)
                 : (!container && actualFinish == null && t.Time?.Completion is { } frac && frac > 0 ? Math.Min(100, frac <= 1 ? frac * 100 : frac) : null);
             DateOnly? scheduledStart = t.Time?.ScheduleStart is { } cs ? DateOnly.FromDateTime(cs) : null;
 
