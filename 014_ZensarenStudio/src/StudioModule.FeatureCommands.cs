@@ -208,8 +208,8 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         var attrs = entity.CloneAttrs();
         // The copy's feature list is read from the entity again. When that happens after the write
         // above, it has to come back without the back slice.
-        var onCopys = Features0(entity); onCopys.Add(front);
-        attrs["features"] = new JsonArray(onCopys.Select(f => (JsonNode)f.DeepClone()).ToArray());
+        var onCopy = Features0(entity); onCopy.Add(front);
+        attrs["features"] = new JsonArray(onCopy.Select(f => (JsonNode)f.DeepClone()).ToArray());
         var copy = new Entity(ctx.NewId(), entity.Class, entity.Name + " (2)", attrs, entity.PredefinedType);
         ctx.Add(copy);
         var where = Spatial.StoreyOf(ctx.Model, entity.Id);
