@@ -64,7 +64,7 @@ namespace Zensaren.Studio
         internal static IEnumerable<string> ProfileIds(Entity e) => new[] { e.Str("profile"), e.Str("endProfile") }
             .Concat((e.Attrs["profiles"] as JsonArray)?.Select(x => (string)x!) ?? Array.Empty<string>());
 
-        private static bool IsConstraintOwner(Relation x) => x.Class == "IfcRelInterferesElements";
+        private static bool IsInterference(Relation x) => x.Class == "IfcRelInterferesElements";
 
         private static Solid CageSolid(GeometryPart p) => p.Solid;
 
