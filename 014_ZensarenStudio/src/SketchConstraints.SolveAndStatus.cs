@@ -119,8 +119,8 @@ public static partial class SketchConstraints
         // makes a goal from any move beyond 1e-9, so a point nudged by less than 1e-6 is taken as
         // reached. First() assumes Reached failed for these goals; called with every goal met it
         // throws.
-        var first = goals.First(g => Math.Abs(r.Points[g.Point].X - g.X) > 1e-6
-            || Math.Abs(r.Points[g.Point].Y - g.Y) > 1e-6);
+        var first = goals.First(g => Math.Abs(r.Points[g.Point].X - g.X) > GoalTol
+            || Math.Abs(r.Points[g.Point].Y - g.Y) > GoalTol);
         var (shape, part) = s.PointParts[first.Point];
         var sketch = s.ToSketch();
         var constraints = sketch.Constraints.ToList();
@@ -155,8 +155,8 @@ public static partial class SketchConstraints
 
     private static bool Reached(IReadOnlyList<DragGoal> goals, SolveResult r)
     {
-        return goals.All(g => Math.Abs(r.Points[g.Point].X - g.X) <= 1e-6
-            && Math.Abs(r.Points[g.Point].Y - g.Y) <= 1e-6);
+        return goals.All(g => Math.Abs(r.Points[g.Point].X - g.X) <= GoalTol
+            && Math.Abs(r.Points[g.Point].Y - g.Y) <= GoalTol);
     }
 
     /// Solves the sketch of a view and writes the moved shapes back. A strict
