@@ -14,12 +14,9 @@ namespace Zensaren.Protocol;
 public sealed partial class EngineDispatcher
 {
     // The session and the project's files, under the names the other parts of this class use.
-    private Session iz => _session;
     private Session engine => _session;
     private Session _engine => _session;
-    private ProjectFiles ja => _files;
     private ProjectFiles package => _files;
-    private ProjectFiles _index => _files;
 
     /// <summary>The engine's method table: one method and its parameters, to the call that serves it.
     /// The remote and history methods go through <see cref="CallAsync"/>.</summary>
@@ -360,7 +357,7 @@ public sealed partial class EngineDispatcher
     /// <c>diff</c> between two issues, as the caller read it from the server.</summary>
     private async Task<(object, Diff?)> HandoverReport(JsonObject p, RemoteTokens tokens, DateTime now)
     {
-        var h = ja.History(iz);
+        var h = _files.History(_session);
         var entry = IssueRemote(h, p);
         var people = (entry is null ? null : h.Issues.GetValueOrDefault(entry.Name))?["people"] as JsonObject;
         string Name(string who) => (string?)people?[who.ToLowerInvariant()] ?? who;
@@ -386,12 +383,12 @@ public sealed partial class EngineDispatcher
             }
         }
         var diff = p["diff"] as JsonObject;
-        var header = new CdeHandoverReport.Header(Sheets.ProjectName(iz.Reader), entry?.Url, RemoteObjects.Stamp(now),
+        var header = new CdeHandoverReport.Header(Sheets.ProjectName(_session.Reader), entry?.Url, RemoteObjects.Stamp(now),
             (string?)p["by"], IssueName(diff?["from"]), IssueName(diff?["to"]));
-        var bytes = CdeHandoverReport.Write(header, Remarks.All(iz.Model), Name, journal!, diff is null ? null! : DiffRows(diff));
+        var bytes = CdeHandoverReport.Write(header, Remarks.All(_session.Model), Name, journal!, diff is null ? null! : DiffRows(diff));
         var result = new JsonObject
         {
-            ["name"] = Safe(Sheets.ProjectName(iz.Reader)) + " handover.xlsx", ["size"] = bytes.Length,
+            ["name"] = Safe(Sheets.ProjectName(_session.Reader)) + " handover.xlsx", ["size"] = bytes.Length,
             ["data"] = Convert.ToBase64String(bytes), ["journal"] = journal?.Count,
         };
         Tokens(result, tokens);

@@ -27,12 +27,12 @@ public sealed partial class EngineDispatcher
         // A survey kept from an earlier read is used only when its key matches this file's key. It
         // is cleared before the import, so it serves at most one import, even if that import
         // throws.
-        if (_bosSurveyed is BosSurveyed s && s.Key == key) { _bosSurveyed = null; return (Zensaren.Mesh.Bos.BosImport.Run(iz, s.View, ext, out var sd, options).ToJson(), sd); }
+        if (_bosSurveyed is BosSurveyed s && s.Key == key) { _bosSurveyed = null; return (Zensaren.Mesh.Bos.BosImport.Run(_session, s.View, ext, out var sd, options).ToJson(), sd); }
         var view = Zensaren.Mesh.Bos.BosImport.Read(bytes, ext);
         // Any survey kept for another file is dropped here, so a later import of that file reads
         // it again.
         _bosSurveyed = null;
-        return (Zensaren.Mesh.Bos.BosImport.Run(iz, view, ext, out var diff, options).ToJson(), diff);
+        return (Zensaren.Mesh.Bos.BosImport.Run(_session, view, ext, out var diff, options).ToJson(), diff);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -42,7 +42,7 @@ public sealed partial class EngineDispatcher
 
         var (bytes, ext, path, _) = IfcBytes(p);
         var directory = path is not null ? Path.GetDirectoryName(path) : null;
-        return (Zensaren.Mesh.MeshImport.Run(iz, bytes, ext, p, directory, out var diff).ToJson(), diff);
+        return (Zensaren.Mesh.MeshImport.Run(_session, bytes, ext, p, directory, out var diff).ToJson(), diff);
     }
 
     /// <summary>A name fit for a file: path and invalid characters become '-', at most 80 characters, "Project" when nothing is left.</summary>
@@ -94,7 +94,7 @@ public sealed partial class EngineDispatcher
 
     private ServerIssue IssueFor(JsonObject p)
     {
-        var issues = CdeIssues.All(iz.Model);
+        var issues = CdeIssues.All(_session.Model);
         if (issues.Count == 0) throw new CommandException("The project has no issue yet: make one with Manage → Issue… first.");
         var id = (string?)p["issue"];
         // With no id given, the last issue in the list is used. An id matches either the issue's
@@ -129,7 +129,7 @@ public sealed partial class EngineDispatcher
             throw new CommandException("The issue's revision " + issue.Revision + " is not one a server takes (P01, C01…).");
 
         // The issue's files as bytes from the project's own file: every one kept there.
-        var store = ja.Issues(iz);
+        var store = _files.Issues(_session);
         var files = new List<(Zensaren.Package.Remote.TagFile, byte[])>();
         var missing = new List<string>();
         var named = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -193,7 +193,7 @@ public sealed partial class EngineDispatcher
 
     private async Task<(object, Diff?)> SubmitIssue(JsonObject p, Zensaren.Package.Remote.RemoteAuthor me, Zensaren.Package.Remote.RemoteTokens tokens)
     {
-        var h = ja.History(iz);
+        var h = _files.History(_session);
         var entry = IssueRemote(h, p) ?? throw new CommandException("Submitting needs a CDE server: connect one in File → Collaborate….");
         var issue = IssueFor(p);
         var at = IssuedCommit(h, entry);
@@ -251,7 +251,7 @@ public sealed partial class EngineDispatcher
         // Cloned so the tag object and ref move stay out of the project's history until the push
         // succeeds; on any refusal or exception the clone is dropped and the project's history is
         // left untouched.
-        var h = ja.History(iz).Clone(); // the file stays as it is unless the push holds
+        var h = _files.History(_session).Clone(); // the file stays as it is unless the push holds
         var entry = TheRemote(h, p);
         var issue = IssueFor(p);
         var at = IssuedCommit(h, entry);
@@ -299,7 +299,7 @@ public sealed partial class EngineDispatcher
                     null, true, sent);
                 if (pushed.Pushed)
                 {
-                    ja.KeepHistory(iz, h);
+                    _files.KeepHistory(_session, h);
                     result = new JsonObject { ["ok"] = true, ["tag"] = issue.RefName, ["id"] = id, ["notes"] = new JsonArray(issue.Notes.Concat(pushed.Notes).Select(n => (JsonNode)n).ToArray()), ["status"] = Status(h) };
                 }
                 else

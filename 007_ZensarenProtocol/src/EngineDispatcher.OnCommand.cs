@@ -116,13 +116,13 @@ public sealed partial class EngineDispatcher
                     result = caller.Remote ? full with { State = _engine.StateFor(caller.Author) } : full;
                 }
 
-                // Index warnings come before engine warnings; an empty list becomes null so the
+                // The project files' warnings come before engine warnings; an empty list becomes null so the
                 // reply omits the field.
-                var indexWarnings = _index.TakeWarnings();
+                var fileWarnings = _files.TakeWarnings();
                 var engineWarnings = _engine.TakeWarnings();
-                var warnings = new List<string>(indexWarnings.Count + engineWarnings.Count);
+                var warnings = new List<string>(fileWarnings.Count + engineWarnings.Count);
 
-                warnings.AddRange(indexWarnings);
+                warnings.AddRange(fileWarnings);
                 warnings.AddRange(engineWarnings);
 
                 var packet = new Reply(id, result, null, warnings.Count > 0 ? warnings : null);

@@ -123,13 +123,13 @@ public sealed partial class EngineDispatcher
     {
         // A project that was never saved has no file to write the history to, so it is only kept
         // in memory, unless bytes were asked for.
-        if (iz.Path is null && !asBytes)
+        if (_session.Path is null && !asBytes)
         {
-            ja.KeepHistory(iz, h);
+            _files.KeepHistory(_session, h);
             return (Status(h), null);
         }
-        var (written, diff) = ja.WriteHistory(iz, h, ProjectPackage.Build(iz), asBytes, new JsonObject());
-        var status = Status(ja.History(iz));
+        var (written, diff) = _files.WriteHistory(_session, h, ProjectPackage.Build(_session), asBytes, new JsonObject());
+        var status = Status(_files.History(_session));
         // The keys the write reported override those of the status; values are cloned because a
         // JsonNode can have only one parent.
         foreach (var (key, value) in written)
@@ -160,13 +160,13 @@ public sealed partial class EngineDispatcher
     /// from the head commit, and where each remote stands.
     private JsonObject Status(PackageHistory h)
     {
-        var build = ProjectPackage.Build(iz);
+        var build = ProjectPackage.Build(_session);
         var status = new JsonObject
         {
             ["branch"] = h.Head,
             ["head"] = h.HeadCommit,
             ["uncommitted"] = h.HeadCommit is null ? build.Manifest.Parts.Count > 0 : h.Uncommitted(Compared(h), IssuesApart(h)),
-            ["saved"] = iz.Path is not null,
+            ["saved"] = _session.Path is not null,
             ["problems"] = new JsonArray(h.Problems.Select(x => (JsonNode)x).ToArray()),
             ["unreadable"] = h.Unreadable,
         };
@@ -236,7 +236,7 @@ public sealed partial class EngineDispatcher
         // copy that differs from the commit, so no viewer copy is made.
         if (commit != h.HeadCommit || h.Uncommitted(Compared(h), IssuesApart(h))) return null;
         ReportProgress("Exporting the viewer copy", 0, 0);
-        return (Zensaren.Ifc.IfcExport.Bytes(iz, "viewer.ifc", new Zensaren.Ifc.IfcExportOptions("IFC4", "group", null, "brep", 0d, null, false, null, 0d,
+        return (Zensaren.Ifc.IfcExport.Bytes(_session, "viewer.ifc", new Zensaren.Ifc.IfcExportOptions("IFC4", "group", null, "brep", 0d, null, false, null, 0d,
             false, false, false, false, false, false, false, false, false, false, true)).Item1, "IFC4");
     };
 
@@ -245,7 +245,7 @@ public sealed partial class EngineDispatcher
     {
         // The push works on a clone so the stored history only changes at KeepHistory below, after
         // the remote call has returned.
-        var h = ja.History(iz).Clone();
+        var h = _files.History(_session).Clone();
         var remote = TheRemote(h, p);
         if (h.HeadCommit is null) throw new CommandException("There is nothing to push: commit first.");
         using var r = await OpenRemote(remote, me, tokens);
@@ -254,7 +254,7 @@ public sealed partial class EngineDispatcher
             Flag(p, "noViewer") ? null : Viewer(h), true, null);
         // The clone is kept even when the push was refused, so whatever the push recorded about
         // the remote is not lost.
-        ja.KeepHistory(iz, h);
+        _files.KeepHistory(_session, h);
         var result = new JsonObject
         {
             ["pushed"] = stated.Pushed, ["uploaded"] = stated.Uploaded.Count,

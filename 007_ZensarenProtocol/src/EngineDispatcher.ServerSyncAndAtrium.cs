@@ -15,10 +15,10 @@ public sealed partial class EngineDispatcher
     {
         // The history is cloned so a failed or declined sync leaves the held history untouched
         // until KeepHistory or WriteHistory stores the clone.
-        PackageHistory history = ja.History(iz).Clone();
+        PackageHistory history = _files.History(_session).Clone();
         RemoteEntry entry = IssueRemote(history, p)
             ?? throw new CommandException("Reference documents are synced with a server: connect one in File → Collaborate….");
-        IModelView model = iz.Model;
+        IModelView model = _session.Model;
         List<ReferenceSync.Doc> docs = Zensaren.Platform.Cde.References.References.All(model)
             .Select(x => new ReferenceSync.Doc(x.Id, x.Name, x.CloneAttrs()))
             .ToList();
@@ -47,8 +47,8 @@ public sealed partial class EngineDispatcher
                 history.References.GetValueOrDefault(entry.Name),
                 entry.Url,
                 Zensaren.Platform.Cde.References.References.KeepLimit(model),
-                iz.ReferenceFiles,
-                (doc, file) => iz.Model.Get(doc.Id) is Entity held ? HeldReferenceBytes(held, file) : null,
+                _session.ReferenceFiles,
+                (doc, file) => _session.Model.Get(doc.Id) is Entity held ? HeldReferenceBytes(held, file) : null,
                 now);
         }
 
@@ -67,7 +67,7 @@ public sealed partial class EngineDispatcher
         Diff? diff = null;
         if (outcome.Documents.Count > 0 || outcome.Settings != null)
         {
-            diff = iz.Edit("Sync reference documents", edit =>
+            diff = _session.Edit("Sync reference documents", edit =>
             {
                 if (outcome.Settings is JsonObject synced)
                 {
@@ -116,24 +116,24 @@ public sealed partial class EngineDispatcher
         // diffs are merged when present.
         if (asBytes)
         {
-            (JsonObject written, Diff? historyDiff) = ja.WriteHistory(iz, history, ProjectPackage.Build(iz), true, result);
+            (JsonObject written, Diff? historyDiff) = _files.WriteHistory(_session, history, ProjectPackage.Build(_session), true, result);
             // Status is read back from the written history, not the clone, so it reflects what was
             // stored.
-            written["status"] = Status(ja.History(iz));
+            written["status"] = Status(_files.History(_session));
             return (written, diff is null ? historyDiff : historyDiff is null ? diff : Merge(diff, historyDiff));
         }
 
-        ja.KeepHistory(iz, history);
+        _files.KeepHistory(_session, history);
         result["status"] = Status(history);
         return (result, diff);
     }
 
     private async Task<(object, Diff?)> SyncProjectInfo(JsonObject p, RemoteAuthor me, RemoteTokens tokens, DateTime now, bool asBytes)
     {
-        PackageHistory history = ja.History(iz).Clone();
+        PackageHistory history = _files.History(_session).Clone();
         RemoteEntry entry = IssueRemote(history, p)
             ?? throw new CommandException("The project information is synced with a server: connect one in File → Collaborate….");
-        IModelView model = iz.Model;
+        IModelView model = _session.Model;
         Dictionary<string, string> fields = ProjectInfoSync.FieldKeys.ToDictionary(
             key => key,
             key => Zensaren.Platform.Documents.ProjectInfo.FieldValue(model, key),
@@ -180,7 +180,7 @@ public sealed partial class EngineDispatcher
         // The model is edited only when the server returned field values or custom entries.
         if (outcome.Fields != null || outcome.Custom != null)
         {
-            diff = iz.Edit("Sync project information", edit =>
+            diff = _session.Edit("Sync project information", edit =>
             {
                 if (outcome.Fields is JsonObject values)
                 {
@@ -197,12 +197,12 @@ public sealed partial class EngineDispatcher
         Tokens(result, tokens);
         if (asBytes)
         {
-            (JsonObject written, Diff? historyDiff) = ja.WriteHistory(iz, history, ProjectPackage.Build(iz), true, result);
-            written["status"] = Status(ja.History(iz));
+            (JsonObject written, Diff? historyDiff) = _files.WriteHistory(_session, history, ProjectPackage.Build(_session), true, result);
+            written["status"] = Status(_files.History(_session));
             return (written, diff is null ? historyDiff : historyDiff is null ? diff : Merge(diff, historyDiff));
         }
 
-        ja.KeepHistory(iz, history);
+        _files.KeepHistory(_session, history);
         result["status"] = Status(history);
         return (result, diff);
     }
@@ -211,7 +211,7 @@ public sealed partial class EngineDispatcher
     {
         // A missing id is looked up as the empty string, which is then refused unless it names a
         // reference.
-        Entity reference = iz.Model.Get((string?)p["id"] ?? "") is { Class: "ZensarenReference" } found
+        Entity reference = _session.Model.Get((string?)p["id"] ?? "") is { Class: "ZensarenReference" } found
             ? found
             : throw new CommandException("There is no such reference document.");
         List<Zensaren.Platform.Cde.References.ReferenceFile> files = Zensaren.Platform.Cde.References.References.Files(reference);
@@ -228,7 +228,7 @@ public sealed partial class EngineDispatcher
         byte[]? bytes = HeldReferenceBytes(reference, file);
         if (bytes is null)
         {
-            PackageHistory history = ja.History(iz);
+            PackageHistory history = _files.History(_session);
             RemoteEntry entry = IssueRemote(history, p)
                 ?? throw new CommandException(file.Name + " is not held in this project, and the project has no server to fetch it from.");
             using (HttpRemote remote = (HttpRemote)await OpenRemote(entry, me, tokens))
@@ -273,7 +273,7 @@ public sealed partial class EngineDispatcher
     {
         // An explicit url wins over the project's linked server; with neither, the call is
         // refused.
-        string server = (string?)p["url"] ?? IssueRemote(ja.History(iz), p)?.Url ?? throw new CommandException("Which server?");
+        string server = (string?)p["url"] ?? IssueRemote(_files.History(_session), p)?.Url ?? throw new CommandException("Which server?");
         string method = ((string?)p["method"] ?? "GET").ToUpperInvariant();
         string path = ((string?)p["path"] ?? "").TrimStart('/');
         // Prefix and read-only checks look at the route without its query; the IDS and object

@@ -19,7 +19,7 @@ public sealed partial class EngineDispatcher
 		// The pull works on a clone of the history; the stored history is replaced only through
 		// KeepHistory or WriteHistory, so a throw anywhere below leaves the project's history
 		// untouched.
-		var h = this.ja.History(this.iz).Clone();
+		var h = this._files.History(this._session).Clone();
 		var e = TheRemote(h, p);
 		// With no head commit there is nothing to compare against, so an empty project can pull.
 		// Compared makes the project show the name and info last committed for a server, so local
@@ -35,7 +35,7 @@ public sealed partial class EngineDispatcher
 		switch (kind)
 		{
 			case PullKind.UpToDate or PullKind.Ahead:
-				this.ja.KeepHistory(this.iz, h);
+				this._files.KeepHistory(this._session, h);
 				o["pulled"] = false;
 				o["kind"] = kind == PullKind.Ahead ? "ahead" : "upToDate";
 				o["message"] = kind == PullKind.Ahead
@@ -47,7 +47,7 @@ public sealed partial class EngineDispatcher
 				string resolve = (string)p["resolve"];
 				if (resolve is not ("branch" or "discard"))
 				{
-					this.ja.KeepHistory(this.iz, h);
+					this._files.KeepHistory(this._session, h);
 					o["pulled"] = false;
 					o["kind"] = "diverged";
 					o["message"] = "Your commits and the remote's went different ways: keep your work as a branch"
@@ -87,7 +87,7 @@ public sealed partial class EngineDispatcher
 		PackageContent content;
 		try { content = h.Content(committed.Tree); }
 		catch (InvalidDataException x) { throw new CommandException(x.Message); }
-		(var entities, var relations) = this.iz.Upgraded(content.Entities, content.Relations);
+		(var entities, var relations) = this._session.Upgraded(content.Entities, content.Relations);
 		// the issues are kept apart: someone else's issues are not taken over just because their commit
 		// is fetched, the ones here stay. The project keeps its reference settings here, and its name
 		// and info as well where those are kept apart for the remote.
@@ -97,13 +97,13 @@ public sealed partial class EngineDispatcher
 			// Remarks and references in the pulled commit are dropped and the ones open here are
 			// kept, so syncing issues stays the only way those change.
 			kept.AddRange(entities.Where(x => x.Class != "ZensarenRemark" && x.Class != "ZensarenReference"));
-			kept.AddRange(this.iz.Model.OfClass("ZensarenRemark"));
-			kept.AddRange(this.iz.Model.OfClass("ZensarenReference"));
+			kept.AddRange(this._session.Model.OfClass("ZensarenRemark"));
+			kept.AddRange(this._session.Model.OfClass("ZensarenReference"));
 			entities = kept;
 			// Name and info are kept from here only when this remote has project info kept apart;
 			// otherwise the pulled ones win and only the reference settings stay local.
 			var infoApart = h.ProjectInfo.ContainsKey(e.Name);
-			Entity here = Spatial.Project(this.iz.Model);
+			Entity here = Spatial.Project(this._session.Model);
 			if (here is not null)
 			{
 				var withHere = new List<Entity>();
@@ -116,20 +116,20 @@ public sealed partial class EngineDispatcher
 		// Read from the pulled content, not the filtered entities, so the committed name and info
 		// recorded for each server are the ones in theirs.
 		Entity project = content.Entities.FirstOrDefault(x => x.Class == "IfcProject");
-		Diff changed = this.iz.Edit("Pull", edit =>
+		Diff changed = this._session.Edit("Pull", edit =>
 		{
 			ModelCompare.Apply(edit, entities, relations);
-			this.iz.AdoptClasses(content.Classes);
+			this._session.AdoptClasses(content.Classes);
 		});
 		// The head moves only after the model edit succeeded, so the head and the model agree.
 		h.Move(h.Head, theirs, me, "pull", now);
 		KeepCommittedInfo(h, project);
-		(JsonObject record, Diff saved) = this.ja.WriteHistory(this.iz, h, ProjectPackage.Build(this.iz), asBytes, o);
+		(JsonObject record, Diff saved) = this._files.WriteHistory(this._session, h, ProjectPackage.Build(this._session), asBytes, o);
 		record["pulled"] = true;
 		// Anything that did not return early is either a resolved divergence or a fast forward.
 		record["kind"] = kind == PullKind.Diverged ? "resolved" : "fastForward";
 		record["commit"] = CommitJson(committed, h);
-		record["status"] = Status(this.ja.History(this.iz));
+		record["status"] = Status(this._files.History(this._session));
 		// When the write produced its own diff, its version and state replace the edit's so the
 		// caller sees the saved state.
 		return (record, saved == null ? changed : Merge(changed, saved));
@@ -161,16 +161,16 @@ public sealed partial class EngineDispatcher
 	// name and info last committed for it, whatever is open on this machine.
 	private PackageManifest Compared(PackageHistory h)
 	{
-		IModelView model = Kept(h, this.iz.Model);
+		IModelView model = Kept(h, this._session.Model);
 		JsonObject committed = h.Remotes.Where(r => r.Kind == "server")
 			.Select(r => h.ProjectInfo.GetValueOrDefault(r.Name)?["committed"] as JsonObject).FirstOrDefault(x => x is not null);
 		Entity project = committed is null ? null : Spatial.Project(model);
-		if (project is null) return ProjectPackage.Build(this.iz, model).Manifest;
+		if (project is null) return ProjectPackage.Build(this._session, model).Manifest;
 		JsonObject attrs = project.CloneAttrs();
 		if (committed["info"] is JsonObject c) attrs["info"] = c.DeepClone(); else attrs.Remove("info");
 		// A committed record without a name falls back to the name open here.
 		var shown = new Entity(project.Id, project.Class, (string)committed["name"] ?? project.Name, attrs, project.PredefinedType);
-		return ProjectPackage.Build(this.iz, new OneEntityView(model, shown)).Manifest;
+		return ProjectPackage.Build(this._session, new OneEntityView(model, shown)).Manifest;
 	}
 
 	private static JsonObject KeepProjectInfo(JsonObject attrs, Entity here)
@@ -212,26 +212,26 @@ public sealed partial class EngineDispatcher
 
 		// The open project is dropped only after the remote and package were read, so a failed
 		// clone leaves it open.
-		this.ja.Reset();
+		this._files.Reset();
 		Diff edit;
 		JsonObject result;
 		if (path is not null)
 		{
 			// Written atomically so an interrupted clone leaves no half file.
 			AtomicFile.Write(path, bytes);
-			edit = this.ja.Open(this.iz, path);
-			this.ja.KeepHistory(this.iz, h);
+			edit = this._files.Open(this._session, path);
+			this._files.KeepHistory(this._session, h);
 			// Saving right away stores the fetched history in the new file.
-			Diff saved = this.ja.Save(this.iz, null);
+			Diff saved = this._files.Save(this._session, null);
 			if (saved is not null) edit = Merge(edit, saved);
 		}
 		else
 		{
 			// Without a path the clone lives only in memory, named after the remote's project.
-			edit = this.ja.OpenBytes(this.iz, entry.Project + ".zensaren", bytes);
-			this.ja.KeepHistory(this.iz, h);
+			edit = this._files.OpenBytes(this._session, entry.Project + ".zensaren", bytes);
+			this._files.KeepHistory(this._session, h);
 		}
-		result = new JsonObject { ["path"] = path, ["status"] = Status(this.ja.History(this.iz)) };
+		result = new JsonObject { ["path"] = path, ["status"] = Status(this._files.History(this._session)) };
 		Tokens(result, tokens);
 		return (result, edit);
 	}
@@ -281,7 +281,7 @@ public sealed partial class EngineDispatcher
 				r[f] = state[f]?.DeepClone();
 			var known = state["topics"] as JsonObject ?? new JsonObject();
 			r["known"] = new JsonArray([.. known.Select(kv => (JsonNode)kv.Key)]);
-			var local = Remarks.All(this.iz.Model).ToDictionary(t => t.Guid.ToString("D"));
+			var local = Remarks.All(this._session.Model).ToDictionary(t => t.Guid.ToString("D"));
 			var pending = 0;
 			foreach ((string guid, BcfTopic topic) in local)
 			{
@@ -309,7 +309,7 @@ public sealed partial class EngineDispatcher
 	// sync brings back change the project's remarks; the sync state is kept in the history.
 	private async Task<(object, Diff)> SyncIssues(JsonObject p, RemoteAuthor me, RemoteTokens tokens, DateTime now, bool asBytes)
 	{
-		var h = this.ja.History(this.iz).Clone();
+		var h = this._files.History(this._session).Clone();
 		RemoteEntry e = IssueRemote(h, p)
 			?? throw new CommandException("Issues are synced with a server: connect one in File → Collaborate….");
 		IssueSync.Outcome outcome;
@@ -318,7 +318,7 @@ public sealed partial class EngineDispatcher
 		{
 			ReportProgress("Syncing issues", 0, 0);
 			var sync = new IssueSync(remote, e.Project);
-			outcome = await sync.RunAsync(Remarks.All(this.iz.Model),
+			outcome = await sync.RunAsync(Remarks.All(this._session.Model),
 				h.Issues.GetValueOrDefault(e.Name), e.Url, now);
 		}
 		// The state is stored even when no topic came back, so the next sync starts from it.
@@ -326,7 +326,7 @@ public sealed partial class EngineDispatcher
 		Diff edit = null;
 		if (outcome.Topics.Count > 0)
 		{
-			edit = this.iz.Edit("Sync issues", change =>
+			edit = this._session.Edit("Sync issues", change =>
 			{
 				foreach ((Guid guid, BcfTopic topic) in outcome.Topics)
 				{
@@ -351,12 +351,12 @@ public sealed partial class EngineDispatcher
 		// memory.
 		if (asBytes)
 		{
-			(JsonObject record, Diff saved) = this.ja.WriteHistory(this.iz, h, ProjectPackage.Build(this.iz), true, result);
-			record["info"] = IssueInfo(this.ja.History(this.iz), e);
-			record["status"] = Status(this.ja.History(this.iz));
+			(JsonObject record, Diff saved) = this._files.WriteHistory(this._session, h, ProjectPackage.Build(this._session), true, result);
+			record["info"] = IssueInfo(this._files.History(this._session), e);
+			record["status"] = Status(this._files.History(this._session));
 			return (record, edit == null ? saved : saved == null ? edit : Merge(edit, saved));
 		}
-		this.ja.KeepHistory(this.iz, h);
+		this._files.KeepHistory(this._session, h);
 		result["info"] = IssueInfo(h, e);
 		result["status"] = Status(h);
 		return (result, edit);
@@ -366,11 +366,11 @@ public sealed partial class EngineDispatcher
 	// its copy beside the project or its recorded source, used only when the SHA-256 matches.
 	private byte[] HeldReferenceBytes(Entity e, ReferenceFile f)
 	{
-		IReferenceFiles store = iz.ReferenceFiles;
+		IReferenceFiles store = _session.ReferenceFiles;
 		// The store is checked first, so a file already held is not read from disk.
 		if (store.Has(f.Sha256))
 			return store.Get(f.Sha256);
-		IEnumerable<string> candidates = new[] { ReferenceDisk.CopyPath(iz.Model, e.Str("folder"), f.Name), f.Source }
+		IEnumerable<string> candidates = new[] { ReferenceDisk.CopyPath(_session.Model, e.Str("folder"), f.Name), f.Source }
 			.OfType<string>();
 		foreach (var path in candidates)
 		{
