@@ -125,9 +125,7 @@ public sealed partial class EngineDispatcher
                 warnings.AddRange(fileWarnings);
                 warnings.AddRange(engineWarnings);
 
-                var packet = new Reply(id, result, null, warnings.Count > 0 ? warnings : null);
-
-                return (packet, diff);
+                return (new Reply(id, result, null, warnings.Count > 0 ? warnings : null), diff);
             }
             finally
             {
