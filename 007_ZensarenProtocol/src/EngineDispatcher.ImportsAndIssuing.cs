@@ -218,7 +218,7 @@ public sealed partial class EngineDispatcher
                 };
                 // Only an id of exactly 22 characters is sent. Any other value leaves the field
                 // out.
-                if (ir.IssueId.Length == 22) body["issueId"] = ir.IssueId;
+                if (ir.IssueId.Length == Zensaren.Model.GlobalId.Length) body["issueId"] = ir.IssueId;
                 var answer = await remote.ApiAsync(System.Net.Http.HttpMethod.Post, "atrium/1.0/projects/" + Uri.EscapeDataString(entry.Project) + "/submissions", body);
                 if (answer.Status is 200 or 201)
                     result = new JsonObject { ["ok"] = true, ["submission"] = answer.Json?.DeepClone() };
@@ -263,7 +263,7 @@ public sealed partial class EngineDispatcher
             ["commit"] = at, ["kind"] = "issue", ["number"] = issue.Record.Number,
             ["author"] = new JsonObject { ["id"] = me.Id, ["name"] = me.Name },
             ["at"] = Zensaren.Package.Remote.RemoteObjects.Stamp(now),
-            ["issue"] = issue.Record.IssueId.Length == 22 ? issue.Record.IssueId : Zensaren.Model.GlobalId.New(),
+            ["issue"] = issue.Record.IssueId.Length == Zensaren.Model.GlobalId.Length ? issue.Record.IssueId : Zensaren.Model.GlobalId.New(),
             ["revision"] = issue.Record.Revision, ["status"] = issue.Suitability,
             ["container"] = issue.Purpose == "shared" ? "Shared" : "Published",
             ["files"] = new JsonArray(issue.Files.Select(f => (JsonNode)new JsonObject { ["name"] = f.File.Name, ["sha256"] = f.File.Sha256, ["size"] = f.File.Size }).ToArray()),
