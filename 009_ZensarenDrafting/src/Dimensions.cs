@@ -28,9 +28,9 @@ public static class Dimensions {
                         Add(c.Element, l[i], l[(i + 1) % l.Length]);
             // Elements that show a cut loop take their edges only from it; their drawn lines are
             // left out so a wall's hatching or outline lines do not compete with its cut boundary.
-            var cutted = Edges.Keys.ToHashSet();
+            var cutElements = Edges.Keys.ToHashSet();
             foreach (var ln in d.Lines.Concat(d.Outlines ?? []))
-                if (ln.Element is { Length: > 0 } el && !cutted.Contains(el) &&
+                if (ln.Element is { Length: > 0 } el && !cutElements.Contains(el) &&
                     (ln.B - ln.A).Length >= 1e-6) { Add(el, ln.A, ln.B); Lines.Add((el, ln.A, ln.B)); }
         }
         private void Add(string element, Vec2 a, Vec2 b) {

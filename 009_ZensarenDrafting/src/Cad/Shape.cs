@@ -14,15 +14,15 @@ public abstract record Shape {
         // Anything but an object, or an unknown or invalid type, yields null rather than throwing.
         if (n is not JsonObject o) return null;
         return (string?)o["type"] switch {
-            "line" when Sa(o["a"]) is { } a && Sa(o["b"]) is { } b => new Line(a, b),
+            "line" when ReadPoint(o["a"]) is { } a && ReadPoint(o["b"]) is { } b => new Line(a, b),
             "polyline" when o["pts"] is JsonArray da =>
-                da.Select(Sa).ToList() is { } ap && ap.All(p => p is {}) && ap.Count>=2 ?
+                da.Select(ReadPoint).ToList() is { } ap && ap.All(p => p is {}) && ap.Count>=2 ?
                 new Polyline(ap.Select(p=>p!.Value).ToList(), o["closed"] is JsonValue li && li.TryGetValue(out bool ico) && ico) : null,
-            "circle" when Sa(o["c"]) is { } c && Json.Number(o["r"]) is double r && r>0 => new Circle(c, r),
+            "circle" when ReadPoint(o["c"]) is { } c && Json.Number(o["r"]) is double r && r>0 => new Circle(c, r),
             // Missing or non-numeric angles default to 0.
-            "arc" when Sa(o["c"]) is { } c && Json.Number(o["r"]) is double r && r>0 =>
+            "arc" when ReadPoint(o["c"]) is { } c && Json.Number(o["r"]) is double r && r>0 =>
                 new Arc(c, r, Json.Number(o["start"]) ?? 0, Json.Number(o["end"]) ?? 0),
-            "ellipse" when Sa(o["c"]) is { } c && Sa(o["m"]) is { } m && m.Length > 1e-12 &&
+            "ellipse" when ReadPoint(o["c"]) is { } c && ReadPoint(o["m"]) is { } m && m.Length > 1e-12 &&
                            Json.Number(o["ratio"]) is double q && q > 1e-9 && q <= 1.000000001 =>
                 new Ellipse(c, m, q, Json.Number(o["start"]) ?? 0, Json.Number(o["end"]) ?? 0),
             _ => null,
@@ -35,7 +35,7 @@ public abstract record Shape {
     /// </summary>
     protected static JsonArray J(Vec2 p) => new JsonArray(Math.Round(p.X, 9), Math.Round(p.Y, 9));
 
-    internal static Vec2? Sa(JsonNode? x) => x is JsonArray a && a.Count >= 2 && Json.Number(a[0]) is double x1 && Json.Number(a[1]) is double y1 ? new(x1, y1) : null;
+    internal static Vec2? ReadPoint(JsonNode? x) => x is JsonArray a && a.Count >= 2 && Json.Number(a[0]) is double x1 && Json.Number(a[1]) is double y1 ? new(x1, y1) : null;
 }
 
 /// <summary>A straight segment.</summary>
