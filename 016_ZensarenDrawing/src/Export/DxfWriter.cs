@@ -566,7 +566,7 @@ public sealed class DxfWriter
     public static byte[] Page(PaperPage page, string comment, int units = 4, List<string>? warnings = null)
     {
         // Page y grows downward; DXF y grows upward.
-        Vec2 Cel(Vec2 p) => new(p.X, page.H - p.Y);
+        Vec2 FlipY(Vec2 p) => new(p.X, page.H - p.Y);
         var w = new DxfWriter { Units = units };
 
         // Pens that belong to a named block are written into that block's definition, and their tagged texts become its attributes.
@@ -584,7 +584,7 @@ public sealed class DxfWriter
                     // Tags are deduplicated ignoring case, e.g. two "Date" tags become DATE and
                     // DATE_2.
                     for (int i = 2; !tags.Add(name); i++) name = $"{tag}_{i}";
-                    var (a, align) = AttributeAnchor(t, Cel);
+                    var (a, align) = AttributeAnchor(t, FlipY);
                     attrs.Add((name, t.Text.Replace("\r", " ").Replace("\n", " ").Trim(), a, t.Height, t.Angle, align, w.Layer("TEXT", pen.Stroke ?? "#000000", 0.18, null)));
                 }
 
@@ -592,11 +592,11 @@ public sealed class DxfWriter
             {
                 // Tagged texts are left out of the block body because they are written as
                 // attributes.
-                foreach (var pen in group) Emit(w, pen, Cel, t => t.Tag is null, warnings);
+                foreach (var pen in group) Emit(w, pen, FlipY, t => t.Tag is null, warnings);
             }, attrs);
             inserts.Add((group.Key, attrs));
         }
-        foreach (var pen in page.Pens.Where(p => p.Block is null)) Emit(w, pen, Cel, _ => true, warnings);
+        foreach (var pen in page.Pens.Where(p => p.Block is null)) Emit(w, pen, FlipY, _ => true, warnings);
         // Blocks are inserted after the free pens so their inserts come last in the entities.
         foreach (var (name, attrs) in inserts) w.Insert(name, w.Layer("TITLE", "#000000", 0.25, null), attrs);
         return w.Bytes(comment);

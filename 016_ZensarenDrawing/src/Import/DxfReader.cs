@@ -84,7 +84,7 @@ public static class DxfReader
         foreach ((string name, List<Pair> body) in deferred)
         {
             if (name == "BLOCKS") blocks.AddRange(Blocks(body, f));
-            else entities.AddRange(Entities(Rawn(body), f));
+            else entities.AddRange(Entities(Records(body), f));
         }
 
         DxfDocument doc = new()
@@ -187,7 +187,7 @@ public static class DxfReader
     /// Splits a flat pair list into records, each starting at a code 0 pair. Pairs before the first
     /// code 0 have no record and are dropped.
     /// </summary>
-    private static List<Raw> Rawn(List<Pair> body)
+    private static List<Raw> Records(List<Pair> body)
     {
         List<Raw> list = [];
         Raw? current = null;
@@ -207,7 +207,7 @@ public static class DxfReader
 
     private static void Tables(List<Pair> body, List<DxfLayer> layers, Dictionary<string, double[]> ltypes)
     {
-        foreach (Raw r in Rawn(body))
+        foreach (Raw r in Records(body))
         {
             switch (r.Type)
             {
@@ -242,7 +242,7 @@ public static class DxfReader
     private static List<DxfBlock> Blocks(List<Pair> body, double f)
     {
         List<DxfBlock> blocks = [];
-        List<Raw> raws = Rawn(body);
+        List<Raw> raws = Records(body);
         for (int i = 0; i < raws.Count; i++)
         {
             if (raws[i].Type != "BLOCK") continue;
