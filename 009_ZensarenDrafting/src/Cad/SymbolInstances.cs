@@ -558,7 +558,7 @@ public static class SymbolInstances
 			if (B(a["replace"]) ?? true)
 			{
 				// The instance goes on the layer most of the sources used, "0" when none had one.
-				string layer = sources.Where(e => e.Str("layer") is { }).GroupBy(e => (string)e.Str("layer")!)
+				string layer = sources.Where(e => e.Str("layer") is { }).GroupBy(e => e.Str("layer")!)
 					.OrderByDescending(g => g.Count()).FirstOrDefault()?.Key ?? "0";
 				foreach (var e in sources) ctx.Remove(e.Id);
 				var props = new JsonObject

@@ -76,7 +76,7 @@ public static class TitleBlockBoards
         TitleBlockTemplate.Parse(tj);   // throws on the first problem
         var block = ((IEdit)ctx).Model.Get((string?)of["id"] ?? "") is { Class: "ZensarenTitleBlock" } e ? e
             : throw new CommandException("The title block this board is of is gone.");
-        var fields = new JsonObject { ["id"] = (string)block.Id };
+        var fields = new JsonObject { ["id"] = block.Id };
         // Only fields that differ from the stored title block are sent; the id alone (a count of
         // one) means nothing changed, and titleBlock.update is then not called at all.
         if (!JsonNode.DeepEquals(block.Attrs["template"], tj)) fields["template"] = tj;
@@ -87,7 +87,7 @@ public static class TitleBlockBoards
         ItemBoards.Drop(ctx, view);
         // The name is read again from the model because titleBlock.update may have changed what
         // was stored.
-        return new JsonObject { ["id"] = (string)block.Id, ["name"] = ((IEdit)ctx).Model.Get(block.Id)?.Name };
+        return new JsonObject { ["id"] = block.Id, ["name"] = ((IEdit)ctx).Model.Get(block.Id)?.Name };
     }
 
     /// <summary>Replaces the open title block board's name and/or template fields (size, anchor, revisions, frame), checking
