@@ -351,8 +351,8 @@ public static class Standards
             ? dav : Standard;
         var text = WithStandard(Each("textStyles").Select(ReadText).ToList(), DefaultText, t => t.Id);
         var dim = WithStandard(Each("dimStyles").Select(v => ReadDim(v, known)).ToList(), DefaultDim, d => d.Id);
-        // `tagTypes` absent → the presets (a document that predates the structures & finishes
-        // milestone gains the build-up tag it never had); present, even empty → exactly
+        // `tagTypes` absent → the presets (an older document without tag types gains the
+        // build-up tag it never had); present, even empty → exactly
         // what the document wrote (the author removed the ones it came with).
         var tags = o["tagTypes"] is JsonArray
             ? Each("tagTypes").Select(ReadTag).OfType<TagType>().ToList()
