@@ -1,7 +1,0 @@
-using System.Text.Json.Serialization;
-
-namespace Zensaren.Architecture;
-
-public partial class ArchitectureJson : JsonSerializerContext
-{
-}
