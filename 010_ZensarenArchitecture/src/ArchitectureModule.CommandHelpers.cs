@@ -284,7 +284,7 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
     }
 
     /// <summary>The joinery spec a type entity carries, or a thrown problem if it cannot be read.</summary>
-    private static JoinerySpec JinerySpecOrThrow(JsonNode? n) =>
+    private static JoinerySpec JoinerySpecOrThrow(JsonNode? n) =>
         JoinerySpec.From(n) ?? throw new CommandException("The type's configuration is missing or unreadable.");
 
     /// <summary>

@@ -70,13 +70,13 @@ public sealed partial class ArchitectureModule
 
     private static JsonNode? CreateJoineryType(ICommandContext ctx, JsonObject a)
     {
-        var spec = JinerySpecOrThrow(a["spec"]);
+        var spec = JoinerySpecOrThrow(a["spec"]);
         return new JsonObject { ["id"] = Openings.CreateType(ctx, spec with { Kind = Joinery.KindOf(spec) }).Id };
     }
 
     private static JsonNode? UpdateJoineryType(ICommandContext ctx, JsonObject a)
     {
-        var spec = JinerySpecOrThrow(a["spec"]);
+        var spec = JoinerySpecOrThrow(a["spec"]);
         Openings.UpdateType(ctx, JoineryType(ctx.Model, (string?)a["id"]), spec with { Kind = Joinery.KindOf(spec) });
         return null;
     }
@@ -99,7 +99,7 @@ public sealed partial class ArchitectureModule
     private static JsonNode? SetJoineryMaterials(ICommandContext ctx, JsonObject a)
     {
         var type = JoineryType(ctx.Model, (string?)a["id"]);
-        var spec = JinerySpecOrThrow(type.Attrs["spec"]);
+        var spec = JoinerySpecOrThrow(type.Attrs["spec"]);
         var materials = spec.Materials ?? new JoineryMaterials();
         foreach (var (part, name) in a["materials"] as JsonObject ?? [])
             materials = materials.With(part, ((string?)name)?.Trim() is { Length: > 0 } n ? n : null);
