@@ -64,7 +64,7 @@ public static partial class Walls
             }
         }
         // The openings, lintel boxes and lintel cuts each part is cut by.
-        var cut = new akh { booleans = booleans, cutters = cutters, lintelBoxes = lintelBoxes, z = z, problems = problems };
+        var cut = new WallCuts { booleans = booleans, cutters = cutters, lintelBoxes = lintelBoxes, z = z, problems = problems };
         GeometryPart Cut(GeometryPart part, double z0, double z1, bool isCore = false) => cut.Cut(part, z0, z1, isCore);
         // How far a band's face runs from the start, or to the end, of the arc at offset y.
         Func<double, double> AboveOf(Band band, string edge) => edge == "start"

@@ -201,7 +201,7 @@ public static partial class Walls
         // What each part is cut with: the openings reaching into it, and in the core the lintel boxes
         // and the other walls' lintels cutting into it.
         var above = PlanCutAbove(m, wall);
-        var opened = new akh { booleans = cutSolids, cutters = cutters, lintelBoxes = lintelBoxes, intoCore = intoCore,
+        var opened = new WallCuts { booleans = cutSolids, cutters = cutters, lintelBoxes = lintelBoxes, intoCore = intoCore,
             z = z, problems = problems, planCut = above, shift = shift, height = height, start = start, dir = dir };
         // A part cut by the openings, then by the crossing walls' cells that strike it within its heights.
         GeometryPart Joined(GeometryPart part, double z0, double z1, bool core, List<(Solid Cut, double Z0, double Z1)>? whole)

@@ -9,7 +9,7 @@ namespace Zensaren.Architecture;
 
 public static partial class Walls
 {
-    private sealed partial class akh
+    private sealed partial class WallCuts
     {
         /// <summary>What a wall's parts are cut with: the booleans, the openings' cutters, the lintel
         /// boxes and the other walls' lintels reaching into the core, the wall's base, the plan cut
@@ -88,7 +88,7 @@ public static partial class Walls
         var height = HeightOf(m, wall);
         Layout? LaidAt(double level) { using (WallLean.At(level)) return LayoutOf(wall, m, services, []); }
         if (LaidAt(z) is not { } foot || LaidAt(z + height) is not { } head || foot.Bands.Count != head.Bands.Count) return null;
-        var cut = new akh
+        var cut = new WallCuts
         {
             booleans = services?.Get<ISolidBooleans>(), z = z, problems = problems, height = height,
             start = foot.Start, dir = foot.Dir, planCut = PlanCutAbove(m, wall),
@@ -154,7 +154,7 @@ public static partial class Walls
     private sealed class BoxClip
     {
         public Solid box;
-        public akh cut;
+        public WallCuts cut;
 
         internal Solid Clip(Solid c) => cut.booleans.Intersection(box, c, box.Tag);
     }
@@ -162,7 +162,7 @@ public static partial class Walls
     private sealed class HeightRange
     {
         public double z1, z0;
-        public akh cut;
+        public WallCuts cut;
 
         internal bool CutterInRange((Openings.Placed O, Solid B) c)
             => c.O.Sill < z1 - 1e-9 && c.O.Sill + c.O.Height > z0 + 1e-9;
