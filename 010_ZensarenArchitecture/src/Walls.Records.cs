@@ -15,28 +15,28 @@ public static partial class Walls
     /// each with its own material.</summary>
     public readonly partial record struct Band
     {
-        private readonly IReadOnlyList<LayerPart>? nya = Parts;
-        private readonly int nyb = Rank;
-        private readonly bool nyc = ExtendDown;
-        private readonly bool nyd = ExtendUp;
+        private readonly IReadOnlyList<LayerPart>? parts = Parts;
+        private readonly int rank = Rank;
+        private readonly bool extendDown = ExtendDown;
+        private readonly bool extendUp = ExtendUp;
 
         /// <summary>
         /// Parts is nullable, so readers must handle a band that carries no layer parts.
         /// </summary>
-        public IReadOnlyList<LayerPart>? Parts { get => nya; init => nya = value; }
+        public IReadOnlyList<LayerPart>? Parts { get => parts; init => parts = value; }
 
         /// <summary>
         /// Rank has no range check here; any int is accepted on init.
         /// </summary>
-        public int Rank { get => nyb; init => nyb = value; }
+        public int Rank { get => rank; init => rank = value; }
 
         /// <summary>
         /// ExtendDown and ExtendUp are independent flags, so a band may extend both ways or
         /// neither.
         /// </summary>
-        public bool ExtendDown { get => nyc; init => nyc = value; }
+        public bool ExtendDown { get => extendDown; init => extendDown = value; }
 
-        public bool ExtendUp { get => nyd; init => nyd = value; }
+        public bool ExtendUp { get => extendUp; init => extendUp = value; }
 
         /// <summary>
         /// The order of these out parameters is the positional pattern order; reordering it
