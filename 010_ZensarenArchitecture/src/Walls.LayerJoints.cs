@@ -269,9 +269,9 @@ public static partial class Walls
         var (first, second) = AlongOf(g.A) <= AlongOf(g.B) ? (g.A, g.B) : (g.B, g.A);
         // Signs are taken at points past each end so the clip keeps the side facing the other
         // cutter, whichever way each cutter's direction points.
-        var sa = System.Math.Sign(Ces(first, lo));
-        var sb = System.Math.Sign(Ces(second, hi));
-        quad = Polygon2.ClipHalf(Polygon2.ClipHalf(quad, p => sa * Ces(first, p), 0), p => sb * Ces(second, p), 0);
+        var sa = System.Math.Sign(SideOf(first, lo));
+        var sb = System.Math.Sign(SideOf(second, hi));
+        quad = Polygon2.ClipHalf(Polygon2.ClipHalf(quad, p => sa * SideOf(first, p), 0), p => sb * SideOf(second, p), 0);
         if (quad.Count < 3 || System.Math.Abs(Polygon2.SignedArea(quad)) < 1e-8) return null;
         // Open ends stand in 100 below the base and 100 above the built height.
         var g0 = double.IsNegativeInfinity(g.Z0) ? -100 : g.Z0;
@@ -310,7 +310,7 @@ public static partial class Walls
     }
 
     // Which side of a cutter's line a point lies on, and how far: positive to the cutter's left.
-    private static double Ces(Cutter c, Vec2 p) => Vec2.Cross(c.Dir, p - c.Point);
+    private static double SideOf(Cutter c, Vec2 p) => Vec2.Cross(c.Dir, p - c.Point);
 
     // The cutter along a node leg's end edge across one band, or null where the edge has no length.
     private static Cutter? EndCutter((Entity Element, int End, bool RunsThrough, Vec2 Start, Vec2 Dir, double Length, double Angle, IReadOnlyList<Band> Bands, Func<double, double> Edge) leg, Band b)
@@ -340,16 +340,16 @@ public static partial class Walls
             var hi = mid + dir * (2.0 * length + 1.0);
             // Each sign is read at a point beyond the footprint's far end, so the kept side of
             // each cutter is the side away from the gap, whatever way the cutter faces.
-            var sa = System.Math.Sign(Ces(first, lo));
-            var sb = System.Math.Sign(Ces(second, hi));
+            var sa = System.Math.Sign(SideOf(first, lo));
+            var sb = System.Math.Sign(SideOf(second, hi));
             var split = new List<System.Collections.Generic.IReadOnlyList<Vec2>>();
             foreach (var piece in pieces)
             {
                 // The part before the first cutter and the part after the second are kept
                 // separately; the span between them is never added, so each gap removes its strip
                 // from every piece.
-                var keep = Polygon2.ClipHalf(piece, q => Ces(first, q) * sa, 0);
-                var gap = Polygon2.ClipHalf(piece, q => Ces(second, q) * sb, 0);
+                var keep = Polygon2.ClipHalf(piece, q => SideOf(first, q) * sa, 0);
+                var gap = Polygon2.ClipHalf(piece, q => SideOf(second, q) * sb, 0);
                 if (keep.Count >= 3 && System.Math.Abs(Polygon2.SignedArea(keep)) > 1e-8)
                     split.Add(keep);
                 if (gap.Count >= 3 && System.Math.Abs(Polygon2.SignedArea(gap)) > 1e-8)
