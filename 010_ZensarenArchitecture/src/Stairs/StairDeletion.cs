@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace Zensaren.Architecture.Stairs
 {
-    /// <summary>Deletion for the stair (#191) — cascades the opening AND the under-stair
+    /// <summary>Deletion for the stair — cascades the opening AND the under-stair
     ///  cupboard with it (siblings invariant: an orphaned opening or cupboard is a fault),
     ///  and deletes a per-edge railing on `<stairId>#r.<side>` by clearing that edge from
     ///  `railingSides` and dropping its `railings` rate override (already reverted via
@@ -29,8 +29,8 @@ namespace Zensaren.Architecture.Stairs
                 attrs["railingSides"] = StairsModule.WithSide(
                     StairBuilder.RailingOf(run, StairBuilder.SpecOf(ctx.Model, run)).Sides,
                     side, on: false);
-                // (#399) drop the switch AND the key — the rate falls back to the default
-                // (#382); leaving a dead `false` behind is exactly the drift this issue cuts.
+                // Drop the switch AND the key — the rate falls back to the default; a dead
+                // `false` is not left behind.
                 if (attrs["railings"]?.DeepClone() is JsonObject railings
                  && railings.Remove(side))
                 {
@@ -41,10 +41,10 @@ namespace Zensaren.Architecture.Stairs
                 ctx.Replace(run.With(attrs: attrs));
                 return true;
             }
-            // A flight or a ramp (#191, #441) — both are one schedule row, so one delete
+            // A flight or a ramp — both are one schedule row, so one delete
             // sweeps both cascades: the opening already has to clear (siblings invariant),
             // and a cupboard nobody deleted on its own would sit closing a rail it guards,
-            // undimensionable (#192).
+            // undimensionable.
             Entity? r = ctx.Model.Get(id);
             // Anything but a stair or a ramp is refused, so nothing cascades from an unrelated id.
             if (r is null || (r.Class != "IfcStair" && r.Class != "IfcRamp")) return false;

@@ -11,7 +11,7 @@ namespace Zensaren.Architecture.Stairs
     }
 
     /// <summary>One arc of a spiral, walked from `A0` over `Steps` equal slices.
-    ///  It carries what a wedge is made of; the oracle (#254) drives the same
+    ///  It carries what a wedge is made of; the oracle drives the same
     ///  walk — so the winders the builder cuts, and the winders it counts, agree by
     ///  construction.</summary>
     public sealed record ArcRun(Vec2 Centre, double Inner, double Outer, double A0, double Step, int Steps)
