@@ -115,7 +115,7 @@ public sealed record RoomFinishSpec(
 
     // The hatches are checked before the layers, so a spec with both a bad hatch and a bad layer
     // reports the hatch error.
-    var done = spec with
+    return spec with
     {
       FloorHatch   = Hatch( spec.FloorHatch, "floor" ),
       CeilingHatch = Hatch( spec.CeilingHatch, "ceiling" ),
@@ -132,7 +132,6 @@ public sealed record RoomFinishSpec(
         Extend   = Math.Clamp( spec.Slab.Extend, 0, 1 )
       }
     };
-    return done;
   }
 
   public IEnumerable<string> Materials()

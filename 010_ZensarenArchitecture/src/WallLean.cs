@@ -289,8 +289,7 @@ public static class WallLean
 		var h = level.Z - Spatial.Base(m, wall);
 		return [.. bands.Select(b =>
 		{
-			var leaned = b with { From = lean.At(b.From, h), To = lean.At(b.To, h) };
-			return leaned;
+			return b with { From = lean.At(b.From, h), To = lean.At(b.To, h) };
 		})];
 	}
 

@@ -103,11 +103,10 @@ public sealed partial class WallSweepSchedule : IScheduleSource
                 Fmt(kind.Sum(r => r.Length), "0.00"), Fmt(kind.Sum(r => r.Volume), "0.0000")]);
         }
 
-        ScheduleGrid grid = new(
+        return new(
             "Wall sweeps",
             [.. leading, "Profile", "Kind", "Material", "Count", "Pieces", "Length (m)", "Volume (m³)"],
             body);
-        return grid;
     }
 
     /// <summary>

@@ -201,7 +201,7 @@ public static class WallTaper
         var across = axis.Perp * (taper.Centre(p.FillSill + p.Height / 2) - (lo + hi) / 2);
         // A shift too small to see leaves the geometry unchanged.
         if (across.Length < 1e-12) return g;
-        var planed = g with
+        return g with
         {
             Parts = [.. g.Parts.Select(x => x with
             {
@@ -215,7 +215,6 @@ public static class WallTaper
                 })],
             Snaps = g.Snaps is null ? null : [.. g.Snaps.Select(q => q + across)],
         };
-        return planed;
     }
 
     /// <summary>The tapered stack as one loft from its outline at the

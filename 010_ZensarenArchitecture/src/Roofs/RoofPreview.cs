@@ -143,7 +143,7 @@ public static class RoofPreview
         var xs = items.SelectMany(i => i!["pts"]!.AsArray().Where((_, k) => k % 2 == 0).Select(v => (double)v!)).DefaultIfEmpty(0).ToList();
         var zs = items.SelectMany(i => i!["pts"]!.AsArray().Where((_, k) => k % 2 == 1).Select(v => (double)v!)).DefaultIfEmpty(0).ToList();
         var ends = RoofParts.Crossings(r.Outline, c, n);
-        var result = new JsonObject
+        return new JsonObject
         {
             ["items"] = items,
             ["box"] = new JsonArray(xs.Min(), zs.Min(), xs.Max(), zs.Max()),
@@ -152,7 +152,6 @@ public static class RoofPreview
             ["plate"] = Math.Round(r.BaseZ, 4),
             ["top"] = Math.Round(h, 4)
         };
-        return result;
     }
 
     private static JsonObject Section(Roof.Resolved r, RoofShape shape, List<RoofParts.Member> members)
@@ -303,7 +302,7 @@ public static class RoofPreview
         var xs = items.SelectMany(i => i!["pts"]!.AsArray().Where((_, k) => k % 2 == 0).Select(v => (double)v!)).DefaultIfEmpty(0).ToList();
         var zs = items.SelectMany(i => i!["pts"]!.AsArray().Where((_, k) => k % 2 == 1).Select(v => (double)v!)).DefaultIfEmpty(0).ToList();
         var ends = RoofParts.Crossings(r.Outline, c, n);
-        var result = new JsonObject
+        return new JsonObject
         {
             ["items"] = items,
             ["box"] = new JsonArray(xs.Min(), zs.Min(), xs.Max(), zs.Max()),
@@ -312,6 +311,5 @@ public static class RoofPreview
             ["plate"] = Math.Round(r.BaseZ, 4),
             ["top"] = Math.Round(shape.Height, 4)
         };
-        return result;
     }
 }
