@@ -34,6 +34,6 @@ public sealed record JoineryMember(MemberOutline Outline, bool Upright, int Inwa
     /// </summary>
     public (double C, double U) On(JoineryBox b, Vec2 q) =>
         Upright
-            ? ((b.Min.X + b.Max.X) / 2 + (double)Inward * q.X, (b.Min.Y + b.Max.Y) / 2 + q.Y)
-            : ((b.Min.Z + b.Max.Z) / 2 + (double)Inward * q.X, (b.Min.Y + b.Max.Y) / 2 + q.Y);
+            ? ((b.Min.X + b.Max.X) / 2 + Inward * q.X, (b.Min.Y + b.Max.Y) / 2 + q.Y)
+            : ((b.Min.Z + b.Max.Z) / 2 + Inward * q.X, (b.Min.Y + b.Max.Y) / 2 + q.Y);
 }

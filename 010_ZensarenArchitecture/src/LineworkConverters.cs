@@ -59,7 +59,7 @@ public static class LineworkConverters
     /// <summary>
     /// Points go into the step arguments as two-number arrays [x, y].
     /// </summary>
-    private static JsonArray Pt(Vec2 p) => [(double)p.X, (double)p.Y];
+    private static JsonArray Pt(Vec2 p) => [p.X, p.Y];
 
     /// <summary>A door or a window where a CAD symbol stands: the wall at the gap, the size the drawing says.</summary>
     private static JsonNode FillAt(ICommandContext ctx, JsonObject args)

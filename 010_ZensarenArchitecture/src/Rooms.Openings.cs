@@ -535,8 +535,8 @@ public static class RoomOpenings
             ["sides"] = new JsonArray([.. sides.Select(s => (JsonNode)new JsonObject
             {
                 ["index"] = s.Index,
-                ["a"] = new JsonArray((double)s.A.X, (double)s.A.Y),
-                ["b"] = new JsonArray((double)s.B.X, (double)s.B.Y),
+                ["a"] = new JsonArray(s.A.X, s.A.Y),
+                ["b"] = new JsonArray(s.B.X, s.B.Y),
                 ["length"] = s.Length,
                 ["wall"] = WallAt(m, room, s, s.Mid)?.Name,
             })]),
