@@ -8,7 +8,7 @@ using Zensaren.Model;
 using Zensaren.Platform;
 namespace Zensaren.Architecture;
 public static partial class FinishZones
-{sealed partial class mv
+{sealed partial class Handlers
 {internal JsonNode EraseZone(ICommandContext ctx,JsonObject a){
 		bool all=a["all"] is JsonValue ja&&ja.TryGetValue<bool>(out var v0)&&v0;var(host,f,pt,planar)=Resolve(ctx,a,!all);var hits=OnFace(ctx.Model,host.Id,f.Face.Role);
 		// With "all" set, every zone on the face is removed, and with "splits" also every split
