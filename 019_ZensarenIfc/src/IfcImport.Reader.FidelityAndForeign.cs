@@ -44,8 +44,8 @@ public static partial class IfcImport
             // Each index is written by exactly one iteration, so the array needs no lock.
             var m = new FidelityMeasurer
             {
-                reader4 = this, view = view, measured = new FidelityCheck[gated.Count], bodies = gateBodies!, geometry = geometry,
-                cutters = session2.Catalog.Get<ICutters>(), booleans = session2.Catalog.Get<ISolidBooleans>(), byGid = ByGid(),
+                reader = this, view = view, measured = new FidelityCheck[gated.Count], bodies = gateBodies!, geometry = geometry,
+                cutters = session.Catalog.Get<ICutters>(), booleans = session.Catalog.Get<ISolidBooleans>(), byGid = ByGid(),
             };
             if (parallel) Parallel.For(0, gated.Count, m.MeasureGated);
             else for (int i = 0; i < gated.Count; i++) m.MeasureGated(i);
@@ -215,7 +215,7 @@ public static partial class IfcImport
                 parts.Add(new(Str(part[0]) ?? "", Str(part[2]), model.Prisms(part.Id, out _),
                     pb ?? pl?.FirstOrDefault().Material,
                     scanO is { } co ? scanD is { } cd ? model.Extents(part.Id, co, cd) : null : null,
-                    scanO is { } oo ? scanD is { } od ? model.PartProfile(part.Id, oo, od, session2.Catalog.Get<ISolidBooleans>()) : null : null));
+                    scanO is { } oo ? scanD is { } od ? model.PartProfile(part.Id, oo, od, session.Catalog.Get<ISolidBooleans>()) : null : null));
             }
             var ifcBounds = prisms.Count != 0 && !cuboid ? null : model.Bounds(e.Id);
             var extents = scanO is { } o && scanD is { } d ? model.Extents(e.Id, o, d) : null;
@@ -228,7 +228,7 @@ public static partial class IfcImport
                 curve, ifcBounds, dims, parts, extents, spaceCode,
                 cuboid
                     ? model.FootprintLoops(e.Id) ?? Footprint(e.Id, null)
-                    : cls is "IfcWall" or "IfcWallStandardCase" && (prisms.Count != 1 || !prisms[0].Vertical || prisms[0].Clipped) ? Footprint(e.Id, session2.Catalog.Get<ISolidBooleans>()) : null);
+                    : cls is "IfcWall" or "IfcWallStandardCase" && (prisms.Count != 1 || !prisms[0].Vertical || prisms[0].Clipped) ? Footprint(e.Id, session.Catalog.Get<ISolidBooleans>()) : null);
         }
     }
 }

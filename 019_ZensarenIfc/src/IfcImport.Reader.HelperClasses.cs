@@ -21,7 +21,7 @@ public static partial class IfcImport
 
             public IEdit edit;
 
-            public Reader reader2;
+            public Reader reader;
 
             public Dictionary<int, int> parentOf;
 
@@ -64,14 +64,14 @@ public static partial class IfcImport
                 {
                     return gid;
                 }
-                foreach (KeyValuePair<int, string> keyValuePair in reader2.typeIds)
+                foreach (KeyValuePair<int, string> keyValuePair in reader.typeIds)
                 {
                     int item;
                     string item2;
                     keyValuePair.Deconstruct(out item, out item2);
                     int i = item;
                     string text = item2;
-                    StepEntity orNull = reader2.stepFile.Get(new StepRef(i));
+                    StepEntity orNull = reader.stepFile.Get(new StepRef(i));
                     if (orNull != null && Reader.Str(orNull[0]) == gid)
                     {
                         return text;
@@ -100,7 +100,7 @@ public static partial class IfcImport
                 string text = null;
                 // Only the first quantity counts, and only when its type has a known quantity
                 // name; otherwise quantity and unit both stay null.
-                StepEntity stepEntity2 = reader2.Items(stepEntity[8]).FirstOrDefault<StepEntity>();
+                StepEntity stepEntity2 = reader.Items(stepEntity[8]).FirstOrDefault<StepEntity>();
                 if (stepEntity2 != null)
                 {
                     string text2 = Reader.QuantityName(stepEntity2.Type);
@@ -111,7 +111,7 @@ public static partial class IfcImport
                     }
                 }
                 List<IfcCostValueData> list = [];
-                foreach (StepEntity stepEntity3 in reader2.Items(stepEntity[7]))
+                foreach (StepEntity stepEntity3 in reader.Items(stepEntity[7]))
                 {
                     double num2 = Reader.Num(stepEntity3[2]);
                     if (stepEntity3[3] == null && num != null)
@@ -128,7 +128,7 @@ public static partial class IfcImport
                     }
                     list.Add(new IfcCostValueData(Reader.Str(stepEntity3[6]) ?? "Material", num2));
                 }
-                a.list.Add(new IfcCostItemData(Reader.CostItemId(stepEntity), Reader.Str(stepEntity[2]) ?? "Item", Reader.Str(stepEntity[5]), parent, num, text, list, measured.GetValueOrDefault<int, List<string>>(id) ?? [], "Zensaren_CostItem", reader2.PropertiesOf(id, "Zensaren_CostItem"), tasksOf.GetValueOrDefault<int, List<string>>(id)));
+                a.list.Add(new IfcCostItemData(Reader.CostItemId(stepEntity), Reader.Str(stepEntity[2]) ?? "Item", Reader.Str(stepEntity[5]), parent, num, text, list, measured.GetValueOrDefault<int, List<string>>(id) ?? [], "Zensaren_CostItem", reader.PropertiesOf(id, "Zensaren_CostItem"), tasksOf.GetValueOrDefault<int, List<string>>(id)));
                 foreach (int item in children.GetValueOrDefault<int, List<int>>(id) ?? [])
                 {
                     // Children name this item's cost-item id as their parent, so the tree can be
@@ -156,7 +156,7 @@ public static partial class IfcImport
         {
             public Dictionary<int, StepEntity> byId;
 
-            public Reader reader3;
+            public Reader reader;
 
             public Dictionary<int, int> parentOf;
 
@@ -200,9 +200,9 @@ public static partial class IfcImport
                 // values overrides earlier ones, so the last complete one wins.
                 TimeOnly timeOnly = new TimeOnly(8, 0);
                 TimeOnly timeOnly2 = new TimeOnly(16, 0);
-                foreach (StepEntity stepEntity in reader3.Items(c[6]))
+                foreach (StepEntity stepEntity in reader.Items(c[6]))
                 {
-                    StepEntity orNull = reader3.stepFile.Get(stepEntity[3]);
+                    StepEntity orNull = reader.stepFile.Get(stepEntity[3]);
                     if (orNull != null)
                     {
                         List<object> list2 = orNull[2] as List<object>;
@@ -213,7 +213,7 @@ public static partial class IfcImport
                             list.AddRange(from d in list2
                             select (int)Reader.Num(d));
                         }
-                        StepEntity stepEntity2 = reader3.Items(orNull[7]).FirstOrDefault<StepEntity>();
+                        StepEntity stepEntity2 = reader.Items(orNull[7]).FirstOrDefault<StepEntity>();
                         if (stepEntity2 != null)
                         {
                             TimeOnly? timeOnly3 = IfcImport.IfcClock(stepEntity2[0]);
@@ -233,7 +233,7 @@ public static partial class IfcImport
                     }
                 }
                 List<(DateOnly, DateOnly, string)> list3 = [];
-                foreach (StepEntity stepEntity3 in reader3.Items(c[7]))
+                foreach (StepEntity stepEntity3 in reader.Items(c[7]))
                 {
                     DateTime? dateTime = IfcImport.IfcWhen(stepEntity3[4]);
                     if (dateTime != null)
@@ -249,7 +249,7 @@ public static partial class IfcImport
                 string text = Reader.Str(c[0]);
                 // A calendar without a global id gets one derived from its entity id, so
                 // re-importing the same file gives the same id.
-                return new IfcCalendarData(text ?? Step.Guid("calendar", c.Id.ToString(CultureInfo.InvariantCulture)), Reader.Str(c[2]) ?? "Calendar", list.Distinct<int>().ToList<int>(), timeOnly, timeOnly2, list3, "Zensaren_Calendar", reader3.PropertiesOf(c.Id, "Zensaren_Calendar"));
+                return new IfcCalendarData(text ?? Step.Guid("calendar", c.Id.ToString(CultureInfo.InvariantCulture)), Reader.Str(c[2]) ?? "Calendar", list.Distinct<int>().ToList<int>(), timeOnly, timeOnly2, list3, "Zensaren_Calendar", reader.PropertiesOf(c.Id, "Zensaren_Calendar"));
             }
 
             internal IfcScheduleData BuildSchedule(string id, string name, DateTime? start, string predefined, List<StepEntity> top)
@@ -287,7 +287,7 @@ public static partial class IfcImport
                     // The older schema has no task time entity, so its tasks carry no timing.
                     if (!ifc2x3)
                     {
-                        StepEntity stepEntity4 = reader3.stepFile.Get(stepEntity3[11]);
+                        StepEntity stepEntity4 = reader.stepFile.Get(stepEntity3[11]);
                         if (stepEntity4 != null && stepEntity4.Type == "IFCTASKTIME")
                         {
                             double? num2 = IfcImport.DurationDays(Reader.Str(stepEntity4[4]), num);
@@ -338,10 +338,10 @@ public static partial class IfcImport
                         // null.
                         taskType = ((value != null && value != "NOTDEFINED" && value != "USERDEFINED") ? value : null);
                     }
-                    list3.Add(new IfcTaskData(text, text2, text3, text4, text5, taskPackage, taskType, ifcTaskTimeData, "Zensaren_Task", reader3.PropertiesOf(stepEntity3.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(stepEntity3.Id), inputs.GetValueOrDefault<int, List<string>>(stepEntity3.Id)));
+                    list3.Add(new IfcTaskData(text, text2, text3, text4, text5, taskPackage, taskType, ifcTaskTimeData, "Zensaren_Task", reader.PropertiesOf(stepEntity3.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(stepEntity3.Id), inputs.GetValueOrDefault<int, List<string>>(stepEntity3.Id)));
                 }
                 List<IfcSequenceData> list4 = [];
-                foreach (StepEntity stepEntity5 in reader3.stepFile.OfType("IFCRELSEQUENCE"))
+                foreach (StepEntity stepEntity5 in reader.stepFile.OfType("IFCRELSEQUENCE"))
                 {
                     int num8 = Reader.Ref(stepEntity5[4]);
                     int num9 = Reader.Ref(stepEntity5[5]);
@@ -349,7 +349,7 @@ public static partial class IfcImport
                     // ensures both ids are in the lookup below.
                     if (walker.seen.Contains(num8) && walker.seen.Contains(num9))
                     {
-                        StepEntity stepEntity6 = reader3.stepFile.Get(stepEntity5[6]);
+                        StepEntity stepEntity6 = reader.stepFile.Get(stepEntity5[6]);
                         // A lag entity is converted through the working-day length; for the older
                         // schema a bare number in this slot is read as seconds, e.g. 172800 gives
                         // 2 days. Anything else is no lag.
@@ -468,7 +468,7 @@ public static partial class IfcImport
 
         internal sealed class FidelityMeasurer
         {
-            public Reader reader4;
+            public Reader reader;
 
             public IModelView view;
 
@@ -486,7 +486,7 @@ public static partial class IfcImport
 
             internal void MeasureGated(int i)
             {
-                Reader.Gated gated = this.reader4.gated[i];
+                Reader.Gated gated = this.reader.gated[i];
                 string text = Reader.Str(gated.E[2]);
                 Entity entity = this.view.Get(gated.Id);
                 if (entity == null)
@@ -522,7 +522,7 @@ public static partial class IfcImport
                 }
                 List<MeshBuilder> list5 = RecognitionFidelity.Meshes(this.geometry(entity));
                 List<string> list6 = RecognitionFidelity.JoinedTo(this.view, gated.Id);
-                this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, text, list, list5, this.reader4.options.Gate, gated.Clipped, "ifc", list6);
+                this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, text, list, list5, this.reader.options.Gate, gated.Clipped, "ifc", list6);
                 // A failed but measured check gets one retry with the source bodies cut the way
                 // native elements are cut; the second result replaces the first only when cutting
                 // produced a new list.
@@ -533,7 +533,7 @@ public static partial class IfcImport
                     // would repeat the first result.
                     if (!ReferenceEquals(list7, list))
                     {
-                        this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, text, list7, list5, this.reader4.options.Gate, gated.Clipped, "ifc", list6);
+                        this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, text, list7, list5, this.reader.options.Gate, gated.Clipped, "ifc", list6);
                     }
                 }
             }
@@ -580,7 +580,7 @@ public static partial class IfcImport
         {
             public Model.IEdit edit;
 
-            public Reader reader5;
+            public Reader reader;
         }
 
         internal sealed class OpeningCandidate
@@ -618,7 +618,7 @@ public static partial class IfcImport
                     double num = (double)obj;
                     // Numeric properties are scaled into model units; a missing or non-numeric
                     // value gives 0.
-                    return num * this.context.reader5.model.Scale;
+                    return num * this.context.reader.model.Scale;
                 }
                 return 0.0;
             }
@@ -671,7 +671,7 @@ public static partial class IfcImport
         {
             public HashSet<int> taken;
 
-            public Reader reader6;
+            public Reader reader;
 
             public Dictionary<int, int> parentOf;
 

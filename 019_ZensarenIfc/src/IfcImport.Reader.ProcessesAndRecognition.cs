@@ -117,7 +117,7 @@ public static partial class IfcImport
         /// </summary>
         void Processes(Zensaren.Model.IEdit edit)
         {
-            var cps = session2.Catalog.All<IIfcProcesses>();
+            var cps = session.Catalog.All<IIfcProcesses>();
             // Nothing is read when no process importer is in the catalog or the file has no tasks.
             if (cps.Count == 0) return;
             // Tasks by id, in file order.
@@ -170,7 +170,7 @@ public static partial class IfcImport
             var schedules = stepFile.OfType("IFCWORKSCHEDULE").ToList();
             var claimed = new HashSet<int>();   // tasks already carried by an earlier schedule
             var data = new List<IfcScheduleData>();
-            var context = new ProcessImportContext { byId = byId, reader3 = this, parentOf = parentOf, childOrder = childOrder, claimed = claimed,
+            var context = new ProcessImportContext { byId = byId, reader = this, parentOf = parentOf, childOrder = childOrder, claimed = claimed,
                 calendars = calendars, controls = controls, ifc2x3 = ifc2x3, outputs = outputs, inputs = inputs, edit = edit };
             foreach (StepEntity ws in schedules)
             {
@@ -210,8 +210,8 @@ public static partial class IfcImport
         {
             // The recognizer order is fixed here as the catalog gives it; the first to succeed
             // wins in Recognize.
-            recognizers = new ReadOnlyArray<IIfcRecognizer>(session2.Catalog.All<IIfcRecognizer>().ToArray());
-            recognition = new RecognitionContext(session2.Catalog);
+            recognizers = new ReadOnlyArray<IIfcRecognizer>(session.Catalog.All<IIfcRecognizer>().ToArray());
+            recognition = new RecognitionContext(session.Catalog);
             // The relations recognition needs per element, indexed in one pass: fills,
             // openings, types, materials and the parts of an aggregate.
             fillOf = new Dictionary<int, StepEntity>();
@@ -385,7 +385,7 @@ public static partial class IfcImport
         void MapTypes(Zensaren.Model.IEdit edit)
         {
             if (recognition is null) return;
-            int mapped = TypeMappings.AfterImport(edit, session2.Catalog, recognition.CreatedTypes, FileName);
+            int mapped = TypeMappings.AfterImport(edit, session.Catalog, recognition.CreatedTypes, FileName);
             if (mapped > 0) notes.Add($"{mapped} imported type{(mapped == 1 ? "" : "s")} became the project's, as mapped before (Manage → Map imported types).");
             int could = TypeMappings.Mappable(edit.Model, recognition.CreatedTypes);
             if (could > 0) notes.Add($"{could} type{(could == 1 ? "" : "s")} came with the file where the project has its own of the kind: Manage → Map imported types makes them the project's.");
@@ -400,13 +400,13 @@ public static partial class IfcImport
             // Nothing is built when the gate is off or nothing was gated.
             if (!(options is { Gate.On: true } ) || gated.Count == 0) return;
             gateTime = Stopwatch.StartNew();
-            var booleans2 = session2.Catalog.Get<ISolidBooleans>();
+            var booleans = session.Catalog.Get<ISolidBooleans>();
             model.Warm();
             // Each file body, less its openings, is built on the pool per candidate.
             gateBodies = new ConcurrentDictionary<int, List<MeshBuilder>>();
             // Bodies are written from pool threads, hence the concurrent dictionary. A body that
             // fails under Guarded becomes an empty list.
-            Parallel.ForEach(gated, g => gateBodies[g.E.Id] = Guarded(g.E, () => FileBody(g.E, booleans2)) ?? new());
+            Parallel.ForEach(gated, g => gateBodies[g.E.Id] = Guarded(g.E, () => FileBody(g.E, booleans)) ?? new());
             gateTime.Stop();
         }
 
@@ -416,9 +416,9 @@ public static partial class IfcImport
             // covers both phases.
             if (!(options is { Gate.Enforcing: true }) || gateBodies is null || gateTime is null) return;
             gateTime.Start();
-            var booleans2 = session2.Catalog.Get<ISolidBooleans>();
+            var booleans = session.Catalog.Get<ISolidBooleans>();
             // Measured against the native element as it is now.
-            var checks = Checks(edit.Model, n => RecognitionFidelity.NativeGeometry(n, edit.Model, session2.Catalog));
+            var checks = Checks(edit.Model, n => RecognitionFidelity.NativeGeometry(n, edit.Model, session.Catalog));
             var byG = ByGid();
             int back = 0;
             // Only the relations appended while reverting, after this mark, are replayed.
@@ -426,7 +426,7 @@ public static partial class IfcImport
             // A revert is stamped onto its check.
             for (int i = 0; i < checks.Count; i++)
                 if (checks[i].Measured && !checks[i].Pass && byG.TryGetValue(checks[i].Id, out var g))
-                { Revert(edit, g, byG, booleans2); checks[i] = checks[i] with { Reverted = true }; back++; }
+                { Revert(edit, g, byG, booleans); checks[i] = checks[i] with { Reverted = true }; back++; }
             // The relations recorded while reverting are applied.
             foreach (var rel in relations.Skip(mark).ToList()) rel(edit);
             WriteContainment(edit);

@@ -16,11 +16,11 @@ public static partial class IfcImport
     {
         void ProvisionOpenings(IEdit edit)
         {
-            var context = new ModelContext { reader5 = this, edit = edit };
+            var context = new ModelContext { reader = this, edit = edit };
             // The context is built before the empty check so that it exists however the loop runs;
             // with no provisions nothing is counted and no note is added.
             if (provisions.Count == 0) return;
-            var makers = session2.Catalog.All<IOpeningMaker>();
+            var makers = session.Catalog.All<IOpeningMaker>();
             int kept = 0, lost = 0;
             foreach (var (hostId, property) in provisions)
             {
@@ -33,7 +33,7 @@ public static partial class IfcImport
                 // A provision whose source run is already present and cutting the host is skipped
                 // without counting, so a re-import does not add a second opening for the same run.
                 if (candidate.source != null
-                    && Provisions.Of(candidate.context.edit.Model, session2.Catalog, candidate.host, 0, null).Any(o => candidate.IsCutBySource(o)))
+                    && Provisions.Of(candidate.context.edit.Model, session.Catalog, candidate.host, 0, null).Any(o => candidate.IsCutBySource(o)))
                     continue;
 
                 var points = model.Shape(property.Id, null).Item1.SelectMany(b => b.Item1.Vertices).ToList();
@@ -161,7 +161,7 @@ public static partial class IfcImport
             return options.Storeys.Contains(name);
         }
 
-        void Report(string stage, int done, int total) => session2.Progress?.Invoke(stage, done, total);
+        void Report(string stage, int done, int total) => session.Progress?.Invoke(stage, done, total);
 
         /// <summary>
         /// Reports roughly every hundredth of the total and always at the end; for a total of 250

@@ -20,7 +20,7 @@ public static partial class IfcImport
 
         public Reader(Session session, StepFile file, IfcImportOptions options)
         {
-            session2 = session;
+            this.session = session;
             stepFile = file;
             this.options = options;
             model = new IfcModel(file);
@@ -165,7 +165,7 @@ public static partial class IfcImport
         public EditableReport? Apply(IEdit edit)
         {
             if (!options.Editable) { Read(edit); return null; }
-            return EditableReferences.Around(edit, session2.Catalog, Read);
+            return EditableReferences.Around(edit, session.Catalog, Read);
         }
 
         void Read(IEdit edit)
@@ -178,7 +178,7 @@ public static partial class IfcImport
                 Materials(edit);
                 Types(edit);
             }
-            var booleans = session2.Catalog.Get<ISolidBooleans>();
+            var booleans = session.Catalog.Get<ISolidBooleans>();
             var natives = new List<(StepEntity E, Intent Intent)>();
             var others = new List<StepEntity>();
             foreach (var e in stepFile.Rooted.Where(x => (IsProduct(x) || x.Type == "IFCSPACE") && Takes(x)))
@@ -194,7 +194,7 @@ public static partial class IfcImport
                 if (typeOfProduct(e.Id) is { } t && typeIds.ContainsKey(t)) sketched.Add(e.Id);
             // Fills come after their hosts, so a host recognised with its fills takes them along.
             others = others.OrderBy(e => e.Type is "IFCDOOR" or "IFCWINDOW" or "IFCDOORSTANDARDCASE" or "IFCWINDOWSTANDARDCASE" ? 1 : 0).ToList();
-            bool recognize = !options.ReferenceOnly && session2.Catalog.All<IIfcRecognizer>().Count + session2.Catalog.All<IBodyRecognizer>().Count > 0;
+            bool recognize = !options.ReferenceOnly && session.Catalog.All<IIfcRecognizer>().Count + session.Catalog.All<IBodyRecognizer>().Count > 0;
             if (recognize) PrepareForeign(edit, others);
 
             model.Warm();
@@ -241,14 +241,14 @@ public static partial class IfcImport
         bool RecognizeBody(IEdit edit, StepEntity e)
         {
             string cls = ClassName(e.Type), guid = Str(e[0]) ?? "";
-            var takers = session2.Catalog.All<IBodyRecognizer>().Where(b => b.Takes(cls)).ToList();
+            var takers = session.Catalog.All<IBodyRecognizer>().Where(b => b.Takes(cls)).ToList();
             if (takers.Count == 0 || !GlobalId.IsValid(guid)) return false;
             if (recognition is null) PrepareRecognition();
             var type = typeOf!.GetValueOrDefault(e.Id);
             // The body as the file gives it: its shells as solids, the lines riding along with them.
             var body = Guarded(e, () => new ForeignBody(guid, cls, Str(e[2]) ?? "", type is null ? "" : Str(type[2]) ?? "", Str(e[4]) ?? "",
                 StoreyFor(e.Id) ?? DefaultStorey(edit) ?? "",
-                OwnBody(e, session2.Catalog.Get<ISolidBooleans>()).Select(p => SolidFromMesh.Build(p.Vertices, p.Triangles, null, 1e-06, 1e-07)).OfType<Solid>().ToList(),
+                OwnBody(e, session.Catalog.Get<ISolidBooleans>()).Select(p => SolidFromMesh.Build(p.Vertices, p.Triangles, null, 1e-06, 1e-07)).OfType<Solid>().ToList(),
                 model.BodyLines(e.Id), PropertiesJson(e.Id)));
             if (body is null) return false;
             takers = takers.Where(b => b.Takes(body)).ToList();
@@ -347,10 +347,10 @@ public static partial class IfcImport
         /// <summary>The file's cost schedules, their items nested as the file nests them, handed to every control importer.</summary>
         void Controls(IEdit edit)
         {
-            var importers = session2.Catalog.All<IIfcControls>();
+            var importers = session.Catalog.All<IIfcControls>();
             var items = stepFile.OfType("IFCCOSTITEM").ToList();
             if (importers.Count == 0 || items.Count == 0) return;
-            var ctx = new ControlsContext { byId = items.ToDictionary(i => i.Id), edit = edit, reader2 = this, parentOf = [], childOrder = [], measured = [], tasksOf = [] };
+            var ctx = new ControlsContext { byId = items.ToDictionary(i => i.Id), edit = edit, reader = this, parentOf = [], childOrder = [], measured = [], tasksOf = [] };
             foreach (var nest in stepFile.OfType("IFCRELNESTS").Where(ctx.HasKnownParent))
             {
                 int i = 0;
@@ -405,7 +405,7 @@ public static partial class IfcImport
         /// </summary>
         public MeshRecognitionReport? FromTriangles(IEdit edit) =>
             string.Equals(options.Mode, "elements", StringComparison.OrdinalIgnoreCase) && referenced.Count > 0
-                ? MeshRecognition.Recognize(edit, session2.Catalog, referenced, options.Gate) : null;
+                ? MeshRecognition.Recognize(edit, session.Catalog, referenced, options.Gate) : null;
 
         private sealed partial record Prepared
         {

@@ -330,7 +330,7 @@ public static partial class IfcImport
 
     private sealed partial class Reader
     {
-        Session session2;
+        Session session;
         StepFile stepFile;
         IfcImportOptions options;
         readonly IfcModel model;
