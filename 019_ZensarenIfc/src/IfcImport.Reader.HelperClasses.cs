@@ -274,58 +274,58 @@ public static partial class IfcImport
                 // Hours per working day turn duration strings into days, e.g. a 08:00 to 16:00 day
                 // gives 8 hours, so 16 hours of work is 2 days. An inverted or empty day falls
                 // back to 8 so the division stays meaningful.
-                double num = ((ifcCalendarData != null) ? (ifcCalendarData.DayEnd - ifcCalendarData.DayStart).TotalHours : 8.0);
-                if (num <= 0.0)
+                double hoursPerDay = ((ifcCalendarData != null) ? (ifcCalendarData.DayEnd - ifcCalendarData.DayStart).TotalHours : 8.0);
+                if (hoursPerDay <= 0.0)
                 {
-                    num = 8.0;
+                    hoursPerDay = 8.0;
                 }
-                Dictionary<int, string> dictionary = walker.list.ToDictionary(x => x.Id, x => IfcImport.IfcGlobalId(x));
-                List<IfcTaskData> list2 = [];
-                foreach (StepEntity stepEntity3 in walker.list)
+                Dictionary<int, string> taskIds = walker.list.ToDictionary(x => x.Id, x => IfcImport.IfcGlobalId(x));
+                List<IfcTaskData> tasks = [];
+                foreach (StepEntity task in walker.list)
                 {
                     IfcTaskTimeData ifcTaskTimeData = null;
                     // The older schema has no task time entity, so its tasks carry no timing.
                     if (!ifc2x3)
                     {
-                        StepEntity stepEntity4 = reader.stepFile.Get(stepEntity3[11]);
-                        if (stepEntity4 != null && stepEntity4.Type == "IFCTASKTIME")
+                        StepEntity taskTime = reader.stepFile.Get(task[11]);
+                        if (taskTime != null && taskTime.Type == "IFCTASKTIME")
                         {
-                            double? num2 = IfcImport.DurationDays(Reader.Str(stepEntity4[4]), num);
-                            DateTime? dateTime = IfcImport.IfcWhen(stepEntity4[5]);
-                            DateTime? dateTime2 = dateTime ?? IfcImport.IfcWhen(stepEntity4[7]);
-                            dateTime = IfcImport.IfcWhen(stepEntity4[6]);
-                            DateTime? dateTime3 = dateTime ?? IfcImport.IfcWhen(stepEntity4[8]);
-                            DateTime? dateTime4 = IfcImport.IfcWhen(stepEntity4[9]);
-                            DateTime? dateTime5 = IfcImport.IfcWhen(stepEntity4[10]);
-                            double? num3 = IfcImport.DurationDays(Reader.Str(stepEntity4[11]), num);
-                            double? num4 = IfcImport.DurationDays(Reader.Str(stepEntity4[12]), num);
+                            double? duration = IfcImport.DurationDays(Reader.Str(taskTime[4]), hoursPerDay);
+                            DateTime? dateTime = IfcImport.IfcWhen(taskTime[5]);
+                            DateTime? scheduleStart = dateTime ?? IfcImport.IfcWhen(taskTime[7]);
+                            dateTime = IfcImport.IfcWhen(taskTime[6]);
+                            DateTime? scheduleFinish = dateTime ?? IfcImport.IfcWhen(taskTime[8]);
+                            DateTime? lateStart = IfcImport.IfcWhen(taskTime[9]);
+                            DateTime? lateFinish = IfcImport.IfcWhen(taskTime[10]);
+                            double? freeFloat = IfcImport.DurationDays(Reader.Str(taskTime[11]), hoursPerDay);
+                            double? totalFloat = IfcImport.DurationDays(Reader.Str(taskTime[12]), hoursPerDay);
                             // Only an explicit true marks the task critical; unknown or missing
                             // reads as false.
-                            bool? flag = new bool?((stepEntity4[13] as StepEnum)?.Value == "T");
-                            object obj = stepEntity4[19];
-                            double? num6;
-                            if (obj is double)
+                            bool? isCritical = new bool?((taskTime[13] as StepEnum)?.Value == "T");
+                            object completionValue = taskTime[19];
+                            double? completion;
+                            if (completionValue is double)
                             {
-                                double num5 = (double)obj;
-                                num6 = new double?(num5);
+                                double completionNumber = (double)completionValue;
+                                completion = new double?(completionNumber);
                             }
                             else
                             {
-                                num6 = default(double?);
+                                completion = default(double?);
                             }
-                            ifcTaskTimeData = new IfcTaskTimeData(num2, dateTime2, dateTime3, dateTime4, dateTime5, num3, num4, flag, num6, IfcImport.IfcWhen(stepEntity4[14]), IfcImport.IfcWhen(stepEntity4[16]), IfcImport.IfcWhen(stepEntity4[17]), IfcImport.DurationDays(Reader.Str(stepEntity4[18]), num));
+                            ifcTaskTimeData = new IfcTaskTimeData(duration, scheduleStart, scheduleFinish, lateStart, lateFinish, freeFloat, totalFloat, isCritical, completion, IfcImport.IfcWhen(taskTime[14]), IfcImport.IfcWhen(taskTime[16]), IfcImport.IfcWhen(taskTime[17]), IfcImport.DurationDays(Reader.Str(taskTime[18]), hoursPerDay));
                         }
                     }
-                    int num7;
-                    List<IfcTaskData> list3 = list2;
-                    string text = dictionary[stepEntity3.Id];
-                    string text2 = Reader.Str(stepEntity3[2]) ?? "Task";
-                    string text3 = Reader.Str(stepEntity3[3]);
-                    string text4 = Reader.Str(ifc2x3 ? stepEntity3[5] : stepEntity3[5]);
+                    int parentId;
+                    List<IfcTaskData> list3 = tasks;
+                    string taskId = taskIds[task.Id];
+                    string taskName = Reader.Str(task[2]) ?? "Task";
+                    string description = Reader.Str(task[3]);
+                    string identification = Reader.Str(ifc2x3 ? task[5] : task[5]);
                     // A parent is linked only when it was walked into this same schedule; a task
                     // whose parent lies elsewhere becomes a top-level task here.
-                    string text5 = (parentOf.TryGetValue(stepEntity3.Id, out num7) && walker.seen.Contains(num7)) ? dictionary[num7] : null;
-                    bool taskPackage = ((ifc2x3 ? stepEntity3[8] : stepEntity3[9]) as StepEnum)?.Value == "T";
+                    string parentTaskId = (parentOf.TryGetValue(task.Id, out parentId) && walker.seen.Contains(parentId)) ? taskIds[parentId] : null;
+                    bool isMilestone = ((ifc2x3 ? task[8] : task[9]) as StepEnum)?.Value == "T";
                     string taskType;
                     if (ifc2x3)
                     {
@@ -333,34 +333,34 @@ public static partial class IfcImport
                     }
                     else
                     {
-                        string value = (stepEntity3[12] as StepEnum)?.Value;
+                        string value = (task[12] as StepEnum)?.Value;
                         // NOTDEFINED and USERDEFINED carry no real task type and are stored as
                         // null.
                         taskType = ((value != null && value != "NOTDEFINED" && value != "USERDEFINED") ? value : null);
                     }
-                    list3.Add(new IfcTaskData(text, text2, text3, text4, text5, taskPackage, taskType, ifcTaskTimeData, "Zensaren_Task", reader.PropertiesOf(stepEntity3.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(stepEntity3.Id), inputs.GetValueOrDefault<int, List<string>>(stepEntity3.Id)));
+                    list3.Add(new IfcTaskData(taskId, taskName, description, identification, parentTaskId, isMilestone, taskType, ifcTaskTimeData, "Zensaren_Task", reader.PropertiesOf(task.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(task.Id), inputs.GetValueOrDefault<int, List<string>>(task.Id)));
                 }
-                List<IfcSequenceData> list4 = [];
-                foreach (StepEntity stepEntity5 in reader.stepFile.OfType("IFCRELSEQUENCE"))
+                List<IfcSequenceData> sequences = [];
+                foreach (StepEntity sequence in reader.stepFile.OfType("IFCRELSEQUENCE"))
                 {
-                    int num8 = Reader.Ref(stepEntity5[4]);
-                    int num9 = Reader.Ref(stepEntity5[5]);
+                    int predecessor = Reader.Ref(sequence[4]);
+                    int successor = Reader.Ref(sequence[5]);
                     // A sequence is kept only when both ends belong to this schedule, which also
                     // ensures both ids are in the lookup below.
-                    if (walker.seen.Contains(num8) && walker.seen.Contains(num9))
+                    if (walker.seen.Contains(predecessor) && walker.seen.Contains(successor))
                     {
-                        StepEntity stepEntity6 = reader.stepFile.Get(stepEntity5[6]);
+                        StepEntity lag = reader.stepFile.Get(sequence[6]);
                         // A lag entity is converted through the working-day length; for the older
                         // schema a bare number in this slot is read as seconds, e.g. 172800 gives
                         // 2 days. Anything else is no lag.
-                        double num10 = ((stepEntity6 != null && stepEntity6.Type == "IFCLAGTIME") ? IfcImport.DurationDays(Reader.Str(stepEntity6[3]), num).GetValueOrDefault() : (ifc2x3 ? (Reader.Num(stepEntity5[6]) / 86400.0) : 0.0));
+                        double lagDays = ((lag != null && lag.Type == "IFCLAGTIME") ? IfcImport.DurationDays(Reader.Str(lag[3]), hoursPerDay).GetValueOrDefault() : (ifc2x3 ? (Reader.Num(sequence[6]) / 86400.0) : 0.0));
                         // A missing sequence type defaults to finish-to-start.
-                        string text6 = (stepEntity5[7] as StepEnum)?.Value ?? "FINISH_START";
-                        string text7 = Reader.Str(stepEntity5[0]) ?? Step.Guid("sequence", stepEntity5.Id.ToString(CultureInfo.InvariantCulture));
-                        list4.Add(new IfcSequenceData(text7, dictionary[num8], dictionary[num9], text6, num10));
+                        string sequenceType = (sequence[7] as StepEnum)?.Value ?? "FINISH_START";
+                        string sequenceId = Reader.Str(sequence[0]) ?? Step.Guid("sequence", sequence.Id.ToString(CultureInfo.InvariantCulture));
+                        sequences.Add(new IfcSequenceData(sequenceId, taskIds[predecessor], taskIds[successor], sequenceType, lagDays));
                     }
                 }
-                DateTime? dateTime6 = (from d in list2.Select(t => t.Time?.ScheduleStart)
+                DateTime? earliestTaskStart = (from d in tasks.Select(t => t.Time?.ScheduleStart)
                 where d != null
                 select d).Min<DateTime?>();
                 string text8 = id;
@@ -369,7 +369,7 @@ public static partial class IfcImport
                 DateTime dateTime8;
                 if (dateTime7 == null)
                 {
-                    DateTime? ifcScheduleStart = dateTime6;
+                    DateTime? ifcScheduleStart = earliestTaskStart;
                     // With no explicit start, the earliest task start is used, and today only when
                     // no task has one.
                     dateTime8 = ((ifcScheduleStart != null) ? ifcScheduleStart.GetValueOrDefault() : DateTime.Today);
@@ -379,7 +379,7 @@ public static partial class IfcImport
                     dateTime8 = dateTime7.GetValueOrDefault();
                 }
                 dateTime7 = default(DateTime?);
-                return new IfcScheduleData(text8, text9, dateTime8, dateTime7, predefined, ifcCalendarData, list2, list4);
+                return new IfcScheduleData(text8, text9, dateTime8, dateTime7, predefined, ifcCalendarData, tasks, sequences);
             }
 
             internal List<int> SortChildren(IGrouping<int, KeyValuePair<int, int>> g)
