@@ -239,11 +239,10 @@ public static partial class IfcImport
                     if (dateTime != null)
                     {
                         DateTime valueOrDefault3 = dateTime.GetValueOrDefault();
-                        List<(DateOnly, DateOnly, string)> list4 = list3;
                         DateOnly fromDate = DateOnly.FromDateTime(valueOrDefault3);
                         dateTime = IfcImport.IfcWhen(stepEntity3[5]);
                         // An exception period with no end date covers just its start day.
-                        list4.Add((fromDate, DateOnly.FromDateTime(dateTime.GetValueOrDefault(valueOrDefault3)), Reader.Str(stepEntity3[0]) ?? ""));
+                        list3.Add((fromDate, DateOnly.FromDateTime(dateTime.GetValueOrDefault(valueOrDefault3)), Reader.Str(stepEntity3[0]) ?? ""));
                     }
                 }
                 string text = Reader.Str(c[0]);
@@ -317,7 +316,6 @@ public static partial class IfcImport
                         }
                     }
                     int parentId;
-                    List<IfcTaskData> list3 = tasks;
                     string taskId = taskIds[task.Id];
                     string taskName = Reader.Str(task[2]) ?? "Task";
                     string description = Reader.Str(task[3]);
@@ -338,7 +336,7 @@ public static partial class IfcImport
                         // null.
                         taskType = ((value != null && value != "NOTDEFINED" && value != "USERDEFINED") ? value : null);
                     }
-                    list3.Add(new IfcTaskData(taskId, taskName, description, identification, parentTaskId, isMilestone, taskType, ifcTaskTimeData, "Zensaren_Task", reader.PropertiesOf(task.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(task.Id), inputs.GetValueOrDefault<int, List<string>>(task.Id)));
+                    tasks.Add(new IfcTaskData(taskId, taskName, description, identification, parentTaskId, isMilestone, taskType, ifcTaskTimeData, "Zensaren_Task", reader.PropertiesOf(task.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(task.Id), inputs.GetValueOrDefault<int, List<string>>(task.Id)));
                 }
                 List<IfcSequenceData> sequences = [];
                 foreach (StepEntity sequence in reader.stepFile.OfType("IFCRELSEQUENCE"))
@@ -363,8 +361,6 @@ public static partial class IfcImport
                 DateTime? earliestTaskStart = (from d in tasks.Select(t => t.Time?.ScheduleStart)
                 where d != null
                 select d).Min<DateTime?>();
-                string text8 = id;
-                string text9 = name;
                 DateTime? dateTime7 = start;
                 DateTime dateTime8;
                 if (dateTime7 == null)
@@ -379,7 +375,7 @@ public static partial class IfcImport
                     dateTime8 = dateTime7.GetValueOrDefault();
                 }
                 dateTime7 = default(DateTime?);
-                return new IfcScheduleData(text8, text9, dateTime8, dateTime7, predefined, ifcCalendarData, tasks, sequences);
+                return new IfcScheduleData(id, name, dateTime8, dateTime7, predefined, ifcCalendarData, tasks, sequences);
             }
 
             internal List<int> SortChildren(IGrouping<int, KeyValuePair<int, int>> g)

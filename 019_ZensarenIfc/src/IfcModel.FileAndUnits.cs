@@ -59,7 +59,7 @@ public sealed partial class IfcModel
             // An aggregate under a storey takes that storey's name and elevation; one under an
             // already contained part inherits that part's container, so containment relations must
             // be read first.
-            var c = d?.Type == "IFCBUILDINGSTOREY" ? ((string)Str(d[2]), Num(d[9]) * _len) : _container.TryGetValue(Ref(rel[4]), out var p) ? p : (ValueTuple<string, double>?)null;
+            var c = d?.Type == "IFCBUILDINGSTOREY" ? (Str(d[2]), Num(d[9]) * _len) : _container.TryGetValue(Ref(rel[4]), out var p) ? p : (ValueTuple<string, double>?)null;
             // TryAdd keeps a direct spatial containment over one inherited through aggregation.
             if (c.HasValue) foreach (var m in Refs(rel[5])) _container.TryAdd(m, c.Value);
         }

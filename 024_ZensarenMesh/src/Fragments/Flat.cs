@@ -252,8 +252,7 @@ public readonly struct FlatTable
 		int at = 4 + slot * 2;
 		// A slot past the end of the vtable reads as absent, so callers get the default.
 		if (at >= vtableSize) return 0;
-		ushort offset = BinaryPrimitives.ReadUInt16LittleEndian(Buf.AsSpan(Within(Buf, vtable + at, 2)));
-		return offset;
+		return BinaryPrimitives.ReadUInt16LittleEndian(Buf.AsSpan(Within(Buf, vtable + at, 2)));
 	}
 
 	/// <summary>A reference field: follows the offset to the table it points at.</summary>

@@ -46,8 +46,7 @@ public static class FragWriter
 		uint next = 1;
 		uint Allocate()
 		{
-			var newId = next++;
-			return newId;
+			return next++;
 		}
 		var elementIds = new Dictionary<MeshElement, uint>(ReferenceEqualityComparer.Instance);
 		var items = new List<Item>();
