@@ -15,7 +15,7 @@ public static partial class IfcExport
             public IfcSweep Sweep2;
             public IReadOnlyList<Vec2> outer;
 
-            string brn(IReadOnlyList<Vec2> loop) => Owner.AddClosedLoop(loop);
+            string ClosedLoop(IReadOnlyList<Vec2> loop) => Owner.AddClosedLoop(loop);
         }
     }
 }

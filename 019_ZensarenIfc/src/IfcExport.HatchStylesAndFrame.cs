@@ -22,26 +22,26 @@ public static partial class IfcExport
             // otherwise the batt pattern is kept.
             if (Zensaren.Drawing.Hatch.BattHatch.Is(h))
             {
-                var solid = HatchLibrary.Find("INSULATION", null);
-                if (solid is not null) h = solid;
+                var insulation = HatchLibrary.Find("INSULATION", null);
+                if (insulation is not null) h = insulation;
             }
             // A line-family pattern takes its angle and spacing from its first family; a tiled
             // pattern takes the direction of its longest stroke and the smaller tile side.
-            double dash, separation;
+            double patternAngle, separation;
             if (h.Families.Count > 0)
             {
                 var family = h.Families[0];
                 separation = family.DeltaY;
-                dash = family.AngleDeg;
+                patternAngle = family.AngleDeg;
             }
             else if (h.Tile is { } tile)
             {
                 // Strokes flagged Dot are skipped, so only real strokes set the direction; with
                 // none left the angle falls back to 0 degrees.
                 if (tile.Lines.Where(l => !l.Dot).OrderByDescending(l => (l.B - l.A).Length).Select(l => (Vec2?)(l.B - l.A)).FirstOrDefault() is { } direction)
-                    dash = Math.Atan2(direction.Y, direction.X) * 180.0 / Math.PI;
+                    patternAngle = Math.Atan2(direction.Y, direction.X) * 180.0 / Math.PI;
                 else
-                    dash = 0;
+                    patternAngle = 0;
                 separation = Math.Min(tile.Width, tile.Height);
             }
             else return null;
@@ -62,7 +62,7 @@ public static partial class IfcExport
                 Step.Typed("IFCPOSITIVELENGTHMEASURE", Step.R(spacing)),
                 "$",
                 "$",
-                Step.R((dash + angleDeg) * Math.PI / 180.0),
+                Step.R((patternAngle + angleDeg) * Math.PI / 180.0),
             });
         }
 

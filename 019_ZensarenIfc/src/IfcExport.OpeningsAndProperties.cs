@@ -70,12 +70,12 @@ public static partial class IfcExport
                     var aperture = voids?.Shape(op, modelView);
                     // With no void shapes, or no shape for this opening, the opening is written
                     // without a representation ("$").
-                    var orepa = aperture is not null
+                    var openingShape = aperture is not null
                         ? StepFile.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", Step.L(
                             BodyOf(Brep(aperture, frame: Frame.AtZ(z0)))))
                         : "$";
                     var opel = StepFile.Add("IFCOPENINGELEMENT", Gid(op.Id), "$", Step.S(op.Name),
-                        "$", "$", Place(place, 0), orepa, Step.S(op.Id), Step.E("OPENING"));
+                        "$", "$", Place(place, 0), openingShape, Step.S(op.Id), Step.E("OPENING"));
                     written[op.Id] = opel;
                     StepFile.Add("IFCRELVOIDSELEMENT", Gid(rel.Id), "$", "$", "$", entity, opel);
                     Define(opel, IntentOf(op, Gid(op.Id, "Pset_Zensaren_Intent")),
@@ -157,7 +157,7 @@ public static partial class IfcExport
                 var shape = StepFile.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", Step.L(
                     BodyOf(boundaries)));
                 var voiding = (string)o["class"] == "IfcVoidingFeature";
-                var kopel = StepFile.Add(voiding ? "IFCVOIDINGFEATURE" : "IFCOPENINGELEMENT",
+                var keptOpening = StepFile.Add(voiding ? "IFCVOIDINGFEATURE" : "IFCOPENINGELEMENT",
                     Gid(oid), "$", Step.S((string)o["name"]), "$",
                     Step.S((string)o["objectType"]), Place(place, 0), shape, "$",
                     (string)o["predefined"] is { Length: > 0 } pre ? Step.E(pre) : "$");
@@ -165,13 +165,13 @@ public static partial class IfcExport
                 // is derived from the opening id.
                 StepFile.Add("IFCRELVOIDSELEMENT", (string)o["rel"] is { } srel
                     && GlobalId.IsValid(srel) ? Step.S(srel) : Gid(oid, "voids"),
-                    "$", "$", "$", entity, kopel);
+                    "$", "$", "$", entity, keptOpening);
                 // A missing fills array is treated as empty. A fill without an id is skipped.
                 foreach (var cf in (o["fills"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
                     if ((string)cf["id"] is { } coid)
                         pendingKeptFills.Add(((string)cf["rel"] is { } crel
                             && GlobalId.IsValid(crel) ? Step.S(crel) : Gid(oid, "fills/" + coid),
-                            kopel, coid));
+                            keptOpening, coid));
             }
         }
 

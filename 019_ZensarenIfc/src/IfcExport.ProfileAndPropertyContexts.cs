@@ -17,12 +17,12 @@ public static partial class IfcExport
             internal string AddProfileDef(string? name)
             {
                 return Sweep2.Holes.Count != 0
-                    ? Owner.StepFile.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", Step.E("AREA"), Step.S(name), brn(outer),
-                        Step.L(Sweep2.Holes.Select(h => brn(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList()))))
-                    : Owner.StepFile.Add("IFCARBITRARYCLOSEDPROFILEDEF", Step.E("AREA"), Step.S(name), brn(outer));
+                    ? Owner.StepFile.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", Step.E("AREA"), Step.S(name), ClosedLoop(outer),
+                        Step.L(Sweep2.Holes.Select(h => ClosedLoop(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList()))))
+                    : Owner.StepFile.Add("IFCARBITRARYCLOSEDPROFILEDEF", Step.E("AREA"), Step.S(name), ClosedLoop(outer));
             }
 
-            internal string WriteCcwPolyline(IReadOnlyList<Vec2> h) => brn(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList());
+            internal string WriteCcwPolyline(IReadOnlyList<Vec2> h) => ClosedLoop(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList());
         }
 
         sealed class PropertyContext

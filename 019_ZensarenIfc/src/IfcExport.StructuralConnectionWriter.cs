@@ -32,8 +32,8 @@ public static partial class IfcExport
             /// </summary>
             internal (string, bool) GetOrAddEdge(ANode a, ANode b)
             {
-                if (edges.TryGetValue((a, b), out string? knot)) return (knot, true);
-                if (edges.TryGetValue((b, a), out knot)) return (knot, false);
+                if (edges.TryGetValue((a, b), out string? edge)) return (edge, true);
+                if (edges.TryGetValue((b, a), out edge)) return (edge, false);
                 return (edges[(a, b)] = Owner.StepFile.Add("IFCEDGE", vertexOf[a], vertexOf[b]), true);
             }
             internal void WriteMemberConnection(string member, string memberGid, ANode n)

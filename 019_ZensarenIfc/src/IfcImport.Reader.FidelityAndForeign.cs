@@ -90,12 +90,12 @@ public static partial class IfcImport
                 // recognized and their class.
                 if (x.Native) elements--; else { recognized--; recognizedByClass[x.IfcClass] = recognizedByClass.GetValueOrDefault(x.IfcClass) - 1; }
                 Reference(edit, x.E, booleans);
-                foreach (var vist in partsOf?.GetValueOrDefault(x.E.Id) ?? [])
+                foreach (var partEntity in partsOf?.GetValueOrDefault(x.E.Id) ?? [])
                 {
-                    var v = Str(vist[0]);
+                    var v = Str(partEntity[0]);
                     // A part is referenced again only when no model element already holds its id,
                     // so a part that survived is not duplicated.
-                    if (v is not null && edit.Model.Get(v) is null) { Reference(edit, vist, booleans); Reverted.Add(v); }
+                    if (v is not null && edit.Model.Get(v) is null) { Reference(edit, partEntity, booleans); Reverted.Add(v); }
                 }
                 foreach (var fid in x.Fills)
                 {

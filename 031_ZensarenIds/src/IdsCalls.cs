@@ -331,8 +331,8 @@ public sealed class IdsCalls(Session session, Action<string, int, int> ReportPro
     {
         var last = LastIds();
         var project = Spatial.Project(session.Model)?.Name ?? "Project";
-        var raz = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture);
-        var bytes = IdsReport.Xlsx(project, raz, [.. last.Runs.Select(r =>
+        var made = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture);
+        var bytes = IdsReport.Xlsx(project, made, [.. last.Runs.Select(r =>
             new IdsReport.Checked(r.doc.Info.Title, r.file.Str("file") ?? r.file.Name, r.run))]);
         var stem = FileNames.Stem(project, "project", "_");
         return (deliver(bytes, stem + "-ids.xlsx"), null);
