@@ -93,7 +93,7 @@ public static class TypePacks
     private static readonly HashSet<string> Spatial = ["IfcProject", "IfcSite", "IfcBuilding", "IfcBuildingStorey", "IfcSpace"];
 
     /// What the instance IS is its attributes, not the day and the hand that
-    /// put it there (item 355): an instance added yesterday is what today's
+    /// put it there: an instance added yesterday is what today's
     /// instance is, and "differs" for those would be a list that never empties.
     private static readonly string[] Volatile = ["added", "imported"];
 
@@ -157,7 +157,7 @@ public static class TypePacks
     // ---------------- importing ----------------
 
     /// Parse and validate before anything is written: a corrupt pack touches
-    /// nothing (item 274).
+    /// nothing.
     public static Pack Read(string text, Func<string, ClassDescriptor?> describe)
     {
         var root = LibraryFile.Read(text, Spec).Root;
@@ -258,7 +258,7 @@ public static class TypePacks
         var d = LibraryMerge.Differs(
             (JsonObject)Named(Comparable(e.Attrs), s => s != e.Id && m.Get(s) is { } x ? x.Name : null)!, b)!;
         var material = m.RelatingOf(e.Id, "IfcRelAssociatesMaterial");
-        var bm = t.Material is { } mr ? byRef[mr] : null;   // the rows are validated first (item 274)
+        var bm = t.Material is { } mr ? byRef[mr] : null;   // the rows are validated first
         // A plain material counts as equal by name, ignoring case; a layer set counts as equal by
         // its attrs with pointers read as names. Having a material on one side only is also a
         // difference.
@@ -564,7 +564,7 @@ public static class TypePacks
     }
 
     /// A type is a plan of its instances: update it in place and every one of
-    /// them changes — same ids, every tag, placement and host (item 356).
+    /// them changes — same ids, every tag, placement and host.
     private static Outcome UpdateType(ICommandContext ctx, PackItem t, Entity existing, JsonObject attrs,
         PackItem? layers, JsonObject? matAttrs, Dictionary<string, string> map)
     {
@@ -599,7 +599,7 @@ public static class TypePacks
     }
 
     /// The import previewed as rows: what lands, what it becomes, whether the
-    /// instance agrees — the conflict rows the dialog reconciles (item 355).
+    /// instance agrees — the conflict rows the dialog reconciles.
     public static List<LibraryMerge.Row> Rows(IQueryContext q, Pack pack, bool keepIds = false)
     {
         var (materials, types) = Conflicts(q.Model, pack, keepIds);

@@ -66,7 +66,7 @@ public sealed class ViewMaterialGraphics
     public SmallScaleCut SmallScale => _small;
 
     /// <summary>True when the cut replaces each layer's look by the element-wide core look — the
-    /// bands merge to one view-scoped line (Lücke 148 / ADR 0011). Solid/outline fill
+    /// bands merge to one view-scoped line. Solid/outline fill
     /// or drop the layers themselves, so the per-layer check would misread as "uniform".</summary>
     public bool MergesBands => _small?.Mode is "solid" or "outline";
 
@@ -86,7 +86,7 @@ public sealed class ViewMaterialGraphics
     private ResolvedMaterial Base(string id) => _base.TryGetValue(id, out var m) ? m :
         _base[id] = _m.Get(id) is { } e ? MaterialGraphics.Resolve(e, _kind, null, _paper, _scale, _standard, _align)
               : GlobalId.IsValid(id) ? null
-              // An anonymous material-layer name with no authored material — the inline name carries its own book entry (PR #140).
+              // An anonymous material-layer name with no authored material — the inline name carries its own book entry.
               : MaterialGraphics.Resolve(null, _kind, id, _paper, _scale, _standard, _align);
 
     /// <summary>The Material graphics set's pair for this material (§22.2) overrides its book entry.</summary>
@@ -115,7 +115,7 @@ public sealed class ViewMaterialGraphics
         // override.
         var g = _small is { } sc && SmallScaleCut.Takes(p.Class)
             // The small-scale look follows the same path as any other; the cut takes over before
-            // the Material graphics set, per the applicable cut (Lücke 148).
+            // the Material graphics set, per the applicable cut.
             ? SetOver(SmallScaled(p.Material is null ? null : LayerGraphics.Over(Base(p.Material), bl, _scale), p, sc), p.Material)
             : bl is null ? Material(p.Material) : SetOver(LayerGraphics.Over(Base(p.Material), bl, _scale), p.Material);
         // The view's sub-element rule, filter rows and element row lay over the look,
@@ -131,8 +131,8 @@ public sealed class ViewMaterialGraphics
         return g;
     }
 
-    /// <summary>The surface look for an element: the view's filter graphics (Lücke 155), then
-    /// the view's element row (Lücke 153) over the given look.</summary>
+    /// <summary>The surface look for an element: the view's filter graphics, then
+    /// the view's element row over the given look.</summary>
     public ResolvedMaterial Surface(string element, string cls, ResolvedMaterial g)
     {
         if (_vg is null || _m.Get(element) is not { } e) return g;
@@ -141,11 +141,11 @@ public sealed class ViewMaterialGraphics
         return g;
     }
 
-    /// <summary>The element row over any look (Lücke 153). Only the columns the row holds
+    /// <summary>The element row over any look. Only the columns the row holds
     /// apply; an explicit JSON null clears a hatch or fill, never lands as a colour.</summary>
     private static ResolvedMaterial ElementOver(ResolvedMaterial g, JsonObject r, string cls, bool cut)
     {
-        // Cut / surface column mapping (Lücke 153).
+        // Cut / surface column mapping.
         var (hatch, fill, scale, angle) = cut
             ? ("cutHatch", "cutFill", "cutHatchScale", "cutHatchAngle")
             : ("surfaceHatch", "surfaceFill", "surfaceHatchScale", "surfaceHatchAngle");
@@ -155,7 +155,7 @@ public sealed class ViewMaterialGraphics
         var line = cut ? MaterialLine.From(r["cutLine"]) : null;
         if (!Gives(hatch) && !Gives(fill) && !Gives(scale) && !Gives(angle)
             && !Gives("hatchColor") && !Gives("hatchHalftone") && line is null) return g;
-        // A membrane keeps its own look (FireSurface, ADR 0011) — the row is not an override.
+        // A membrane keeps its own look (FireSurface) — the row is not an override.
         if (g?.Membrane == true) return g;
         // With no look underneath, only a real hatch, fill or cut line starts one.
         if (g is null && (!Gives(hatch) || IsNone(r[hatch])) && (!Gives(fill) || IsNone(r[fill]))
@@ -193,7 +193,7 @@ public sealed class ViewMaterialGraphics
                          + "\u0001element:" + r.ToJsonString() };
     }
 
-    /// <summary>A filter graphics row over the resolved look (Lücke 155) for cut or non-cut.</summary>
+    /// <summary>A filter graphics row over the resolved look for cut or non-cut.</summary>
     private static ResolvedMaterial FilterOver(ResolvedMaterial g, VisibilityGraphics.FilterLook fl,
                                                string cls, bool cut)
     {
@@ -270,7 +270,7 @@ public sealed class ViewMaterialGraphics
 
     /// <summary>
     /// The Small-Scale Cut look (the effective mode + colour — authored or the style cut's
-    /// default, Lücke 148): the renderer's small-scale rule draws single lines; only the core
+    /// default): the renderer's small-scale rule draws single lines; only the core
     /// layer (and membrane materials, and every non-layered polygon) keeps a fill.
     /// </summary>
     private ResolvedMaterial SmallScaled(ResolvedMaterial g, DPolygon p, SmallScaleCut sc)
@@ -295,7 +295,7 @@ public sealed class ViewMaterialGraphics
         };
     }
 
-    /// The element's type when it has one (ADR 0003), else the element itself.
+    /// The element's type when it has one, else the element itself.
     private string OutlineKey(string element) =>
         _outlineKeys.TryGetValue(element, out var k) ? k : _outlineKeys[element] =
             Ids.RelatingOf(_m, element, "IfcRelDefinesByType")?.Id ?? element;

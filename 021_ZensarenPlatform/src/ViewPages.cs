@@ -21,11 +21,11 @@ public static class ViewPages
         var rendered = Views.Render(q, view);
         // k is paper millimetres per model unit: at 1:50, k = 20.
         var k = 1000.0 / rendered.Scale;
-        var turn = Views.Turn(q.Model, view);          // PlanRotation (folder 69 / Lücke 173): print what is drawn
+        var turn = Views.Turn(q.Model, view);          // PlanRotation: print what is drawn
         (Vec2 min, Vec2 max)? bounds = turn == 0 ? rendered.Bounds
             : Turning.Bounds(rendered.Pens, turn);
-        // The active crop region bounds the sheet and clips the lines (Lücke 135); without
-        // an annotation crop the drawn extent widens it (Lücke 147).
+        // The active crop region bounds the sheet and clips the lines; without
+        // an annotation crop the drawn extent widens it.
         if (ViewCrops.ActiveOf(q.Model, view, rendered.Scale) is { } crop)
         {
             // An annotation crop wins over the model crop.
