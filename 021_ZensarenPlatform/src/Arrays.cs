@@ -5,7 +5,7 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>
-/// An array (forum 63, 90, 93, 112): a class of non-geometric elements that remembers one copy
+/// An array: a class of non-geometric elements that remembers one copy
 /// and how to make the rest, so it can be redone, followed along a path, stacked in levels, and
 /// exploded — one operation for a row, a grid, a polar array and an array along a path.
 /// The copying itself is <see cref="ElementTransform"/>'s; this is what an array IS in the model,
@@ -90,7 +90,7 @@ public static class Arrays
         public double Rise;                  //               how many metres over that to stand, every copy alike
         public double? BaseZ;                // the height the first copy stood at, found when there was none stored
 
-        // ── multi-level arrays (forum 112) ──────────────────────────────────────────────
+        // ── multi-level arrays ──────────────────────────────────────────────
         // A grid is kind "grid": Count across on each row, Rows rows of it, Levels storeys of those.
         // A copy answers to column, row and level; levelStep says how far each level is over the one below.
         public int Rows = 1, Levels = 1;
@@ -120,7 +120,7 @@ public static class Arrays
             else if (r.Kind == "grid")
             {
                 // COUNT is copies along one line; ROWS is how many lines that is, LEVELS how many such
-                // storeys (forum 112) — read as numbers, floored at what a grid is, and capped at the item ceiling.
+                // storeys — read as numbers, floored at what a grid is, and capped at the item ceiling.
                 r.Rows = (int)Math.Round(Json.Number(a["rows"]) ?? 1);
                 r.Levels = (int)Math.Round(Json.Number(a["levels"]) ?? 1);
                 if (r.Count < 1 || r.Rows < 1 || r.Levels < 1)
@@ -144,7 +144,7 @@ public static class Arrays
                 if (r.Count < 2 || r.Count > Most)
                     throw new CommandException($"An array has 2 to {Most} items, the first among them.");
                 r.Angle = Json.Number(a["angle"]) ?? 360;
-                // 360° is a full round — allowed (forum 112): the first copy is not doubled over the last.
+                // 360° is a full round — allowed: the first copy is not doubled over the last.
                 if (!double.IsFinite(r.Angle) || Math.Abs(r.Angle) < 1e-9 || Math.Abs(r.Angle) > 360)
                     throw new CommandException("A polar array's angle filled is up to 360°, not 0 (negative: clockwise).");
                 r.Center = Args.Point(a["center"], "centre");
@@ -157,7 +157,7 @@ public static class Arrays
                 if (r.Along == null && r.Points == null)
                     throw new CommandException("An array along a path needs its path: an element to follow, or points.");
                 // Spacing must be a positive distance; anything else stated is refused rather than
-                // quietly becoming "as many as the path allows" (forum 115).
+                // quietly becoming "as many as the path allows".
                 r.Spacing = Json.Number(a["spacing"]) is > 0 and var s ? s : null;
                      if (a["spacing"] != null && r.Spacing == null)
                      throw new CommandException("The spacing along a path must be more than nothing.");
@@ -185,13 +185,13 @@ public static class Arrays
                 r.Rise = Json.Number(a["rise"]) ?? 0;
                 r.BaseZ = Json.Number(a["baseZ"]);
             }
-            // A base is taken only where a valid plan point is stated (forum 115).
+            // A base is taken only where a valid plan point is stated.
             if (Args.TryPoint(a["base"]) is { } rb) { r.Base = rb; r.HasBase = true; }
             return r;
         }
 
         private IModelView? _m;              // what a followed element is looked up in
-        private IServices? _services;        // what can give an element a path to follow (forum 112, element 7)
+        private IServices? _services;        // what can give an element a path to follow
 
         private static Vec3? V3(JsonNode? n) => n is not JsonArray a ? null
             : new Vec3(Json.Number(a.ElementAtOrDefault(0)) ?? 0, Json.Number(a.ElementAtOrDefault(1)) ?? 0,
@@ -272,7 +272,7 @@ public static class Arrays
                         throw new CommandException($"The path is {len:0.###} m long: its start and end distances leave nothing to put the copies along.");
 
                     // Where each copy stands along the path. With a pitch, copies that pitch apart —
-                    // as many as the count states, or as many as fit where none is stated (forum 113).
+                    // as many as the count states, or as many as fit where none is stated.
                     // Without one, the count spread evenly; on a closed path with no ends set they spread
                     // over the whole of it, the first and last one step apart rather than doubled.
                     double pathLength = Math.Max(0, span - ends);
@@ -459,11 +459,11 @@ public static class Arrays
         });
 
         // Where the copies of an array with the rule attributes WOULD stand, without making or
-        // changing one (forum 78): the same Rule.Of(...).Poses the commands use; nothing is written here.
+        // changing one: the same Rule.Of(...).Poses the commands use; nothing is written here.
         r.Query("array.preview", (q, a) =>
         {
             var m = q.Model;
-            // From an array's own attributes with the rule given over them (forum 77); alone, the
+            // From an array's own attributes with the rule given over them; alone, the
             // rule given over its own defaults.
             JsonObject attrs;
             // An id is used only when it names an array. Any other id falls through to the rule
@@ -540,7 +540,7 @@ public static class Arrays
         if (services != null)
             foreach (var p in services.All<IArrayPaths>())
                 if (p.PathOf(m, e) is { } path) return path;
-        // A path element's own curve, when it has its start and end (forum 119).
+        // A path element's own curve, when it has its start and end.
         if (services?.Get<IPathElements>() is { } pv && pv.IsPath(e.Class) && e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray)
         {
             var curve = PathCurve.Of(e);
@@ -586,7 +586,7 @@ public static class Arrays
         return new JsonObject { ["ids"] = new JsonArray(copies), ["array"] = arr.Id, ["count"] = res["count"]?.DeepClone() };
     }
 
-    /// <summary>The next free name — "Array <n>", taken past every array there already is, so two in one model can never share one (forum 93).</summary>
+    /// <summary>The next free name — "Array <n>", taken past every array there already is, so two in one model can never share one.</summary>
     private static string NextName(IModelView m)
     {
         // Starting from the count plus one and stepping past taken names means the result never
@@ -604,7 +604,7 @@ public static class Arrays
     private static JsonObject Place(ICommandContext ctx, Entity array, JsonObject attrs, Rule rule)
     {
         // A level's height is measured once, from the first copy's lowest point, and stored — so the
-        // copies keep standing where they stood over the ground (forum 113).
+        // copies keep standing where they stood over the ground.
         if (rule.Level is { } lv && rule.BaseZ == null)
         {
             var firstItem = Items(array).FirstOrDefault();
@@ -618,14 +618,14 @@ public static class Arrays
         if (rule.Level == null) attrs.Remove("baseZ");
         var poses = rule.Poses(ctx.Model, out var path);
         rule.Write(attrs);
-        // The key of the followed path, so a later change to that path is noticed (forum 37).
+        // The key of the followed path, so a later change to that path is noticed.
         if (path != null && rule.Along != null) attrs["pathKey"] = path.Key;
         else attrs.Remove("pathKey");
         // What still stands, in the same order — an item whose elements were all deleted stays as
-        // an empty item, so the items keep their places (forum 96).
+        // an empty item, so the items keep their places.
         var existing = Items(array).Select(i => i with { Ids = i.Ids.Where(id => ctx.Model.Get(id) != null).ToList() }).ToList();
         int moved = 0, added = 0, removed = 0;
-        var carried = new List<ElementTransform.Result>(); // everything the arrangement carries (forum 74)
+        var carried = new List<ElementTransform.Result>(); // everything the arrangement carries
 
         // What each item of the new rule stands as. In a grid whose items all know their cell, an
         // item keeps its cell, the first to claim a cell wins it, and the rest are surplus. Otherwise
@@ -658,7 +658,7 @@ public static class Arrays
             surplus = existing.Skip(poses.Count).ToList();
         }
 
-        // The surplus is REMOVED through element.delete, so the step records it and undo replays it (forum 105).
+        // The surplus is REMOVED through element.delete, so the step records it and undo replays it.
         var gone = surplus.SelectMany(i => i.Ids).Where(id => ctx.Model.Get(id) != null).ToList();
         // Surplus is deleted before anything moves or is stamped, so copies landing on vacated
         // places do not meet elements that are about to go.
@@ -672,7 +672,7 @@ public static class Arrays
                 // An item whose elements are all gone, or one already at its pose, only has its
                 // pose rewritten. No move is run, so nothing is recorded for it.
                 if (it.Ids.Count == 0 || it.At.Same(poses[i])) target[i] = it with { At = poses[i] }; // nothing to move: the pose is only recorded
-                // An item that holds a pin marker, itself or within a group, is not moved (forum 103).
+                // An item that holds a pin marker, itself or within a group, is not moved.
                 else if (!it.Ids.Any(id => Pins.Is(ctx.Model.Get(id))
                                            || Groups.Expand(ctx.Model, [id]).Item1.Any(x => Pins.Is(ctx.Model.Get(x)))))
                 {
@@ -683,8 +683,8 @@ public static class Arrays
             }
         }
 
-        // What is missing is stamped from the first item that still has elements (forum 74). When
-        // nothing is left to copy from, the command refuses rather than inventing copies (forum 93).
+        // What is missing is stamped from the first item that still has elements. When
+        // nothing is left to copy from, the command refuses rather than inventing copies.
         if (target.Any(x => x == null))
         {
             // The source is the first target with elements, which may be a moved item. Its
@@ -706,7 +706,7 @@ public static class Arrays
         var settled = target.Select((x, i) => x! with { Cell = cells?[i] }).ToList();
 
         // Whatever was carried is joined to what it meets on arrival — except the array's own
-        // elements and the path it follows (forum 106).
+        // elements and the path it follows.
         if (carried.Count > 0)
         {
             // Neighbours are expanded through groups, so a copy is never joined to a part of
@@ -723,7 +723,7 @@ public static class Arrays
         // changes.
         if (!(rule.Kind == "path" && rule.Spacing.HasValue && rule.Count < 2)
             && rule.Kind != "grid") // count is copies along ONE line; a grid's own extent is rows × levels
-            attrs["count"] = poses.Count; // forum 99: the handles and the inspector read this
+            attrs["count"] = poses.Count; // the handles and the inspector read this
         ctx.Replace(ctx.Model.Get(array.Id)!.With(attrs: attrs));
         return new JsonObject { ["count"] = poses.Count, ["moved"] = moved, ["added"] = added, ["removed"] = removed };
     }
@@ -760,7 +760,7 @@ public static class Arrays
         {
             ["ids"] = new JsonArray(ids.Select(x => (JsonNode)x).ToArray()),
             ["op"] = copy ? "copy" : "move",
-            ["up"] = to.Z - from.Z, // a level's rise rides along with the plan move (forum 113)
+            ["up"] = to.Z - from.Z, // a level's rise rides along with the plan move
         };
         var res = ElementTransform.Run(ctx, cmd, Pose.Between(from, to), null);
         carried?.Add(res);
