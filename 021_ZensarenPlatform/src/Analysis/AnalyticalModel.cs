@@ -3,34 +3,32 @@ namespace Zensaren.Platform.Analysis;
 using Zensaren.Geometry;
 
 /// <summary>
-/// The disposable output of one analytical compile (ADR-001, ADR-008d).
+/// The disposable output of one analytical compile.
 ///
 /// This is NOT Model and NOT SceneGraph: those remain Tier-1 (lossless
-/// StepValue::Record, RwMake 4b70bdbb). The analytical model is a separate,
+/// StepValue::Record). The analytical model is a separate,
 /// tool-owned, disposable mesh abstraction consumed by an external structural
 /// solver as HTTP JSON. It carries ZERO ifc-nav / gltf / Vulkan references —
 /// only zaltanor-geometry, zaltanor-drawing, zaltanor-alignments, zaltanor-pointclouds,
 /// zaltanor-booleans — and no binary/native dependency (one path: the
 /// in-converter analytical command feeding an external solver).
 ///
-/// Profile-truth is carried, not faked (D3-avec-garde): a declared, unresolved
+/// Profile-truth is carried, not faked: a declared, unresolved
 /// profile surfaces as Section = null + SectionKey = "UNRESOLVED", never a
 /// fabricated 200 mm constant. The honest acceptor is Section presence, not the
-/// key alone — parse NEVER throws (Audit-ADR008d S3, the iron). The consumer
+/// key alone — parse NEVER throws. The consumer
 /// DECIDES; the tool never proxies a P-sans-h by a verticality heuristic
-/// (forbidden D2b Kind-corruption, RwMake b1f1dcf3 / 74633c55 / 42be3f14 /
-/// 5d43d9a7). D1f (tan): faithful raw capture of section + storey +
+/// (forbidden Kind-corruption). Faithful raw capture of section + storey +
 /// floor-plane Z + category.
 ///
-/// ADR-011 — Story record: the analytical model now carries one typed
+/// Story record: the analytical model now carries one typed
 /// AnalyticalShell claiming every emitted wall/plate element, so the consumer
 /// reads analytique.complet = 0 et le whole-building `.pte` is faithful
-/// (content-driven classification in ModelToAnalytical,
-/// ifc-nav/ADR-011-walltype-is-content-not-ifcclass.md). No restriction to the
+/// (content-driven classification in ModelToAnalytical). No restriction to the
 /// consumer's resteLinéaire/sillage flag.
 ///
 /// The consumer filters by Kind/Category/SectionKey within the
-/// single-storey-scene envelope (ADR-008d S0, single-scene; consolidation is
+/// single-storey-scene envelope (single-scene; consolidation is
 /// OUT of N=1).
 /// </summary>
 public sealed record AnalyticalFrame(
@@ -39,18 +37,18 @@ public sealed record AnalyticalFrame(
     string IfcClass,
     string Kind,                 // "Beam", "Column"
     string Category,             // "Column" | "HLoad" | "Diagonal" | "VLoad";
-                                 // Site D1: traveRandier ->
+                                 // traveRandier ->
                                  // Category "HLoad" without Kind corruption;
                                  // bare IfcBeam keeps Category "Beam".
     IReadOnlyList<Vec3> Points,  // one centerline for a beam, two for a column
-    Vec3 DepthDir,               // min corner -> 2nd Body corner (ADR-008d §3)
+    Vec3 DepthDir,               // min corner -> 2nd Body corner
     FrameSection? Section,       // null iff UNRESOLVED
     string MaterialId,
     string? StoreyId,
     double Depth,
     double Width,
-    string? Role = null,         // Site E path-(b): trimmed frame role; null = untagged
-    bool Mirrored = false,       // fix E1 symmetry / Site A z-mirrored flag
+    string? Role = null,         // trimmed frame role; null = untagged
+    bool Mirrored = false,       // z-mirrored flag
     string? Note = null);
 
 public sealed record AnalyticalShell(
@@ -66,7 +64,7 @@ public sealed record AnalyticalShell(
     bool LoadBearing,
     // Wall: 2D footprint (X-Z) OR centerline polyline for a partition; plate:
     // 2D outline. Null on a single-scene-collapse record that has no 2D truth
-    // (D1f honest record).
+    // (honest record).
     IReadOnlyList<Vec2>? Outline = null,   // footprint polygon, X-Z, building frame
     double Z = 0d,                         // constant elevation (extant slab / flat wall)
     IReadOnlyList<Vec2>? Line = null,      // partition centerline polyline
@@ -74,7 +72,7 @@ public sealed record AnalyticalShell(
     double Z1 = 0d,                        // max height over the line footprint
     string? Note = null)
 {
-    // ADR-011 — elevation gradient. Horizontal direction (the <g2> slope
+    // Elevation gradient. Horizontal direction (the <g2> slope
     // expressed on X-Z, slope-flattened to its horizontal projection by an
     // invertible part-LC-SF transform) perpendicular to which the TOP FACE lifts
     // linearly (/Z = ||P[a,0]-P[b,0]|| * ||g2||). Approximated BY a planar quad,
@@ -82,15 +80,15 @@ public sealed record AnalyticalShell(
     // (0,0) = constant elevation.
     public Vec2 Gradient { get; init; }
 
-    // ADR-011 — plan-profile holes. One closed CCW ring (building frame XZ) per
+    // Plan-profile holes. One closed CCW ring (building frame XZ) per
     // wall profile void, emitted by the compile staircase (per-PolyLine
     // dedup+classify, arrangement-disjoint fates, fill-bug region rule). The
     // consumer reconstructs the plan face as an EXACT POLYGON WITH HOLES — the
     // upgrade a faithful Z envelope cannot carry (a faithful Z proves existence
-    // not footprint, record fc2c2cae). Empty = no plan hole.
+    // not footprint). Empty = no plan hole.
     public IReadOnlyList<IReadOnlyList<Vec2>> Holes { get; init; } = Array.Empty<IReadOnlyList<Vec2>>();
 
-    // ADR-011 R15 — posited faithful openings. Structural geometry ONLY (plan
+    // Posited faithful openings. Structural geometry ONLY (plan
     // ring in building frame + verbatim spec position/sill/height + which wall
     // face the host edge lies on); the IfcOpeningElement attribute carriers are
     // DROPPED (doors/windows/IfcSpace are respective categories). Consumer
@@ -99,16 +97,16 @@ public sealed record AnalyticalShell(
     // Holes/solid envelope byte-stable.
     public IReadOnlyList<AnalyticalOpening> Openings { get; init; } = Array.Empty<AnalyticalOpening>();
 
-    // ADR-011 R15 / <zenith-first> — wedge-AMONT host-TOP trace, building frame
+    // <zenith-first> — wedge-AMONT host-TOP trace, building frame
     // (X, Z, Y=topZFt): the TRUE plan-truncated plane the host top seats against,
     // in the host-edge order of that opening's Bottom trace (each Top[i] is
     // vertically above Bottom[i]). Emitted ONLY for a <hostTop> window
     // (arrangement-dispatch="zenith-first") via the GroundTop ALREADY folded into
-    // BottomFaceZ (audit E v4.1, the R9 twin of traceCutBottomRing) — the consumer
+    // BottomFaceZ (the twin of traceCutBottomRing) — the consumer
     // grafts it onto the wall-amont host TOP as the RECESS ceiling.
     // Null = absent (open-amont, sliding-glass-door, every closed opening); a
     // CONSUMER decision — the tool emits structural truth only, never proxying a
-    // geometric silence (C10, closed-nothing-behind).
+    // geometric silence (closed-nothing-behind).
     public IReadOnlyList<Vec3>? Top { get; init; }
 
     // Unsaid / closed-nothing-behind iron (footprint-not-medium): a decided open
