@@ -16,8 +16,8 @@ namespace Zensaren.Platform;
 ///
 /// This file holds what is shared: the class and its flag, the small queries,
 /// the field resolver and the two ways a placement is drawn — as a mark in a
-/// plan, section or elevation view, and as pens on a sheet. SymbolCommands.cs
-/// holds the field list; SymbolImport.cs holds the library file, the previews
+/// plan, section or elevation view, and as pens on a sheet. Symbols.FieldList.cs
+/// holds the field list; Symbols.ImportAndCommands.cs holds the library file, the previews
 /// and the registered commands and queries.
 public static partial class Symbols
 {

@@ -70,7 +70,7 @@ public static partial class Views
         r.Query("view.drawing", Handlers.TemporaryDrawing);
     }
 
-    /// <summary>The handlers of the view commands and queries written as methods (Views.8.cs).</summary>
+    /// <summary>The handlers of the view commands and queries written as methods (Views.CommandHandlers.cs).</summary>
     static readonly CommandHandlers Handlers = new();
 
     static readonly System.Collections.Generic.HashSet<string> SiteSymbols = SitePlans.SiteClasses;
