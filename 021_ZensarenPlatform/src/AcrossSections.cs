@@ -91,8 +91,7 @@ public static class AcrossSections
         var point = path.PointAt(at);
         // The line runs from the low offset less marginA to the high offset plus marginB. With the
         // default 0.15 frame and 0.5 margins that is 1.3 m long, centred on the path point.
-        List<Vec2> two = [point + leftwards * (lo - marginA), point + leftwards * (hi + marginB)];
-        return two;
+        return [point + leftwards * (lo - marginA), point + leftwards * (hi + marginB)];
     }
 
     /// <summary>
