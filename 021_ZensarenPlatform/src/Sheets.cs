@@ -143,7 +143,7 @@ public static class Sheets
                 const double HeadroomPt = 40;
                 // A page number past the provider's last page still gets a placement: a 40 by 10
                 // mm box with no pens, so the viewport stays selectable instead of failing.
-                var (cw, ch, pens) = offSheet ? (HeadroomPt, (double)Margin, new List<Pen>()) : pages[vp.Page - 1];
+                var (cw, ch, pens) = offSheet ? (HeadroomPt, Margin, new List<Pen>()) : pages[vp.Page - 1];
                 // The placed width is never less than the viewport's asked width, even when the
                 // page is narrower.
                 var pw = Math.Max(cw, vp.Width > 0 ? vp.Width : 0);
@@ -674,8 +674,8 @@ public static class Sheets
     static void SetBoundary(ICommandContext ctx, Entity b, Vec2 min, Vec2 max)
     {
         var attrs = b.CloneAttrs();
-        attrs["min"] = new JsonArray((double)Math.Round(min.X, 6), (double)Math.Round(min.Y, 6));
-        attrs["max"] = new JsonArray((double)Math.Round(max.X, 6), (double)Math.Round(max.Y, 6));
+        attrs["min"] = new JsonArray(Math.Round(min.X, 6), Math.Round(min.Y, 6));
+        attrs["max"] = new JsonArray(Math.Round(max.X, 6), Math.Round(max.Y, 6));
         ctx.Replace(b.With(attrs: attrs));
     }
 
