@@ -29,9 +29,9 @@ public static class CopyLinks
         {
             Entity? e = done.Get(copyId);
             if (e == null) continue;
-            JsonObject? uppdated = StoreyCopy.Remap(e.Attrs, map, except);
+            JsonObject? updated = StoreyCopy.Remap(e.Attrs, map, except);
             // A null result means no attribute changed, so the model is left untouched.
-            if (uppdated != null) ctx.Replace(e.With(attrs: uppdated));
+            if (updated != null) ctx.Replace(e.With(attrs: updated));
         }
         return map;
     }

@@ -59,8 +59,8 @@ public static class OutlineSplits
         // The pin check comes before any geometry is read, so a pinned element is refused even
         // with a bad line.
         Pins.RefuseEdit(e, false);
-        var spoil = h.Refuse(m, e, split);
-        if (spoil != null) throw new CommandException(spoil);
+        var refusal = h.Refuse(m, e, split);
+        if (refusal != null) throw new CommandException(refusal);
         var contour = Args.StoredPoints(e.Attrs[h.Key]);
         if (contour.Count < 3) throw new CommandException($"„{e.Name}” has no outline.");
         // Holes and elliptical edges are read only when the outline is under "contour"; elements

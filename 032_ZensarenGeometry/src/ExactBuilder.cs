@@ -71,8 +71,8 @@ public sealed class ExactBuilder
     {
         // A negative sweep runs clockwise, so the Z axis is flipped and the curve still runs
         // counterclockwise from a to b.
-        var truthful = sweep >= 0 ? frame : new Frame3(frame.Origin, -frame.Z, frame.X);
-        return Edge(a, b, new CircleCurve(truthful, radius));
+        var ccwFrame = sweep >= 0 ? frame : new Frame3(frame.Origin, -frame.Z, frame.X);
+        return Edge(a, b, new CircleCurve(ccwFrame, radius));
     }
 
     /// The point half way along the whole curve rather than along the chord.

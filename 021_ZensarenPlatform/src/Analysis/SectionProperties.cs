@@ -580,16 +580,16 @@ public static class SectionProperties
         double hf = s.Depth / 2 - hw;                         // the flanges' centrelines, off the centre
         // a lip's end, where the lip is longer than half the thickness; the flanges run to the
         // lips' centreline then, to the full half-width otherwise
-        double? gauchx = s.Lip > hw ? s.Depth / 2 - s.Lip : null;
-        double rfil = gauchx is null ? s.Width / 2 : ht;
+        double? lipEnd = s.Lip > hw ? s.Depth / 2 - s.Lip : null;
+        double flangeEnd = lipEnd is null ? s.Width / 2 : ht;
         var ring = new List<Vec2>();
         switch (s.Kind)
         {
             case "C":
             case "SIGMA":
             {
-                if (gauchx is { } gc) ring.Add(new Vec2(ht, -gc)); // the bottom lip's end
-                ring.AddRange(new[] { new Vec2(rfil, -hf), new Vec2(-ht, -hf) });
+                if (lipEnd is { } gc) ring.Add(new Vec2(ht, -gc)); // the bottom lip's end
+                ring.AddRange(new[] { new Vec2(flangeEnd, -hf), new Vec2(-ht, -hf) });
                 if (s.Kind == "SIGMA")                          // the web folded in
                 {
                     // The sigma's web is folded in by a quarter of the width, between a quarter of
@@ -598,18 +598,18 @@ public static class SectionProperties
                     ring.AddRange(new[] { new Vec2(-ht, -s.Depth / 4 - lip / 2), new Vec2(-ht + lip, -s.Depth / 4 + lip / 2),
                                           new Vec2(-ht + lip, s.Depth / 4 - lip / 2), new Vec2(-ht, s.Depth / 4 + lip / 2) });
                 }
-                ring.AddRange(new[] { new Vec2(-ht, hf), new Vec2(rfil, hf) });
-                if (gauchx is { })
-                    ring.Add(new Vec2(ht, gauchx.Value)); // the top lip's end
+                ring.AddRange(new[] { new Vec2(-ht, hf), new Vec2(flangeEnd, hf) });
+                if (lipEnd is { })
+                    ring.Add(new Vec2(ht, lipEnd.Value)); // the top lip's end
                 break;
             }
             case "Z":
             {
                 // the web on the centre line, the flanges to either side
-                if (gauchx is { } gz) ring.Add(new Vec2(-ht, -gz)); // the bottom lip's end
-                ring.AddRange(new[] { new Vec2(-rfil, -hf), new Vec2(0, -hf), new Vec2(0, hf), new Vec2(rfil, hf) });
-                if (gauchx is { })
-                    ring.Add(new Vec2(ht, gauchx.Value)); // the top lip's end
+                if (lipEnd is { } gz) ring.Add(new Vec2(-ht, -gz)); // the bottom lip's end
+                ring.AddRange(new[] { new Vec2(-flangeEnd, -hf), new Vec2(0, -hf), new Vec2(0, hf), new Vec2(flangeEnd, hf) });
+                if (lipEnd is { })
+                    ring.Add(new Vec2(ht, lipEnd.Value)); // the top lip's end
                 break;
             }
         }

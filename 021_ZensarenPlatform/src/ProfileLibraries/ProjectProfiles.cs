@@ -127,16 +127,16 @@ public static class ProjectProfiles
 	{
 		// Outlines with fewer than 3 points, or with an area of 1e-12 or less, are dropped before
 		// nesting is judged.
-		var loips = loops.Where(l => l.Count >= 3 && Math.Abs(Polygon2.SignedArea(l)) > 1e-12).ToList();
-		if (loips.Count == 0) throw new CommandException("No closed outline enclosing an area.");
+		var kept = loops.Where(l => l.Count >= 3 && Math.Abs(Polygon2.SignedArea(l)) > 1e-12).ToList();
+		if (kept.Count == 0) throw new CommandException("No closed outline enclosing an area.");
 		// Whether one outline sits inside another is tested relative to the centre of the
 		// outlines' bounding box, so that far-off coordinates keep their precision.
-		var all = loips.SelectMany(l => l).ToList();
+		var all = kept.SelectMany(l => l).ToList();
 		// Centre of the bounding box of all kept vertices; B and H below are measured from the
 		// unshifted rings, so the shift does not affect the result's size.
 		var origin = new Vec2((all.Min(p => p.X) + all.Max(p => p.X)) / 2,
 			(all.Min(p => p.Y) + all.Max(p => p.Y)) / 2);
-		var shifted = loips.Select(l => l.Select(p => p - origin).ToList()).ToList();
+		var shifted = kept.Select(l => l.Select(p => p - origin).ToList()).ToList();
 		// Largest outline first, so any outline that contains another is always classified before
 		// the one it holds.
 		var sign = shifted.OrderByDescending(l => Math.Abs(Polygon2.SignedArea(l))).ToList();
