@@ -75,8 +75,8 @@ public sealed class SubDCage
 /// <param name="FaceBudget">Stop before the face count would exceed this (guards memory/time).</param>
 /// <param name="Thickness">0 = single sheet; >0 wraps a closed cage into a solid of this thickness.</param>
 /// <param name="Side">Which way the shell grows when thickened.</param>
-public sealed record SubDOptions(int MaxLevel = 4, double Tolerance = 1e-3,
-    int FaceBudget = 200_000, double Thickness = 0.0, SubDSide Side = SubDSide.Out);
+public sealed record SubDOptions(int MaxLevel = SubD.DefaultLevels, double Tolerance = 1e-3,
+    int FaceBudget = SubD.DefaultBudget, double Thickness = 0.0, SubDSide Side = SubDSide.Out);
 
 /// <param name="Solid">Mesh-backed result (watertight when <paramref name="Closed"/>).</param>
 /// <param name="Level">Subdivision iterations actually performed.</param>
