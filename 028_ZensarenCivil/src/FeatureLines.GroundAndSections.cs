@@ -4,7 +4,7 @@ using Zensaren.Model;
 
 namespace Zensaren.Civil;
 
-// Feature lines (§6.3): lines laid on a terrain, each corner held at its
+// Feature lines: lines laid on a terrain, each corner held at its
 // profile's elevation, with the ground laid against them.
 public static partial class FeatureLines
 {

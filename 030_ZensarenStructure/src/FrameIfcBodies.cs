@@ -32,7 +32,7 @@ internal sealed class FrameIfcBodies : IIfcSweptBodies
         if (e.Class == "IfcColumn")
         {
             // A column swaps between its rectangular and round tables with `shape`, and both
-            // sweep their own plan (#1289).
+            // sweep their own plan.
             if (e.Attrs["at"] is null || Columns.Layers(m, e).Count > 0)
                 return null;
             var (section, _, length) = Columns.Spec(m, e);
@@ -50,7 +50,7 @@ internal sealed class FrameIfcBodies : IIfcSweptBodies
         var span = Beams.SpanOf(m, e);
         if (span.Curve.IsArc || span.Empty)
             return null;
-        // The section from its own table - built-up sections included (#1181) - as the viewer
+        // The section from its own table - built-up sections included - as the viewer
         // draws it: its depth on the local z, its width across.
         var (beamSection, _) = Beams.Spec(m, e);
         var direction = (span.End - span.Start).Normalized();
@@ -63,10 +63,10 @@ internal sealed class FrameIfcBodies : IIfcSweptBodies
             Array.Empty<IfcClip>(), Array.Empty<IfcSweep>());
     }
 
-    /// <summary>A shaped column as one body (#1284): the section generally - tapered, twisted,
+    /// <summary>A shaped column as one body: the section generally - tapered, twisted,
     /// built-up or a compound circle - swept to its own axis, CUT by the end rings the way the
     /// APIP requires, and bounded by clipping planes where an end is not level or has more than
-    /// one plane (#1283). Null when part of it, or the clipping, will not prove out - and
+    /// one plane. Null when part of it, or the clipping, will not prove out - and
     /// then the viewer shows the steel, which is what it always showed.</summary>
     private static IfcSweptBody? Clipped(IModelView m, IServices services, Entity e, BuiltColumn b)
     {

@@ -15,8 +15,8 @@ namespace Zensaren.Analysis.Design;
 /// one item: its governing combination, utilisation, the listed checks, and — per material — the
 /// reinforcement a concrete one needs and the one provided (its bar run's type when it has one).
 ///
-/// Indicative, like §12: every section and bar is read one way of the Eurocode's n.d.p. (docs/plan-fem.md
-/// §13) — the engineer's pick to sign.</summary>
+/// Indicative: every section and bar is read one way of the Eurocode's n.d.p. — the engineer's pick
+/// to sign.</summary>
 public sealed class DesignRun
 {
     public const string NoFy = "No fy: add Yield strength fy (MPa) in Manage → Materials → Data, or name its grade in the material's name (S235, S355): not checked.";

@@ -6,7 +6,7 @@ using System.Linq;
 namespace Zensaren.Analysis.Solver;
 
 /// <summary>
-/// Nodal resultants from a set of shell forces (§15.4): either a plain
+/// Nodal resultants from a set of shell forces: either a plain
 /// average of the corner resultants of the elements at a node, or a
 /// recovery by a least-squares fit over the elements around it.
 /// </summary>
@@ -38,7 +38,7 @@ public static class ShellSmoothing
             {
                 var key = (grp, se.Nodes[c]);
                 // A corner's own resultant, not the element's mean
-                // (§15.23.9 — the mean makes two materials at a node differ)
+                // (the mean makes two materials at a node differ)
                 sum[key] = sum.TryGetValue(key, out var s)
                     ? (s.Sum + results[e].Corners[c], s.N + 1)
                     : (results[e].Corners[c], 1);
@@ -49,7 +49,7 @@ public static class ShellSmoothing
     }
 
     /// <summary>
-    /// The smoothed resultants at each (group, node) (§15.8): a linear
+    /// The smoothed resultants at each (group, node): a linear
     /// least-squares fit, in the plane of the node's first element, to the
     /// centre resultants of the elements around the node, evaluated at the
     /// node itself.
@@ -81,13 +81,13 @@ public static class ShellSmoothing
             }
         }
 
-        // The shell interpolation is in-plane and linear (§15.21.3): a
+        // The shell interpolation is in-plane and linear: a
         // least-squares fit per node, rather than an extrapolation from each
         // element's own sample — the smoothing then cancels the per-element
         // discrepancies instead of reproducing them.
         // Where the fit has no support — too few samples, or samples that do
         // not straddle the node — the fits of the neighbouring nodes are used
-        // instead (§15.21.4), a ring wider.
+        // instead, a ring wider.
         var fits = new Dictionary<(string Group, int Node), (Vec3 O, Vec3 Ex, Vec3 Ey, double[,] Coef)?>();
         (Vec3 O, Vec3 Ex, Vec3 Ey, double[,] Coef)? Fit((string Group, int Node) key)
         {
@@ -135,7 +135,7 @@ public static class ShellSmoothing
                 continue;
             }
             // The node’s neighbours share nodes too, so it may be served by
-            // them (§15.21.4): a node with no support of its own gets the
+            // them: a node with no support of its own gets the
             // mean of its neighbours' fits, evaluated at the node.
             var sum = default(ShellForces);
             int elts = 0;

@@ -6,12 +6,12 @@ namespace Zensaren.Analysis.Solver;
 
 public partial interface ISymmetricFactor
 {
-    // A worker's own copy of the profile, for a case in parallel (§14.22,
-    // #145) — the factor is destroyed in place, so each worker needs its own.
+    // A worker's own copy of the profile, for a case in parallel — the factor
+    // is destroyed in place, so each worker needs its own.
     ISymmetricFactor Fresh();
     // The same, the factor's values taken from a store rather than made
-    // anew — a factor closed back into it when the case is over (§14.22,
-    // #152). The profile is the same whatever else is different.
+    // anew — a factor closed back into it when the case is over. The profile
+    // is the same whatever else is different.
     ISymmetricFactor Fresh(FactorStore store) => Fresh();
     /// <summary>
     /// By default nothing is given back; the values are then left to the garbage collector.

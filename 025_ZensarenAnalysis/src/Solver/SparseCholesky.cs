@@ -76,8 +76,8 @@ public sealed class SparseCholesky : ISymmetricFactor
     /// <summary>The number of stored entries of the factor — for the summary only.</summary>
     readonly long _stored;
 
-    /// <summary>The work below which a supernode's panel is computed by one thread
-    /// (§14.16).  A larger one only loses the parallelism; a smaller one sends every small
+    /// <summary>The work below which a supernode's panel is computed by one
+    /// thread.  A larger one only loses the parallelism; a smaller one sends every small
     /// panel through <c>Parallel.For</c>.</summary>
     private const double ParallelWork = 4e6;
     /// <summary>The operation count of the numeric factorization (eq. 4.2.3): for every
