@@ -113,7 +113,7 @@ public static partial class LoadCases
         // The case is added first and then replaced only when there is a direction or a set to
         // record, so a plain case costs one edit and not two.
         if (direction is not null || set is not null)
-            ((Model.IEdit)ctx).Replace(made.With(null, attrs, null));
+            ctx.Replace(made.With(null, attrs, null));
         return made.Id;
     }
 
@@ -332,8 +332,8 @@ public static partial class LoadCases
                 [.. s.Derives.Select(d => (System.Text.Json.Nodes.JsonNode)d)]);
         if (s.Category is not null)
             obj["category"] = s.Category;
-        var ent = new Model.Entity(((Model.IEdit)ctx).NewId(), Class, s.Name, obj);
-        ((Model.IEdit)ctx).Add(ent);
+        var ent = new Model.Entity(ctx.NewId(), Class, s.Name, obj);
+        ctx.Add(ent);
         return ent;
     }
 
@@ -345,7 +345,7 @@ public static partial class LoadCases
     {
         // A model with any load case, even one that is not among the defaults, gets none of them
         // added.
-        if (((Model.IEdit)ctx).Model.OfClass(Class).Any())
+        if (ctx.Model.OfClass(Class).Any())
             return [];
         return [.. Defaults.Select(s => Make(ctx, s).Id)];
     }
@@ -359,9 +359,9 @@ public static partial class LoadCases
         EnsureDefaults(ctx);
         // When no case has the code Q-A, one is made, but it takes the occupancy load only if no
         // other case already carries category A, so the one-case-per-category rule still holds.
-        return All(((Model.IEdit)ctx).Model).FirstOrDefault(c => string.Equals(c.Code, "Q-A", StringComparison.OrdinalIgnoreCase)) is { } c
+        return All(ctx.Model).FirstOrDefault(c => string.Equals(c.Code, "Q-A", StringComparison.OrdinalIgnoreCase)) is { } c
             ? c.Id
-            : Make(ctx, Defaults[2] with { Derives = Taking(All(((Model.IEdit)ctx).Model), Occupancy, "A") is null
+            : Make(ctx, Defaults[2] with { Derives = Taking(All(ctx.Model), Occupancy, "A") is null
                 ? [Occupancy] : [] }).Id;
     }
 
@@ -371,7 +371,7 @@ public static partial class LoadCases
     public static string EnsureCategory(Platform.ICommandContext ctx, string category)
     {
         EnsureDefaults(ctx);
-        var cases = All(((Model.IEdit)ctx).Model);
+        var cases = All(ctx.Model);
         if (Taking(cases, Occupancy, category) is { } made)
             return made.Id;
         // The code is kept free, e.g. with "Q-B" taken the new case is "Q-B2".

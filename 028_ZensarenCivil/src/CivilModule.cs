@@ -174,7 +174,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         r.Command("addTerrain", "Terrain", (ctx, a) =>
         {
             var storeyId = (string?)a["storeyId"]
-                ?? Spatial.Storeys(((IEdit)ctx).Model).FirstOrDefault()?.Id
+                ?? Spatial.Storeys(ctx.Model).FirstOrDefault()?.Id
                 ?? throw new CommandException("The project has no storey.");
             var points = PointsOf(a);
             // A triangulation needs three points, and they must also span an area, which is
@@ -199,10 +199,10 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                 attrs["boundary"] = Terrains.ContourJson(outline);
                 ArcOutline.Write(attrs, rises, "boundaryArcs");
             }
-            var terrain = new Entity(((IEdit)ctx).NewId(), "IfcGeographicElement",
+            var terrain = new Entity(ctx.NewId(), "IfcGeographicElement",
                 string.IsNullOrEmpty(name) ? "Terrain" : name, attrs, "TERRAIN");
-            ((IEdit)ctx).Add(terrain);
-            Spatial.Contain((IEdit)ctx, storeyId, terrain.Id);
+            ctx.Add(terrain);
+            Spatial.Contain(ctx, storeyId, terrain.Id);
             var result = new JsonObject { ["id"] = terrain.Id, ["points"] = points.Count };
             var datum = attrs["datum"];
             // The stored datum is read back from the attributes as they were built, not taken from
@@ -214,7 +214,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
 
         r.Command("updateTerrain", "Change terrain", (ctx, a) =>
         {
-            var terrain = Terrain(((IEdit)ctx).Model, (string?)a["id"]);
+            var terrain = Terrain(ctx.Model, (string?)a["id"]);
             var attrs = terrain.CloneAttrs();
             if (a["points"] is not null || a["text"] is not null)
             {
@@ -253,7 +253,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                 if (analysis == "none") attrs.Remove("analysis");
                 else attrs["analysis"] = analysis;
             }
-            ((IEdit)ctx).Replace(terrain.With(attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
@@ -261,7 +261,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         r.Command("importLandXml", "Terrain from LandXML", (ctx, a) =>
         {
             var storeyId = (string?)a["storeyId"]
-                ?? Spatial.Storeys(((IEdit)ctx).Model).FirstOrDefault()?.Id
+                ?? Spatial.Storeys(ctx.Model).FirstOrDefault()?.Id
                 ?? throw new CommandException("The project has no storey.");
             var surfaces = LandXml.Surfaces((string?)a["text"] ?? throw new CommandException("Which file?"));
             if (surfaces.Count == 0)
@@ -277,9 +277,9 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                 // left to be built from the points.
                 if (surface.Triangles.Count > 0)
                     attrs["faces"] = Terrains.FacesJson(surface.Triangles);
-                var terrain = new Entity(((IEdit)ctx).NewId(), "IfcGeographicElement", surface.Name, attrs, "TERRAIN");
-                ((IEdit)ctx).Add(terrain);
-                Spatial.Contain((IEdit)ctx, storeyId, terrain.Id);
+                var terrain = new Entity(ctx.NewId(), "IfcGeographicElement", surface.Name, attrs, "TERRAIN");
+                ctx.Add(terrain);
+                Spatial.Contain(ctx, storeyId, terrain.Id);
                 ids.Add(terrain.Id);
             }
             var result = new JsonObject { ["ids"] = ids };
@@ -292,7 +292,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         // Adds a breakline to a terrain, or removes one by its index.
         r.Command("setBreakline", "Breakline", (ctx, a) =>
         {
-            var terrain = Terrain(((IEdit)ctx).Model, (string?)a["id"]);
+            var terrain = Terrain(ctx.Model, (string?)a["id"]);
             // The breaklines are copied so the list can change without touching the stored entity.
             var lines = (terrain.Attrs["breaklines"] as JsonArray)?.Select(x => x?.DeepClone()).ToList()
                 ?? new List<JsonNode?>();
@@ -315,15 +315,15 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
             // The key is removed once the last breakline goes, so no empty array is stored.
             if (lines.Count > 0) attrs["breaklines"] = new JsonArray([.. lines]);
             else attrs.Remove("breaklines");
-            ((IEdit)ctx).Replace(terrain.With(attrs: attrs));
+            ctx.Replace(terrain.With(attrs: attrs));
             return null;
         });
 
         // A platform on a terrain, at a given level or at the ground's level under its middle.
         r.Command("addPlatform", "Platform", (ctx, a) =>
         {
-            var terrain = Terrain(((IEdit)ctx).Model,
-                (string?)a["terrainId"] ?? Terrains.All(((IEdit)ctx).Model).FirstOrDefault()?.Id);
+            var terrain = Terrain(ctx.Model,
+                (string?)a["terrainId"] ?? Terrains.All(ctx.Model).FirstOrDefault()?.Id);
             var (outline, rises) = Terrains.OutlineArg(a, null, "A platform");
             // With no elevation given, the ground under the outline's average corner is used, and
             // 0 where the outline lies off the terrain.
@@ -332,7 +332,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                 ?? 0;
             // The default name counts the pads already on this terrain, so the third one is called
             // Platform 3.
-            var count = Terrains.Pads(((IEdit)ctx).Model, terrain.Id).Count() + 1;
+            var count = Terrains.Pads(ctx.Model, terrain.Id).Count() + 1;
             var attrs = new JsonObject
             {
                 ["contour"] = Terrains.ContourJson(outline),
@@ -341,19 +341,19 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
             ArcOutline.Write(attrs, rises, "arcs");
             if (a["holes"] is not null)
                 OutlineHoles.Apply(attrs, a, "contour", "arcs");
-            var id = ((IEdit)ctx).NewId();
+            var id = ctx.NewId();
             var name = ((string?)a["name"])?.Trim();
             var platform = new Entity(id, "IfcEarthworksCut",
                 string.IsNullOrEmpty(name) ? $"Platform {count}" : name, attrs, "USERDEFINED");
-            ((IEdit)ctx).Add(platform);
-            ((IEdit)ctx).AddRelation(new Relation(((IEdit)ctx).NewId(), "IfcRelVoidsElement", terrain.Id,
+            ctx.Add(platform);
+            ctx.AddRelation(new Relation(ctx.NewId(), "IfcRelVoidsElement", terrain.Id,
                 [platform.Id], null));
             return new JsonObject { ["id"] = platform.Id, ["elevation"] = Math.Round(elevation, 3) };
         });
 
         r.Command("updatePlatform", "Change platform", (ctx, a) =>
         {
-            var platform = Spatial.Require(((IEdit)ctx).Model, (string?)a["id"], "IfcEarthworksCut");
+            var platform = Spatial.Require(ctx.Model, (string?)a["id"], "IfcEarthworksCut");
             var attrs = platform.CloneAttrs();
             if (a["points"] is not null || a["x1"] is not null)
             {
@@ -379,7 +379,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
                     else attrs[key] = slope;
                 }
             }
-            ((IEdit)ctx).Replace(platform.With(attrs: attrs));
+            ctx.Replace(platform.With(attrs: attrs));
             return null;
         });
 
@@ -391,22 +391,22 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
             // With no id, the first platform that holds the drawn hole is used; ditches are left
             // out of the search.
             var platform = id is null
-                ? ((IEdit)ctx).Model.OfClass("IfcEarthworksCut")
+                ? ctx.Model.OfClass("IfcEarthworksCut")
                       .FirstOrDefault(x => !Ditches.Is(x) && OutlineHoles.Holds(x, pts))
                   ?? throw new CommandException("Draw the hole inside a platform.")
-                : Spatial.Require(((IEdit)ctx).Model, id, "IfcEarthworksCut");
+                : Spatial.Require(ctx.Model, id, "IfcEarthworksCut");
             if (Ditches.Is(platform))
                 throw new CommandException("A ditch has no holes.");
-            ((IEdit)ctx).Replace(platform.With(attrs: OutlineHoles.Added(platform, a)));
+            ctx.Replace(platform.With(attrs: OutlineHoles.Added(platform, a)));
             return new JsonObject { ["id"] = platform.Id };
         });
 
         r.Command("removeOutlineHole", "Remove hole", (ctx, a) =>
         {
-            var platform = Spatial.Require(((IEdit)ctx).Model, (string?)a["id"], "IfcEarthworksCut");
+            var platform = Spatial.Require(ctx.Model, (string?)a["id"], "IfcEarthworksCut");
             if (OutlineHoles.Index(a, platform) is not { } hole)
                 throw new CommandException("Which hole? Its index, from 0.");
-            ((IEdit)ctx).Replace(platform.With(attrs: OutlineHoles.Removed(platform, hole)));
+            ctx.Replace(platform.With(attrs: OutlineHoles.Removed(platform, hole)));
             return null;
         });
 
@@ -469,7 +469,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
     {
         // A missing id is looked up as an empty string, which leads to the "not in the project"
         // error.
-        var e = ((IEdit)ctx).Model.Get(a["id"]?.GetValue<string>() ?? "")
+        var e = ctx.Model.Get(a["id"]?.GetValue<string>() ?? "")
                 ?? throw new CommandException("The element is not in the project.");
         string key, arcsKey;
         if (e.Class == "IfcEarthworksCut" && !Ditches.Is(e))
@@ -522,7 +522,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         // read back from the text after the 5-character "hole:" prefix.
         if (key.StartsWith("hole:", StringComparison.Ordinal))
         {
-            ((IEdit)ctx).Replace(e.With(attrs: OutlineHoles.Replaced(e,
+            ctx.Replace(e.With(attrs: OutlineHoles.Replaced(e,
                 int.Parse(key[5..], System.Globalization.CultureInfo.InvariantCulture), corners, rises,
                 "contour", "arcs")));
             return;
@@ -541,7 +541,7 @@ public sealed partial class CivilModule : IZensarenModule, IViewAnnotations
         // A hardscape's levels per corner no longer fit a reshaped outline.
         if (Hardscapes.Is(e) && attrs["cornerZ"] is JsonArray)
             attrs.Remove("cornerZ");
-        ((IEdit)ctx).Replace(e.With(attrs: attrs));
+        ctx.Replace(e.With(attrs: attrs));
     }
 
     /// <summary>The marks the module adds to a view: terrains, platforms, hardscapes,

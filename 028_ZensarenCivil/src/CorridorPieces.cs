@@ -84,10 +84,10 @@ public sealed class CorridorPieces : IPolylinePieces
     public void Rehost(ICommandContext ctx, Entity e,
         IReadOnlyList<PathPiece> pieces, JsonObject args)
     {
-        var terrain = Terrains.TerrainOf(((IEdit)ctx).Model, e.Id);
+        var terrain = Terrains.TerrainOf(ctx.Model, e.Id);
         if (terrain is not null)
             foreach (var p in pieces.Where(p => p.Id != e.Id))
-                ((IEdit)ctx).AddRelation(new Relation(((IEdit)ctx).NewId(), "IfcRelVoidsElement", terrain.Id, [p.Id], null));
+                ctx.AddRelation(new Relation(ctx.NewId(), "IfcRelVoidsElement", terrain.Id, [p.Id], null));
         foreach (var p in pieces) CorridorKinds.Of(e)?.AfterChange(ctx, p.Id);
     }
 }

@@ -16,7 +16,7 @@ public static partial class FeatureLines
     {
         internal JsonNode SetSegmentGrade(ICommandContext ctx, JsonObject a)
         {
-            var line = Require(((IEdit)ctx).Model, (string)a["id"]!);
+            var line = Require(ctx.Model, (string)a["id"]!);
             var d = SpecOf(line);
             var n = d.Corners.Count;
             if (Zensaren.Model.Json.Number(a["segment"]) is not { } seg
@@ -38,7 +38,7 @@ public static partial class FeatureLines
             {
                 // A typed grade pins one end of the segment at its height
                 // and frees the other end to follow the grade.
-                var ground = GroundOf(((IEdit)ctx).Model, line);
+                var ground = GroundOf(ctx.Model, line);
                 var cz = CornerZ(d, ground);
                 // By default the start of the segment stays put and its end follows the grade;
                 // with keep set to "end" the roles swap.
@@ -64,11 +64,11 @@ public static partial class FeatureLines
             entity.Remove("drape");
             entity["points"] = PointsJson(d.Corners, zok);
             WriteGrades(entity, grades);
-            Check(entity, TerrainOf(((IEdit)ctx).Model, line));
-            ((IEdit)ctx).Replace(line.With(null, entity));
+            Check(entity, TerrainOf(ctx.Model, line));
+            ctx.Replace(line.With(null, entity));
             // The heights are worked out again from the saved entity so the answer shows what the
             // line now resolves to, freed corners included.
-            var after = CornerZ(SpecOf(entity), GroundOf(((IEdit)ctx).Model, line));
+            var after = CornerZ(SpecOf(entity), GroundOf(ctx.Model, line));
             return new JsonObject { ["z"] = new JsonArray(after.Select(v => (JsonNode?)(v is { } z ? Math.Round(z, 6) : null)).ToArray()) };
         }
 
@@ -83,7 +83,7 @@ public static partial class FeatureLines
             // and the new heights would fold; a drag of 2 m needs a reach of at least 4 m, and the
             // default is three times the drag, never under 2 m.
             if (reach < 2 * drag.Length) throw new CommandException($"The reach ({reach:0.##} m) must be twice the drag ({drag.Length:0.##} m) at least, or the ground would fold over itself.");
-            var model = ((IEdit)ctx).Model;
+            var model = ctx.Model;
             var lineId = (string?)a["lineId"];
             var curve = lineId is not null ? Require(model, lineId) : null;
             var land = curve is not null
@@ -119,9 +119,9 @@ public static partial class FeatureLines
                         ["elevation"] = R(z),
                     };
                     if (closed) attrs["closed"] = true;
-                    var created = new Entity(((IEdit)ctx).NewId(), Class, "Contour " + z.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), attrs);
-                    ((IEdit)ctx).Add(created);
-                    if (Spatial.StoreyOf(model, land.Id) is { } sp) Spatial.Contain((IEdit)ctx, sp.Id, created.Id);
+                    var created = new Entity(ctx.NewId(), Class, "Contour " + z.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), attrs);
+                    ctx.Add(created);
+                    if (Spatial.StoreyOf(model, land.Id) is { } sp) Spatial.Contain(ctx, sp.Id, created.Id);
                     lineId = created.Id;
                 }
                 else lineId = curve.Id;
@@ -141,7 +141,7 @@ public static partial class FeatureLines
                 WriteGrades(attrs, spec.Grades);
                 WriteCurves(attrs, spec.Curves);
                 WriteLocked(attrs, spec.Locked);
-                ((IEdit)ctx).Replace(curve.With(null, attrs));
+                ctx.Replace(curve.With(null, attrs));
             }
             var z2 = Terrains.Points(land);
             var entity = land.CloneAttrs();
@@ -180,7 +180,7 @@ public static partial class FeatureLines
             if (moved > 0) entity["points"] = Terrains.PointsJson(z2);
             // The terrain is replaced only when its attributes changed, so a drag that moves no
             // point and already had its surface recorded writes nothing.
-            if (entity.ToJsonString() != land.Attrs.ToJsonString()) ((IEdit)ctx).Replace(land.With(null, entity));
+            if (entity.ToJsonString() != land.Attrs.ToJsonString()) ctx.Replace(land.With(null, entity));
             return new JsonObject { ["id"] = lineId, ["moved"] = moved, ["reach"] = Math.Round(reach, 4) };
         }
 

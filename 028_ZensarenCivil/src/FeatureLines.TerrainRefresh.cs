@@ -21,7 +21,7 @@ public static partial class FeatureLines
     /// don't churn it).</summary>
     public static void Refresh(ICommandContext ctx, Entity terrain)
     {
-        var m = ((IEdit)ctx).Model;
+        var m = ctx.Model;
         var lines = FeatureLines.Of(m, terrain.Id).ToList();
         var hardscape = Hardscapes.Of(m, terrain.Id).ToList();
         // An area's source line rides hidden in grading mode — but its derived chan (with the
@@ -98,7 +98,7 @@ public static partial class FeatureLines
         // stored, so a refresh that changes nothing never writes the terrain. Both sides null (no
         // property before or after) also counts as unchanged.
         if (next[FeatureLines.Derived]?.ToJsonString() == terrain.Attrs[FeatureLines.Derived]?.ToJsonString()) return;
-        ((IEdit)ctx).Replace(terrain.With(attrs: next));
+        ctx.Replace(terrain.With(attrs: next));
     }
 
     /// <summary>The intercept bands on a terrain's property — each (along-line line inside the
