@@ -135,7 +135,7 @@ public sealed partial class AnalysisRun
     private Section MemberAt(int member, State s, double x)
     {
         var sec = MemberAt(member, s.Elements, x);
-        if ((s.Seismic as Spectral)?.Section(member, x) is not { } add) return sec;
+        if (s.Seismic?.Section(member, x) is not { } add) return sec;
         return new Section(sec.X, sec.N + s.Sign * add[0], sec.Vy + s.Sign * add[1], sec.Vz + s.Sign * add[2], sec.T + s.Sign * add[3], sec.My + s.Sign * add[4], sec.Mz + s.Sign * add[5]);
     }
 
@@ -175,7 +175,7 @@ public sealed partial class AnalysisRun
     private (double, double, double) MemberDeflection(int member, State s, double x)
     {
         var d = MemberDeflection(member, s.Elements, x);
-        if ((s.Seismic as Spectral)?.Deflection(member, x) is not { } v) return d;
+        if (s.Seismic?.Deflection(member, x) is not { } v) return d;
         return (d.Item1 + s.Sign * v[0], d.Item2 + s.Sign * v[1], d.Item3 + s.Sign * v[2]);
     }
 
