@@ -110,8 +110,7 @@ public static class MaterialMeasures
                 // weight is not counted twice.
                 qs.AddRange(s.Quantities.Where(q => q.Kind != "WEIGHT"));
                 qs.Add(new("Weight", vol * density, "WEIGHT", "Weight"));
-                copy = copy with { Quantities = qs };
-                return copy;
+                return copy with { Quantities = qs };
             }).ToList(), null);
         }
         var widths = sets.Select(s => s.Quantities.FirstOrDefault(q => q.Name == "Width")?.Value).Distinct().ToList();
@@ -128,8 +127,7 @@ public static class MaterialMeasures
                 var copy = s with { };
                 // The piece count is area divided by board area, e.g. 5.76 m² over 1.2 × 2.4 gives
                 // 2, kept fractional rather than rounded up.
-                copy = copy with { Quantities = s.Quantities.Concat(new[] { new Quantity("Pieces", planar / (bw * bh), "COUNT", "Pieces") }).ToList() };
-                return copy;
+                return copy with { Quantities = s.Quantities.Concat(new[] { new Quantity("Pieces", planar / (bw * bh), "COUNT", "Pieces") }).ToList() };
             }).ToList(), thickness);
         return ("area", sets, thickness);
     }

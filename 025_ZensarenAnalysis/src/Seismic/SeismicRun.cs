@@ -490,8 +490,7 @@ public sealed class SeismicRun
         // Stations are read along the piece, so x is shifted by the piece's start before the
         // lookup. The returned section is then given the member's x.
         var s = Stations.At(es, r.Elements[piece.Element], x - piece.X0);
-        s = s with { X = x };
-        return s;
+        return s with { X = x };
     }
 
     public (double vy, double vz, double twist) MemberDeflection(int member, CaseResult r, double x)

@@ -235,8 +235,7 @@ public sealed partial class AnalysisRun
         // The section is taken in the piece's own coordinate, then its X is set back to the
         // member's station.
         var s = Stations.At(el, els[i], x - at);
-        s = s with { X = x };
-        return s;
+        return s with { X = x };
     }
 
     private List<Section> MemberAlong(int member, ElementResult[] els)
