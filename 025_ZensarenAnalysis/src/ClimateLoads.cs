@@ -338,7 +338,7 @@ public static class ClimateLoads
         var qpRoof = climate.Importance * climate.Qp(h);
 
         var byCase = new Dictionary<string, List<DerivedLoad>>();
-        var austet = new HashSet<string>();
+        var noWind = new HashSet<string>();
         foreach (var c in wind)
         {
             var made = new List<DerivedLoad>();
@@ -430,7 +430,7 @@ public static class ClimateLoads
             {
                 var shape = s.Shape;
                 // Roofs of shape "other" get no wind and are only listed in a note.
-                if (shape == "other") { austet.Add(s.Name); continue; }
+                if (shape == "other") { noWind.Add(s.Name); continue; }
                 var region = s.Planes.SelectMany(p => p.Plan).ToList();
                 var yLo = region.Min(p => Vec2.Dot(p, across));
                 var yHi = region.Max(p => Vec2.Dot(p, across));
@@ -554,9 +554,9 @@ public static class ClimateLoads
         notes.Add("Wind on the façades goes to the beams, rails and floor edges in their plane by vertical " +
             "strips (half way to the next), its lowest strip to the ground; wind on a roof to its rafters " +
             "or purlins as the snow does, per area of the roof.");
-        if (austet.Count > 0)
-            notes.Add("No wind derived on " + string.Join(", ", austet.Take(6)) +
-                (austet.Count > 6 ? "…" : "") + ": hipped roofs and roofs of more than two planes " +
+        if (noWind.Count > 0)
+            notes.Add("No wind derived on " + string.Join(", ", noWind.Take(6)) +
+                (noWind.Count > 6 ? "…" : "") + ": hipped roofs and roofs of more than two planes " +
                 "(EN 1991-1-4 Table 7.5) are not made yet.");
         notes.Add("Not derived yet: the internal pressure cpi, friction, canopies and free-standing walls, " +
             "the dynamic factor of tall or slender buildings.");

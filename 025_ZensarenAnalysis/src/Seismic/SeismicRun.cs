@@ -618,8 +618,8 @@ public sealed class SeismicRun
             for (var k = 0; k <= 10; k++)
             {
                 double x = es.L * k / 10.0;
-                var siti = MemberDeflection(i, sr, x);
-                pts2.Add(A(V(es.Pi + es.Ex * x + (es.Ex * siti.vy + es.Ey * siti.vz + es.Ez * siti.twist) * scale), 4));
+                var deflection = MemberDeflection(i, sr, x);
+                pts2.Add(A(V(es.Pi + es.Ex * x + (es.Ex * deflection.vy + es.Ey * deflection.vz + es.Ez * deflection.twist) * scale), 4));
             }
             polylines.Add(new JsonObject { ["frame"] = es.Id, ["sourceId"] = es.SourceId, ["base"] = new JsonArray(A(V(es.Pi), 4), A(V(es.Pj), 4)), ["points"] = pts2 });
         }

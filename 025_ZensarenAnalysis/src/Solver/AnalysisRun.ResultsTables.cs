@@ -82,7 +82,7 @@ public sealed partial class AnalysisRun
         o["nodes"] = nodes;
 
         HashSet<int> kept = byNode.ToHashSet();
-        JsonArray reactios = new();
+        JsonArray reactions = new();
         foreach (int n in states.SelectMany(s => s.Reactions.Keys).Distinct().OrderBy(n => n))
         {
             // An unnarrowed ask reports every supported node; a narrowed one only those at the
@@ -100,10 +100,10 @@ public sealed partial class AnalysisRun
                 {
                     row["f"] = Arr(values[0], 6);
                 }
-                reactios.Add(row);
+                reactions.Add(row);
             }
         }
-        o["reactions"] = reactios;
+        o["reactions"] = reactions;
 
         JsonArray frames = new();
         (string id, double x, double v)?[] gov = new (string, double, double)?[6];

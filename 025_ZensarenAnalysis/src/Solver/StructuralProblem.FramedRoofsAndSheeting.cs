@@ -285,9 +285,9 @@ public sealed partial class StructuralProblem
                         return v < 1e-9 ? c.A : c.A + c.Dir * v;
                     }
                     List<Vec2> strip = [Foot(p0, x), Foot(p1, x), Foot(p1, next), Foot(p0, next)];
-                    List<IReadOnlyList<Vec2>> gran = [..plane.Convex.Select(x => Tributary.ClipTo(strip.EnsureCcw().ToList(), x)).Where(x => x.Count >= 3)];
-                    var gras = Tributary.Area(gran);
-                    if (Math.Abs(gras) < 1e-12) continue;
+                    List<IReadOnlyList<Vec2>> clipped = [..plane.Convex.Select(x => Tributary.ClipTo(strip.EnsureCcw().ToList(), x)).Where(x => x.Count >= 3)];
+                    var clippedArea = Tributary.Area(clipped);
+                    if (Math.Abs(clippedArea) < 1e-12) continue;
                     var c2 = x.C;
                     // Clipped areas are in plan. For a load not given on plan, dividing by
                     // Normal.Z turns them into sloped area. The PlanLength/Length factor turns
@@ -295,7 +295,7 @@ public sealed partial class StructuralProblem
                     // plan carrier on a 5 m rafter gets 0.8.
                     var sc = c2.PlanLength / c2.Length * (projected ? 1 : 1 / plane.Normal.Z);
                     var size = mc.Loads.Span.Count;
-                    foreach (var t in Tributary.Profile(gran, c2.A, c2.Dir))
+                    foreach (var t in Tributary.Profile(clipped, c2.A, c2.Dir))
                     {
                         // Any tributary lying before the carrier's start or past its end is lumped
                         // as a point load at that end, so no load is lost.
@@ -309,10 +309,10 @@ public sealed partial class StructuralProblem
                             mc.Loads.Span.Add((c2.Element, new SpanLoad(s0, s1, dir * (q * inner.W0 * sc), dir * (q * inner.W1 * sc), false)));
                         }
                     }
-                    took += q * gras;
+                    took += q * clippedArea;
                     // Expected and placed totals are kept side by side so that the load carried
                     // can be compared with the load applied.
-                    mc.RoofsExpected += q * Math.Abs(gras) * (projected ? 1 : 1 / plane.Normal.Z);
+                    mc.RoofsExpected += q * Math.Abs(clippedArea) * (projected ? 1 : 1 / plane.Normal.Z);
                     for (var k = size; k < mc.Loads.Span.Count; k++)
                         mc.RoofsPlaced += Vec3.Dot(mc.Loads.Span[k].Item2.Total, dir);
                 }

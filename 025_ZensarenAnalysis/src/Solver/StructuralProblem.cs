@@ -97,7 +97,7 @@ public sealed partial class StructuralProblem
         List<RefusedBar> refused = [];
         List<AFrame> carried = [];
         HashSet<string> timber = [];
-        HashSet<string> nonoes = [];
+        HashSet<string> noPoisson = [];
         Dictionary<string, (double E, double Nu)> guessed = [];
         List<(int Element, double KNPerM)> selfWeight = [];
         HashSet<ANode> slabNodes = model.Shells
@@ -144,7 +144,7 @@ public sealed partial class StructuralProblem
             }
             else if (by == "assumed")
             {
-                nonoes.Add(bar.Name);
+                noPoisson.Add(bar.Name);
             }
 
             Vec3 axis = (frame.J.At + frame.OffJ) - (frame.I.At + frame.OffI);
@@ -279,9 +279,9 @@ public sealed partial class StructuralProblem
             notes.Add("No shear area for " + string.Join(", ", guessedA.Take(6))
                 + (guessedA.Count > 6 ? "…" : "") + ": Euler–Bernoulli there (shear deformation left out).");
         }
-        if (nonoes.Count > 0)
+        if (noPoisson.Count > 0)
         {
-            notes.Add("No Poisson ratio for " + string.Join(", ", nonoes) + ": ν = 0.3 assumed for G.");
+            notes.Add("No Poisson ratio for " + string.Join(", ", noPoisson) + ": ν = 0.3 assumed for G.");
         }
 
         StructuralProblem built = new()

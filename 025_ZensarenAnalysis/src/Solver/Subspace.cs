@@ -103,18 +103,18 @@ public static class Subspace
 
             // 3) rank-revealing (pivoted) Cholesky of the Gram: keeps the linearly
             //    independent columns of x̃.
-            var priv = new List<int>();                  // pivot ids in selection order
+            var pivots = new List<int>();                // pivot ids in selection order
             var cs = new double[sub, sub];               // incremental factor by pivot
             // The pivot threshold is relative to the largest diagonal, so the cut scales with the
             // block's M-norm.
             double dmax = Enumerable.Range(0, sub).Max(i => mr0[i, i]);
             for (int i = 0; i < sub; i++)
             {
-                int k = priv.Count;
+                int k = pivots.Count;
                 var w = new double[k + 1];               // solve L_k w = mr0 column i
                 for (int r = 0; r < k; r++)
                 {
-                    double s = mr0[i, priv[r]];
+                    double s = mr0[i, pivots[r]];
                     for (int t = 0; t < r; t++) s -= w[t] * cs[r, t];
                     w[r] = s / cs[r, r];
                 }
@@ -126,15 +126,15 @@ public static class Subspace
                 {
                     for (int t = 0; t < k; t++) cs[k, t] = w[t];
                     cs[k, k] = Math.Sqrt(d);
-                    priv.Add(i);
+                    pivots.Add(i);
                 }
             }
-            int r_ = priv.Count;
+            int r_ = pivots.Count;
             var v = new double[r_, r_];                  // L⁻¹ · mr on the kept block
             for (int l = 0; l < r_; l++)
                 for (int i = 0; i < r_; i++)
                 {
-                    double s = mr[priv[i], priv[l]];
+                    double s = mr[pivots[i], pivots[l]];
                     for (int t = 0; t < i; t++) s -= cs[i, t] * v[t, l];
                     v[i, l] = s / cs[i, i];
                 }
@@ -176,7 +176,7 @@ public static class Subspace
                     double c = z[t, col];
                     // Exact zeros skip the whole length-n accumulation for that column.
                     if (c == 0.0) continue;
-                    var xt = xb[priv[t]];
+                    var xt = xb[pivots[t]];
                     for (int i = 0; i < n; i++) ub[j][i] += c * xt[i];
                 }
             }
