@@ -366,7 +366,7 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations, IElementPla
         {
             var view = Views.Find(ctx.Model, (string?)a["viewId"] ?? "")
                 ?? throw new CommandException("The section is inset in a view.");
-            var gripe = ctx.Model.Get((string?)a["id"] ?? "")
+            var picked = ctx.Model.Get((string?)a["id"] ?? "")
                 ?? throw new CommandException("Pick the element to cut across.");
             // The click is on the element's face, so the section is taken there,
             // not at the view's middle. A plan is already cut at a storey, so a
@@ -390,13 +390,13 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations, IElementPla
             double? axis = null;
             // An element with a path is cut where the click projects onto it; otherwise at the
             // click's height above its own base.
-            if (gripe.Attrs["start"] is JsonArray && gripe.Attrs["end"] is JsonArray)
-                axis = PathCurve.Of(gripe).Project(cutAt);
+            if (picked.Attrs["start"] is JsonArray && picked.Attrs["end"] is JsonArray)
+                axis = PathCurve.Of(picked).Project(cutAt);
             else if (cutAtZ is { } z)
                 // The height above the element's own base.
-                axis = z - Spatial.Elevation(ctx.Model, gripe) - gripe.Num("baseOffset");
+                axis = z - Spatial.Elevation(ctx.Model, picked) - picked.Num("baseOffset");
             var flip = (a["flip"] as JsonValue)?.TryGetValue(out bool f) == true && f;
-            var section = AcrossSections.Create(ctx, gripe.Id, axis, Json.Number(a["margin"]), flip,
+            var section = AcrossSections.Create(ctx, picked.Id, axis, Json.Number(a["margin"]), flip,
                 view.Str("discipline"), 20);
             // Only an explicit false skips the inset; a missing flag still places one.
             if ((a["inset"] as JsonValue)?.TryGetValue(out bool wanted) == true && !wanted)
@@ -1157,18 +1157,18 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations, IElementPla
         {
             attrs["at"] = Rebars.J(t.Point(Rebars.At(e)));
             // The rotation is stored in degrees; the placement turns in radians.
-            var raden = e.Num("rotation");
+            var rotation = e.Num("rotation");
             if (t.Mirrored)
             {
                 // Under a reflection about an axis at angle A, a direction at angle r becomes 2A −
                 // r: with the axis at 90° a bar at 30° comes out at 150°.
-                attrs["rotation"] = Math.Round(2 * t.Axis * 180 / Math.PI - raden, 6);
+                attrs["rotation"] = Math.Round(2 * t.Axis * 180 / Math.PI - rotation, 6);
                 // A reflection toggles the bar's mirror, so a mirrored copy of
                 // a mirrored bar comes back unmirrored.
                 if (e.Bool("mirrorY")) attrs.Remove("mirrorY");
                 else attrs["mirrorY"] = true;
             }
-            else attrs["rotation"] = Math.Round(raden + t.Turn * 180 / Math.PI, 6);
+            else attrs["rotation"] = Math.Round(rotation + t.Turn * 180 / Math.PI, 6);
         }
         else
         {
