@@ -31,22 +31,20 @@ public static class PlatformGradings
         var terrain = Terrains.TerrainOf( v, e.Id );
         if( terrain is null || !Terrains.IsTerrain( terrain ) ) { throw new CommandException( $"„{e.Name}” is on no terrain." ); }
         // The platform loses its own batters; they now belong to the grading over its terrain.
-        var passage = e;
-        var onTerrain = terrain;
         // The attributes are copied, the batters are removed from the copy, and the platform is
         // swapped for the new version. Any other attributes carry over.
-        var attrs = passage.CloneAttrs();
+        var attrs = e.CloneAttrs();
         attrs.Remove( "cutSlope" );
         attrs.Remove( "fillSlope" );
-        ctx.Replace( passage.With( null, attrs, null ) );
+        ctx.Replace( e.With( null, attrs, null ) );
         var g = new JsonObject
         {
-            ["kind"] = "slope", ["edges"] = new JsonArray( new JsonObject { ["id"] = passage.Id } ),
-            ["side"] = "out", ["terrainId"] = onTerrain.Id,
-            ["cutSlope"] = cut ?? 2, ["fillSlope"] = fill ?? 3, ["name"] = passage.Name + " slopes",
+            ["kind"] = "slope", ["edges"] = new JsonArray( new JsonObject { ["id"] = e.Id } ),
+            ["side"] = "out", ["terrainId"] = terrain.Id,
+            ["cutSlope"] = cut ?? 2, ["fillSlope"] = fill ?? 3, ["name"] = e.Name + " slopes",
         };
         // The grading takes the terrain's storey only when there is one.
-        if( Spatial.StoreyOf( v, onTerrain.Id ) is { } storey ) { g["storeyId"] = storey.Id; }
+        if( Spatial.StoreyOf( v, terrain.Id ) is { } storey ) { g["storeyId"] = storey.Id; }
         var result = Gradings.Add( ctx, g );
         // A batter the platform did not set is defaulted on the grading, so say so in the answer's notes.
         var notes = new List<string>();
