@@ -25,13 +25,12 @@ public sealed partial class StructuralProblem
         for (var k = 0; k < n; k++)
         {
             var t0 = (double)k / n; var t1 = (double)(k + 1) / n;
-            double l0 = t0, l1 = t1;
             foreach (var (gx, gw) in FrameElement.Gauss3)
             {
                 // Maps a Gauss abscissa in [-1,1] to a position along the segment; the weight is
                 // scaled by half the subsegment length to match.
-                var r = l0 + (l1 - l0) * (1 + gx) / 2;
-                var w = (wa + (wb - wa) * r) * (len * (l1 - l0) * gw / 2);
+                var r = t0 + (t1 - t0) * (1 + gx) / 2;
+                var w = (wa + (wb - wa) * r) * (len * (t1 - t0) * gw / 2);
                 PointOnMesh(mc, faces, a + (b - a) * r, w);
                 applied += w;
             }
@@ -83,10 +82,9 @@ public sealed partial class StructuralProblem
         double b = 0;
         var lo = new Vec2(rings.Min(r => r.Min(x => x.X)), rings.Min(r => r.Min(x => x.Y)));
         var hi = new Vec2(rings.Max(r => r.Max(x => x.X)), rings.Max(r => r.Max(x => x.Y)));
-        var lo_ = lo; var hi_ = hi;
         foreach (var f in faces)
         {
-            if (f.Max.X < lo_.X || f.Min.X > hi_.X || f.Max.Y < lo_.Y || f.Min.Y > hi_.Y) continue;
+            if (f.Max.X < lo.X || f.Min.X > hi.X || f.Max.Y < lo.Y || f.Min.Y > hi.Y) continue;
             b += OnFaceArea(mc, f, rings, q, cos);
         }
         return b;
