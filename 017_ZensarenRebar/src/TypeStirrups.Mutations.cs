@@ -16,13 +16,12 @@ public static partial class TypeStirrups
 		var m = ctx.Model;
 		var e = m.Get((string)a["id"] ?? "");
 		if (e is not { Class: "IfcBeamType" or "IfcColumnType" }) throw new CommandException("Stirrups are set on a beam or a column type.");
-		var c = e;
-		var spec = StirrupSpec.Of(c) ?? StirrupSpec.Default();
+		var spec = StirrupSpec.Of(e) ?? StirrupSpec.Default();
 		// A type moved to another grouping starts its marks afresh.
-		string partition = a.ContainsKey("partition") ? ((string)a["partition"]!)?.Trim() ?? "" : c.Str("stirrupsPartition")?.Trim() ?? "";
+		string partition = a.ContainsKey("partition") ? ((string)a["partition"]!)?.Trim() ?? "" : e.Str("stirrupsPartition")?.Trim() ?? "";
 		// A move to another grouping with no mark given starts at mark 0 and with no inner marks,
 		// so both are drawn afresh from the new grouping below.
-		bool fresh = partition != (c.Str("stirrupsPartition")?.Trim() ?? "");
+		bool fresh = partition != (e.Str("stirrupsPartition")?.Trim() ?? "");
 		bool on = a["enabled"] is JsonValue jv && jv.TryGetValue<bool>(out var on0) ? on0 : spec.Enabled;
 		double dd = Json.Number(a["diameter"]) ?? spec.Diameter;
 		// Lengths are in metres: the diameter must be from 0.004 to 0.020.
@@ -46,7 +45,7 @@ public static partial class TypeStirrups
 		if (Array.IndexOf(StirrupSpec.Patterns, pattern) < 0) throw new CommandException("A column's stirrups are the perimeter's alone (single), with a diamond, or with two inside (cross).");
 		// A beam type always stores a single pattern whatever was sent, so it never gets inner
 		// marks assigned.
-		if (c.Class == "IfcBeamType") pattern = "single"; // a beam's stirrups are one loop
+		if (e.Class == "IfcBeamType") pattern = "single"; // a beam's stirrups are one loop
 		int mark = (int)(Json.Number(a["mark"]) ?? (fresh ? 0 : spec.Mark));
 		var inners = new List<int>(!fresh || a["mark"] is not null ? spec.InnerMarks ?? [] : []);
 		if (on)
@@ -62,12 +61,12 @@ public static partial class TypeStirrups
 			while (inners.Count < need) inners.Add(next++);
 		}
 		var label = a.ContainsKey("label") ? LabelStyle.Patch(spec.Label, a["label"]!) : spec.Label;
-		var attrs = c.CloneAttrs();
+		var attrs = e.CloneAttrs();
 		if (partition.Length > 0) attrs["stirrupsPartition"] = partition;
 		else attrs.Remove("stirrupsPartition");
 		attrs["stirrups"] = new StirrupSpec(on, dd, cover, laidMode, step, zones, mark, pattern, inners, label).ToJson();
 		// The type is replaced as a whole with the new attributes; its members read the change
 		// through the type.
-		ctx.Replace(c.With(null, attrs, null));
+		ctx.Replace(e.With(null, attrs, null));
 	}
 }
