@@ -411,7 +411,7 @@ public static class Channels
             // The invert at the station, kept under the top by the least depth.
             var under = Math.Min(l.InvertAt(outlet), l.TopAt(outlet) - MinDepth);
             var top = topHere;
-            List<Vec2> lip = Polyline2.Offset(plin, -0.06); // A 6 cm wall.
+            List<Vec2> lip = Polyline2.Offset(plin, -PotWall); // A 6 cm wall.
             var set = Prism.ExtrudeFootprint(Polygon2.EnsureCcw(plin),
                 [Polygon2.EnsureCcw(lip)], under - PotDepth, top - (under - PotDepth), "outlet");
             if (set is not null) solids.Put("outlet", set);

@@ -193,7 +193,7 @@ public static class Paths
                 double outer = o + sign * s.GutterWidth, mid = o + sign * s.GutterWidth / 2;
                 // The floor lies a slab's depth below the gutter's low point. With a depth of
                 // 0.05, the floor is 0.17 below the edge.
-                double floor = down - s.GutterDepth - 0.12;
+                double floor = down - s.GutterDepth - GutterSlab;
                 parts.Add(new("gutter",
                     [new(o, down), new(mid, down - s.GutterDepth), new(outer, down),
                      new(outer, floor), new(o, floor)]));
@@ -219,7 +219,7 @@ public static class Paths
                 double outer = o + sign * s.SidewalkWidth;
                 // The outer edge sits 0.02 higher per metre of width; a 1.5 m footway ends 0.03
                 // above its inner edge.
-                double falls = down + 0.02 * s.SidewalkWidth;
+                double falls = down + SidewalkFall * s.SidewalkWidth;
                 parts.Add(new("sidewalk", [new(o, down), new(outer, falls),
                     new(outer, falls - s.SidewalkThickness),
                     new(o, down - s.SidewalkThickness)]));

@@ -20,7 +20,7 @@ internal sealed class TerrainContoursInView : Zensaren.Platform.IPlanInView
         double step = Terrains.DrawnInterval(e, t);
         // Major every defaults to 5 and is rounded, with a floor of 1, so a stored 0 or 0.4 still
         // makes every line major.
-        int every = Math.Max(1, (int)Math.Round(e.NumOrNull("majorEvery") ?? 5));
+        int every = Math.Max(1, (int)Math.Round(e.NumOrNull("majorEvery") ?? Terrains.Defaults.MajorEvery));
         // A shift by a whole number of intervals moves every line onto another line, and the
         // drawing stays valid. Regeneration is needed only when the altitude falls off the minor
         // or the major grid.

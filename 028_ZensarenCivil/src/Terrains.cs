@@ -946,7 +946,7 @@ public static class Terrains
         IReadOnlyList<(IReadOnlyList<Vec2> Parcel, IReadOnlyList<IReadOnlyList<Vec2>> Holes)> padAreas, double altitude = 0)
     {
         double interval = DrawnInterval(e, t);
-        int major = Math.Max(1, (int)Math.Round(e.NumOrNull("majorEvery") ?? 5));
+        int major = Math.Max(1, (int)Math.Round(e.NumOrNull("majorEvery") ?? Defaults.MajorEvery));
         if (!(interval > 0)) yield break;
         double shift = ContourShift(altitude, interval);
         foreach (var z in shift == 0 ? t.Levels(interval) : t.Levels(interval, shift))
