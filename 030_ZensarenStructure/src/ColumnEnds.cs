@@ -111,7 +111,7 @@ public static partial class ColumnEnds
     {
         var s = new List<Vec2>(outer) { at };
         double x0 = outer.Min(p => p.X), x1 = outer.Max(p => p.X), y0 = outer.Min(p => p.Y), y1 = outer.Max(p => p.Y);
-        int n = 9;
+        int n = Grid;
         for (int i = 0; i < n; i++) for (int j = 0; j < n; j++)
         {
             // Cell centres of a 9 × 9 lattice over the bounding box: for i = 0 the point sits at
@@ -266,7 +266,7 @@ public static partial class ColumnEnds
         if (standing < samples.Count) breaks.Add(own);
         // beyond sits 1 cm past the farthest corner height of any kept plane, and past another 10
         // units further, so cutters end well outside the body.
-        double beyond = (top ? breaks.Max() : breaks.Min()) + (top ? 0.01 : -0.01);
+        double beyond = (top ? breaks.Max() : breaks.Min()) + (top ? Margin : -Margin);
         double past = beyond + (top ? 10 : -10);
 
         foreach (var (clip, plane) in sides)
