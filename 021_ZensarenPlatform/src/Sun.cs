@@ -65,12 +65,12 @@ public static class Sun
     private static double Refraction(double alt)
     {
         if (alt > 85) return 0;                            // none once the sun is near the zenith: avoid the tangent's singularity
-        var citan = Math.Tan(Rad(alt));
+        var tanAlt = Math.Tan(Rad(alt));
         // Refraction is in arcseconds, in three bands: above 5°, from -0.575° to 5°, and below
         // that.
-        var R = alt > 5 ? 58.1 / citan - 0.07 / Math.Pow(citan, 3) + 8.6e-5 / Math.Pow(citan, 5)
+        var R = alt > 5 ? 58.1 / tanAlt - 0.07 / Math.Pow(tanAlt, 3) + 8.6e-5 / Math.Pow(tanAlt, 5)
               : alt > -0.575 ? 1735 + alt * (-518.2 + alt * (103.4 + alt * (-12.79 + alt * 0.711)))
-              : -20.774 / citan;
+              : -20.774 / tanAlt;
         // Convert arcseconds to degrees. For example, 1735″ at the horizon is about 0.48°.
         return R / 3600;
     }
