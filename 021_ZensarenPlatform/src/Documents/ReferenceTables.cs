@@ -61,7 +61,7 @@ public static class ReferenceTables
         // No valid certificate gives no table instead of an empty one.
         if (cert is null) return null;
         var ro = Ro(f);
-        var ro1 = ReferenceDocumentFields.NameLang(f);
+        var lang = ReferenceDocumentFields.NameLang(f);
         var chk = References.Checklist(m, cert, today);
         var rows = new List<IReadOnlyList<string>>();
         // Rows are numbered from 1 in checklist order.
@@ -72,7 +72,7 @@ public static class ReferenceTables
             rows.Add(
             [
                 (++n).ToString(CultureInfo.InvariantCulture),
-                References.NameOf(i["label"], ro1),
+                References.NameOf(i["label"], lang),
                 (string?)i["issuer"] ?? "",
                 (string?)i["number"] ?? "",
                 ReferenceDocumentFields.Date((string?)i["date"], f) ?? "",
@@ -81,8 +81,8 @@ public static class ReferenceTables
             ]);
         }
         return new ScheduleGrid(
-            ro ? $"Avize și acorduri cerute prin certificatul de urbanism{(cert.Str("number") is { } num ? " nr. " + num : "")}"
-               : $"Permits and agreements the urbanism certificate{(cert.Str("number") is { } num2 ? " no. " + num2 : "")} requires",
+            ro ? $"Avize și acorduri cerute prin certificatul de urbanism{(cert.Str("number") is { } certNr ? " nr. " + certNr : "")}"
+               : $"Permits and agreements the urbanism certificate{(cert.Str("number") is { } certNo ? " no. " + certNo : "")} requires",
             ro ? new[] { "Nr.", "Aviz / acord", "Emitent", "Număr", "Data", "Valabil până la", "Stare" }
                : new[] { "No.", "Permit or agreement", "Issuer", "Number", "Date", "Valid until", "State" },
             rows, null);
