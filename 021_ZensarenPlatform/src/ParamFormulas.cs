@@ -184,9 +184,8 @@ public static class ParamFormulas
             case "typemark": return XValue.Of(MarkRules.TypeMark(m, type) ?? "");
             case "type":
             {
-                var type2 = type;
                 return XValue.Of(
-                    (type2?.Name ?? e.Name)
+                    (type?.Name ?? e.Name)
                     ?? e.Name);
             }
             case "class":
