@@ -190,14 +190,14 @@ public static class ParamFormulas
             }
             case "class":
             {
-                var t2 = e.Class;
+                var cls = e.Class;
                 // For example, "IfcWall" gives "Wall"; a class without the prefix is returned as
                 // it stands.
-                return XValue.Of(t2.StartsWith("Ifc", System.StringComparison.Ordinal) ? t2[3..] : t2);
+                return XValue.Of(cls.StartsWith("Ifc", System.StringComparison.Ordinal) ? cls[3..] : cls);
             }
         }
-        if ((TagText.ImportedNode(e, name) ?? (type is null ? null : TagText.ImportedNode(type, name))) is { } value2)
-            return Imported(value2);
+        if ((TagText.ImportedNode(e, name) ?? (type is null ? null : TagText.ImportedNode(type, name))) is { } importedNode)
+            return Imported(importedNode);
         // Fields built by a mark scheme are read likewise, table by table.
         if (DerivedFields.Value(m, e, name) is { } built) return XValue.Read(built);
         // What the project records among its own custom fields.
