@@ -187,10 +187,10 @@ public static partial class Views
             // Its plan on this storey, else at this cut, else its own; then as each service re-makes it for this view.
             var planItems = span?.PlanOn(m, e, storey!) ?? atCut.FirstOrDefault(x => x.Handles(e))?.PlanAt(m, e, cut) ?? g.Plan ?? [];
             foreach (var x in inView.Where(x => x.Handles(e))) planItems = x.PlanIn(m, view, e, planItems);
-            foreach (var item0 in planItems)
+            foreach (var planItem in planItems)
             {
-                if (!item0.At(planDetail)) continue;
-                var item = item0.OnPaper(scale);
+                if (!planItem.At(planDetail)) continue;
+                var item = planItem.OnPaper(scale);
                 switch (item.Kind)
                 {
                     // Contours (the major ones heavy) and the terrain's edge, a coverage's reach, a lift's tube walls (cut)
