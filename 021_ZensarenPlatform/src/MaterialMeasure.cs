@@ -79,11 +79,11 @@ public sealed record MaterialMeasure(string By, IReadOnlyList<double>? Thickness
         if (rule["thicknesses"] is JsonArray list && list.Count > 0)
         {
             var values = new List<double>();
-            foreach (var node2 in list)
+            foreach (var entry in list)
             {
                 // Each value must be finite, above zero and at most 10000 mm; one bad entry
                 // rejects the whole rule.
-                if (Json.Number(node2) is not { } number || !double.IsFinite(number) || number <= 0 || number > 10000)
+                if (Json.Number(entry) is not { } number || !double.IsFinite(number) || number <= 0 || number > 10000)
                 {
                     throw new CommandException("A commercial thickness is a number of millimetres above zero.");
                 }

@@ -57,9 +57,9 @@ public static class Params
 
         var checked_ = new JsonArray();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (JsonNode? node2 in list)
+        foreach (JsonNode? entry in list)
         {
-            if (node2 is not JsonObject p)
+            if (entry is not JsonObject p)
                 throw new CommandException("Every parameter is an object: name, kind and value.");
             string name = ((string?)p["name"])?.Trim() is { Length: > 0 } n ? n
                 : throw new CommandException("A parameter needs a name.");
