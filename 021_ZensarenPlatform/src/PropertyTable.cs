@@ -89,7 +89,7 @@ public static class PropertyTable {
             // "0.25" reads as a number, "REI 120" as text.
             var kind = declaredKind ?? (string?)existing?["kind"]
                 ?? (TableUnits.Parse(value) != null ? "number" : "text");
-            JsonNode value2 = kind switch {
+            JsonNode typedValue = kind switch {
                 "number" or "length" or "area" or "angle" =>
                     TableUnits.Parse(value) is { } d ? JsonValue.Create(d)!
                         : throw new CommandException($"{header}: „{value}” is not a number."),
@@ -103,7 +103,7 @@ public static class PropertyTable {
             // Fills the named parameter wherever it lives; where there is
             // none yet, the set placed is the one the column named.
             var a = new JsonObject {
-                ["ids"] = ids.DeepClone(), ["name"] = name, ["kind"] = kind, ["value"] = value2
+                ["ids"] = ids.DeepClone(), ["name"] = name, ["kind"] = kind, ["value"] = typedValue
             };
             if (checkedSet != null) a["pset"] = checkedSet;
             steps.Add(new TableStep("element.setParam", a,
