@@ -50,7 +50,7 @@ public static partial class Views
             var id = (string?)a["id"] ?? "";
             // The id "3d" or a view of kind 3d goes to the 3D path; everything else must be a
             // plan.
-            if (id == "3d" || (ctx.Model.Get(id) is { Class: var cls3 } vCtx && cls3 == Class && vCtx.Str("kind") == "3d"))
+            if (id == "3d" || (ctx.Model.Get(id) is { Class: var cls } found && cls == Class && found.Str("kind") == "3d"))
             {
                 var (view, apply) = GraphicsSets.Target(ctx, id);
                 SetStoreys3d(ctx, a, view, apply);
@@ -58,8 +58,8 @@ public static partial class Views
             }
 
             var model = ctx.Model;
-            var v = model.Get(id) is { Class: var cls2 } vCtx2 && cls2 == Class && vCtx2.Str("kind") == "plan"
-                        ? vCtx2
+            var v = model.Get(id) is { Class: var planCls } plan && planCls == Class && plan.Str("kind") == "plan"
+                        ? plan
                         : throw new CommandException("Not a plan or a 3D view.");
             if (SitePlans.Of(v) is not null) throw new CommandException("A site plan shows every storey.");
 
@@ -93,9 +93,9 @@ public static partial class Views
 
         internal JsonNode? SetUnderlay(ICommandContext ctx, JsonObject a)
         {
-            var v = ctx.Model.Get((string?)a["id"] ?? "") is { Class: var cls4 } vCtx4 && cls4 == Class
-                                                              && vCtx4.Str("kind") == "plan"
-                        ? vCtx4
+            var v = ctx.Model.Get((string?)a["id"] ?? "") is { Class: var cls } plan && cls == Class
+                                                              && plan.Str("kind") == "plan"
+                        ? plan
                         : throw new CommandException("Not a plan view.");
             var node      = v.CloneAttrs();
             var storeyId = (string?)a["storeyId"];
@@ -122,15 +122,15 @@ public static partial class Views
             var spin = OrientationArg(a["angle"], a[FollowUcs]);
             // A stored view of this class is rotated in place, and a null angle removes its
             // override.
-            if (ctx.Model.Get(id) is { Class: var cls5 } v5 && cls5 == Class)
+            if (ctx.Model.Get(id) is { Class: var cls } stored && cls == Class)
             {
-                if (!Orientable(v5))
+                if (!Orientable(stored))
                     throw new CommandException("Only a plan is rotated: a section or an elevation looks where its line or side says.");
-                var node = v5.CloneAttrs();
+                var node = stored.CloneAttrs();
                 if (spin is null) node.Remove("orientation");
                 else node["orientation"] = spin;
-                ctx.Replace(v5.With(attrs: node));
-                return new JsonObject { ["id"] = v5.Id };
+                ctx.Replace(stored.With(attrs: node));
+                return new JsonObject { ["id"] = stored.Id };
             }
 
             var v = id.StartsWith("plan:", System.StringComparison.Ordinal) ? Find(ctx.Model, id) : null;
@@ -143,9 +143,9 @@ public static partial class Views
             // Read before the duplicate is added: only when the storey has no plan registered yet
             // does the duplicate become its plan.
             var alreadyHas    = StoreyPlans.Of(ctx.Model, storeyId) is not null;
-            var node2         = v.CloneAttrs();
-            node2["orientation"] = spin;
-            var dup           = new Entity(ctx.NewId(), Class, v.Name, node2);
+            var attrs         = v.CloneAttrs();
+            attrs["orientation"] = spin;
+            var dup           = new Entity(ctx.NewId(), Class, v.Name, attrs);
             ctx.Add(dup);
             if (!alreadyHas) StoreyPlans.Rehome(ctx, storeyId, dup.Id);
             return new JsonObject { ["id"] = dup.Id };
@@ -154,9 +154,9 @@ public static partial class Views
         /// <summary>Edits how far a plan looks: the two faces of its band, and where the cut falls between.</summary>
         internal JsonNode? SetViewRange(ICommandContext ctx, JsonObject a)
         {
-            var v = ctx.Model.Get((string?)a["id"] ?? "") is { Class: var cls6 } vCtx6 && cls6 == Class
-                                                              && vCtx6.Str("kind") == "plan"
-                        ? vCtx6
+            var v = ctx.Model.Get((string?)a["id"] ?? "") is { Class: var cls } plan && cls == Class
+                                                              && plan.Str("kind") == "plan"
+                        ? plan
                         : throw new CommandException("Not a plan.");
             // The site plan sees the whole model: it has no range to set.
             if (SitePlans.Of(v) is not null)
