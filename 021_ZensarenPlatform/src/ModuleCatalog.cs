@@ -254,9 +254,9 @@ public sealed class ModuleCatalog : IServices, ICutters, IPathElements, IGeometr
     {
         // A target that does not cut, or whose material does not join, is cut by nothing.
         if (PriorityOf(target, model) is not { } mine || !Materials.Joins(model, target)) return [];
-        var axed = IsPath(target.Class);
+        var isPath = IsPath(target.Class);
         // Only path elements skip their joined partners. For other targets the set stays empty.
-        var already = axed ? Joins.Of(model, target.Id).Select(r => Joins.Other(r, target.Id)).ToHashSet()
+        var already = isPath ? Joins.Of(model, target.Id).Select(r => Joins.Other(r, target.Id)).ToHashSet()
             : new HashSet<string>();
         var result = new List<Solid>();
         // Every class that cuts with a body of its own.
