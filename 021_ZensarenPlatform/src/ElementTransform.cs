@@ -232,7 +232,7 @@ public static class ElementTransform
                 if (p.Transform(ctx, id, inModel ?? t, copy) is { } partCopy) { if (copy) made.Add(partCopy); break; }
         }
         // The raise lifts each moved element or its copy; those it cannot lift are reported as kept.
-        var ocopy = new List<string>();
+        var kept = new List<string>();
         foreach (var e in unhosted)
         {
             var dup = copy ? copies.GetValueOrDefault(e.Id) : e.Id;
@@ -242,7 +242,7 @@ public static class ElementTransform
             // A copy with no source entry is skipped; a zero raise is skipped to avoid needless
             // lifts.
             if (dup is not null && Math.Abs(drop) > 1e-9 && ctx.Model.Get(dup) is { } lifted && !ElementRise.Lift(ctx, lifted, drop))
-                ocopy.Add(dup);
+                kept.Add(dup);
         }
         if (!copy) foreach (var gid in groupIds) Components.MovedInstance(ctx, gid, inModel ?? t, up + riseBonus);
         if (copy) Pins.Unpinned(ctx, made.Select(x => (string?)x).OfType<string>());
@@ -250,7 +250,7 @@ public static class ElementTransform
         foreach (var r in driven.Made) made.Add(r);
         // After a copy the originals did not move, so Moved is empty and the joins are made only
         // for the copies.
-        return new Result(made, copies, groupCopies) { Kept = ocopy, Moved = copy ? [] : unhosted.Select(e => e.Id).ToList() };
+        return new Result(made, copies, groupCopies) { Kept = kept, Moved = copy ? [] : unhosted.Select(e => e.Id).ToList() };
 
         // An element in a side detail carries its stamp's face; one off the view moves in model axes where there are any.
         Placement2D SideAware(ICommandContext ctx, Entity e, Placement2D t) =>
