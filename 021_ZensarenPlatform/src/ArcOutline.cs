@@ -557,18 +557,18 @@ public static class ArcOutline
         var laid = HasArcs(laidRises) ? laidRises : null;
         // The laid polygon has no ellipses, so this calls the plain offset. Its EdgeOf indexes
         // laid edges, not the outline's own edges.
-        var (harm, hrise, hedge) = Offset(pts, laid, distance);
+        var (offCorners, offRises, offEdgeOf) = Offset(pts, laid, distance);
 
         // Where a corner of the offset joins two consecutive laid edges, one of them along an
         // ellipse, it goes where their slid lines meet.
-        int count = harm.Count, l = pts.Count;
+        int count = offCorners.Count, l = pts.Count;
         for (int m = 0; m < count; m++)
         {
-            int j = hedge[m];
+            int j = offEdgeOf[m];
             int prev = (j - 1 + l) % l;
             // Only an offset corner sitting between two consecutive laid edges is a true corner.
             // Others were added by joining arcs.
-            if (hedge[(m - 1 + count) % count] != prev) continue;
+            if (offEdgeOf[(m - 1 + count) % count] != prev) continue;
             if (along[j] == null && along[prev] == null) continue;
             System.Func<int, Vec2, (Vec2 X, Vec2 D)?> dx = (k, p) =>
             {
@@ -582,11 +582,11 @@ public static class ArcOutline
             double den = Vec2.Cross(a.D, b.D);
             // Parallel directions have no crossing, so the point slid off the second edge is used
             // instead.
-            harm[m] = Math.Abs(den) < 1e-9 ? b.X : a.X + a.D * (Vec2.Cross(b.X - a.X, b.D) / den);
+            offCorners[m] = Math.Abs(den) < 1e-9 ? b.X : a.X + a.D * (Vec2.Cross(b.X - a.X, b.D) / den);
         }
-        if (!Simple(Points(harm, hrise))) throw new CommandException($"Offsetting by {distance:0.###} m makes the outline cross itself: a smaller distance.");
+        if (!Simple(Points(offCorners, offRises))) throw new CommandException($"Offsetting by {distance:0.###} m makes the outline cross itself: a smaller distance.");
         // Laid-edge indices are mapped back to the original outline's edges.
-        return (harm, hrise, hedge.Select(k => edgeOf[k]).ToList());
+        return (offCorners, offRises, offEdgeOf.Select(k => edgeOf[k]).ToList());
     }
 
     /// <summary>
