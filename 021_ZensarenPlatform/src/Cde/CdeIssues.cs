@@ -162,9 +162,9 @@ public static class CdeIssues
 
         // Only a non-empty of makes this a revision. CheckRevision throws when the issue is
         // unknown or the revision does not come after its latest, so nothing is added on refusal.
-        var of2 = of is { Length: > 0 } ? CheckRevision(ctx.Model, of, revision) : null;
+        var series = of is { Length: > 0 } ? CheckRevision(ctx.Model, of, revision) : null;
         // A revision keeps its issue's number, and an original takes one past the highest.
-        int number = of2?.Number ?? NextNumber(ctx.Model);
+        int number = series?.Number ?? NextNumber(ctx.Model);
         var attrs = new JsonObject
         {
             ["number"] = number,
@@ -179,11 +179,11 @@ public static class CdeIssues
         if (version is int v) attrs["version"] = v;
         // Only a revision records issueId, and it is the series' original id, so every revision
         // points at the same original and not at the one before.
-        if (of2 != null) attrs["issueId"] = of2.IssueId;
+        if (series != null) attrs["issueId"] = series.IssueId;
 
         // An empty name falls back to the series' name for a revision, or to "Issue 7" for a new
         // issue 7.
-        var entity = new Entity(ctx.NewId(), Class, name is { Length: > 0 } ? name : (of2?.Name ?? $"Issue {number}"), attrs);
+        var entity = new Entity(ctx.NewId(), Class, name is { Length: > 0 } ? name : (series?.Name ?? $"Issue {number}"), attrs);
         ctx.Add(entity);
 
         foreach (var sheetId in files.Where(f => f.SheetId != null).Select(f => f.SheetId!).Distinct())
