@@ -327,15 +327,15 @@ public static class GraphicsSets
             // filter, and an empty array removes the key.
             if (a["filters"] is JsonArray rows)
             {
-                var cats = ViewFilters.All(ctx.Model).Select(f => f.Id).ToHashSet();
-                var out2 = new JsonArray();
+                var filterIds = ViewFilters.All(ctx.Model).Select(f => f.Id).ToHashSet();
+                var checkedRows = new JsonArray();
                 foreach (var row in rows.OfType<JsonObject>())
                 {
-                    if ((string?)row["id"] is not { } fid || !cats.Contains(fid))
+                    if ((string?)row["id"] is not { } fid || !filterIds.Contains(fid))
                         throw new CommandException("There is no such filter.");
-                    out2.Add(CheckFilterRow(ctx.Model, row));
+                    checkedRows.Add(CheckFilterRow(ctx.Model, row));
                 }
-                if (out2.Count > 0) lk["filters"] = out2; else lk.Remove("filters");
+                if (checkedRows.Count > 0) lk["filters"] = checkedRows; else lk.Remove("filters");
             }
 
             if (link == null)
