@@ -192,7 +192,7 @@ public static class BuildupText
         var lw = Math.Max(widthMm - bw, 8 * h);
         for (var e = 0; e < c.Entries.Count; e++)
         {
-            var first2 = 0;
+            var linesLaid = 0;
             foreach (var s in c.Entries[e].Lines)
             {
                 foreach (var l in Wrap(s, lw, h, bold))
@@ -204,10 +204,10 @@ public static class BuildupText
                         Step();
                         // Extra space separates the header from the first entry. It is added only
                         // once, at the entry's first line, and only if a header was laid.
-                        if (first2 == 0 && e == 0 && c.Header.Count > 0) y += gap;
+                        if (linesLaid == 0 && e == 0 && c.Header.Count > 0) y += gap;
                     }
                     first = false;
-                    if (first2 == 0)
+                    if (linesLaid == 0)
                     {
                         // An entry's middle is half a text height above its first baseline, which
                         // is the height the bullet is centred on.
@@ -215,7 +215,7 @@ public static class BuildupText
                         if (bw > 0) Text(0, BulletOf(bullet, e + 1), "bullet", e);
                     }
                     Text(bw, l, "line", e);
-                    first2++;
+                    linesLaid++;
                 }
             }
         }
