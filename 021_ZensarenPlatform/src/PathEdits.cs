@@ -174,7 +174,7 @@ public static class PathEdits
         if (Math.Abs(rise) > 1e-9) a["arc"] = Math.Round(rise, 9);
         else a.Remove("arc");
         // An angle measured from the far end is wrong for what is left at the near end;
-        // one measured from the near end is wrong for the remainder at the far (arc.d3).
+        // one measured from the near end is wrong for the remainder at the far.
         if (newStart || Math.Abs(s0) > 1e-9) a.Remove("startAngle");
         if (newEnd || Math.Abs(s1 - c.Length) > 1e-9) a.Remove("endAngle");
         // Settings kept for an end do not carry over to an end that is new.
@@ -198,7 +198,7 @@ public static class PathEdits
     /// <summary>
     /// The other ends of the relations an element was tied by. The placement command
     /// carries the relationships the copy owes its source — a door copied into the other
-    /// wall comes out filling *that* opening (geom.t8) — and taking a piece off an
+    /// wall comes out filling *that* opening — and taking a piece off an
     /// element is the same duty again, for what stays and for what is new, each of which
     /// is the other's origin to whatever wanted it.
     /// </summary>
@@ -210,7 +210,7 @@ public static class PathEdits
         foreach (var r in m.RelationsOf(from.Id).Where(r => r.Related.Contains(from.Id)).ToList())
         {
             // A type the guide gave nothing to say about could not have been written by
-            // the command it duplicated (act.t2): carried over unread, it would arrive
+            // the command it duplicated: carried over unread, it would arrive
             // carrying whatever its now-empty record read as.
             switch (r.Class)
             {
@@ -224,7 +224,7 @@ public static class PathEdits
                     if (jma == null) break;
                     if (jma.Class == "IfcMaterialLayerSetUsage")
                     {
-                        // The offset is where the material begins (issue-4-assign.t2): a
+                        // The offset is where the material begins: a
                         // finish on the retained part starts at the retained part's near
                         // face, and the two parts do not share that geometry.
                         var set = new Entity(ctx.NewId(), jma.Class, jma.Name,
@@ -515,7 +515,7 @@ public static class PathEdits
         attrs["start"] = J(from2); attrs["end"] = J(end);
         attrs["arc"] = Math.Round(rise, 9);
         ctx.Replace(cp.With(attrs: attrs));
-        // An opening remembers its place in a frame whose unit is the axis (side.t8):
+        // An opening remembers its place in a frame whose unit is the axis:
         // an offset copy that did not take this factor would keep one frame under a
         // curve of another length.
         double scale = new PathCurve(from2, end, rise).Length / c.Length;

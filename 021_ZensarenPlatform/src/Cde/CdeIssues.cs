@@ -4,12 +4,12 @@ using Zensaren.Model;
 namespace Zensaren.Platform.Cde;
 
 /// <summary>
-/// The register of issues (0015-0021-cde-issues-and-output.md): each issue a <c>ZensarenIssue</c> in
+/// The register of issues: each issue a <c>ZensarenIssue</c> in
 /// the project's collection: its number, name, date, revision, status, container, and the files
 /// it issued. A revision of that issue is a delta over the same collection: another
-/// <c>ZensarenIssue</c>, of the same <c>issueId</c>, with the next revision of S6-6.1's rule — never a
+/// <c>ZensarenIssue</c>, of the same <c>issueId</c>, with the next revision in order — never a
 /// new number. The register is an index of the deliverables; the deliverables themselves live, as
-/// bytes, in <c>issues/blobs/&lt;sha256&gt;</c> (S6-6.4).
+/// bytes, in <c>issues/blobs/&lt;sha256&gt;</c>.
 /// </summary>
 public static class CdeIssues
 {
@@ -54,7 +54,7 @@ public static class CdeIssues
 
     /// <summary>
     /// One issue: its number, and its every revision in order (original first). The number is the
-    /// identity that never changes (S6-6.1 §2); the name is the first revision's — a revision may
+    /// identity that never changes; the name is the first revision's — a revision may
     /// amend the note, but it does not rename what the issue issues.
     /// </summary>
     public sealed record Series(int Number, string IssueId, string Name, IReadOnlyList<Issue> Revisions)
@@ -62,7 +62,7 @@ public static class CdeIssues
         /// <summary>The last revision of the series — what names the issue now (its folder, its label).</summary>
         public Issue Last => Revisions[^1];
 
-        /// <summary>The latest revision: the highest of the series' own revisions (S6-6.1 §3).</summary>
+        /// <summary>The latest revision: the highest of the series' own revisions.</summary>
         public string LastRevision => Revisions.Select(r => r.Revision).Aggregate((best, r) => CdeRevisions.Compare(r, best) > 0 ? r : best);
 
         /// <summary>
@@ -103,7 +103,7 @@ public static class CdeIssues
         .Select(g => { var revs = g.ToList(); return new Series(g.Key, revs[0].IssueId, revs[0].Name, revs); }).ToList();
 
     /// <summary>
-    /// An issue, of either identity (S6-6.1 §2): its number — the original revision's entity id, or
+    /// An issue, of either identity: its number — the original revision's entity id, or
     /// any revision's own — or one revision's entity id. So an agent sends whichever it holds (a
     /// mirrored box names one of each), and the GUI its selection's.
     /// </summary>
@@ -113,7 +113,7 @@ public static class CdeIssues
             || s.Number.ToString(System.Globalization.CultureInfo.InvariantCulture) == idOrNumber);
 
     /// <summary>
-    /// The issue covering exactly these documents — the one to revise when these changed (S6-6.1).
+    /// The issue covering exactly these documents — the one to revise when these changed.
     /// Keys are <c>sheet:&lt;id&gt;</c>, <c>document:&lt;id&gt;</c>, <c>model</c>. A document may be
     /// covered by several issues: the latest such issue is the one a revision continues.
     /// </summary>
@@ -149,7 +149,7 @@ public static class CdeIssues
     /// Record an issue — one <c>ZensarenIssue</c>. By default the next number. With
     /// <paramref name="of"/> it is a revision of that issue — same number, a later revision —
     /// refused otherwise. Each issued <c>ZensarenSheet</c> takes the issue's revision and status in its
-    /// title block, and each issued <c>ZensarenDocument</c> in its own attributes (S6-6.1 §5).
+    /// title block, and each issued <c>ZensarenDocument</c> in its own attributes.
     /// </summary>
     public static Entity Record(ICommandContext ctx, string name, string revision, string status, string container,
         string? folder, string? note, IReadOnlyList<IssuedFile> files, int? version, string? of = null)
@@ -219,7 +219,7 @@ public static class CdeIssues
     }
 
     /// <summary>
-    /// Check an issue to revise exists and the new revision comes after it (S6-6.1 §3) — the
+    /// Check an issue to revise exists and the new revision comes after it — the
     /// record's precondition and the GUI's picker's, both.
     /// </summary>
     public static Series CheckRevision(IModelView m, string of, string revision) =>
