@@ -1084,9 +1084,8 @@ public static class Components
             // A driven handler that took over the edit ends the command without making anything.
             if (Driven.Before(ctx, new DrivenEdit("component.makeUnique", Args.Ids(a), a)).Handled.Count > 0)
                 return null;
-            if (ctx.Model.Get((string?)a["id"] ?? "") is not { } g || g.Class != "IfcGroup" || Of(g) is null)
+            if (ctx.Model.Get((string?)a["id"] ?? "") is not { } whole || whole.Class != "IfcGroup" || Of(whole) is null)
                 throw new CommandException("Select an instance of a component.");
-            var whole = g;
             var source = ctx.Model.Get(Of(whole)!);
             var name = (source?.Name ?? whole.Name) + " (unique)";
             var typeId = ctx.NewId();
@@ -1104,9 +1103,8 @@ public static class Components
         r.Command("component.addDetail", "Add to detail set", (ctx, a) =>
         {
             var m = ctx.Model;
-            if (m.Get((string?)a["id"] ?? "") is not { } g || g.Class != "IfcGroup" || Of(g) is null)
+            if (m.Get((string?)a["id"] ?? "") is not { } group || group.Class != "IfcGroup" || Of(group) is null)
                 throw new CommandException("Open or select an instance of a component to add details to it.");
-            var group = g;
             var name = ((string?)a["set"])?.Trim();
             // A set name must be 1 to 80 characters after trimming.
             if (name is not { Length: > 0 and <= 80 }) throw new CommandException("A detail set needs a name.");
@@ -1160,13 +1158,12 @@ public static class Components
 
         r.Command("component.rename", "Rename component", (ctx, a) =>
         {
-            if (ctx.Model.Get((string?)a["id"] ?? "") is not { } c || c.Class != Class)
+            if (ctx.Model.Get((string?)a["id"] ?? "") is not { } component || component.Class != Class)
                 throw new CommandException("There is no such component.");
-            var visible = c;
             if (((string?)a["name"])?.Trim() is not { Length: > 0 } name)
                 throw new CommandException("A component needs a name.");
-            ctx.Replace(new Entity(visible.Id, visible.Class, name, visible.CloneAttrs(), visible.PredefinedType));
-            foreach (var g in Instances(ctx.Model, visible.Id).ToList())
+            ctx.Replace(new Entity(component.Id, component.Class, name, component.CloneAttrs(), component.PredefinedType));
+            foreach (var g in Instances(ctx.Model, component.Id).ToList())
                 ctx.Replace(new Entity(g.Id, g.Class, name, g.CloneAttrs(), g.PredefinedType));    // the instances carry the component's name
             return null;
         });

@@ -74,9 +74,8 @@ public static class ReferenceLayers
             if ((string?)o["t"] != "IFCMATERIALLAYER") continue;
             if (o["a"] is not JsonArray p) continue;
             var mat = p.ElementAtOrDefault(0) as JsonObject;
-            var mo = mat;
-            var matName = mo == null ? null : Text(mo["a"]?.AsArray().ElementAtOrDefault(0));
-            var matCat = mo == null ? null : Text(mo["a"]?.AsArray().ElementAtOrDefault(2));
+            var matName = mat == null ? null : Text(mat["a"]?.AsArray().ElementAtOrDefault(0));
+            var matCat = mat == null ? null : Text(mat["a"]?.AsArray().ElementAtOrDefault(2));
             var th = Real(p.ElementAtOrDefault(1)) ?? 0;
             var name = Text(p.ElementAtOrDefault(3));
             var cat = Text(p.ElementAtOrDefault(5)) ?? matCat;

@@ -112,10 +112,9 @@ public static class StructuralUsage
     var imported = typed ?? disk;
     if (explicitOn is { } say)
     {
-      var source = own;
       // A conflict needs a second answer to disagree with. When neither the parameter nor the file
       // answers, what was said never conflicts.
-      return (say, source, imported is { } different && different != say);
+      return (say, own, imported is { } different && different != say);
     }
     // When nothing was said, the parameter outranks the file, and disagreement between those two
     // is not flagged.

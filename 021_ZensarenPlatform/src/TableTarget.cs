@@ -78,9 +78,8 @@ public sealed class TableRow
         if (s is null) return null;
         // An empty cell returns null, but text that does not split into a number throws. A typo is
         // reported rather than read as missing.
-        if (TableUnits.Split(s) is not (var dn, var du))
+        if (TableUnits.Split(s) is not (var v, var du))
             throw new CommandException($"„{s}” is not a number.");
-        var v = dn;
         // A unit written in the cell wins over the unit stored for the column. The stored unit is
         // used only when the cell itself has none.
         var unit = du ?? Unit(key);

@@ -771,10 +771,9 @@ public static class TopSurface
         var boundary = m.Points.Count;
         var fixedAt = new Dictionary<int, Func<Vec2, double>>();
         var lineRules = new List<(Vec2, Vec2, Func<Vec2, double>)>();
-        var t = reference;
         // A point's rise is measured over the reference level when a level is given, otherwise it
         // is its offset, and otherwise zero.
-        double Rise(ShapePoint p) => p.Level is { } a ? a - t : p.Offset ?? 0.0;
+        double Rise(ShapePoint p) => p.Level is { } a ? a - reference : p.Offset ?? 0.0;
         void Unless(string what) => own.Add(what + " lies outside the outline; left out.");
         foreach (var p in sh.Points)
         {

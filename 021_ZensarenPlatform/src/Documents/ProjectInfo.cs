@@ -252,8 +252,7 @@ public static class ProjectInfo
         var list = Customs(ctx.Model);
         // A key that is missing or null is refused. A blank key goes on to `CheckKey`, which
         // refuses it when the parameter is new.
-        if (((string?)a["key"])?.Trim() is not { } k0) throw new CommandException("Which parameter?");
-        var key = k0;
+        if (((string?)a["key"])?.Trim() is not { } key) throw new CommandException("Which parameter?");
         var i = list.FindIndex(c => c.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
         // A new parameter's key is validated here; an existing one is found ignoring case and
         // keeps its stored casing.
