@@ -89,7 +89,7 @@ public static class RoofOpenings
         ];
     }
 
-    public static (List<Solid> Murverk, List<Solid> Utstyr, PlanItem Plan) WindowGeometry(Placed p, double coverTop)
+    public static (List<Solid> Frame, List<Solid> Glass, PlanItem Plan) WindowGeometry(Placed p, double coverTop)
     {
         var m = new List<Solid>(); var g = new List<Solid>();
         // The normal is flipped to point up so the frame and glass sit above the covering,
@@ -130,7 +130,7 @@ public static class RoofOpenings
         // Upslope distance where the top of the side wall, wh above the opening, meets the slope.
         var dzW = n.WallHeight / h.Tan;
         List<Vec3[]> roofs = [];
-        Vec3[] cheek;
+        Vec3[] notch;
         Vec3[]? sideWall;
         Vec3[] sideWallR;
         if (shed)
@@ -144,7 +144,7 @@ public static class RoofOpenings
             // ≈ 1.11.
             var fv = (wh + ov * tanD) / (h.Tan - tanD);
             var rz = zOpening + fv * h.Tan;
-            cheek = [P(-w / 2, 0, zOpening), P(+w / 2, 0, zOpening), P(+w / 2, fv, rz), P(-w / 2, fv, rz)];
+            notch = [P(-w / 2, 0, zOpening), P(+w / 2, 0, zOpening), P(+w / 2, fv, rz), P(-w / 2, fv, rz)];
             roofs.Add([P(-w / 2 - ov, -ov, Zs(-ov)), P(+w / 2 + ov, -ov, Zs(-ov)), P(+w / 2 + ov, fv, rz), P(-w / 2 - ov, fv, rz)]);
             front.AddRange([P(+w / 2, 0, ridgeZ), P(-w / 2, 0, ridgeZ)]);
             sideWall = [P(-w / 2, 0, zOpening), P(-w / 2, fv, rz), P(-w / 2, 0, ridgeZ)];
@@ -158,7 +158,7 @@ public static class RoofOpenings
             // When the eave line lies at or below the slope beyond the overhang, the gable roof
             // has no upslope extent, and the dormer is reported as taller than its slope.
             if (distE <= -ov) return null;
-            cheek = [P(-w / 2, 0, zOpening), P(w / 2, 0, zOpening), P(w / 2, dzW, ridgeZ), P(0, dist, alongTop), P(-w / 2, dzW, ridgeZ)];
+            notch = [P(-w / 2, 0, zOpening), P(w / 2, 0, zOpening), P(w / 2, dzW, ridgeZ), P(0, dist, alongTop), P(-w / 2, dzW, ridgeZ)];
             roofs.Add([P(-w / 2 - ov, -ov, zE), P(0, -ov, alongTop), P(0, dist, alongTop), P(-w / 2 - ov, distE, zE)]);
             roofs.Add([P(w / 2 + ov, -ov, zE), P(w / 2 + ov, distE, zE), P(0, dist, alongTop), P(0, -ov, alongTop)]);
             front.AddRange([P(w / 2, 0, ridgeZ), P(0, 0, alongTop), P(-w / 2, 0, ridgeZ)]);
@@ -172,15 +172,15 @@ public static class RoofOpenings
         {
             P(-win / 2, 0, zOpening + 0.15), P(win / 2, 0, zOpening + 0.15), P(win / 2, 0, ridgeZ - 0.15), P(-win / 2, 0, ridgeZ - 0.15),
         } : null;
-        return new(cheek, roofs, [.. front], sideWall, sideWallR, frontWin, t);
+        return new(notch, roofs, [.. front], sideWall, sideWallR, frontWin, t);
     }
 
     /// <summary>Kviste er skjematiserte murverk i to enheter, utstyret er glass.</summary>
-    public static (List<Solid> Murverk, List<Solid> Utstyr, List<Solid> Flater, PlanItem Plan) DormerGeometry(Placed p, double coveringThickness)
+    public static (List<Solid> Walls, List<Solid> Roofs, List<Solid> Glass, PlanItem Plan) DormerGeometry(Placed p, double coveringThickness)
     {
         // Place has already accepted this opening, so the shape is taken as non-null here.
         var dr = DormerShape(p.Opening, p.Host, p.Center)!;
-        var m = new List<Solid>(); var flater = new List<Solid>(); var g = new List<Solid>();
+        var m = new List<Solid>(); var roofs = new List<Solid>(); var g = new List<Solid>();
         // Walls are extruded horizontally, upslope for the front and sideways for the cheeks, by
         // the wall thickness.
         var back = new Vec3(p.Host.N.X, p.Host.N.Y, 0) * dr.Thickness;
@@ -192,22 +192,22 @@ public static class RoofOpenings
             var ch = Prism.Extrude(dr.CheekL, null, lat, "dormer"); if (ch is not null) m.Add(ch);
             var cr = Prism.Extrude(dr.CheekR, null, -lat, "dormer"); if (cr is not null) m.Add(cr);
         }
-        foreach (var planSkive in dr.RoofPlanes)
+        foreach (var plane in dr.RoofPlanes)
         {
-            var nrmTak = VecMath.NewellNormal(planSkive).Normalized();
-            var cosTak = Math.Abs(nrmTak.Z);
+            var roofNormal = VecMath.NewellNormal(plane).Normalized();
+            var roofCos = Math.Abs(roofNormal.Z);
             // Divides by the cosine so the sloped covering keeps its thickness, plus 0.12,
             // measured square to the roof face.
-            var sveip = new Vec3(0, 0, (coveringThickness + 0.12) / cosTak);
-            var taket = Prism.Extrude(planSkive, null, sveip, "dormer-roof");
-            if (taket is not null) flater.Add(taket);
+            var sweep = new Vec3(0, 0, (coveringThickness + 0.12) / roofCos);
+            var roof = Prism.Extrude(plane, null, sweep, "dormer-roof");
+            if (roof is not null) roofs.Add(roof);
         }
         if (dr.FrontWindow is not null)
         {
             var gl = Prism.Extrude(dr.FrontWindow.Select(q => q + back * 0.4).ToArray(), null, back * 0.2, "glass");
             if (gl is not null) g.Add(gl);
         }
-        return (m, flater, g, new("overhead", true, [.. dr.Notch.Select(q => q.Xy)], MaxDetail: 2));
+        return (m, roofs, g, new("overhead", true, [.. dr.Notch.Select(q => q.Xy)], MaxDetail: 2));
     }
 
     public static IEnumerable<Quantity> Quantities(IReadOnlyList<Placed> placed)
@@ -228,7 +228,7 @@ public static class RoofOpenings
     }
 
     /// <summary>Antall kviste og den samlede takflaten på dem.</summary>
-    public static (int Vinduer, double Takflate) DormerRoofs(IReadOnlyList<Placed> placed)
+    public static (int Count, double RoofArea) DormerRoofs(IReadOnlyList<Placed> placed)
     {
         // Here, unlike in Quantities, openings whose shape comes back null are dropped rather than
         // assumed present.
