@@ -186,9 +186,9 @@ public static class StairSketch
         var landings = specs.Select(v => v.Area >= landingFrom).ToArray();
 
         var winders = new List<Winder>();
-        var pverticals = new List<Landing>();
+        var landingList = new List<Landing>();
         for (int i = 0; i < specs.Count; i++)
-            if (landings[i]) pverticals.Add(new Landing(specs[i].Ring, (i + 1) * h));
+            if (landings[i]) landingList.Add(new Landing(specs[i].Ring, (i + 1) * h));
             else winders.Add(new Winder(specs[i].Ring, (i + 1) * h, i + 1));
 
         // Le giron se juge sur les marches hors paliers.
@@ -200,18 +200,18 @@ public static class StairSketch
         var wide = inners.Select(l => Enumerable.Range(0, l.Length - 1)
             .Sum(i => (l[i + 1] - l[i]).Length)).ToList();
         var mn = wide.Min();
-        var ring0 = pverticals.Count > 0 ? specs.Where((_, i) => landings[i]).Min(v => v.Area) : mn;
+        var ring0 = landingList.Count > 0 ? specs.Where((_, i) => landings[i]).Min(v => v.Area) : mn;
 
         // Le nombre de contremarches de chaque volée, les paliers les séparant.
-        var gyron = new List<int>();
+        var flightRisers = new List<int>();
         // A flight counts its risers. It starts at 1, each ordinary tread adds one, and each
         // landing closes the flight. For example, tread, tread, landing, tread gives flights of 3
         // and 2.
         int g = 1;
         for (int i = 0; i < specs.Count; i++)
-            if (landings[i]) { gyron.Add(g); g = 1; }
+            if (landings[i]) { flightRisers.Add(g); g = 1; }
             else g++;
-        gyron.Add(g);
+        flightRisers.Add(g);
 
         var checks = new List<StairCheck>
         {
@@ -220,15 +220,15 @@ public static class StairSketch
             new("step", "2h + b", 2*h + owner, rules.StepMin, rules.StepMax, 2*h + owner >= rules.StepMin - 1e-6 && 2*h + owner <= rules.StepMax + 1e-6),
             // La largeur est celle de la contremarche la plus courte.
             new("width", "Width", mn, rules.MinWidth, null, mn >= rules.MinWidth - 1e-6),
-            new("flight", "Risers in a flight", gyron.Max(), rules.MinRisers, rules.MaxRisers,
-                gyron.All(x => x >= rules.MinRisers && x <= rules.MaxRisers)),
+            new("flight", "Risers in a flight", flightRisers.Max(), rules.MinRisers, rules.MaxRisers,
+                flightRisers.All(x => x >= rules.MinRisers && x <= rules.MaxRisers)),
         };
-        if (pverticals.Count > 0)
+        if (landingList.Count > 0)
             checks.Add(new("landing", "Landing", ring0, mn, null, ring0 >= mn - 1e-6));
 
         var sketchRun = new SketchRun(inners, side, outer, cuts, nuts, mids, landings);
         return new Resolved(spec with { Shape = "sketch" }, height, n, h, owner,
-            wide.Average(), ring0, [], pverticals, winders, checks, null, null, 0,
+            wide.Average(), ring0, [], landingList, winders, checks, null, null, 0,
             sketchRun);
     }
 
