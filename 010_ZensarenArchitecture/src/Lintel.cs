@@ -88,7 +88,7 @@ public sealed record LintelRule(
 	{
 		// A stale BeamType pointer (the catalog row gone since the pipeline was saved) leaves the rule
 		// as it is rather than failing.
-		if (BeamType is null || Mode != "precast" || LintelTypes.Read(m, BeamType) is not { } peace)
+		if (BeamType is null || Mode != "precast" || LintelTypes.Read(m, BeamType) is not { } lintelType)
 		{
 			// Returns the same instance rather than a copy, so callers can compare by reference to
 			// tell whether resolving changed anything.
@@ -100,13 +100,13 @@ public sealed record LintelRule(
 		return this with
 		{
 			// The catalog's standing bearing never overrides an own one.
-			Bearing = OwnBearing == true ? Bearing : peace.Bearing ?? Bearing,
-			Height = peace.Height,
+			Bearing = OwnBearing == true ? Bearing : lintelType.Bearing ?? Bearing,
+			Height = lintelType.Height,
 			Width = null,
 			// A Material set alongside BeamType is the finish over the precast beam; the beam's own
 			// wins otherwise.
-			Material = Material ?? peace.Material,
-			Product = new(peace.Name, peace.Width, peace.Height, peace.Lengths, peace.Manufacturer),
+			Material = Material ?? lintelType.Material,
+			Product = new(lintelType.Name, lintelType.Width, lintelType.Height, lintelType.Lengths, lintelType.Manufacturer),
 		};
 	}
 
