@@ -214,11 +214,11 @@ public sealed class HostedParts : ISplitFollower
         var byId = pieces.ToDictionary(p => p.Id);
         var ids = pieces.Select(p => p.Id).ToList();
         static double Sign(string role) => role == "Face.Left" ? -1 : 1;
-        static bool Friess(string role) => role is "Face.Left" or "Face.Right";
+        static bool IsSideFace(string role) => role is "Face.Left" or "Face.Right";
 
         Func<Vec2, Vec2>? Shift(string part, string role)
         {
-            if (Friess(role))
+            if (IsSideFace(role))
                 return q => new Vec2(q.X - Sign(role) * byId[part].S0, q.Y);
             // Outlines on faces other than left and right are not shifted and only the part
             // keeping the original id takes them.
@@ -230,7 +230,7 @@ public sealed class HostedParts : ISplitFollower
         string? PartAlong(Vec2 q, string role)
         {
             // A point on any other face belongs to the original wall.
-            if (!Friess(role))
+            if (!IsSideFace(role))
                 return was.Id;
             // A left-face outline runs against the centre line, so its X is negated to get the
             // distance along the wall; a point at X = -3 on the left face lies 3 along.
@@ -249,7 +249,7 @@ public sealed class HostedParts : ISplitFollower
             // kept this far inside its ends.
             Vec2? Into(string part, Vec2 q)
             {
-                if (!Friess(role))
+                if (!IsSideFace(role))
                     return null;
                 var p = byId[part];
                 // The margin is capped at half the part's length, so on a part shorter than twice
@@ -262,7 +262,7 @@ public sealed class HostedParts : ISplitFollower
             IEnumerable<string> SplitParts(Entity s)
             {
                 // On other faces a split stays only on the original wall.
-                if (!Friess(role))
+                if (!IsSideFace(role))
                     return [was.Id];
                 var pts = s.Attrs["points"] as System.Text.Json.Nodes.JsonArray ?? new System.Text.Json.Nodes.JsonArray();
                 var al = pts.Select(Uv).OfType<Vec2>().Select(q => q.X * Sign(role)).ToList();
