@@ -29,7 +29,7 @@ public static class JoinerySymbols
     static bool HingeLeft(string op) => op.EndsWith("-left");
 
     /// <summary>The door leaf in plan: sliding, lift-slide, folding, pivoting or swinging.</summary>
-    static List<JStroke> DoorLeafPlan(JinerySpecView s, JoineryPanel p, CellRect r, int level = 2)
+    static List<JStroke> DoorLeafPlan(JoinerySpecView s, JoineryPanel p, CellRect r, int level = 2)
     {
         var f = s.Spec.Frame; var fl = s.Spec.Frameless;
         double t = fl?.Glass ?? s.Spec.Sash.LeafThickness;
@@ -191,7 +191,7 @@ public static class JoinerySymbols
             list.Add(Rect(b.Min.X, b.Min.Y, b.Max.X, b.Max.Y, "thin"));
         // A garage door returns straight after its own plan, with the members drawn so far.
         if (GarageDoors.Of(s)) { list.AddRange(GarageDoors.Plan(s, z, level)); return list; }   // a one-piece curtain — no leaf or swing symbols
-        var scope = new JinerySpecView(s);
+        var scope = new JoinerySpecView(s);
         if (openMode != "closed")
             foreach (var p in Joinery.Normalised(s))
             {
@@ -630,5 +630,5 @@ public static class JoinerySymbols
                 new Vec2(pts.Max(p => p.X), pts.Max(p => p.Y)));
     }
 
-    private sealed record JinerySpecView(JoinerySpec Spec);
+    private sealed record JoinerySpecView(JoinerySpec Spec);
 }
