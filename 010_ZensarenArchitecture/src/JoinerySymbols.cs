@@ -331,10 +331,10 @@ public static class JoinerySymbols
         // Under the "handle" convention the apex goes to the side opposite the hinge. Under the
         // "hinge" convention it sits on the hinge side.
         JStroke TriangleSide(bool hingeAtLeft) => ApexSide(toHandle ? !hingeAtLeft : hingeAtLeft);
-        var cross = new JStroke([P(r.X0, r.Z1), P(bx, r.Z0), P(r.X1, r.Z1)], "thin", false, dashed);
-        var xpat = new JStroke([P(r.X0, r.Z0), P(bx, r.Z1), P(r.X1, r.Z0)], "thin", false, dashed);
-        var toward = toHandle ? xpat : cross;   // the bottom-hung mark
-        var intoward = toHandle ? cross : xpat; // the top-hung mark
+        var apexDown = new JStroke([P(r.X0, r.Z1), P(bx, r.Z0), P(r.X1, r.Z1)], "thin", false, dashed);
+        var apexUp = new JStroke([P(r.X0, r.Z0), P(bx, r.Z1), P(r.X1, r.Z0)], "thin", false, dashed);
+        var bottomHung = toHandle ? apexUp : apexDown;   // the bottom-hung mark
+        var topHung = toHandle ? apexDown : apexUp; // the top-hung mark
         double zn = r.X1 - r.X0, zh = r.Z1 - r.Z0;
         var w = zn; var h = zh;
         return op switch
@@ -343,10 +343,10 @@ public static class JoinerySymbols
                                    new JStroke([P(r.X0, r.Z1), P(r.X1, r.Z0)], "thin", false)] : [],
             "side-left" or "swing-left" or "double-acting-left" => [TriangleSide(true)],
             "side-right" or "swing-right" or "double-acting-right" => [TriangleSide(false)],
-            "tilt-turn-left" => [TriangleSide(true), toward],
-            "tilt-turn-right" => [TriangleSide(false), toward],
-            "bottom-hung" => [toward],
-            "top-hung" => [intoward],
+            "tilt-turn-left" => [TriangleSide(true), bottomHung],
+            "tilt-turn-right" => [TriangleSide(false), bottomHung],
+            "bottom-hung" => [bottomHung],
+            "top-hung" => [topHung],
             "pivot-vertical" =>
             [
                 new JStroke([P(bx, r.Z0 - 0.02), new Vec2(bx, (top?.Invoke(bx) ?? r.Z1) + 0.02)], "thin", false, true),
@@ -371,8 +371,8 @@ public static class JoinerySymbols
             [.. Arrow(P(bx - w / 4, zm), P(bx + w / 4, zm), "thin"),
              .. Arrow(P(bx - w / 4, zm - h / 8), P(bx - w / 4, zm), "thin")],
             // Tilt-slide: the slide arrow and the tilt mark.
-            "tilt-slide-left" => [.. Arrow(P(bx + w / 4, zm), P(bx - w / 4, zm), "thin"), toward],
-            "tilt-slide-right" => [.. Arrow(P(bx - w / 4, zm), P(bx + w / 4, zm), "thin"), toward],
+            "tilt-slide-left" => [.. Arrow(P(bx + w / 4, zm), P(bx - w / 4, zm), "thin"), bottomHung],
+            "tilt-slide-right" => [.. Arrow(P(bx - w / 4, zm), P(bx + w / 4, zm), "thin"), bottomHung],
             // Folding: a V per leaf; the handle convention is the hinge one mirrored.
             "folding-left" => !toHandle ? new List<JStroke>
             {
