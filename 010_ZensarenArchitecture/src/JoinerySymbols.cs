@@ -335,8 +335,7 @@ public static class JoinerySymbols
         var apexUp = new JStroke([P(r.X0, r.Z0), P(bx, r.Z1), P(r.X1, r.Z0)], "thin", false, dashed);
         var bottomHung = toHandle ? apexUp : apexDown;   // the bottom-hung mark
         var topHung = toHandle ? apexDown : apexUp; // the top-hung mark
-        double zn = r.X1 - r.X0, zh = r.Z1 - r.Z0;
-        var w = zn; var h = zh;
+        double w = r.X1 - r.X0, h = r.Z1 - r.Z0;
         return op switch
         {
             "fixed" => toHandle ? [new JStroke([P(r.X0, r.Z0), P(r.X1, r.Z1)], "thin", false),
