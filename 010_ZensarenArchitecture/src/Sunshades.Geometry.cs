@@ -310,7 +310,7 @@ public static partial class Sunshades
         // The cut height is measured from the floor level, not from the shade frame's own origin.
         var cut = f.ZFloor + cutHeight;
         var outs = new List<PlanItem>();
-        var boded = new HashSet<string>(); // each cut outline once
+        var seen = new HashSet<string>(); // each cut outline once
         var hull = new List<Vec2>();
         var band = new Dictionary<(string R, string V), List<Vec2>>(); // uncut parts, merged per role and variant
         foreach (var (role, kin) in b.Parts)
@@ -331,7 +331,7 @@ public static partial class Sunshades
                 // The key rounds vertices to the millimetre, so coincident cut outlines, such as
                 // repeated strips with the same footprint, are drawn only once.
                 var key = variant + string.Join(";", pts.Select(p => $"{Math.Round(p.X, 3)},{Math.Round(p.Y, 3)}"));
-                if (boded.Add(key)) outs.Add(new PlanItem(variant, true, pts));
+                if (seen.Add(key)) outs.Add(new PlanItem(variant, true, pts));
             }
         foreach (var ((_, variant), acc) in band)
         { var p = Polygon2.ConvexHull(acc); if (p != null && p.Length >= 3) outs.Add(new PlanItem(variant, true, p)); }
