@@ -552,8 +552,8 @@ public static class Slabs
             {
                 // A zero-thickness band has no body of its own, so its area is borrowed from the
                 // band that supports it.
-                var contac = ZeroLayerArea(m, slab, g, section, i);
-                if (contac is { } z)
+                var borrowed = ZeroLayerArea(m, slab, g, section, i);
+                if (borrowed is { } z)
                     yield return new QuantitySet("Zensaren_SlabLayerQuantities",
                         new[] { new Quantity("Width", 0, "LENGTH"),
                                 new Quantity("NetArea", z, "AREA", "Net area"),
