@@ -681,7 +681,7 @@ public static class Openings
                 BayWindows.Projecting(p.Spec)).WithPlaced(p);
             // Dressing cutters need the Placed set by WithPlaced, or their reported placement is
             // the default.
-            foreach (var cuttered in dressing.Cutters()) yield return cuttered;
+            foreach (var dressingCut in dressing.Cutters()) yield return dressingCut;
         }
     }
 
