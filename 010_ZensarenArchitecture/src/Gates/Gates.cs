@@ -59,8 +59,8 @@ public static class Gates
 				var created = CreateType(ctx, GateKinds.Find(st.Kind), (string?)a["name"] ?? st.Name, Over(st.Spec, a["spec"] as JsonObject));
 				return new JsonObject { ["id"] = created.Id };
 			}
-			var deprec = GateKinds.Find((string?)a["kind"]) ?? throw new Platform.CommandException($"A gate is one of {string.Join(", ", GateKinds.All.Select(k => k.Key))}.");
-			var born = CreateType(ctx, deprec, (string?)a["name"], a["spec"] as JsonObject);
+			var kind = GateKinds.Find((string?)a["kind"]) ?? throw new Platform.CommandException($"A gate is one of {string.Join(", ", GateKinds.All.Select(k => k.Key))}.");
+			var born = CreateType(ctx, kind, (string?)a["name"], a["spec"] as JsonObject);
 			return new JsonObject { ["id"] = born.Id };
 		});
 
@@ -499,14 +499,14 @@ public static class Gates
 		}
 		// The drawn opening angle: the gate's own, else the style's.
 		var span = Math.Clamp(open ?? s.OpeningAngle, 0, 180);
-		foreach (var (a, c, knife) in openings)
+		foreach (var (a, c, wicket) in openings)
 		{
 			var width = c - a;
 			// Each leaf: its hinge, its width and the side it reaches to.
 			List<(double Hinge, double Width, int Side)> leaves = [];
 			// A single leaf hinges on the right edge and reaches left; a left-handed gate comes
 			// out mirrored by the builder.
-			if (knife || s.Kind.Key is "swing" or "pedestrian")
+			if (wicket || s.Kind.Key is "swing" or "pedestrian")
 				leaves.Add((c - 0.01, width - 0.02, -1));
 			else if (s.Kind.Key == "folding")
 			{
@@ -539,7 +539,7 @@ public static class Gates
 				var lx = leaves.Count == 1 ? (leaves[0].Side > 0 ? c - 0.03 : a + 0.03) : (a + c) / 2;
 				b.Box("hardware", lx - 0.06, lx + 0.06, -frame / 2 - 0.03, frame / 2 + 0.03, 0.95, 1.15);
 			}
-			if (s.Motor && !knife)
+			if (s.Motor && !wicket)
 				foreach (var (x, w, side) in leaves.Take(s.Kind.Key == "folding" ? 0 : 2))
 					b.Box("motor", Math.Min(x, x + side * w * 0.6), Math.Max(x, x + side * w * 0.6),
 						go * (frame / 2 + 0.05) - 0.05, go * (frame / 2 + 0.05) + 0.05, 0.85, 0.95);
