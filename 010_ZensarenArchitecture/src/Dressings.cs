@@ -77,13 +77,13 @@ public static class WindowDressings
 		if (!s.IsDoor && d.WindowBox is { On: true } wb)
 		{
 			double len = Math.Max(0.1, wb.Width ?? s.Width);
-			double intend = f.Facade + Math.Max(0, wb.Gap);
+			double yIn = f.Facade + Math.Max(0, wb.Gap);
 			double topZ = -Math.Max(0, wb.Drop);
 			pieces.Add(new DressingPiece("windowbox", "Window box", new List<JoineryBox>
 			{
 				B("windowbox",
 					wb.Along - len / 2, wb.Along + len / 2,
-					intend, intend + Math.Max(0.05, wb.Depth),
+					yIn, yIn + Math.Max(0.05, wb.Depth),
 					topZ - Math.Max(0.05, wb.Height), topZ),
 			}, wb.Material, wb.Color));
 		}
