@@ -39,7 +39,7 @@ namespace Zensaren.Architecture
                     // above": a part with an empty material reads "nothing", a part thickness in
                     // metres is shown in millimetres, and the layer's own material closes the list
                     // as what lies above the parts.
-                    var list2 = l.Parts; string extra = list2 != null && list2.Count > 0 ? string.Join("; ", list2.Select(p => (p.Material.Length > 0 ? p.Material : "nothing") + " to " + Num(p.Height) + " m" + (p.Thickness == null ? "" : " (" + Num(p.Thickness.Value * 1000) + " mm)")))
+                    var parts = l.Parts; string extra = parts != null && parts.Count > 0 ? string.Join("; ", parts.Select(p => (p.Material.Length > 0 ? p.Material : "nothing") + " to " + Num(p.Height) + " m" + (p.Thickness == null ? "" : " (" + Num(p.Thickness.Value * 1000) + " mm)")))
                         + "; " + l.Material + " above" : null;
                     layers.Add(new IfcLayer(mat.Id, l.Thickness, l.Material, extra, "Finish"));
                 }
