@@ -308,10 +308,10 @@ public static class PartSketches
             // anywhere in this sketch.
             var fixedIds = (s["shapes"] as JsonArray ?? []).OfType<JsonObject>().Select(x => ((string?)x["id"])?.Trim()).OfType<string>().ToList();
             var list = new List<(string, Shape)>();
-            foreach (var node2 in s["shapes"] as JsonArray ?? [])
+            foreach (var shapeNode in s["shapes"] as JsonArray ?? [])
             {
-                var shape = Shape.From(node2) ?? throw new CommandException($"„{name}”: a shape is a line, a polyline, a circle or an arc.");
-                var candidate = ((string?)node2!["id"])?.Trim();
+                var shape = Shape.From(shapeNode) ?? throw new CommandException($"„{name}”: a shape is a line, a polyline, a circle or an arc.");
+                var candidate = ((string?)shapeNode!["id"])?.Trim();
                 var shapeId = candidate is { Length: > 0 } sh ? sh
                     : Next(fixedIds.Concat(list.Select(x => x.Item1)), "p");
                 if (!GoodId(shapeId)) throw new CommandException($"„{name}”: a shape's id is letters and digits („{shapeId}”).");
@@ -324,9 +324,9 @@ public static class PartSketches
             // pinned does the same for constraints: every written id is reserved before any "c" id
             // is minted.
             var pinned = (s["constraints"] as JsonArray ?? []).OfType<JsonObject>().Select(c => ((string?)c["id"])?.Trim()).OfType<string>().ToList();
-            foreach (var node2 in s["constraints"] as JsonArray ?? [])
+            foreach (var constraintNode in s["constraints"] as JsonArray ?? [])
             {
-                if (node2 is not JsonObject cc) throw new CommandException("„" + name + "”: each constraint is {kind, refs, …}.");
+                if (constraintNode is not JsonObject cc) throw new CommandException("„" + name + "”: each constraint is {kind, refs, …}.");
                 // Only kind, refs and the listed optional fields are carried over. Other fields on
                 // the input constraint are dropped, and the id is set after the check.
                 var c = new JsonObject { ["kind"] = (string?)cc["kind"], ["refs"] = (cc["refs"] as JsonArray)?.DeepClone() };
