@@ -15,7 +15,7 @@ public static partial class SketchConstraints
 {
     static (JsonObject Item, string? Message) Recorded(JsonObject item, IReadOnlyList<string> ids)
     {
-        var item2 = new JsonObject { ["kind"] = (string?)item["kind"] };
+        var recorded = new JsonObject { ["kind"] = (string?)item["kind"] };
         var refs = new JsonArray();
         foreach (var n in item["refs"] as JsonArray ?? [])
         {
@@ -36,13 +36,13 @@ public static partial class SketchConstraints
             else
                 refs.Add(new JsonObject { ["shape"] = (string?)r["shape"], ["part"] = part });
         }
-        item2["refs"] = refs;
+        recorded["refs"] = refs;
         if (item["value"] is JsonNode v)
-            item2["value"] = Json.Number(v) is { } number ? number : v.DeepClone();
-        if ((string?)item["formula"] is string f) item2["formula"] = f;
-        if (item["driving"] is JsonValue driving && driving.TryGetValue<bool>(out var is_driving)) item2["driving"] = is_driving;
-        if (item["place"] is JsonObject place) item2["place"] = place.DeepClone();
-        return (item2, null);
+            recorded["value"] = Json.Number(v) is { } number ? number : v.DeepClone();
+        if ((string?)item["formula"] is string f) recorded["formula"] = f;
+        if (item["driving"] is JsonValue driving && driving.TryGetValue<bool>(out var is_driving)) recorded["driving"] = is_driving;
+        if (item["place"] is JsonObject place) recorded["place"] = place.DeepClone();
+        return (recorded, null);
     }
 
     // Writes the constraints into the view's sketch. Every one is checked BEFORE anything is written: a bad one leaves
