@@ -150,14 +150,14 @@ public static class StairSketch
 
         // Les contremarches de gauche à droite, et chaque côté avec un sommet à chaque contremarche.
         var inners = bw.Select(r => aLeft ? r.Pts : r.Pts.Reverse().ToArray()).ToList();
-        // Each side gets a vertex at each riser. cuts and nuts give the index of that vertex in
+        // Each side gets a vertex at each riser. leftAt and rightAt give the index of that vertex in
         // side and outer.
-        var (side, cuts) = Side(aLeft ? e : f, [.. bw.Select(r => aLeft ? r.S : r.T)]);
-        var (outer, nuts) = Side(aLeft ? f : e, [.. bw.Select(r => aLeft ? r.T : r.S)]);
+        var (side, leftAt) = Side(aLeft ? e : f, [.. bw.Select(r => aLeft ? r.S : r.T)]);
+        var (outer, rightAt) = Side(aLeft ? f : e, [.. bw.Select(r => aLeft ? r.T : r.S)]);
         var n = bw.Count; var h = height / n;
         // Chaque marche : sa contremarche, le côté droit, la contremarche suivante à rebours,
         // puis le côté gauche à rebours.
-        var specs = new List<(Vec2[] Ring, double Area)>();
+        var specs = new List<(Vec2[] Ring, double Going)>();
         for (int i = 0; i + 1 < n; i++)
         {
             var ring = new List<Vec2>();
@@ -166,9 +166,9 @@ public static class StairSketch
             foreach (var p in inners[i]) Add(p);
             // The range excludes the vertices at the risers themselves, because the riser lines
             // already supply those corners.
-            for (int m = nuts[i] + 1; m < nuts[i + 1]; m++) Add(outer[m]);
+            for (int m = rightAt[i] + 1; m < rightAt[i + 1]; m++) Add(outer[m]);
             foreach (var p in inners[i + 1].Reverse()) Add(p);
-            for (int m = cuts[i + 1] - 1; m > cuts[i]; m--) Add(side[m]);
+            for (int m = leftAt[i + 1] - 1; m > leftAt[i]; m--) Add(side[m]);
             // The ring is implicitly closed, so a last point that repeats the first is dropped.
             if (ring.Count > 2 && (ring[^1] - ring[0]).Length <= 1e-7) ring.RemoveAt(ring.Count - 1);
             if (ring.Count < 3 || Math.Abs(Polygon2.SignedArea(ring)) < 1e-6)
@@ -183,7 +183,7 @@ public static class StairSketch
         // Un palier : une marche dont le pas d'une contremarche à l'autre dépasse une fois et
         // demie le giron maximal.
         double landingFrom = Math.Max(LandingMin, 1.5 * rules.TreadMax);
-        var landings = specs.Select(v => v.Area >= landingFrom).ToArray();
+        var landings = specs.Select(v => v.Going >= landingFrom).ToArray();
 
         var winders = new List<Winder>();
         var landingList = new List<Landing>();
@@ -192,15 +192,15 @@ public static class StairSketch
             else winders.Add(new Winder(specs[i].Ring, (i + 1) * h, i + 1));
 
         // Le giron se juge sur les marches hors paliers.
-        var tg = specs.Where((_, i) => !landings[i]).Select(v => v.Area).ToList();
+        var tg = specs.Where((_, i) => !landings[i]).Select(v => v.Going).ToList();
         // With no ordinary treads, the going is set from the step rule. For example, with StepMin
         // = 0.60, StepMax = 0.65 and h = 0.175, it is 0.625 - 0.35 = 0.275, then clamped to the
         // tread range.
-        var owner = tg.Count > 0 ? tg.Average() : Math.Clamp((rules.StepMin + rules.StepMax) / 2 - 2 * h, rules.TreadMin, rules.TreadMax);
+        var going = tg.Count > 0 ? tg.Average() : Math.Clamp((rules.StepMin + rules.StepMax) / 2 - 2 * h, rules.TreadMin, rules.TreadMax);
         var wide = inners.Select(l => Enumerable.Range(0, l.Length - 1)
             .Sum(i => (l[i + 1] - l[i]).Length)).ToList();
         var mn = wide.Min();
-        var ring0 = landingList.Count > 0 ? specs.Where((_, i) => landings[i]).Min(v => v.Area) : mn;
+        var landingLength = landingList.Count > 0 ? specs.Where((_, i) => landings[i]).Min(v => v.Going) : mn;
 
         // Le nombre de contremarches de chaque volée, les paliers les séparant.
         var flightRisers = new List<int>();
@@ -216,19 +216,19 @@ public static class StairSketch
         var checks = new List<StairCheck>
         {
             new("riser", "Riser", h, rules.RiserMin, rules.RiserMax, h >= rules.RiserMin - 1e-6 && h <= rules.RiserMax + 1e-6),
-            new("tread", "Tread", owner, rules.TreadMin, rules.TreadMax, tg.All(d => d >= rules.TreadMin - 1e-6 && d <= rules.TreadMax + 1e-6)),
-            new("step", "2h + b", 2*h + owner, rules.StepMin, rules.StepMax, 2*h + owner >= rules.StepMin - 1e-6 && 2*h + owner <= rules.StepMax + 1e-6),
+            new("tread", "Tread", going, rules.TreadMin, rules.TreadMax, tg.All(d => d >= rules.TreadMin - 1e-6 && d <= rules.TreadMax + 1e-6)),
+            new("step", "2h + b", 2*h + going, rules.StepMin, rules.StepMax, 2*h + going >= rules.StepMin - 1e-6 && 2*h + going <= rules.StepMax + 1e-6),
             // La largeur est celle de la contremarche la plus courte.
             new("width", "Width", mn, rules.MinWidth, null, mn >= rules.MinWidth - 1e-6),
             new("flight", "Risers in a flight", flightRisers.Max(), rules.MinRisers, rules.MaxRisers,
                 flightRisers.All(x => x >= rules.MinRisers && x <= rules.MaxRisers)),
         };
         if (landingList.Count > 0)
-            checks.Add(new("landing", "Landing", ring0, mn, null, ring0 >= mn - 1e-6));
+            checks.Add(new("landing", "Landing", landingLength, mn, null, landingLength >= mn - 1e-6));
 
-        var sketchRun = new SketchRun(inners, side, outer, cuts, nuts, mids, landings);
-        return new Resolved(spec with { Shape = "sketch" }, height, n, h, owner,
-            wide.Average(), ring0, [], landingList, winders, checks, null, null, 0,
+        var sketchRun = new SketchRun(inners, side, outer, leftAt, rightAt, mids, landings);
+        return new Resolved(spec with { Shape = "sketch" }, height, n, h, going,
+            wide.Average(), landingLength, [], landingList, winders, checks, null, null, 0,
             sketchRun);
     }
 
