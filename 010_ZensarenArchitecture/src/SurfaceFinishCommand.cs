@@ -19,15 +19,15 @@ public static partial class FinishZones
 		// A zone with a seed is erased by removing every zone whose seed falls in the picked
 		// region. Without a seed the region is instead painted bare, because a zone without a seed
 		// cannot be removed for one region alone.
-		var own=Owners(rs,hits);var seed2=own[ix]??throw new CommandException("Nothing is painted there.");if(Seed(seed2)!=null){foreach(var z in hits.Where(z=>Seed(z)is{}p&&RegionAt(rs,p)==ix))ctx.Remove(z.Id);return null;}
+		var own=Owners(rs,hits);var owner=own[ix]??throw new CommandException("Nothing is painted there.");if(Seed(owner)!=null){foreach(var z in hits.Where(z=>Seed(z)is{}p&&RegionAt(rs,p)==ix))ctx.Remove(z.Id);return null;}
 		Paint(ctx,host,f,pm,new JsonObject{["bare"]=true},false);return null;}
 
 	internal JsonNode PickFace(IQueryContext q,JsonObject a){var m=q.Model;var e=m.Get((string)a["id"]??"");if(e==null||Args.TryPoint3(a["point"])is not{}pt)return null;
-		var onZone=e.Class==Class?e:null;if(onZone!=null){e=m.Get(onZone.Str("hostId")??"");if(e==null)return null;}var f3=Paintable(q.Services,e,m);
+		var onZone=e.Class==Class?e:null;if(onZone!=null){e=m.Get(onZone.Str("hostId")??"");if(e==null)return null;}var faces=Paintable(q.Services,e,m);
 		// The face is picked in this order: a zone's own face role; the slab top when no normal is
 		// given; otherwise the nearest face. Walls without a normal are limited to the "Face."
 		// roles. The tolerance is 1 with no normal and 0.3 with one.
-		var nOpen=Args.TryPoint3(a["normal"],true);var face=onZone!=null?f3.FirstOrDefault(x=>x.Role==onZone.Str("face")):!nOpen.HasValue&&e.Class=="IfcSlab"?f3.FirstOrDefault(x=>x.Role=="Top"):FaceAt(m,e,!nOpen.HasValue&&e.Class=="IfcWall"?f3.Where(x=>x.Role.StartsWith("Face.",StringComparison.Ordinal)).ToList():f3,pt,nOpen,nOpen==null?1:.3);
+		var nOpen=Args.TryPoint3(a["normal"],true);var face=onZone!=null?faces.FirstOrDefault(x=>x.Role==onZone.Str("face")):!nOpen.HasValue&&e.Class=="IfcSlab"?faces.FirstOrDefault(x=>x.Role=="Top"):FaceAt(m,e,!nOpen.HasValue&&e.Class=="IfcWall"?faces.Where(x=>x.Role.StartsWith("Face.",StringComparison.Ordinal)).ToList():faces,pt,nOpen,nOpen==null?1:.3);
 		if(face==null)return null;var frame=FrameOf(m,q.Services,e,face.Role);if(frame==null)return null;var rs=Regions(m,frame,e.Id);var at=OnFace(frame,pt,a["point"] is JsonArray de&&de.Count==2);var i=RegionAt(rs,at);
 		var loop=i>=0?rs[i].Loop:frame.Outline;var owner=i>=0?Owners(rs,OnFace(m,e.Id,frame.Face.Role))[i]:null;
 		var o=new JsonObject{["role"]=face.Role,["label"]=face.Label,["normal"]=new JsonArray(frame.N.X,frame.N.Y,frame.N.Z),
