@@ -88,14 +88,14 @@ public static class BalconyModule
             foreach (var other in ctx.Model.RelatedOf(type.Id, "IfcRelDefinesByType")
                 .Where(x => x.Class == Class && x.Id != b.Id).ToList())
             {
-                var values2 = other.CloneAttrs();
+                var otherAttrs = other.CloneAttrs();
                 foreach (var (k, v) in values)
                 {
-                    values2[k] = v?.DeepClone();
+                    otherAttrs[k] = v?.DeepClone();
                 }
                 // Other balconies bound to the style are settled too, so their recesses and frames
                 // follow the new values.
-                Settle(ctx, other.With(attrs: values2));
+                Settle(ctx, other.With(attrs: otherAttrs));
             }
             return new JsonObject { ["styleId"] = type.Id };
         });
