@@ -154,10 +154,10 @@ public static class UnderStairs
             // enumerated.
             foreach (var x in ctx.Model.OfClass(Class).Where(x => x.Id == from || x.Str("style") == sid).ToList())
             {
-                JsonObject attrs2 = x.CloneAttrs();
-                attrs2["spec"] = spec.ToJson();
-                attrs2["style"] = sid;
-                ctx.Replace(x.With(null, attrs2));
+                JsonObject elementAttrs = x.CloneAttrs();
+                elementAttrs["spec"] = spec.ToJson();
+                elementAttrs["style"] = sid;
+                ctx.Replace(x.With(null, elementAttrs));
             }
             return new JsonObject { ["styleId"] = sid };
         });
