@@ -321,9 +321,9 @@ public static class FloorSlopes
             {
                 // A layer no piece moves is extruded flat at its own depth. This is cheaper than
                 // meshing and gives a clean prism.
-                var slab2 = Prism.ExtrudeFootprint(layer, own, top + from, to - from, name);
-                if (slab2 != null)
-                    parts.Add(new GeometryPart(name, color, slab2, material, $"layer:{index}"));
+                var layerSlab = Prism.ExtrudeFootprint(layer, own, top + from, to - from, name);
+                if (layerSlab != null)
+                    parts.Add(new GeometryPart(name, color, layerSlab, material, $"layer:{index}"));
                 continue;
             }
 
