@@ -430,15 +430,15 @@ public static class Openings
                 CurtainCells.CheckDoor(edit.Model, opening);
                 continue;
             }
-            var spec2 = Sized(spec, opening);
+            var sizedSpec = Sized(spec, opening);
             // ReferenceEquals finds an unchanged spec: Sized returns the type's own instance when
             // the fill has no own size, which the first check already covered.
-            if (!ReferenceEquals(spec2, spec) && Joinery.Problem(spec2) is { } sized)
-                throw new CommandException($"„{opening.Name}”, {spec2.Width * 1000:0} × {spec2.Height * 1000:0}: {sized}");
+            if (!ReferenceEquals(sizedSpec, spec) && Joinery.Problem(sizedSpec) is { } sized)
+                throw new CommandException($"„{opening.Name}”, {sizedSpec.Width * 1000:0} × {sizedSpec.Height * 1000:0}: {sized}");
             // Each fill is checked at its opening's structural sill against the new size; the
             // first misfit aborts the whole edit.
             CheckFits(edit.Model, wall, o.Num("along"), OpeningSills.StructuralSill(edit.Model, o, wall),
-                spec2.Width, spec2.Height, o.Id);
+                sizedSpec.Width, sizedSpec.Height, o.Id);
         }
     }
 
