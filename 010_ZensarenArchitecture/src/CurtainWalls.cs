@@ -877,12 +877,12 @@ public static class CurtainWalls
         {
             // A shaped outline is in curve units; it is scaled to the chord so the frame meets the
             // bay's ends on an arched wall.
-            var span2 = Math.Max(l.U[p.I1] - l.U[p.I0], 1e-9);
-            var ring2 = p.Outline.Select(q => new Vec2((q.X - l.U[p.I0]) * chord / span2, q.Y)).ToList();
-            if (InsetConvex(ring2, fw) is { } inner)
+            var curveSpan = Math.Max(l.U[p.I1] - l.U[p.I0], 1e-9);
+            var scaledOutline = p.Outline.Select(q => new Vec2((q.X - l.U[p.I0]) * chord / curveSpan, q.Y)).ToList();
+            if (InsetConvex(scaledOutline, fw) is { } inner)
             {
                 var normal = new Vec3(d.Perp.X, d.Perp.Y, 0);
-                var frame = Prism.Extrude(Loop(ring2, t1), [Loop(inner, t1)], normal * ps.FrameDepth, "frame");
+                var frame = Prism.Extrude(Loop(scaledOutline, t1), [Loop(inner, t1)], normal * ps.FrameDepth, "frame");
                 // The frame's key takes the panel key's suffix, so panel:2:1 gives frame:2:1.
                 if (frame is not null) parts.Add(new(name + " frame", frameColor, frame, frameMat, $"frame{p.Key["panel".Length..]}"));
                 var glass = Prism.Extrude(Loop(inner, pt1), null, normal * ps.Thickness, "panel");
