@@ -42,8 +42,8 @@ public sealed record CurtainGrid(string Mode, int Count = 1, double Spacing = 1.
             default:
                 // Any other mode, i.e. "max", picks the fewest equal spans no wider than Spacing:
                 // extent 4, spacing 1.5 gives 3 spans, lines at 1.33 and 2.67.
-                var spans2 = Math.Max(1, (int)Math.Ceiling(extent / Math.Max(Spacing, 0.05) - 1e-9));
-                for (var i = 1; i < spans2; i++) raw.Add(extent * i / spans2);
+                var spanCount = Math.Max(1, (int)Math.Ceiling(extent / Math.Max(Spacing, 0.05) - 1e-9));
+                for (var i = 1; i < spanCount; i++) raw.Add(extent * i / spanCount);
                 break;
         }
         // Only finite positions strictly inside the extent survive, so generated end lines and
