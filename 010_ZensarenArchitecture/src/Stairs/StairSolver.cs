@@ -123,8 +123,8 @@ namespace Zensaren.Architecture.Stairs
                             flights.Add(new Flight(nBetween + 1, pivot + u * (wDir / 2) + v * (wDir / 2), v, z));
                             z += (nBetween + 1) * h;
                             // The second fan is offset along v by the width of the between-run.
-                            var fan2 = pivot + v * (wDir / 2 + nBetween * bTarget);
-                            winds.AddRange(Fan(fan2, [fan2 + u * wDir, fan2 + u * wDir + v * wDir, fan2 + v * wDir], k2, z, h, split[0] + k1 + nBetween));
+                            var secondFan = pivot + v * (wDir / 2 + nBetween * bTarget);
+                            winds.AddRange(Fan(secondFan, [secondFan + u * wDir, secondFan + u * wDir + v * wDir, secondFan + v * wDir], k2, z, h, split[0] + k1 + nBetween));
                             z += (k2 - 1) * h;
                             p = pivot + v * (wDir + nBetween * bTarget);
                             heading = -u;
