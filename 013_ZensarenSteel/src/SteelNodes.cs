@@ -478,15 +478,15 @@ public static class SteelNodes
         // When the frame's axis lies along the plane normal, the frame's origin vector stands in
         // as up.
         up = up.Length > 1e-6 ? up.Normalized() : o;
-        var across5 = Vec3.Cross(n, up).Normalized();
+        var plateAcross = Vec3.Cross(n, up).Normalized();
         var O = On(default);
         var tf = ax.Section.Flange > 0 ? ax.Section.Flange : ax.Section.Web;
-        var depth5 = haunch?.Depth ?? 0;
+        var haunchDepth = haunch?.Depth ?? 0;
         // With a haunch, the bottom flange thickness is the haunch plate's thickness.
-        var width5 = haunch is not null ? haunch.Plates(ax.Section).Item2 : tf;
+        var tfBot = haunch is not null ? haunch.Plates(ax.Section).Item2 : tf;
         // The plate runs from the top flange to the bottom one, a haunch's depth lower where there is one.
-        return new(O, across5, up, n,
-            Vec3.Dot(up, On(new(0, fl)) - O), Vec3.Dot(up, On(new(0, web - depth5)) - O), tf, width5, ax.Section.Width);
+        return new(O, plateAcross, up, n,
+            Vec3.Dot(up, On(new(0, fl)) - O), Vec3.Dot(up, On(new(0, web - haunchDepth)) - O), tf, tfBot, ax.Section.Width);
     }
 
     /// <summary>Where the bolt rows sit on an end plate: one in the extension, when it is long
@@ -836,8 +836,8 @@ public static class SteelNodes
         // Its end, bolted through the flange of the member it holds.
         var (_, axx) = a.Frame;
         var tfa = a.Section.Flange > 0 ? a.Section.Flange : a.Section.Web;
-        var sign2 = Math.Sign(Vec3.Dot(axx, c.Start - c.End)); if (sign2 == 0) sign2 = 1;
-        parts.Bolt(c.End + axx * (sign2 * (tfa / 2 + tp)), axx * (double)-sign2, tfa + tp);
+        var endSign = Math.Sign(Vec3.Dot(axx, c.Start - c.End)); if (endSign == 0) endSign = 1;
+        parts.Bolt(c.End + axx * (endSign * (tfa / 2 + tp)), axx * (double)-endSign, tfa + tp);
         return 1;
     }
 
