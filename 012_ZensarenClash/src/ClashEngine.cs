@@ -97,27 +97,27 @@ public static class ClashEngine
 	{
 		var items = job.Items;
 		var pairs = new List<(int, int)>();
-		var active1 = new List<int>();
+		var activeList = new List<int>();
 		var centreMin = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue);
 		var centreMax = -centreMin;
 		
 		for (var i = 0; i < items.Count; i++)
 			if (member[i] != 0)
 			{
-				active1.Add(i);
+				activeList.Add(i);
 				var centre = (items[i].Min + items[i].Max) * 0.5;
 				centreMin = Collisions.Min(centreMin, centre);
 				centreMax = Collisions.Max(centreMax, centre);
 			}
 		
-		if (active1.Count < 2)
+		if (activeList.Count < 2)
 			return pairs;
 		
 		var extents = centreMax - centreMin;
 		// Sweeps along the axis where element centres spread most, which keeps the active stack
 		// short.
 		var axis = extents.X >= extents.Y && extents.X >= extents.Z ? 0 : extents.Y >= extents.Z ? 1 : 2;
-		var active = active1.ToArray();
+		var active = activeList.ToArray();
 		// Both the sort key and the stack test subtract grow, so pairs whose boxes are up to
 		// 2*grow apart along the axis still meet; dropping it from either side loses near
 		// clearance pairs.
