@@ -56,19 +56,19 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         // The material is taken from the body part the picked face belongs to, so a pulled solid
         // matches that part; with no matching part it has none.
         var body = ctx.Query.Geometry(e.Id)?.Parts.FirstOrDefault(x => BrepPick.Face([x.Solid], p, n) is not null);
-        var request2 = new JsonObject
+        var prismAttrs = new JsonObject
         {
             ["operation"] = "prism", ["depth"] = d, ["normal"] = Features.J(face.Normal),
             ["host"] = e.Id,
             ["outline"] = new JsonArray(face.Outer.Select(q => Features.J(q)).ToArray()),
             ["holes"] = new JsonArray(face.Holes.Select(h => (JsonNode)new JsonArray(h.Select(q => Features.J(q)).ToArray())).ToArray()),
         };
-        if (body?.Material is { } material) request2["material"] = material;
+        if (body?.Material is { } material) prismAttrs["material"] = material;
         // A negative depth marks the prism as a void; the subtract relation below is what cuts it
         // from the host.
-        if (d < 0) request2["void"] = true;
+        if (d < 0) prismAttrs["void"] = true;
         var message = d > 0 ? $"Pulled from {e.Name}" : $"Pushed into {e.Name}";
-        var solid = new Entity(ctx.NewId(), "IfcBuildingElementProxy", message, request2);
+        var solid = new Entity(ctx.NewId(), "IfcBuildingElementProxy", message, prismAttrs);
         ctx.Add(solid);
         Spatial.Contain(ctx, storey.Id, solid.Id);
         if (d < 0)
@@ -248,7 +248,7 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
                 // The steps that swept it are points on that plane: move them with it.
                 if (e.Attrs["features"] is JsonArray swept && swept.Count > 0)
                 {
-                    var attrs1 = e.CloneAttrs(); attrs1["features"] = MoveOnPlane(swept, face, d); ctx.Replace(e.With(attrs: attrs1));
+                    var movedAttrs = e.CloneAttrs(); movedAttrs["features"] = MoveOnPlane(swept, face, d); ctx.Replace(e.With(attrs: movedAttrs));
                 }
                 return "sketch";
             }
