@@ -48,13 +48,13 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
         var storey = Spatial.StoreyOf(edit.Model, e.Id);
         // These are relations where e is one of the related ends. Interference relations are never
         // carried over.
-        var out1 = edit.Model.Relations
+        var carried = edit.Model.Relations
             .Where(x => x.Related.Contains(e.Id) && x.Class != "IfcRelInterferesElements")
             .Select(x => (x.Class, x.Relating))
             .ToList();
         // These are relations that e drives. Voids and fills are dropped along with interference,
         // since they tie openings to the old recipe.
-        var verbs = edit.Model.Relations
+        var driven = edit.Model.Relations
             .Where(x => x.Relating == e.Id
                 && x.Class is not ("IfcRelInterferesElements" or "IfcRelVoidsElement" or "IfcRelFillsElement"))
             .ToList();
@@ -69,11 +69,11 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
 
         // Each carried relation is re-made only if its other end still exists, so a relating
         // element removed in the same edit is skipped.
-        foreach (var (rel, end) in out1)
+        foreach (var (rel, end) in carried)
             if (edit.Model.Get(end) is not null) EditRelations.RelateAll(edit, rel, end, [id]);
         // Driven relations are copied with a fresh id and the new element as relating. They are
         // skipped if any related element is gone.
-        foreach (var rel in verbs)
+        foreach (var rel in driven)
             if (rel.Related.All(r => edit.Model.Get(r) is not null))
                 edit.AddRelation(rel with { Id = edit.NewId(), Relating = id });
         // The storey is checked again because re-relating above may already have contained the
