@@ -225,7 +225,7 @@ public static class Features
                 // with no warning.
                 if (count < 2) return (null, null);
                 if (count > 500) return (null, "an array keeps to 500 copies.");
-                var parts2 = new List<Solid> { cur };
+                var copies = new List<Solid> { cur };
                 for (var i = 1; i < count; i++)
                 {
                     Func<Vec3, Vec3> shift;
@@ -248,16 +248,16 @@ public static class Features
                         var by = step * i;
                         shift = p => p + by;
                     }
-                    parts2.Add(SolidBuilder.Transform(cur, shift));
+                    copies.Add(SolidBuilder.Transform(cur, shift));
                 }
                 if (c.Booleans == null) return (null, "it needs the boolean library (manifold), missing here.");
                 // Copies that touch share coplanar faces, and a ring's last copy meets its first:
                 // sink each into the one before it.
-                for (var i = 1; i < parts2.Count; i++) parts2[i] = Flush.Sunk(parts2[i], parts2[i - 1]);
+                for (var i = 1; i < copies.Count; i++) copies[i] = Flush.Sunk(copies[i], copies[i - 1]);
                 // This is also done for linear arrays. It needs three or more copies, because with
                 // two the last was already sunk into the first by the loop above.
-                if (parts2.Count > 2) parts2[^1] = Flush.Sunk(parts2[^1], parts2[0]);
-                return (c.Booleans.Union(parts2, cur.Tag), null);
+                if (copies.Count > 2) copies[^1] = Flush.Sunk(copies[^1], copies[0]);
+                return (c.Booleans.Union(copies, cur.Tag), null);
             }
             case "move":
             {
