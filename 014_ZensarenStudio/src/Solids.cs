@@ -580,9 +580,9 @@ public static class Solids
             var body = Loft(OrientAll(stations, d), false, d, ee);
             return new(body, body is null ? "The loft could not be built." : null);
         }
-        var body2 = Loft(OrientAll(rings, (slices[1] - slices[0]).Normalized()), false,
+        var lofted = Loft(OrientAll(rings, (slices[1] - slices[0]).Normalized()), false,
             (slices[1] - slices[0]).Normalized(), (slices[^1] - slices[^2]).Normalized());
-        return new(body2, body2 is null ? "The loft could not be built." : null);
+        return new(lofted, lofted is null ? "The loft could not be built." : null);
     }
 
     /// <summary>The skinned B-spline surface through the exact profiles, each placed by its own
