@@ -74,14 +74,13 @@ internal sealed class WallAttach : IAttachable
         // With a spec, the entity is rebuilt through the same writer Attach uses, so the preview
         // matches what would be stored.
         var c = asIf is null ? e : e.With(attrs: Attrs(m, e, asIf));
-        // Despite its name, this holds the wall's height, and it is reported as `height`.
-        var thickness = Walls.HeightOf(m, c);
+        var height = Walls.HeightOf(m, c);
         var z = Spatial.Base(m, c);
-        var result = new JsonObject { ["base"] = Math.Round(z, 6), ["height"] = Math.Round(thickness, 6) };
+        var result = new JsonObject { ["base"] = Math.Round(z, 6), ["height"] = Math.Round(height, 6) };
         var problems = new JsonArray();
         var start = Walls.Start(c);
-        var end2 = Walls.End(c);
-        var length = (end2 - start).Length;
+        var endPoint = Walls.End(c);
+        var length = (endPoint - start).Length;
         // A curved or zero-length wall gets no straight profile; curved: says whether it is an arc.
         if (PathCurve.Of(c).IsArc || length < 1e-6)
         {
@@ -89,16 +88,16 @@ internal sealed class WallAttach : IAttachable
         }
         else
         {
-            var dir = (end2 - start).Normalized();
+            var dir = (endPoint - start).Normalized();
             var sections = Walls.Section(m, c);
             var yMin = sections.Min(b => b.From);
             var yMax = sections.Max(b => b.To);
-            var axis = new RoofTop.WallAxis(start, dir, length, z, thickness, yMax - yMin);
+            var axis = new RoofTop.WallAxis(start, dir, length, z, height, yMax - yMin);
             // Without a profile the top is flat at the wall's height, e.g. [(0, 3), (5, 3)] for a
             // 5 long wall of height 3.
-            var top = WallTops.Profile(c, axis, m, services) ?? [(0.0, thickness), (length, thickness)];
+            var top = WallTops.Profile(c, axis, m, services) ?? [(0.0, height), (length, height)];
             // Built height is never below the nominal height, even when the profile dips under it.
-            result["built"] = Math.Round(Math.Max(thickness, top.Max(p => p.Item2)), 6);
+            result["built"] = Math.Round(Math.Max(height, top.Max(p => p.Item2)), 6);
             result["profile"] = new JsonArray(top.Select(p => new JsonArray(Math.Round(p.Item1, 6), Math.Round(p.Item2, 6))).ToArray());
             JsonNode pt(double u, double y, double v) { var p = start + dir * u + dir.Perp * y; return new JsonArray(Math.Round(p.X, 6), Math.Round(p.Y, 6), Math.Round(z + v, 6)); }
             result["top"] = new JsonArray(top.Select(p => (JsonNode)pt(p.Item1, 0, p.Item2)).ToArray());
