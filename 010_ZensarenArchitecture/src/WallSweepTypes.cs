@@ -501,13 +501,13 @@ public static class WallSweepTypes
                 // Several lost keys on one type accumulate onto the already updated copy instead
                 // of overwriting each other.
                 var t = types.GetValueOrDefault(typeId) ?? byId[typeId];
-                var attrs2 = t.CloneAttrs();
+                var typeAttrs = t.CloneAttrs();
                 // `node as JsonArray` yields null for a non-array; treat that as a missing sweep list.
-                var array = attrs2.TryGetPropertyValue(Key, out var sweepNode) ? sweepNode as JsonArray : null;
+                var array = typeAttrs.TryGetPropertyValue(Key, out var sweepNode) ? sweepNode as JsonArray : null;
                 array ??= [];
                 array.Add(def);
-                attrs2[Key] = array;
-                types[typeId] = t.With(null, attrs2, null);
+                typeAttrs[Key] = array;
+                types[typeId] = t.With(null, typeAttrs, null);
             }
 
             if (types.Count == 0)
