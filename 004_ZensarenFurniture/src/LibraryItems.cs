@@ -164,11 +164,11 @@ public static class LibraryItems
                                 && (string?)img["data"] is { Length: > 0 } data
                                 && (string?)img["mime"] is { } mime && Images.Mimes.Contains(mime))
                         {
-                            var img2 = new Entity(edit.NewId(), "ZensarenImage",
+                            var image = new Entity(edit.NewId(), "ZensarenImage",
                                 ((string?)img["name"])?.Trim() is { Length: > 0 } imageName ? imageName : entryName,
                                 new JsonObject { ["mime"] = mime, ["data"] = data });
-                            edit.Add(img2);
-                            attrs[attr] = img2.Id;
+                            edit.Add(image);
+                            attrs[attr] = image.Id;
                         }
                     edit.Add(new Entity(edit.NewId(), "IfcMaterial", entryName, attrs));
                 }
