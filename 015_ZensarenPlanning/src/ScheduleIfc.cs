@@ -224,7 +224,7 @@ public sealed class ScheduleIfc : IIfcProcesses
             // of its identification, else with the task of its name.
             var current = main.Tasks.Where(t => t.Identification != null)
                 .GroupBy(t => t.Identification!).ToDictionary(g => g.Key, g => g.First().Id);
-            var current2 = main.Tasks
+            var currentByName = main.Tasks
                 .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First().Id);
             foreach (var t in baselineSchedule.Tasks)
             {
@@ -235,7 +235,7 @@ public sealed class ScheduleIfc : IIfcProcesses
                 // identifications or names pair with the first task that carries them.
                 var to = named != null && main.Tasks.Any(x => x.Id == named) ? named :
                     t.Identification != null && current.TryGetValue(t.Identification, out var early) ? early :
-                    current2.GetValueOrDefault(t.Name);
+                    currentByName.GetValueOrDefault(t.Name);
                 if (to == null) { continue; }
                 var start = DateOnly.FromDateTime(baseStart);
                 var finish = DateOnly.FromDateTime(baseFinish);
