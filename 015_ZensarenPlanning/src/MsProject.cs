@@ -383,10 +383,10 @@ public static class MsProject
             var milestone = Val(t, "Milestone") == "1";
             var hours = Hours(Val(t, "Duration"));
             // Durations are rounded to whole working days.
-            var days1 = milestone ? 0 : (int)Math.Round(hours / hoursPerDay);
+            var durationDays = milestone ? 0 : (int)Math.Round(hours / hoursPerDay);
             // A non-milestone with some positive duration under half a day still gets 1 day rather
             // than 0.
-            if (!milestone && days1 == 0 && hours > 0) days1 = 1;
+            if (!milestone && durationDays == 0 && hours > 0) durationDays = 1;
             var constraint = Int(t, "ConstraintType", 0) switch { 2 => "mso", 4 => "snet", _ => null };
             var constraintDate = When(Val(t, "ConstraintDate")) is { } cd ? DateOnly.FromDateTime(cd) : (DateOnly?)null;
             // A constraint without a readable date is dropped.
@@ -417,7 +417,7 @@ public static class MsProject
                 && When(Val(bl, "Start")) is { } bs && When(Val(bl, "Finish")) is { } bf)
                 baseline = new(DateOnly.FromDateTime(bs), DateOnly.FromDateTime(bf),
                     (int)Math.Round(Hours(Val(bl, "Duration")) / hoursPerDay));
-            tasks.Add(new(uid, stamp, Val(t, "Name") ?? "", parent, days1, milestone && days1 == 0, constraint,
+            tasks.Add(new(uid, stamp, Val(t, "Name") ?? "", parent, durationDays, milestone && durationDays == 0, constraint,
                 constraintDate, When(Val(t, "Start")) is { } ts ? DateOnly.FromDateTime(ts) : null, false, null,
                 Val(t, "Notes"), payload, actualStart, actualFinish, complete, baseline));
         }
