@@ -66,15 +66,13 @@ public static partial class IfcImport
                 }
                 foreach (KeyValuePair<int, string> keyValuePair in reader.typeIds)
                 {
-                    int item;
-                    string item2;
-                    keyValuePair.Deconstruct(out item, out item2);
-                    int i = item;
-                    string text = item2;
-                    StepEntity orNull = reader.stepFile.Get(new StepRef(i));
-                    if (orNull != null && Reader.Str(orNull[0]) == gid)
+                    int typeEntityId;
+                    string mappedId;
+                    keyValuePair.Deconstruct(out typeEntityId, out mappedId);
+                    StepEntity typeEntity = reader.stepFile.Get(new StepRef(typeEntityId));
+                    if (typeEntity != null && Reader.Str(typeEntity[0]) == gid)
                     {
-                        return text;
+                        return mappedId;
                     }
                 }
                 return null;
@@ -95,45 +93,45 @@ public static partial class IfcImport
                 {
                     return;
                 }
-                StepEntity stepEntity = byId[id];
-                double? num = default;
-                string text = null;
+                StepEntity costItem = byId[id];
+                double? quantity = default;
+                string quantityKind = null;
                 // Only the first quantity counts, and only when its type has a known quantity
                 // name; otherwise quantity and unit both stay null.
-                StepEntity stepEntity2 = reader.Items(stepEntity[8]).FirstOrDefault<StepEntity>();
-                if (stepEntity2 != null)
+                StepEntity firstQuantity = reader.Items(costItem[8]).FirstOrDefault<StepEntity>();
+                if (firstQuantity != null)
                 {
-                    string text2 = Reader.QuantityName(stepEntity2.Type);
-                    if (text2 != null)
+                    string kind = Reader.QuantityName(firstQuantity.Type);
+                    if (kind != null)
                     {
-                        num = new double?(Reader.Num(stepEntity2[3]));
-                        text = text2;
+                        quantity = new double?(Reader.Num(firstQuantity[3]));
+                        quantityKind = kind;
                     }
                 }
-                List<IfcCostValueData> list = [];
-                foreach (StepEntity stepEntity3 in reader.Items(stepEntity[7]))
+                List<IfcCostValueData> values = [];
+                foreach (StepEntity costValue in reader.Items(costItem[7]))
                 {
-                    double num2 = Reader.Num(stepEntity3[2]);
-                    if (stepEntity3[3] == null && num != null)
+                    double unitValue = Reader.Num(costValue[2]);
+                    if (costValue[3] == null && quantity != null)
                     {
-                        double valueOrDefault = num.GetValueOrDefault();
-                        if (valueOrDefault > 0.0)
+                        double quantityValue = quantity.GetValueOrDefault();
+                        if (quantityValue > 0.0)
                         {
                             // A cost value with no unit basis in slot 3 is treated as a total and
                             // spread over the item quantity, e.g. 500 over a quantity of 20 gives
                             // 25 per unit; a zero or negative quantity leaves the value as it
                             // stands.
-                            num2 /= valueOrDefault;
+                            unitValue /= quantityValue;
                         }
                     }
-                    list.Add(new IfcCostValueData(Reader.Str(stepEntity3[6]) ?? "Material", num2));
+                    values.Add(new IfcCostValueData(Reader.Str(costValue[6]) ?? "Material", unitValue));
                 }
-                a.list.Add(new IfcCostItemData(Reader.CostItemId(stepEntity), Reader.Str(stepEntity[2]) ?? "Item", Reader.Str(stepEntity[5]), parent, num, text, list, measured.GetValueOrDefault<int, List<string>>(id) ?? [], "Zensaren_CostItem", reader.PropertiesOf(id, "Zensaren_CostItem"), tasksOf.GetValueOrDefault<int, List<string>>(id)));
-                foreach (int item in children.GetValueOrDefault<int, List<int>>(id) ?? [])
+                a.items.Add(new IfcCostItemData(Reader.CostItemId(costItem), Reader.Str(costItem[2]) ?? "Item", Reader.Str(costItem[5]), parent, quantity, quantityKind, values, measured.GetValueOrDefault<int, List<string>>(id) ?? [], "Zensaren_CostItem", reader.PropertiesOf(id, "Zensaren_CostItem"), tasksOf.GetValueOrDefault<int, List<string>>(id)));
+                foreach (int childId in children.GetValueOrDefault<int, List<int>>(id) ?? [])
                 {
                     // Children name this item's cost-item id as their parent, so the tree can be
                     // rebuilt from the flat list; the parent is always added before its children.
-                    CollectCostItems(item, Reader.CostItemId(stepEntity), ref a);
+                    CollectCostItems(childId, Reader.CostItemId(costItem), ref a);
                 }
             }
         }
@@ -195,72 +193,71 @@ public static partial class IfcImport
                 {
                     return null;
                 }
-                List<int> list = [];
+                List<int> weekdays = [];
                 // Working hours default to 08:00 to 16:00; a later work time with both clock
                 // values overrides earlier ones, so the last complete one wins.
-                TimeOnly timeOnly = new TimeOnly(8, 0);
-                TimeOnly timeOnly2 = new TimeOnly(16, 0);
-                foreach (StepEntity stepEntity in reader.Items(c[6]))
+                TimeOnly dayStart = new TimeOnly(8, 0);
+                TimeOnly dayEnd = new TimeOnly(16, 0);
+                foreach (StepEntity workingTime in reader.Items(c[6]))
                 {
-                    StepEntity orNull = reader.stepFile.Get(stepEntity[3]);
-                    if (orNull != null)
+                    StepEntity recurrence = reader.stepFile.Get(workingTime[3]);
+                    if (recurrence != null)
                     {
-                        List<object> list2 = orNull[2] as List<object>;
-                        if (list2 != null)
+                        List<object> weekdayComponent = recurrence[2] as List<object>;
+                        if (weekdayComponent != null)
                         {
                             // Weekday numbers may repeat across work times and are de-duplicated
                             // when the calendar is built.
-                            list.AddRange(from d in list2
+                            weekdays.AddRange(from d in weekdayComponent
                             select (int)Reader.Num(d));
                         }
-                        StepEntity stepEntity2 = reader.Items(orNull[7]).FirstOrDefault<StepEntity>();
-                        if (stepEntity2 != null)
+                        StepEntity timePeriod = reader.Items(recurrence[7]).FirstOrDefault<StepEntity>();
+                        if (timePeriod != null)
                         {
-                            TimeOnly? timeOnly3 = IfcImport.IfcClock(stepEntity2[0]);
-                            if (timeOnly3 != null)
+                            TimeOnly? clock = IfcImport.IfcClock(timePeriod[0]);
+                            if (clock != null)
                             {
-                                TimeOnly valueOrDefault = timeOnly3.GetValueOrDefault();
-                                timeOnly3 = IfcImport.IfcClock(stepEntity2[1]);
-                                if (timeOnly3 != null)
+                                TimeOnly periodStart = clock.GetValueOrDefault();
+                                clock = IfcImport.IfcClock(timePeriod[1]);
+                                if (clock != null)
                                 {
-                                    TimeOnly valueOrDefault2 = timeOnly3.GetValueOrDefault();
-                                    TimeOnly timeOnly4 = valueOrDefault;
-                                    timeOnly2 = valueOrDefault2;
-                                    timeOnly = timeOnly4;
+                                    TimeOnly periodEnd = clock.GetValueOrDefault();
+                                    dayEnd = periodEnd;
+                                    dayStart = periodStart;
                                 }
                             }
                         }
                     }
                 }
-                List<(DateOnly, DateOnly, string)> list3 = [];
-                foreach (StepEntity stepEntity3 in reader.Items(c[7]))
+                List<(DateOnly, DateOnly, string)> exceptions = [];
+                foreach (StepEntity exceptionTime in reader.Items(c[7]))
                 {
-                    DateTime? dateTime = IfcImport.IfcWhen(stepEntity3[4]);
-                    if (dateTime != null)
+                    DateTime? when = IfcImport.IfcWhen(exceptionTime[4]);
+                    if (when != null)
                     {
-                        DateTime valueOrDefault3 = dateTime.GetValueOrDefault();
-                        DateOnly fromDate = DateOnly.FromDateTime(valueOrDefault3);
-                        dateTime = IfcImport.IfcWhen(stepEntity3[5]);
+                        DateTime exceptionStart = when.GetValueOrDefault();
+                        DateOnly fromDate = DateOnly.FromDateTime(exceptionStart);
+                        when = IfcImport.IfcWhen(exceptionTime[5]);
                         // An exception period with no end date covers just its start day.
-                        list3.Add((fromDate, DateOnly.FromDateTime(dateTime.GetValueOrDefault(valueOrDefault3)), Reader.Str(stepEntity3[0]) ?? ""));
+                        exceptions.Add((fromDate, DateOnly.FromDateTime(when.GetValueOrDefault(exceptionStart)), Reader.Str(exceptionTime[0]) ?? ""));
                     }
                 }
-                string text = Reader.Str(c[0]);
+                string calendarId = Reader.Str(c[0]);
                 // A calendar without a global id gets one derived from its entity id, so
                 // re-importing the same file gives the same id.
-                return new IfcCalendarData(text ?? Step.Guid("calendar", c.Id.ToString(CultureInfo.InvariantCulture)), Reader.Str(c[2]) ?? "Calendar", list.Distinct<int>().ToList<int>(), timeOnly, timeOnly2, list3, "Zensaren_Calendar", reader.PropertiesOf(c.Id, "Zensaren_Calendar"));
+                return new IfcCalendarData(calendarId ?? Step.Guid("calendar", c.Id.ToString(CultureInfo.InvariantCulture)), Reader.Str(c[2]) ?? "Calendar", weekdays.Distinct<int>().ToList<int>(), dayStart, dayEnd, exceptions, "Zensaren_Calendar", reader.PropertiesOf(c.Id, "Zensaren_Calendar"));
             }
 
             internal IfcScheduleData BuildSchedule(string id, string name, DateTime? start, string predefined, List<StepEntity> top)
             {
                 Reader.TaskTreeWalker walker = new Reader.TaskTreeWalker();
                 walker.schedule = this;
-                walker.list = [];
+                walker.tasks = [];
                 walker.seen = [];
                 walker.children = parentOf.GroupBy(x => x.Value).ToDictionary(g => g.Key, SortChildren);
-                foreach (StepEntity stepEntity in top)
+                foreach (StepEntity topTask in top)
                 {
-                    walker.VisitTree(stepEntity);
+                    walker.VisitTree(topTask);
                 }
                 // Tasks taken by this schedule are marked claimed, so IsUnclaimedRoot leaves them
                 // out of any later catch-all schedule.
@@ -268,8 +265,8 @@ public static partial class IfcImport
                 // A calendar sequenced from any task in this schedule wins; failing that, a lone
                 // calendar in the file is assumed to apply, and with two or more unmatched ones
                 // the schedule gets none.
-                StepEntity stepEntity2 = calendars.FirstOrDefault(walker.IsSequencedBy) ?? ((calendars.Count == 1) ? calendars[0] : null);
-                IfcCalendarData ifcCalendarData = BuildCalendar(stepEntity2);
+                StepEntity calendar = calendars.FirstOrDefault(walker.IsSequencedBy) ?? ((calendars.Count == 1) ? calendars[0] : null);
+                IfcCalendarData ifcCalendarData = BuildCalendar(calendar);
                 // Hours per working day turn duration strings into days, e.g. a 08:00 to 16:00 day
                 // gives 8 hours, so 16 hours of work is 2 days. An inverted or empty day falls
                 // back to 8 so the division stays meaningful.
@@ -278,9 +275,9 @@ public static partial class IfcImport
                 {
                     hoursPerDay = 8.0;
                 }
-                Dictionary<int, string> taskIds = walker.list.ToDictionary(x => x.Id, x => IfcImport.IfcGlobalId(x));
+                Dictionary<int, string> taskIds = walker.tasks.ToDictionary(x => x.Id, x => IfcImport.IfcGlobalId(x));
                 List<IfcTaskData> tasks = [];
-                foreach (StepEntity task in walker.list)
+                foreach (StepEntity task in walker.tasks)
                 {
                     IfcTaskTimeData ifcTaskTimeData = null;
                     // The older schema has no task time entity, so its tasks carry no timing.
@@ -290,10 +287,10 @@ public static partial class IfcImport
                         if (taskTime != null && taskTime.Type == "IFCTASKTIME")
                         {
                             double? duration = IfcImport.DurationDays(Reader.Str(taskTime[4]), hoursPerDay);
-                            DateTime? dateTime = IfcImport.IfcWhen(taskTime[5]);
-                            DateTime? scheduleStart = dateTime ?? IfcImport.IfcWhen(taskTime[7]);
-                            dateTime = IfcImport.IfcWhen(taskTime[6]);
-                            DateTime? scheduleFinish = dateTime ?? IfcImport.IfcWhen(taskTime[8]);
+                            DateTime? when = IfcImport.IfcWhen(taskTime[5]);
+                            DateTime? scheduleStart = when ?? IfcImport.IfcWhen(taskTime[7]);
+                            when = IfcImport.IfcWhen(taskTime[6]);
+                            DateTime? scheduleFinish = when ?? IfcImport.IfcWhen(taskTime[8]);
                             DateTime? lateStart = IfcImport.IfcWhen(taskTime[9]);
                             DateTime? lateFinish = IfcImport.IfcWhen(taskTime[10]);
                             double? freeFloat = IfcImport.DurationDays(Reader.Str(taskTime[11]), hoursPerDay);
@@ -331,10 +328,10 @@ public static partial class IfcImport
                     }
                     else
                     {
-                        string value = (task[12] as StepEnum)?.Value;
+                        string predefinedType = (task[12] as StepEnum)?.Value;
                         // NOTDEFINED and USERDEFINED carry no real task type and are stored as
                         // null.
-                        taskType = ((value != null && value != "NOTDEFINED" && value != "USERDEFINED") ? value : null);
+                        taskType = ((predefinedType != null && predefinedType != "NOTDEFINED" && predefinedType != "USERDEFINED") ? predefinedType : null);
                     }
                     tasks.Add(new IfcTaskData(taskId, taskName, description, identification, parentTaskId, isMilestone, taskType, ifcTaskTimeData, "Zensaren_Task", reader.PropertiesOf(task.Id, "Zensaren_Task"), outputs.GetValueOrDefault<int, List<string>>(task.Id), inputs.GetValueOrDefault<int, List<string>>(task.Id)));
                 }
@@ -361,21 +358,19 @@ public static partial class IfcImport
                 DateTime? earliestTaskStart = (from d in tasks.Select(t => t.Time?.ScheduleStart)
                 where d != null
                 select d).Min<DateTime?>();
-                DateTime? dateTime7 = start;
-                DateTime dateTime8;
-                if (dateTime7 == null)
+                DateTime resolvedStart;
+                if (start == null)
                 {
-                    DateTime? ifcScheduleStart = earliestTaskStart;
                     // With no explicit start, the earliest task start is used, and today only when
                     // no task has one.
-                    dateTime8 = ((ifcScheduleStart != null) ? ifcScheduleStart.GetValueOrDefault() : DateTime.Today);
+                    resolvedStart = ((earliestTaskStart != null) ? earliestTaskStart.GetValueOrDefault() : DateTime.Today);
                 }
                 else
                 {
-                    dateTime8 = dateTime7.GetValueOrDefault();
+                    resolvedStart = start.GetValueOrDefault();
                 }
-                dateTime7 = default(DateTime?);
-                return new IfcScheduleData(id, name, dateTime8, dateTime7, predefined, ifcCalendarData, tasks, sequences);
+                DateTime? finish = default(DateTime?);
+                return new IfcScheduleData(id, name, resolvedStart, finish, predefined, ifcCalendarData, tasks, sequences);
             }
 
             internal List<int> SortChildren(IGrouping<int, KeyValuePair<int, int>> g)
@@ -400,8 +395,8 @@ public static partial class IfcImport
 
             internal bool IsUnclaimedRoot(StepEntity t)
             {
-                int num;
-                return !claimed.Contains(t.Id) && (!parentOf.TryGetValue(t.Id, out num) || !byId.ContainsKey(num));
+                int parentId;
+                return !claimed.Contains(t.Id) && (!parentOf.TryGetValue(t.Id, out parentId) || !byId.ContainsKey(parentId));
             }
 
             /// <summary>
@@ -410,8 +405,8 @@ public static partial class IfcImport
             /// </summary>
             internal string ResolveMappedId(string gid)
             {
-                string text;
-                if (!mapped.TryGetValue(gid, out text))
+                string mappedId;
+                if (!mapped.TryGetValue(gid, out mappedId))
                 {
                     if (edit.Model.Get(gid) == null)
                     {
@@ -419,7 +414,7 @@ public static partial class IfcImport
                     }
                     return gid;
                 }
-                return text;
+                return mappedId;
             }
         }
 
@@ -427,7 +422,7 @@ public static partial class IfcImport
         {
             public HashSet<int> seen;
 
-            public List<StepEntity> list;
+            public List<StepEntity> tasks;
 
             public Dictionary<int, List<int>> children;
 
@@ -441,15 +436,15 @@ public static partial class IfcImport
                 {
                     return;
                 }
-                this.list.Add(t);
-                foreach (int num in this.children.GetValueOrDefault<int, List<int>>(t.Id) ?? [])
+                this.tasks.Add(t);
+                foreach (int childId in this.children.GetValueOrDefault<int, List<int>>(t.Id) ?? [])
                 {
-                    StepEntity stepEntity;
+                    StepEntity child;
                     // Child ids not in the task lookup are skipped, so only known tasks are
                     // walked.
-                    if (this.schedule.byId.TryGetValue(num, out stepEntity))
+                    if (this.schedule.byId.TryGetValue(childId, out child))
                     {
-                        this.VisitTree(stepEntity);
+                        this.VisitTree(child);
                     }
                 }
             }
@@ -483,53 +478,52 @@ public static partial class IfcImport
             internal void MeasureGated(int i)
             {
                 Reader.Gated gated = this.reader.gated[i];
-                string text = Reader.Str(gated.E[2]);
+                string name = Reader.Str(gated.E[2]);
                 Entity entity = this.view.Get(gated.Id);
                 if (entity == null)
                 {
                     // A gated element missing from the view was merged into another one, so it is
                     // recorded without a geometry comparison.
-                    this.measured[i] = new FidelityCheck(gated.Id, gated.IfcClass, "", text, false, true, null, null, null, null, "absorbed into another element (a finish made a layer of its wall)", null, "ifc", false, null, null, null, false, false);
+                    this.measured[i] = new FidelityCheck(gated.Id, gated.IfcClass, "", name, false, true, null, null, null, null, "absorbed into another element (a finish made a layer of its wall)", null, "ifc", false, null, null, null, false, false);
                     return;
                 }
-                List<MeshBuilder> list = this.bodies.GetValueOrDefault<int, List<MeshBuilder>>(gated.E.Id) ?? [];
+                List<MeshBuilder> fileBodies = this.bodies.GetValueOrDefault<int, List<MeshBuilder>>(gated.E.Id) ?? [];
                 // Source bodies of elements absorbed into this one are appended, so the comparison
                 // covers the merged geometry.
-                foreach (string text2 in Reader.Absorbed(entity))
+                foreach (string absorbedId in Reader.Absorbed(entity))
                 {
-                    Reader.Gated gated2;
-                    if (byGid.TryGetValue(text2, out gated2))
+                    Reader.Gated absorbed;
+                    if (byGid.TryGetValue(absorbedId, out absorbed))
                     {
-                        List<MeshBuilder> list2 = list;
-                        List<MeshBuilder> list3 = this.bodies.GetValueOrDefault<int, List<MeshBuilder>>(gated2.E.Id) ?? [];
-                        int num = list2.Count + list3.Count;
-                        List<MeshBuilder> list4 = new List<MeshBuilder>(num);
-                        CollectionsMarshal.SetCount<MeshBuilder>(list4, num);
-                        Span<MeshBuilder> span = CollectionsMarshal.AsSpan<MeshBuilder>(list4);
-                        int num2 = 0;
-                        Span<MeshBuilder> span2 = CollectionsMarshal.AsSpan<MeshBuilder>(list2);
-                        span2.CopyTo(span.Slice(num2, span2.Length));
-                        num2 += span2.Length;
-                        Span<MeshBuilder> span3 = CollectionsMarshal.AsSpan<MeshBuilder>(list3);
-                        span3.CopyTo(span.Slice(num2, span3.Length));
-                        num2 += span3.Length;
-                        list = list4;
+                        List<MeshBuilder> absorbedBodies = this.bodies.GetValueOrDefault<int, List<MeshBuilder>>(absorbed.E.Id) ?? [];
+                        int count = fileBodies.Count + absorbedBodies.Count;
+                        List<MeshBuilder> merged = new List<MeshBuilder>(count);
+                        CollectionsMarshal.SetCount<MeshBuilder>(merged, count);
+                        Span<MeshBuilder> mergedSpan = CollectionsMarshal.AsSpan<MeshBuilder>(merged);
+                        int offset = 0;
+                        Span<MeshBuilder> fileSpan = CollectionsMarshal.AsSpan<MeshBuilder>(fileBodies);
+                        fileSpan.CopyTo(mergedSpan.Slice(offset, fileSpan.Length));
+                        offset += fileSpan.Length;
+                        Span<MeshBuilder> absorbedSpan = CollectionsMarshal.AsSpan<MeshBuilder>(absorbedBodies);
+                        absorbedSpan.CopyTo(mergedSpan.Slice(offset, absorbedSpan.Length));
+                        offset += absorbedSpan.Length;
+                        fileBodies = merged;
                     }
                 }
-                List<MeshBuilder> list5 = RecognitionFidelity.Meshes(this.geometry(entity));
-                List<string> list6 = RecognitionFidelity.JoinedTo(this.view, gated.Id);
-                this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, text, list, list5, this.reader.options.Gate, gated.Clipped, "ifc", list6);
+                List<MeshBuilder> nativeBodies = RecognitionFidelity.Meshes(this.geometry(entity));
+                List<string> joinedTo = RecognitionFidelity.JoinedTo(this.view, gated.Id);
+                this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, name, fileBodies, nativeBodies, this.reader.options.Gate, gated.Clipped, "ifc", joinedTo);
                 // A failed but measured check gets one retry with the source bodies cut the way
                 // native elements are cut; the second result replaces the first only when cutting
                 // produced a new list.
                 if (!this.measured[i].Pass && this.measured[i].Measured && this.cutters != null && this.booleans != null)
                 {
-                    List<MeshBuilder> list7 = RecognitionFidelity.CutAsNative(entity, this.view, list, this.cutters, this.booleans);
+                    List<MeshBuilder> cutBodies = RecognitionFidelity.CutAsNative(entity, this.view, fileBodies, this.cutters, this.booleans);
                     // Cutting hands back the same list when nothing was cut, and rechecking it
                     // would repeat the first result.
-                    if (!ReferenceEquals(list7, list))
+                    if (!ReferenceEquals(cutBodies, fileBodies))
                     {
-                        this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, text, list7, list5, this.reader.options.Gate, gated.Clipped, "ifc", list6);
+                        this.measured[i] = RecognitionFidelity.Check(gated.Id, gated.IfcClass, entity.Class, name, cutBodies, nativeBodies, this.reader.options.Gate, gated.Clipped, "ifc", joinedTo);
                     }
                 }
             }
@@ -608,13 +602,13 @@ public static partial class IfcImport
 
             internal double GetScaledNumber(string k)
             {
-                object obj = this.properties.GetValueOrDefault(k);
-                if (obj is double)
+                object value = this.properties.GetValueOrDefault(k);
+                if (value is double)
                 {
-                    double num = (double)obj;
+                    double number = (double)value;
                     // Numeric properties are scaled into model units; a missing or non-numeric
                     // value gives 0.
-                    return num * this.context.reader.model.Scale;
+                    return number * this.context.reader.model.Scale;
                 }
                 return 0.0;
             }
@@ -683,7 +677,7 @@ public static partial class IfcImport
         {
             public HashSet<int> seen;
 
-            public List<IfcCostItemData> list;
+            public List<IfcCostItemData> items;
         }
 
         /// <summary>The entity whose unit slot ToUnitValue reads.</summary>

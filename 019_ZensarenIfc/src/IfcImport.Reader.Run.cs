@@ -370,14 +370,14 @@ public static partial class IfcImport
             var data = new List<IfcCostScheduleData>();
             foreach (var s in stepFile.OfType("IFCCOSTSCHEDULE"))
             {
-                var acc = new CostItemAccumulator { seen = [], list = [] };
+                var acc = new CostItemAccumulator { seen = [], items = [] };
                 foreach (var r in controls.Where(r => Ref(r[6]) == s.Id))
                     foreach (int i in Refs(r[4]))
                         if (ctx.byId.ContainsKey(i) && ctx.IsTopLevel(i)) ctx.CollectCostItems(i, null, ref acc);
-                if (acc.list.Count == 0) continue;
+                if (acc.items.Count == 0) continue;
                 var properties = PropertiesOf(s.Id, "Zensaren_Estimate");
                 data.Add(new IfcCostScheduleData(Str(s[0]) ?? Step.Guid("cost-schedule", s.Id.ToString(CultureInfo.InvariantCulture)),
-                    Str(s[2]) ?? "Cost schedule", Enum(s[6]), properties.FirstOrDefault(p => p.Key == "Currency").Value, acc.list, "Zensaren_Estimate", properties));
+                    Str(s[2]) ?? "Cost schedule", Enum(s[6]), properties.FirstOrDefault(p => p.Key == "Currency").Value, acc.items, "Zensaren_Estimate", properties));
             }
             if (data.Count == 0) return;
             foreach (var c in importers)
