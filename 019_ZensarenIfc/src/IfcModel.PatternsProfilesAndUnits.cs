@@ -33,7 +33,7 @@ public sealed partial class IfcModel
 
     public IfcProfilesRead ReadProfiles(string material = "steel", string source = null)
     {
-        var list = new List<string>();
+        var notes = new List<string>();
         var inMap = new HashSet<int>();
         // The pieces are collected before the main loop so that a profile used inside a composite
         // is never listed on its own as well.
@@ -45,7 +45,7 @@ public sealed partial class IfcModel
         foreach (var mp in File.OfType("IFCMATERIALPROFILE"))                        /* a profile named by a material profile takes its name and the name of its material */
             if (mp[3] is StepRef p) materials.TryAdd(p.Id, (Str(mp[0]), Str(File.Get(mp[2])?[0])));
         Dictionary<int, string> owners = null;                                       /* the name a product carries, which is what a program names the shape by */
-        var list2 = new List<(SectionProfile profile, Dictionary<string, RawValue> raw)>();
+        var found = new List<(SectionProfile profile, Dictionary<string, RawValue> raw)>();
         int unreadable = 0, centreLines = 0;
         var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var type in ProfileTypes) foreach (var e in File.OfType(type))
@@ -83,27 +83,27 @@ public sealed partial class IfcModel
                 if (had == json) continue;
                 p = p with { Name = key };
             }
-            names[key] = json; list2.Add((p, written.GetValueOrDefault(e.Id) ?? new Dictionary<string, RawValue>()));
+            names[key] = json; found.Add((p, written.GetValueOrDefault(e.Id) ?? new Dictionary<string, RawValue>()));
         }
         // Units are settled across all kept profiles together before any given values are
         // attached, so every profile is read against the same scales.
-        var scales = SettleScales(list2);
-        var out_ = new List<ProfileCheck>();
+        var scales = SettleScales(found);
+        var checks = new List<ProfileCheck>();
         var settled = new List<SectionProfile>();
-        foreach (var (profile, raw) in list2)
+        foreach (var (profile, raw) in found)
         {
             var given = GivenValues(profile, raw, scales);
             var used = profile with { Given = given };
             settled.Add(used);
-            out_.AddRange(ProfileProps.Checks(used));
+            checks.AddRange(ProfileProps.Checks(used));
         }
-        if (centreLines > 0) list.Add($"{centreLines} centre-line or curve profile(s) left out: they have no area.");
+        if (centreLines > 0) notes.Add($"{centreLines} centre-line or curve profile(s) left out: they have no area.");
         // These kinds are counted over the whole file, including any that sit inside a composite
         // or a derived profile.
-        int kept = File.OfType("IFCCENTERLINEPROFILEDEF").Count() + File.OfType("IFCTRAPEZIUMPROFILEDEF").Count()
+        int unsupported = File.OfType("IFCCENTERLINEPROFILEDEF").Count() + File.OfType("IFCTRAPEZIUMPROFILEDEF").Count()
                + File.OfType("IFCOPENCROSSPROFILEDEF").Count();
-        if (kept > 0) list.Add($"{kept} profile(s) of a kind Zensaren does not read (centre-line, trapezium, open cross) left out.");
-        return new IfcProfilesRead(settled, unreadable, list, out_);
+        if (unsupported > 0) notes.Add($"{unsupported} profile(s) of a kind Zensaren does not read (centre-line, trapezium, open cross) left out.");
+        return new IfcProfilesRead(settled, unreadable, notes, checks);
     }
 
     /* Turn one profile's data into a section. */
