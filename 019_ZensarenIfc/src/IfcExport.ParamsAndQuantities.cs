@@ -271,15 +271,15 @@ public static partial class IfcExport
                 }
                 // Grouped parts attach to their part occurrence when one exists, and otherwise to
                 // the element.
-                var entity2 = set.Part != null && grouped && partRefs.TryGetValue((e.Id, set.Part), out var pr) ? pr : entity;
+                var owner = set.Part != null && grouped && partRefs.TryGetValue((e.Id, set.Part), out var pr) ? pr : entity;
                 // The part is included in the gid key, so several parts' sets on one element get
                 // distinct ids.
-                var key2 = set.Part != null ? set.Name + "/" + set.Part : set.Name;
+                var setKey = set.Part != null ? set.Name + "/" + set.Part : set.Name;
                 // When the set stays on the element, the part's name goes into the description so
                 // the set is still identifiable.
-                var part = entity2 == entity && set.Part != null ? set.PartName ?? set.Part : null;
-                Define(entity2, StepFile.Add("IFCELEMENTQUANTITY", Gid(e.Id, "qto/" + key2), "$", Step.S(set.Name), Step.S(part), "$", Step.L(lines)),
-                    Gid(e.Id, "qto-rel/" + key2));
+                var part = owner == entity && set.Part != null ? set.PartName ?? set.Part : null;
+                Define(owner, StepFile.Add("IFCELEMENTQUANTITY", Gid(e.Id, "qto/" + setKey), "$", Step.S(set.Name), Step.S(part), "$", Step.L(lines)),
+                    Gid(e.Id, "qto-rel/" + setKey));
             }
         }
 
