@@ -393,11 +393,11 @@ public static class BosWriter
                 {
                     // Numbers are stored as floats and de-duplicated by value, so equal floats
                     // share one row in Numbers.
-                    var value2 = (float)number;
-                    if (!numbers.TryGetValue(value2, out var vi))
+                    var asFloat = (float)number;
+                    if (!numbers.TryGetValue(asFloat, out var vi))
                     {
-                        numbers[value2] = vi = d.Numbers.Count;
-                        d.Numbers.Add(value2);
+                        numbers[asFloat] = vi = d.Numbers.Count;
+                        d.Numbers.Add(asFloat);
                     }
 
                     d.Parameters.Add((entity,
