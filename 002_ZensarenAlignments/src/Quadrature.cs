@@ -74,12 +74,12 @@ public static class Quadrature
         double len = Math.Abs(b - a);
         // Panels are at most maxPanel long and turn at most about 0.5 rad each at the given turn
         // rate; e.g. 120 m at 0.01 rad/m gives max(3, 3) = 3 panels.
-        int num = Math.Max(1, Math.Max((int)Math.Ceiling(len / maxPanel), (int)Math.Ceiling(len * turnRate / 0.5)));
+        int panels = Math.Max(1, Math.Max((int)Math.Ceiling(len / maxPanel), (int)Math.Ceiling(len * turnRate / 0.5)));
         double sx = 0, sy = 0;
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < panels; i++)
         {
-            double pa = a + (b - a) * i / num, pb = a + (b - a) * (i + 1) / num;
-            var v = Adaptive(theta, pa, pb, Panel(theta, pa, pb), tol / num, 0);
+            double pa = a + (b - a) * i / panels, pb = a + (b - a) * (i + 1) / panels;
+            var v = Adaptive(theta, pa, pb, Panel(theta, pa, pb), tol / panels, 0);
             sx += v.X; sy += v.Y;
         }
         return new Vec2(sx, sy);
