@@ -13,11 +13,6 @@ namespace Zensaren.Protocol;
 
 public sealed partial class EngineDispatcher
 {
-    // The session and the project's files, under the names the other parts of this class use.
-    private Session engine => _session;
-    private Session _engine => _session;
-    private ProjectFiles package => _files;
-
     /// <summary>The engine's method table: one method and its parameters, to the call that serves it.
     /// The remote and history methods go through <see cref="CallAsync"/>.</summary>
     private (object? Result, Diff? Diff) Dispatch(string method, JsonObject p)

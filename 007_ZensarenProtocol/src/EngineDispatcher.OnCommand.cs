@@ -61,17 +61,17 @@ public sealed partial class EngineDispatcher
 
             // Set only after the role check, so a refused message never changes the engine's
             // author or connection.
-            _engine.Author = caller.Author;
-            _engine.Connection = caller.Connection;
+            _session.Author = caller.Author;
+            _session.Connection = caller.Connection;
 
-            _engine.Progress = ReportProgress;
+            _session.Progress = ReportProgress;
             HostFiles.GuestCall = caller.Remote;
 
             // Each operation runs with its own cancellation token.
             using var token = new CancellationTokenSource();
 
             _long = token;
-            _engine.Cancellation = token.Token;
+            _session.Cancellation = token.Token;
 
             // The inner finally restores the engine defaults before any outer catch runs, so the
             // next caller never inherits this caller's identity, progress sink, token or guest
@@ -113,13 +113,13 @@ public sealed partial class EngineDispatcher
                     }
 
                     // A remote caller gets the state current for its own author.
-                    result = caller.Remote ? full with { State = _engine.StateFor(caller.Author) } : full;
+                    result = caller.Remote ? full with { State = _session.StateFor(caller.Author) } : full;
                 }
 
                 // The project files' warnings come before engine warnings; an empty list becomes null so the
                 // reply omits the field.
                 var fileWarnings = _files.TakeWarnings();
-                var engineWarnings = _engine.TakeWarnings();
+                var engineWarnings = _session.TakeWarnings();
                 var warnings = new List<string>(fileWarnings.Count + engineWarnings.Count);
 
                 warnings.AddRange(fileWarnings);
@@ -129,10 +129,10 @@ public sealed partial class EngineDispatcher
             }
             finally
             {
-                _engine.Author = "me";
-                _engine.Connection = null;
-                _engine.Progress = null;
-                _engine.Cancellation = CancellationToken.None;
+                _session.Author = "me";
+                _session.Connection = null;
+                _session.Progress = null;
+                _session.Cancellation = CancellationToken.None;
                 _long = null;
 
                 HostFiles.GuestCall = false;

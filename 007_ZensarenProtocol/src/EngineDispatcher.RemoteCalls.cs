@@ -13,7 +13,7 @@ public sealed partial class EngineDispatcher
     {
         // Every command passes through this call before anything else runs, including the ones
         // that only read.
-        engine.RefuseDuringStep(true);
+        _session.RefuseDuringStep(true);
         var author = AuthorOf(p);
         var tokens = TokensOf(p);
         var asBytes = Flag(p, "bytes");
@@ -204,7 +204,7 @@ public sealed partial class EngineDispatcher
             {
                 // The history is cloned, so a throw anywhere before KeepRemotes leaves the stored
                 // history untouched.
-                var history = this.package.History(this.engine).Clone();
+                var history = this._files.History(this._session).Clone();
                 // A project can hold only one remote. A second add is refused even under another
                 // name.
                 if (history.Remotes.Count > 0)
@@ -216,7 +216,7 @@ public sealed partial class EngineDispatcher
                 var project = (string?)p["project"];
                 // Without an explicit name, the project file's name without extension is used, for
                 // example "Tower.syl" gives "Tower". An unsaved project falls back to "Project".
-                var projectName = (string?)p["projectName"] ?? (this.engine.Path is { } path
+                var projectName = (string?)p["projectName"] ?? (this._session.Path is { } path
                     ? Path.GetFileNameWithoutExtension(path) : "Project");
                 string location;
                 if (kind == "folder")
@@ -257,7 +257,7 @@ public sealed partial class EngineDispatcher
 
             case "remote.remove":
             {
-                var history = this.package.History(this.engine).Clone();
+                var history = this._files.History(this._session).Clone();
                 var removed = TheRemote(history, p);
                 history.Remotes.Remove(removed);
                 // The remote's entry in Seen goes with it, so a later remote of the same name
@@ -268,13 +268,13 @@ public sealed partial class EngineDispatcher
 
             case "remote.fetch":
             {
-                var history = this.package.History(this.engine).Clone();
+                var history = this._files.History(this._session).Clone();
                 var entry = TheRemote(history, p);
                 using var remote = await OpenRemote(entry, author, tokens);
                 var outcome = await RemoteOps.FetchAsync(remote, history, entry.Name, author, now);
                 // The fetched history is kept before the answer is built, so the status reflects
                 // the stored state.
-                this.package.KeepHistory(this.engine, history);
+                this._files.KeepHistory(this._session, history);
                 var remoteAnswer = new JsonObject
                 {
                     ["unchanged"] = outcome.Unchanged,
@@ -303,7 +303,7 @@ public sealed partial class EngineDispatcher
 
             case "remote.issueInfo":
             {
-                var history = this.package.History(this.engine);
+                var history = this._files.History(this._session);
                 return (IssueInfo(history, IssueRemote(history, p)), null);
             }
 
@@ -329,11 +329,11 @@ public sealed partial class EngineDispatcher
                 return await Clone(p, author, tokens, now);
 
             case "history.status":
-                return (Status(this.package.History(this.engine)), null);
+                return (Status(this._files.History(this._session)), null);
 
             case "history.log":
             {
-                var history = this.package.History(this.engine);
+                var history = this._files.History(this._session);
                 // The limit defaults to 200 when it is missing or not an integer.
                 return (Log(history, (p["limit"] as JsonValue)?.TryGetValue<int>(out var limit) == true ? limit : 200), null);
             }
@@ -342,7 +342,7 @@ public sealed partial class EngineDispatcher
             {
                 // A missing message commits with an empty one rather than being refused.
                 var committed = (string?)p["message"] ?? "";
-                var history = this.package.History(this.engine).Clone();
+                var history = this._files.History(this._session).Clone();
                 // A history that could not be read is never overwritten by a commit. It stays as
                 // it was found.
                 if (history.Unreadable is { } reason)
@@ -350,24 +350,24 @@ public sealed partial class EngineDispatcher
                         + "): it is kept as it is and cannot take a commit.");
                 // The package is built from the live engine; the commit records the manifest of the
                 // model as it keeps it (Kept), and the parts of that the save does not write go into the history.
-                var build = ProjectPackage.Build(this.engine);
-                var kept = ProjectPackage.Build(this.engine, Kept(history, this.engine.Model));
+                var build = ProjectPackage.Build(this._session);
+                var kept = ProjectPackage.Build(this._session, Kept(history, this._session.Model));
                 Zensaren.Package.Remote.CommitObject commit;
                 try
                 {
                     foreach (var (part, bytes) in kept.Parts) history.Add(part.Sha256, bytes, Zensaren.Package.Remote.ObjectKind.Blob);
                     commit = history.CommitLive(kept.Manifest, author, committed,
-                        this.engine.Model.Entities.Count(), now, IssuesApart(history));
+                        this._session.Model.Entities.Count(), now, IssuesApart(history));
                 }
                 catch (InvalidDataException ex) { throw new CommandException(ex.Message); }
                 // Project info is kept on the cloned history, so it is written together with the
                 // commit.
-                KeepCommittedInfo(history, Spatial.Project(this.engine.Model));
-                var (written, writtenDiff) = this.package.WriteHistory(
-                    this.engine, history, build, asBytes, new JsonObject { ["commit"] = CommitJson(commit, history) });
+                KeepCommittedInfo(history, Spatial.Project(this._session.Model));
+                var (written, writtenDiff) = this._files.WriteHistory(
+                    this._session, history, build, asBytes, new JsonObject { ["commit"] = CommitJson(commit, history) });
                 // The status is read back from the stored history after the write, not from the
                 // clone.
-                written["status"] = Status(this.package.History(this.engine));
+                written["status"] = Status(this._files.History(this._session));
                 return (written, writtenDiff);
             }
         }
