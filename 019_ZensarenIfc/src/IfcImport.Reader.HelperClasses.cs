@@ -64,11 +64,11 @@ public static partial class IfcImport
                 {
                     return gid;
                 }
-                foreach (KeyValuePair<int, string> keyValuePair in reader.typeIds)
+                foreach (KeyValuePair<int, string> typeIdEntry in reader.typeIds)
                 {
                     int typeEntityId;
                     string mappedId;
-                    keyValuePair.Deconstruct(out typeEntityId, out mappedId);
+                    typeIdEntry.Deconstruct(out typeEntityId, out mappedId);
                     StepEntity typeEntity = reader.stepFile.Get(new StepRef(typeEntityId));
                     if (typeEntity != null && Reader.Str(typeEntity[0]) == gid)
                     {
