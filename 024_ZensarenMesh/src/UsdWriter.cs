@@ -218,23 +218,23 @@ public static partial class UsdWriter
             o.Append("            }\n");
             // Scalar maps are raw data (sRGB would corrupt them), sampled through the
             // material's shared primvars:st reader.
-            foreach (var (sid, file, golden) in new[] {
+            foreach (var (sid, file, scalar) in new[] {
                 ("Roughness", roughFile, (float)pbr.Roughness),
                 ("Occlusion", occlFile, 1f) })
             {
                 if (file == null) continue;
                 // UsdPreviewSurface has no occlusionStrength, so the ao strength bakes into the
                 // input — a bias pulling it toward 1 when softened (strength 1 is identity).
-                var gold = sid == "Occlusion" ? 1f - (float)pbr.AoStrength : 0f;
+                var bias = sid == "Occlusion" ? 1f - (float)pbr.AoStrength : 0f;
                 // Roughness is scaled by the material's scalar roughness, with no bias.
-                var scale = sid == "Occlusion" ? (float)pbr.AoStrength : golden;
+                var scale = sid == "Occlusion" ? (float)pbr.AoStrength : scalar;
                 o.Append($"\n            def Shader \"{sid}\"\n            {{\n");
                 o.Append("                uniform token info:id = \"UsdUVTexture\"\n");
                 o.Append($"                asset inputs:file = @{file}@\n");
                 o.Append("                token inputs:sourceColorSpace = \"raw\"\n");
                 o.Append($"                float4 inputs:scale = ({MeshMath.F(scale)}, {MeshMath.F(scale)}, {MeshMath.F(scale)}, 1)\n");
-                if (gold != 0f)
-                    o.Append($"                float4 inputs:bias = ({MeshMath.F(gold)}, {MeshMath.F(gold)}, {MeshMath.F(gold)}, 0)\n");
+                if (bias != 0f)
+                    o.Append($"                float4 inputs:bias = ({MeshMath.F(bias)}, {MeshMath.F(bias)}, {MeshMath.F(bias)}, 0)\n");
                 o.Append($"                float2 inputs:st.connect = <{path}/St.outputs:result>\n");
                 o.Append("                token inputs:wrapS = \"repeat\"\n                token inputs:wrapT = \"repeat\"\n");
                 o.Append("                float outputs:r\n");
