@@ -243,7 +243,7 @@ public static class CdeIssue
             ["note"] = note,
             ["files"] = new JsonArray(c.files.Select(static f => (JsonNode)f.ToJson()).ToArray()),
         };
-        if (version is { } earned) request["version"] = earned;
+        if (version is { } versionNumber) request["version"] = versionNumber;
         if (of is not null) request["of"] = of;
         // Recording goes through a session command so the issue appears in the returned diff;
         // everything before this changes no model state.
