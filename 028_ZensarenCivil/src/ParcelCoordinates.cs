@@ -16,83 +16,83 @@ public sealed class ParcelCoordinates : IScheduleSource
 
 	public static IReadOnlyList<Vec2> Parcel(IModelView m)
 	{
-		foreach (Entity item in m.OfClass("IfcGeographicElement"))
+		foreach (Entity element in m.OfClass("IfcGeographicElement"))
 		{
-			IReadOnlyList<Vec2> readOnlyList = global::Zensaren.Civil.Terrains.Contour(item, "parcel");
-			if (readOnlyList != null && readOnlyList.Count >= 3)
+			IReadOnlyList<Vec2> contour = global::Zensaren.Civil.Terrains.Contour(element, "parcel");
+			if (contour != null && contour.Count >= 3)
 			{
-				return readOnlyList;
+				return contour;
 			}
 		}
 		// Geographic elements take priority; a site feature is used only when none of them has a
 		// parcel contour of at least three points.
-		Entity entity = m.OfClass("ZensarenSiteFeature").FirstOrDefault((Entity f) => global::Zensaren.Civil.SiteFeatures.Kind(f) == "parcel");
-		List<Vec2> list;
-		if (entity == null)
+		Entity feature = m.OfClass("ZensarenSiteFeature").FirstOrDefault((Entity f) => global::Zensaren.Civil.SiteFeatures.Kind(f) == "parcel");
+		List<Vec2> points;
+		if (feature == null)
 		{
 			return null;
 		}
-		list = global::Zensaren.Civil.SiteFeatures.Points(entity).Select((Vec3 p) => p.Xy).ToList();
-		if (list == null || list.Count < 3)
+		points = global::Zensaren.Civil.SiteFeatures.Points(feature).Select((Vec3 p) => p.Xy).ToList();
+		if (points == null || points.Count < 3)
 		{
 			return null;
 		}
-		return list;
+		return points;
 	}
 
 	public ScheduleGrid Grid(IQueryContext q)
 	{
 		IModelView model = q.Model;
-		bool num = GeoRef.Georeferenced(model);
-		List<IReadOnlyList<string>> list = new List<IReadOnlyList<string>>();
-		IReadOnlyList<Vec2> readOnlyList = Parcel(model);
-		string label;
-		string obj;
-		if (readOnlyList != null)
+		bool georeferenced = GeoRef.Georeferenced(model);
+		List<IReadOnlyList<string>> rows = new List<IReadOnlyList<string>>();
+		IReadOnlyList<Vec2> parcel = Parcel(model);
+		string northLabel;
+		string eastLabel;
+		if (parcel != null)
 		{
-			for (int i = 0; i < readOnlyList.Count; i++)
+			for (int i = 0; i < parcel.Count; i++)
 			{
-				double item;
-				double item2;
-				if (!num)
+				double east;
+				double north;
+				if (!georeferenced)
 				{
-					(item2, item) = (readOnlyList[i].Y, readOnlyList[i].X);
+					(north, east) = (parcel[i].Y, parcel[i].X);
 				}
 				else
 				{
-					var (lon, lat) = GeoRef.ToMap(model, readOnlyList[i]);
-					item = lon;
-					item2 = lat;
+					var (lon, lat) = GeoRef.ToMap(model, parcel[i]);
+					east = lon;
+					north = lat;
 				}
-				list.Add(new string[4]
+				rows.Add(new string[4]
 				{
 					(i + 1).ToString(CultureInfo.InvariantCulture),
-					item2.ToString("0.000", CultureInfo.InvariantCulture),
-					item.ToString("0.000", CultureInfo.InvariantCulture),
-					(readOnlyList[(i + 1) % readOnlyList.Count] - readOnlyList[i]).Length.ToString("0.00", CultureInfo.InvariantCulture)
+					north.ToString("0.000", CultureInfo.InvariantCulture),
+					east.ToString("0.000", CultureInfo.InvariantCulture),
+					(parcel[(i + 1) % parcel.Count] - parcel[i]).Length.ToString("0.00", CultureInfo.InvariantCulture)
 				});
 			}
-			list.Add(new string[4]
+			rows.Add(new string[4]
 			{
 				"S",
 				"",
 				"",
-				Math.Abs(Polygon2.SignedArea(readOnlyList)).ToString("0.00", CultureInfo.InvariantCulture) + " m²"
+				Math.Abs(Polygon2.SignedArea(parcel)).ToString("0.00", CultureInfo.InvariantCulture) + " m²"
 			});
 		}
-		if (!num)
+		if (!georeferenced)
 		{
-			label = "Y (m, plan)";
-			obj = "X (m, plan)";
+			northLabel = "Y (m, plan)";
+			eastLabel = "X (m, plan)";
 		}
 		else
 		{
 			// Falls back to "map" when the model names no coordinate reference system.
 			string text = "N (m, " + (Location.Crs(model) ?? "map") + ")";
-			obj = "E (m)";
-			label = text;
+			eastLabel = "E (m)";
+			northLabel = text;
 		}
-		return new ScheduleGrid(Label, new string[4] { "Point", label, obj, "Side to next (m)" }, list, null);
+		return new ScheduleGrid(Label, new string[4] { "Point", northLabel, eastLabel, "Side to next (m)" }, rows, null);
 	}
 
 	internal static string FormatNumber(double v, string f = "0.000")
