@@ -114,7 +114,7 @@ public static class ClimateLoads
             return;
         }
 
-        var palement = 0;
+        var snowPlanes = 0;
         foreach (var c in snow)
         {
             var wind = c.WindDirection is string dir ? (Vec2?)Climate.Vector(dir) : null;
@@ -155,12 +155,12 @@ public static class ClimateLoads
             {
                 // The note reports the largest plane count of any kept case rather than a sum, so
                 // several cases on the same roofs do not inflate it.
-                palement = Math.Max(palement, made.Count);
+                snowPlanes = Math.Max(snowPlanes, made.Count);
                 derived.AddRange(made);
             }
         }
-        if (palement > 0)
-            notes.Add($"Snow on {palement} roof plane{(palement == 1 ? "" : "s")} and uncovered floor piece{(palement == 1 ? "" : "s")}: s = γIs·μ1·Ce·Ct·s0,k = {N(site.Importance)} × μ1 × {N(site.Ce)} × {N(site.Ct)} × {N(site.S0k)} kN/m² " +
+        if (snowPlanes > 0)
+            notes.Add($"Snow on {snowPlanes} roof plane{(snowPlanes == 1 ? "" : "s")} and uncovered floor piece{(snowPlanes == 1 ? "" : "s")}: s = γIs·μ1·Ce·Ct·s0,k = {N(site.Importance)} × μ1 × {N(site.Ce)} × {N(site.Ct)} × {N(site.S0k)} kN/m² " +
             $"per m² of plan, μ1 0.8 to 30°, 0.8(60 − α)/30 to 60°, 0 past; drifted with 0.5 μ1 " +
             $"on the planes facing the wind; {Climate.Indicative}.");
         notes.Add("Not derived yet: snow drifts at parapets and changes of level (EN 1991-1-3 §6.2), " +
