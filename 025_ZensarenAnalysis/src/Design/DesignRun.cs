@@ -655,7 +655,7 @@ public sealed class DesignRun
         // A slab's minimum follows EN 1992 per metre strip; a wall's is 0.1 % of its thickness.
         var minimum = slab ? ConcreteDesign.MinAs(1, z, c) : 0.001 * d;
         var limit = c.Fyd;
-        double sneed = 0; int secCol = -1, secSet = -1;
+        double shear = 0; int secCol = -1, secSet = -1;
         double comp = 0; int compCol = -1, compSet = -1;
         // The supports: the bars' ends and the other surfaces' nodes — a slab hands its shear to them.
         var webs = p.Elements.SelectMany(e => new[] { e.I, e.J })
@@ -677,7 +677,7 @@ public sealed class DesignRun
                     // VRd,c takes the larger x-direction reinforcement, never less than the
                     // minimum.
                     var vrd = ConcreteDesign.VRdc(1, z, Math.Max(minimum, Math.Max(need[0], need[2])), c).Item1;
-                    if (!webs.Contains(ids[i]) && vv / vrd > sneed) { sneed = vv / vrd; secCol = i; secSet = s; }
+                    if (!webs.Contains(ids[i]) && vv / vrd > shear) { shear = vv / vrd; secCol = i; secSet = s; }
                 }
                 else
                 {
@@ -707,8 +707,8 @@ public sealed class DesignRun
              new("as,x top", bars[2] * 1e4, "cm²/m"), new("as,y top", bars[3] * 1e4, "cm²/m"), new("as,min", minimum * 1e4, "cm²/m")],
             slab ? "Wood–Armer's moments at each node (the patch-recovered values), the rectangular block on a metre's strip; utilisation: the bars needed over 0.04 Ac." : "Each face's bars from n/2 ± m/z (n tension positive, z the bars' lever arm); bottom: the face away from the wall's normal; minimum 9.6.2 / 9.6.3.", true));
         if (slab && secCol >= 0)
-            checks.Add(new("concrete.slabShear", "Slab shear without shear reinforcement", "SR EN 1992-1-1 6.2.2", sneed,
-                [new("vEd/VRd,c", sneed, "")], "v = √(vx² + vy²) on a metre's strip, off the supports' lines (where the slab hands its shear to them); punching (6.4) not checked.", true)
+            checks.Add(new("concrete.slabShear", "Slab shear without shear reinforcement", "SR EN 1992-1-1 6.2.2", shear,
+                [new("vEd/VRd,c", shear, "")], "v = √(vx² + vy²) on a metre's strip, off the supports' lines (where the slab hands its shear to them); punching (6.4) not checked.", true)
             { Combination = sets[Math.Min(secSet, sets.Count - 1)].Key, CombinationName = sets[Math.Min(secSet, sets.Count - 1)].Name, X = 0 });
         if (!slab && compCol >= 0)
             checks.Add(new("concrete.wallCompression", "Wall compression", "SR EN 1992-1-1 6.1", comp,
