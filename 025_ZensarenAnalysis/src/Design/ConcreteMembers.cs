@@ -128,8 +128,8 @@ public static class ConcreteMembers
         // The face with the larger tensile area governs the reported values; a tie goes to the
         // bottom.
         var governing = bottomAs >= topAs
-            ? (s: pos, sfat: bottomAs, ssup: bottomComp, k: kBottom, z: zBottom, which: "bottom")
-            : (s: neg, sfat: topAs, ssup: topComp, k: kTop, z: zTop, which: "top");
+            ? (s: pos, tension: bottomAs, compression: bottomComp, k: kBottom, z: zBottom, which: "bottom")
+            : (s: neg, tension: topAs, compression: topComp, k: kTop, z: zTop, which: "top");
         yield return new("concrete.bending", "Bending reinforcement", N + " 6.1, 9.2.1.1", (bottom + top) / asMax,
             new[] { new Shown("MEd", governing.s.Mz, "kN·m"), new Shown("K", governing.k, ""), new Shown("K'", c.KPrime, ""), new Shown("z", governing.z, "m"),
                 new Shown("As bottom", Cm2(bottom), "cm²"), new Shown("As top", Cm2(top), "cm²"), new Shown("As,min", Cm2(min), "cm²"), new Shown("As,max", Cm2(asMax), "cm²") },
@@ -141,10 +141,10 @@ public static class ConcreteMembers
         if (mzAbs > 1e-6)
         {
             var dz = m.B - c.Edge;
-            var (fat, comp, k, _) = ConcreteDesign.Bending(mzAbs, m.H, dz, c.Edge, c);
-            need[4] = Math.Max(need[4], fat + comp);
-            yield return new("concrete.bendingWeak", "Bending about the weak axis", N + " 6.1", (fat + comp) / asMax,
-                new[] { new Shown("Mz,Ed", mzAbs, "kN·m"), new Shown("K", k, ""), new Shown("As each side", Cm2(fat + comp), "cm²") },
+            var (tension, comp, k, _) = ConcreteDesign.Bending(mzAbs, m.H, dz, c.Edge, c);
+            need[4] = Math.Max(need[4], tension + comp);
+            yield return new("concrete.bendingWeak", "Bending about the weak axis", N + " 6.1", (tension + comp) / asMax,
+                new[] { new Shown("Mz,Ed", mzAbs, "kN·m"), new Shown("K", k, ""), new Shown("As each side", Cm2(tension + comp), "cm²") },
                 "The same rule across the width; with the strong axis' bars, not summed as biaxial bending.");
         }
 
