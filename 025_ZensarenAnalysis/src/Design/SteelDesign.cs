@@ -364,10 +364,10 @@ public static class SteelDesign
                 // 6.3.2.3: λ̄LT,0 = 0.4, β = 0.75 and the modification factor f.
                 curveLT = h <= 2 ? "b" : "c";
                 chiLT = lambdaF <= 0.4 ? 1 : Math.Min(1, Math.Min(Checks.Chi(lambdaF, Alpha[curveLT], 0.4, 0.75), 1 / (lambdaF * lambdaF)));
-                double finev = shapeY.Linear ? 1 / (1.33 - 0.33 * shapeY.Psi) : shapeY.SimpleSpan ? (shapeY.Uniform ? 0.94 : 0.9) : 1;
+                double kc = shapeY.Linear ? 1 / (1.33 - 0.33 * shapeY.Psi) : shapeY.SimpleSpan ? (shapeY.Uniform ? 0.94 : 0.9) : 1;
                 // f = 1 − 0.5(1 − kc)(1 − 2(λ̄LT − 0.8)²), capped at 1; kc is taken from the
                 // moment shape.
-                fLt = Math.Min(1, 1 - 0.5 * (1 - finev) * (1 - 2 * Math.Pow(lambdaF - 0.8, 2)));
+                fLt = Math.Min(1, 1 - 0.5 * (1 - kc) * (1 - 2 * Math.Pow(lambdaF - 0.8, 2)));
                 chiLT = Math.Min(Math.Min(1, 1 / (lambdaF * lambdaF)), chiLT / fLt);
             }
             // 6.3.2.2: the general case.
