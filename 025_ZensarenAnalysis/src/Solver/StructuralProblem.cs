@@ -105,7 +105,7 @@ public sealed partial class StructuralProblem
             .SelectMany(s => s.Nodes)
             .ToHashSet();
 
-        int saps = 0;
+        int tBeams = 0;
         int offsets = 0;
         HashSet<string> guessedA = [];
         string? by = null;
@@ -200,7 +200,7 @@ public sealed partial class StructuralProblem
                 : Vec3.Zero;
             if (OwnZ.Length > 0)
             {
-                saps++;
+                tBeams++;
             }
 
             // E and G are divided by 1000 when passed to the element, so the element takes them in
@@ -262,10 +262,10 @@ public sealed partial class StructuralProblem
                     + "(no Poisson ratio for an orthotropic material).");
         }
 
-        if (saps > 0)
+        if (tBeams > 0)
         {
-            notes.Add($"{saps} beam piece{(saps == 1 ? "" : "s")} under a slab analysed as a shell: "
-                    + $"on the slab's nodes, {(saps == 1 ? "its" : "their")} own axis below by rigid arms "
+            notes.Add($"{tBeams} beam piece{(tBeams == 1 ? "" : "s")} under a slab analysed as a shell: "
+                    + $"on the slab's nodes, {(tBeams == 1 ? "its" : "their")} own axis below by rigid arms "
                     + "(the slab and the beam work as a T).");
         }
         if (offsets > 0)
