@@ -419,7 +419,6 @@ public sealed partial class FrameSystem
         var v = Loads(c);
         var f = v.F;
         var applied = v.Applied;
-        var b = f;
         var nn = _nn;
 
         var eq = Eq;
@@ -428,7 +427,7 @@ public sealed partial class FrameSystem
         var rhs = new double[neq];
         for (var i = 0; i < nn * 6; i++)
             if (eq[i] >= 0)
-                rhs[eq[i]] = b[i];
+                rhs[eq[i]] = f[i];
 
         _k.Solve(rhs);
 
@@ -439,7 +438,7 @@ public sealed partial class FrameSystem
 
         // The norm covers the full lumped load vector, held dofs included; it sets the scale for
         // the stopping test.
-        var fNorm = Math.Sqrt(b.Sum(x => x * x));
+        var fNorm = Math.Sqrt(f.Sum(x => x * x));
         var prev = double.MaxValue;
         // At most three corrections reuse the existing factor. The loop stops once the residual is
         // below 1e-15 of the load norm, or shrinks by less than half from the last pass, since
