@@ -55,10 +55,8 @@ public static class Sheeting
             if (own.Count == 0) continue;
             var e0 = p.Elements[own[0]];
             var ex = e0.Ex;
-            var ey = e0.Ey;
-            var ez = e0.Ez;
-            var d = ez;
-            var s = ey;
+            var d = e0.Ez;
+            var s = e0.Ey;
 
             // Groups are checked against the first element's axis. A dot product of at least
             // 0.999999 means within about 0.08°. A reversed element also passes, since the
