@@ -112,22 +112,22 @@ public static class TunnelSections
         // Wall and invert default to the roof thickness, as their "{= thickness}" defaults do.
         var tw = N("wallThickness", tr);
         var ti = N("invertThickness", tr);
-        LiningRing roof, roadside;
+        LiningRing innerRing, outerRing;
         // A drawn profile is used only when Drawn accepts it. Otherwise the preset below is built
         // and Drawn's message says so.
         if (drawn != null && Drawn(drawn, N("invertDepth", 0.5), problems) is { } got)
-            (roof, roadside) = got;
+            (innerRing, outerRing) = got;
         else if (preset == "circular")
         {
             var c = new Vec2(0, N("centreHeight", 2.2));
             var innerR = N("innerRadius", 4.75);
-            roof = Circle(c, innerR);
-            roadside = Circle(c, innerR + tr);
+            innerRing = Circle(c, innerR);
+            outerRing = Circle(c, innerR + tr);
         }
         else if (preset == "box")
-            (roof, roadside) = Box(N("clearWidth", 10), N("clearHeight", 5.4), N("invertDepth", 0.3), N("haunch", 0.5), tr, tw, ti, problems);
+            (innerRing, outerRing) = Box(N("clearWidth", 10), N("clearHeight", 5.4), N("invertDepth", 0.3), N("haunch", 0.5), tr, tw, ti, problems);
         else if (preset == "vault")
-            (roof, roadside) = Vault(N("clearWidth", 9), N("springHeight", 3.2), N("crownRadius", 4.5), N("invertDepth", 0.5), tr, tw, ti, problems);
+            (innerRing, outerRing) = Vault(N("clearWidth", 9), N("springHeight", 3.2), N("crownRadius", 4.5), N("invertDepth", 0.5), tr, tw, ti, problems);
         else
         {
             // Horseshoe: the section is to be clear as drawn, the lining grows outwards (more on the invert).
@@ -152,8 +152,8 @@ public static class TunnelSections
                 r = Horseshoe(10.6, 7, 5, 7, 1, 14, 1.6, [], "");
                 outer = Horseshoe(10.6 + 2 * tw, 7 + tr, 5 + tr, 7 + tw, 1 + (tw + ti) / 2, 14 + ti, 1.6 + ti, [], "") ?? r!.Offset(tr);
             }
-            roof = r!;
-            roadside = outer;
+            innerRing = r!;
+            outerRing = outer;
         }
         var primary = N("primary", 0);
         LiningRing? primaryRing = null;
@@ -161,10 +161,10 @@ public static class TunnelSections
         if (primary > 1e-6)
         {
             if (drawn != null) problems.Add("A drawn section has no outer shell: draw it as its own ring.");
-            else primaryRing = roadside.Offset(primary);
+            else primaryRing = outerRing.Offset(primary);
         }
         // Both horseshoe calls and the fallback can report the same text, so repeats are dropped.
-        return new LiningSection(roof, roadside, primaryRing, [.. problems.Distinct()]);
+        return new LiningSection(innerRing, outerRing, primaryRing, [.. problems.Distinct()]);
     }
 
     // A whole circle, four quarter arcs the right way round.
