@@ -300,8 +300,8 @@ public static class Kerbs
         // edge's.
         var drops = Enumerable.Range(0, edges).Select(i =>
             attrs["drops"] is JsonArray old && i < old.Count ? Json.Number(old[i]) : null).ToList();
-        if (a["drops"] is JsonArray negotiated)
-            drops = Enumerable.Range(0, edges).Select(i => i < negotiated.Count ? Json.Number(negotiated[i]) : null).ToList();
+        if (a["drops"] is JsonArray given)
+            drops = Enumerable.Range(0, edges).Select(i => i < given.Count ? Json.Number(given[i]) : null).ToList();
         if (a["drop"] is JsonObject dropped)
         {
             // The edge must be a whole number within 0 to edges-1.
