@@ -211,10 +211,10 @@ public static class PlantSymbols
         for( var k = 0; k < whorls; k++ )
         {
             // Every third whorl sits closer to the trunk and has shorter needles.
-            var deco = k % 3 == 0;
+            var inner = k % 3 == 0;
             var a = 2.0 * Math.PI * ( k + 0.4 * ( rng.Next() - 0.5 ) ) / whorls;
-            var o = Polar( r * ( deco ? 0.3 : 0.56 ) + r * 0.05 * rng.Next(), a );
-            var len = r * ( deco ? 0.18 : 0.26 );
+            var o = Polar( r * ( inner ? 0.3 : 0.56 ) + r * 0.05 * rng.Next(), a );
+            var len = r * ( inner ? 0.18 : 0.26 );
             foreach( var d in new[] { -0.5, -0.17, 0.17, 0.5 } )
             {
                 // Needles further from the whorl's axis are shorter: at d = ±0.5 they are 0.85 of
