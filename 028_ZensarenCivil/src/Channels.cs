@@ -383,7 +383,7 @@ public static class Channels
     /// The square footprint of a gully at a station: as wide as the channel plus 0.1 m and
     /// never under 0.4 m, turned along the chain. Also returns that width.
     /// </summary>
-    static (List<Vec2> plin, double z) Pot(Laid l, Spec s, double station, IReadOnlyList<Vec2>? profile)
+    static (List<Vec2> footprint, double width) Pot(Laid l, Spec s, double station, IReadOnlyList<Vec2>? profile)
     {
         // E.g. an outer half of 0.23 m gives 0.56 m; a narrow 0.10 m half still gives 0.4 m.
         var width = Math.Max(0.4, 2 * OuterHalf(s, profile) + 0.1);
@@ -391,9 +391,9 @@ public static class Channels
         var dir = l.Chain.DirectionAt(station);          // Along the chain here...
         var side = dir.Perp;                             // ...and across it.
         var half = width / 2;
-        List<Vec2> plin = [p - dir * half - side * half, p + dir * half - side * half,
+        List<Vec2> footprint = [p - dir * half - side * half, p + dir * half - side * half,
                            p + dir * half + side * half, p - dir * half + side * half];
-        return (plin, width);
+        return (footprint, width);
     }
 
     public static Dictionary<string, List<Solid>> Solids(IModelView m, Entity e)
@@ -406,13 +406,13 @@ public static class Channels
         var solids = Tubes(l, k => SectionAt(s, l.Top[k], l.Invert[k], profile));
         foreach (var outlet in l.Outlets)
         {
-            var (plin, width) = Pot(l, s, outlet, profile);
+            var (footprint, width) = Pot(l, s, outlet, profile);
             var topHere = l.TopAt(outlet);
             // The invert at the station, kept under the top by the least depth.
             var under = Math.Min(l.InvertAt(outlet), l.TopAt(outlet) - MinDepth);
             var top = topHere;
-            List<Vec2> lip = Polyline2.Offset(plin, -PotWall); // A 6 cm wall.
-            var set = Prism.ExtrudeFootprint(Polygon2.EnsureCcw(plin),
+            List<Vec2> lip = Polyline2.Offset(footprint, -PotWall); // A 6 cm wall.
+            var set = Prism.ExtrudeFootprint(Polygon2.EnsureCcw(footprint),
                 [Polygon2.EnsureCcw(lip)], under - PotDepth, top - (under - PotDepth), "outlet");
             if (set is not null) solids.Put("outlet", set);
             // The floor fills the inset under the ring, PotWall thick.
@@ -442,12 +442,12 @@ public static class Channels
             [new SectionPart("cut", EnvelopeAt(s, l.Top[k], l.Invert[k], above, profile))]).Values.SelectMany(x => x).ToList();
         foreach (var outlet in l.Outlets)
         {
-            var plin = Pot(l, s, outlet, profile).plin;
+            var footprint = Pot(l, s, outlet, profile).footprint;
             var top = l.TopAt(outlet) + above;
             // The gully's cut reaches down to the underside of the pot's floor, the same depth the
             // solids use.
             var under = Math.Min(l.InvertAt(outlet), l.TopAt(outlet) - MinDepth) - PotDepth - PotWall;
-            var cut = Prism.ExtrudeFootprint(Polygon2.EnsureCcw(plin), under, top - under, "cut");
+            var cut = Prism.ExtrudeFootprint(Polygon2.EnsureCcw(footprint), under, top - under, "cut");
             if (cut is not null)
                 solids.Add(cut);
         }
@@ -545,7 +545,7 @@ public static class Channels
         }
         foreach (var outlet in l.Outlets)
         {
-            var pot = Pot(l, s, outlet, profile).plin;
+            var pot = Pot(l, s, outlet, profile).footprint;
             plan.Add(new PlanItem("heavy", true, pot, 0, 2, null, null, null)); // The pot, closed.
             plan.Add(new PlanItem("symbol", false, [pot[0], pot[2]], 0, 2, null, null, null)); // And its diagonals.
             plan.Add(new PlanItem("symbol", false, [pot[1], pot[3]], 0, 2, null, null, null));
