@@ -391,7 +391,7 @@ public static class Standards
             SuppressZeros: True(o["suppressZeros"]),
             LevelDecimals: LevelDecimalsOf(o["levelDecimals"]) ?? 2,
             LevelZeros: OneOf(o["levelZeros"], ZeroChoices, "project"),
-            DimAutoText: o["dimAutoText"] is not JsonValue dat || !dat.TryGetValue<bool>(out var dadv) || dadv,
+            DimAutoText: o["dimAutoText"] is not JsonValue dat || !dat.TryGetValue<bool>(out var autoText) || autoText,
             DimTextLeader: TextLeaderOf(o["dimTextLeader"]) ?? DefaultTextLeader,
             TagRules: Each("tagRules").Select(ReadTagRule).OfType<TagRule>().DistinctBy(r => r.Id).ToList() is { Count: > 0 } rules ? rules : null,
             TableStyles: Each("tableStyles").Select(ReadTableStyle).OfType<TableStyleDef>().DistinctBy(t => t.Id).ToList() is { Count: > 0 } tables ? tables : null);
