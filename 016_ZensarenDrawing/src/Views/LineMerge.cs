@@ -57,12 +57,12 @@ public static class LineMerge
 		List<(Vec2, Vec2)> result = new();
 
 		// Directions whose neighbouring angles differ by less than this count as one.
-		const double TangleBand = 1e-6;
+		const double AngleBand = 1e-6;
 		for (int i = 0; i < lines.Count;) {
 			int j = i;
-			// Neighbours are chained, so a run can span more than TangleBand in total if each step
+			// Neighbours are chained, so a run can span more than AngleBand in total if each step
 			// is smaller.
-			while (j + 1 < lines.Count && lines[j + 1].theta - lines[j].theta < TangleBand) {
+			while (j + 1 < lines.Count && lines[j + 1].theta - lines[j].theta < AngleBand) {
 				j++;
 			}
 			List<(double theta, double c, double t0, double t1)> directions = lines.GetRange(i, j - i + 1);
