@@ -12,13 +12,9 @@ public sealed record RolePort(string Key, string Service, Flow Flow,
   public string? Link  { get; init; }
   }
 public sealed record Role(string Id, string Label, string IfcClass, string Predefined,
-  Vec3 Size, double Elevation, IReadOnlyList<RolePort> Ports, string Effect,
-  string? NodeKind = null, double Rating = 0, string RatingUnit = "") {
-  /// <summary>The plan symbol, its kind in the system, and its rated duty with unit.</summary>
-  public string Symbol => Effect;
-  public string? Kind => NodeKind;
-  public double Duty => Rating;
-  public string DutyUnit => RatingUnit;
+  Vec3 Size, double Elevation, IReadOnlyList<RolePort> Ports, string Symbol,
+  string? Kind = null, double Duty = 0, string DutyUnit = "") {
+  //Symbol, Kind, Duty and DutyUnit: the plan symbol, its kind in the system, and its rated duty with unit.
   //The part's role in the system: "source" (sizes), "endpoint" (consumes what
   //the *given* system delivers), "inline" (passes through). Absent = none.
   public bool IsSource   => Kind == "source";
