@@ -440,9 +440,9 @@ public static class RebarShapes
                    ?? throw new Platform.CommandException($"The bar has no grip „{key}”.");
         // The dragged coordinate is clamped to the parameter's minimum and rounded to 4 decimals,
         // i.e. 0.1 mm in metres.
-        double tooled = System.Math.Max(def.Params.First(p => p.Key == grip.Param).Min,
+        double dragged = System.Math.Max(def.Params.First(p => p.Key == grip.Param).Min,
             grip.Axis == 'x' ? local.X : local.Y);
-        return s with { Params = new Dictionary<string, double>(s.Params) { [grip.Param] = System.Math.Round(tooled, 4) } };
+        return s with { Params = new Dictionary<string, double>(s.Params) { [grip.Param] = System.Math.Round(dragged, 4) } };
     }
 
     /// <summary>2D rotation by <paramref name="a"/> radians.</summary>
