@@ -109,7 +109,7 @@ public sealed class ScriptingModule : IZensarenModule, IPackageTexts, IDrivenEle
         // remove the watch.
         r.Command(WatchKey, "Watch for script", (ctx, a) =>
         {
-            var e = (string?)a["id"] is { Length: > 0 } id2 ? Script(ctx.Model, id2)
+            var e = (string?)a["id"] is { Length: > 0 } id ? Script(ctx.Model, id)
                 : All(ctx.Model).FirstOrDefault(x => string.Equals(x.Name, ((string?)a["name"])?.Trim(), StringComparison.OrdinalIgnoreCase))
                   ?? throw new CommandException($"The project has no script „{(string?)a["name"]}”.");
             var ids = Names(a["ids"], 10_000, "elements");
