@@ -22,7 +22,7 @@ public sealed class ArchitectureAnalytical : IAnalyticalElements
             if (d.Length < 0.001) { into.LeftOut.Add(new(w.Id, w.Name, w.Class, "no length")); continue; }
             var section = Walls.Section(m, w);
             // the material at the axis, not the widest of them: masonry carries its core at 0 and the leaves say only
-            // what to enter for them (wall-systems-and-composition.md), and an axial analysis meets the core
+            // what to enter for them, and an axial analysis meets the core
             var core = section.FirstOrDefault(b => b.Core);
             // A core band of no thickness (or no core at all, the default band) falls back to the
             // widest band of the section.
@@ -195,7 +195,7 @@ public sealed class ArchitectureAnalytical : IAnalyticalElements
         // a framed roof goes in as its planes, and its members as frames
         into.Roofs.Add(new AnalyticalRoof(roof.Id, solved.Planes.Select(p => (IReadOnlyList<Vec3>)p.Points).ToList()));
         // the structural members, each its own frame: a loft per joist, wall plate, bearer and ridge
-        // (roof-model.md §9.6), on ITS OWN section: a joist is not a rafter
+        // on ITS OWN section: a joist is not a rafter
         var i = 0;
         foreach (var m2 in Roofs.RoofParts.Framing(r, solved, placed))
         {
@@ -204,7 +204,7 @@ public sealed class ArchitectureAnalytical : IAnalyticalElements
             i++;
             if (m2.Length < 0.001) continue;
             var section = Roofs.Roof.TimberSection(m2);
-            // a section per size, shared by a run of them (architecture/analytical.md §6): the joists are as many
+            // a section per size, shared by a run of them: the joists are as many
             // as the roof can keep, and a section each would be that many drawings for one beam
             var fs = new FrameSection($"timber-{System.Math.Round(m2.Width * 1000)}x{System.Math.Round(m2.Depth * 1000)}",
                 "Timber " + section,

@@ -15,7 +15,7 @@ using static Zensaren.Model.Json;
 namespace Zensaren.Architecture;
 
 /// <summary>
-/// The room colour schemes (ADR-031): named sets of colours a drawing colours each room
+/// The room colour schemes: named sets of colours a drawing colours each room
 /// from, keyed by where a room's value comes from – its function, name, department,
 /// number or floor finish. They are the project's (`colorSchemes`), so they follow it
 /// and every view shares them; the view keeps only which scheme it shows. A scheme is
@@ -24,7 +24,7 @@ namespace Zensaren.Architecture;
 /// </summary>
 public static class ColorSchemes
 {
-    /// <summary>The project's list of schemes (ADR-031): a JSON array.</summary>
+    /// <summary>The project's list of schemes: a JSON array.</summary>
     public const string Key = "colorSchemes";
 
     /// <summary>What a colour-scheme legend is called for: the viewer keys its moving on it.</summary>
@@ -216,7 +216,7 @@ public static class ColorSchemes
             ? b
             : throw new CommandException("A scheme colours rooms by a field: function, name, department, number or floor finish.");
 
-    /// <summary>The commands the module contributes (ADR-023, ADR-031).</summary>
+    /// <summary>The commands the module contributes.</summary>
     public static void Register(IModuleRegistry r)
     {
         r.Command("createColorScheme", "New colour scheme", (ctx, args) =>

@@ -30,7 +30,7 @@ public static partial class FinishZones
         foreach (var o in m.OfClass("IfcWall"))
         {
             if (o.Id == hostId) continue;
-            if (PathCurve.Of(o).IsArc) continue;            // v1 keeps to straight walls
+            if (PathCurve.Of(o).IsArc) continue;            // keeps to straight walls
             if (Walls.Frame(o, m) is not { } jw) continue;
             double baseZ = Spatial.Base(m, o), topZ = baseZ + Walls.HeightOf(m, o);
             // The walls must overlap in height by more than 1 mm.

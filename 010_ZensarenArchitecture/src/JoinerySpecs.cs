@@ -190,7 +190,7 @@ public static class JoinerySpecs
 }
 
 /// <summary>
-/// Opening sills by mode (ADR 0015). Structural measures the sill above the wall's own base;
+/// Opening sills by mode. Structural measures the sill above the wall's own base;
 /// Finished measures it above the finished floor. Project-wide, mode Structural writes no key
 /// at all, so the saved file of a project that never turns Finished keeps its shape.
 /// </summary>
@@ -223,7 +223,7 @@ public static class OpeningSills
     /// <summary>Whether an opening's sill is measured from the finished floor.</summary>
     public static bool FromFinished(Entity opening) => opening.Str(Key) == Finished;
 
-    /// <summary>Reads a stated mode, refusing anything else (PROTOCOL.md).</summary>
+    /// <summary>Reads a stated mode, refusing anything else.</summary>
     public static string? Parse(string? s)
     {
         // Null passes through as "no mode stated", so the opening takes the project default; any
@@ -277,7 +277,7 @@ public static class OpeningSills
     }
 
     /// <summary>
-    /// Refuses a wall edit that would let one of its openings climb out of it (ADR 0015):
+    /// Refuses a wall edit that would let one of its openings climb out of it:
     /// only a Finished opening's wall changes the height it stands at.
     /// </summary>
     public static void CheckWall(IModelView m, Entity wall)

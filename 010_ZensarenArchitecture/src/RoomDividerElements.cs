@@ -5,7 +5,7 @@ using Zensaren.Platform;
 namespace Zensaren.Architecture;
 
 /// <summary>
-/// The room separation line's element of the architecture back-end (ADR 0031): geometry and
+/// The room separation line's element of the architecture back-end: geometry and
 /// quantities, the `addRoomDivider` and `updateRoomDivider` commands, and the conversion from
 /// detail lines and curves. The element lives on the building storey like every space element.
 /// </summary>

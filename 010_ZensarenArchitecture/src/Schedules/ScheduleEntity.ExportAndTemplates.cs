@@ -44,13 +44,13 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
     /// with resolved level columns.</summary>
     public static string ToCsv(Entity s, ScheduleData data) => Csv(Grid(s, data));
 
-    /// <summary>The schedule as one xlsx workbook (IDEA 314): one sheet
+    /// <summary>The schedule as one xlsx workbook: one sheet
     /// per table from <see cref="Tables"/>, each its <see cref="Grid"/>.</summary>
     public static byte[] ToXlsx(Entity s, ScheduleData data) => XlsxWriter.Write(Tables(s, data)
         .Select(t => (t.Title, (IReadOnlyList<IReadOnlyList<string>>)Grid(s, t.Data).Select(r => (IReadOnlyList<string>)r.ToList()).ToList())).ToList());
 
     /// <summary>The schedule as evaluated header + data rows — one shared
-    /// value for <see cref="ToCsv"/> and <see cref="ToXlsx"/> (IDEA 314)
+    /// value for <see cref="ToCsv"/> and <see cref="ToXlsx"/>
     /// and the sheet grid: the lintel row set when every entry is a
     /// lintel, otherwise the joinery column set.</summary>
     private static List<IEnumerable<string>> Grid(Entity s, ScheduleData data)
@@ -150,7 +150,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
     }
 
     /// <summary>Import one template payload (overwrite named, rename
-    /// otherwise — IDEA 231); the result is the merge tally with the
+    /// otherwise); the result is the merge tally with the
     /// schedule's id and name.</summary>
     private static JsonObject ImportTemplate(ICommandContext ctx, JsonObject t, JsonObject? choices, string? all)
     {
@@ -186,7 +186,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
                 id = current.Id;
                 break;
             default:
-                // Add (a name that is taken renames — IDEA 231): pipeline
+                // Add (a name that is taken renames): pipeline
                 // assets are project-unique by rule, the command's check
                 // raised on a clash; the library import takes another free
                 // name instead of breaking (the layout/layer span rule).
@@ -215,7 +215,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
     /// <summary>A <c>manual:mark</c> or <c>custom:key</c> column to its
     /// table bucket (the authored attrs object), its chip and its
     /// serialized key — one validated resolution for the authored-cell
-    /// commands (the bind-nothing places of IDEA 292 and 298).</summary>
+    /// commands (the bind-nothing places).</summary>
     private static (string Attr, string Kind, string Key) Column(string column) => column switch
     {
         _ when column?.StartsWith("manual:", StringComparison.Ordinal) is true => ("manual", "mark", column[7..]),
@@ -241,7 +241,7 @@ public sealed partial class ScheduleEntity : ISheetContent, IDocumentTables
     }
 
     /// <summary>The shipped template matching an id or, failing that, a
-    /// kind (of the effective registry — IDEA 229).</summary>
+    /// kind (of the effective registry).</summary>
     public static ShippedScheduleTemplate? Shipped(IServices services, string idOrKind)
         => services.All<ShippedScheduleTemplate>().FirstOrDefault(t => t.Id == idOrKind)
            ?? services.All<ShippedScheduleTemplate>().FirstOrDefault(t => t.Kind == idOrKind);
