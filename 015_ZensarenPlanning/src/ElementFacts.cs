@@ -5,8 +5,8 @@ using Zensaren.Model;
 namespace Zensaren.Planning;
 
 /// <summary>
-/// The facts the planner reads off one element — the work scope, the load lane, the one group
-/// (case 1), the layer stack it offers to partial work (case 3), the material overrides it has
+/// The facts the planner reads off one element — the work scope, the load lane, the one group,
+/// the layer stack it offers to partial work, the material overrides it has
 /// (the base of a <c>material:&lt;id&gt;</c> task part) — all from one column pass, never re-read.
 /// </summary>
 public sealed record ElementFacts(Entity Element, string? Type, string? Storey, string? Group,

@@ -11,16 +11,16 @@ namespace Zensaren.Planning;
 /// present: with nothing else set it is the dated default. Its end is
 /// absorbing — «still built».</param>
 /// <param name="Layers">Per-layer windows keyed by the wall structure's
-/// layer index (PlanningWall — spec 4.3.1); empty where none were set.</param>
+/// layer index; empty where none were set.</param>
 /// <param name="Demolish">Where demolition starts and ends, in either mode;
 /// null when no demolish date set anything.</param>
 /// <param name="Temporary">The element's fourth date as a <i>role text</i>
-/// (spec 4.1.12) — the «temporary» role id that chooses the «Temporary»
+/// — the «temporary» role id that chooses the «Temporary»
 /// colour band, or a «_» reference reporting that role's representative
 /// color; empty when not temporary.</param>
 /// <param name="Present">The interval the viewed day falls in — the
 /// phase-colored band the «late»/«ahead» classification compares the built
-/// phase's vivid fill against (spec 5.3.11/5.3.12); null where the viewed day
+/// phase's vivid fill against; null where the viewed day
 /// lies outside the element's whole timeline.</param>
 /// <param name="Base">The element's BASE (as-constructed) window — the whole
 /// lifetime [<see cref="Build"/>.Start, latest demolish end or open end) as a
@@ -35,7 +35,7 @@ public sealed record ElementTime(
     DaySpan Base = null)
 {
     /// <summary>The window one layer's band is drawn over — its own when the
-    /// overrides set one (PlanningWall — spec 4.3.1), the element's lifetime
+    /// overrides set one, the element's lifetime
     /// otherwise (reduced mode's single bar).</summary>
     public DaySpan LayerSpan(int index) =>
         Layers is not null && Layers.TryGetValue(index, out DaySpan s) ? s : Build;

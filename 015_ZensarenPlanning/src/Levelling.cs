@@ -5,8 +5,8 @@ using System.Linq;
 namespace Zensaren.Planning;
 
 /// <summary>
-/// Resource-constrained rescheduling - the deliberately simple algorithm the
-/// spec describes: greedily start the earliest, then most critical, ready task
+/// Resource-constrained rescheduling - the deliberately simple algorithm:
+/// greedily start the earliest, then most critical, ready task
 /// at the earliest time its resources allow, push only its successors, leave
 /// independent chains where they are.
 /// </summary>
@@ -21,7 +21,7 @@ public static class Levelling
     /// <summary>
     /// Allocate the resources of <c>p</c>. <c>unlevelled</c> is the CPM run of
     /// the same plan, without resources - its early times are the baseline
-    /// being rewritten (spec §4 forward pass, §9 layer 3).
+    /// being rewritten.
     /// </summary>
     public static LevelResult Level(Plan p,
         CpmResult unlevelled, IReadOnlyList<ResourceDef> resources)
@@ -136,7 +136,7 @@ public static class Levelling
             DateOnly s = t0[id].EarlyStart;
             foreach ((PlanLink k, string from) in incoming[id])
             {
-                // A summary's dates are derived (spec §4); while its children
+                // A summary's dates are derived; while its children
                 // are unscheduled, a link from it waits on the children that
                 // produce those dates, not the summary itself.
                 string src = p.IsSummary(k.From) && p.LeavesOf(k.From).All(es.ContainsKey)
@@ -230,7 +230,7 @@ public static class Levelling
         }
 
         // FF/SF successors are derived from the finish by back-computing the
-        // start (spec §4); a zero-duration task keeps the finish itself.
+        // start; a zero-duration task keeps the finish itself.
         DateOnly Back(DateOnly end, int d, bool wet)
         {
             return d == 0 ? end : cal.Offset(end, -d, wet);

@@ -4,7 +4,7 @@ using Zensaren.Model;
 
 namespace Zensaren.Planning;
 
-/// <summary>The simulation's L0 colours and toggles (spec 3.2), read from the
+/// <summary>The simulation's L0 colours and toggles, read from the
 /// schedule's «simulation» attribute. Until a designer sets one, the defaults
 /// this class carries apply.</summary>
 public sealed record SimulationLook(
@@ -19,7 +19,7 @@ public sealed record SimulationLook(
     string Ahead = "#2f9e44",
     bool Compare = true)
 {
-    /// <summary>The defaults until a designer sets otherwise (spec 3.2).</summary>
+    /// <summary>The defaults until a designer sets otherwise.</summary>
     public static readonly SimulationLook Default = new(
         "#e8a33d", "#d64545", "#3d8fd6", "#b8c0c8",
         false, false, true, "#c2255c", "#2f9e44");
