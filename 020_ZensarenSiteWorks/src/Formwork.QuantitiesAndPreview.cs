@@ -30,7 +30,7 @@ public static partial class Formwork
     public sealed partial record Yoke(double Depth, double Spacing);
 
     /// <summary>The beam's formwork body: along each free stretch the bottom and its bearers, then the props, the side
-    /// pieces and the fillets of the bottom corners (11342 §3.4). The flat plan holds the bottom's outlines.</summary>
+    /// pieces and the fillets of the bottom corners. The flat plan holds the bottom's outlines.</summary>
     private static ElementGeometry BeamGeometry(BeamLayout l)
     {
         BeamSpec s = l.Spec;
@@ -49,7 +49,7 @@ public static partial class Formwork
                 // l.Bottom.
                 parts.Add("bottom", "Bottom", Color, Prism.ExtrudeFootprint(band, l.Bottom - s.Plywood, s.Plywood));
                 flat.Add(new PlanItem("outline", true, band));
-                // Bearers, along the run (11342 §3.3): their tops meet the bottom's undersides.
+                // Bearers, along the run: their tops meet the bottom's undersides.
                 int n = s.Bearers;
                 // Sets the bearer centre half a bearer height below the plywood underside, so the
                 // bearer tops touch the bottom.
@@ -85,7 +85,7 @@ public static partial class Formwork
             parts.Add("sides", "Sides", Color, Prism.ExtrudeFootprint([.. Polygon2.EnsureCcw([
                 side.A, side.B, side.B + u, side.A + u])], l.Bottom - s.Plywood, side.Height + s.Plywood));
         }
-        // Fillets in the bottom corners, along the free stretches (parameters_sw.tex §3.2; 11342 §3.4): a right triangle
+        // Fillets in the bottom corners, along the free stretches: a right triangle
         // with both legs the chamfer size, swept along each segment — in both corners.
         if (l.ChamferLength > 0)
         {
@@ -144,7 +144,7 @@ public static partial class Formwork
                         new("SecondaryLength", s.Secondary.Sum(b => b.Length), "LENGTH", "Secondary beams (length)"),
                         new("SecondaryPieces", s.SecondaryPieces.Count, "COUNT", "Secondary beams")
                     ]);
-                // Cut pieces, by length (11342 §6.1).
+                // Cut pieces, by length.
                 foreach ((double length, int count) in s.PrimaryPieces.Concat(s.SecondaryPieces).GroupBy(x => x)
                     .OrderBy(x => x.Key).Select(x => (x.Key, x.Count())))
                     list.Add(new Quantity($"Beams{Round(length * 100)}", count, "COUNT",
