@@ -42,7 +42,7 @@ public static partial class IfcExport
             if (p["value"] == null) return null;
             return (string?)p["kind"] switch
             {
-                // ADR-0015: non-standard sets take IfcText (IfcLabel is 255 chars).
+                // Non-standard sets take IfcText (IfcLabel is 255 chars).
                 "length" => Json.Number(p["value"]) is { } v ? Step.Typed("IFCLENGTHMEASURE", Step.R(v)) : null,
                 "area" => Json.Number(p["value"]) is { } v ? Step.Typed("IFCAREAMEASURE", Step.R(v)) : null,
                 "angle" => Json.Number(p["value"]) is { } v ? Step.Typed("IFCPLANEANGLEMEASURE", Step.R(v * Math.PI / 180)) : null,
@@ -79,7 +79,7 @@ public static partial class IfcExport
         }
 
         // The structural material's analysis values join the sets; keys are set-qualified
-        // (names are case-insensitively unique only within a set — ADR-0025).
+        // (names are case-insensitively unique only within a set).
         private Dictionary<(string Set, string Name), string> AnalysisValues(Entity mat, List<(string Set, List<(string, string)>)> sets)
         {
             var sources = new Dictionary<(string, string), string>();
@@ -90,7 +90,7 @@ public static partial class IfcExport
             AddMaterialValue("Pset_MaterialCommon", "MassDensity", structural.Density, ref a);
             return sources;
 
-            // User declarations win per key (ADR-0005).
+            // User declarations win per key.
             void AnalysisEntry(string set, string name, double? value)
             {
                 // A key already recorded in sources is skipped, so each analysis value is entered
@@ -119,7 +119,7 @@ public static partial class IfcExport
         }
 
         // User rows named like these win (no duplicate properties); the rest join them
-        // as computed ones (ADR-0005).
+        // as computed ones.
         private List<string> CommonWith(Entity e, string setName, List<(string Name, string Value)> computed)
         {
             // With no user set of this name, the default tuple has a null list, which falls back
@@ -136,7 +136,7 @@ public static partial class IfcExport
             {
                 // The excepted set and any set carried from IFC data are left out, so no property
                 // is written twice.
-                if (set == except || carried.Contains(set)) continue; // standard-set rows live where the standard says — carried types included (ADR-0014)
+                if (set == except || carried.Contains(set)) continue; // standard-set rows live where the standard says — carried types included
                 Define(entity, StepFile.Add("IFCPROPERTYSET", Gid(e.Id, "params:" + set), "$", Step.S(set), "$", Step.L(props.Select(p => Single(p.Name, p.Value)).ToArray())),
                     Gid(e.Id, "params-rel:" + set));
             }
@@ -218,7 +218,7 @@ public static partial class IfcExport
                 x.Kind is "LENGTH" or "COUNT" ? x : x with { Value = x.Value * share })]
         };
 
-        // One IfcBeamType per distinct (name, material) for lintels (ADR-0020);
+        // One IfcBeamType per distinct (name, material) for lintels;
         // occurrences are collected under the type.
         private void LintelType(GeometryPart p, string r)
         {
@@ -250,13 +250,13 @@ public static partial class IfcExport
             if (e.Attrs["ifc"] != null && ReferenceQuantities.Applies(e)) return;
             foreach (var set in session.Quantities(e.Id))
             {
-                // Carried wholesale through IfcRelDefinesByType (ADR-0014): a same-named
+                // Carried wholesale through IfcRelDefinesByType: a same-named
                 // set here would duplicate the property on the element.
                 if (names.Contains(set.Name)) continue;
                 var lines = QuantityItems(set);
                 // Sets with no writable quantities are skipped.
                 if (lines.Count == 0) continue;
-                // Lintel and downstand sets go to the resulting beams, shared by volume (ADR-0020/0021).
+                // Lintel and downstand sets go to the resulting beams, shared by volume.
                 if (set.Part != null && (grouped || options.LintelBeams) && LintelPieces(e.Id, set.Part) is { Count: > 0 } pieces)
                 {
                     foreach (var (kind, key, weight) in pieces)
@@ -283,7 +283,7 @@ public static partial class IfcExport
             }
         }
 
-        // Stationed placement: IfcLinearPlacement + IfcPointByDistanceExpression (ADR-0018).
+        // Stationed placement: IfcLinearPlacement + IfcPointByDistanceExpression.
         // The tangent follows the placement's heading; the normal is the vertical.
         private (string Axis, Frame F)? LinearPlace(Entity e)
         {
