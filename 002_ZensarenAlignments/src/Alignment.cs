@@ -13,7 +13,7 @@ public sealed record Alignment(
     double StartStation = 0,
     IReadOnlyList<StationEquation> Equations = null )
 {
-    /// <summary>Main-line curvature 1/R (2.4.7.1; R = 0 → 0): positive = left turn.</summary>
+    /// <summary>Main-line curvature 1/R (R = 0 → 0): positive = left turn.</summary>
     public static double CurvatureOf( double radius ) => radius == 0 ? 0 : 1 / radius;
 
     /// <summary>Total main-line length along the horizontal segments.</summary>
@@ -27,14 +27,14 @@ public sealed record Alignment(
     /// <summary>Station mapping anchored at <see cref="StartStation"/> with these equations.</summary>
     public Stationing Stationing => new( StartStation, Length, Equations );
 
-    /// <summary>Chainage for presentation (spec §2.4.7.1): equations applied when equations
+    /// <summary>Chainage for presentation: equations applied when equations
     /// exist, else the raw distance; anchored stations are offset by <see cref="StartStation"/>.</summary>
     public double Equated( double station ) =>
         Equations is { Count: > 0 }
             ? Stationing.StationOf( station - StartStation ).Station
             : station;
 
-    /// <summary>The §2.4.7.1 station display in km (m ÷ 1000) for a distance along the
+    /// <summary>The station display in km (m ÷ 1000) for a distance along the
     /// alignment — the railway-style presentation alongside the meter stationing.</summary>
     public string Km( double station ) => Stationing.FormatKm( Equated( station ) );
 }
