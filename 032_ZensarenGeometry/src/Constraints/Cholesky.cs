@@ -1,13 +1,13 @@
 namespace Zensaren.Geometry.Constraints;
 
 /// <summary>
-/// Shared dense Cholesky arithmetic for the constraint solver (<c>docs/Constraint-Solver.md</c> §10),
+/// Shared dense Cholesky arithmetic for the constraint solver,
 /// skipping the leading zeros of each row.
 /// </summary>
 internal static class Cholesky
 {
   /// <summary>
-  /// Factor with dropping (§10.5): a column whose pivot is at or below <paramref name="dropBelow"/>
+  /// Factor with dropping: a column whose pivot is at or below <paramref name="dropBelow"/>
   /// is not factored; its row of the factor is cleared and later rows skip it.
   /// </summary>
   /// <returns>
@@ -78,7 +78,7 @@ internal static class Cholesky
       {
         // The shift goes only on the diagonal; a shift of 0 is a plain Cholesky solve.
         double s = a[i * n + j] + (i == j ? shift : 0.0);
-        int m0 = Math.Max(f, first[j]);   // terms before that vanish: one factor is zero there (§10.7)
+        int m0 = Math.Max(f, first[j]);   // terms before that vanish: one factor is zero there
         int in_ = i * n, jn = j * n;
         for (int m = m0; m < j; m++) s -= L[in_ + m] * L[jn + m];
 

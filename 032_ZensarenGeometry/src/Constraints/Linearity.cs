@@ -1,8 +1,8 @@
 namespace Zensaren.Geometry.Constraints;
 
 /// <summary>
-/// Collects residual rows and their sparse Jacobian entries (<c>docs/Constraint-Solver.md</c>
-/// §13.2–§13.3), each row tagged with the item that wrote it.
+/// Collects residual rows and their sparse Jacobian entries,
+/// each row tagged with the item that wrote it.
 /// </summary>
 internal sealed class RowWriter
 {
@@ -71,7 +71,7 @@ internal sealed class RowWriter
 }
 
 /// <summary>
-/// A weighted sum of up to three points (<c>docs/Constraint-Solver.md</c> §12.1), evaluated as a
+/// A weighted sum of up to three points, evaluated as a
 /// 2D vector and differentiated into a <see cref="RowWriter"/>.
 /// </summary>
 internal readonly struct V

@@ -2,7 +2,7 @@ namespace Zensaren.Geometry.Constraints;
 
 /// <summary>
 /// The system's parameters and residual forms, in one place, so the module and the solver agree
-/// on them (<c>docs/Constraint-Solver.md</c> §12.1). Points come first — x and y
+/// on them. Points come first — x and y
 /// of point i are 2i and 2i+1 — then each entity's radius in its own slot, whether or not the
 /// entity has one.
 /// </summary>
@@ -154,7 +154,7 @@ internal sealed class SketchSystem
     return true;
   }
 
-  //  Orderings that matter to the residual are recorded where the values are known (§12.4):
+  //  Orderings that matter to the residual are recorded where the values are known:
   //  a point's side of a line for a signed distance, an internal or external tangent between
   //  two circles, read off the measured gap.
 
