@@ -101,8 +101,8 @@ public static class DerivedFields
         return f.Value(q, e);
     }
 
-    // Fields whose value is a named set, resolved at read-time (e.g. what an element type sets —
-    // §12.8) — the same keys, per model class, tried AFTER the field's own attributes.
+    // Fields whose value is a named set, resolved at read-time (e.g. what an element type sets)
+    // — the same keys, per model class, tried AFTER the field's own attributes.
     private static readonly ConcurrentDictionary<(string owner, string cls), NamedFieldsOf> Named = new();
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed record NamedField(
     public string Shown => Text ?? (Number is not { } n ? "" : Expr.Format(n, null));
 
     /// <summary>As an expression value — what an expression reads, and what a set's keyed
-    /// element set lines are compared against (§12.10).</summary>
+    /// element set lines are compared against.</summary>
     public XValue AsValue => Kind == "bool" && Number is { } b ? XValue.Of(b != 0d)
         : Number is { } n ? XValue.Of(n)
         : XValue.Read(Text ?? "");

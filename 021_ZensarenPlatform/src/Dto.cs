@@ -27,8 +27,8 @@ public sealed record RelationDto(string Id, string Class, string Relating,
 /// can't produce: its kind tag, whether the polyline is closed, its vertices (world xy,
 /// doubles that round-trip exactly), plus the kind's extra fields. W3DB angles ride as
 /// radians here to match the rest of the wire. Unknown fields are ignored on the way in so
-/// databases with later kinds still open. See `docs/format/w3db.md`'s manual-drawing section
-/// and <c>Zaltanor.Model.ManualDrawing.Serialize</c>.</summary>
+/// databases with later kinds still open. See
+/// <c>Zaltanor.Model.ManualDrawing.Serialize</c>.</summary>
 public sealed record PlanItemDto(string Kind, bool Closed, double[] Points,
                                  string Text = null, int? MinDetail = null, int? MaxDetail = null,
                                  string Pattern = null, string Sub = null, double[] Paper = null);

@@ -6,7 +6,7 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>
-/// Reference links (§9.6) — one `ZensarenLink` entity per linked file (IFC, DWG, SVG, OBJ, PDF,
+/// Reference links — one `ZensarenLink` entity per linked file (IFC, DWG, SVG, OBJ, PDF,
 /// image); elements of the link carry `linkId`.
 /// Owns what a link is — its kind (file format), visibility, halftone, the tagging of imported
 /// elements with `linkId`, and removal; the placement *mechanics* (PlaceInScene / node transforms /
@@ -17,7 +17,7 @@ public static class Links
     public const string Class = "ZensarenLink";
     public const string Key = "linkId";
 
-    /// <summary>Halftone colour for visible-but-uneditable link elements (a §8.4-style two-tone —
+    /// <summary>Halftone colour for visible-but-uneditable link elements (a two-tone —
     /// never the greyed UI token; hosts may recolour at apply time). Shared with the link commands.</summary>
     public const string Halftone = "#9ca3af";
 

@@ -7,14 +7,14 @@ using Zensaren.Model;
 
 namespace Zensaren.Platform;
 
-/// <summary>How marks are numbered — a project setting (ARCHITECTURE.md §§8–9).</summary>
+/// <summary>How marks are numbered — a project setting.</summary>
 /// <remarks>
 /// A mark is <c>prefix + number + suffix</c>; the rule's <c>pattern</c> instead writes the tag — <c>{prefix}U{mark}{suffix}</c>
 /// marks every door "U7". Unless you ask for a renumbering, a mark keeps its number.
 /// </remarks>
 public static partial class MarkRules
 {
-    /// <summary>The project attribute the rules are kept in — one object keyed by category (§9).</summary>
+    /// <summary>The project attribute the rules are kept in — one object keyed by category.</summary>
     public const string Key = "markRules";
 
     /// <summary>The per-occurrence integer behind a mark's trailing <c>{n}</c> — <see cref="Number"/>.</summary>
@@ -27,8 +27,8 @@ public static partial class MarkRules
     [ThreadStatic]
     static int depth;
 
-    /// <summary>What <c>{variant}</c> counts, by category, when the rule tells none — sizes on the opening (ARCHITECTURE.md
-    /// §9.1): a door D1 of two sizes is two variants, D1.1 and D1.2, and one of a size is 1.</summary>
+    /// <summary>What <c>{variant}</c> counts, by category, when the rule tells none — sizes on the opening:
+    /// a door D1 of two sizes is two variants, D1.1 and D1.2, and one of a size is 1.</summary>
     /// <remarks>
     /// Measured on the element itself. Doors and windows only: a room has no size of its own and a wall's size is not its
     /// model's to count.
@@ -37,7 +37,7 @@ public static partial class MarkRules
         category is "door" or "window" ? "{openingWidth}x{openingHeight}" : "";
 
     /// <summary>The variant an element is given: the distinct keys of its category's members of the same type, numbered in
-    /// the order they are first met — one number per key, so every door of a size is the same variant (§9.1). On a store the
+    /// the order they are first met — one number per key, so every door of a size is the same variant. On a store the
     /// numbering is kept until the store's revision moves, so coding a building asks once.</summary>
     public static int Variant(IModelView m, MarkCategory c, MarkRule rule, Entity e)
     {
@@ -85,7 +85,7 @@ public static partial class MarkRules
     }
 
     /// <summary>What an occurrence's variant is keyed by: the rule's <c>variantBy</c>, else its category's default, filled
-    /// over the element (ARCHITECTURE.md §9).</summary>
+    /// over the element.</summary>
     public static string VariantKey(IModelView m, MarkCategory c, MarkRule rule, Entity e)
     {
         var by = rule.VariantBy.Length > 0 ? rule.VariantBy : DefaultVariantBy(c.Id);
@@ -120,7 +120,7 @@ public static partial class MarkRules
     }
 
     /// <summary>Where a number is found for an element of a category — its mark's trailing digits first, and its name's only
-    /// when the category has numbered names (ARCHITECTURE.md §9).</summary>
+    /// when the category has numbered names.</summary>
     static int Seed(MarkCategory c, Entity e)
     {
         var n = MarkRules.Trailing(e.Str("mark"));
@@ -265,7 +265,7 @@ public static partial class MarkRules
     }
 
     /// <summary>The checked form of a stored rule — what a write (<c>markRules.set</c>) keeps and a preview is built with, so an
-    /// unwritable rule never exists (ARCHITECTURE.md §9): the lengths the rule is made of, and a scope the project has.</summary>
+    /// unwritable rule never exists: the lengths the rule is made of, and a scope the project has.</summary>
     public static MarkRule Check(JsonNode? node)
     {
         var rule = MarkRule.From(node);
@@ -320,8 +320,7 @@ public static partial class MarkRules
         ctx.Replace(project.With(attrs: attrs));
     }
 
-    /// <summary>One category's rule as it is shown: the rule, how many members it has and the marks of its first four
-    /// (ARCHITECTURE.md §9).</summary>
+    /// <summary>One category's rule as it is shown: the rule, how many members it has and the marks of its first four.</summary>
     static JsonObject Describe(IModelView m, MarkCategory c, MarkRule? rule = null)
     {
         rule ??= RuleFor(m, c.Id);
@@ -405,7 +404,7 @@ public static partial class MarkRules
     /// <summary>The fields a pattern writes from the rule and the element's numbering.</summary>
     public static readonly string[] Tokens = ["prefix", "suffix", "mark", "n", "variant"];
 
-    /// <summary>Every category a project can write a rule for (ARCHITECTURE.md §9).</summary>
+    /// <summary>Every category a project can write a rule for.</summary>
     public static readonly IReadOnlyList<MarkCategory> Categories =
     [
         new("wall", "Walls", ["IfcWall"], false, false),
@@ -445,7 +444,7 @@ public static partial class MarkRules
         public readonly Dictionary<(string, string, string), Dictionary<string, int>> Maps = new();
     }
 
-    /// <summary>A category's live members — model elements, not foreign instances (§7.4).</summary>
+    /// <summary>A category's live members — model elements, not foreign instances.</summary>
     public static IEnumerable<Entity> Members(IModelView m, MarkCategory c) => c.Classes.SelectMany(m.OfClass).Where(e => !Foreign(e));
 
     /// <summary>
@@ -464,7 +463,7 @@ public static partial class MarkRules
             ?? throw new CommandException($"Marks are built for {string.Join(", ", Categories.Select(c => c.Id))}, not „{id}”.");
 
     /// <summary>Whether <paramref name="pattern"/> writes the <b>number</b> — a literal <c>n</c>, or an expression computing
-    /// it (<c>{=n mod 2}</c>) (ARCHITECTURE.md §9).</summary>
+    /// it (<c>{=n mod 2}</c>).</summary>
     public static bool UsesNumber(string pattern) =>
         pattern.Contains("{n}", StringComparison.Ordinal) || FormulaN().IsMatch(pattern);
 
@@ -483,7 +482,7 @@ public static partial class MarkRules
     [GeneratedRegex(@"\{=[^{}]*(?<![\w.])variant(?![\w.(])[^{}]*\}")]
     private static partial Regex FormulaVariant();
 
-    /// <summary>The whole rule set of a model's project (§9), by category; default rules are left out.</summary>
+    /// <summary>The whole rule set of a model's project, by category; default rules are left out.</summary>
     /// <remarks>
     /// Cached per project entity: the set is read for every mark a document is coded with — thousands of times
     /// over one model — and a command's edit is a new project and a new entry.
@@ -506,7 +505,7 @@ public static partial class MarkRules
     public static MarkRule RuleFor(IModelView m, string category) => All(m).GetValueOrDefault(category) ?? new("", "", DefaultPattern, "project", "");
 
     /// <summary>The rule a project wrote for an element's category; null when it wrote none, for an element of no category
-    /// and for a foreign instance (§9).</summary>
+    /// and for a foreign instance.</summary>
     public static MarkRule? RuleOf(IModelView m, Entity e)
     {
         var set = All(m);
@@ -516,7 +515,7 @@ public static partial class MarkRules
 
     static bool Foreign(Entity e) => e.Attrs["ifc"] is not null;
 
-    /// <summary>The per-occurrence number <paramref name="e"/> shows, or null (§7.4).</summary>
+    /// <summary>The per-occurrence number <paramref name="e"/> shows, or null.</summary>
     public static int? Number(Entity e)
     {
         var n = e.NumOrNull(NumberKey);
@@ -525,8 +524,7 @@ public static partial class MarkRules
         return n is >= 1 and < int.MaxValue ? (int)n.Value : null;
     }
 
-    /// <summary>The element's mark by its category's rule and its own number; null when no rule applies
-    /// (ARCHITECTURE.md §9).</summary>
+    /// <summary>The element's mark by its category's rule and its own number; null when no rule applies.</summary>
     public static string? Evaluate(IModelView m, Entity e)
     {
         if (RuleOf(m, e) is not { } rule) return null;
@@ -534,11 +532,11 @@ public static partial class MarkRules
     }
 
     /// <summary>One rule's text for an element with <paramref name="n"/> as its number — the element's coded mark when the
-    /// text comes out empty or the filling nests too deep (ARCHITECTURE.md §9).</summary>
+    /// text comes out empty or the filling nests too deep.</summary>
     public static string Apply(IModelView m, Entity e, MarkRule rule, int? n)
     {
         // The mark is the element's own tag — the bare coding branch. The one value '{mark}' names: a cycle leaves exactly
-        // it standing (§13).
+        // it standing.
         var mark = TagText.Coded(m, e);
         // Up to seven nested fillings run. Past that, the coded mark stands in, which is what a
         // rule reaching back into itself ends on.
@@ -574,8 +572,7 @@ public static partial class MarkRules
     public static string? TypeMark(IModelView m, Entity? type) =>
         type?.Str("mark") ?? (type is null ? null : Evaluate(m, type));
 
-    // After a command: an element created or put back in a numbered category gets a number no peer of its scope holds
-    // (ARCHITECTURE.md §9).
+    // After a command: an element created or put back in a numbered category gets a number no peer of its scope holds.
     sealed class FollowUp : ICommandFollowUp
     {
         public JsonNode? After(ICommandContext ctx, IEdit edit, string command, JsonObject args, JsonNode? result)

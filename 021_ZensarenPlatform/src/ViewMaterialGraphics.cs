@@ -59,7 +59,7 @@ public sealed class ViewMaterialGraphics
     public static ViewMaterialGraphics For(IModelView m, Entity view, string kind, double scale)
         => new(m, kind, scale, ViewStyles.Of(m, view), VisibilityGraphics.Of(m, view));
 
-    /// <summary>The applicable Material graphics set (§22.2) — also used for the tag overrides.</summary>
+    /// <summary>The applicable Material graphics set — also used for the tag overrides.</summary>
     public MaterialGraphicsSets.Set Set => _set;
 
     /// <summary>The small-scale cut in force under this resolver (null above it) — exposed for the generated-schedule row.</summary>
@@ -89,7 +89,7 @@ public sealed class ViewMaterialGraphics
               // An anonymous material-layer name with no authored material — the inline name carries its own book entry.
               : MaterialGraphics.Resolve(null, _kind, id, _paper, _scale, _standard, _align);
 
-    /// <summary>The Material graphics set's pair for this material (§22.2) overrides its book entry.</summary>
+    /// <summary>The Material graphics set's pair for this material overrides its book entry.</summary>
     private ResolvedMaterial SetOver(ResolvedMaterial g, string id)
     {
         if (_set is null || g is null || id is null) return g;
@@ -106,7 +106,7 @@ public sealed class ViewMaterialGraphics
     /// <summary>The look of one polygon — a layer band or the element footprint.</summary>
     public ResolvedMaterial Band(DPolygon p)
     {
-        // Each band is its own row on the Material layer set (§23.3): the authored per-layer look
+        // Each band is its own row on the Material layer set: the authored per-layer look
         // lays over the material's book look, then the Material graphics set applies.
         var bl = !_layerLooks || p.Material is null ? null
                  : LayerGraphics.Of(BandsOf(p.Element), p.Key, p.Material);
