@@ -7,7 +7,7 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>
-/// The views of a model (doc/05 §5, doc/17). A view is a lens over the building: plan, section, elevation
+/// The views of a model. A view is a lens over the building: plan, section, elevation
 /// or 3D of it, and, over that, the project's drawings. None contains anything. None is in the climate.
 ///
 /// The kinds must be mixable in one view. A project dimension, hatching and a target mark live in the
@@ -22,7 +22,7 @@ public static partial class Views
     public const double DefaultCut = 1.2;
 
     /// <summary>
-    /// "orientation" and a view's angle (doc/17 §3.4): the UCS the view is set in. With it, a plan's north
+    /// "orientation" and a view's angle: the UCS the view is set in. With it, a plan's north
     /// is the UCS's v — reachable through the UCS, just as the materials are through "from". A sentinel,
     /// never a number: the angle is the same modulo a full turn, so it could be no sentence of its own.
     /// </summary>
@@ -47,13 +47,13 @@ public static partial class Views
     }
 
     /// <summary>
-    /// Hidden lines (doc/17 §3.16): whether edges hidden by nearer geometry are drawn. A section and a plan
+    /// Hidden lines: whether edges hidden by nearer geometry are drawn. A section and a plan
     /// show it — what the south wall masks is still the remembered line — an elevation does not: the facade
     /// in front is nearly all of it, and a glazed one would turn into a ghost of the framing behind it.
     /// </summary>
     public static bool ShowsHidden(Entity? project, string kind, string? own)
     {
-        // One default for a set of views: hiddenLines on the project (doc/17 §3.16) — "show" or "hide". A
+        // One default for a set of views: hiddenLines on the project — "show" or "hide". A
         // view's own "show" or "hide" wins; "inherit" none. The kind stays the fallback.
         if (own is "show" or "hide")
         {
@@ -94,7 +94,7 @@ public static partial class Views
             return PaperViews.Find(m, id);
         }
 
-        // A floor plane before there is a stored view: the default view of it — nothing written down (doc/05 §5).
+        // A floor plane before there is a stored view: the default view of it — nothing written down.
         if (id.StartsWith("plan:", StringComparison.Ordinal) && m.Get(id[5..]) is { Class: "IfcBuildingStorey" } s)
         {
             // This default plan is built in memory only and never added to the model. OwnView
@@ -109,7 +109,7 @@ public static partial class Views
     }
 
     /// <summary>
-    /// Writes the view's own settings (doc/17 §3.16, doc/09 §5): its own Zensaren-View, or a first one from the
+    /// Writes the view's own settings: its own Zensaren-View, or a first one from the
     /// storey plan it defaults to — the floor plane itself stays nothing but the storey's square.
     /// </summary>
     public static string OwnView(ICommandContext ctx, Entity view, Action<JsonObject> change)
@@ -149,14 +149,14 @@ public static partial class Views
     }
 
     /// <summary>
-    /// A plan's scale by an empty answer (doc/17 §3.17): the project's planScale, else 100 — the room of
+    /// A plan's scale by an empty answer: the project's planScale, else 100 — the room of
     /// the projects. Per view once it says so.
     /// </summary>
     private static double DefaultPlanScale(IModelView m) =>
         Standards.ViewScale(Spatial.Project(m)?.Attrs["drafting"]?["planScale"]) ?? 100;
 
     /// <summary>
-    /// A plan's circumstances (doc/04 §12): the cut, the ranges above and below. Plans need levels every
+    /// A plan's circumstances: the cut, the ranges above and below. Plans need levels every
     /// projection shares, so they belong to the project and follow a view; the ranges and the cut belong to
     /// it where it was chosen for one.
     /// </summary>
@@ -186,7 +186,7 @@ public static partial class Views
                     return (null, "The plan's storey is gone.");
                 }
 
-                // A plan cut across a sloped plane (doc/17 §3.9). The site is seen, not cut: its artifacts hang out
+                // A plan cut across a sloped plane. The site is seen, not cut: its artifacts hang out
                 // of it, and the range above and below comes to nothing under one — the pad is remembered, and the
                 // grading of the asset is a child of the one seen. The view's word is its kind: pad or asset.
                 if (SitePlans.Of(view) is not null)
@@ -205,7 +205,7 @@ public static partial class Views
                 var overhead = view.Str("look") == "up";
 
                 // The range above the cut comes to nothing unless asked for: not seen from over, and not above
-                // it. Downward is part of what is cut (doc/04-03 §12.2).
+                // it. Downward is part of what is cut.
                 if (!overhead && !ViewStyles.Of(m, view).Overhead)
                 {
                     // Only the Above band is cleared. Looking up, or a style with Overhead set,
@@ -229,8 +229,8 @@ public static partial class Views
                     return (null, error);
                 }
 
-                // The cut of each part of the path: the part of a section through a polyline that crosses it
-                // (doc/17 §3.7). The depth was measured from the whole line — from where the cut goes further.
+                // The cut of each part of the path: the part of a section through a polyline that crosses it.
+                // The depth was measured from the whole line — from where the cut goes further.
                 var (cuts, alongPath) = SectionPaths.Cuts(view, path);
                 // An empty cut list means the path has no two distinct points. The section needs
                 // at least one segment to take its frame from.
@@ -308,7 +308,7 @@ public static partial class Views
         }
     }
 
-    /// <summary>A view's segment beyond but in range, as set (doc/17 §3.9); under a section the displacements.</summary>
+    /// <summary>A view's segment beyond but in range, as set; under a section the displacements.</summary>
     private static ViewSpec Seeing(IModelView m, Entity view, ViewSpec spec, double from = 0) =>
         ViewStyles.Of(m, view).Beyond switch
         {
@@ -323,7 +323,7 @@ public static partial class Views
     private static (ViewSpec? Spec, string? Error) Seeing(IModelView m, Entity view, (ViewSpec? Spec, string? Error) r) =>
         r.Spec is null ? r : (Seeing(m, view, r.Spec, 0), r.Error);
 
-    /// <summary>The direction the cut looks in (doc/17 §3.7): left to right of the cut line.</summary>
+    /// <summary>The direction the cut looks in: left to right of the cut line.</summary>
     public static Vec2? Look(Entity view) => view.Str("kind") switch
     {
         "section" => SectionPaths.Points(view) is { Count: >= 2 } p
@@ -332,10 +332,10 @@ public static partial class Views
         _ => (Vec2?)null,
     };
 
-    /// <summary>doc/06 §3.1: whether the view owns an orienting of its own — the plan does, no other kind.</summary>
+    /// <summary>Whether the view owns an orienting of its own — the plan does, no other kind.</summary>
     public static bool Orientable(Entity view) => (view.Str("kind") ?? "plan") == "plan";
 
-    /// <summary>The orientation, radians clockwise (doc/17 §3.4). Zero where the view says nothing — always,
+    /// <summary>The orientation, radians clockwise. Zero where the view says nothing — always,
     /// and with the UCS in "orientation": where the author set none, the plan stood at north.</summary>
     public static double Orientation(IModelView m, Entity view)
     {
@@ -355,7 +355,7 @@ public static partial class Views
         return Json.Number(node) ?? 0;
     }
 
-    /// <summary>What an author said about it: nothing, a number of degrees, or the UCS (doc/06 §3.1). The
+    /// <summary>What an author said about it: nothing, a number of degrees, or the UCS. The
     /// angle kept no matter its size — the orientation has no default.</summary>
     private static JsonNode? OrientationArg(JsonNode? angleArg, JsonNode? ucsArg)
     {
@@ -384,7 +384,7 @@ public static partial class Views
         return Math.Abs(d) < 1e-9 ? null : JsonValue.Create(d);
     }
 
-    /// <summary>The angle by which a drawing is drawn turned, radians counter-clockwise (doc/06 §3.1): what
+    /// <summary>The angle by which a drawing is drawn turned, radians counter-clockwise: what
     /// rotating the drawing changes is the north, and with it where everything sits on the sheet.</summary>
     public static double Turn(IModelView m, Entity view)
     {
@@ -396,9 +396,9 @@ public static partial class Views
     }
 
     /// <summary>
-    /// The near face of the model's extent along the sight line, in model metres (doc/17 §3.17): the depth of
+    /// The near face of the model's extent along the sight line, in model metres: the depth of
     /// the cut a reference made from the view falls in. Plans and sections have theirs in the shared marker
-    /// reference (doc/17 §3.7), so a piece's depth is known without the drawing; only an elevation's own
+    /// reference, so a piece's depth is known without the drawing; only an elevation's own
     /// lies out of it, along its viewing direction — absent on an empty model.
     /// </summary>
     private static double Front((Vec3 Min, Vec3 Max) b, Vec2 look) =>
@@ -417,7 +417,7 @@ public static partial class Views
         _ => new Vec2(0, -1),
     };
 
-    /// <summary>An elevation's sketch plane (doc/10 §8): its own vertical one — parallel to the facade,
+    /// <summary>An elevation's sketch plane: its own vertical one — parallel to the facade,
     /// passing it at originX, named by planeDepth (the query builds it the same way).</summary>
     public static WorkPlane? ElevationPlane(Entity view)
     {
@@ -432,7 +432,7 @@ public static partial class Views
         return new WorkPlane(right * at + dir * view.Num("planeDepth"), right, Vec3.UnitZ, -dir);
     }
 
-    /// <summary>Writes an elevation's plane down (doc/10 §8): originX from its frame, depth from the model.</summary>
+    /// <summary>Writes an elevation's plane down: originX from its frame, depth from the model.</summary>
     public static Entity FixElevationPlane(ICommandContext ctx, Entity view, double? depth = null)
     {
         if (view.Str("kind") != "elevation")
@@ -472,7 +472,7 @@ public static partial class Views
         return e;
     }
 
-    /// <summary>A reference plane from its JSON (doc/10 §8): three points, a face point + normal, or the
+    /// <summary>A reference plane from its JSON: three points, a face point + normal, or the
     /// plane of a view at an optional offset.</summary>
     private static JsonObject PlaneFrom(ICommandContext ctx, JsonObject a)
     {
@@ -493,7 +493,7 @@ public static partial class Views
         {
             var normal = ParseVec3OrNull(a["normal"])
                 ?? throw new CommandException("A plane on a face needs the face's normal [x, y, z].");
-            // A wall's facing follows its placement (doc/17 §2.3: the element's axis of depth along its length,
+            // A wall's facing follows its placement (the element's axis of depth along its length,
             // as the element has it now); hosted on a slab the face tells out on its own.
             if (a["elementId"] is JsonValue hostNode && (string?)hostNode is { } host && ctx.Model.Get(host) is { } hosted
                 && ElementFaces.At(ElementFaces.Of(ctx.Services, hosted, ctx.Model), point, normal, 0.3) is { IsEdge: false } f)
@@ -520,7 +520,7 @@ public static partial class Views
     }
 
     /// <summary>
-    /// The view's own plane (doc/10 §8): in plan a story's, in a section at atX the cut into it, in an
+    /// The view's own plane: in plan a story's, in a section at atX the cut into it, in an
     /// elevation its own vertical one; a drafting view lies on the sheet; a 3D view on none.
     /// </summary>
     public static WorkPlane? PlaneOf(IModelView m, IServices? services, Entity view, double? atX = null)
@@ -532,7 +532,7 @@ public static partial class Views
                 return new WorkPlane(new Vec3(0, 0, storey?.Num("elevation") ?? 0), Vec3.UnitX, Vec3.UnitY, Vec3.UnitZ);
 
             case "section":
-                // The pieces of a dog-legged section each look their own way (doc/17 §3.7); on the plane of
+                // The pieces of a dog-legged section each look their own way; on the plane of
                 // the piece the sketch point lies over — the last one containing the x, else the first.
                 var sectionPath = SectionPaths.Resolve(m, services, view).Pts;
                 if (sectionPath is null)
@@ -572,7 +572,7 @@ public static partial class Views
     }
 
     /// <summary>
-    /// Duplicates a view or a project drawing (doc/05 §5): a new Zensaren-View with the same settings, new
+    /// Duplicates a view or a project drawing: a new Zensaren-View with the same settings, new
     /// drawings over its annotations. Returns the copy and the number of drawings duplicated.
     /// </summary>
     public static (Entity View, int Drawings) Duplicate(ICommandContext ctx, string id, string? name, string? discipline, bool withDetailing)
