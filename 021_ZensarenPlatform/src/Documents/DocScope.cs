@@ -5,7 +5,7 @@ using Zensaren.Model;
 namespace Zensaren.Platform.Documents;
 
 /// <summary>
-/// One step of a document's loop (DESIGN-1.3 §4.6, REFORM-4 §2.3, reform §5.5): a named
+/// One step of a document's loop: a named
 /// collection, an optional index into it, an optional name under which the repeated item
 /// is addressable, and an optional filter on its facts.
 /// A document's <c>scope</c> is one of these or an array of them, outermost first.

@@ -7,10 +7,10 @@ using Zensaren.Platform.Cde;
 namespace Zensaren.Platform.Documents;
 
 /// <summary>
-/// The fields that the platform knows about (DESIGN-1.2 §7): project, site, parameters, date,
+/// The fields that the platform knows about: project, site, parameters, date,
 /// CDE codes, what the last CDE issue says and counts — and the collections of storeys, sheets
 /// and documents a template repeats over. Generic over every model; a template says so with
-/// <c>{cde.status}</c> (reform §12).
+/// <c>{cde.status}</c>.
 /// </summary>
 public sealed class CoreDocumentFields : IDocumentFields
 {
@@ -18,15 +18,15 @@ public sealed class CoreDocumentFields : IDocumentFields
     {
         var m = q.Model;
         yield return new DocField("project.name", "Project name", Sheets.ProjectName(q));
-        // The identity sheet's singleton (CDE-PASSPORT.md §4, reform §5.3) — field ids match
+        // The identity sheet's singleton — field ids match
         // core.speckle's identity.* so the two row kinds agree.
         foreach (var (key, label) in ProjectInfo.Fields)
             yield return new DocField($"project.{key}", label, ProjectInfo.Get(m, key));
-        // Free-form additions after it (reform §5.2): keyed by the user's own name, with a
+        // Free-form additions after it: keyed by the user's own name, with a
         // per-project label.
         foreach (var c in ProjectInfo.Customs(m))
             yield return new DocField($"project.{c.Key}", c.Label, c.Printed);
-        // The project's declared parameters (REFORM-4 §14.5, §18.4): query-only fields,
+        // The project's declared parameters: query-only fields,
         // formatted as the parameter declares (a length in the platform's units, a yes/no in
         // the platform's language); unset → the label row only. A param that belongs to a
         // set (Params.SetOf) is skipped here.
@@ -36,7 +36,7 @@ public sealed class CoreDocumentFields : IDocumentFields
                 Params.SetOf(p) is null)
                 yield return new DocField($"param.{pn}", pn, Param(p, f));
         // project.* kept for back-compat; site.* is the cleaner alias — and site.crs is the
-        // field a delivered survey's sidecar feeds (REFORM-5 §11.3).
+        // field a delivered survey's sidecar feeds.
         yield return new DocField("site.address", "Site address", ProjectInfo.Get(m, "address"));
         yield return new DocField("site.cadastral", "Cadastral number", ProjectInfo.Get(m, "cadastral"));
         yield return new DocField("site.landBook", "Land book", ProjectInfo.Get(m, "landBook"));
@@ -89,13 +89,13 @@ public sealed class CoreDocumentFields : IDocumentFields
         };
     }
 
-    /// The platform's date for an existing row (reform §12).
+    /// The platform's date for an existing row.
     private static string DateOf(string at, DocFormat f) =>
         DateTime.TryParse(at, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var d)
             ? DocNumbers.Date(d.ToLocalTime(), f)
             : at;
 
-    /// Named row sources (reform §12): the platform's storeys, sheets and documents.
+    /// Named row sources: the platform's storeys, sheets and documents.
     public IEnumerable<DocCollection> Collections =>
     [
         new("storeys", "Storeys", "storey"),
@@ -113,7 +113,7 @@ public sealed class CoreDocumentFields : IDocumentFields
                 {
                     ["id"] = s.Id,
                     ["name"] = s.Name,
-                    ["elevation"] = DocNumbers.Level(s.Num("elevation"), f),                  // the sheet's datum (REFORM-4 §8.3)
+                    ["elevation"] = DocNumbers.Level(s.Num("elevation"), f),                  // the sheet's datum
                     ["altitude"] = DocNumbers.Level(s.Num("elevation"), f, "absolute"),
                     ["level"] = DocNumbers.Level(s.Num("elevation"), f, "relative"),
                     ["height"] = DocNumbers.Length(s.Num("height", 3), f),
@@ -125,7 +125,7 @@ public sealed class CoreDocumentFields : IDocumentFields
                     ["number"] = s.Str("number") ?? "",
                     ["title"] = s.Name,
                     // the scales of the views it frames, where the register says — several
-                    // separated by commas, empty where it says none (reform §17.4, REFORM-6 §8).
+                    // separated by commas, empty where it says none.
                     ["scale"] = string.Join(", ", Sheets.Viewports(s).Select(vp => Views.Find(m, vp.ViewId)?.NumOrNull("scale"))
                         .OfType<double>().Where(x => x > 0).Distinct().Order()
                         .Select(x => "1:" + x.ToString("0", CultureInfo.InvariantCulture))),
@@ -148,7 +148,7 @@ public sealed class CoreDocumentFields : IDocumentFields
     }
 }
 
-/// Display formatting of the platform's numbers (DESIGN-1.2 §7): always a period decimal
+/// Display formatting of the platform's numbers: always a period decimal
 /// separator unless the requested language is Romanian; feet and inches where the platform's
 /// units are imperial.
 public static class DocNumbers
@@ -187,7 +187,7 @@ public static class DocNumbers
         : Number(m, f) + " m";
 
     /// A thickness is a design length — millimetres at finest, so a 140 mm core and a 25 mm
-    /// screed are not "0.14 m" and "0.025 m" but "140 mm" and "25 mm" (reform §18.2). Above
+    /// screed are not "0.14 m" and "0.025 m" but "140 mm" and "25 mm". Above
     /// a metre, in centimetres; a clean number loses its decimals.
     public static string Thickness(double m, DocFormat f)
     {
@@ -201,15 +201,15 @@ public static class DocNumbers
         var cm = m * 100;
         // The 1e-9 tolerance keeps a value that is a hair under 1 cm from rounding down into
         // millimetres; for example 0.0099999999999 m still shows as centimetres.
-        if (cm < 1 - 1e-9)                                            // below 1 cm: millimetres (tolerance: REFORM-7 ST-4)
+        if (cm < 1 - 1e-9)                                            // below 1 cm: millimetres
             return Math.Round(m * 1000).ToString(CultureInfo.InvariantCulture) + " mm";
         // A whole number of centimetres drops its decimals, so 0.14 m shows as "14 cm" and 0.145 m
         // as "14.5 cm".
         return (Math.Abs(cm - Math.Round(cm)) < 1e-6 ? Number(cm, f, 0) : Number(cm, f, 1)) + " cm";
     }
 
-    /// A level, in the platform's terms (DESIGN-2 LVL-4; REFORM-4 §8): in the sheet's datum
-    /// (REFORM-3 LE-3) when it has one, written in the style book's dialect — or, without a
+    /// A level, in the platform's terms: in the sheet's datum
+    /// when it has one, written in the style book's dialect — or, without a
     /// book, in the project's units.
     public static string Level(double z, DocFormat f, string? mode = null)
     {
@@ -309,7 +309,7 @@ public static class DocNumbers
         return (neg ? -v : v, unit, frac.Length);
     }
 
-    /// A query result's value, reformatted in the platform's terms (DESIGN-1.3 §11.2):
+    /// A query result's value, reformatted in the platform's terms:
     /// parses its own output ("2713.427 m²"), respects the asker's decimal separator —
     /// and passes non-numbers ("—") through.
     public static string Reformat(string text, DocFormat f) =>
@@ -318,7 +318,7 @@ public static class DocNumbers
             : text;
 
     /// An olden-fields table cell is empty when it has no words, or when its leading number
-    /// is zero — "0", "0.00 m²"… (DESIGN-1.3 §19.10). A non-number is not empty.
+    /// is zero — "0", "0.00 m²"… A non-number is not empty.
     public static bool IsEmpty(string? value) =>
         string.IsNullOrWhiteSpace(value)
         || Parse(value) is var p && p is not null && Math.Abs(p.Value.Value) < 1e-12;
