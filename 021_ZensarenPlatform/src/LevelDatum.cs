@@ -6,18 +6,17 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>
-/// Where ±0.00 of the building is in altitude and which way levels are written
-/// (P1-1173, after P1-1169 giving it a datum).
+/// Where ±0.00 of the building is in altitude and which way levels are written.
 ///
 /// The altitude of ±0.00 lives on the storey that is ±0.00 — its elevation is
 /// its own, read through <see cref="Location.Base"/> like any other — and how
 /// levels are written (relative, as altitudes, or both) is the project's, and
-/// each of its views may choose its own among them (P1-1172), one to a view, in
-/// its <c>levelDatum</c>. Nothing in the P1-1168 tag, the listing or the
+/// each of its views may choose its own among them, one to a view, in
+/// its <c>levelDatum</c>. Nothing in the tag, the listing or the
 /// spreadsheet depends on either; only what prints as a number does, and tags
 /// are how a notation says its own, so the three read this.
 ///
-/// The notation is the one P1-1171 gave its domains: <c>fr</c>, <c>ro</c>,
+/// The notation is the one given to its domains: <c>fr</c>, <c>ro</c>,
 /// <c>de</c>. The altitude is written its own way there — France's NGF follows
 /// the number, Romania's MN75, Germany's ü. NHN.
 /// </summary>
@@ -32,13 +31,13 @@ public sealed class LevelDatum
     /// <summary>Always the absolute altitude.</summary>
     public const string Absolute = "absolute";
 
-    /// <summary>Both at once, the level for the building and the altitude (1172).</summary>
+    /// <summary>Both at once, the level for the building and the altitude.</summary>
     public const string Both = "both";
 
     /// <summary>The project's own way of writing them, which a view may refine.</summary>
     public const string Project = "project";
 
-    /// <summary>The settings' own words, for a view and the site wizard (P1-1176).</summary>
+    /// <summary>The settings' own words, for a view and the site wizard.</summary>
     public static readonly string[] Modes = [Relative, Absolute, Both];
 
     /// <summary>The notation's domain — also what <c>SetNotation</c> takes.</summary>
@@ -48,18 +47,18 @@ public sealed class LevelDatum
         [
             new NotationKey("relative", "Relative level", "{level}", ["level"], "template"),
             new NotationKey("absolute", "Altitude", "{altitude}", ["altitude"], "template"),
-            // Both forms at once (P1-1172): the level of the building, then the
+            // Both forms at once: the level of the building, then the
             // absolute altitude in parentheses, or, written out, as a tie note.
             new NotationKey("both", "Level and altitude", "{level} ({altitude})", ["level", "altitude"], "template"),
             new NotationKey("tie", "Tie note", "{level} = {altitude}", ["level", "altitude"], "template"),
-            // Symbols (P1-1171): a notation says how it marks ±0.00 rather than
+            // Symbols: a notation says how it marks ±0.00 rather than
             // writing the plus sign of its own. What a preset does not name
             // prints plainly — every number carries its own sign.
             new NotationKey("zero", "Zero sign", "±", [], "symbol"),
             new NotationKey("plus", "Plus sign", "+", [], "symbol"),
             new NotationKey("minus", "Minus sign", "−", [], "symbol"),
             // What stands before an altitude beside a level, where a preset
-            // writes it (P1-1173): France's NGF writes the number alone —
+            // writes it: France's NGF writes the number alone —
             // a second plus there would say 653 meters above sea level.
             new NotationKey("altplus", "Plus sign before an altitude", "+", [], "symbol")],
         [
@@ -113,7 +112,7 @@ public sealed class LevelDatum
     /// <summary>The absolute altitude of the model's base.</summary>
     public double Altitude { get; }
 
-    /// <summary>How the numbers themselves are spelled (P1-1171).</summary>
+    /// <summary>How the numbers themselves are spelled.</summary>
     public Notation Notation { get; }
 
     /// <summary>
@@ -122,7 +121,7 @@ public sealed class LevelDatum
     /// </summary>
     public static string? ModeOf(string? s) => s != null && Modes.Contains(s) ? s : null;
 
-    /// <summary>Where a view of the model writes its levels, and where ±0.00 is (1172, 1173).</summary>
+    /// <summary>Where a view of the model writes its levels, and where ±0.00 is.</summary>
     public static LevelDatum Of(IModelView m, Entity? view = null, string? own = null)
     {
         var attrs = Spatial.Project(m)?.Attrs[Key] as JsonObject;
@@ -144,13 +143,13 @@ public sealed class LevelDatum
 
     public static LevelDatum Of(ViewContext c, string? own = null) => Of(c.Model, c.View, own);
 
-    /// <summary>The same datum read another way, for a view that sets its own (1173).</summary>
+    /// <summary>The same datum read another way, for a view that sets its own.</summary>
     public LevelDatum As(string mode) =>
         ModeOf(mode) is { } s && s != Mode ? new LevelDatum(s, Zero, ZeroStorey, Altitude, Notation) : this;
 
     /// <summary>
     /// Whether this is what the model has always shown — a difference goes into
-    /// the view's attributes and is not accounted (1172).
+    /// the view's attributes and is not accounted.
     /// </summary>
     public bool IsDefault => Mode == Relative && Zero == 0 && Notation.IsDefault;
 
@@ -165,15 +164,15 @@ public sealed class LevelDatum
 
     /// <summary>
     /// An altitude in the model's own units and precision — what an exact read
-    /// shows for the altitude of a zero (P1-1219).
+    /// shows for the altitude of a zero.
     /// </summary>
     public static string InUnits(double v, string units) => Standards.FormatLevel(v, units);
 
-    /// <summary>An altitude the same way, for the wizard's preview, which holds a count (1174).</summary>
+    /// <summary>An altitude the same way, for the wizard's preview, which holds a count.</summary>
     public static string Number(double v, int decimals, bool suppressZeros) =>
         Standards.FormatLevel(v, decimals, suppressZeros, false);
 
-    /// <summary>A level in the active datum, through the view's notation (1218), and where it has none — the standard's own way of writing one (1171).</summary>
+    /// <summary>A level in the active datum, through the view's notation, and where it has none — the standard's own way of writing one.</summary>
     public static string Text(ViewContext c, double z, bool plusAtZero = false, string? own = null) =>
         Of(c, own).Text(z, c.Book, plusAtZero);
 
@@ -186,7 +185,7 @@ public sealed class LevelDatum
 
     /// <summary>
     /// The level of z through the datum and the notation, each number formatted
-    /// by the caller — a preview passes one that counts its digits (P1-1219).
+    /// by the caller — a preview passes one that counts its digits.
     ///
     /// A match returns the number with a sign before it; a copy dressed
     /// differently may not mention a sign, and the number is then all there is.
@@ -213,7 +212,7 @@ public sealed class LevelDatum
     }
 
     /// <summary>
-    /// The level of z alone, as a pair writes it beside an altitude (P1-1209)
+    /// The level of z alone, as a pair writes it beside an altitude
     /// — so a document can take the two apart where its styles differ in family.
     /// </summary>
     public string LevelOf(double z, StyleBook book, bool plusAtZero = false) =>
@@ -223,7 +222,7 @@ public sealed class LevelDatum
     public string AltitudeOf(double z, StyleBook book, bool plusAtZero = false) =>
         Signed(Number(z + Altitude, book, plusAtZero), true);
 
-    /// <summary>What an accounted tie is written as — the lettering renders it itself (1183).</summary>
+    /// <summary>What an accounted tie is written as — the lettering renders it itself.</summary>
     public string Tie(StyleBook book) =>
         Notation.Format("tie", t => t switch
         {
@@ -258,7 +257,7 @@ public sealed class LevelDatum
         return key is not null ? Notation[key] + text[1..] : text;
     }
 
-    /// <summary>Every ground-relief object that does not share the project's ±0.00 datum (P1-1169).</summary>
+    /// <summary>Every ground-relief object that does not share the project's ±0.00 datum.</summary>
     public static IEnumerable<(Entity Terrain, double Datum)> Differing(IModelView m)
     {
         var altitude = Location.Base(m).Elevation;
@@ -278,7 +277,7 @@ public sealed class LevelDatum
         }
     }
 
-    /// <summary>The datum queries and its commands (P1-1173).</summary>
+    /// <summary>The datum queries and its commands.</summary>
     public static void Register(IModuleRegistry r)
     {
         r.Service(Domain);
@@ -288,7 +287,7 @@ public sealed class LevelDatum
             var raw = Spatial.Project(q.Model)?.Attrs[Key] as JsonObject;
             return new JsonObject
             {
-                // The project's own way of writing levels (1177).
+                // The project's own way of writing levels.
                 ["mode"] = ModeOf((string?)raw?["mode"]) ?? Relative,
                 ["zeroStorey"] = d.ZeroStorey,
                 ["zero"] = d.Zero,
@@ -326,7 +325,7 @@ public sealed class LevelDatum
             if (a.ContainsKey("zeroStorey"))
             {
                 // Only a storey of the building, though its id is all that is
-                // stored (P1-1177).
+                // stored.
                 var id = (string?)a["zeroStorey"];
                 // A null or empty id clears the zero storey. Any other id must resolve to an
                 // IfcBuildingStorey or the command fails.
@@ -355,8 +354,8 @@ public sealed class LevelDatum
             }
 
             // The altitude of ±0.00 lives on the storey that is ±0.00, whichever
-            // of the two was asked (P1-1173): the tie makes them agree. The value
-            // is measured the way an entity's elevation is read (1167), so the
+            // of the two was asked: the tie makes them agree. The value
+            // is measured the way an entity's elevation is read, so the
             // panel that asked for it resolves it against the same base.
             double? tie = null;
             if (Json.Number(a["tie"]) is { } n)
@@ -406,7 +405,7 @@ public sealed class LevelDatum
 
         r.Command("view.levelDatum", "Level datum in view", (ctx, a) =>
         {
-            // "project" removes a view's own way of writing the three (P1-1177).
+            // "project" removes a view's own way of writing the three.
             var datum = (string?)a["datum"] ?? Project;
             // "project" is accepted here even though it is not in Modes, because it means removing
             // the view's own setting.
@@ -425,7 +424,7 @@ public sealed class LevelDatum
                     attrs[Key] = datum;
                 }
             }
-            // On a sheet, on its views too (1176), each on its own step (1177).
+            // On a sheet, on its views too, each on its own step.
             var sheet = (string?)a["sheet"];
             if (sheet != null)
             {
