@@ -238,7 +238,7 @@ public sealed class ViewMaterialGraphics
                          KeepsHatch = true };
         if (row.ContainsKey("fillColor"))
             g = g with { Fill = IsNone(row["fillColor"]) ? null : Colour(row["fillColor"]),
-                         // an authored rule fill outranks the category's pre-seeded fill opacity (Walk 182)
+                         // an authored rule fill outranks the category's pre-seeded fill opacity
                          FillOpacity = null, KeepsFill = true };
         var lineColor = Colour(row["lineColor"]);
         var lineWeight = Pens.WeightMm(VisibilityGraphics.WeightText(row["lineWeight"]));

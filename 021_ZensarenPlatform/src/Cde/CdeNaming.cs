@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Zensaren.Model;
 
-/// <summary>The seven-field ISO 19650-2 file-naming convention (PR-BIM-26, ISO 19650-2 §10): project-originator-volume-level-type-role-number, upper-case letters and digits, separator configurable ("-"). The parts of one file and the companions of a transmittal share one naming — the same project code, the same originator, the same separator. The <see cref="Types"/> vocabulary is the type codes of the files; DR (drawing) and M3 (3D model) are the types Zensaren saves under, IE the information exchange.</summary>
+/// <summary>The seven-field ISO 19650-2 file-naming convention (ISO 19650-2 §10): project-originator-volume-level-type-role-number, upper-case letters and digits, separator configurable ("-"). The parts of one file and the companions of a transmittal share one naming — the same project code, the same originator, the same separator. The <see cref="Types"/> vocabulary is the type codes of the files; DR (drawing) and M3 (3D model) are the types Zensaren saves under, IE the information exchange.</summary>
 public sealed record CdeNaming(string Project = "PRJ", string Originator = "ORG", string Volume = "ZZ", string Level = "ZZ", string Role = "A", string Separator = "-")
 {
     /// <summary>The type codes of two letters (Zensaren uses DR, M3, IE; the rest are reserved).</summary>
@@ -160,7 +160,7 @@ public sealed record CdeNaming(string Project = "PRJ", string Originator = "ORG"
         return (f[0], f[1], f[2], f[3], f[4], f[5], f[6], (segments.Length > 2 ? segments[1] : null, segments.Length > 1 ? segments[^1] : null));
     }
 
-    /// <summary>A JSON naming section (settings.cde.naming): the codes and the separator — shown in the CDE settings, editable there (PR-BIM-26). The seven fields' rule and the vocabulary stay the standard's.</summary>
+    /// <summary>A JSON naming section (settings.cde.naming): the codes and the separator — shown in the CDE settings, editable there. The seven fields' rule and the vocabulary stay the standard's.</summary>
     public JsonObject ToJson() => new()
     {
         ["project"] = Project,
@@ -181,7 +181,7 @@ public sealed record CdeNaming(string Project = "PRJ", string Originator = "ORG"
         return new(F("project", d.Project), F("originator", d.Originator), F("volume", d.Volume), F("level", d.Level), F("role", d.Role), F("separator", d.Separator));
     }
 
-    /// <summary>A naming with the given fields set: project (2–6), originator (3–6) and volume, level and role (2–3, 2–3, 1–2) keep upper-case letters and digits only — the codes the shared files are named with (PRJ, ORG, ZZ/ZZZ, ZZ/B1…/00…, A…ZZ) — a missing field stays and an invalid one is refused (PR-BIM-26).</summary>
+    /// <summary>A naming with the given fields set: project (2–6), originator (3–6) and volume, level and role (2–3, 2–3, 1–2) keep upper-case letters and digits only — the codes the shared files are named with (PRJ, ORG, ZZ/ZZZ, ZZ/B1…/00…, A…ZZ) — a missing field stays and an invalid one is refused.</summary>
     public CdeNaming With(JsonObject a)
     {
         string? Clean(string key, string? current, int min, int max)

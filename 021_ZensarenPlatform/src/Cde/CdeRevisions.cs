@@ -2,7 +2,7 @@ namespace Zensaren.Platform.Cde;
 
 using System.Text.RegularExpressions;
 
-/// <summary>The revision (ISO 19650-2 §10, PR-BIM-26) and status vocabularies and revision ordering — the lifecycle statuses and suitability codes of ISO 19650-2 Table A.1 (suitability: the information container's maturity), revisions P01, P02, … then C01, C02, in publication order (PR-BIM-27).</summary>
+/// <summary>The revision (ISO 19650-2 §10) and status vocabularies and revision ordering — the lifecycle statuses and suitability codes of ISO 19650-2 Table A.1 (suitability: the information container's maturity), revisions P01, P02, … then C01, C02, in publication order.</summary>
 public static class CdeRevisions
 {
     /// <summary>
