@@ -17,7 +17,7 @@ namespace Zensaren.Drawing;
 /// </summary>
 public sealed class MaterialStandard
 {
-    /// <summary>The category names a rule's category must spell — the §17 selection's own.</summary>
+    /// <summary>The category names a rule's category must spell — the selection's own.</summary>
     public static readonly string[] Categories = { "Structure", "Finish", "Insulation", "Membrane", "Other" };
 
     /// <summary>The standard metadata fields, read off <c>Json</c> for the views.</summary>
@@ -27,7 +27,7 @@ public sealed class MaterialStandard
     /// <summary>The id of the built-in Zensaren standard.</summary>
     public const string ZensarenId = "zensaren";
 
-    /// <summary>The two folds a user's name rules read across languages with (§18) — Romanian diacritics down to their
+    /// <summary>The two folds a user's name rules read across languages with — Romanian diacritics down to their
     /// Latin forms, and every language's diacritics off outright.</summary>
     public const string FoldRo = "ro", FoldAll = "all";
 
@@ -116,7 +116,7 @@ public sealed class MaterialStandard
     public required string Id { get; init; }
     /// <summary>The name shown in the menus.</summary>
     public required string Name { get; init; }
-    /// <summary>The standard's narrative fields (§17.6).</summary>
+    /// <summary>The standard's narrative fields.</summary>
     public string? Description { get; init; }
     public string? Author { get; init; }
     public string? Country { get; init; }
@@ -133,16 +133,16 @@ public sealed class MaterialStandard
     public string? PatternText { get; init; }
     /// <summary>How a name is folded when set against a name rule: <see cref="FoldRo"/> reads every language's names
     /// with Romanian diacritics folded off, <see cref="FoldAll"/> (the default) folds every language's
-    /// diacritics — the author's choice, in the JSON (§17.6.3).</summary>
+    /// diacritics — the author's choice, in the JSON.</summary>
     public string Fold { get; init; } = FoldAll;
-    /// <summary>The standard's pens — hatch and cut (§17.4.4 — intersections have none) — laid under every cut's graphics in place
+    /// <summary>The standard's pens — hatch and cut (intersections have none) — laid under every cut's graphics in place
     /// of the global ones.</summary>
     public MaterialLine? HatchPen { get; init; }
     public MaterialLine? CutPen { get; init; }
     public IReadOnlyList<StandardRule> Rules { get; init; } = [];
     /// <summary>True for a standard whose document is the app's own — revert targets, shipped resources.</summary>
     public bool BuiltIn { get; init; }
-    /// <summary>The whole document as-is — names inline as arrays (§17.3.4), nothing beside them — what the editor
+    /// <summary>The whole document as-is — names inline as arrays, nothing beside them — what the editor
     /// shows and what the save writes.</summary>
     public required JsonObject Json { get; init; }
     private IReadOnlyList<HatchPattern>? _patterns;
@@ -154,7 +154,7 @@ public sealed class MaterialStandard
     /// <summary>True for the built-in Zensaren standard.</summary>
     public bool IsZensaren => BuiltIn && Id == ZensarenId;
 
-    /// <summary>Decode one standard's document — the §17.3 format: the metadata and the rules, the pens, and its own
+    /// <summary>Decode one standard's document — the format: the metadata and the rules, the pens, and its own
     /// patterns — into the normalised document it keeps. Throws on a document that names nothing, or on a rule
     /// whose match or procedure record is malformed — the overlay refuses the standard.</summary>
     public static MaterialStandard Read(JsonObject o, bool builtIn = false)
@@ -198,7 +198,7 @@ public sealed class MaterialStandard
             }
             else if (k == "languages")
             {
-                // A JSON array of ISO codes (§17.6.3.6), each trimmed and lower-cased.
+                // A JSON array of ISO codes, each trimmed and lower-cased.
                 if (o[k] is JsonArray la)
                     doc[k] = new JsonArray(la.Select(l => (string?)l).OfType<string>()
                         .Select(l => (JsonNode)l.Trim().ToLowerInvariant()).ToArray());
@@ -212,7 +212,7 @@ public sealed class MaterialStandard
             else if (((string?)o[k])?.Trim() is { Length: > 0 } v)
                 doc[k] = v.Length > 2000 ? v[..2000] : v;
         }
-        // The pens (§17.4.4 — intersections have none), each kept in its own normalised form.
+        // The pens (intersections have none), each kept in its own normalised form.
         MaterialLine? hp = null, cp = null;
         if (o["pens"] is JsonObject pensJ)
         {
@@ -253,7 +253,7 @@ public sealed class MaterialStandard
     }
 
     /// <summary>Decode one rule — a name pattern, a category or both decide what it matches; the category, when
-    /// named, is one of the five (§17.8.7), matching a cut's own category case-insensitively; a <c>membrane</c> flag reads only
+    /// named, is one of the five, matching a cut's own category case-insensitively; a <c>membrane</c> flag reads only
     /// a boolean (anything else is ignored, not an error — a document saved by another program may hold
     /// "true" as a string).</summary>
     private static StandardRule ReadRule(JsonObject r, int index, string fold)
@@ -300,7 +300,7 @@ public sealed class MaterialStandard
         // and that has no category is refused here.
         if (names.Count == 0 && category == null)
             throw new FormatException($"Rule {index} matches nothing: give it names or a category.");
-        // The regular expression tests FOLDED names (§18) — the author's material spelt the way the recognition
+        // The regular expression tests FOLDED names — the author's material spelt the way the recognition
         // reads it — and keeps its backtracking-free, linear-time matching where the platform has it, so a
         // hostile document cannot stall the reader.
         Regex? re = null;
@@ -315,7 +315,7 @@ public sealed class MaterialStandard
             catch (ArgumentException e) { throw new FormatException($"Rule {index}: a name is not a valid expression ({e.Message})."); }
         }
         var json = new JsonObject { ["match"] = mj };
-        // The three procedure records (§17.2.7), each kept as written and decoded on its own; one that decodes
+        // The three procedure records, each kept as written and decoded on its own; one that decodes
         // to nothing reads as an empty record.
         ViewGraphics? Record(string k)
         {
@@ -327,11 +327,11 @@ public sealed class MaterialStandard
             return ViewGraphics.From(o) ?? new ViewGraphics();
         }
         ViewGraphics? sec = Record("section"), pl = Record("plan"), el = Record("elevation");
-        // The membrane flag (§17.3.6) only reads a boolean; anything else is ignored, not an error — a document saved
+        // The membrane flag only reads a boolean; anything else is ignored, not an error — a document saved
         // by another program may hold "true" as a string.
         bool? membrane = r["membrane"] is JsonValue bv && bv.TryGetValue<bool>(out bool b) ? b : null;
         if (membrane is { } mb) json["membrane"] = mb;
-        // The category this rule puts a matching layer into (§17.3.6) — case-insensitive like the match's own
+        // The category this rule puts a matching layer into — case-insensitive like the match's own
         // category, stored as named.
         string? rcat = ((string?)r["category"])?.Trim() is { Length: > 0 } rc
             ? (Categories.FirstOrDefault(x => x.Equals(rc, StringComparison.OrdinalIgnoreCase)) ??
@@ -348,7 +348,7 @@ public sealed class MaterialStandard
         };
     }
 
-    /// <summary>The standard as the ribbon's library browser lists it (§17.6.5) — the metadata, whether it is built in,
+    /// <summary>The standard as the ribbon's library browser lists it — the metadata, whether it is built in,
     /// the rule count and the pattern names, never the whole rules text.</summary>
     public JsonObject Summary()
     {
@@ -419,7 +419,7 @@ public sealed class MaterialStandard
     }
 
     /// <summary>The pens this standard carries as a line record — a standard's pens are its <c>cut</c> and
-    /// <c>hatch</c> graphics (§17.4.4: no intersections), null when it carries none.</summary>
+    /// <c>hatch</c> graphics (no intersections), null when it carries none.</summary>
     private ViewGraphics? PenGraphics => HatchPen is not null || CutPen is not null
         ? new ViewGraphics { HatchColor = HatchPen?.Color, HatchWeight = HatchPen?.Weight,
             HatchLineType = HatchPen?.LineType, CutLine = CutPen }
@@ -435,7 +435,7 @@ public sealed class MaterialStandard
         return MaterialGraphics.Merge(g, step.Item1.Fields);
     }
 
-    /// <summary>The first rule with a cut record that picks a cut of this name and category (§17.3.6: a rule
+    /// <summary>The first rule with a cut record that picks a cut of this name and category (a rule
     /// naming a category binds no cut of another); a rule naming a category alone matches on the category alone;
     /// a rule with neither matches none.</summary>
     public StandardRule? CutRule(string name, string? category = null)
@@ -459,13 +459,13 @@ public sealed class MaterialStandard
     }
 
     /// <summary>The name a layer is kept under, folded with this standard's own language fold — what its rules'
-    /// names are already folded under (§18) — so recognition reads a material named in any workspace
+    /// names are already folded under — so recognition reads a material named in any workspace
     /// language the way the standard reads it.</summary>
     public string FoldName(string name) => FoldText(MaterialGraphics.Normalise(name), Fold);
 
     private bool Matches(StandardRule r, string folded, string? category)
     {
-        // A rule naming a category binds only cuts of that category (§17.8.7).
+        // A rule naming a category binds only cuts of that category.
         if (r.Match.Category is { } want && !string.Equals(want, category, StringComparison.OrdinalIgnoreCase))
             return false;
         // A rule with no names matches on its category alone, and the category test above has

@@ -167,7 +167,7 @@ public static class Standards
             Color(v["color"]));
     }
 
-    // --- Tags (doc/TAGS.md) ---
+    // --- Tags ---
 
     public static readonly string[] LineCaps = ["round", "square"];
 

@@ -5,7 +5,7 @@ using Zensaren.Model;
 
 namespace Zensaren.Drawing;
 
-/// <summary>The graphical override set of view-state JSON v1 (<c>tools/SCHEMA.md</c> 11): the hatch and fill keys, the optional hatch styling
+/// <summary>The graphical override set of view-state JSON v1: the hatch and fill keys, the optional hatch styling
 /// and the view-only fields. Values are normalised on read: an unknown hatch align is dropped, an empty line type is dropped and opacities are
 /// clamped to 0-100. Consumers such as resolution, SVG and the cut list read this shape rather than re-parsing.</summary>
 public sealed record ViewGraphics(

@@ -4,7 +4,7 @@ namespace Zensaren.Drawing.Views;
 
 /// <summary>
 /// One solid's worth of the picture, carrying the naming of its source
-/// element — §8.4: a picture is never a flat soup of lines, it remembers
+/// element — a picture is never a flat soup of lines, it remembers
 /// the model entity each of its parts came from.
 /// </summary>
 public sealed record DrawPart(

@@ -3,21 +3,21 @@ using Zensaren.Geometry;
 namespace Zensaren.Drawing.Views;
 
 /// <summary>
-/// One stroke of a silhouette fringe — §8.5.4's "silhouette-fringe" (5):
+/// One stroke of a silhouette fringe:
 /// the boundary edges that separate silhouette from no-silhouette, carrying
 /// the direction their material sits on and an own-line look when the
-/// element style gives one (§9.5.3). Closed for a closed-in-cell boundary
+/// element style gives one. Closed for a closed-in-cell boundary
 /// and for a composition-level child's boundary projected without
 /// interrupting the parent; open for a face line.
 /// </summary>
 public sealed record SilhouetteStroke(IReadOnlyList<Vec2> Points, bool Closed = true);
 
 /// <summary>
-/// The silhouette / cut fringe of one solid in one direction — §8.5.4's
+/// The silhouette / cut fringe of one solid in one direction — the
 /// fringe carrier. <paramref name="Side"/> is the projection along +y
 /// (the building-view look: seen from the front); <paramref name="Front"/>,
 /// when present, is its perpendicular companion. <paramref name="Facing"/>
-/// is §8.5.4's normal assignment: which of the face classes an element of
+/// is the normal assignment: which of the face classes an element of
 /// this kind is drawn by — <c>true</c> for a countertop surfaced by its
 /// upward faces (building look), <c>false</c> for a wall carried by its
 /// vertical faces (cut look).
@@ -40,8 +40,8 @@ public sealed record Silhouette(
 
 /// <summary>
 /// A silhouette fringe with the naming of its source element and its
-/// per-element own-look cascade rung (§9.5.3) — the picture part the
-/// drawing view recordizes in the element's drawing class (§8.4.5).
+/// per-element own-look cascade rung — the picture part the
+/// drawing view recordizes in the element's drawing class.
 /// </summary>
 public sealed record DrawSilhouette(
     Silhouette Shape,

@@ -14,7 +14,7 @@ namespace Zensaren.Drawing.Views;
 /// look the resolved material carries; `scale` and `angle` are multipliers on top of
 /// the pattern and attribute defaults. `Background` puts the loop behind everything.
 ///
-/// `Axis` and `Join` are the along-section carriage (`HATCH_SECTIONS.md`): `Axis`
+/// `Axis` and `Join` are the along-section carriage: `Axis`
 /// splits a solid band into periods along its own long direction (the section views),
 /// and `Join` is a `(group, end, inverted)` tag — same group meets end-to-end can
 /// share a phase so the two courses read as one run, while a group that re-opens against
@@ -37,8 +37,8 @@ public sealed record MaterialHatch(
     public bool Joins(MaterialHatch other) => Join is { } a && other.Join is { } b && a.Group == b.Group
         && (a.Invert || a.End != b.End);
 
-    /// A material look aligns its lines to one of the hatching's own loops (DRAWINGS.md
-    /// §Hatches & graphics, `align: layer`): with a loop, the angle that line is already
+    /// A material look aligns its lines to one of the hatching's own loops
+    /// (`align: layer`): with a loop, the angle that line is already
     /// set at lands square on it instead — an extra *base angle* turning the generator's
     /// pattern as a whole; `angle` stays the grip the builder poses at and the winder's
     /// own sign carries the direction. The line itself is the loop's longest — "the pen
@@ -77,21 +77,21 @@ public sealed record MaterialHatch(
     }
 }
 
-/// What one drawing resolves off its own materials table (`model.cs` §Materials &
-/// structure). `Hatches` are ready to project. The per-member sets are this drawing's
+/// What one drawing resolves off its own materials table.
+/// `Hatches` are ready to project. The per-member sets are this drawing's
 /// answers for members it cuts *through* — their wet cross-section is hatched, but
-/// their own view runs still go or stay by their own rules (divider values §6):
+/// their own view runs still go or stay by their own rules (divider values):
 /// `DropLines` — of the ownerless lines — the ones on a member's body (their hide faces
 /// erase theirs); `Fills` — the ownerless polygons — member id → attribute to flood that
 /// member's body with this drawing's material; `HidePolygons` — the ownerless polygons —
 /// on a member's body, skipped outright.
 ///
 /// `Graphics` carries the per-member `LookOverride`s of this drawing's `graphics[]`
-/// (`DRAWINGS.md` §Hatches & graphics) — fully carried on the WetLine, never emitted
+/// — fully carried on the WetLine, never emitted
 /// for a dry one. `Membranes` are this drawing's instrument-layer airy lines
-/// (`FORMAT.md` §Instrument — the drawing's, cutter findings and all); `Seams` are the
-/// wet members' sides a drawing's own `lines[].orientation` pins (`FORMAT.md` §Wetlines:
-/// "drawing-side orientations, only if the drawing wants"), global side ids, and
+/// (the drawing's, cutter findings and all); `Seams` are the
+/// wet members' sides a drawing's own `lines[].orientation` pins
+/// ("drawing-side orientations, only if the drawing wants"), global side ids, and
 /// therefore whole-model facts like the instrument layer.
 public sealed class MaterialDrawingResult
 {
