@@ -8,29 +8,29 @@ using Zensaren.Platform;
 
 namespace Zensaren.Drafting;
 
-/// <summary>part dimensions of a placed element in its part view — **dimensions.md** §11. The over-all width and height in
+/// <summary>part dimensions of a placed element in its part view. The over-all width and height in
 /// this view as chains; per *notch* its length and its depth; per *hole group* one chain of the holes' bounds along the
 /// part, an **ordinate chain** of every hole from the outline's corner, the holes' rows across and a Ø tag; per *cut end*
 /// the blade angle as a tag. Each dimension sits at its offset from the outline, shifted by the drawer's move stored per
-/// key on the view. A part view only: no `dims`, `none` or an *isometric* view → no dimensions (§11.2)
+/// key on the view. A part view only: no `dims`, `none` or an *isometric* view → no dimensions
 /// </summary>
 public static class PartDimensions
 {
-    public const double FirstOffset = 7; // staggered band rows above the max-Y edge (§11.3)
+    public const double FirstOffset = 7; // staggered band rows above the max-Y edge
     public const double NextOffset = 7;
 
-    /// <summary>per-owner drawer moves on the detail view (§11.4 — they persist with the markup)</summary>
+    /// <summary>per-owner drawer moves on the detail view (they persist with the markup)</summary>
     public const string MovesKey = "partDimMoves";
 
     public static string Owner(Entity view, string key) => $"{view.Id}:partdim:{key}";
 
-    /// <summary>A part view's element placed in the view (§11.2) — its frame, its extent in the view, the view's `dims`
+    /// <summary>A part view's element placed in the view — its frame, its extent in the view, the view's `dims`
     /// setting and its body; none for an *isometric* view, no `dims` or `none`, a missing element or geometry, or no frame</summary>
     private sealed record Part(Entity Element, ElementFrame Frame, Vec2 Min, Vec2 Max, string Dims, IReadOnlyList<Solid> Body);
 
     private static Part Of(ViewContext c)
     {
-        if (!ElementViews.Is(c.View) || ElementViews.RoleOf(c.View) == "iso") return null; // §11.2 — no isometric part dimensions
+        if (!ElementViews.Is(c.View) || ElementViews.RoleOf(c.View) == "iso") return null; // no isometric part dimensions
         var dims = (string)c.View.Attrs["of"]?["dims"];
         if (dims is null or "none") return null;
         // The element or its geometry may be missing: with no element id the lookup is on the
@@ -50,7 +50,7 @@ public static class PartDimensions
         (view.Attrs[MovesKey]?[key] as JsonArray) is { Count: >= 2 } a && a[0].Number() is { } x && a[1].Number() is { } y
             ? new Vec2(x, y) : default;
 
-    /// <summary>one part dimension as a rectilinear dimension band through the §8 line-producer, its row through `at`,
+    /// <summary>one part dimension as a rectilinear dimension band through the line-producer, its row through `at`,
     /// tagged with its key as `partDim`</summary>
     public static ViewMark String(ViewContext c, string owner, IReadOnlyList<Vec2> pts, Vec2 u, Vec2 at, IReadOnlyList<string> texts = null)
     {
@@ -71,7 +71,7 @@ public static class PartDimensions
 
     private static string Mm(double m) => Numbers.Mm(m);
 
-    /// <summary>A §11.3 **ordinate chain** — absolute dimensions from a shared zero, on one line at `y`:
+    /// <summary>An **ordinate chain** — absolute dimensions from a shared zero, on one line at `y`:
     /// one element's numbers increase without accumulating error.</summary>
     private static ViewMark Ordinate(ViewContext c, string owner, Vec2 zero, IReadOnlyList<Vec2> pts, double y)
     {
@@ -148,7 +148,7 @@ public static class PartDimensions
         var wz = Local(c.Frame.Dir);
         var text = Standards.ResolveText(c.Book, new JsonObject());
         var color = Standards.DimTextColor(new JsonObject(), Standards.ResolveDim(c.Book, new JsonObject()), text) ?? "#000000";
-        // the rows above the part's max-Y edge stack one offset apart (§11.3)
+        // the rows above the part's max-Y edge stack one offset apart
         var above = max.Y + FirstOffset * mm;
         var below = min.X - FirstOffset * mm; // the across's row, left of the outline's edge
 
@@ -211,7 +211,7 @@ public static class PartDimensions
             // one row of chains along the max-Y edge
             var chain = String(c, Owner(v, "holes:chain"), [.. between.Keys.Select(x => new Vec2(x, max.Y))], new Vec2(1, 0), MoveOf(v, "holes:chain") + new Vec2(0, above), [.. between.Keys.Zip(between.Keys.Skip(1)).Select(k => between[k.First])]);
             if (chain is not null) yield return chain;
-            // the ordinate chain — its own row, its zero the outline's top-left corner (**ordinates.md** §11.3)
+            // the ordinate chain — its own row, its zero the outline's top-left corner
             above += NextOffset * mm;
             var move = MoveOf(v, "holes:ordinate");
             // The drag moves the zero with the chain: the feet take only its X and the row its Y,
