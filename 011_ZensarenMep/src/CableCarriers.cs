@@ -41,7 +41,7 @@ public static class CableCarriers
     ];
 
     /// Standard carrier products (the cable-carrier counterpart of the AEC
-    /// catalogues: EsNaG, Legrand, Mameli; hardware.md pins the argument for
+    /// catalogues: EsNaG, Legrand, Mameli; it is
     /// data over code). Each preset names the kind and the dimensions that
     /// identify it — width/height for a tray, diameter for a conduit; the
     /// remaining specification (thickness, bend radius, fill limit) is the
@@ -105,7 +105,7 @@ public static class CableCarriers
     /// A carrier's specification: its own dimensions on its instance with the
     /// type's as the defaults, and a schedule or a calculation sees the one
     /// figure whether it was set on the run in hand or the row instance
-    /// (hardware.md: a value lives once).
+    /// (a value lives once).
     public static CarrierSpec SpecOf(IModelView m, Entity e)
     {
         var t = e.Class == TypeClass ? e : TypeOf(m, e);
@@ -148,7 +148,7 @@ public static class CableCarriers
     }
 
     /// A direction snapped to the 45° drawing grid (degrees 0, 45, …): a laid
-    /// run runs H, V or at 45° (iteration 5.4) and a joiner is drawn the same
+    /// run runs H, V or at 45° and a joiner is drawn the same
     /// way.
     public static Vec2 Step45(Vec2 d)
     {
@@ -162,7 +162,7 @@ public static class CableCarriers
         return new(Math.Cos(a), Math.Sin(a));
     }
 
-    /// Lay a path every joiner can hold (iteration 5.4): walk the author's
+    /// Lay a path every joiner can hold: walk the author's
     /// points and keep each one on the 45° grid of the last — a step snaps to
     /// the grid, then the author's own length is projected onto it (their
     /// lengths read off the ruler, not at the command line). The first point
@@ -218,7 +218,7 @@ public static class CableCarriers
             .Where(x => x.Item1 is not null && IsCarrier(x.Item1))
             .Select(x => (x.Item1!, x.Item2, x.Item3));
 
-    /// Whether a station is a leg split in two on the trunk (iteration 5.4):
+    /// Whether a station is a leg split in two on the trunk:
     /// strictly between its ends — an endpoint is the trunk's own end.
     public static bool Inside(Entity trunk, double station)
         => station > 0.001 && station < Pipes.Length(Points(trunk)) - 0.001;
@@ -247,7 +247,7 @@ public static class CableCarriers
     }
 
     /// Join one end of a carrier to a station on another carrier (the
-    /// §cable-carriers command's rules). The station comes from the pick —
+    /// cable-carriers command's rules). The station comes from the pick —
     /// nearest the path there — or from a command that already knows it;
     /// either way it is clamped onto the trunk, and one joiner per joined end,
     /// which is what keeps every relation's role unambiguous whatever it pairs.
@@ -301,7 +301,7 @@ public static class CableCarriers
     }
 
     /// A carrier's centreline with its own ends taken off the carriers it is
-    /// joined to (§iterations 5.4): a joined end rides its trunk onto the tee,
+    /// joined to: a joined end rides its trunk onto the tee,
     /// holding a loose end's level and its own last step, and the rest of the
     /// carrier is untouched — the trunk is the author's, the joiner lands on it.
     /// Resolved at the geometry edge exactly as a pipe's joined ends are.
@@ -581,9 +581,9 @@ public static class CableCarriers
         r.Class(new ClassDescriptor(Class, "Cable carrier", Fields, "#8d99a6", "element"));
         r.Class(new ClassDescriptor(TypeClass, "Cable carrier type", [], "#8d99a6", "type"));
 
-        // Iteration 5.4: a carrier earns geometry (the loft swept over its
+        // A carrier earns geometry (the loft swept over its
         // centreline, in the storey's pool), quantities (length and the
-        // detail's counts), a cut-plane key (§locked-see-through) and the
+        // detail's counts), a cut-plane key and the
         // kind's code on a schedule. The companion elements that do the real
         // work — cables laid in the carrier, and the fittings cut at its
         // joins, each its own element — are placed by the jobs below once
@@ -786,7 +786,7 @@ public static class CableCarriers
     /// required together (a half-connection is no connection).
     public sealed record CarrierEnd(string CarrierId, double Station) { }
 
-    /// How full a carrier is (iteration 5.4): the summed cross-sections of
+    /// How full a carrier is: the summed cross-sections of
     /// its cables over its usable cross-section.
     public sealed record Fill(double Cables, double Usable, double Percent, double Limit, int Count)
     {

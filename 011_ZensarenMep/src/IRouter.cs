@@ -3,7 +3,7 @@ using Zensaren.Model;
 namespace Zensaren.Mep;
 /// <summary>
 /// Path-finding for duct work and pipe-work: the polyline a run follows between two points on a storey. The routers themselves are
-/// supplied by the open world over this surface (CLAUDE.md §14, a new service registers a class).
+/// supplied by the open world over this surface (a new service registers a class).
 /// </summary>
 public interface IRouter
 {
@@ -24,7 +24,7 @@ public enum Flow
 }
 /// <summary>
 /// The laying rules a run's polyline is laid by, per service and material. A run that cannot honour its rule is not redrawn —
-/// <see cref="Breaks"/> reports that it would, and the caller flags it instead (CLAUDE.md §3.A, §6).
+/// <see cref="Breaks"/> reports that it would, and the caller flags it instead.
 /// </summary>
 public interface ILayingRules
 {

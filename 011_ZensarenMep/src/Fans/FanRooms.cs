@@ -10,7 +10,7 @@ namespace Zensaren.Mep.Fans;
 /// duplicating it, and so the answer is settled exactly one way: a fan is in the room whose true outline holds a point just in front of
 /// the fan, read off the fan's own rotation. The point is tested on the room's own storey — a fan on another floor has no business
 /// answering here, however near — and a fan standing in no room at all belongs to none.
-/// It is a card, not an SVG: callers ask the model, never the markup, per CLAUDE.md §15.3.
+/// It is a card, not an SVG: callers ask the model, never the markup.
 /// </summary>
 internal static class FanRooms
 {
@@ -54,6 +54,6 @@ internal static class FanRooms
         : room.Str("number") is { Length: > 0 } number ? number + " " + room.Name : room.Name;
 
     /// <summary>A number as the table prints it — whole units unless a format says otherwise.
-    /// Invariant culture, so a decimal comma from a Romanian or French OS never lands in a schedule's CSV. CLAUDE.md §18.</summary>
+    /// Invariant culture, so a decimal comma from a Romanian or French OS never lands in a schedule's CSV.</summary>
     public static string N(double v, string format = "0") => v.ToString(format, CultureInfo.InvariantCulture);
 }

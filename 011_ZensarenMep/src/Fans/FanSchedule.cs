@@ -9,7 +9,7 @@ public sealed class FanSchedule : IScheduleSource
     /// <summary>
     /// One row per exhaust fan: the fan's mark and the room it stands in, its kind and size, its airflow, how it is mounted,
     /// what switches it, its height and where it discharges. Fans are listed by elevation, then by mark.
-    /// The trailing total carries no mark, so it files nowhere a pick of it would carry it off. CLAUDE.md §8, §15.3, §18.
+    /// The trailing total carries no mark, so it files nowhere a pick of it would carry it off.
     /// </summary>
     public ScheduleGrid Grid(IQueryContext q)
     {
@@ -47,10 +47,9 @@ public sealed class FanSchedule : IScheduleSource
     }
 }
 /// <summary>
-/// The §3.E ventilation check, read back as a table: every room that is wet or hangs an extract fan, the minimum its function requires
+/// The ventilation check, read back as a table: every room that is wet or hangs an extract fan, the minimum its function requires
 /// (BA-202 — at least 8 air changes an hour in a bathroom, 6 in a WC or a kitchen, 4 as the general floor), and what the fans actually
-/// extract. A room's number is its identity; a schedule that cannot say which bathroom it is reporting is one a workshop cannot act on
-/// (CLAUDE.md §3.E, §8).
+/// extract. A room's number is its identity; a schedule that cannot say which bathroom it is reporting is one a workshop cannot act on.
 /// </summary>
 public sealed class FanRoomCheck : IScheduleSource
 {
