@@ -760,8 +760,7 @@ public sealed class SparseCholesky : ISymmetricFactor
     }
 
     /// <summary>A dot product of two vectors stored in the one array — the vector width
-    /// where it is hardware accelerated and the vectors are long enough for it to pay
-    /// (§14.16).</summary>
+    /// where it is hardware accelerated and the vectors are long enough for it to pay.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     static double Dot(double[] a, int x, int y, int len)
     {
@@ -786,7 +785,7 @@ public sealed class SparseCholesky : ISymmetricFactor
     }
 
     /// <summary>Four dot products of two rows against two others of the one array
-    /// (§14.16) — a 2-by-2 tile held in registers, so each row is read once per pair
+    /// — a 2-by-2 tile held in registers, so each row is read once per pair
     /// rather than once per product.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     static void Dot4(double[] a, int r0, int r1, int c0, int c1, int len,
