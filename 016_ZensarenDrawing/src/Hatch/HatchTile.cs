@@ -11,8 +11,7 @@ public readonly record struct TileArc(Vec2 C, double R, double Start, double Swe
 }
 
 /// <summary>An ACAD pattern repeat unit: the rectangle every rendering algorithm is
-/// expressed against, plus the internal linework that makes it self-consistent
-/// (REQ-HAT-HS-023).</summary>
+/// expressed against, plus the internal linework that makes it self-consistent.</summary>
 /// <param name="Width">X extent of the column, in true pattern units (model units
 /// for a model pattern, millimetres for a drafting pattern).</param>
 /// <param name="Height">Y extent of the row.</param>

@@ -6,12 +6,12 @@ using Zensaren.Geometry;
 namespace Zensaren.Drawing.Hatch;
 
 /// <summary>Reader and serializer for the legacy Autodesk ASCII <c>.pat</c> interchange
-/// format. The reader preserves all line families of multi-family hatches (REQ-HAT-004)
-/// and honours the <c>;%TYPE</c> (REQ-HAT-005) and <c>;%UNITS</c> (REG-HS-5) extensions.</summary>
+/// format. The reader preserves all line families of multi-family hatches
+/// and honours the <c>;%TYPE</c> and <c>;%UNITS</c> extensions.</summary>
 public static class Pat
 {
     /// <summary>Parses <c>.pat</c> text. The right half of the result carries
-    /// line-numbered defective-pattern diagnostics (error-tolerant import, REQ-HAT-025):
+    /// line-numbered defective-pattern diagnostics (error-tolerant import):
     /// each bad line is skipped and import continues.</summary>
     public static (List<HatchPattern> Patterns, List<string> Defects) Parse(string text)
     {
@@ -19,7 +19,7 @@ public static class Pat
         var defects = new List<string>();
         (string Name, string Description, List<HatchLineFamily> Families, HatchUnits Units)? current = null;
         // A `;%ZENSAREN-TILE=` extension opens a repeat unit; the `;%ZENSAREN-LINE=` and
-        // `;%ZENSAREN-ARC=` extensions accumulate its internal linework (REQ-HAT-HS-023).
+        // `;%ZENSAREN-ARC=` extensions accumulate its internal linework.
         // Each normalized to millimetres by the open section's `;%UNITS`.
         (double Width, double Height, List<TileLine> Lines, List<TileArc> Arcs, bool Whole)? tile = null;
         // A ';%TYPE' that comes before any header is held here and applied to the next '*' header,
@@ -177,7 +177,7 @@ public static class Pat
     /// same exact-round-trip convention the serializer uses.</summary>
     private static string Fmt(double v) => v == 0 ? "0" : v.ToString("R", CultureInfo.InvariantCulture);
 
-    /// <summary>Serializes patterns to a .pat file. Units-aware (REQ-HAT-005):
+    /// <summary>Serializes patterns to a .pat file. Units-aware:
     /// <c>;%TYPE</c> is emitted only for model-space patterns, and line values use the
     /// spec field order and round-trip number format. With <paramref name="tiles"/> the
     /// tiled patterns and their <c>;%ZENSAREN-TILE</c> extensions are written too; off,
@@ -218,15 +218,15 @@ public static class Pat
         return sb.ToString();
     }
 
-    /// <summary>Units-aware interchange for the host-file write (REQ-HAT-007,
-    /// REQ-HAT-HS-022): the classic-convention <c>.pat</c> text — tiled patterns
+    /// <summary>Units-aware interchange for the host-file write:
+    /// the classic-convention <c>.pat</c> text — tiled patterns
     /// excluded — plus their names as the by-name post-verify list.</summary>
     public static (string Text, List<string> Clamped) External(IEnumerable<HatchPattern> patterns)
     {
         List<HatchPattern> list = patterns.ToList();
         // Tiled patterns are left out of the text, and their names are returned separately.
         return (Serialize(list, false),
-            list.Where(p => p.Tile is not null).Select(p => p.Name).ToList()); // REQ-HAT-HS-026
+            list.Where(p => p.Tile is not null).Select(p => p.Name).ToList());
     }
 
     /// <summary>Parses a comma-separated tuple of exactly <paramref name="n"/> finite
