@@ -586,6 +586,9 @@ public sealed class TransportModule : IZensarenModule
         // one.
         if ((string?)a["bottomStoreyId"] is string bsid && bsid != Spatial.StoreyOf(ctx.Model, e.Id)?.Id)
             Spatial.Contain(ctx, Spatial.Require(ctx.Model, bsid, "IfcBuildingStorey").Id, e.Id);
+        // The check above ran on the storey the elevator stood on, so it is made again where it now stands.
+        if (ElevatorLayout.Resolve(ctx.Model, ctx.Model.Get(e.Id)!, out problem) == null)
+            throw new CommandException(problem ?? "The elevator cannot be built so.");
 
         Retype(ctx, e.Id);
         Sync(ctx, e.Id);

@@ -118,6 +118,16 @@ public class TransportJobsTests
     }
 
     [Fact]
+    public void AnElevatorMovedUpToItsTopStoreyIsNotStored()
+    {
+        var s = Open();
+        string lift = Place(s);
+        var ex = Assert.Throws<CommandException>(() => s.Run("transport.update", new() { ["id"] = lift, ["bottomStoreyId"] = StoreyNamed(s, "First floor") }));
+        Assert.Contains("top storey", ex.Message);
+        Assert.Equal(StoreyNamed(s, "Ground floor"), Spatial.StoreyOf(s.Model, lift)!.Id);
+    }
+
+    [Fact]
     public void En81RatesLoadAndPersonsFromTheCar()
     {
         Assert.Equal(415, En81.LoadForArea(1.20));
