@@ -64,7 +64,7 @@ namespace Zensaren.Mesh.Bos
 
         /// <summary>The vertex range, then the index range, of mesh <paramref name="m" />; the
         /// last mesh runs to the end of the buffers.</summary>
-        public (int Start, int End, int VertexStart, int VertexEnd) MeshRange(int m)
+        public (int VertexStart, int VertexEnd, int IndexStart, int IndexEnd) MeshRange(int m)
         {
             var (idx, vtx) = Meshes[m];
             // Each mesh ends where the next one starts. With offsets (0,0) and (6,4), 12 indices

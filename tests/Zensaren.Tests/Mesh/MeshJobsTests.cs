@@ -161,4 +161,13 @@ public class MeshJobsTests
         Assert.Equal("Ground floor", Spatial.StoreyOf(s.Model, Box)!.Name);
         Assert.True(StoredBodies.Has(box));
     }
+
+    [Fact]
+    public void ABosMeshRangeGivesTheVertexRangeUnderItsVertexNames()
+    {
+        var (bos, _) = MeshExport.Write(WithBox(), new MeshExportOptions("bos"));
+        var d = BosData.Read(bos);
+        var range = d.MeshRange(d.Meshes.Count - 1);
+        Assert.Equal((d.Meshes[^1].VertexOffset, d.VertexX.Count), (range.VertexStart, range.VertexEnd));
+    }
 }
