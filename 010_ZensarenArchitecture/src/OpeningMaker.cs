@@ -158,10 +158,14 @@ internal sealed class OpeningMaker : Platform.Coordination.IOpeningMaker
     {
         if (pts.Count == 0) throw new Platform.CommandException("Nothing passes through the floor there.");
         // A standing contour is merged into the hull, so the new outline always covers the old
-        // hole as well as the run.
-        Vec2[] hull = Polygon2.ConvexHull(keep is { Count: > 0 } k ? pts.Concat(k).ToList() : [.. pts]);
+        // hole as well as the run; the run's points then stand for squares of the clearance
+        // round them, so the run keeps its clearance as in a wall.
+        double c = r.Clearance;
+        Vec2[] hull = Polygon2.ConvexHull(keep is { Count: > 0 } k
+            ? pts.SelectMany(p => new[] { p + new Vec2(-c, -c), p + new Vec2(c, -c), p + new Vec2(c, c), p + new Vec2(-c, c) }).Concat(k).ToList()
+            : [.. pts]);
         var (o, ax, perp, along, across) = MinRectangle(hull);
-        // With a standing contour no further clearance is added.
+        // With a standing contour no further clearance is added: the run already has it.
         double over = keep is { Count: > 0 } ? 0 : r.Clearance;
         // Round only when both sides of the smallest rectangle are within one rule step, and at
         // least 5 mm, of each other. For sides of 0.30 and 0.32 with a 0.05 step, the hole is

@@ -1,8 +1,10 @@
 using System.Text.Json.Nodes;
 using Xunit;
 using Zensaren.Architecture;
+using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
+using Zensaren.Platform.Coordination;
 
 namespace Zensaren.Tests.Architecture;
 
@@ -122,6 +124,22 @@ public class OpeningsTests
         s.Run("addWindow", new() { ["wallId"] = wall, ["along"] = 4.0 });
         Assert.Equal(2, (int)s.Run("tagOpenings", new() { ["viewId"] = plan.Id })!["tagged"]!);
         Assert.Throws<CommandException>(() => s.Run("tagOpenings", new() { ["viewId"] = wall }));
+    }
+
+    [Fact]
+    public void AFloorOpeningEnlargedForARunKeepsTheClearanceRoundIt()
+    {
+        var s = ArchitectureSession.Open();
+        string slab = s.Run("addSlab", new() { ["points"] = ArchitectureSession.Pts([0, 0], [6, 0], [6, 6], [0, 6]) }).Id();
+        string hole = s.Run("addSlabOpening", new() { ["points"] = ArchitectureSession.Pts([2, 2], [2.4, 2], [2.4, 2.4], [2, 2.4]) }).Id();
+        // A run 0.8 by 0.2 in plan, reaching 0.5 past the hole's side at x 2.4.
+        var run = Prism.Box(new Vec3(2.5, 2.2, 0), 0.8, 0.2, 2)!;
+        var maker = s.Catalog.All<IOpeningMaker>().Single();
+        s.Edit("Enlarge", edit => maker.Enlarge(edit, s.Get(slab), s.Get(hole), [run], new OpeningRequest(0.05, false, new CutOrder.MepCut(Step: 0))));
+        // The hole keeps its old sides and clears the run's far end by the 50 mm, as a wall's does.
+        var contour = Slabs.Contour(s.Get(hole));
+        Assert.Equal(2, contour.Min(p => p.X), 6);
+        Assert.Equal(2.95, contour.Max(p => p.X), 6);
     }
 
     [Fact]
