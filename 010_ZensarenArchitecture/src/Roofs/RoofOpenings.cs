@@ -142,7 +142,7 @@ public static class RoofOpenings
             // Upslope distance where the shed roof, rising tanD from the front top, meets the
             // slope rising h.Tan from the opening. Example: wh 1, ov 0, tanD 0.1, h.Tan 1 gives fv
             // ≈ 1.11.
-            var fv = (wh + ov * tanD) / (h.Tan - tanD);
+            var fv = wh / (h.Tan - tanD);
             var rz = zOpening + fv * h.Tan;
             notch = [P(-w / 2, 0, zOpening), P(+w / 2, 0, zOpening), P(+w / 2, fv, rz), P(-w / 2, fv, rz)];
             roofs.Add([P(-w / 2 - ov, -ov, Zs(-ov)), P(+w / 2 + ov, -ov, Zs(-ov)), P(+w / 2 + ov, fv, rz), P(-w / 2 - ov, fv, rz)]);

@@ -71,6 +71,17 @@ public class RoofsTests
     }
 
     [Fact]
+    public void AShedDormersRoofRunsFromItsFrontTopToTheSlope()
+    {
+        var (s, r) = Roof();
+        s.Run("addRoofOpening", new JsonObject { ["roofId"] = r, ["x"] = 5, ["y"] = 1.5, ["kind"] = "dormer", ["dormerShape"] = "shed", ["wallHeight"] = 0.6, ["pitch"] = 10 });
+        // The default 0.2 overhang carries the roof on below the front top; upslope it meets the
+        // 28° slope where a 10° roof rising from 0.6 above the opening does.
+        double tan = Math.Tan(10 * Math.PI / 180), run = 0.6 / (Math.Tan(28 * Math.PI / 180) - tan);
+        Assert.Equal((1.6 + 0.4) * (run + 0.2) * Math.Sqrt(1 + tan * tan), Q(s, r, "Zensaren_RoofQuantities", "DormerRoofArea"), 6);
+    }
+
+    [Fact]
     public void ACoveringUnfoldsIntoOneViewAndExplodingNeedsStudio()
     {
         var (s, r) = Roof();
