@@ -441,6 +441,8 @@ public static class WallFillets {
         // The far piece is built after the near wall is replaced. Twin copies the attributes as
         // they are now, apart from the own-line keys it removes.
         Entity extra = Twin(ctx, w, s + u * segTo, e, 0);
+        // Openings and sweeps go to the piece they fall in, measured from its start, as in a split.
+        new WallPieces().Rehost(ctx, w, [new PathPiece(w.Id, 0, segFrom), new PathPiece(extra.Id, segTo, len)]);
         Joins.Refresh(ctx, paths, [w.Id, extra.Id]);
         foreach ((string other, JoinStyle js, char lead) in farJoins) {
             Joins.Join(ctx, paths, ctx.Model.Get(extra.Id), ctx.Model.Get(other), js, lead);

@@ -63,6 +63,22 @@ public class WallsTests
     }
 
     [Fact]
+    public void AMiddleTrimHandsTheFarOpeningsToTheFarWall()
+    {
+        var s = ArchitectureSession.Open();
+        string w = s.Run("addWall", Line(0, 0, 10, 0).Also("join", false).Also("height", 3.0).Also("top", "unconnected")).Id();
+        s.Run("addWall", Line(3, -2, 3, 2).Also("join", false));
+        s.Run("addWall", Line(6, -2, 6, 2).Also("join", false));
+        string window = s.Run("addWindow", new() { ["wallId"] = w, ["along"] = 8.0 }).Id();
+        var ids = (JsonArray)s.Run("trimWall", new() { ["id"] = w, ["at"] = new JsonArray(4.5, 0) })!["ids"]!;
+        // The window stays where it stood, 2 m along the far wall from 6 to 10.
+        Assert.Empty(Openings.PlacedOn(s.Model, w));
+        var placed = Assert.Single(Openings.PlacedOn(s.Model, (string)ids[1]!));
+        Assert.Equal(Openings.OpeningOf(s.Model, window)!.Id, placed.Opening.Id);
+        Assert.Equal(2, placed.Along, 6);
+    }
+
+    [Fact]
     public void WallsAlongClosedShape()
     {
         var s = ArchitectureSession.Open();
