@@ -22,7 +22,9 @@ public static class TaskParts
     /// <summary>The optional <c>Payload.part</c>, validated once (null reads as all).</summary>
     public static string? Parse(JsonNode? n)
     {
-        var part = ((string?)n)?.Trim();
+        // A part that is no string reads as its JSON text, which names no part, so it is refused
+        // as any other unreadable part is.
+        var part = (n is JsonValue v && v.TryGetValue<string>(out var text) ? text : n?.ToJsonString())?.Trim();
         // Empty, whitespace and "all" all normalise to null, the same value Mask reads as every
         // layer.
         if (string.IsNullOrEmpty(part) || part == "all") return null;

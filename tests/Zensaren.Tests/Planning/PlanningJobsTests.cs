@@ -107,6 +107,20 @@ public class PlanningJobsTests
     }
 
     [Fact]
+    public void AnImportedTaskWhosePartIsANumberComesInWithoutAPart()
+    {
+        var xml = """
+            <Project xmlns="http://schemas.microsoft.com/project"><Tasks><Task><UID>1</UID><ID>1</ID><Name>Walls</Name><Duration>PT24H0M0S</Duration>
+            <ExtendedAttribute><FieldID>188743731</FieldID><Value>{"part":3}</Value></ExtendedAttribute></Task></Tasks></Project>
+            """;
+        var s = Open();
+        Run(s, "importMsp", new JsonObject { ["xml"] = xml, ["mode"] = "new" });
+        var task = Assert.Single(s.Model.OfClass("IfcTask"));
+        Assert.Equal("Walls", task.Name);
+        Assert.Null(task.Str("part"));
+    }
+
+    [Fact]
     public void TheGeneratorBuildsTheScheduleAndItsStylesAreKept()
     {
         var s = Open();
