@@ -118,10 +118,10 @@ public sealed partial class StudioModule : IZensarenModule, IGeometryFilter
                 switch (TypeOf(r))
                 {
                     case "Union": // the two together: a column drawn in, a beam through a column
-                        // The tools are flipped before the union; parts are then merged into the
-                        // first part and keyed "body", so after a union there is only ever one
-                        // part.
-                        var rest = tools.Select(b => b.Flipped()); var uni = booleans.Union(parts.Select(p => p.Solid).Concat(rest).ToArray(), "studio");
+                        // The tools are taken as they face, outward, as the intersection takes
+                        // them; parts are then merged into the first part and keyed "body", so
+                        // after a union there is only ever one part.
+                        var uni = booleans.Union(parts.Select(p => p.Solid).Concat(tools).ToArray(), "studio");
                         if (uni is not null) parts = [parts[0] with { Solid = uni, Key = "body" }];
                         break;
                     case "Intersection": // only what is in both

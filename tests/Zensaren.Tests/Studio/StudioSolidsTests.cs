@@ -168,6 +168,33 @@ public class StudioSolidsTests
         Assert.DoesNotContain(s.Geometry(a)!.Diagnostics ?? [], d => d.Contains("boolean library"));
     }
 
+    /// <summary>The boolean library handed to the union alone, so that no Studio solid is made with it and
+    /// keeps it for the cases that run without it; the tool's body is the one the session made.</summary>
+    sealed class WithBooleans(ISolidBooleans booleans, Session s) : IServices, IGeometryProducers
+    {
+        public T Get<T>() where T : class => booleans as T ?? this as T ?? null!;
+        public IReadOnlyList<T> All<T>() where T : class => [Get<T>()];
+        public GeometryProducer Geometry(string ifcClass) => (t, _, _) => s.Geometry(t.Id)!;
+    }
+
+    [Fact]
+    public void AUnionWithTheBooleanLibraryJoinsBothBoxes()
+    {
+        var s = Open();
+        var a = s.Run("primitive", new JsonObject { ["shape"] = "box", ["at"] = new JsonArray(0, 0) }).Id();
+        var b = s.Run("primitive", new JsonObject { ["shape"] = "box", ["at"] = new JsonArray(0.5, 0) }).Id();
+        s.Run("boolean", new JsonObject { ["target"] = a, ["tools"] = new JsonArray(b), ["op"] = "union" });
+        // The boolean library's stand-in, from its laid-out modules/booleans folder beside the built engine.
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Zensaren.slnx"))) root = root.Parent!;
+        var config = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent!.Name;
+        var module = ModuleLoader.Load(Path.Combine(root.FullName, "Zensaren.Engine", "bin", config, "net10.0", "modules"), ["booleans"]).Single();
+        var services = new WithBooleans(ModuleCatalog.Create([module]).Get<ISolidBooleans>(), s);
+        var union = new Zensaren.Studio.StudioModule().Apply(s.Model.Get(a)!, s.Geometry(a)!, s.Model, services);
+        // Two unit boxes overlapping by half: together they hold one and a half.
+        Assert.Equal(1.5, union.Parts.Sum(p => Measure.Volume(p.Solid)), 6);
+    }
+
     [Fact]
     public void ASubDSolidIsMadeEditedShapedAndSetThroughItsCage()
     {
