@@ -129,7 +129,7 @@ public static partial class IfcImport
             // Which tasks each work schedule controls.
             var controls = stepFile.OfType("IFCRELASSIGNSTOCONTROL").ToList();
             // Only nests whose relating object (argument 4) is a task are kept.
-            var nests = stepFile.OfType("IFCRELNESTS").Where(r => Refs(r[4]).Any(byId.ContainsKey)).ToList();
+            var nests = stepFile.OfType("IFCRELNESTS").Where(r => byId.ContainsKey(Ref(r[4]))).ToList();
             var parentOf = new Dictionary<int, int>();              // child entity id → parent entity id
             var childOrder = new Dictionary<int, int>();            // child entity id → position in its nest
             foreach (var nest in nests)

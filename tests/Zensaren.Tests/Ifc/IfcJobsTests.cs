@@ -164,4 +164,41 @@ public class IfcJobsTests
         var model = ModelSurvey.Of(s);
         Assert.Contains(model["storeys"]!.AsArray(), x => (string?)x!["name"] == "Level 1" && (int)x["count"]! == 1);
     }
+
+    /// <summary>Takes the work schedules an import hands to the process importers.</summary>
+    sealed class ScheduleTaker : IZensarenModule, IIfcProcesses
+    {
+        public List<IfcScheduleData> Received { get; } = [];
+        public string Id => "schedules";
+        public string Name => "Schedules";
+        public void Register(IModuleRegistry registry) => registry.Service<IIfcProcesses>(this);
+        public IEnumerable<IfcScheduleData> Schedules(IQueryContext query) => [];
+        public IfcProcessImport Import(IEdit edit, IReadOnlyList<IfcScheduleData> schedules, Func<string, string> idOf)
+        {
+            Received.AddRange(schedules);
+            return new IfcProcessImport(schedules.Count, 0, 0, []);
+        }
+    }
+
+    [Fact]
+    public void ANestedTaskComesInUnderItsParentWithTheProductItBuilds()
+    {
+        var schedules = new ScheduleTaker();
+        var s = new Session(ModuleCatalog.Create([schedules]), new ProductManifest("test", "Test", ["core"]));
+        s.New();
+        Import(s, File("""
+            #300=IFCWORKSCHEDULE('2AvctVUKr0kugbFTf53O9L',$,'Plan',$,$,$,$,$,$,$,$,$,$,.PLANNED.);
+            #301=IFCTASK('2BvctVUKr0kugbFTf53O9L',$,'Build',$,$,'1',$,$,$,.F.,0,$,.CONSTRUCTION.);
+            #302=IFCTASK('2CvctVUKr0kugbFTf53O9L',$,'Walls',$,$,'1.1',$,$,$,.F.,0,$,.CONSTRUCTION.);
+            #303=IFCRELNESTS('2DvctVUKr0kugbFTf53O9L',$,$,$,#301,(#302));
+            #304=IFCRELASSIGNSTOCONTROL('2EvctVUKr0kugbFTf53O9L',$,$,$,(#301),$,#300);
+            #305=IFCRELASSIGNSTOPRODUCT('2FvctVUKr0kugbFTf53O9L',$,$,$,(#302),$,#100);
+            """));
+
+        var schedule = Assert.Single(schedules.Received);
+        Assert.Equal("Plan", schedule.Name);
+        var walls = Assert.Single(schedule.Tasks, t => t.Name == "Walls");
+        Assert.Equal("2BvctVUKr0kugbFTf53O9L", walls.Parent);
+        Assert.Equal([Wall], walls.Outputs!);
+    }
 }
