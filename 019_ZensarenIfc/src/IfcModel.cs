@@ -42,8 +42,9 @@ public sealed partial class IfcModel
                 "IFCBSPLINESURFACEWITHKNOTS" or "IFCRATIONALBSPLINESURFACEWITHKNOTS" when loops.Count <= 1
                     => SplineGrid(surface),
                 "IFCSPHERICALSURFACE" or "IFCTOROIDALSURFACE" => Doubly(loops, surface),
-                "IFCCYLINDRICALSURFACE" or "IFCCONICALSURFACE" or "IFCSURFACEOFREVOLUTION"
-                    => Unrolled(loops, Axis2(surface[0])),
+                "IFCCYLINDRICALSURFACE" or "IFCCONICALSURFACE" => Unrolled(loops, Axis2(surface[0])),
+                // A surface of revolution turns about its axis (argument 2), set in its position (1).
+                "IFCSURFACEOFREVOLUTION" => Unrolled(loops, Axis2(surface[1]).Then(Axis2(surface[2]))),
                 _ => Planar(loops)
             };
             // Faces that run against their surface get their winding reversed so that normals

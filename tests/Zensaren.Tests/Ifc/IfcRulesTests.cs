@@ -93,6 +93,36 @@ public class IfcRulesTests
     }
 
     [Fact]
+    public void AFaceOnASurfaceOfRevolutionIsMeshedAboutItsAxis()
+    {
+        // Half a cylinder of radius 1 and height 1 about the upright axis through (3,0,0), made by
+        // turning a line about an axis 2 m along the x of a position at (1,0,0) whose y is up.
+        var file = StepFile.Parse("""
+            ISO-10303-21;HEADER;FILE_SCHEMA(('IFC4'));ENDSEC;DATA;
+            #1=IFCCARTESIANPOINT((3.,0.,0.));#2=IFCDIRECTION((0.,0.,1.));#3=IFCDIRECTION((1.,0.,0.));
+            #4=IFCAXIS2PLACEMENT3D(#1,#2,#3);#5=IFCCARTESIANPOINT((3.,0.,1.));#6=IFCAXIS2PLACEMENT3D(#5,#2,#3);
+            #7=IFCCIRCLE(#4,1.);#8=IFCCIRCLE(#6,1.);
+            #10=IFCVERTEXPOINT(#11);#11=IFCCARTESIANPOINT((4.,0.,0.));#12=IFCVERTEXPOINT(#13);#13=IFCCARTESIANPOINT((2.,0.,0.));
+            #14=IFCVERTEXPOINT(#15);#15=IFCCARTESIANPOINT((2.,0.,1.));#16=IFCVERTEXPOINT(#17);#17=IFCCARTESIANPOINT((4.,0.,1.));
+            #20=IFCEDGECURVE(#10,#12,#7,.T.);#21=IFCEDGECURVE(#12,#14,#30,.T.);#22=IFCEDGECURVE(#16,#14,#8,.T.);#23=IFCEDGECURVE(#16,#10,#31,.T.);
+            #30=IFCLINE(#13,#32);#32=IFCVECTOR(#2,1.);#31=IFCLINE(#17,#33);#33=IFCVECTOR(#2,1.);
+            #40=IFCORIENTEDEDGE(*,*,#20,.T.);#41=IFCORIENTEDEDGE(*,*,#21,.T.);#42=IFCORIENTEDEDGE(*,*,#22,.F.);#43=IFCORIENTEDEDGE(*,*,#23,.T.);
+            #44=IFCEDGELOOP((#40,#41,#42,#43));#45=IFCFACEOUTERBOUND(#44,.T.);
+            #50=IFCCARTESIANPOINT((1.,0.,0.));#51=IFCDIRECTION((0.,-1.,0.));#52=IFCAXIS2PLACEMENT3D(#50,#51,#3);
+            #53=IFCCARTESIANPOINT((2.,0.,0.));#54=IFCDIRECTION((0.,1.,0.));#55=IFCAXIS1PLACEMENT(#53,#54);
+            #56=IFCCARTESIANPOINT((3.,0.));#57=IFCCARTESIANPOINT((3.,1.));#58=IFCPOLYLINE((#56,#57));
+            #59=IFCARBITRARYOPENPROFILEDEF(.CURVE.,$,#58);#46=IFCSURFACEOFREVOLUTION(#59,#52,#55);
+            #47=IFCADVANCEDFACE((#45),#46,.T.);#48=IFCCLOSEDSHELL((#47));#49=IFCADVANCEDBREP(#48);
+            ENDSEC;END-ISO-10303-21;
+            """);
+        var m = new IfcModel(file).ItemMesh(49)!;
+
+        Assert.All(m.Vertices, v => Assert.Equal(1, Math.Sqrt((v.X - 3) * (v.X - 3) + v.Y * v.Y), 6));
+        var area = m.Triangles.Sum(t => global::Zensaren.Geometry.Vec3.Cross(m.Vertices[t.Item2] - m.Vertices[t.Item1], m.Vertices[t.Item3] - m.Vertices[t.Item1]).Length / 2);
+        Assert.Equal(Math.PI, area, 0.05);
+    }
+
+    [Fact]
     public void AFileWithoutADataSectionIsRefusedAndLeavesTheModelAsItWas()
     {
         var s = IfcJobsTests.NewSession();
