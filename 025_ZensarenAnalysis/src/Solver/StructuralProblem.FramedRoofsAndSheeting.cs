@@ -285,7 +285,9 @@ public sealed partial class StructuralProblem
                         return v < 1e-9 ? c.A : c.A + c.Dir * v;
                     }
                     List<Vec2> strip = [Foot(p0, x), Foot(p1, x), Foot(p1, next), Foot(p0, next)];
-                    List<IReadOnlyList<Vec2>> clipped = [..plane.Convex.Select(x => Tributary.ClipTo(strip.EnsureCcw().ToList(), x)).Where(x => x.Count >= 3)];
+                    // The strip's part of the plane takes only what lies in the load's rings.
+                    List<IReadOnlyList<Vec2>> clipped = [..plane.Convex.Select(x => Tributary.ClipTo(strip.EnsureCcw().ToList(), x)).Where(x => x.Count >= 3)
+                        .SelectMany(cell => rings.Select(r => Tributary.ClipTo(r, cell))).Where(x => x.Count >= 3)];
                     var clippedArea = Tributary.Area(clipped);
                     if (Math.Abs(clippedArea) < 1e-12) continue;
                     var c2 = x.C;

@@ -323,6 +323,28 @@ public class AnalysisJobsTests
     }
 
     [Fact]
+    public void AFramedRoofTakesOnlyTheLoadedPartOfItsPlane()
+    {
+        // One framed roof rising from 3 to 4 m over 4 m on two rafters and four columns: 2 kN/m²
+        // on its lower half only, 4 × 2 m of plan, taken on the slope, is 16 · √17 / 4 kN.
+        var s = Open();
+        foreach (var (x, y) in new[] { (0.0, 0.0), (4.0, 0.0), (0.0, 4.0), (4.0, 4.0) })
+        {
+            Place(s, "IfcColumn", "C", new JsonObject { ["a"] = V(x, y, 0), ["b"] = V(x, y, 3 + y / 4) });
+            Place(s, "IfcFooting", "F", new JsonObject { ["a"] = V(x, y, 0) });
+        }
+        foreach (var x in new[] { 0.0, 4.0 })
+            Place(s, "IfcBeam", "R", new JsonObject { ["a"] = V(x, 0, 3), ["b"] = V(x, 4, 4), ["role"] = "truss:rafter" });
+        Place(s, "IfcRoof", "Roof", new JsonObject { ["plane"] = new JsonArray(V(0, 0, 3), V(4, 0, 3), V(4, 4, 4), V(0, 4, 4)) });
+        Run(s, "defaultCases", []);
+        var q = Case(s, "Q-A");
+        Run(s, "addAreaLoad", new JsonObject { ["storeyId"] = Storey(s), ["points"] = new JsonArray(new JsonArray(0, 0), new JsonArray(4, 0), new JsonArray(4, 2), new JsonArray(0, 2)), ["z"] = 4, ["value"] = 2, ["caseId"] = q });
+        var run = Ask(s, "run");
+        Assert.True((bool)run["ok"]!);
+        Assert.Equal(16 * Math.Sqrt(17) / 4, (double)CaseOf(run, q)["sumReactions"]![2]!, 3);
+    }
+
+    [Fact]
     public void TheRulesRefuseWhatTheAnalysisCannotTake()
     {
         var (s, beam, _) = Portal();
