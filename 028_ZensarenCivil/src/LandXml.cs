@@ -183,11 +183,15 @@ public static class LandXml
         {
             string St(double d) => F(prepared.StartStation + d);
             sb.Append($"        <ProfAlign name=\"{Esc(a.Name)}\">\n");
-            // The first PVI is the profile start. Grade segments add no element of their own,
-            // since their ends are the PVIs of the curves around them.
+            // The first PVI is the profile start. A grade segment adds a PVI only where it meets
+            // the grade before it directly; its other ends are the PVIs of the curves around it.
             sb.Append($"          <PVI>{St(vertical[0].StartDistAlong)} {F(vertical[0].StartHeight)}</PVI>\n");
+            VerticalSegment? before = null;
             foreach (var v in vertical)
             {
+                if (v.Type == VerticalType.ConstantGradient && before?.Type == VerticalType.ConstantGradient)
+                    sb.Append($"          <PVI>{St(v.StartDistAlong)} {F(v.StartHeight)}</PVI>\n");
+                before = v;
                 if (v.Type != VerticalType.ConstantGradient)
                 {
                     // The end height comes from the stored profile, not from re-integrating the gradients.

@@ -211,6 +211,22 @@ public class CivilTerrainTests
     }
 
     [Fact]
+    public void AGradeBreakIsWrittenAsAPviOfTheLandXmlProfile()
+    {
+        // A 200 m straight whose profile climbs 2 % to 12 m at 100 m, then falls 1 %, with no curve
+        // between the two grades: the break is a PVI of its own.
+        var line = new Zensaren.Alignments.HorizontalSegment(Zensaren.Alignments.HorizontalType.Line, new Zensaren.Geometry.Vec2(0, 0), 0, 0, 0, 200);
+        var alignment = new Zensaren.Alignments.Alignment([line],
+        [
+            new(Zensaren.Alignments.VerticalType.ConstantGradient, 0, 100, 10, 0.02, 0.02),
+            new(Zensaren.Alignments.VerticalType.ConstantGradient, 100, 100, 12, -0.01, -0.01),
+        ]);
+        var xml = LandXml.Write([], [new LandXml.AlignmentOut("a", "Road", alignment)]);
+        var pvis = System.Xml.Linq.XDocument.Parse(xml).Descendants().Where(x => x.Name.LocalName == "PVI").Select(x => x.Value).ToList();
+        Assert.Equal(["0 10", "100 12", "200 11"], pvis);
+    }
+
+    [Fact]
     public void APlanWritesTheSpotLevelsSlopesAndPlatformLevels()
     {
         var s = CivilSession.Open();
