@@ -342,8 +342,9 @@ public static class TerrainOutlines
 
         var was = new Dictionary<(long, long), double>();
         // TryAdd keeps the first point at a spot, matching Settle. Heights are stored without the
-        // datum and added back when points are written.
-        foreach (var p in pts) was.TryAdd(Key(p.Xy), p.Z - datum);
+        // datum and added back when points are written. The stored points are read, pruned ones
+        // too, so a moved corner still finds the height it stood at.
+        foreach (var p in PointLists.Xyz(attrs["points"], true)) was.TryAdd(Key(p.Xy), p.Z - datum);
         // How many corners moved, when the boundary kept its number of corners.
         int gone_ = wasCorners.Count == corners.Count
             ? Enumerable.Range(0, corners.Count).Count(i => (wasCorners[i] - corners[i]).Length > 1e-6) : int.MaxValue;

@@ -211,6 +211,18 @@ public class CivilTerrainTests
     }
 
     [Fact]
+    public void AMovedBoundaryCornerKeepsTheHeightItStoodAt()
+    {
+        // A terrain on a 20 m square whose corner (20, 20) stands at 7, with a breakline at 10 from
+        // it inwards: the corner dragged to (25, 25) takes its own 7, not the ground's 10.
+        var s = CivilSession.Open();
+        var t = CivilSession.Id(s.Run("addTerrainOnOutline", new JsonObject { ["points"] = CivilSession.Pts([0, 0, 5], [20, 0, 6], [20, 20, 7], [0, 20, 8]) }));
+        s.Run("setBreakline", new JsonObject { ["id"] = t, ["points"] = CivilSession.Pts([20, 20, 10], [10, 10, 10]) });
+        s.Run("setBoundary", new JsonObject { ["id"] = t, ["points"] = CivilSession.Pts([0, 0], [20, 0], [25, 25], [0, 20]) });
+        Assert.Equal(7, CivilSession.Z(s, t, 25, 25), 6);
+    }
+
+    [Fact]
     public void AGradeBreakIsWrittenAsAPviOfTheLandXmlProfile()
     {
         // A 200 m straight whose profile climbs 2 % to 12 m at 100 m, then falls 1 %, with no curve
