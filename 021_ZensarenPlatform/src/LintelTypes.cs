@@ -59,6 +59,7 @@ namespace Zensaren.Platform {
         public static JsonObject ToJson(BeamLintel b) {
             var j = new JsonObject { ["id"] = b.TypeId, ["name"] = b.Name, ["width"] = b.Width, ["height"] = b.Height,
                 [LengthsKey] = new JsonArray(b.Lengths.Select(l => (JsonNode)l).ToArray()) };
+            if (b.Codes is not null) j[CodesKey] = new JsonArray(b.Codes.Select(c => (JsonNode)c).ToArray());
             if (b.Mark is not null) j[MarkKey] = b.Mark; if (b.Code is not null) j[CodeKey] = b.Code; if (b.Manufacturer is not null) j[ManufacturerKey] = b.Manufacturer; if (b.Bearing is not null) j[BearingKey] = b.Bearing; if (b.Material is not null) j["material"] = b.Material; return j;
         }
         public static void Write(JsonObject attrs, IReadOnlyList<double> lengths, IReadOnlyList<string> codes, string code, string manufacturer, double? bearing, string mark) {

@@ -88,6 +88,17 @@ public class ProfileJobsTests
         Assert.Equal([was.H, was.B, was.Tw, was.Tf, was.R1], [back.H, back.B, back.Tw, back.Tf, back.R1]);
     }
 
+    [Fact]
+    public void ALintelTypeSendsTheCodeOfEachStockLength()
+    {
+        var s = CoreSessionTests.NewSession();
+        var attrs = new JsonObject { ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.1, ["depth"] = 0.071 } };
+        LintelTypes.Write(attrs, [1.2, 2.4], ["L-1200", "L-2400"], "L", null, null, null);
+        var type = new Entity("t", "IfcBeamType", "Lintel 100", attrs, LintelTypes.Lintel);
+        var json = LintelTypes.ToJson(LintelTypes.Read(s.Model, type));
+        Assert.Equal(new JsonArray("L-1200", "L-2400").ToJsonString(), json[LintelTypes.CodesKey]?.ToJsonString());
+    }
+
     static Zensaren.Platform.ProfileLibraries.SectionProfile SectionProfileOf(JsonNode? n) =>
         Zensaren.Platform.ProfileLibraries.SectionProfile.From(n)!;
 }
