@@ -25,7 +25,7 @@ public sealed partial class StudioModule
     }
 }
 
-/// <summary>Solid helpers the studio's booleans use.</summary>
+/// <summary>Helpers on a studio solid's faces.</summary>
 internal static class SolidFaces
 {
     /// <summary>The solid turned inside out: every face's rings reversed and its normal negated.</summary>

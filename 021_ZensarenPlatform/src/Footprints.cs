@@ -120,7 +120,7 @@ public static class Footprints
     // A regular polygon: vertices all at the same distance from the centroid, and every step between
     // neighbours the same central angle (distances alone would accept the concave star). Vertex zero
     // is measured within one sector — the same `Angle` the builder takes to be where it puts it.
-    public static (Vec2 centre, double diameter, int n, double degrees)? RegularPolygon(IReadOnlyList<Vec2> poly)
+    public static (Vec2 centre, double radius, int n, double degrees)? RegularPolygon(IReadOnlyList<Vec2> poly)
     {
         int n = poly.Count;
         if (n < 3) return null;
@@ -157,7 +157,7 @@ public static class Footprints
         // radius.
         if (!(r > 0) || !rs.All(x => Math.Abs(x - r) <= 0.02 * r)) return null;
         // The diameter is twice the mean radius, whereas RegularPolygon returns the mean radius
-        // itself in its diameter slot.
+        // itself.
         return (c, 2 * r);
     }
 }

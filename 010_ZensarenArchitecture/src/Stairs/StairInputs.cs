@@ -9,7 +9,7 @@ namespace Zensaren.Architecture.Stairs;
 /// <param name="Sweep">The sweep of a curved run.</param>
 /// <param name="Winders">How many winders at the start of the turn.</param>
 /// <param name="WindersEnd">How many winders at the end of the turn.</param>
-/// <param name="Between">The clear gap between the two flights of a dog-leg.</param>
+/// <param name="Between">How many treads lie between the two winder corners of a U stair.</param>
 /// <param name="LandingWidth">The width of the landing.</param>
 /// <param name="LandingRiser">The number of risers on the landing.</param>
 public sealed record StairInputs(

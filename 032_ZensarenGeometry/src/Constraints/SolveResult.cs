@@ -38,7 +38,8 @@ namespace Zensaren.Geometry.Constraints
     {
         /// <summary>
         /// Redundant still counts as success because the implied constraints were dropped and the
-        /// rest solved; Conflicting, and any status not listed here, do not.
+        /// rest solved, and Underconstrained because every constraint holds with freedom left;
+        /// Conflicting, and any status not listed here, do not.
         /// </summary>
         public bool Succeeded => Status is SolveStatus.Solved or SolveStatus.Redundant or SolveStatus.Underconstrained;
 
