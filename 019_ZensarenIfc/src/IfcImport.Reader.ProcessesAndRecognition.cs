@@ -192,12 +192,15 @@ public static partial class IfcImport
             if (stray.Count > 0)
                 data.Add(context.BuildSchedule(Step.Guid(FileName ?? "ifc", "schedule"), "Work schedule", null, "PLANNED", stray));
             if (data.Count == 0) return;
-            // A name a reader claimed before: a type it places, or a storey.
+            // A name a reader claimed before: a type it places, a storey, or a product made anew.
             var mapped = new Dictionary<string, string>();
             // This maps a file Global Id to the model id of its storey or placed type, first entry
-            // winning. Importers get names without an entry back unchanged.
+            // winning, then of what a recognizer made of the product, as the gate holds it and a
+            // revert left it. Importers get names without an entry back unchanged.
             foreach ((int rel, string id) in storeyOf.Concat(typeIds))
                 if (stepFile.Get(new StepRef(rel)) is { } e && Str(e[0]) is { } gid) mapped.TryAdd(gid, id);
+            foreach (Gated g in gated)
+                if (edit.Model.Get(g.Id) is not null && Str(g.E[0]) is { } gid) mapped.TryAdd(gid, g.Id);
             foreach (IIfcProcesses cp in cps)
             {
                 IfcProcessImport r = cp.Import(edit, data, t => mapped.GetValueOrDefault(t, t));

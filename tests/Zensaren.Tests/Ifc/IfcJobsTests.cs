@@ -4,7 +4,10 @@ using Xunit;
 using Zensaren.Geometry;
 using Zensaren.Ifc;
 using Zensaren.Model;
+using Zensaren.Phases;
+using Zensaren.Planning;
 using Zensaren.Platform;
+using Zensaren.Tests.Architecture;
 
 namespace Zensaren.Tests.Ifc;
 
@@ -200,5 +203,23 @@ public class IfcJobsTests
         var walls = Assert.Single(schedule.Tasks, t => t.Name == "Walls");
         Assert.Equal("2BvctVUKr0kugbFTf53O9L", walls.Parent);
         Assert.Equal([Wall], walls.Outputs!);
+    }
+
+    [Fact]
+    public void ATaskBuildsTheWallTheFilesWallIsRecognisedAs()
+    {
+        var s = ArchitectureSession.Open(new PhasesModule(), new PlanningModule());
+        Import(s, File("""
+            #300=IFCWORKSCHEDULE('2AvctVUKr0kugbFTf53O9L',$,'Plan',$,$,$,$,$,$,$,$,$,$,.PLANNED.);
+            #301=IFCTASK('2BvctVUKr0kugbFTf53O9L',$,'Walls',$,$,'1',$,$,$,.F.,0,$,.CONSTRUCTION.);
+            #302=IFCRELASSIGNSTOCONTROL('2EvctVUKr0kugbFTf53O9L',$,$,$,(#301),$,#300);
+            #303=IFCRELASSIGNSTOPRODUCT('2FvctVUKr0kugbFTf53O9L',$,$,$,(#301),$,#100);
+            """));
+
+        // The file's wall comes in as the project's own wall, under an id of its own.
+        var wall = Assert.Single(s.Model.OfClass("IfcWall"));
+        Assert.NotEqual(Wall, wall.Id);
+        var task = Assert.Single(s.Model.OfClass("IfcTask"));
+        Assert.Equal([wall.Id], task.Attrs["add"]!.AsArray().Select(x => (string)x!));
     }
 }
