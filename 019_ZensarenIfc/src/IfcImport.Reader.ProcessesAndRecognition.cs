@@ -157,7 +157,7 @@ public static partial class IfcImport
                 if (!byId.ContainsKey(Ref(r[6]))) continue;
                 foreach (int rel in Refs(r[4]))
                 {
-                    StepEntity? s = stepFile.Get(rel);
+                    StepEntity? s = stepFile.Get(new StepRef(rel));
                     string? name;
                     // Tasks and task types among the related objects are not inputs, and neither
                     // are objects without a Global Id.

@@ -206,6 +206,23 @@ public class IfcJobsTests
     }
 
     [Fact]
+    public void AProductATaskTakesComesInAsItsInput()
+    {
+        var schedules = new ScheduleTaker();
+        var s = new Session(ModuleCatalog.Create([schedules]), new ProductManifest("test", "Test", ["core"]));
+        s.New();
+        Import(s, File("""
+            #300=IFCWORKSCHEDULE('2AvctVUKr0kugbFTf53O9L',$,'Plan',$,$,$,$,$,$,$,$,$,$,.PLANNED.);
+            #301=IFCTASK('2BvctVUKr0kugbFTf53O9L',$,'Plaster',$,$,'1',$,$,$,.F.,0,$,.CONSTRUCTION.);
+            #302=IFCRELASSIGNSTOCONTROL('2EvctVUKr0kugbFTf53O9L',$,$,$,(#301),$,#300);
+            #303=IFCRELASSIGNSTOPROCESS('2FvctVUKr0kugbFTf53O9L',$,$,$,(#100),$,#301,$);
+            """));
+
+        var task = Assert.Single(Assert.Single(schedules.Received).Tasks);
+        Assert.Equal([Wall], task.Inputs!);
+    }
+
+    [Fact]
     public void ATaskBuildsTheWallTheFilesWallIsRecognisedAs()
     {
         var s = ArchitectureSession.Open(new PhasesModule(), new PlanningModule());
