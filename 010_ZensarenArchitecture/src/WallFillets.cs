@@ -418,9 +418,9 @@ public static class WallFillets {
             if (len - segTo < MinLength) {
                 throw new CommandException("The remaining wall would be too short.");
             }
-            var placed = Openings.PlacedOn(m, w.Id).ToList();
             ctx.Replace(Trimmed(w, 0, s + u * segTo));
-            Shift(ctx, placed, -segTo);
+            // Openings and sweeps are measured from the new start; one in the cut-away run is refused.
+            new WallPieces().Rehost(ctx, w, [new PathPiece(w.Id, segTo, len)]);
             Joins.Refresh(ctx, paths, [w.Id]);
             return new JsonObject { ["ids"] = new JsonArray(w.Id) };
         }
@@ -429,6 +429,7 @@ public static class WallFillets {
                 throw new CommandException("The remaining wall would be too short.");
             }
             ctx.Replace(Trimmed(w, 1, s + u * segFrom));
+            new WallPieces().Rehost(ctx, w, [new PathPiece(w.Id, 0, segFrom)]);
             Joins.Refresh(ctx, paths, [w.Id]);
             return new JsonObject { ["ids"] = new JsonArray(w.Id) };
         }

@@ -79,6 +79,20 @@ public class WallsTests
     }
 
     [Fact]
+    public void AnEndTrimRefusesAnOpeningInTheRunItCutsAway()
+    {
+        var s = ArchitectureSession.Open();
+        string w = s.Run("addWall", Line(0, 0, 10, 0).Also("join", false).Also("height", 3.0).Also("top", "unconnected")).Id();
+        s.Run("addWall", Line(3, -2, 3, 2).Also("join", false));
+        s.Run("addWall", Line(7, -2, 7, 2).Also("join", false));
+        s.Run("addWindow", new() { ["wallId"] = w, ["along"] = 8.5 });
+        // The window would be left 1.5 m past the end of a 7 m wall.
+        Assert.Throws<CommandException>(() => s.Run("trimWall", new() { ["id"] = w, ["at"] = new JsonArray(9.5, 0) }));
+        Assert.Equal(10, Walls.End(s.Get(w)).X, 6);
+        Assert.Equal(8.5, Openings.PlacedOn(s.Model, w).Single().Along, 6);
+    }
+
+    [Fact]
     public void WallsAlongClosedShape()
     {
         var s = ArchitectureSession.Open();
